@@ -1,0 +1,331 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Threading;
+using log4net;
+using DriverLibrary;
+using DataRWDalDrive;
+using SOCON.API;
+using System.Diagnostics;
+using DriverManager.VelroTec;
+using DataRWDalDrive.Tip;
+using SOCON.Utility;
+using SOCON.Utility.ComInterface;
+
+namespace DriverManager.HXTip_Belbetor
+{
+    public partial class BelbetorTips : TipsBase
+    {
+        #region 继承自输入卡通讯协议
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override int Initial()
+        {
+            // Returns -1 without sending anything while not connected. The initial setting is only
+            // sent on a live link.
+            int num = 0;
+            try
+            {
+                bool enable = !this._connected;
+                if (enable)
+                {
+                    num = -1;
+                }
+                else
+                {
+                    this.SetWatchDog(false);
+                    this.SetHeartBeat(false);
+                    this.dTdFVRtNbc(this.MbG5GLVkvH.ToString());
+                    num = 0;
+                }
+            }
+            catch (Exception ex)
+            {
+                this.Log.Error("Initial" + "操作失败.", ex);
+                num = -1;
+            }
+            return num;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override int Open()
+        {
+            // Open is serialised so that two callers cannot open the link at the same time.
+            lock (this.I3k5g49Oik)
+            {
+                int result = -1;
+                int num2 = 0;
+                bool flag2 = NativeMethods.InternetGetConnectedState(out num2, 0);
+                flag2 &= IPAddress.IsLoopback(IPAddress.Parse(this.IP));
+                if (flag2)
+                {
+                    result = (this.w72582VB0h.Open() ? 0 : -1);
+                }
+                // Connected only when Open returned success and the link reports itself connected.
+                this._connected = (result == 0 && this.w72582VB0h.Connected);
+                if (result == 0)
+                {
+                    this.TipsCollect.ToList<HXTip>().ForEach(delegate (HXTip tip)
+                    {
+                        bool toLast = false;
+                        tip.TagRedirect.ForEach(delegate (HXTag tag)
+                        {
+                            if (result < 0)
+                            {
+                                if (tag.GetTagLastStatus(ref toLast) < 0)
+                                {
+                                    return;
+                                }
+                                tag.SetTagStatus(toLast);
+                            }
+                        });
+                    });
+                }
+                // Status checking starts whether or not the open succeeded.
+                this.StartCheckTipStatus();
+
+                return result;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override int Close()
+        {
+            this.SetWatchDog(false);
+            this.SetHeartBeat(false);
+            bool flag = this.w72582VB0h != null;
+            if (flag)
+            {
+                this.w72582VB0h.Close();
+            }
+            // Any caller blocked waiting for feedback is released, so it does not wait on a closed
+            // link.
+            this.TerminateWaitingFeedback();
+            this._connected = false;
+            return 0;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Dispose()
+        {
+            this.StopCheckTipStatus();
+            this.Log.Debug(this._name + "的释放" + "成功" + "[" + this.IP);
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        protected virtual void Dispose(bool disposing)
+        {
+            // The flag makes repeated Dispose calls close the link only once.
+            if (!this.zsc5tkQVuv)
+            {
+                this.Close();
+                this.zsc5tkQVuv = true;
+            }
+        }
+        #endregion
+
+        #region 从机数据回调
+        /// <summary>
+        /// The lock on Fti5EaXXWg serialises receive callbacks, so the shared buffer and the
+        /// current frame are never changed by two at once.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void ProcessBelbetorDataEvent(object sender, SocketArgs state)
+        {
+            lock (this.Fti5EaXXWg)
+            {
+                try
+                {
+                    // Incoming chunks are appended to the bytes left over from earlier calls,
+                    // because one frame may span several receives.
+                    if (this.vEL5DLN7ds.Length != 0)
+                    {
+                        byte[] array = new byte[this.vEL5DLN7ds.Length + state.receiveBytes.Length];
+                        this.vEL5DLN7ds.CopyTo(array, 0);
+                        state.receiveBytes.CopyTo(array, this.vEL5DLN7ds.Length);
+                        this.vEL5DLN7ds = new byte[array.Length];
+                        array.CopyTo(this.vEL5DLN7ds, 0);
+                    }
+                    else
+                    {
+                        this.vEL5DLN7ds = new byte[state.receiveBytes.Length];
+                        state.receiveBytes.CopyTo(this.vEL5DLN7ds, 0);
+                    }
+                    int num = -1;
+                    int num2 = 0;
+                    for (int i = 0; i < this.vEL5DLN7ds.Length; i++)
+                    {
+                        if (this.vEL5DLN7ds[i] == 85)
+                        {
+                            // A frame start is only usable once both length bytes have arrived.
+                            // Otherwise scanning stops, and the partial frame stays buffered for
+                            // the next receive.
+                            if (i + 4 >= this.vEL5DLN7ds.Length)
+                            {
+                                break;
+                            }
+                            num = i;
+                            // Bytes 3 and 4 hold a big-endian payload length, and the whole frame
+                            // is that length plus 7. For example, 0x00 0x05 gives 5 + 7 = 12 bytes
+                            // starting at the 0x55.
+                            int num3 = (int)this.vEL5DLN7ds[i + 3] * 256 + (int)this.vEL5DLN7ds[i + 4];
+                            num2 = num3 + 7;
+                            // A frame that is not yet complete is not cut out. Scanning continues,
+                            // so a later 0x55 byte inside its payload can still be taken as a
+                            // frame start.
+                            if (this.vEL5DLN7ds.Length >= num + num2)
+                            {
+                                // This skips past the copied frame. The loop's own increment then
+                                // lands on the first byte after it.
+                                i += num2 - 1;
+                                this.bG35lScaZX = new byte[num2];
+                                Array.Copy(this.vEL5DLN7ds, num, this.bG35lScaZX, 0, num2);
+                                if (this.DataProcess())
+                                {
+                                    this.SGZ5Ngl5ku.Set();
+                                    this.bG35lScaZX = new byte[0];
+                                    this.XAs5S03ZeM.Restart();
+                                    // After signalling a good frame, the receive path holds for up
+                                    // to 3 seconds while the event stays signalled, polling every
+                                    // 10 ms. The receive lock is held throughout.
+                                    while (this.SGZ5Ngl5ku.WaitOne(1) && this.XAs5S03ZeM.Elapsed < TimeSpan.FromSeconds(3.0))
+                                    {
+                                        Thread.Sleep(10);
+                                    }
+                                    this.XAs5S03ZeM.Stop();
+                                }
+                                else
+                                {
+                                    this.bG35lScaZX = new byte[0];
+                                }
+                            }
+                        }
+                    }
+                    // Cut the buffer at the end of the last frame seen, so leftover bytes wait for
+                    // the next chunk.
+                    if (num >= 0 && this.vEL5DLN7ds.Length > num + num2 - 1)
+                    {
+                        byte[] array3 = new byte[this.vEL5DLN7ds.Length - num2];
+                        Array.Copy(this.vEL5DLN7ds, num + num2, array3, 0, this.vEL5DLN7ds.Length - (num + num2));
+                        this.vEL5DLN7ds = new byte[this.vEL5DLN7ds.Length - num2];
+                        array3.CopyTo(this.vEL5DLN7ds, 0);
+                    }
+                    else if (num < 0 && Array.IndexOf(this.vEL5DLN7ds, (byte)85) < 0)
+                    {
+                        this.vEL5DLN7ds = new byte[0];
+                    }
+                }
+                catch (Exception ex)
+                {
+                    this.Log.Error(this._name + "的ProcessBelbetorUDPDataEvent" + "操作失败.", ex);
+                }
+            }
+        }
+        #endregion
+
+        #region 关闭回调
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void OnCommunicationClosed(object sender, SocketArgs state)
+        {
+            this.Log.Debug(this._name + "连接失败[" + Encoding.ASCII.GetString(state.receiveBytes));
+            this.Py2F0vnKeb();
+            this.TerminateWaitingFeedback();
+            this._connected = false;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private string GetHexString(byte[] buff)
+        {
+            StringBuilder stringBuilder = new StringBuilder();
+            for (int num = 0; num < buff.Length; num++)
+            {
+                // The "X" format does not zero-pad, so 0x05 prints as "5" and 0xAB as "AB".
+                stringBuilder.Append(buff[num].ToString("X"));
+                if (num < buff.Length - 1)
+                {
+                    stringBuilder.Append(' ');
+                }
+            }
+            return stringBuilder.ToString();
+        }
+        #endregion
+
+        #region Receive事件中数据解析
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool DataProcess()
+        {
+            try
+            {
+                bool flag = false;
+                // Seven bytes is the smallest frame, with a zero-length payload. Shorter input
+                // clears the result state and reports failure.
+                if (this.bG35lScaZX.Length < 7)
+                {
+                    this.XD15u6evgW = false;
+                    this.FeL5By8jsi = string.Empty;
+                    return flag;
+                }
+                this.XD15u6evgW = false;
+                // Byte 1 is the command and byte 2 the status. A command not listed here leaves
+                // the flag false, so the frame counts as failed.
+                byte b = this.bG35lScaZX[1];
+                switch (b)
+                {
+                // For this command, success requires status 4. The other groups below require
+                // status 1.
+                case 63:
+                    flag = (this.bG35lScaZX[1] == this.jGQ5Vg2ScN);
+                    if (flag)
+                    {
+                        this.XD15u6evgW = (this.bG35lScaZX[2] == 4);
+                    }
+                    break;
+                case 67:
+                case 69:
+                case 99:
+                case 101:
+                    flag = (this.bG35lScaZX[1] == this.jGQ5Vg2ScN);
+                    if (flag)
+                    {
+                        this.XD15u6evgW = (this.bG35lScaZX[2] == 1);
+                    }
+                    break;
+                // For these commands the result flag is set whatever the status byte holds.
+                case 81:
+                case 113:
+                    flag = (this.bG35lScaZX[1] == this.jGQ5Vg2ScN);
+                    this.XD15u6evgW = true;
+                    break;
+                // This command is always accepted, and the 300 ms pause delays the caller before
+                // it continues.
+                case 119:
+                    flag = true;
+                    Thread.Sleep(300);
+                    break;
+                }
+                string text;
+                // A status with no entry in the lookup is logged as unknown instead of throwing.
+                if (!this.K9i5ivwhoL.TryGetValue((int)this.bG35lScaZX[2], out text))
+                {
+                    text = "未知";
+                }
+                int num = (int)this.bG35lScaZX[3] * 256 + (int)this.bG35lScaZX[4];
+                // The text payload starts at byte 5 and uses the length taken from bytes 3 and 4.
+                this.FeL5By8jsi = (string)TypeConverter.ReStringEncode(Encoding.ASCII, this.bG35lScaZX, 5, num);
+                this.Log.Info(this._name + "的" + "处理数据" + "事件：" + "时间事件[" + this.GetHexString(this.bG35lScaZX) + "，" + this.bG35lScaZX[2] + text + "，" + this.FeL5By8jsi + "，" + (flag ? "" : "上位机下发命令执行错误") + "]");
+                return flag;
+            }
+            catch (Exception ex)
+            {
+                this.Log.Error(this._name + "的DataProcess" + "操作失败.", ex);
+                return false;
+            }
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,200 @@
+using DataRWDalDrive;
+using DataRWDalDrive.Model;
+using DriverLibrary;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using SOCON.API;
+using System.Diagnostics;
+using System.Threading;
+using System.Text;
+
+using log4net;
+using DriverManager.VelroTec;
+
+namespace DriverManager.PrivaVia
+{
+    public partial class SOCONXYZTips : TipsBase
+    {
+        static SOCONXYZTips()
+        {
+            tipFile = AppDomain.CurrentDomain.BaseDirectory + "TipConfig.xml";
+        }
+
+        /// <summary>
+        /// 回零下针  1 回零，判断tip的状态  
+        /// </summary>
+        /// <returns></returns>
+        public override int HomeAll()
+        {
+            StringBuilder sbResult = new StringBuilder();
+            int ret = -1;
+            if (!_connected)
+            {
+                ret = -1;
+            }
+            else
+            {
+                // Z is started and waited on before X and Y move, so the vertical axis homes
+                // first.
+                HXAxis tipAxisX, tipAxisY, tipAxisZ;
+                tipAxisX = AxisX;
+                tipAxisY = AxisY;
+                tipAxisZ = AxisZ;
+                //Z方向先回零
+                sbResult.Append(p54WlMTxfC?.MoveOrigin(tipAxisZ.nAXisNo, tipAxisZ.AxisMoveInfo.AxisHomeRate, tipAxisZ.AxisMoveInfo.AxisHomeRate * 0.6f,
+                    30000, 100, 40, tipAxisZ.AxisMoveInfo.HomeAcc, false, true, false, 64));
+                sbResult.Append(p54WlMTxfC?.WaitActionDone(tipAxisZ.nAXisNo, 10000));
+                //X方向回正
+                sbResult.Append(p54WlMTxfC?.MoveOrigin(tipAxisX.nAXisNo, tipAxisX.AxisMoveInfo.AxisHomeRate, tipAxisX.AxisMoveInfo.AxisHomeRate / 5,
+                    tipAxisX.AxisMoveInfo.AxisHomeRate / 5, 30000, 100, 100, 40, tipAxisX.AxisMoveInfo.HomeAcc, false, true, 64));
+                sbResult.Append(p54WlMTxfC?.MoveTo(tipAxisY.nAXisNo, tipAxisY.AxisMoveInfo.AxisHomeRate, tipAxisY.AxisMoveInfo.AxisHomeRate / 5, 30000, 100, 40, tipAxisY.AxisMoveInfo.HomeAcc,
+                    false, 60, true, false, 64));
+                // X and Y are waited on together, each with a 10000 ms limit.
+                sbResult.Append(p54WlMTxfC?.WaitActionDone(new List<int>() { tipAxisX.nAXisNo, tipAxisY.nAXisNo }, 10000));
+
+                //TipAz 1 to home
+                TipsCollect.ToList().ForEach(tip => tip.AZ1Home = false);
+                sbResult.Append(p54WlMTxfC?.WaitActionDone(TipsCollect.Select(tip => tip.TipId).ToList(), 10000));
+                TipsCollect.ToList().ForEach(tip => tip.AZ1Home = false);
+                sbResult.Append(p54WlMTxfC?.WaitActionDone(TipsCollect.Select(tip => tip.TipId).ToList(), 10000));
+
+                // Success is judged only by the collected text: every driver call must return an
+                // empty string, and any returned text marks homing as failed. When p54WlMTxfC is
+                // null, each ?. call yields null, which appends nothing, so it also counts as
+                // success.
+                bool index = sbResult.ToString().Length == 0;
+                if (index)
+                {
+                    TipsCollect.ToList().ForEach(tip => tip.AZ1Home = false);
+                    // The X position is read once from the first tip, so TipsCollect must hold at
+                    // least one tip here.
+                    GetXPosition(TipsCollect[0]);
+                    TipsCollect.ToList().ForEach(tip => RefreshTipPosition(tip));
+                }
+
+                string result = sbResult.ToString();
+                logger.Debug("Home" + result);
+
+                if (string.IsNullOrEmpty(result))
+                {
+                    ret = 0;//返回成功
+                }
+                else
+                {
+                    ret = -1;
+                }
+            }
+
+            return ret;
+        }
+
+        /// <summary>
+        /// 检测tipman状态
+        /// 每隔十秒检测连接机器信号
+        /// </summary>
+        public void StartCheckAxisStatus()
+        {
+            // The lock and flag ensure that only one watchdog thread is started.
+            lock (lCFWg79Ktx)
+            {
+                if (!PBsWV0EXi6)
+                {
+                    PBsWV0EXi6 = true;
+                    NOmWCqfnnp = new Thread(CheckAxis);
+                    NOmWCqfnnp.IsBackground = true;
+                    NOmWCqfnnp.Start(); //起动监视线程
+                }
+            }
+        }
+
+        /// <summary>
+        /// 停止读取状态
+        /// </summary>
+        public void StopCheckTipStatus()
+        {
+            int i = 0;
+            // Clearing the flag lets CheckAxis leave its loop after the current pass.
+            PBsWV0EXi6 = false;
+            if (NOmWCqfnnp == null)
+            {
+                return;
+            }
+            // The thread gets about 1 s (10 × 100 ms) to finish before Abort is called.
+            while (NOmWCqfnnp.IsAlive)
+            {
+                Thread.Sleep(100);
+                i++;
+                if (i > 10)
+                {
+                    NOmWCqfnnp.Abort();
+                }
+            }
+        }
+
+        /// <summary>
+        /// 检测轴的状态
+        /// </summary>
+        private void CheckAxis()
+        {
+            while (PBsWV0EXi6)
+            {
+                // Exceptions are swallowed so one failing pass does not end the watchdog thread.
+                try
+                {
+                    // An emergency stop of type 1 only disconnects; it skips the reconnect and
+                    // network checks until the stop clears.
+                    if (DeviceBase.IsEMGStop && DeviceBase.EMGStopType == 1)
+                    {
+                        if (_connected)
+                        {
+                            DisConnect();
+                        }
+                    }
+                    else
+                    {
+                        if (!_connected)
+                        {
+                            // The device is disconnected before reconnecting, so Connect always
+                            // starts from a closed state.
+                            DisConnect();
+                            Connect();
+                            FlushTimeDataLiqHandle();
+                        }
+
+                        // The loop runs about once a second, but this stopwatch limits the network
+                        // check to once every 10 s. It also runs on the first pass, while the
+                        // stopwatch is not yet running.
+                        if (!kPZWE72OXO.IsRunning || kPZWE72OXO.Elapsed > TimeSpan.FromSeconds(10))
+                        {
+                            kPZWE72OXO.Restart();
+                            if (_connected && this.vQyWBbpjAT == 1)//是要检测连接状态的
+                            {
+                                int x = 0;
+                                bool connect = NativeMethods.InternetGetConnectedState(out x, 0) && PingApi.Ping(IP);
+                                if (!connect)
+                                {
+                                    // This only marks the link as lost; the next pass reconnects
+                                    // through the !_connected branch.
+                                    _connected = false;
+                                }
+                            }
+                        }
+                    }
+
+                    Thread.Sleep(1000);
+                }
+                catch (Exception)
+                {
+                }
+            }
+        }
+
+        private void RefreshTipPosition(HXTip tip)
+        {
+            GetPosition(tip);
+            GetYPosition(tip);
+            GetZPosition(tip);
+        }
+    }
+}

@@ -1,0 +1,241 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using DriverLibrary;
+using Log;
+
+namespace DriverManager.VelroTec
+{
+    public partial class ZMotionCard : CardBase
+    {
+        public nint Handle => wppDOupDrW;
+
+        public override int Initial()
+        {
+            int result;
+            if (string.IsNullOrEmpty(IP))
+            {
+                result = -1;
+            }
+            else
+            {
+                result = 0;
+            }
+            return result;
+        }
+
+        public override int Open()
+        {
+            lock (KobDPn6LsW)
+            {
+                int result = -1;
+                int flags = 0;
+                // Offline and unreachable hosts are rejected before ZAux_OpenEth is tried.
+                if (!NativeMethods.InternetGetConnectedState(out flags, 0))
+                {
+                    return -1;
+                }
+                bool flag = NativeMethods.Ping(IP);
+                if (!flag)
+                {
+                    return -1;
+                }
+                cszmcaux.zmcaux.ZAux_OpenEth(IP, out g_handle);
+                if (g_handle != IntPtr.Zero)
+                {
+                    HXLog.Instance.LogInfo(LocalizationHelper.GetChineseItem(14972) + IP);
+                    result = Connect();
+                    // The state is set to open whenever the handle is valid, even when Connect
+                    // returns an error code.
+                    SetState(true);
+                }
+                else
+                {
+                    HXLog.Instance.LogError(LocalizationHelper.GetChineseItem(15038) + IP);
+                }
+                return result;
+            }
+        }
+
+        public override int Close()
+        {
+            if (g_handle == IntPtr.Zero)
+            {
+                return -1;
+            }
+            int result = 0;
+            int[] array = new int[UnbDIbPjii];
+            for (int num = 0; num < UnbDIbPjii; num++)
+            {
+                array[num] = base.AxisCollect[num].State;
+            }
+            // Motion is stopped before any axis is disabled, and ZAux_Close comes only after both,
+            // since they need the handle still open.
+            result += RapidStop(2);
+            for (int num2 = 0; num2 < UnbDIbPjii; num2++)
+            {
+                HXAxis hXAxis = base.AxisCollect[num2];
+                // Axes of the matching type stay enabled under either of the two matching modes;
+                // every other axis is disabled after the stop.
+                bool keepEnabled = (ciGDy7o9Ue == LocalizationHelper.GetChineseItem(15068) || ciGDy7o9Ue == LocalizationHelper.GetChineseItem(15084))
+                    && hXAxis.AxisType == LocalizationHelper.GetChineseItem(15106);
+                if (!keepEnabled)
+                {
+                    result += SetAxisEnable(hXAxis, false);
+                }
+            }
+            // Return codes are summed, so a nonzero result means at least one step failed but not
+            // which one.
+            result += cszmcaux.zmcaux.ZAux_Close(g_handle);
+            if (TTxDMTmiDg != null)
+            {
+                TTxDMTmiDg.Abort();
+            }
+            // The handle is cleared so that the I/O methods return -1 afterwards and a second
+            // Close does nothing.
+            g_handle = IntPtr.Zero;
+            SetState(false);
+            HXLog.Instance.LogInfo(LocalizationHelper.GetChineseItem(15130) + IP);
+            return result;
+        }
+
+        public override void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+            if (!SVtD5UsP8d)
+            {
+                // The flag is set after Close, so Close runs once even when Dispose is called
+                // again.
+                Close();
+                SVtD5UsP8d = true;
+            }
+        }
+
+        public override int ReadDI(int cardId, float signalInex)
+        {
+            if (g_handle == IntPtr.Zero)
+            {
+                return -1;
+            }
+            uint num = 0u;
+            int num2 = cszmcaux.zmcaux.ZAux_Direct_GetIn(g_handle, (int)signalInex, ref num);
+            if (num2 == 0)
+            {
+                // As with the multi read, a missing DI entry makes Find return null and the
+                // assignment throw.
+                HXDI hXDI = base.DIsCollect.ToList().Find(p => p.SignalIndex == signalInex);
+                // Only the exact value 1 counts as on.
+                hXDI.Value = num == 1;
+            }
+            return num2;
+        }
+
+        public override int ReadDIMulti(int cardId, float signalStartIndex, float signalEndIndex)
+        {
+            if (g_handle == IntPtr.Zero)
+            {
+                return -1;
+            }
+            int num = (int)(signalEndIndex - signalStartIndex + 1f);
+            // GetInMulti packs eight inputs per element, so the buffer holds ceil(count / 8) ints;
+            // for inputs 0..9, count is 10 and two ints are needed.
+            int[] array = new int[(num - 1) / 8 + 1];
+            int num2 = cszmcaux.zmcaux.ZAux_Direct_GetInMulti(g_handle, (int)signalStartIndex, (int)signalEndIndex, array);
+            if (num2 != 0)
+            {
+                return num2;
+            }
+            // Each int carries one byte of input bits, so it is cut to a byte before BitArray
+            // unpacks them least significant bit first, giving bit i for input start + i.
+            byte[] value = ((IEnumerable<int>)array).Select(p => (byte)p).ToArray();
+            BitArray bitArray = new BitArray(value);
+            for (int i = 0; i < num; i++)
+            {
+                // Find returns null when no DI has this index, and setting Value then throws;
+                // every index in the range must exist in DIsCollect.
+                HXDI hXDI = base.DIsCollect.ToList().Find(p => p.SignalIndex == signalStartIndex + i);
+                hXDI.Value = bitArray[i];
+            }
+            return num2;
+        }
+
+        public override int ReadDO(int cardId, float signalInex)
+        {
+            if (g_handle == IntPtr.Zero)
+            {
+                return -1;
+            }
+            uint num = 0u;
+            int num2 = cszmcaux.zmcaux.ZAux_Direct_GetOp(g_handle, (int)signalInex, ref num);
+            if (num2 == 0)
+            {
+                HXDO hXDO = base.DOsCollect.ToList().Find(p => p.SignalIndex == signalInex);
+                hXDO.Value = num == 1;
+            }
+            return num2;
+        }
+
+        public override int WriteDO(int cardId, float signalInex, bool signal, int delayTime = 0, int delayTimeAfter = 0)
+        {
+            if (g_handle == IntPtr.Zero)
+            {
+                return -1;
+            }
+            if (delayTime > 0)
+            {
+                Thread.Sleep(delayTime);
+            }
+            // The pause after the write happens only when the write succeeds.
+            int num = cszmcaux.zmcaux.ZAux_Direct_SetOp(g_handle, (int)signalInex, signal ? 1u : 0u);
+            if (num == 0 && delayTimeAfter > 0)
+            {
+                Thread.Sleep(delayTimeAfter);
+            }
+            return num;
+        }
+
+        public override int DOInvert(int cardId, float signalInex)
+        {
+            if (g_handle == IntPtr.Zero)
+            {
+                return -1;
+            }
+            uint value = 0u;
+            // The read result is overwritten by the write, so a failed read inverts from 0 and
+            // turns the output on.
+            int result = cszmcaux.zmcaux.ZAux_Direct_GetOp(g_handle, (int)signalInex, ref value);
+            value = (value == 0u) ? 1u : 0u;
+            result = cszmcaux.zmcaux.ZAux_Direct_SetOp(g_handle, (int)signalInex, value);
+            return result;
+        }
+
+        public override int ReadUserVar(int cardId, string varname, out float value)
+        {
+            // value is 0 whenever the handle is closed.
+            value = 0f;
+            if (g_handle == IntPtr.Zero)
+            {
+                return -1;
+            }
+            int result = cszmcaux.zmcaux.ZAux_Direct_GetUserVar(g_handle, varname, ref value);
+            return result;
+        }
+
+        public override int WriteUserVar(int cardId, string varname, float value)
+        {
+            if (g_handle == IntPtr.Zero)
+            {
+                return -1;
+            }
+            int result = cszmcaux.zmcaux.ZAux_Direct_SetUserVar(g_handle, varname, value);
+            return result;
+        }
+    }
+}

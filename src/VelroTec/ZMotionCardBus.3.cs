@@ -1,0 +1,253 @@
+using cszmcaux;
+using DriverLibrary;
+using SOCON.Utility;
+using System;
+using System.Collections;
+using System.Linq;
+using System.Threading;
+
+namespace DriverManager.VelroTec
+{
+    public partial class ZMotionCardBus : CardBase
+    {
+        public IntPtr Handle => Obyxomo9eA;
+
+        public override int Initial()
+        {
+            int result;
+            if (NativeMethods.CheckLocalNet(IP))
+            {
+                result = -1;
+            }
+            else
+            {
+                result = 0;
+            }
+
+            return result;
+        }
+
+        public override int Open()
+        {
+            int connectFlag = -1;
+            // The lock serializes concurrent Open calls so two handles are never opened for the
+            // same card at once.
+            lock (ff1xF6csaZ)
+            {
+                int flags = 0;
+                bool funstate = NativeMethods.InternetGetConnectedState(out flags, 0);
+                if (!funstate)
+                {
+                    return -1;
+                }
+                if (!NativeMethods.PingIP(IP))
+                {
+                    return -1;
+                }
+                zmcaux.ZAux_OpenEth(IP, out g_handle);
+                if (g_handle != IntPtr.Zero)
+                {
+                    LogHelper.Info(string.Format("Card {0} opened", IP));
+                    // A card that opens but reports a non-zero status is closed again and its
+                    // handle cleared, so it is never left half connected.
+                    if (GetCardStatus() == 0f)
+                    {
+                        // The return value is the result of axis setup, not of the open call; it
+                        // stays -1 when the open or the status check fails.
+                        connectFlag = InitialAxis();
+                        Set_IsConnected(true); // 更新状态
+                    }
+                    else
+                    {
+                        zmcaux.ZAux_Close(g_handle);
+                        g_handle = IntPtr.Zero; // 置空无效句柄
+                        Set_IsConnected(false); // 更新状态
+                        LogHelper.Info(string.Format("Card {0} state check failed, connection closed", IP));
+                    }
+                }
+                else
+                {
+                    LogHelper.Error(string.Format("Card {0} open failed", IP));
+                }
+            }
+
+            return connectFlag;
+        }
+
+        public override int Close()
+        {
+            bool isDisconnected = g_handle == IntPtr.Zero;
+            if (isDisconnected)
+            {
+                return -1;
+            }
+            int result = 0;
+            // Motion is stopped before any axis is disabled, and both happen before the handle is
+            // closed, because every call needs a live handle.
+            result += RapidStop(2);
+            for (int index = 0; index < hxLxshI3to; index++)
+            {
+                HXAxis axis = base.AxisCollect[index];
+                // On these two models the axis named VirtualAxis is passed over, so no disable is
+                // sent to it.
+                if ((gM7HXjxXHJ == "ModelA" || gM7HXjxXHJ == "ModelB") && axis.Name == "VirtualAxis")
+                {
+                    continue;
+                }
+                result += AxisEnable(axis, false);
+            }
+            // Return codes are summed, so any non-zero result means at least one step of the
+            // shutdown failed; the steps are not abandoned after a failure.
+            result += zmcaux.ZAux_Close(g_handle);
+            if (xJGxO0TPqK != null)
+            {
+                xJGxO0TPqK.Join();
+            }
+            // The handle is cleared only after the thread has been joined, so every public call
+            // sees a disconnected card from here on and returns -1.
+            g_handle = IntPtr.Zero;
+            Set_IsConnected(false); // 更新状态
+            LogHelper.Info(string.Format("Card {0} closed", IP));
+            return result;
+        }
+
+        public override void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+            // Close runs at most once through Dispose, even if Dispose is called again.
+            if (!LNWxUMEGlJ)
+            {
+                Close();
+                LNWxUMEGlJ = true;
+            }
+        }
+
+        public override int ReadDI(int cardId, float signalInex)
+        {
+            bool isDisconnected = g_handle == IntPtr.Zero;
+            if (isDisconnected)
+            {
+                return -1;
+            }
+            uint pState = 0u;
+            int num = zmcaux.ZAux_Direct_GetIn(g_handle, (int)signalInex, ref pState);
+            var isFaluse = num == 0;
+            if (isFaluse)
+            {
+                HXDI regex = base.DIsCollect.ToList().Find((HXDI p) => p.ID == signalInex);
+                if (regex != null)
+                {
+                    // Only a raw value of 1 counts as on; any other value reads as off.
+                    regex.State = (pState == 1u);
+                }
+            }
+            return num;
+        }
+
+        public override int ReadDIMulti(int cardId, float signalStartIndex, float signalEndIndex)
+        {
+            bool isDisconnected = g_handle == IntPtr.Zero;
+            if (isDisconnected)
+            {
+                return -1;
+            }
+            // The range is inclusive at both ends, so start 0 and end 15 gives 16 channels.
+            int num = (int)(signalEndIndex - signalStartIndex + 1f);
+            // One int per 32 channels, rounded up: 33 channels (num 33) gives (32)/32+1 = 2 ints,
+            // so the native call has room for every bit.
+            int[] pState = new int[(num - 1) / 32 + 1];
+            int res = zmcaux.ZAux_Direct_GetInMulti(g_handle, (int)signalStartIndex, (int)signalEndIndex, pState);
+            var isFalse = res == 0;
+            if (isFalse)
+            {
+                // BitArray over int[] takes bits from the lowest bit of pState[0] upward, so bit
+                // count_offset is channel signalStartIndex + count_offset.
+                BitArray bits = new BitArray(pState);
+                for (int count_offset = 0; count_offset < num; count_offset++)
+                {
+                    HXDI regex = base.DIsCollect.ToList().FirstOrDefault((HXDI p) => p.ID == signalStartIndex + count_offset);
+                    if (regex != null)
+                    {
+                        regex.State = bits[count_offset];
+                    }
+                }
+            }
+            return res;
+        }
+
+        public override int ReadDO(int cardId, float signalInex)
+        {
+            bool isDisconnected = g_handle == IntPtr.Zero;
+            if (isDisconnected)
+            {
+                return -1;
+            }
+            uint pState = 0u;
+            int num = zmcaux.ZAux_Direct_GetOp(g_handle, (int)signalInex, ref pState);
+            bool isFaluse = num == 0;
+            if (isFaluse)
+            {
+                HXDO regex = base.DOsCollect.ToList().Find((HXDO p) => p.ID == signalInex);
+                if (regex != null)
+                {
+                    regex.State = (pState == 1u);
+                }
+            }
+            return num;
+        }
+
+        public override int WriteDO(int cardId, float signalInex, bool signal, int delayTime = 0, int delayTimeAfter = 0)
+        {
+            bool isDisconnected = g_handle == IntPtr.Zero;
+            if (isDisconnected)
+            {
+                return -1;
+            }
+            if (delayTime > 0)
+            {
+                Thread.Sleep(delayTime);
+            }
+            int num = zmcaux.ZAux_Direct_SetOp(g_handle, (int)signalInex, signal ? 1u : 0u);
+            // The delay after writing is applied only when the write succeeded.
+            if (num == 0 && delayTimeAfter > 0)
+            {
+                Thread.Sleep(delayTimeAfter);
+            }
+            return num;
+        }
+
+        public override int DOInvert(int cardId, float signalInex)
+        {
+            bool isDisconnected = g_handle == IntPtr.Zero;
+            if (isDisconnected)
+            {
+                return -1;
+            }
+            uint pState = 0u;
+            zmcaux.ZAux_Direct_GetOp(g_handle, (int)signalInex, ref pState);
+            // When the read fails pState stays 0, so the output is driven to 1.
+            int req = pState == 0u ? 1 : 0;
+            int connectFlag = zmcaux.ZAux_Direct_SetOp(g_handle, (int)signalInex, (uint)req);
+            return connectFlag;
+        }
+
+        public override int ReadUserVar(int cardId, string varname, out float value)
+        {
+            // value is set to 0 first so the out parameter is assigned even when the card is
+            // disconnected.
+            value = 0f;
+            bool isDisconnected = g_handle == IntPtr.Zero;
+            if (isDisconnected)
+            {
+                return -1;
+            }
+            int num = zmcaux.ZAux_Direct_GetUserVar(g_handle, varname, ref value);
+            return num;
+        }
+    }
+}
