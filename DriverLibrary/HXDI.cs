@@ -30,5 +30,27 @@ namespace DriverLibrary
                 SignalChanged?.Invoke(this, EventArgs.Empty);
             }
         }
+
+        /// <summary>
+        /// What the input is wired to.
+        /// </summary>
+        public HXDIFunc Func { get; set; }
+
+        /// <summary>
+        /// Name, card, index and value under the names the components use.
+        /// </summary>
+        public string DIName => Name;
+
+        public int CardNo => CardId;
+
+        public int Slot => CardId;
+
+        public float DINo => SignalIndex;
+
+        public float Ch => SignalIndex;
+
+        public bool DIValue => Value;
+
+        public bool IsOn => Value;
     }
 }

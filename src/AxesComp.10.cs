@@ -3,8 +3,6 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
-using Utility;
-using static Utility.ErrorManager;
 
 namespace DriverManager
 {

@@ -4,16 +4,9 @@ using System.Linq;
 using DriverLibrary;
 using System.Threading;
 using System.Runtime.CompilerServices;
-using System.Windows.Controls;
 using System.Drawing.Imaging;
 using static DriverLibrary.DllHelper;
-using JALNELIO.Utility.Alarm;
-using DataRWDal.Common;
 using System.Diagnostics.Eventing.Reader;
-using JALNELIO.Utility;
-using DriverLibrary.Track;
-using DriverLibrary.Error;
-using JALNELIO.Utility.Log;
 
 namespace DriverManager
 {
@@ -82,12 +75,12 @@ namespace DriverManager
                     continue;
                 }
                 // When no handler is set, the inputs are looked up but nothing is attached.
-                if (z5hda8Rf16 != null)
+                if (SignalChanged != null)
                 {
                     // Removing before adding keeps exactly one subscription per input, so calling
                     // this method again for an overlapping range does not fire the handler twice.
-                    di3.SignalChanged -= z5hda8Rf16;
-                    di3.SignalChanged += z5hda8Rf16;
+                    di3.SignalChanged -= SignalChanged;
+                    di3.SignalChanged += SignalChanged;
                 }
             }
             return true;

@@ -8,7 +8,6 @@ using System.Threading;
 using SOCON.API;
 using System.Security.Cryptography;
 using DataRWDalDrive;
-using SOCON.Utility;
 using System.Runtime.CompilerServices;
 
 namespace DriverManager
@@ -341,7 +340,7 @@ namespace DriverManager
             do
             {
                 // An emergency stop or an alarm stops the axis and returns false straight away.
-                if (_isEMGStop || card.IsEMGStop || hxAxis.AxisStatus.IsAlarm)
+                if (_isEMGStop || DeviceBase.IsEMGStop || hxAxis.AxisStatus.IsAlarm)
                 {
                     card.StopAxis(hxAxis, 2);
                     return r;

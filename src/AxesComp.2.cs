@@ -121,7 +121,7 @@ namespace DriverManager
         public bool HomeMove(IEnumerable<string> axisNames)
         {
             if (!card.Connected) return false;
-            List<HXAxis> homeAxes = axisNames.Select(TransToAxis).ToList();
+            List<HXAxis> homeAxes = axisNames.Select(GetAxisByType).ToList();
             int ret = 0;
             foreach (var homeAxis in homeAxes)
             {

@@ -1,5 +1,3 @@
-using HXUtility;
-using Log;
 using System;
 using System.Drawing;
 using DriverLibrary;
@@ -29,10 +27,10 @@ namespace DriverManager
 
 			// A single avoidance point gives a two-leg path, via that point and then to the
 			// target, with no distance comparison.
-			if (noFlyZone.Points.Length == 1)
+			if (noFlyZone.SafePoints.Length == 1)
 			{
 				Point3D[] p = new Point3D[2];
-				p[0] = new Point3D { X = noFlyZone.Points[0].X, Y = noFlyZone.Points[0].Y };
+				p[0] = new Point3D { X = noFlyZone.SafePoints[0].X, Y = noFlyZone.SafePoints[0].Y };
 				p[1] = new Point3D { X = desPoint.X, Y = desPoint.Y };
 				if (isSP)
 				{
@@ -49,29 +47,29 @@ namespace DriverManager
 			}
 
 			// Any count other than one or two leaves result at -1 and issues no motion.
-			if (noFlyZone.Points.Length != 2)
+			if (noFlyZone.SafePoints.Length != 2)
 			{
 				return result;
 			}
 
 			// 起始点到两个避让点的距离
 			var distanceToFirst = Single.Parse(Math.Round(Math.Sqrt(
-				Math.Pow(srcPoint.X - noFlyZone.Points[0].X, 2) + Math.Pow(srcPoint.Y - noFlyZone.Points[0].Y, 2)), 3).ToString());
+				Math.Pow(srcPoint.X - noFlyZone.SafePoints[0].X, 2) + Math.Pow(srcPoint.Y - noFlyZone.SafePoints[0].Y, 2)), 3).ToString());
 			var distanceToSecond = Single.Parse(Math.Round(Math.Sqrt(
-				Math.Pow(srcPoint.X - noFlyZone.Points[1].X, 2) + Math.Pow(srcPoint.Y - noFlyZone.Points[1].Y, 2)), 3).ToString());
+				Math.Pow(srcPoint.X - noFlyZone.SafePoints[1].X, 2) + Math.Pow(srcPoint.Y - noFlyZone.SafePoints[1].Y, 2)), 3).ToString());
 
 			Point3D[] poss = new Point3D[3];
 
 			// 先走到距离起始点较近的避让点
 			if (distanceToFirst <= distanceToSecond)
 			{
-				poss[0] = new Point3D { X = noFlyZone.Points[0].X, Y = noFlyZone.Points[0].Y };
-				poss[1] = new Point3D { X = noFlyZone.Points[1].X, Y = noFlyZone.Points[1].Y };
+				poss[0] = new Point3D { X = noFlyZone.SafePoints[0].X, Y = noFlyZone.SafePoints[0].Y };
+				poss[1] = new Point3D { X = noFlyZone.SafePoints[1].X, Y = noFlyZone.SafePoints[1].Y };
 			}
 			else
 			{
-				poss[0] = new Point3D { X = noFlyZone.Points[1].X, Y = noFlyZone.Points[1].Y };
-				poss[1] = new Point3D { X = noFlyZone.Points[0].X, Y = noFlyZone.Points[0].Y };
+				poss[0] = new Point3D { X = noFlyZone.SafePoints[1].X, Y = noFlyZone.SafePoints[1].Y };
+				poss[1] = new Point3D { X = noFlyZone.SafePoints[0].X, Y = noFlyZone.SafePoints[0].Y };
 			}
 
 			poss[2] = new Point3D { X = desPoint.X, Y = desPoint.Y };
@@ -127,7 +125,7 @@ namespace DriverManager
 
 			if (detourRet == -1)
 			{
-				API.Log.WriteError(GetString(516));
+				LogHelper.Error(GetString(516));
 				return result;
 			}
 
@@ -137,7 +135,7 @@ namespace DriverManager
 			}
 			else
 			{
-				moveRet = CoordMoveTo(card, axesResult, poss, speedRadio);
+				moveRet = card.MoveAsync_Line_Abs(axesResult, poss, speedRadio);
 			}
 
 			// The X/Y wait always checks position deviation. Only the Z wait uses
@@ -161,7 +159,7 @@ namespace DriverManager
 
 			// Z moves only after X/Y have stopped and the emergency-stop flag has been checked
 			// again. Without this order Z could move while the X/Y path is still running.
-			moveRet = MoveAxisToPos(card, GetAxisByType(ZName), zPos, 100);
+			moveRet = card.MoveAbsAsync(GetAxisByType(ZName), zPos, 100);
 
 			if (!IsMoveStop(new[] { GetAxisByType(ZName) }, out isMove, 60, 500, isPosDeviationCheckEnable))
 			{
@@ -215,7 +213,7 @@ namespace DriverManager
 			}
 
 			// This method skips the detour check, and Z is interpolated together with X and Y.
-			moveRet = CoordMoveTo(card, axesResult, poss, speedRadio);
+			moveRet = card.MoveAsync_Line_Abs(axesResult, poss, speedRadio);
 
 			if (!IsMoveStop(axesResult, out Boolean isMove, 60, 500, true))
 			{
@@ -272,7 +270,7 @@ namespace DriverManager
 
 			if (detourRet == -1)
 			{
-				API.Log.WriteError(GetString(516));
+				LogHelper.Error(GetString(516));
 				return result;
 			}
 
@@ -282,7 +280,7 @@ namespace DriverManager
 			}
 			else
 			{
-				moveRet = CoordMoveTo(card, axesResult, poss, speedRadio);
+				moveRet = card.MoveAsync_Line_Abs(axesResult, poss, speedRadio);
 			}
 
 			if (!IsMoveStop(axesResult, out Boolean isMove, 60, 500, isPosDeviationCheckEnable))
@@ -338,7 +336,7 @@ namespace DriverManager
 				return result;
 			}
 
-			moveRet = CoordMoveTo(card, axesResult, poss, speedRadio);
+			moveRet = card.MoveAsync_Line_Abs(axesResult, poss, speedRadio);
 
 			// This reports only whether the command was accepted. The axes may still be moving
 			// when it returns.

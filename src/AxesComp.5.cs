@@ -3,8 +3,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
-using DataRWDal;
-using DataRWDal.Manual;
 using DriverLibrary;
 
 namespace DriverManager
@@ -248,7 +246,7 @@ namespace DriverManager
              {
                  // Each axis's stop result is added to the shared total; a nonzero total means at
                  // least one stop failed.
-                 Interlocked.Add(ref result, DrvMoveStopAxisAsync(axis));
+                 Interlocked.Add(ref result, card.StopMove(axis));
              });
 
             return result == 0;
@@ -322,7 +320,7 @@ namespace DriverManager
             int result = 0;
 
             Parallel.ForEach(axies, (axis) => {
-                Interlocked.Add(ref result, DrvMoveStopAxisAsync(axis));
+                Interlocked.Add(ref result, card.StopMove(axis));
             });
             // Setting IsStop while the card is running affects any sequence the card is running,
             // on top of the per-axis stops above.

@@ -1,10 +1,4 @@
-using DataReadOrWriteDal.DriverDB;
-using DealNormalData;
 using DriverLibrary;
-using DriverLibrary.IRD;
-using DriverManager.Model;
-using DriverManager.Model.Axes;
-using DriverManager.Model.HandWheel;
 using log4net;
 using Newtonsoft.Json;
 using System;
@@ -26,7 +20,7 @@ namespace DriverManager
         {
             // The flag check and thread creation run under one lock so concurrent starts cannot
             // both see the flag clear and launch two monitor threads.
-            object lockObj = jr6dguCQSf;
+            object lockObj = locker;
             bool lockTaken = false;
             try
             {
@@ -109,7 +103,7 @@ namespace DriverManager
                 return false;
             }
             var result = 0;
-            DriverLibrary.HXAxis hxAxis = GetAxisByType(axisID);
+            global::DriverLibrary.HXAxis hxAxis = GetAxisByType(axisID);
             // Jogging is refused while the emergency-stop flag is set, even with a live
             // connection.
             if (_isEMGStop)
@@ -129,7 +123,7 @@ namespace DriverManager
             {
                 return;
             }
-            DriverLibrary.HXAxis hxAxis = GetAxisByType(axisID);
+            global::DriverLibrary.HXAxis hxAxis = GetAxisByType(axisID);
             GeneralApi.CARD_JogMoveStop(card, hxAxis, 2);
         }
         #endregion

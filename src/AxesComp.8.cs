@@ -86,12 +86,12 @@ namespace DriverManager
           return  card.AxisCollect.ToList().Find(q => q.Name == axisName);
         }
 
-        private HXDO GetDoByType(string name)
+        private HXDO GetDOByName(string name)
         {
             return card.DOsCollect.ToList().Find(q => q.Name == name);
             
         }
-        private HXDI GetDiByType(string name)
+        private HXDI GetDIByName(string name)
         {
             return card.DIsCollect.ToList().Find(q => q.Name == name);
 
@@ -102,7 +102,7 @@ namespace DriverManager
         /// Runs until the loop flag is cleared; each pass sends the heartbeat, reads operator
         /// inputs, polls axes and copies the connection state.
         /// </summary>
-        private void main()
+        private void CheckAxisStatus()
         {
             int iRet = 0;
             Stopwatch watch1 = new Stopwatch();

@@ -14,7 +14,7 @@ namespace DriverManager
         [MethodImplAttribute(MethodImplOptions.NoInlining)]
         public bool IsMoveStop(HXAxis[] axisIds, out bool isCancel, int timeOut = 60, int startDelayTime = 500, bool posDeviationCheckEnable = true)
         {
-            lock (fimdVWwmnQ)
+            lock (stateLocker)
             {
                 bool isAlarm = false;
                 bool checkStop = false;
@@ -35,7 +35,7 @@ namespace DriverManager
                     HXAxis hXAxis = card.AxisCollect.ToList().Find(item => item == axisIds[i]);
                     // Clears the in-position flag, so a move counts as finished only after the
                     // driver reports in position again.
-                    hXAxis.Motion.SetInPosition(false);
+                    hXAxis.Status.IsInPosition = false;
                 }
 
                 // Gives the axes time to start moving and drop the in-position signal before the
@@ -65,7 +65,7 @@ namespace DriverManager
 
                         // One alarmed axis ends the whole wait at once, and the remaining axes are
                         // not read on that pass.
-                        if (_stAxis.Motion.IsAlarm())
+                        if (_stAxis.Status.IsAlarm)
                         {
                             isAlarm = true;
                             checkStop = true;
@@ -76,7 +76,7 @@ namespace DriverManager
                         }
 
                         //명령 이동 종료됐으면 저장
-                        blIsMove[i] = !_stAxis.Motion.IsCommandBusy() && _stAxis.Motion.IsInPosition();
+                        blIsMove[i] = !_stAxis.Status.IsMoving && _stAxis.Status.IsInPosition;
                     }
 
                     if (isAlarm)
@@ -139,7 +139,7 @@ namespace DriverManager
                                 // never fail the deviation test.
                                 if (checkAxis.IsServoOn())
                                 {
-                                    checkAxis.Motion.SetInPosition(false);
+                                    checkAxis.Status.IsInPosition = false;
                                 }
                             }
 
@@ -152,7 +152,7 @@ namespace DriverManager
                                 for (int i = 0; i < axisIds.Length; i++)
                                 {
                                     checkAxis = card.AxisCollect.ToList().Find(item => item == axisIds[i]);
-                                    if (checkAxis.IsServoOn() && !checkAxis.Motion.IsInPosition())
+                                    if (checkAxis.IsServoOn() && !checkAxis.Status.IsInPosition)
                                     {
                                         isInPosition = false;
                                         break;
@@ -166,9 +166,7 @@ namespace DriverManager
                                 checkAxis = card.AxisCollect.ToList().Find(item => item == axisIds[i]);
                                 if (checkAxis.IsServoOn())
                                 {
-                                    // Deviation is measured against DPOS, while the log prints
-                                    // APOS for the same axis.
-                                    deviation = Math.Abs(checkAxis.Target - checkAxis.DPOS);
+                                    deviation = Math.Abs(checkAxis.Target - checkAxis.APOS);
                                     if (deviation > checkAxis.InPositionRange)
                                     {
                                         checkStop = false;

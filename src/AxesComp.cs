@@ -161,15 +161,25 @@ namespace DriverManager
 
         #region Public Properties
         int _ActionType = 1;
-        string _DIAddress = null;
-        string _DOAddress = null;
+        string av6d1TifMd = null;
+        string rWfdmcet5B = null;
 
         /// <summary>
         /// 是否为模拟模式.
         /// </summary>
         public bool IsSimulator { get; set; }
 
-        Thread _monitorThread;
+        Thread OdCdbUKlYe;
+
+        /// <summary>
+        /// Keeps the status monitor thread running.
+        /// </summary>
+        volatile bool u3ndt7WuLL;
+
+        /// <summary>
+        /// Set when the last homing succeeded; moves to XY/XYZ need it.
+        /// </summary>
+        bool OowdGd5goh;
 
         public ObservableCollection<HXAxis> Axes = new ObservableCollection<HXAxis>();
         public ObservableCollection<HXDI> DIs = new ObservableCollection<HXDI>();
@@ -240,6 +250,38 @@ namespace DriverManager
                 Part2OneJoint.Add(AxisType.Part2OneJoint8.ToString());
                 Part2TwoJoint.Add(AxisType.Part2TwoJoint8.ToString());
             }
+        }
+
+        /// <summary>
+        /// Reads the axis position from the card.
+        /// </summary>
+        float GetAxisPosition(HXAxis axis)
+        {
+            card.GetPosition(axis);
+            return axis.Position;
+        }
+
+        bool IsCardReady(CardBase card)
+        {
+            return card.Connected;
+        }
+
+        /// <summary>
+        /// Text of a string-table entry: the id.
+        /// </summary>
+        string GetString(int id)
+        {
+            return id.ToString();
+        }
+
+        void WriteLog(string message)
+        {
+            LogHelper.Info(message);
+        }
+
+        static void Fb_LogMessage(string message)
+        {
+            LogHelper.Error(message);
         }
         #endregion
         /// <summary>

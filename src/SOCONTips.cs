@@ -60,7 +60,7 @@ namespace DriverManager
                 }
                 int connectState = -1;
 
-                if (Kj1vYQ3NHM == 0)
+                if (comPort == 0)
                 {
                     string[] com = COM.Split(',');
                     // The open fails with -1 before any device call if the named port is not
@@ -82,11 +82,11 @@ namespace DriverManager
                         return connectState;
                     }
 
-                    connectState = Sjpv9l6Ss5.scapi_CommInitSPI(recqstsvE0);
+                    connectState = Sjpv9l6Ss5.scapi_CommInitSPI(BaudRate);
                 }
                 else
                 {
-                    bool isInternetConnected = VelroTec.NativeMethods.InternetGetConnectedState(out var _, 0) && PingIP(IP);
+                    bool isInternetConnected = VelroTec.NativeMethods.InternetGetConnectedState(out var _, 0) && VelroTec.NativeMethods.CheckNetStatus(IP);
 
                     if (isInternetConnected)
                     {
@@ -95,7 +95,7 @@ namespace DriverManager
                         if (Sjpv9l6Ss5 == null)
                         {
                             Sjpv9l6Ss5 = new SOCON.API.SCDeviceMA();
-                            Sjpv9l6Ss5.SetConnectType((SOCON.API.Utility.e_ConnectType)Kj1vYQ3NHM);
+                            Sjpv9l6Ss5.SetConnectType((SOCON.API.Utility.e_ConnectType)comPort);
                         }
 
                         connectState = Sjpv9l6Ss5.scapi_CommOpenNet(IP, Port) ? 0 : -1;
@@ -145,7 +145,7 @@ namespace DriverManager
                 UpdateStatus(false);
                 UpdateAlarmStatus(false);
 
-                if (Kj1vYQ3NHM == 0)
+                if (comPort == 0)
                 {
                     Sjpv9l6Ss5?.scapi_CommCloseCom();
                 }
@@ -173,11 +173,11 @@ namespace DriverManager
             public override void Dispose()
             {
                 StopCheckTipStatus();
-                LogHelper.Info("Dispose " + (Kj1vYQ3NHM == 0 ? "Serial" + COM : "Network" + IP));
+                LogHelper.Info("Dispose " + (comPort == 0 ? "Serial" + COM : "Network" + IP));
                 Dispose(true);
                 GC.SuppressFinalize(this);
             }
-            protected virtual void Dispose(bool disposing)
+            protected override void Dispose(bool disposing)
             {
                 // This flag makes Close and scapi_CommClose run only once, however often Dispose
                 // is called.

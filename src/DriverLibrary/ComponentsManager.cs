@@ -4,9 +4,7 @@ using System.Xml;
 using System.Collections.Generic;
 using System.Text;
 using DriverLibrary;
-using JALNELIO.Utility;
 using System.Threading;
-using DataRWDalDrive;
 using DataRWDalDrive.Model;
 
 namespace DriverManager.DriverLibrary

@@ -1,4 +1,3 @@
-using DataRWDalDrive;
 using DataRWDalDrive.Model;
 using DriverManager.FFU_AAF;
 using DriverManager.VelroTec;

@@ -6,10 +6,7 @@ using DriverLibrary;
 using System.Xml;
 using System.Threading;
 using System.IO;
-using System.Windows;
-using XMotionHeader;
 using DriverManager.VelroTec;
-using DataRWDalDrive.BLL;
 using System.Diagnostics;
 
 namespace DriverManager.FFU_AAF

@@ -6,7 +6,6 @@ using System.Xml;
 using DriverLibrary;
 using DriverManager.DriverLibrary;
 using System.IO;
-using DataRWDalDrive;
 using DataRWDalDrive.Model;
 using Newtonsoft.Json;
 

@@ -5,14 +5,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Threading;
-using System.Windows;
 using System.Xml;
-using DataRWDalDrive;
 using DataRWDalDrive.Model;
 using DriverManager.VelroTec;
 using DriverLibrary;
 using Modbus.Device;
-using SOCON.API;
 
 namespace DriverManager.HXDistaneMeasure_Amsamotion
 {

@@ -84,6 +84,13 @@ namespace DriverManager.HXGripper_DH
         long keepWait = 0;
         private object lockObject = new object();
 
+        /// <summary>
+        /// 回零完成后才轮询状态
+        /// </summary>
+        private bool _isHomeComplete = false;
+
+        public bool IsHomeComplete { get => _isHomeComplete; set => _isHomeComplete = value; }
+
 
         #endregion
 

@@ -16,7 +16,6 @@ using DriverManager.VelroTec;
 using System.IO.Ports;
 using System.Linq.Expressions;
 using Modbus;
-using SOCON.Utility;
 using System.Collections.ObjectModel;
 using System.Threading;
 using System.Data;

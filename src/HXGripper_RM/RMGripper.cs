@@ -5,7 +5,6 @@ using System.Xml;
 using System.IO;
 using DriverLibrary;
 using System.Threading;
-using SOCON.Utility;
 using DataRWDalDrive;
 using DataRWDalDrive.Model;
 

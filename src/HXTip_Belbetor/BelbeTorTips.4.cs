@@ -7,11 +7,6 @@ using System.Net.Sockets;
 using System.Windows;
 using Newtonsoft.Json;
 using System.Net.NetworkInformation;
-using System.Windows.Threading;
-using Error.Code;
-using SOCON.Utility;
-using DriverLibrary.Stamp.ViewModel;
-using DriverLibrary.Checksum;
 
 namespace DriverManager.HXTip_Belbetor
 {
@@ -41,14 +36,14 @@ namespace DriverManager.HXTip_Belbetor
                         return false;
                     }
 
-                    this._connected = drvTcpHelper != null && drvTcpHelper.IsConnectServer();
+                    this._connected = drvTcpHelper != null && drvTcpHelper.Connected;
 
                     if (!this._connected)
                     {
 
                         // The check below reads _connected again, so a reconnect only leads to a
                         // send if it updates that field.
-                        ReconnectDevice();
+                        Open();
                     }
 
 
@@ -60,8 +55,8 @@ namespace DriverManager.HXTip_Belbetor
                             // Both buffers are emptied under DrvCommunObj, the same lock the
                             // receive side is expected to use. Leftover bytes from an earlier
                             // reply then cannot be taken as this command's answer.
-                            CtsBuffer = new byte[0];
-                            SendBuffer = new byte[0];
+                            vEL5DLN7ds = new byte[0];
+                            bG35lScaZX = new byte[0];
                         }
 
                         //重置事件，防止设备正好在发送所接收的数据
@@ -81,7 +76,7 @@ namespace DriverManager.HXTip_Belbetor
                         // puts the high byte first. Example: length 300 = 0x012C goes out as 01
                         // 2C.
                         byte[] byChkID = BitConverter.GetBytes((ushort)item.Length);
-                        HexStringConvert.ReverseArray(byChkID);
+                        Array.Reverse(byChkID);
                         Array.Copy(byChkID, 0, datas, 2, 2);
                         Array.Copy(Encoding.Default.GetBytes(item), 0, datas, 4, item.Length);
                         // The CRC covers the header, command, length and payload, from offset 0
@@ -97,18 +92,18 @@ namespace DriverManager.HXTip_Belbetor
                             // Cmd is set only after a successful send, so the receive handler
                             // matches the reply to this command code.
                             Cmd = datas[1];
-                            WriteLogMessage($"{this}向外设({item}):{datas.BuildHexString()}");
+                            LogHelper.Info($"{this}向外设({item}):{GetHexString(datas)}");
                             if (CmdQueueResetEvent.WaitOne(m_nTimeOut))
                             {
                                 // After the first acknowledgement, Cmd becomes 0x3F so the second
                                 // signal is matched against that code rather than 0x45.
                                 Cmd = 0x3F;
                                 CmdQueueResetEvent.Reset();
-                                WriteLogMessage($"{this}外设响应（{(IsGetData ? "已做响应" : "未做响应")}）");
+                                LogHelper.Info($"{this}外设响应（{(IsGetData ? "已做响应" : "未做响应")}）");
                             }
                             else
                             {
-                                WriteLogMessage($"{this}外设响应（响应不成功!）:{item}");
+                                LogHelper.Info($"{this}外设响应（响应不成功!）:{item}");
                                 //超时，且小于设置的超时时间，那么就重新来一次，大于次数，则返回false
                                 if (!_bIsStop && n < nSleepCount)
                                 {
@@ -127,16 +122,16 @@ namespace DriverManager.HXTip_Belbetor
                                 // answer to this command.
                                 Cmd = 0;
                                 CmdQueueResetEvent.Reset();
-                                WriteLogMessage($"{this}外设响应（{(IsGetData ? "已做响应" : "未做响应")}）");
+                                LogHelper.Info($"{this}外设响应（{(IsGetData ? "已做响应" : "未做响应")}）");
                                 return IsGetData;
                             }
 
-                            WriteLogMessage($"{this}外设响应（响应不成功!）:{item}");
+                            LogHelper.Info($"{this}外设响应（响应不成功!）:{item}");
                             return false;
                         }
                         else
                         {
-                            WriteLogMessage($"{this}向外设发送失败({item})");
+                            LogHelper.Info($"{this}向外设发送失败({item})");
                             if (!_bIsStop && n < nSleepCount)
                             {
                                 n++;
@@ -147,7 +142,7 @@ namespace DriverManager.HXTip_Belbetor
                     }
                     else
                     {
-                        WriteLogMessage($"{this}打不开设备,执行指令失败");
+                        LogHelper.Info($"{this}打不开设备,执行指令失败");
 
 
                         return false;
@@ -173,20 +168,20 @@ namespace DriverManager.HXTip_Belbetor
                         return false;
                     }
 
-                    this._connected = drvTcpHelper != null && drvTcpHelper.IsConnectServer();
+                    this._connected = drvTcpHelper != null && drvTcpHelper.Connected;
 
                     if (!this._connected)
                     {
 
-                        ReconnectDevice();
+                        Open();
                     }
 
                     if (this._connected)
                     {
                         lock (DrvCommunObj)
                         {
-                            CtsBuffer = new byte[0];
-                            SendBuffer = new byte[0];
+                            vEL5DLN7ds = new byte[0];
+                            bG35lScaZX = new byte[0];
                         }
 
                         //重置事件，防止设备正好在发送所接收的数据
@@ -200,7 +195,7 @@ namespace DriverManager.HXTip_Belbetor
                         // are built the same way.
                         datas[1] = 0x65;
                         byte[] byChkID = BitConverter.GetBytes((ushort)item.Length);
-                        HexStringConvert.ReverseArray(byChkID);
+                        Array.Reverse(byChkID);
                         Array.Copy(byChkID, 0, datas, 2, 2);
                         Array.Copy(Encoding.Default.GetBytes(item), 0, datas, 4, item.Length);
                         byte[] crcdata = CrcVerify.CRC(datas, 0, item.Length + 4);
@@ -211,19 +206,19 @@ namespace DriverManager.HXTip_Belbetor
                         if (drvTcpHelper.Send(datas))
                         {
                             Cmd = datas[1];
-                            WriteLogMessage($"{this}向外设({item}):{datas.BuildHexString()}");
+                            LogHelper.Info($"{this}向外设({item}):{GetHexString(datas)}");
                             if (CmdQueueResetEvent.WaitOne(m_nTimeOut))
                             {
                                 // Cmd is reset so later device traffic is not matched to this
                                 // command.
                                 Cmd = 0;
                                 CmdQueueResetEvent.Reset();
-                                WriteLogMessage($"{this}外设响应（{(IsGetData ? "已做响应" : "未做响应")}）");
+                                LogHelper.Info($"{this}外设响应（{(IsGetData ? "已做响应" : "未做响应")}）");
                                 return true;
                             }
                             else
                             {
-                                WriteLogMessage($"{this}外设响应（响应不成功!）:{item}");
+                                LogHelper.Info($"{this}外设响应（响应不成功!）:{item}");
                                 //超时，且小于设置的超时时间，那么就重新来一次，大于次数，则返回false
                                 if (!_bIsStop && n < nSleepCount)
                                 {
@@ -236,7 +231,7 @@ namespace DriverManager.HXTip_Belbetor
                         }
                         else
                         {
-                            WriteLogMessage($"{this}向外设发送失败({item})");
+                            LogHelper.Info($"{this}向外设发送失败({item})");
                             if (!_bIsStop && n < nSleepCount)
                             {
                                 n++;
@@ -247,7 +242,7 @@ namespace DriverManager.HXTip_Belbetor
                     }
                     else
                     {
-                        WriteLogMessage($"{this}打不开设备,执行指令失败");
+                        LogHelper.Info($"{this}打不开设备,执行指令失败");
 
 
                         return false;
@@ -275,20 +270,20 @@ namespace DriverManager.HXTip_Belbetor
                         return false;
                     }
 
-                    this._connected = drvTcpHelper != null && drvTcpHelper.IsConnectServer();
+                    this._connected = drvTcpHelper != null && drvTcpHelper.Connected;
 
                     if (!this._connected)
                     {
 
-                        ReconnectDevice();
+                        Open();
                     }
 
                     if (this._connected)
                     {
                         lock (DrvCommunObj)
                         {
-                            CtsBuffer = new byte[0];
-                            SendBuffer = new byte[0];
+                            vEL5DLN7ds = new byte[0];
+                            bG35lScaZX = new byte[0];
                         }
 
                         //重置事件，防止设备正好在发送所接收的数据
@@ -302,7 +297,7 @@ namespace DriverManager.HXTip_Belbetor
                         // side pick the text reply for this request.
                         datas[1] = 0x63;
                         byte[] byChkID = BitConverter.GetBytes((ushort)item.Length);
-                        HexStringConvert.ReverseArray(byChkID);
+                        Array.Reverse(byChkID);
                         Array.Copy(byChkID, 0, datas, 2, 2);
                         Array.Copy(Encoding.Default.GetBytes(item), 0, datas, 4, item.Length);
                         byte[] crcdata = CrcVerify.CRC(datas, 0, item.Length + 4);
@@ -313,22 +308,22 @@ namespace DriverManager.HXTip_Belbetor
                         if (drvTcpHelper.Send(datas))
                         {
                             Cmd = datas[1];
-                            WriteLogMessage($"{this}向外设({item}):{datas.BuildHexString()}");
+                            LogHelper.Info($"{this}向外设({item}):{GetHexString(datas)}");
                             if (CmdQueueResetEvent.WaitOne(m_nTimeOut))
                             {
                                 Cmd = 0;
                                 CmdQueueResetEvent.Reset();
-                                // GetString is read after the event fires and before the next
+                                // FeL5By8jsi is read after the event fires and before the next
                                 // command can take the lock, so it belongs to this exchange.
-                                result = GetString;
-                                WriteLogMessage($"{this}外设响应（{(IsGetData ? "已做响应" : "未做响应")}）");
+                                result = FeL5By8jsi;
+                                LogHelper.Info($"{this}外设响应（{(IsGetData ? "已做响应" : "未做响应")}）");
                                 // A reply can arrive with IsGetData false. In that case result may
-                                // still hold GetString while the method returns false.
+                                // still hold FeL5By8jsi while the method returns false.
                                 return IsGetData;
                             }
                             else
                             {
-                                WriteLogMessage($"{this}外设响应（响应不成功!）:{item}");
+                                LogHelper.Info($"{this}外设响应（响应不成功!）:{item}");
                                 //超时，且小于设置的超时时间，那么就重新来一次，大于次数，则返回false
                                 if (!_bIsStop && n < nSleepCount)
                                 {
@@ -341,7 +336,7 @@ namespace DriverManager.HXTip_Belbetor
                         }
                         else
                         {
-                            WriteLogMessage($"{this}向外设发送失败({item})");
+                            LogHelper.Info($"{this}向外设发送失败({item})");
                             if (!_bIsStop && n < nSleepCount)
                             {
                                 n++;
@@ -352,7 +347,7 @@ namespace DriverManager.HXTip_Belbetor
                     }
                     else
                     {
-                        WriteLogMessage($"{this}打不开设备,执行指令失败");
+                        LogHelper.Info($"{this}打不开设备,执行指令失败");
 
 
                         return false;
@@ -378,20 +373,20 @@ namespace DriverManager.HXTip_Belbetor
                         return false;
                     }
 
-                    this._connected = drvTcpHelper != null && drvTcpHelper.IsConnectServer();
+                    this._connected = drvTcpHelper != null && drvTcpHelper.Connected;
 
                     if (!this._connected)
                     {
 
-                        ReconnectDevice();
+                        Open();
                     }
 
                     if (this._connected)
                     {
                         lock (DrvCommunObj)
                         {
-                            CtsBuffer = new byte[0];
-                            SendBuffer = new byte[0];
+                            vEL5DLN7ds = new byte[0];
+                            bG35lScaZX = new byte[0];
                         }
 
                         //重置事件，防止设备正好在发送所接收的数据
@@ -403,7 +398,7 @@ namespace DriverManager.HXTip_Belbetor
                         datas[0] = 0xAA;
                         datas[1] = 0x43;
                         byte[] byChkID = BitConverter.GetBytes((ushort)item.Length);
-                        HexStringConvert.ReverseArray(byChkID);
+                        Array.Reverse(byChkID);
                         Array.Copy(byChkID, 0, datas, 2, 2);
                         Array.Copy(Encoding.Default.GetBytes(item), 0, datas, 4, item.Length);
                         byte[] crcdata = CrcVerify.CRC(datas, 0, item.Length + 4);
@@ -414,19 +409,19 @@ namespace DriverManager.HXTip_Belbetor
                         if (drvTcpHelper.Send(datas))
                         {
                             Cmd = datas[1];
-                            WriteLogMessage($"{this}向外设({item}):{datas.BuildHexString()}");
+                            LogHelper.Info($"{this}向外设({item}):{GetHexString(datas)}");
                             if (CmdQueueResetEvent.WaitOne(m_nTimeOut))
                             {
                                 // Cmd is cleared so later device traffic is not matched to this
                                 // command.
                                 Cmd = 0;
                                 CmdQueueResetEvent.Reset();
-                                WriteLogMessage($"{this}外设响应（{(IsGetData ? "已做响应" : "未做响应")}）");
+                                LogHelper.Info($"{this}外设响应（{(IsGetData ? "已做响应" : "未做响应")}）");
                                 return IsGetData;
                             }
                             else
                             {
-                                WriteLogMessage($"{this}外设响应（响应不成功!）:{item}");
+                                LogHelper.Info($"{this}外设响应（响应不成功!）:{item}");
                                 //超时，且小于设置的超时时间，那么就重新来一次，大于次数，则返回false
                                 if (!_bIsStop && n < nSleepCount)
                                 {
@@ -439,7 +434,7 @@ namespace DriverManager.HXTip_Belbetor
                         }
                         else
                         {
-                            WriteLogMessage($"{this}向外设发送失败({item})");
+                            LogHelper.Info($"{this}向外设发送失败({item})");
                             if (!_bIsStop && n < nSleepCount)
                             {
                                 n++;
@@ -450,7 +445,7 @@ namespace DriverManager.HXTip_Belbetor
                     }
                     else
                     {
-                        WriteLogMessage($"{this}打不开设备,执行指令失败");
+                        LogHelper.Info($"{this}打不开设备,执行指令失败");
 
 
                         return false;
@@ -460,7 +455,7 @@ namespace DriverManager.HXTip_Belbetor
         }
 
         /// <summary>
-        /// Command code 0x71. It clears label data and passes back GetString through result, with
+        /// Command code 0x71. It clears label data and passes back FeL5By8jsi through result, with
         /// IsGetData deciding the return value.
         /// </summary>
         bool SendStringAndClearLabelData(string item, out string result)
@@ -477,20 +472,20 @@ namespace DriverManager.HXTip_Belbetor
                         return false;
                     }
 
-                    this._connected = drvTcpHelper != null && drvTcpHelper.IsConnectServer();
+                    this._connected = drvTcpHelper != null && drvTcpHelper.Connected;
 
                     if (!this._connected)
                     {
 
-                        ReconnectDevice();
+                        Open();
                     }
 
                     if (this._connected)
                     {
                         lock (DrvCommunObj)
                         {
-                            CtsBuffer = new byte[0];
-                            SendBuffer = new byte[0];
+                            vEL5DLN7ds = new byte[0];
+                            bG35lScaZX = new byte[0];
                         }
 
                         //重置事件，防止设备正好在发送所接收的数据
@@ -502,7 +497,7 @@ namespace DriverManager.HXTip_Belbetor
                         datas[0] = 0xAA;
                         datas[1] = 0x71;
                         byte[] byChkID = BitConverter.GetBytes((ushort)item.Length);
-                        HexStringConvert.ReverseArray(byChkID);
+                        Array.Reverse(byChkID);
                         Array.Copy(byChkID, 0, datas, 2, 2);
                         Array.Copy(Encoding.Default.GetBytes(item), 0, datas, 4, item.Length);
                         byte[] crcdata = CrcVerify.CRC(datas, 0, item.Length + 4);
@@ -513,20 +508,20 @@ namespace DriverManager.HXTip_Belbetor
                         if (drvTcpHelper.Send(datas))
                         {
                             Cmd = datas[1];
-                            WriteLogMessage($"{this}向外设({item}):{datas.BuildHexString()}");
+                            LogHelper.Info($"{this}向外设({item}):{GetHexString(datas)}");
                             if (CmdQueueResetEvent.WaitOne(m_nTimeOut))
                             {
                                 Cmd = 0;
                                 CmdQueueResetEvent.Reset();
                                 // As in SendStringAndGetString, result is filled even when
                                 // IsGetData is false and the method returns false.
-                                result = GetString;
-                                WriteLogMessage($"{this}外设响应（{(IsGetData ? "已做响应" : "未做响应")}）");
+                                result = FeL5By8jsi;
+                                LogHelper.Info($"{this}外设响应（{(IsGetData ? "已做响应" : "未做响应")}）");
                                 return IsGetData;
                             }
                             else
                             {
-                                WriteLogMessage($"{this}外设响应（响应不成功!）:{item}");
+                                LogHelper.Info($"{this}外设响应（响应不成功!）:{item}");
                                 //超时，且小于设置的超时时间，那么就重新来一次，大于次数，则返回false
                                 if (!_bIsStop && n < nSleepCount)
                                 {
@@ -541,7 +536,7 @@ namespace DriverManager.HXTip_Belbetor
                         {
                             // A failed send counts against the same retry budget as a timed-out
                             // reply.
-                            WriteLogMessage($"{this}向外设发送失败({item})");
+                            LogHelper.Info($"{this}向外设发送失败({item})");
                             if (!_bIsStop && n < nSleepCount)
                             {
                                 n++;
@@ -552,7 +547,7 @@ namespace DriverManager.HXTip_Belbetor
                     }
                     else
                     {
-                        WriteLogMessage($"{this}打不开设备,执行指令失败");
+                        LogHelper.Info($"{this}打不开设备,执行指令失败");
 
 
                         return false;

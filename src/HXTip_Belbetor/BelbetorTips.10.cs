@@ -30,6 +30,12 @@ namespace DriverManager.HXTip_Belbetor
             }
         }
 
+        private int GetAxisSinglePosition(HXAxis axis, out float pos) => GetTipVolume(axis.AxisId.ToString(), 8192, 101, out pos);
+
+        private bool IsSimulation() => false;
+
+        private bool CheckTipPos(List<HXTip> hXTips, float[] positions) => hXTips.Select((t, i) => positions[i] >= 0 && positions[i] <= GetAxis(t).PositiveSoftLimit).All(ok => ok);
+
         /// <summary>
         /// 获取枪头状态
         /// </summary>
@@ -50,7 +56,7 @@ namespace DriverManager.HXTip_Belbetor
                         return 0;
                     // A disabled tip returns 0 without a query, so its TipState keeps its previous
                     // value.
-                    ret = GetStates(hXTip.TipId.ToString(), 8192, 1, out state);//查询传感器状态
+                    ret = GetTipVolume(hXTip.TipId.ToString(), 8192, 1, out state);//查询传感器状态
                     if (ret == 0)
                     {
                         // TipState is updated only when the query succeeds. On failure the old
@@ -83,12 +89,12 @@ namespace DriverManager.HXTip_Belbetor
 
                     // When ids are consecutive, the count passed is hXTips.Count, so the reply is
                     // expected to hold one value per tip in the range.
-                    if (GetIndexFromTips(hXTips, out int minId, out int maxId))//连续编号的Tip
+                    if (IsContinuous(hXTips, out int minId, out int maxId))//连续编号的Tip
                     {
                         if (minId == maxId)// 一个枪头
-                            ret = GetStates( $@"z.{minId}", 8192, 1, hXTips.Count, out poss);//查询传感器状态
+                            ret = GetMultTipsVolume( $@"z.{minId}", 8192, 1, hXTips.Count, out poss);//查询传感器状态
                         else
-                            ret = GetStates($@"z.[{minId}-{maxId}]", 8192, 1, hXTips.Count, out poss);//查询传感器状态
+                            ret = GetMultTipsVolume($@"z.[{minId}-{maxId}]", 8192, 1, hXTips.Count, out poss);//查询传感器状态
                         if (ret == 0)
                         {
                             for (int i = 0; i < hXTips.Count; i++)
@@ -105,7 +111,7 @@ namespace DriverManager.HXTip_Belbetor
                         var ids = enabledTips.Select(t => t.TipId).ToArray();
                         // Only enabled tips are queried, so results map onto enabledTips by index
                         // and not onto hXTips.
-                        ret = GetStates(string.Join(",", ids) ?? "", 8192, 1, ids.Length, out poss);//查询传感器状态
+                        ret = GetMultTipsVolume(string.Join(",", ids) ?? "", 8192, 1, ids.Length, out poss);//查询传感器状态
                         if (ret == 0)
                         {
                             for (int i = 0; i < ids.Length; i++)
@@ -135,7 +141,7 @@ namespace DriverManager.HXTip_Belbetor
                 return -1;
             // CurPos is reset to 0 only when the device acknowledges the home command. A disabled
             // tip is reported as a failure.
-            bool flag = QueryDeviceStatus($"z.{hXTip.TipId}");
+            bool flag = SendString($"z.{hXTip.TipId}");
             if (flag)
                 GetAxis(hXTip).CurPos = 0;
             return flag ? 0 : -1;
@@ -150,7 +156,7 @@ namespace DriverManager.HXTip_Belbetor
         public override int HomeZ(List<HXTip> hXTips)
         {
             StringBuilder sb = new StringBuilder();
-            if (GetIndexFromTips(hXTips, out int minId, out int maxId))//连续编号的Tip
+            if (IsContinuous(hXTips, out int minId, out int maxId))//连续编号的Tip
             {
                 if (minId == maxId)// 一个枪头
                     sb.Append($"z.{minId}");
@@ -164,7 +170,7 @@ namespace DriverManager.HXTip_Belbetor
                 var ids = hXTips.FindAll(t => t.Enable).Select(t => t.TipId).ToArray();
                 sb.Append(string.Join(",", ids) + "");
             }
-            var f = QueryDeviceStatus(sb.ToString());
+            var f = SendString(sb.ToString());
             // After a group home succeeds, each tip is homed again one at a time to reset its
             // cached position. This sends a second command per tip.
             if (f)
@@ -189,15 +195,15 @@ namespace DriverManager.HXTip_Belbetor
             // A ratio of 0 means the configured default ratio stored in e9w56amhPh is used
             // instead.
             if (speedRatio == 0) speedRatio = e9w56amhPh;
-            float speedValue = GetSpeedValue(hXAxis, speedRatio);
+            float speedValue = GetSpeed(hXAxis, speedRatio);
 
             // Without the position-limit check nothing is sent and the method returns -1. When
-            // SkipPositionCheck() is true, the limit check is never evaluated.
-            if (SkipPositionCheck() || CheckPositionLimit(new List<HXTip>() { hXTip }, new float[] { position }))
+            // IsSimulation() is true, the limit check is never evaluated.
+            if (IsSimulation() || CheckTipPos(new List<HXTip>() { hXTip }, new float[] { position }))
             {
                 // Position and speed are sent in thousandths and truncated toward zero, e.g.
                 // 12.3456 becomes 12345.
-                flag = QueryDeviceStatus($"z.{hXTip.TipId},pos,{(int)(position * 1000)},{(int)(speedValue * 1000)}");
+                flag = SendString($"z.{hXTip.TipId},pos,{(int)(position * 1000)},{(int)(speedValue * 1000)}");
                 if (flag)
                     hXAxis.CurPos = position;//更改轴的状态
             }
@@ -221,13 +227,13 @@ namespace DriverManager.HXTip_Belbetor
             // empty list throws here.
             HXAxis hXAxis = GetAxis(hXTips[0]);
             if (speedRatio == 0) speedRatio = e9w56amhPh;
-            float speedValue = GetSpeedValue(hXAxis, speedRatio);
-            if (SkipPositionCheck() || CheckPositionLimit(hXTips, positionArray))
+            float speedValue = GetSpeed(hXAxis, speedRatio);
+            if (IsSimulation() || CheckTipPos(hXTips, positionArray))
             {
                 // The range or single-id form is used only when the tips are consecutive and every
                 // target position is equal, because that form carries one position for all of
                 // them.
-                if (GetIndexFromTips(hXTips, out int minId, out int maxId) && positionArray.Min() == positionArray.Max())//连续编号的Tip
+                if (IsContinuous(hXTips, out int minId, out int maxId) && positionArray.Min() == positionArray.Max())//连续编号的Tip
                 {
                     if (minId == maxId)// 一个枪头
                         sb.Append($"z.{minId},pos,{(int)(positionArray[0] * 1000)},{(int)(speedValue * 1000)}");
@@ -257,7 +263,7 @@ namespace DriverManager.HXTip_Belbetor
                             sb.Append("|Z>>seq,[" + string.Join(",", hXTips.FindAll(t => t.Enable).Select(t => t.TipId).ToArray()) + "]");
                     }
                 }
-                flag = QueryDeviceStatus(sb.ToString());
+                flag = SendString(sb.ToString());
                 if (flag)
                 {
                     // The cached positions are written for every tip, disabled ones included, and
@@ -286,10 +292,10 @@ namespace DriverManager.HXTip_Belbetor
                 return -1;
             HXAxis hXAxis = GetAxis(hXTip);
             if (speedRatio == 0) speedRatio = e9w56amhPh;
-            float speedValue = GetSpeedValue(hXAxis, speedRatio);
+            float speedValue = GetSpeed(hXAxis, speedRatio);
             // Distance is sent as an unsigned magnitude with a direction word, so zero is sent as
             // "down" with a length of 0. Example: -2.5 becomes "down,2500".
-            bool flag = QueryDeviceStatus($"z.{(int)hXTip.TipId},rel,{(distance > 0 ? "up" : "down")},{(int)(System.Math.Abs(distance) * 1000)},{(int)(speedValue * 1000)}");
+            bool flag = SendString($"z.{(int)hXTip.TipId},rel,{(distance > 0 ? "up" : "down")},{(int)(System.Math.Abs(distance) * 1000)},{(int)(speedValue * 1000)}");
 
             if (flag)
             {
@@ -315,10 +321,10 @@ namespace DriverManager.HXTip_Belbetor
             HXTip tip;
             HXAxis hXAxis = GetAxis(hXTips[0]);
             if (speedRatio == 0) speedRatio = e9w56amhPh;
-            float speedValue = GetSpeedValue(hXAxis, speedRatio);
+            float speedValue = GetSpeed(hXAxis, speedRatio);
             // The same rule as the absolute move applies: a single range command only when the ids
             // are consecutive and all distances are equal.
-            if (GetIndexFromTips(hXTips, out int minId, out int maxId) && distanceArray.Min() == distanceArray.Max())//连续编号的Tip
+            if (IsContinuous(hXTips, out int minId, out int maxId) && distanceArray.Min() == distanceArray.Max())//连续编号的Tip
             {
                 if (minId == maxId)// 一个枪头
                     sb.Append($"z.{minId},rel,{(distanceArray[0] > 0 ? "up" : "down")},{(int)System.Math.Abs(distanceArray[0] * 1000)},{(int)(speedValue * 1000)}");
@@ -344,7 +350,7 @@ namespace DriverManager.HXTip_Belbetor
                         sb.Append("|Z>>seq,[" + string.Join(",", hXTips.FindAll(t => t.Enable).Select(t => t.TipId).ToArray()) + "]");
                 }
             }
-            bool flag = QueryDeviceStatus(sb.ToString());
+            bool flag = SendString(sb.ToString());
 
             if (flag)
             {

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Net.Sockets;
 using System.Threading;
 using DataRWDalDrive;
 using DataRWDalDrive.Model;
@@ -13,9 +12,9 @@ namespace DriverManager.HXTip_Belbetor
         public override int HomeSeparationDistance()
         {
             HXAxis _xAxis = AxisCollect.First(axis => axis.Name == Nqf5fBu5sn());
-            float _distance = laERPXalGsA0VqyDjB2(WAvFsb8vrMJ4QetN1G1(_xAxis));
+            float _distance = GetHomeVm(_xAxis.HomeParam);
             // The distance is sent in thousandths, truncated to an integer; 0.0125 becomes 12.
-            bool isOk = dTdFVRtNbc(string.Format(JOPCEj5nZf(), (int)(_distance * 1000)));
+            bool isOk = RawWrite(string.Format(JOPCEj5nZf(), (int)(_distance * 1000)));
             if (isOk)
             {
                 qQTqlvauwhRmlIMn5a3(nvi5WY47XB(), 9f);
@@ -29,7 +28,7 @@ namespace DriverManager.HXTip_Belbetor
 
         public override int MoveSeparationDistance(float distance, int speedRatio = 100)
         {
-            if (distance <= fhD5ZjEFpJ && !oKx5olUA2y())
+            if (distance <= fhD5ZjEFpJ && !IsSimulation())
             {
                 return -1;
             }
@@ -40,10 +39,10 @@ namespace DriverManager.HXTip_Belbetor
             {
                 speedRatio = 30;
             }
-            float _velocity = vCmFJv3ttC(_xAxis, speedRatio);
+            float _velocity = GetSpeed(_xAxis, speedRatio);
             // The distance is scaled by 1000 but not truncated, unlike the velocity.
             string _strCmd = string.Format(LR75NIu7nQ(), distance * 1000, (int)(_velocity * 1000));
-            bool isOk = dTdFVRtNbc(_strCmd);
+            bool isOk = RawWrite(_strCmd);
             if (isOk)
             {
                 qQTqlvauwhRmlIMn5a3(nvi5WY47XB(), distance);
@@ -56,12 +55,12 @@ namespace DriverManager.HXTip_Belbetor
         public override int HomeAll()
         {
             string _strCmd = string.Format(EwYQkmu7aY(), MbG5GLVkvH, MbG5GLVkvH);
-            bool isCompleted = dTdFVRtNbc(_strCmd);
+            bool isCompleted = RawWrite(_strCmd);
             if (isCompleted)
             {
                 // Recorded state is reset only after the home command succeeds, so a failed home
                 // leaves positions and tips unchanged.
-                AxisCollect.ToList().ForEach(axis => { axis.FinishedPosition = 0; });
+                AxisCollect.ToList().ForEach(axis => { axis.CommandPosition = 0; });
                 TipsCollect.ToList().ForEach(tip => { tip.Clear(); });
                 qQTqlvauwhRmlIMn5a3(nvi5WY47XB(), 9f);
             }
@@ -73,7 +72,7 @@ namespace DriverManager.HXTip_Belbetor
         }
         public void StartCheckTipStatus()
         {
-            lock (LSA59EwVG7)
+            lock (_statusMonitorExitLock)
             {
                 if (K7e500SrIS)
                 {
@@ -84,8 +83,8 @@ namespace DriverManager.HXTip_Belbetor
                 // concurrent call returns early instead of starting another loop.
                 K7e500SrIS = true;
                 Bla5cj1lAL = new Thread(CheckTipStatusLoop);
-                eLek6IadaMvG1yoV5cV(Bla5cj1lAL, true);
-                yBVVCRaVqJkevWSPcKJ(Bla5cj1lAL);
+                SetThreadIsBackground(Bla5cj1lAL, true);
+                StartThread(Bla5cj1lAL);
             }
         }
 
@@ -99,16 +98,16 @@ namespace DriverManager.HXTip_Belbetor
             }
             // The flag is cleared first so the loop exits at its next check; the join-style wait
             // below only covers a thread still inside its 500 ms sleep.
-            while (jrmswTatO34jWdp65wR(Bla5cj1lAL))
+            while (IsThreadAlive(Bla5cj1lAL))
             {
-                LoTRFG88d4l28fuBRsM(SGZ5Ngl5ku);
-                hJou8w8RNGDExJHAE3P(10);
+                CmdQueueResetEvent.Set();
+                Thread.Sleep(10);
                 _cycleStopCount++;
                 // After more than 10 waits of 10 ms each, the thread is forced to end, and this is
                 // retried on each later pass while it stays alive.
                 if (_cycleStopCount > 10)
                 {
-                    RHnSjNa2ICyVf3IDLs9(Bla5cj1lAL);
+                    AbortThread(Bla5cj1lAL);
                 }
             }
         }
@@ -121,32 +120,32 @@ namespace DriverManager.HXTip_Belbetor
 
             while (K7e500SrIS)
             {
-                _connected = w72582VB0h != null && oqiJVn8QERl20Fcb6vB(w72582VB0h);
+                _connected = drvTcpHelper != null && drvTcpHelper.Connected;
 
                 // During an emergency stop of type 1, reconnect and position checks are skipped.
                 if (DeviceBase.IsEMGStop && DeviceBase.EMGStopType == 1)
                 {
-                    if (jQiUQya8xaPnbnaWJVZ(this))
+                    if (IsDeviceConnected(this))
                     {
-                        s14mvH8lVL6uJAqInhI(this);
+                        Close();
                     }
                 }
                 else
                 {
                     if (!_connected)
                     {
-                        Iqu85B8fWrQ1wbL4k2N(this);
-                        hhj2BaaaWjJ4vIrFpCB(this);
+                        Open();
+                        InitialDevice(this);
                     }
 
                     // The position read runs at most once per 60 seconds: the timeout holds when
                     // the timer is not running or its elapsed time exceeds 60 s.
-                    bool _isTimeout = !j4linoaRXKhUgZDXfCG(gp95RsE90v)
-                        || pYYVZRaOQBgAkC90nXI(WvPpTv80i8OcAcZ6Egb(gp95RsE90v), nCocDs8PVKN3NBtqBBf(60d));
+                    bool _isTimeout = !IsStopwatchRunning(gp95RsE90v)
+                        || IsLonger(gp95RsE90v.Elapsed, TimeSpan.FromSeconds(60d));
                     if (_isTimeout)
                     {
-                        LvNguy8a69RaTxIBEEH(gp95RsE90v);
-                        if (!lXqskq8OcpCdyv0y3bi(YNP54DLaZR, 1))
+                        gp95RsE90v.Restart();
+                        if (!EndEvent.WaitOne(1))
                         {
                             _zPosition = GetSDPosition();
                             // A zero result from GetSDPosition is treated as no reading, so the Z
@@ -159,16 +158,32 @@ namespace DriverManager.HXTip_Belbetor
                     }
                 }
 
-                hJou8w8RNGDExJHAE3P(500);
+                Thread.Sleep(500);
             }
         }
+        private static string Nqf5fBu5sn() => string.Empty;
+
+        private static string Ru05Icu7nl() => string.Empty;
+
+        private static string nvi5WY47XB() => string.Empty;
+
+        private static string JOPCEj5nZf() => string.Empty;
+
+        private static string LR75NIu7nQ() => string.Empty;
+
+        private static string EwYQkmu7aY() => string.Empty;
+
+        private static string NULPVhu7n5() => string.Empty;
+
+        private void qQTqlvauwhRmlIMn5a3(string axisName, float pos) => AxisCollect.First(axis => axis.Name == axisName).CurPos = pos;
+
         static BelbetorTips()
         {
             tipFile = AppDomain.CurrentDomain.BaseDirectory + NULPVhu7n5();
         }
         private void ResetTip(HXTip tip)
         {
-            qQTqlvauwhRmlIMn5a3(IqwFYM14R7(tip), 0f);
+            qQTqlvauwhRmlIMn5a3(tip.AxisName, 0f);
         }
     }
 }

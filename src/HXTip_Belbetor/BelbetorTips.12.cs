@@ -15,7 +15,7 @@ namespace DriverManager.HXTip_Belbetor
         /// </summary>
         internal static float GetAxisCurPos(object axis) => ((HXAxis)axis).CurPos;
 
-        internal static float GetHomeVm(object homeParam) => ((HXHomeParam)homeParam).HomeVm;
+        internal static float GetHomeVm(object homeParam) => ((HXAxis.HomeParams)homeParam).HomeVm;
 
         internal static void SetThreadIsBackground(object thread, bool isBackground) => ((Thread)thread).IsBackground = isBackground;
 

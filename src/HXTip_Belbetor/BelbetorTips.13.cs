@@ -3,7 +3,6 @@ using System.Runtime.Remoting.Messaging;
 
 using DriverLibrary;
 using Newtonsoft.Json;
-using DataRWDalInterface.DalManager;
 
 namespace DriverManager.HXTip_Belbetor
 {

@@ -1,18 +1,20 @@
 using System;
 using System.Xml;
 using DriverLibrary;
-using Socon.API.Device.HXDriver;
-using Socon.Utility;
 
 namespace DriverManager.HXTip_Belbetor
 {
     public partial class BelbetorTips : TipsBase
     {
+        private string _boardTemplateFile;
+
+        private void OpenBoardTemplateFile(string fileName) => _boardTemplateFile = fileName;
+
         private void ReadTips(string path)
         {
             try
             {
-                XmlNode gs = kmk5MbGtsT.SelectSingleNode("BaseParameters");
+                XmlNode gs = _xn.SelectSingleNode("BaseParameters");
                 // Convert.ToInt32 throws FormatException on an empty string. If this key comes
                 // back with its empty default, the jump to the catch skips every tip and axis, and
                 // nothing is added to either list.
@@ -32,10 +34,10 @@ namespace DriverManager.HXTip_Belbetor
                         HXTip HXT = new HXTip();
                         // An unparsable tip number or copy count throws here. Tips already added
                         // stay in TipsCollect, and the remaining tips and all axes are not read.
-                        HXT.SetMPoint(Convert.ToInt32(XMLHelper.GetValue(xNode, "点胶针嘴号", string.Empty)));
-                        HXT.SetPointName(XMLHelper.GetValue(xNode, "名称", string.Empty));
+                        HXT.TipId = Convert.ToInt32(XMLHelper.GetValue(xNode, "点胶针嘴号", string.Empty));
+                        HXT.Name = XMLHelper.GetValue(xNode, "名称", string.Empty);
                         HXT.SetMSubTime(Convert.ToInt32(XMLHelper.GetValue(xNode, "复制次数", string.Empty)));
-                        HXT.SetPointName2(XMLHelper.GetValue(xNode, "名称", string.Empty));
+                        HXT.Caption = XMLHelper.GetValue(xNode, "名称", string.Empty);
                         float chl = 0;
 
                         // On a failed parse, float.TryParse sets chl to 0 rather than keeping the
@@ -58,12 +60,12 @@ namespace DriverManager.HXTip_Belbetor
                         float.TryParse(XMLHelper.GetValue(xNode, "升降测高卡尺板厚", string.Empty), out chl);
                         HXT.LiftParam.SetGlueGaoDu(chl);
                         float.TryParse(XMLHelper.GetValue(xNode, "MountOffsetX", string.Empty), out chl);
-                        HXT.SetMountOffsetX(chl);
+                        HXT.ChannelPosOffsetX = chl;
                         // Each tip also writes its offsets and glue size into these instance
                         // fields. After the loop they hold the values of the last child node only.
                         PXQ51HXLEv = chl;
                         float.TryParse(XMLHelper.GetValue(xNode, "MountOffsetY", string.Empty), out chl);
-                        HXT.SetMountOffsetY(chl);
+                        HXT.ChannelPosOffsetY = chl;
                         O1g5mT2KIO = chl;
                         float.TryParse(XMLHelper.GetValue(xNode, "GlueOffsetX", string.Empty), out chl);
                         HXT.SetGlueOffsetX(chl);
@@ -120,7 +122,7 @@ namespace DriverManager.HXTip_Belbetor
                 }
 
                 //轴设置 
-                gs = kmk5MbGtsT.SelectSingleNode("AxisTips");
+                gs = _xn.SelectSingleNode("AxisTips");
                 // The axis total is read before the null check on gs. A missing AxisTips node
                 // reaches Convert.ToInt32 with a null node, and the outcome depends on what
                 // XMLHelper.GetValue returns for it.
@@ -132,37 +134,37 @@ namespace DriverManager.HXTip_Belbetor
                         HXAxis HXAxis = new HXAxis();
                         // Status starts at 0 for every axis before any configured value is
                         // applied.
-                        HXAxis.SetStatus(0);
+                        HXAxis.State = 0;
                         // AxisNo, CardNo, Direction and HomeMode use Convert.ToInt32, so a bad
                         // value aborts the rest of the axis list. Speeds and steps instead fall
                         // back to 0.
-                        HXAxis.SetAxisNo(Convert.ToInt32(XMLHelper.GetValue(xNode, "AxisNo", string.Empty)));
-                        HXAxis.AxisName = XMLHelper.GetValue(xNode, "名称", string.Empty);
-                        HXAxis.SetCardNo(Convert.ToInt32(XMLHelper.GetValue(xNode, "CardNo", string.Empty)));
-                        HXAxis.SetDirection(Convert.ToInt32(XMLHelper.GetValue(xNode, "Direction", string.Empty)));
-                        HXAxis.ACKAxisName = XMLHelper.GetValue(xNode, "名称", string.Empty);
+                        HXAxis.AxisNo = Convert.ToInt32(XMLHelper.GetValue(xNode, "AxisNo", string.Empty));
+                        HXAxis.Name = XMLHelper.GetValue(xNode, "名称", string.Empty);
+                        HXAxis.CardId = Convert.ToInt32(XMLHelper.GetValue(xNode, "CardNo", string.Empty));
+                        HXAxis.InvertStep = Convert.ToInt32(XMLHelper.GetValue(xNode, "Direction", string.Empty));
+                        HXAxis.Caption = XMLHelper.GetValue(xNode, "名称", string.Empty);
                         float Threadvalue = 0;
                         float.TryParse(XMLHelper.GetValue(xNode, "首点速度", string.Empty), out Threadvalue);
-                        HXAxis.Speed.SetGPointSpeed(Threadvalue);
+                        HXAxis.MotionParam.StartSpeed = Threadvalue;
                         float.TryParse(XMLHelper.GetValue(xNode, "最大速度", string.Empty), out Threadvalue);
-                        HXAxis.Speed.SetGGFSpeed(Threadvalue);
+                        HXAxis.MotionParam.Speed = Threadvalue;
                         float.TryParse(XMLHelper.GetValue(xNode, "机械最大速度", string.Empty), out Threadvalue);
-                        HXAxis.Speed.SetJxMaxPPS(Threadvalue);
-                        HXAxis.Home.SetHomeMode(Convert.ToInt32(XMLHelper.GetValue(xNode, "HomeMode", string.Empty)));
+                        HXAxis.MotorSpeedLimit = Threadvalue;
+                        HXAxis.HomeParam.HomeMode = Convert.ToInt32(XMLHelper.GetValue(xNode, "HomeMode", string.Empty));
                         float.TryParse(XMLHelper.GetValue(xNode, "回机械原点紧走路程", string.Empty), out Threadvalue);
-                        HXAxis.Home.SetSlowStep(Threadvalue);
+                        HXAxis.HomeParam.HomeCreepSpeed = Threadvalue;
                         float.TryParse(XMLHelper.GetValue(xNode, "回机械零QuickStep", string.Empty), out Threadvalue); 
                         HXAxis.HmRuleQuickStep = Threadvalue;
                         float.TryParse(XMLHelper.GetValue(xNode, "回机械零ReverseStep", string.Empty), out Threadvalue); 
                         HXAxis.HmRuleReverseStep = Threadvalue;
                         float.TryParse(XMLHelper.GetValue(xNode, "当前MM", string.Empty), out Threadvalue); 
-                        HXAxis.CurrentMM = Threadvalue;
+                        HXAxis.CurPos = Threadvalue;
                         float.TryParse(XMLHelper.GetValue(xNode, "Ratio", string.Empty), out Threadvalue);
-                        HXAxis.SetRatio(Threadvalue);
+                        HXAxis.PulseEquivalent = Threadvalue;
                         float.TryParse(XMLHelper.GetValue(xNode, "MaxMM", string.Empty), out Threadvalue);
-                        HXAxis.SetMaxMM(Threadvalue);
+                        HXAxis.PositiveSoftLimit = Threadvalue;
                         float.TryParse(XMLHelper.GetValue(xNode, "减速度", string.Empty), out Threadvalue);
-                        HXAxis.Speed.SetGGFAccTime(Threadvalue);
+                        HXAxis.MotionParam.DecelTime = Threadvalue;
                         // Only "1" enables direct homing. Any other text or a missing key leaves
                         // it false.
                         HXAxis.IsReCoor = XMLHelper.GetValue(xNode, "是否直接回原点", string.Empty) == "1";
@@ -174,7 +176,7 @@ namespace DriverManager.HXTip_Belbetor
             {
                 // Every read error ends here and is only logged, so callers get partly filled
                 // lists with no exception.
-                PublicFunction.WriteEx("读取错误", ex);
+                LogHelper.Error("读取错误", ex);
             }
         }
     }

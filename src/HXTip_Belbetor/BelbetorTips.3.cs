@@ -12,9 +12,6 @@ using DataRWDalDrive;
 using SOCON.API;
 using System.Diagnostics;
 using DriverManager.VelroTec;
-using DataRWDalDrive.Tip;
-using SOCON.Utility;
-using SOCON.Utility.ComInterface;
 
 namespace DriverManager.HXTip_Belbetor
 {
@@ -38,13 +35,13 @@ namespace DriverManager.HXTip_Belbetor
                 {
                     this.SetWatchDog(false);
                     this.SetHeartBeat(false);
-                    this.dTdFVRtNbc(this.MbG5GLVkvH.ToString());
+                    this.RawWrite(this.MbG5GLVkvH.ToString());
                     num = 0;
                 }
             }
             catch (Exception ex)
             {
-                this.Log.Error("Initial" + "操作失败.", ex);
+                LogHelper.Error("Initial" + "操作失败.", ex);
                 num = -1;
             }
             return num;
@@ -54,7 +51,7 @@ namespace DriverManager.HXTip_Belbetor
         public override int Open()
         {
             // Open is serialised so that two callers cannot open the link at the same time.
-            lock (this.I3k5g49Oik)
+            lock (this._disconnectedLock)
             {
                 int result = -1;
                 int num2 = 0;
@@ -62,10 +59,10 @@ namespace DriverManager.HXTip_Belbetor
                 flag2 &= IPAddress.IsLoopback(IPAddress.Parse(this.IP));
                 if (flag2)
                 {
-                    result = (this.w72582VB0h.Open() ? 0 : -1);
+                    result = (this.drvTcpHelper.Connect() ? 0 : -1);
                 }
                 // Connected only when Open returned success and the link reports itself connected.
-                this._connected = (result == 0 && this.w72582VB0h.Connected);
+                this._connected = (result == 0 && this.drvTcpHelper.Connected);
                 if (result == 0)
                 {
                     this.TipsCollect.ToList<HXTip>().ForEach(delegate (HXTip tip)
@@ -96,10 +93,10 @@ namespace DriverManager.HXTip_Belbetor
         {
             this.SetWatchDog(false);
             this.SetHeartBeat(false);
-            bool flag = this.w72582VB0h != null;
+            bool flag = this.drvTcpHelper != null;
             if (flag)
             {
-                this.w72582VB0h.Close();
+                this.drvTcpHelper.Close();
             }
             // Any caller blocked waiting for feedback is released, so it does not wait on a closed
             // link.
@@ -112,7 +109,7 @@ namespace DriverManager.HXTip_Belbetor
         public override void Dispose()
         {
             this.StopCheckTipStatus();
-            this.Log.Debug(this._name + "的释放" + "成功" + "[" + this.IP);
+            LogHelper.Debug(this.DeviceName + "的释放" + "成功" + "[" + this.IP);
             this.Dispose(true);
             GC.SuppressFinalize(this);
         }
@@ -129,15 +126,19 @@ namespace DriverManager.HXTip_Belbetor
         }
         #endregion
 
+        private void SetWatchDog(bool on) => _watchDog = on;
+
+        private void SetHeartBeat(bool on) => _heartBeat = on;
+
         #region 从机数据回调
         /// <summary>
-        /// The lock on Fti5EaXXWg serialises receive callbacks, so the shared buffer and the
+        /// The lock on DrvCommunObj serialises receive callbacks, so the shared buffer and the
         /// current frame are never changed by two at once.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void ProcessBelbetorDataEvent(object sender, SocketArgs state)
         {
-            lock (this.Fti5EaXXWg)
+            lock (this.DrvCommunObj)
             {
                 try
                 {
@@ -145,16 +146,16 @@ namespace DriverManager.HXTip_Belbetor
                     // because one frame may span several receives.
                     if (this.vEL5DLN7ds.Length != 0)
                     {
-                        byte[] array = new byte[this.vEL5DLN7ds.Length + state.receiveBytes.Length];
+                        byte[] array = new byte[this.vEL5DLN7ds.Length + state.ReceivedByte.Length];
                         this.vEL5DLN7ds.CopyTo(array, 0);
-                        state.receiveBytes.CopyTo(array, this.vEL5DLN7ds.Length);
+                        state.ReceivedByte.CopyTo(array, this.vEL5DLN7ds.Length);
                         this.vEL5DLN7ds = new byte[array.Length];
                         array.CopyTo(this.vEL5DLN7ds, 0);
                     }
                     else
                     {
-                        this.vEL5DLN7ds = new byte[state.receiveBytes.Length];
-                        state.receiveBytes.CopyTo(this.vEL5DLN7ds, 0);
+                        this.vEL5DLN7ds = new byte[state.ReceivedByte.Length];
+                        state.ReceivedByte.CopyTo(this.vEL5DLN7ds, 0);
                     }
                     int num = -1;
                     int num2 = 0;
@@ -187,13 +188,13 @@ namespace DriverManager.HXTip_Belbetor
                                 Array.Copy(this.vEL5DLN7ds, num, this.bG35lScaZX, 0, num2);
                                 if (this.DataProcess())
                                 {
-                                    this.SGZ5Ngl5ku.Set();
+                                    this.CmdQueueResetEvent.Set();
                                     this.bG35lScaZX = new byte[0];
                                     this.XAs5S03ZeM.Restart();
                                     // After signalling a good frame, the receive path holds for up
                                     // to 3 seconds while the event stays signalled, polling every
                                     // 10 ms. The receive lock is held throughout.
-                                    while (this.SGZ5Ngl5ku.WaitOne(1) && this.XAs5S03ZeM.Elapsed < TimeSpan.FromSeconds(3.0))
+                                    while (this.CmdQueueResetEvent.WaitOne(1) && this.XAs5S03ZeM.Elapsed < TimeSpan.FromSeconds(3.0))
                                     {
                                         Thread.Sleep(10);
                                     }
@@ -210,9 +211,9 @@ namespace DriverManager.HXTip_Belbetor
                     // the next chunk.
                     if (num >= 0 && this.vEL5DLN7ds.Length > num + num2 - 1)
                     {
-                        byte[] array3 = new byte[this.vEL5DLN7ds.Length - num2];
+                        byte[] array3 = new byte[this.vEL5DLN7ds.Length - (num + num2)];
                         Array.Copy(this.vEL5DLN7ds, num + num2, array3, 0, this.vEL5DLN7ds.Length - (num + num2));
-                        this.vEL5DLN7ds = new byte[this.vEL5DLN7ds.Length - num2];
+                        this.vEL5DLN7ds = new byte[this.vEL5DLN7ds.Length - (num + num2)];
                         array3.CopyTo(this.vEL5DLN7ds, 0);
                     }
                     else if (num < 0 && Array.IndexOf(this.vEL5DLN7ds, (byte)85) < 0)
@@ -222,7 +223,7 @@ namespace DriverManager.HXTip_Belbetor
                 }
                 catch (Exception ex)
                 {
-                    this.Log.Error(this._name + "的ProcessBelbetorUDPDataEvent" + "操作失败.", ex);
+                    LogHelper.Error(this.DeviceName + "的ProcessBelbetorUDPDataEvent" + "操作失败.", ex);
                 }
             }
         }
@@ -232,8 +233,8 @@ namespace DriverManager.HXTip_Belbetor
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnCommunicationClosed(object sender, SocketArgs state)
         {
-            this.Log.Debug(this._name + "连接失败[" + Encoding.ASCII.GetString(state.receiveBytes));
-            this.Py2F0vnKeb();
+            LogHelper.Debug(this.DeviceName + "连接失败[" + Encoding.ASCII.GetString(state.ReceivedByte));
+            this.drvTcpHelper.Close();
             this.TerminateWaitingFeedback();
             this._connected = false;
         }
@@ -266,11 +267,11 @@ namespace DriverManager.HXTip_Belbetor
                 // clears the result state and reports failure.
                 if (this.bG35lScaZX.Length < 7)
                 {
-                    this.XD15u6evgW = false;
+                    this.IsGetData = false;
                     this.FeL5By8jsi = string.Empty;
                     return flag;
                 }
-                this.XD15u6evgW = false;
+                this.IsGetData = false;
                 // Byte 1 is the command and byte 2 the status. A command not listed here leaves
                 // the flag false, so the frame counts as failed.
                 byte b = this.bG35lScaZX[1];
@@ -279,27 +280,27 @@ namespace DriverManager.HXTip_Belbetor
                 // For this command, success requires status 4. The other groups below require
                 // status 1.
                 case 63:
-                    flag = (this.bG35lScaZX[1] == this.jGQ5Vg2ScN);
+                    flag = (this.bG35lScaZX[1] == this.Cmd);
                     if (flag)
                     {
-                        this.XD15u6evgW = (this.bG35lScaZX[2] == 4);
+                        this.IsGetData = (this.bG35lScaZX[2] == 4);
                     }
                     break;
                 case 67:
                 case 69:
                 case 99:
                 case 101:
-                    flag = (this.bG35lScaZX[1] == this.jGQ5Vg2ScN);
+                    flag = (this.bG35lScaZX[1] == this.Cmd);
                     if (flag)
                     {
-                        this.XD15u6evgW = (this.bG35lScaZX[2] == 1);
+                        this.IsGetData = (this.bG35lScaZX[2] == 1);
                     }
                     break;
                 // For these commands the result flag is set whatever the status byte holds.
                 case 81:
                 case 113:
-                    flag = (this.bG35lScaZX[1] == this.jGQ5Vg2ScN);
-                    this.XD15u6evgW = true;
+                    flag = (this.bG35lScaZX[1] == this.Cmd);
+                    this.IsGetData = true;
                     break;
                 // This command is always accepted, and the 300 ms pause delays the caller before
                 // it continues.
@@ -310,19 +311,19 @@ namespace DriverManager.HXTip_Belbetor
                 }
                 string text;
                 // A status with no entry in the lookup is logged as unknown instead of throwing.
-                if (!this.K9i5ivwhoL.TryGetValue((int)this.bG35lScaZX[2], out text))
+                if (!this._cRCAlgorithm.TryGetValue((int)this.bG35lScaZX[2], out text))
                 {
                     text = "未知";
                 }
                 int num = (int)this.bG35lScaZX[3] * 256 + (int)this.bG35lScaZX[4];
                 // The text payload starts at byte 5 and uses the length taken from bytes 3 and 4.
-                this.FeL5By8jsi = (string)TypeConverter.ReStringEncode(Encoding.ASCII, this.bG35lScaZX, 5, num);
-                this.Log.Info(this._name + "的" + "处理数据" + "事件：" + "时间事件[" + this.GetHexString(this.bG35lScaZX) + "，" + this.bG35lScaZX[2] + text + "，" + this.FeL5By8jsi + "，" + (flag ? "" : "上位机下发命令执行错误") + "]");
+                this.FeL5By8jsi = Encoding.ASCII.GetString(this.bG35lScaZX, 5, num);
+                LogHelper.Info(this.DeviceName + "的" + "处理数据" + "事件：" + "时间事件[" + this.GetHexString(this.bG35lScaZX) + "，" + this.bG35lScaZX[2] + text + "，" + this.FeL5By8jsi + "，" + (flag ? "" : "上位机下发命令执行错误") + "]");
                 return flag;
             }
             catch (Exception ex)
             {
-                this.Log.Error(this._name + "的DataProcess" + "操作失败.", ex);
+                LogHelper.Error(this.DeviceName + "的DataProcess" + "操作失败.", ex);
                 return false;
             }
         }

@@ -18,40 +18,40 @@ namespace DriverManager.HXTip_Belbetor
         /// </summary>
         private bool RawWrite(string cmd, out string error)
         {
-            lock (tZ15xnYGgQ)
+            lock (CriticalSectionObj)
             {
                 for (int i = 0; ; i = checked(i + 1))
                 {
                     error = string.Empty;
                     // TerminateWaitingFeedback sets this event; checking it on every pass lets a
                     // forced stop end the retry loop without sending again.
-                    bool flag = YNP54DLaZR.WaitOne(1);
+                    bool flag = EndEvent.WaitOne(1);
                     if (flag)
                     {
                         return false;
                     }
-                    base._connected = (w72582VB0h != null && w72582VB0h.Connected);
+                    base._connected = (drvTcpHelper != null && drvTcpHelper.Connected);
                     bool flag2 = !base._connected;
                     if (flag2)
                     {
-                        Connect();
+                        Open();
                     }
                     bool flag3 = !base._connected;
                     if (flag3)
                     {
-                        base.WriteLog(ToString() + "连接PIPET失败");
+                        LogHelper.Info(ToString() + "连接PIPET失败");
                         return false;
                     }
                     // Receive buffers are cleared under the same lock the receive side is assumed
                     // to use, so a reply left over from an earlier command cannot complete this
                     // one.
-                    lock (Fti5EaXXWg)
+                    lock (DrvCommunObj)
                     {
                         bG35lScaZX = new byte[0];
                         vEL5DLN7ds = new byte[0];
                     }
-                    SGZ5Ngl5ku.Reset();
-                    Thread.Sleep(gvB53XMspS);
+                    CmdQueueResetEvent.Reset();
+                    Thread.Sleep(m_nDelay);
                     // Frame layout: two header bytes, a 2-byte big-endian payload length, the
                     // ASCII payload, then a 2-byte CRC over everything before it. A 3-character
                     // command gives a 9-byte frame with the CRC over bytes 0..6.
@@ -67,27 +67,27 @@ namespace DriverManager.HXTip_Belbetor
                     byte[] array3 = CrcVerify.CRC(array, 0, checked(cmd.Length + 4));
                     array[checked(cmd.Length + 4)] = array3[0];
                     array[checked(cmd.Length + 5)] = array3[1];
-                    bool flag6 = w72582VB0h.Write(array);
+                    bool flag6 = drvTcpHelper.Send(array);
                     if (flag6)
                     {
                         // The sent command byte is stored before waiting so the reply can be
                         // matched to it; it is cleared once a reply arrives.
-                        jGQ5Vg2ScN = array[1];
-                        base.WriteLog(this + "[PIPET" + cmd + "==>" + owZFid9oEO(array));
-                        bool flag7 = SGZ5Ngl5ku.WaitOne(vPJ5KqeOMk);
+                        Cmd = array[1];
+                        LogHelper.Info(this + "[PIPET" + cmd + "==>" + GetHexString(array));
+                        bool flag7 = CmdQueueResetEvent.WaitOne(m_nTimeOut);
                         if (flag7)
                         {
-                            jGQ5Vg2ScN = 0;
-                            SGZ5Ngl5ku.Reset();
+                            Cmd = 0;
+                            CmdQueueResetEvent.Reset();
                             error = FeL5By8jsi;
-                            base.WriteLog(this + "[PIPET<==" + (XD15u6evgW ? "成功" : "失败"));
-                            return XD15u6evgW;
+                            LogHelper.Info(this + "[PIPET<==" + (IsGetData ? "成功" : "失败"));
+                            return IsGetData;
                         }
-                        base.WriteLog(this + "PIPET通讯超时" + cmd);
+                        LogHelper.Info(this + "PIPET通讯超时" + cmd);
                         // A timeout ends the loop when sub-mode recovery fails or the attempt
-                        // count i reaches fZB5HG0hMy, so there are at most fZB5HG0hMy + 1
+                        // count i reaches nSleepCount, so there are at most nSleepCount + 1
                         // attempts.
-                        bool flag8 = !Retry() || i >= fZB5HG0hMy;
+                        bool flag8 = !Retry() || i >= nSleepCount;
                         if (!flag8)
                         {
                             continue;
@@ -96,9 +96,9 @@ namespace DriverManager.HXTip_Belbetor
                     }
                     else
                     {
-                        base.WriteLog(this + "PIPET通讯通讯写入失败" + cmd);
+                        LogHelper.Info(this + "PIPET通讯通讯写入失败" + cmd);
                     }
-                    bool flag4 = !Retry() || i >= fZB5HG0hMy;
+                    bool flag4 = !Retry() || i >= nSleepCount;
                     if (flag4)
                     {
                         break;
@@ -109,14 +109,16 @@ namespace DriverManager.HXTip_Belbetor
             }
         }
 
+        private bool RawWrite(string cmd) => RawWrite(cmd, out _);
+
         /// <summary>
         /// Clears state and pulses the reply event several times, 10 ms apart, so a RawWrite that
         /// is between Reset and WaitOne still gets released.
         /// </summary>
         public void TerminateWaitingFeedback()
         {
-            YNP54DLaZR.Set();
-            object obj = Fti5EaXXWg;
+            EndEvent.Set();
+            object obj = DrvCommunObj;
             bool lockTaken = false;
             try
             {
@@ -128,18 +130,18 @@ namespace DriverManager.HXTip_Belbetor
             {
                 if (lockTaken) Monitor.Exit(obj);
             }
-            XD15u6evgW = false;
+            IsGetData = false;
             FeL5By8jsi = string.Empty;
             gp95RsE90v.Restart();
             for (int i = 0; i < 6; i = checked(i + 1))
             {
-                SGZ5Ngl5ku.Set();
+                CmdQueueResetEvent.Set();
                 Thread.Sleep(10);
             }
             // The stop flag is cleared again here, so only a wait already under way at this moment
             // is cancelled.
-            YNP54DLaZR.Reset();
-            base.WriteLog(ToString() + "强制终止等待反馈");
+            EndEvent.Reset();
+            LogHelper.Info(ToString() + "强制终止等待反馈");
         }
 
         private bool Retry()
@@ -147,10 +149,14 @@ namespace DriverManager.HXTip_Belbetor
             bool result = SetSubMode(IP);
             if (!result)
             {
-                base.WriteLog(this + "PIPET" + IP + "进入子模式通讯失败");
+                LogHelper.Info(this + "PIPET" + IP + "进入子模式通讯失败");
             }
             return result;
         }
+
+        private bool SetSubMode(string ip) => Open() == 0;
+
+        private AlarmCodeType ParseAlarmCode(int code) => (AlarmCodeType)code;
 
         /// <summary>
         /// True when the tip indexes cover min..max with no gaps; duplicates are allowed. Min and
@@ -158,9 +164,9 @@ namespace DriverManager.HXTip_Belbetor
         /// </summary>
         private bool IsContinuous(List<HXTip> hXTips, out int min, out int max)
         {
-            min = hXTips.Min(t => t.Index);
-            max = hXTips.Max(t => t.Index);
-            return Enumerable.Range(min, max - min + 1).ToList().TrueForAll(index => hXTips.Exists(t => t.Index == index));
+            min = hXTips.Min(t => t.TipId);
+            max = hXTips.Max(t => t.TipId);
+            return Enumerable.Range(min, max - min + 1).ToList().TrueForAll(index => hXTips.Exists(t => t.TipId == index));
         }
 
         private HXAxis GetAxis(HXTip hXTip)
@@ -174,17 +180,17 @@ namespace DriverManager.HXTip_Belbetor
         /// </summary>
         private float GetSpeed(HXAxis axis, int percent = 100)
         {
-            return DeviceBase.GlobalSpeed * 0.01f * axis.AxisParam.Speed * percent * 0.01f;
+            return DeviceBase.GlobalSpeed * 0.01f * axis.MotionParam.Speed * percent * 0.01f;
         }
 
         public override int Home(HXTip hXTip)
         {
-            bool result = hXTip.Enable ? dTdFVRtNbc(string.Format("", hXTip.Index)) : true;
+            bool result = hXTip.Enable ? RawWrite(string.Format("", hXTip.TipId)) : true;
             if (result)
             {
                 // The tracked volume is reset only when the home succeeds. A disabled tip counts
                 // as a success.
-                hXTip.Status.Volume = 0f;
+                hXTip.TipState.VolumePosTheoretical = 0f;
             }
             return result ? 0 : -1;
         }
@@ -208,13 +214,13 @@ namespace DriverManager.HXTip_Belbetor
             {
                 // Only non-contiguous sets drop disabled tips. Contiguous ranges include every
                 // index and set every volume to zero.
-                int[] indexes = hXTips.FindAll(t => t.Enable).Select(t => t.Index).ToArray();
+                int[] indexes = hXTips.FindAll(t => t.Enable).Select(t => t.TipId).ToArray();
                 builder.Append(string.Join("", indexes) + "");
             }
-            bool result = dTdFVRtNbc(builder.ToString());
+            bool result = RawWrite(builder.ToString());
             if (result)
             {
-                hXTips.ForEach(t => t.Status.Volume = 0f);
+                hXTips.ForEach(t => t.TipState.VolumePosTheoretical = 0f);
             }
             return result ? 0 : -1;
         }
@@ -223,20 +229,20 @@ namespace DriverManager.HXTip_Belbetor
         {
             alarmCode = default(AlarmCodeType);
             int mode = 0;
-            if (aspirateChk && hXTip.LiquidDetect)
+            if (aspirateChk && hXTip.IsCheckAspirate)
             {
                 // For air aspiration only the low two bits of the detect mode are kept.
-                mode = isAir ? (hXTip.DetectMode & 3) : hXTip.DetectMode;
+                mode = isAir ? (hXTip.AspirateCheckMode & 3) : hXTip.AspirateCheckMode;
             }
             bool result = hXTip.Enable
-                ? dTdFVRtNbc(string.Format("", hXTip.Index, mode, hXTip.Index, (int)(volume * 100f), (int)hXTip.LiquidParam.AspirateSpeed, (int)hXTip.LiquidParam.AspirateSpeed / 50))
+                ? RawWrite(string.Format("", hXTip.TipId, mode, hXTip.TipId, (int)(volume * 100f), (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.MaxSpeed / 50))
                 : true;
             // Volume is added even when the command fails, so tracked volume can differ from the
             // real volume after an error.
-            hXTip.Status.Volume += volume;
+            hXTip.TipState.VolumePosTheoretical += volume;
             if (GetTipRunStatus(hXTip) == 0)
             {
-                alarmCode = tqvFmYHlEu(hXTip.Status.ErrorCode);
+                alarmCode = ParseAlarmCode(hXTip.TipState.State);
             }
             return result ? 0 : -1;
         }
@@ -249,17 +255,17 @@ namespace DriverManager.HXTip_Belbetor
                 return Aspirate(out alarmCode, hXTip, volume, isAir, aspirateChk);
             }
             int mode = 0;
-            if (aspirateChk && hXTip.LiquidDetect)
+            if (aspirateChk && hXTip.IsCheckAspirate)
             {
-                mode = isAir ? (hXTip.DetectMode & 3) : hXTip.DetectMode;
+                mode = isAir ? (hXTip.AspirateCheckMode & 3) : hXTip.AspirateCheckMode;
             }
             bool result = hXTip.Enable
-                ? dTdFVRtNbc(string.Format("", hXTip.Index, mode, hXTip.Index, (int)(volume * 100f), (int)hXTip.LiquidParam.AspirateSpeed, (int)sectionalArea))
+                ? RawWrite(string.Format("", hXTip.TipId, mode, hXTip.TipId, (int)(volume * 100f), (int)hXTip.AspirateParam.MaxSpeed, (int)sectionalArea))
                 : true;
-            hXTip.Status.Volume += volume;
+            hXTip.TipState.VolumePosTheoretical += volume;
             if (GetTipRunStatus(hXTip) == 0)
             {
-                alarmCode = tqvFmYHlEu(hXTip.Status.ErrorCode);
+                alarmCode = ParseAlarmCode(hXTip.TipState.State);
             }
             return result ? 0 : -1;
         }

@@ -19,7 +19,7 @@ namespace DriverManager.HXTip_Belbetor
             HXTip firtstHXTip = hXTips[0];
             // Equal volumes on a contiguous block of channels lets one command address the whole
             // range as "min-max" instead of listing each channel.
-            if (CheckChannelIsNOIncluded(hXTips, out var minChannelNO, out var maxChannelNO) && Enumerable.Min(volumes) == Enumerable.Max(volumes))
+            if (IsContinuous(hXTips, out var minChannelNO, out var maxChannelNO) && Enumerable.Min(volumes) == Enumerable.Max(volumes))
             {
                 // The check mode holds bit flags: block is 1, foam is 2 and empty is 4. For air,
                 // masking with 3 drops the empty check and keeps block and foam. For example, mode
@@ -33,9 +33,9 @@ namespace DriverManager.HXTip_Belbetor
                 // next field is the max speed, and the one after it is that speed divided by 50,
                 // so 500 gives 10.
                 if (minChannelNO == maxChannelNO)
-                    sBuilder.Append(string.Format("xh[{0}].aspp(ct0,lv,at{1})αxh[{2}].x(pm,pp{3},{4},{4}/50,spd)#", minChannelNO, cmdAprtChk, minChannelNO, (int)(volumes[0] * 100), (int)firtstHXTip.AspirateParam.MaxSpeed, (int)firtstHXTip.AspirateParam.MaxSpeed / 50));
+                    sBuilder.Append(string.Format("xh[{0}].aspp(ct0,lv,at{1})αxh[{2}].x(pm,pp{3},{4},{5},spd)#", minChannelNO, cmdAprtChk, minChannelNO, (int)(volumes[0] * 100), (int)firtstHXTip.AspirateParam.MaxSpeed, (int)firtstHXTip.AspirateParam.MaxSpeed / 50));
                 else
-                    sBuilder.Append(string.Format("xh[{0}-{1}].aspp(ct0,lv,at{2})αxh[{3}-{4}].x(pm,pp{5},{6},{6}/50,spd)#", minChannelNO, maxChannelNO, cmdAprtChk, minChannelNO, maxChannelNO, (int)(volumes[0] * 100), (int)firtstHXTip.AspirateParam.MaxSpeed,(int)firtstHXTip.AspirateParam.MaxSpeed/50));
+                    sBuilder.Append(string.Format("xh[{0}-{1}].aspp(ct0,lv,at{2})αxh[{3}-{4}].x(pm,pp{5},{6},{7},spd)#", minChannelNO, maxChannelNO, cmdAprtChk, minChannelNO, maxChannelNO, (int)(volumes[0] * 100), (int)firtstHXTip.AspirateParam.MaxSpeed,(int)firtstHXTip.AspirateParam.MaxSpeed/50));
             }
             else if (Enumerable.Min(volumes) == Enumerable.Max(volumes))
             {
@@ -47,7 +47,7 @@ namespace DriverManager.HXTip_Belbetor
                 // Only enabled channels are listed here, so disabled tips receive no command even
                 // though the volumes are still indexed over all tips.
                 var channelNOs = hXTips.FindAll(t => t.Enable).Select(t => t.TipId).ToArray();
-                sBuilder.Append(string.Format("xh[{0}].aspp(ct0,lv,at{1})αxh[{2}].x(pm,pp{3},{4},{4}/50,spd)#", string.Join(",", channelNOs), cmdAprtChk, string.Join(",", channelNOs), (int)(volumes[0] * 100), (int)firtstHXTip.AspirateParam.MaxSpeed, (int)firtstHXTip.AspirateParam.MaxSpeed / 50));
+                sBuilder.Append(string.Format("xh[{0}].aspp(ct0,lv,at{1})αxh[{2}].x(pm,pp{3},{4},{5},spd)#", string.Join(",", channelNOs), cmdAprtChk, string.Join(",", channelNOs), (int)(volumes[0] * 100), (int)firtstHXTip.AspirateParam.MaxSpeed, (int)firtstHXTip.AspirateParam.MaxSpeed / 50));
             }
             else
             {
@@ -70,7 +70,7 @@ namespace DriverManager.HXTip_Belbetor
 
                     // volumes[i] pairs with hXTips[i], so both must have the same length and
                     // order.
-                    sBuilder.Append(string.Format("xh[{0}].x(pm,pp{2},{3},{3}/50,spd){1}", hXTip.TipId, i < hXTips.Count - 1 ? "β" : "", (int)(volumes[i] * 100), (int)hXTip.AspirateParam.MaxSpeed,(int)hXTip.AspirateParam.MaxSpeed/50));
+                    sBuilder.Append(string.Format("xh[{0}].x(pm,pp{2},{3},{4},spd){1}", hXTip.TipId, i < hXTips.Count - 1 ? "β" : "", (int)(volumes[i] * 100), (int)hXTip.AspirateParam.MaxSpeed,(int)hXTip.AspirateParam.MaxSpeed/50));
                     if (i < hXTips.Count - 1)
                         sBuilder.Append('|');
                     else
@@ -79,7 +79,7 @@ namespace DriverManager.HXTip_Belbetor
             }
             // A true result means the controller accepted the command. Only then is the
             // theoretical volume booked without reading alarms.
-            bool succNsd = PostCmd(sBuilder.ToString());
+            bool succNsd = SendString(sBuilder.ToString());
             if (succNsd)
             {
                 for (int i = 0; i < hXTips.Count; i++)
@@ -99,7 +99,7 @@ namespace DriverManager.HXTip_Belbetor
                         for (int i = 0; i < hXTips.Count; i++)
                         {
                             HXTip hXTip = hXTips[i];
-                            alarmCode[i] = GetAlarmCode(hXTip.TipState.State);
+                            alarmCode[i] = ParseAlarmCode(hXTip.TipState.State);
                             // Volumes are booked on this failure path as well, so the tracked
                             // level still reflects the attempted aspiration.
                             hXTip.TipState.VolumePosTheoretical += volumes[i];
@@ -123,7 +123,7 @@ namespace DriverManager.HXTip_Belbetor
             {
                 StringBuilder sBuilder = new StringBuilder();
                 HXTip firtstHXTip = hXTips[0];
-                if (CheckChannelIsNOIncluded(hXTips, out var minChannelNO, out var maxChannelNO) && Enumerable.Min(volumes) == Enumerable.Max(volumes))
+                if (IsContinuous(hXTips, out var minChannelNO, out var maxChannelNO) && Enumerable.Min(volumes) == Enumerable.Max(volumes))
                 {
                     int cmdAprtChk = ((aspirateChk && firtstHXTip.IsCheckAspirate) ?
                             (isAir ?
@@ -173,7 +173,7 @@ namespace DriverManager.HXTip_Belbetor
                         }
                     }
                 }
-                bool succNsd = PostCmd(sBuilder.ToString());
+                bool succNsd = SendString(sBuilder.ToString());
                 if (succNsd)
                 {
                     for (int i = 0; i < hXTips.Count; i++)
@@ -190,7 +190,7 @@ namespace DriverManager.HXTip_Belbetor
                             for (int i = 0; i < hXTips.Count; i++)
                             {
                                 HXTip hXTip = hXTips[i];
-                                alarmCode[i] = GetAlarmCode(hXTip.TipState.State);
+                                alarmCode[i] = ParseAlarmCode(hXTip.TipState.State);
                                 hXTip.TipState.VolumePosTheoretical += volumes[i];
                             }
                         }
@@ -224,9 +224,9 @@ namespace DriverManager.HXTip_Belbetor
         {
             int sccd = 0;
             hXTip.AspirateParam.MaxSpeed = speed; //设置最大速度
-            hXTip.AspirateParam.Accel = accel; //设置加速度
+            hXTip.AspirateParam.Acc = accel; //设置加速度
             hXTip.DispenseParam.MaxSpeed = speed; //设置最大速度
-            hXTip.DispenseParam.Accel = accel; //设置加速度
+            hXTip.DispenseParam.Acc = accel; //设置加速度
             sccd = 0;
 
             return sccd;
@@ -291,39 +291,39 @@ namespace DriverManager.HXTip_Belbetor
                 string strCode = hXTip.TipId.ToString();
                 // Mode goes to register 60, block to 70, foam to 71 and empty to 72, all on slave
                 // group 8192 addressed by the tip id.
-                modeSccd = WriteRegister(strCode, 8192, 60, hXTip.AspirateCheckMode);
+                modeSccd = SendSetStr(strCode, 8192, 60, i);
                 if (modeSccd == 0)
                     hXTip.AspirateCheckMode = i;
                 else
                     rltAction = false;
             }
 
-            if (hXTip.EmptyThreshhold != emptyThreshhold)
+            if (hXTip.AspirateParam.EmptyThreshhold != emptyThreshhold)
             {
                 string strCode = hXTip.TipId.ToString();
-                emptySccd = WriteRegister(strCode, 8192, 72, hXTip.EmptyThreshhold);
+                emptySccd = SendSetStr(strCode, 8192, 72, emptyThreshhold);
                 if (emptySccd == 0)
-                    hXTip.EmptyThreshhold = emptyThreshhold;
+                    hXTip.AspirateParam.EmptyThreshhold = emptyThreshhold;
                 else
                     rltAction = false;
             }
 
-            if (hXTip.BlockThreshhold != blockThreshhold)
+            if (hXTip.AspirateParam.BlockThreshhold != blockThreshhold)
             {
                 string strCode = hXTip.TipId.ToString();
-                blockSccd = WriteRegister(strCode, 8192, 70, hXTip.BlockThreshhold);
+                blockSccd = SendSetStr(strCode, 8192, 70, blockThreshhold);
                 if (blockSccd == 0)
-                    hXTip.BlockThreshhold = blockThreshhold;
+                    hXTip.AspirateParam.BlockThreshhold = blockThreshhold;
                 else
                     rltAction = false;
             }
 
-            if (hXTip.FoamThreshhold != foamThreshhold)
+            if (hXTip.AspirateParam.FoamThreshhold != foamThreshhold)
             {
                 string strCode = hXTip.TipId.ToString();
-                foamSccd = WriteRegister(strCode, 8192, 71, hXTip.FoamThreshhold);
+                foamSccd = SendSetStr(strCode, 8192, 71, foamThreshhold);
                 if (foamSccd == 0)
-                    hXTip.FoamThreshhold = foamThreshhold;
+                    hXTip.AspirateParam.FoamThreshhold = foamThreshhold;
                 else
                     rltAction = false;
             }

@@ -1,9 +1,6 @@
 using DriverLibrary;
 using log4net;
 using Newtonsoft.Json.Linq;
-using SOCON.Command;
-using SOCON.Node;
-using SOCON.Sensor;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,6 +11,8 @@ namespace DriverManager.HXTip_Belbetor
 {
     public partial class BelbetorTips : TipsBase
     {
+        private enum DeviceType { DISPENSING_PIPETTE }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override int SetDispenseCheckParam(HXTip hXTip, bool isCheckEmpty, bool isCheckBlock, float emptyThreshhold, float blockThreshhold)
         {
@@ -22,8 +21,8 @@ namespace DriverManager.HXTip_Belbetor
 
             // Checking counts as on if either the empty check or the block check is on; when both
             // are off, the stored thresholds stay as they are.
-            hXTip.IsCheckDispense = isCheckEmpty | isCheckBlock;
-            if (!hXTip.IsCheckDispense)
+            hXTip.DispenseParam.IsCheck = isCheckEmpty | isCheckBlock;
+            if (!hXTip.DispenseParam.IsCheck)
             {
                 return 0;
             }
@@ -53,13 +52,13 @@ namespace DriverManager.HXTip_Belbetor
 
             // Since d1 is always empty, a changed threshold is always stored; no command is built,
             // so sbCmd stays empty and the result is 0.
-            if (hXTip.DispenseEmptyThreshhold != emptyThreshhold && d1.Length == 0)
+            if (hXTip.DispenseParam.EmptyThreshhold != emptyThreshhold && d1.Length == 0)
             {
-                hXTip.DispenseEmptyThreshhold = emptyThreshhold;
+                hXTip.DispenseParam.EmptyThreshhold = emptyThreshhold;
             }
-            if (hXTip.DispenseBlockThreshhold != blockThreshhold && d1.Length == 0)
+            if (hXTip.DispenseParam.BlockThreshhold != blockThreshhold && d1.Length == 0)
             {
-                hXTip.DispenseBlockThreshhold = blockThreshhold;
+                hXTip.DispenseParam.BlockThreshhold = blockThreshhold;
             }
 
             result = sbCmd.Length == 0 ? 0 : -1;
@@ -88,7 +87,7 @@ namespace DriverManager.HXTip_Belbetor
                 var cmd = $"GET_XYM_SENSOR,{hXTip.TipId}";
                 // Tips that are disabled or not checked are not queried and report mounted, so
                 // callers cannot tell them apart from a real mounted reading.
-                code = InspectSensorSync(cmd, 8192, DeviceType.DISPENSING_PIPETTE, out status);
+                code = GetTipVolume(cmd, 8192, (int)DeviceType.DISPENSING_PIPETTE, out status);
             }
             else
             {
@@ -114,16 +113,16 @@ namespace DriverManager.HXTip_Belbetor
             check = new bool[hXTips.Count];
             // A full id range is queried as "min-max", or as one id when the range is a single
             // tip, and the statuses are mapped in list order.
-            if (IsAllSelected(hXTips, out var minTipId, out var maxTipId))
+            if (IsContinuous(hXTips, out var minTipId, out var maxTipId))
             {
                 float[] status = new float[hXTips.Count];
                 if (minTipId == maxTipId)
                 {
-                    resutlt = InspectSensorSync($"GET_XYM_SENSOR,{minTipId}", 3 * 1024, DeviceType.DISPENSING_PIPETTE, hXTips.Count, out status);
+                    resutlt = GetMultTipsVolume($"GET_XYM_SENSOR,{minTipId}", 3 * 1024, (int)DeviceType.DISPENSING_PIPETTE, hXTips.Count, out status);
                 }
                 else
                 {
-                    resutlt = InspectSensorSync($"GET_XYM_SENSOR,{minTipId}-{maxTipId}", 3 * 1024, DeviceType.DISPENSING_PIPETTE, hXTips.Count, out status);
+                    resutlt = GetMultTipsVolume($"GET_XYM_SENSOR,{minTipId}-{maxTipId}", 3 * 1024, (int)DeviceType.DISPENSING_PIPETTE, hXTips.Count, out status);
                 }
 
                 check = status.ToList().Select(i => i == 1).ToArray();
@@ -137,7 +136,7 @@ namespace DriverManager.HXTip_Belbetor
 
                 float[] status = new float[ids.Count];
 
-                resutlt = InspectSensorSync($"GET_XYM_SENSOR,{string.Join(",", ids)}", 3 * 1024, DeviceType.DISPENSING_PIPETTE, ids.Count, out status);
+                resutlt = GetMultTipsVolume($"GET_XYM_SENSOR,{string.Join(",", ids)}", 3 * 1024, (int)DeviceType.DISPENSING_PIPETTE, ids.Count, out status);
 
                 for (var i = 0; i < hXTips.Count; i++)
                 {
@@ -174,7 +173,7 @@ namespace DriverManager.HXTip_Belbetor
                 // speed is half the maximum speed, using integer division, so 75 becomes 37.
                 var cmd = $"DIAN_YE,{hXTip.TipId},{(int)(volume * 100)},{(int)(suckbackVolume * 100)},{(int)hXTip.AspirateParam.MaxSpeed},{(int)hXTip.AspirateParam.MaxSpeed / 2}";
 
-                flag = DownActionInternalSync(cmd);
+                flag = SendString(cmd);
             }
             else
             {
@@ -190,7 +189,7 @@ namespace DriverManager.HXTip_Belbetor
 
             // The alarm code is only read once the tip reports Free; otherwise it stays None even
             // after a failure.
-            if (GetTipRunStatus(hXTip) == HXTipRunStatus.Free)
+            if (GetTipRunStatus(hXTip) == 0)
             {
                 alarmCode = ParseAlarmCode(hXTip.TipState.State);
             }
@@ -233,7 +232,7 @@ namespace DriverManager.HXTip_Belbetor
                 // suckback, and the suckback is neither sent nor added back.
                 var cmd = $"DIAN_YEII,{hXTip.TipId},{(int)(volume * 100)},{(int)hXTip.AspirateParam.MaxSpeed},{(int)sectionalArea}";
 
-                flag1 = DownActionInternalSync(cmd);
+                flag1 = SendString(cmd);
             }
             else
             {
@@ -245,7 +244,7 @@ namespace DriverManager.HXTip_Belbetor
                 hXTip.TipState.VolumePosTheoretical -= volume;
             }
 
-            if (GetTipRunStatus(hXTip) == HXTipRunStatus.Free)
+            if (GetTipRunStatus(hXTip) == 0)
             {
                 alarmCode = ParseAlarmCode(hXTip.TipState.State);
             }
@@ -266,7 +265,7 @@ namespace DriverManager.HXTip_Belbetor
             // 当所有枪头体积和空吸风量都相同时 DIAN_YE,IDs,volumes,suckbackVolume,suckSpeed, suppleySpeed
             // 多个1-5的DIAN_YE拼接可连写成[DIAN_YE,1-5,volumes,suckbackVolume,suckSpeed, suppleySpeed]
             // 枪头体积和空吸风量有一个不相同时使用单条的DIAN_YE
-            if (IsAllSelected(hXTips, out int minTipId, out int maxTipId)
+            if (IsContinuous(hXTips, out int minTipId, out int maxTipId)
                 && volumes.Min() == volumes.Max()
                 && (suckbackVolumes == null || suckbackVolumes.Length != hXTips.Count || suckbackVolumes.Min() == suckbackVolumes.Max()))
             {
@@ -298,9 +297,8 @@ namespace DriverManager.HXTip_Belbetor
                     {
                         continue;
                     }
-                    // Each tip gets its own command joined by '|'; a comma follows the tip id on
-                    // every entry except the last.
-                    sbCmd.Append($"DIAN_YE,{hxTip.TipId}{(i < hXTips.Count - 1 ? "," : "")},{(int)(volumes[i] * 100)},{(suckbackVolumes == null || suckbackVolumes.Length != hXTips.Count ? 0 : (int)(suckbackVolumes[i] * 100))},{(int)hxTip.AspirateParam.MaxSpeed},{(int)hxTip.AspirateParam.MaxSpeed / 2}");
+                    // Each tip gets its own command joined by '|'.
+                    sbCmd.Append($"DIAN_YE,{hxTip.TipId},{(int)(volumes[i] * 100)},{(suckbackVolumes == null || suckbackVolumes.Length != hXTips.Count ? 0 : (int)(suckbackVolumes[i] * 100))},{(int)hxTip.AspirateParam.MaxSpeed},{(int)hxTip.AspirateParam.MaxSpeed / 2}");
                     if (i < hXTips.Count - 1)
                     {
                         sbCmd.Append('|');
@@ -314,7 +312,7 @@ namespace DriverManager.HXTip_Belbetor
                 }
             }
 
-            var result = DownActionInternalSync(sbCmd.ToString());
+            var result = SendString(sbCmd.ToString());
 
             if (result)
             {
@@ -336,7 +334,7 @@ namespace DriverManager.HXTip_Belbetor
                 // On failure the expected volume is still reduced, but only if the head reports
                 // Free; then each tip's alarm code is read from its state.
                 var status = GetTipRunStatus(hXTips);
-                if (status == HXTipRunStatus.Free)
+                if (status == 0)
                 {
                     for (var i = 0; i < hXTips.Count; i++)
                     {

@@ -42,7 +42,7 @@ namespace DriverManager.HXTip_Belbetor
                 // The command is collapsed into one DISPA only when all volumes match and the
                 // suck-back volumes either match or don't line up with the tips. Suck-back volumes
                 // of the wrong length are ignored for this check.
-                if (IsSameAxis(hXTips, out var axisId, out var lockedId) &&
+                if (IsContinuous(hXTips, out var axisId, out var lockedId) &&
                 volumes.Min() == volumes.Max() &&
                 (suckbackVolumes == null || suckbackVolumes.Length != hXTips.Count ? true : suckbackVolumes.Min() == suckbackVolumes.Max()))
                 {
@@ -80,7 +80,7 @@ namespace DriverManager.HXTip_Belbetor
                         }
                     }
                 }
-                bool isSuccess = WriteProtocol(cmdBuilder.ToString());
+                bool isSuccess = SendString(cmdBuilder.ToString());
                 if (isSuccess)
                 {
                     // The theoretical level is reduced for every tip, including disabled ones that
@@ -100,7 +100,7 @@ namespace DriverManager.HXTip_Belbetor
                         for (int i = 0; i < hXTips.Count; i++)
                         {
                             hXTip = hXTips[i];
-                            alarmCode[i] = GetAlarmCodes(hXTip.TipState.State);
+                            alarmCode[i] = ParseAlarmCode(hXTip.TipState.State);
                             hXTip.TipState.VolumePosTheoretical -= volumes[i];
                         }
                     }
@@ -128,7 +128,7 @@ namespace DriverManager.HXTip_Belbetor
         {
             // A disabled tip is reported as dropped without sending a command. Its theoretical
             // level is still zeroed.
-            var ret = hXTip.Enable ? WriteProtocol(string.Format("DROPM {0} {1}", hXTip.TipId, (int)hXTip.DropDitiSpeed)) : true;
+            var ret = hXTip.Enable ? SendString(string.Format("DROPM {0} {1}", hXTip.TipId, (int)hXTip.DropDitiSpeed)) : true;
             if (ret)
                 hXTip.TipState.VolumePosTheoretical = 0;
             return ret ? 0 : -1;
@@ -144,7 +144,7 @@ namespace DriverManager.HXTip_Belbetor
         {
             StringBuilder cmdBuilder = new StringBuilder();
             HXTip hXTip = hXTips[0];
-            if (IsSameAxis(hXTips, out var axisId, out var lockedId))
+            if (IsContinuous(hXTips, out var axisId, out var lockedId))
             {
                 if (axisId == lockedId)
                     cmdBuilder.Append(string.Format("DROPM {0} {1}", axisId, (int)hXTip.DropDitiSpeed));
@@ -156,9 +156,9 @@ namespace DriverManager.HXTip_Belbetor
                 int[] axisIds = hXTips.FindAll(c => c.Enable).Select(c => c.TipId).ToArray();
                 cmdBuilder.Append(string.Format("DROPM {0} {1}", string.Join(",", axisIds), (int)hXTip.DropDitiSpeed));
             }
-            bool isSuccess = WriteProtocol(cmdBuilder.ToString());
+            bool isSuccess = SendString(cmdBuilder.ToString());
             if (isSuccess)
-                hXTips.ForEach(c => c.Reset());
+                hXTips.ForEach(c => c.Clear());
             return isSuccess ? 0 : -1;
 
         }
@@ -176,7 +176,7 @@ namespace DriverManager.HXTip_Belbetor
         public override int GetAirPressureValue(HXTip hXTip, out float value)
         {
             // Reads 4 units at register 8192 for this tip.
-            return WriteProtocol(hXTip.TipId.ToString(), 8192, 4, out value);
+            return GetTipVolume(hXTip.TipId.ToString(), 8192, 4, out value);
         }
 
         /// <summary>
@@ -194,12 +194,12 @@ namespace DriverManager.HXTip_Belbetor
 
             int returnValue = 0;
             value = new float[hXTips.Count];
-            if (IsSameAxis(hXTips, out var axisId, out var lockedId))
+            if (IsContinuous(hXTips, out var axisId, out var lockedId))
             {
                 if (axisId == lockedId)
-                    returnValue = WriteProtocol(string.Format("$INSQ {0} 8192 4", axisId), 8192, 4, hXTips.Count, out value);
+                    returnValue = GetMultTipsVolume(string.Format("$INSQ {0} 8192 4", axisId), 8192, 4, hXTips.Count, out value);
                 else
-                    returnValue = WriteProtocol(string.Format("$INSQ {0}_{1} 8192 4", axisId, lockedId), 8192, 4, hXTips.Count, out value);
+                    returnValue = GetMultTipsVolume(string.Format("$INSQ {0}_{1} 8192 4", axisId, lockedId), 8192, 4, hXTips.Count, out value);
             }
             else
             {
@@ -207,7 +207,7 @@ namespace DriverManager.HXTip_Belbetor
                 float[] result = new float[axisIds.Count];
                 // Values come back in axisIds order and are mapped back to list positions by
                 // TipId. Disabled tips read as 0.
-                returnValue = WriteProtocol(string.Join(",", axisIds) ?? "", 8192, 4, axisIds.Count, out result);
+                returnValue = GetMultTipsVolume(string.Join(",", axisIds) ?? "", 8192, 4, axisIds.Count, out result);
                 for (int i = 0; i < hXTips.Count; i++)
                 {
                     if (hXTips[i].Enable)
@@ -242,10 +242,10 @@ namespace DriverManager.HXTip_Belbetor
                 // The four pressure parameters go to fixed sub-indexes 60 and 70 to 72 of register
                 // 8192. The results are summed, so 0 means all four writes succeeded. A disabled
                 // tip, or one without liquid detection, returns 0 with nothing written.
-                ret = WriteProtocol(hXTip.TipId.ToString(), 8192, 60, hXTip.PressureThreshold);
-                ret += WriteProtocol(hXTip.TipId.ToString(), 8192, 70, hXTip.PressureSampleTime);
-                ret += WriteProtocol(hXTip.TipId.ToString(), 8192, 71, hXTip.PressureFilterLevel);
-                ret += WriteProtocol(hXTip.TipId.ToString(), 8192, 72, hXTip.PressureSensitivity);
+                ret = SendSetStr(hXTip.TipId.ToString(), 8192, 60, hXTip.PressureThreshold);
+                ret += SendSetStr(hXTip.TipId.ToString(), 8192, 70, hXTip.PressureSampleTime);
+                ret += SendSetStr(hXTip.TipId.ToString(), 8192, 71, hXTip.PressureFilterLevel);
+                ret += SendSetStr(hXTip.TipId.ToString(), 8192, 72, hXTip.PressureSensitivity);
             }
             return ret;
         }
@@ -351,10 +351,10 @@ namespace DriverManager.HXTip_Belbetor
                     else if (detSpeed > 20)
                         detSpeed = 20;
                 }
-                // This result is overwritten by the write below, so an InitSOPA failure does not
+                // This result is overwritten by the write below, so a CheckLimits failure does not
                 // on its own fail the single-tip call. The multi-tip overload returns early
                 // instead.
-                isSuccess = InitSOPA(hXTip, coefficient) == 0;
+                isSuccess = CheckLimits(hXTip, coefficient) == 0;
                 // Timeout is travel time in milliseconds. Example: startPos 10, maxPos 40,
                 // detSpeed 5 gives 30 / 5 * 1000 = 6000. detSpeed has already been clamped to at
                 // least 1, so this never divides by zero.
@@ -362,14 +362,14 @@ namespace DriverManager.HXTip_Belbetor
                 // Distances and speeds are sent in thousandths (mm times 1000), so a maxPos of
                 // 12.5 goes out as 12500 and a detSpeed of 5 as 5000. The timeout is in
                 // milliseconds.
-                isSuccess = WriteProtocol(string.Format("MR {0} RA {1} NV {2} RV {3} WAKEUP {0} RELMOVEA {0} {4} {5} {6} PG 0 RA 1000000 WAKEUP {0} {7} {0};", hXTip.TipId, (int)(maxPos * 1000), (int)(detSpeed * 1000), delaytimeAfterMove, hXTip.TipId, timeout, isMicroVol ? 1 : 0, hXTip.TipId));
+                isSuccess = SendString(string.Format("MR {0} RA {1} NV {2} RV {3} WAKEUP {0} RELMOVEA {0} {4} {5} {6} PG 0 RA 1000000 WAKEUP {0} {7} {0};", hXTip.TipId, (int)(maxPos * 1000), (int)(detSpeed * 1000), delaytimeAfterMove, hXTip.TipId, timeout, isMicroVol ? 1 : 0, hXTip.TipId));
 
                 // Short pause before reading the detection status back from the device.
                 Thread.Sleep(100);
-                if (GetSOPAStatus(hXTip, out var result) == 0)
+                if (GetLiquidState(hXTip, out var result) == 0)
                 {
                     // The result read back from the device must equal 1 for success. If the status
-                    // read itself fails, isSuccess keeps the value from WriteProtocol.
+                    // read itself fails, isSuccess keeps the value from SendString.
                     isSuccess &= result == 1;
                 }
 
@@ -413,7 +413,7 @@ namespace DriverManager.HXTip_Belbetor
             bool isSuccess = false;
             StringBuilder cmdBuilder = new StringBuilder();
             HXTip hXTip;
-            HXAxis hxp = GetHXAxis(hXTips[0]);
+            HXAxis hxp = GetAxis(hXTips[0]);
             // Unlike the single-tip overload, tip position is checked against maxPos rather than
             // startPos.
             if (IsSimulation() || CheckTipPos(hXTips, maxPos))
@@ -438,12 +438,12 @@ namespace DriverManager.HXTip_Belbetor
                     else if (detSpeed > 20)
                         detSpeed = 20;
                 }
-                isSuccess = InitSOPA(hXTips, coefficient) == 0;
+                isSuccess = CheckLimits(hXTips, coefficient) == 0;
                 if (!isSuccess)
                     return -1;
                 // A single grouped command is only possible when every tip shares one target
                 // depth. The timeout then comes from the first tip's start and end positions.
-                if (IsSameAxis(hXTips, out var axisId, out var lockedId) && maxPos.Min() == maxPos.Max())
+                if (IsContinuous(hXTips, out var axisId, out var lockedId) && maxPos.Min() == maxPos.Max())
                 {
                     int timeout = (int)(Math.Abs(maxPos[0] - startPos[0]) / detSpeed * 1000);
                     if (axisId == lockedId)
@@ -480,11 +480,11 @@ namespace DriverManager.HXTip_Belbetor
                     }
                     cmdBuilder.Append(string.Format("#GATHER {0}#", MbG5GLVkvH));
                 }
-                isSuccess = WriteProtocol(cmdBuilder.ToString());
+                isSuccess = SendString(cmdBuilder.ToString());
             
 
                 Thread.Sleep(100);
-                if (GetSOPAStatus(hXTips, out var alarms) == 0)
+                if (GetLiquidStates(hXTips, out var alarms) == 0)
                 {
                     // Device status codes are cast directly to AlarmCodeType. A code of 1 is
                     // treated as success below.

@@ -58,7 +58,7 @@ namespace DriverManager.HXTip_Belbetor {
             int ntipno0, ntipno1;
             // When the tips form one tip number or a contiguous range, they are read with a single
             // "e" request. The reply must then contain exactly one entry per tip in list order.
-            if (IfAllSameTipNo(HXTips, out ntipno0, out ntipno1))
+            if (IsContinuous(HXTips, out ntipno0, out ntipno1))
             {
                 if (ntipno0 == ntipno1)
                     error += GetMultTipsVolume(String.Format("e{0}", ntipno0), 8192, 2, HXTips.Count, out value);
@@ -118,11 +118,15 @@ namespace DriverManager.HXTip_Belbetor {
         #endregion
 
         #region Socon
+        private const string FUNC_G = "FUNC_G", FUNC_P = "FUNC_P";
+
+        private int GetTipId(HXTip tip) => tip.TipId;
+
         private int GetTipVolume(String D, int CP, int SN, out float P1)
         {
             string Rdata;
 
-            bool sus = XMLATEdit.LoadData(FUNC_G + "," + D + "," + CP.ToString() + "," + SN, out Rdata);
+            bool sus = SendStringAndGetString(FUNC_G + "," + D + "," + CP.ToString() + "," + SN, out Rdata);
 
             P1 = 0;
 
@@ -145,7 +149,7 @@ namespace DriverManager.HXTip_Belbetor {
         {
             string Rdata;
 
-            bool sus = XMLATEdit.LoadData(FUNC_G + "," + D + "," + String.Join(";", CP), out Rdata);
+            bool sus = SendStringAndGetString(FUNC_G + "," + D + "," + String.Join(";", CP), out Rdata);
 
 
 
@@ -182,7 +186,7 @@ namespace DriverManager.HXTip_Belbetor {
         {
             string Rdata;
 
-            bool sus = XMLATEdit.LoadData(FUNC_G + "," + D + "," + CP.ToString() + "," + SN, out Rdata);
+            bool sus = SendStringAndGetString(FUNC_G + "," + D + "," + CP.ToString() + "," + SN, out Rdata);
 
             // P1 is always allocated with n entries, so callers can index it even after a failure.
             P1 = new float[n];
@@ -208,10 +212,10 @@ namespace DriverManager.HXTip_Belbetor {
             return 0;
         }
 
-        private int SendSetStr(string D, int CP, int SN, int n)
+        private int SendSetStr(string D, int CP, int SN, float n)
         {
             // Returns 0 when the device accepted the command and -1 otherwise.
-            return XMLATEdit.LoadData(FUNC_P + "," + D + "," + CP.ToString() + "," + SN + "," + n) ? 0 : -1;
+            return SendStringAndGetResult(FUNC_P + "," + D + "," + CP.ToString() + "," + SN + "," + n) ? 0 : -1;
         }
 
         private int SendSetFloats(string D, int CP, int SN, int n, float[] P1)
@@ -223,7 +227,7 @@ namespace DriverManager.HXTip_Belbetor {
         #region Method
         public override int Stop(HXTip hXTip)
         {
-            int iResult = Stop(this, hXTip);
+            int iResult = StopMoveZ(hXTip);
             return iResult;
         }
         public override int Stop(List<HXTip> hXTips)
@@ -244,8 +248,8 @@ namespace DriverManager.HXTip_Belbetor {
                 hXTip.TipState.VolumePos = volume_pos;
                 // The timestamp and updated flag are set even when the read returned no position,
                 // because GetLiquidPos always reports 0 here.
-                hXTip.TipState.CurPosUpdatedTime = DateTime.Now;
-                hXTip.TipState.IsCurPosUpdated = true;
+                hXTip.TipState.RefreshTime = DateTime.Now;
+                hXTip.TipState.PositionRefreshed = true;
 
                 return 0;
             }
@@ -266,8 +270,8 @@ namespace DriverManager.HXTip_Belbetor {
                 for (int i = 0; i < hXTips.Count; i++)
                 {
                     hXTips[i].TipState.VolumePos = value[i];
-                    hXTips[i].TipState.CurPosUpdatedTime = DateTime.Now;
-                    hXTips[i].TipState.IsCurPosUpdated = true;
+                    hXTips[i].TipState.RefreshTime = DateTime.Now;
+                    hXTips[i].TipState.PositionRefreshed = true;
                 }
 
                 return error;
@@ -298,7 +302,7 @@ namespace DriverManager.HXTip_Belbetor {
 
                         if (iResult == 0)
                         {
-                            var tipAxis = GetTipAxis(hXTip);
+                            var tipAxis = GetAxis(hXTip);
                             // The device reports thousandths, so a reading of 12500 becomes a
                             // CurPos of 12.5.
                             tipAxis.CurPos = value / 1000;
@@ -325,7 +329,7 @@ namespace DriverManager.HXTip_Belbetor {
                     float[] value = new float[hXTips.Count];
                     List<int> lsAllInuseId;
                     int ntipno0, ntipno1;
-                    if (IfAllSameTipNo(hXTips, out ntipno0, out ntipno1))
+                    if (IsContinuous(hXTips, out ntipno0, out ntipno1))
                     {
                         if (ntipno0 == ntipno1)
                             error += GetMultTipsVolume(String.Format("l{0}", ntipno0), 8192, 101, hXTips.Count, out value);
@@ -340,7 +344,7 @@ namespace DriverManager.HXTip_Belbetor {
                             for (int i = 0; i < hXTips.Count; i++)
                             {
                                 HXTip t = hXTips[i];
-                                var tipAxis = GetTipAxis(t);
+                                var tipAxis = GetAxis(t);
                                 tipAxis.CurPos = value[i] / 1000.0f;
                                 tipAxis.CurPosUpdatedTime = DateTime.Now;
                                 tipAxis.IsCurPosUpdated = true;
@@ -362,7 +366,7 @@ namespace DriverManager.HXTip_Belbetor {
                             for (int i = 0; i < arrInUse.Length; i++)
                             {
                                 var Tip = hXTips.Find(x => GetTipId(x) + 40 == arrInUse[i]);
-                                var tipAxis = GetTipAxis(Tip);
+                                var tipAxis = GetAxis(Tip);
                                 tipAxis.CurPos = value[i] / 1000.0f;
                                 tipAxis.CurPosUpdatedTime = DateTime.Now;
                                 tipAxis.IsCurPosUpdated = true;

@@ -27,7 +27,7 @@ namespace DriverManager.HXTip_Belbetor
         /// </summary>
         public static string tipFile;
 
-        private Thread _readTipThread;
+        private Thread Bla5cj1lAL;
 
         private XmlNode _xn = null;
 
@@ -37,19 +37,19 @@ namespace DriverManager.HXTip_Belbetor
 
         private string _swMutexName = "Software\\Raltefen\\IRTECAutoSys";
 
-        private int _retryInterval = 50;
+        private int m_nDelay = 50;
 
         private int _machineStatusMonitorInterval = 30000;
 
         private readonly int _apID = 1;
 
-        private object _syncobjMessage = new object();
+        private object DrvCommunObj = new object();
 
-        private byte[] _receiveBytes = new byte[0];
+        private byte[] vEL5DLN7ds = new byte[0];
 
-        private byte[] buffer = new byte[0];
+        private byte[] bG35lScaZX = new byte[0];
 
-        private string response_data = string.Empty;
+        private string FeL5By8jsi = string.Empty;
 
         private bool _exitFlag = false;
 
@@ -59,13 +59,13 @@ namespace DriverManager.HXTip_Belbetor
 
         private ManualResetEvent _readTipExitWaitHandle = new ManualResetEvent(initialState: false);
 
-        private TcpClientHelper _tcpClient;
+        private TcpClientHelper drvTcpHelper;
 
         private float _hotp = 16f;
 
         private float _detectP = 22f;
 
-        private Stopwatch _sendLooseCommandTimer = new Stopwatch();
+        private Stopwatch XAs5S03ZeM = new Stopwatch();
 
         private bool _machineStatusGeted = false;
 
@@ -116,7 +116,7 @@ namespace DriverManager.HXTip_Belbetor
             { 30, "HOT(FINISHED)" }
         };
 
-        private object _tipDataLock = new object();
+        private object HcR5LjdwWI = new object();
 
         private byte _machineStatus = 0;
 
@@ -126,13 +126,39 @@ namespace DriverManager.HXTip_Belbetor
 
         private object _statusMonitorExitLock = new object();
 
-        private object _masterLock = new object();
+        private object vgv5ToNbiJ = new object();
 
         private object _readTipExitLock = new object();
 
         private bool _forceExit = false;
 
-        private Stopwatch _reloadCommandTimer = new Stopwatch();
+        private Stopwatch gp95RsE90v = new Stopwatch();
+
+        private byte Cmd = 0;
+
+        private bool IsGetData = false;
+
+        private ManualResetEvent CmdQueueResetEvent = new ManualResetEvent(false);
+
+        private ManualResetEvent EndEvent = new ManualResetEvent(false);
+
+        private object CriticalSectionObj = new object();
+
+        private int m_nTimeOut = 10000;
+
+        private int nSleepCount = 2;
+
+        private bool _bIsStop = false;
+
+        private bool zsc5tkQVuv = false;
+
+        private bool K7e500SrIS = false;
+
+        private bool _watchDog, _heartBeat;
+
+        private int MbG5GLVkvH, e9w56amhPh, Hs85rBBXaK, Q3O5AD66SP, leE5b3pa8I, c645wsoGMI;
+
+        private float fhD5ZjEFpJ, PXQ51HXLEv, O1g5mT2KIO, WXv5axRC6T, gA55euyb65, PSf5jCWjIe;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private BelbetorTips()
@@ -143,26 +169,26 @@ namespace DriverManager.HXTip_Belbetor
         public BelbetorTips(string deviceName)
         {
             DeviceName = deviceName;
-            SoftwareInformation copyright = SoftwareInformationDal.Instance.GetEffect();
+            SoftwareInformation copyright = DBAccessor.GetAvailableSoftwareInformation();
             tipFile = DirectoryFileHelper.SearchFile(new string[]
             {
                 AppDomain.CurrentDomain.BaseDirectory,
                 "..\\..\\..\\Config",
-                copyright.CopyrightNo,
-                string.IsNullOrEmpty(copyright.CopyrightType) ? string.Empty : ("Setting" + copyright.CopyrightType),
+                copyright.software_device_number,
+                string.IsNullOrEmpty(copyright.serial_number) ? string.Empty : ("Setting" + copyright.serial_number),
                 "Setting.xml"
             });
             // Order matters here. tipFile must be set before this lookup, and _xn must be filled
             // before GetCommunitableCOMSetting reads it.
             _xn = GetCOMSetting(deviceName);
             GetCommunitableCOMSetting();
-            LoadTipsSetting(tipFile);
+            ReadTips(tipFile);
             // The client is created only after the settings have been read, so it picks up the
             // configured IP and Port. If the file or node is missing, it falls back to the
             // property defaults.
-            _tcpClient = new TcpClientHelper(IP, Port);
-            _tcpClient.AddDisconnectedHandler(TcpClient_OnDisconnected);
-            _tcpClient.AddDataReceivedHandler(ReceiveProcess);
+            drvTcpHelper = new TcpClientHelper(IP, Port);
+            drvTcpHelper.AddDisconnectedHandler(OnCommunicationClosed);
+            drvTcpHelper.AddDataReceivedHandler(ProcessBelbetorDataEvent);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -248,7 +274,7 @@ namespace DriverManager.HXTip_Belbetor
             if (flag6)
             {
                 // The value is in milliseconds, matching the default of 50.
-                _retryInterval = int.Parse(xmlNode.InnerText.Trim());
+                m_nDelay = int.Parse(xmlNode.InnerText.Trim());
             }
             xmlNode = _xn.SelectSingleNode("StatusMonitorInterval");
             bool flag5 = xmlNode != null;

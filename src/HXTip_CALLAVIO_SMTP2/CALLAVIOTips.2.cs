@@ -51,7 +51,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                             tipCollect.BCID = Convert.ToInt32(z49MI9DWLU(xmlNode2, "BCID", string.Empty));
                             tipCollect.Name = z49MI9DWLU(xmlNode2, "Xx", string.Empty);
                             tipCollect.BCState = Convert.ToInt32(z49MI9DWLU(xmlNode2, "BCState", string.Empty));
-                            tipCollect.Descript = z49MI9DWLU(xmlNode2, "Xx", string.Empty);
+                            tipCollect.Caption = z49MI9DWLU(xmlNode2, "Xx", string.Empty);
 
                             // float.TryParse writes 0 to value when the text does not parse, so a
                             // missing or malformed limit becomes 0 rather than keeping an earlier
@@ -153,9 +153,9 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                             tipAxis.PowerDirection = 0;
                             // As with BCID, a non-numeric ID, state, type or mode throws and ends
                             // the axis loading.
-                            tipAxis.AxisID = Convert.ToInt32(z49MI9DWLU(xmlNode3, "ID", string.Empty));
-                            tipAxis.Descript = z49MI9DWLU(xmlNode3, "Xx", string.Empty);
-                            tipAxis.AxisState = Convert.ToInt32(z49MI9DWLU(xmlNode3, "Key3296", string.Empty));
+                            tipAxis.AxisId = Convert.ToInt32(z49MI9DWLU(xmlNode3, "ID", string.Empty));
+                            tipAxis.Description = z49MI9DWLU(xmlNode3, "Xx", string.Empty);
+                            tipAxis.AxisState.State = Convert.ToInt32(z49MI9DWLU(xmlNode3, "Key3296", string.Empty));
                             tipAxis.AxisType = Convert.ToInt32(z49MI9DWLU(xmlNode3, "Key3316", string.Empty));
                             tipAxis.Name = z49MI9DWLU(xmlNode3, "Xx", string.Empty);
 
@@ -202,9 +202,13 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
             }
             catch (Exception ex)
             {
-                LogManager("run", ex);
+                LogHelper.Error("run", ex);
             }
         }
+
+        private string SetAddressConfig(string config) => config;
+
+        private void ForceInit(bool force) => isInitData = InitTips() == 0 || force;
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override int Initial()
@@ -221,7 +225,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
             }
             catch (Exception ex)
             {
-                LogManager("run", ex);
+                LogHelper.Error("run", ex);
                 result = -1;
             }
             return result;

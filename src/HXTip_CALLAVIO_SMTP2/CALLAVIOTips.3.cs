@@ -25,16 +25,16 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                     {
                         // Appends the new bytes to whatever remained unframed from earlier
                         // receives.
-                        byte[] buffer = new byte[riaMBPW1ig.Length + e.Bytes.Length];
+                        byte[] buffer = new byte[riaMBPW1ig.Length + e.ReceivedByte.Length];
                         riaMBPW1ig.CopyTo(buffer, 0);
-                        e.Bytes.CopyTo(buffer, riaMBPW1ig.Length);
+                        e.ReceivedByte.CopyTo(buffer, riaMBPW1ig.Length);
                         riaMBPW1ig = new byte[buffer.Length];
                         buffer.CopyTo(riaMBPW1ig, 0);
                     }
                     else
                     {
-                        riaMBPW1ig = new byte[e.Bytes.Length];
-                        e.Bytes.CopyTo(riaMBPW1ig, 0);
+                        riaMBPW1ig = new byte[e.ReceivedByte.Length];
+                        e.ReceivedByte.CopyTo(riaMBPW1ig, 0);
                     }
                     int frameStart = -1;
                     int frameLength = 0;
@@ -76,6 +76,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                             {
                                 QPBMNm0sN1 = new byte[0];
                             }
+                            break;
                         }
                         // Jumps the outer scan past the searched region, so a later '/' inside an
                         // already matched frame is not treated as a new frame start.
@@ -85,18 +86,16 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                     // so a partial frame split across two receives can still be completed.
                     if (frameStart >= 0 && riaMBPW1ig.Length > frameStart + frameLength - 1)
                     {
-                        // With frameStart above zero, bytes before the frame are also discarded,
-                        // so the copy length is smaller than the array size computed here.
-                        byte[] rest = new byte[riaMBPW1ig.Length - frameLength];
+                        byte[] rest = new byte[riaMBPW1ig.Length - (frameStart + frameLength)];
                         Array.Copy(riaMBPW1ig, frameStart + frameLength, rest, 0, riaMBPW1ig.Length - (frameStart + frameLength));
-                        riaMBPW1ig = new byte[riaMBPW1ig.Length - frameLength];
+                        riaMBPW1ig = new byte[riaMBPW1ig.Length - (frameStart + frameLength)];
                         rest.CopyTo(riaMBPW1ig, 0);
                     }
                     #endregion
                 }
                 catch (Exception ex)
                 {
-                    Logger.Error($"{GetType().ToString()} 收到意外数据", ex);
+                    LogHelper.Error($"{GetType().ToString()} 收到意外数据", ex);
                 }
             }
         }
@@ -105,10 +104,10 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
         private void OnListenPortStatusChanged(object sender, SocketArgs e)
         {
             #region 鸿宇达的格式 暂时硬编码
-            Logger.Warn($"{GetType().ToString()} 连接状态变化 {Encoding.ASCII.GetString(e.Bytes)}");
-            if (!NativeMethods.Ping(IP))
+            LogHelper.Warn($"{GetType().ToString()} 连接状态变化 {Encoding.ASCII.GetString(e.ReceivedByte)}");
+            if (!NativeMethods.CheckNetStatus(IP))
             {
-                Logger.Warn($"{GetType().ToString()} ND100A驱动 IP={IP} 断开连接");
+                LogHelper.Warn($"{GetType().ToString()} ND100A驱动 IP={IP} 断开连接");
             }
             // Any pending command wait is ended because a reply can no longer arrive on this link.
             TerminateWaitingFeedback();
@@ -134,7 +133,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                 // Non-short-circuit '&' means the device is pinged even when the system reports no
                 // network.
                 bool isConnected = NativeMethods.InternetGetConnectedState(out flags, 0) &
-                                   NativeMethods.Ping(IP);
+                                   NativeMethods.CheckNetStatus(IP);
                 if (isConnected)
                 {
                     // 执行连接
@@ -166,16 +165,20 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
 
             if (isOpen)
             {
-                fgHMt2PMZ3.Disconnect();
+                fgHMt2PMZ3.Close();
             }
             TerminateWaitingFeedback();
             _connected = false;
-            Logger.Warn($"{GetType().ToString()} 关闭连接 IP={IP}");
+            LogHelper.Warn($"{GetType().ToString()} 关闭连接 IP={IP}");
 
             return err;
             #endregion
         }
         #endregion
+
+        private void SendConnectionEvent(object sender, bool connected) => LogHelper.Info($"{sender} 连接事件 {connected}");
+
+        private void SendConnectionStatus(object sender, bool connected) => LogHelper.Info($"{sender} 连接状态 {connected}");
 
         #region IDisposable
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -231,7 +234,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                     // With a length of exactly 6 there is no payload between the header and the
                     // tail, so the status byte itself is reported as the field content.
                     iOsMZVPkQk = (QPBMNm0sN1.Length > 6) ? Encoding.ASCII.GetString(QPBMNm0sN1, 3, QPBMNm0sN1.Length - 6) : QPBMNm0sN1[2].ToString();
-                    Logger.Info($"{GetType().ToString()} 收到鸿宇达指令响应 {ToHexString(QPBMNm0sN1)}，_rxData[2] = {QPBMNm0sN1[2]}，{text} 字段内容={iOsMZVPkQk}，收到的回复匹配发送指令={(flag ? "" : " 匹配")}！");
+                    LogHelper.Info($"{GetType().ToString()} 收到鸿宇达指令响应 {ToHexString(QPBMNm0sN1)}，_rxData[2] = {QPBMNm0sN1[2]}，{text} 字段内容={iOsMZVPkQk}，收到的回复匹配发送指令={(flag ? "" : " 匹配")}！");
                     return flag;
                 }
                 oc1M8qG92t = false;
@@ -240,20 +243,20 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
             }
             catch (Exception ex)
             {
-                Logger.Error($"{GetType().ToString()} 协议解析异常", ex);
+                LogHelper.Error($"{GetType().ToString()} 协议解析异常", ex);
                 return false;
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool OnCompareParseCode(string sendCode)
+        private bool ACTIONResult(string sendCode)
         {
             string resonseJsonString;
-            return OnCompareParseCode(sendCode, out resonseJsonString);
+            return DecodeControlCmd(sendCode, out resonseJsonString);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool OnCompareParseCode(string sendCode, out string resonseJsonString)
+        private bool DecodeControlCmd(string sendCode, out string resonseJsonString)
         {
             lock (M5yMuhppSr)
             {
@@ -294,7 +297,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                             // Keeps the first command byte while a reply is awaited and resets it
                             // to 0 once one arrives.
                             oVKMgW8a1w = sendCodeToByte[1];
-                            Logger.Info($"{GetType().ToString()} [Send]:{sendCode}\t{ToHexString(sendCodeToByte)}");
+                            LogHelper.Info($"{GetType().ToString()} [Send]:{sendCode}\t{ToHexString(sendCodeToByte)}");
                             // QXWMC7Vd4K bounds the wait; on timeout the previous reply fields are
                             // left as they were and false is returned.
                             if (xwLMkbXxrD.WaitOne(QXWMC7Vd4K))
@@ -302,19 +305,19 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                                 oVKMgW8a1w = 0;
                                 xwLMkbXxrD.Reset();
                                 resonseJsonString = iOsMZVPkQk;
-                                Logger.Info($"{GetType().ToString()} 命令执行{(oc1M8qG92t ? "成功" : "失败")}");
+                                LogHelper.Info($"{GetType().ToString()} 命令执行{(oc1M8qG92t ? "成功" : "失败")}");
                                 return oc1M8qG92t;
                             }
-                            Logger.Info($"{GetType().ToString()}  WaitFeedbackFlag 命令执行超时 sendCode = {sendCode}'");
+                            LogHelper.Info($"{GetType().ToString()}  WaitFeedbackFlag 命令执行超时 sendCode = {sendCode}'");
                             return false;
                         }
-                        Logger.Info($"{GetType().ToString()} 发送命令异常命令,SendCode={sendCode}");
+                        LogHelper.Info($"{GetType().ToString()} 发送命令异常命令,SendCode={sendCode}");
                         return false;
                     }
                     #endregion
 
                 }
-                Logger.Warn($"{GetType().ToString()} 收到开灯命令，设备与主机未连接，请检查！");
+                LogHelper.Warn($"{GetType().ToString()} 收到开灯命令，设备与主机未连接，请检查！");
                 return false;
                 #endregion
             }

@@ -15,7 +15,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
     {
         #region 实现统一接口
 
-        private bool Init_tip()
+        private bool SendStopCmd()
         {
             lock (M5yMuhppSr)
             {
@@ -24,11 +24,11 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                 if (L1mMhof6uS.WaitOne(1)) return false;
                 if (!_connected)
                 {
-                    Connect();
+                    Open();
                 }
                 if (!_connected)
                 {
-                    Log(Name + "connection failed");
+                    LogHelper.Info(DeviceName + "connection failed");
                     return false;
                 }
                 lock (ACoMViILyP)
@@ -43,28 +43,28 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                 //发送
                 byte[] bytes = new byte[] { 0x2F, 0x54, 0x0D };
 
-                if (fgHMt2PMZ3.SendBytes(bytes))
+                if (fgHMt2PMZ3.Send(bytes))
                 {
                     // The second byte is kept as the expected reply type, and cleared after a
                     // reply so later frames are not matched to this command.
                     oVKMgW8a1w = bytes[1];
-                    Log(Name + " 发送：" + LdTMWfoPZZ(bytes));
+                    LogHelper.Info(DeviceName + " 发送：" + ToHexString(bytes));
                     if (xwLMkbXxrD.WaitOne(QXWMC7Vd4K))
                     {
                         oVKMgW8a1w = 0;
                         xwLMkbXxrD.Reset();
-                        Log(Name + " 返回：" + (oc1M8qG92t ? "TRUE" : "FALSE"));
+                        LogHelper.Info(DeviceName + " 返回：" + (oc1M8qG92t ? "TRUE" : "FALSE"));
                         return oc1M8qG92t;
                     }
                     else
                     {
-                        Log(Name + "timeout");
+                        LogHelper.Info(DeviceName + "timeout");
                         return false;
                     }
                 }
                 else
                 {
-                    Log(Name + "err send");
+                    LogHelper.Info(DeviceName + "err send");
                     return false;
                 }
             }
@@ -94,16 +94,16 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
             // The abort signal is reset only after the releases above, so later commands are no
             // longer refused.
             L1mMhof6uS.Reset();
-            Log(Name + Encoding.ASCII.GetString(new byte[] { 47, 84, 13 }));
+            LogHelper.Info(DeviceName + Encoding.ASCII.GetString(new byte[] { 47, 84, 13 }));
         }
         #endregion
 
         // 全部可用的探测点
         private bool TryGetAllXs(List<HXTip> axisIndexes, out int minX, out int maxX)
         {
-            minX = axisIndexes.Min(_ => (int)_);
-            maxX = axisIndexes.Max(_ => (int)_);
-            return Enumerable.Range(minX, maxX - minX + 1).ToList().TrueForAll(_ => true);
+            minX = axisIndexes.Min(_ => _.TipId);
+            maxX = axisIndexes.Max(_ => _.TipId);
+            return Enumerable.Range(minX, maxX - minX + 1).ToList().TrueForAll(x => axisIndexes.Exists(_ => _.TipId == x));
         }
 
         #region 官方版
@@ -115,29 +115,29 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
 
         private float MoveSpeedToMsUs(HXAxis hXAxis, int coefficient = 100)
         {
-            return GlobalSpeed * 0.01f * GetAxisSpeed(hXAxis) * coefficient * 0.01f;
+            return GlobalSpeed * 0.01f * hXAxis.MotionParam.Speed * coefficient * 0.01f;
         }
 
         public override int Home(HXTip hXTip)
         {
             // With no tip on this channel nothing is sent and the step counts as done. One retry
             // follows if the send fails.
-            bool result = !HasTip(hXTip) || j58MoWFU0p(string.Format("{0}", GetTipAddress(hXTip)));
+            bool result = !HasTip(hXTip) || ACTIONResult(string.Format("{0}", GetTipAddress(hXTip)));
             //失败时重发
             if (!result)
             {
-                result = !HasTip(hXTip) || j58MoWFU0p(string.Format("{0}", GetTipAddress(hXTip)));
+                result = !HasTip(hXTip) || ACTIONResult(string.Format("{0}", GetTipAddress(hXTip)));
             }
 
             // Waits up to 100000 ms for bit 5 of the status byte, so a home can block for about
             // 100 s; a timeout returns -1 before any error bits are read.
-            bool stepMotorState = MonitorTipState(hXTip, 100000);
+            bool stepMotorState = CheckSendResult(hXTip, 100000);
             if (!stepMotorState) return -1;
 
             AlarmCodeType tipMotorErrCode;
             // The error bits are read only after the ready bit is seen, so a code is never taken
             // while the motor is still moving.
-            result &= MonitorTipState(hXTip, out tipMotorErrCode);
+            result &= ReceiveLiquidActionResult(hXTip, out tipMotorErrCode);
             if (result)
             {
                 // After a good home the tip holds no liquid, so the tracked volume goes back to 0.
@@ -152,7 +152,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
             return result ? 0 : -1;
         }
 
-        private bool MonitorTipState(HXTip hXTip, int totTime = 3000)
+        private bool CheckSendResult(HXTip hXTip, int totTime = 3000)
         {
             GetTipState(hXTip);
             // Bit 5 (value 32) set means the motor is ready, so a status of 0x20 returns at once
@@ -175,7 +175,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
             return true;
         }
 
-        private bool MonitorTipState(HXTip hXTip, out AlarmCodeType alarmCode)
+        private bool ReceiveLiquidActionResult(HXTip hXTip, out AlarmCodeType alarmCode)
         {
             bool reachState = true;
             alarmCode = default(AlarmCodeType);
@@ -211,25 +211,25 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
             var axis = TypeAxis(hXTip);
             // The volume is turned into motor steps by the axis factor and rounded, e.g. 2.5 per
             // ul times 10 ul gives 25 steps.
-            int step = (int)Math.Round(UlToUm(axis, volume));
+            int step = (int)Math.Round(AxisUnitComputing(axis, volume));
 
             // The motor must be ready before a new move is sent, or the command could collide with
             // one still running.
-            bool stepMotorState = MonitorTipState(hXTip, 3000);
+            bool stepMotorState = CheckSendResult(hXTip, 3000);
             if (!stepMotorState) return -1;//等待移动完成
 
             bool f1 = true;
             if (HasTip(hXTip))
             {
-                f1 = j58MoWFU0p(string.Format("{0}{1}", GetTipAddress(hXTip), step));
+                f1 = ACTIONResult(string.Format("{0}{1}", GetTipAddress(hXTip), step));
             }
             bool cmdCorrect2OrNot = f1;
 
-            bool stateReachOk = MonitorTipState(hXTip, 100000);
+            bool stateReachOk = CheckSendResult(hXTip, 100000);
             if (!stateReachOk) return -1;
 
             AlarmCodeType tipMotorErrCode;
-            cmdCorrect2OrNot &= MonitorTipState(hXTip, out tipMotorErrCode);
+            cmdCorrect2OrNot &= ReceiveLiquidActionResult(hXTip, out tipMotorErrCode);
             alarmCode = tipMotorErrCode;
 
             if (cmdCorrect2OrNot)
@@ -264,10 +264,22 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
             return Aspirate(out alarmCode, hXTip, volume, isAir, aspirateChk);
         }
 
-        private float UlToUm(HXAxis hXAxis, float ul)
+        private float AxisUnitComputing(HXAxis hXAxis, float ul)
         {
             return GetUmPerUl(hXAxis) * ul;
         }
+
+        private float GetUmPerUl(HXAxis hXAxis) => hXAxis.PulseEquivalent;
+
+        private bool HasTip(HXTip hXTip) => hXTip.Enable;
+
+        private int GetTipStatus(HXTip hXTip) => hXTip.TipState.MountState;
+
+        private float GetTipVolumeSetting(HXTip hXTip) => hXTip.TipState.VolumePosTheoretical;
+
+        private void SetTipVolumeSetting(HXTip hXTip, float volume) => hXTip.TipState.VolumePosTheoretical = volume;
+
+        private string GetTipAddress(HXTip hXTip) => hXTip.Address;
 
         private float UmToUl(HXAxis hXAxis, float um)
         {

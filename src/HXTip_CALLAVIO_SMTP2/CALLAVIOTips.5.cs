@@ -4,18 +4,18 @@ using DataRWDalDrive;
 
 namespace DriverManager.HXTip_CALLAVIO_SMTP2
 {
-    public partial class CALLAVIOTips : DriverLibrary.TipsBase
+    public partial class CALLAVIOTips : global::DriverLibrary.TipsBase
     {
-        public override int SetVelocity(DriverLibrary.HXTip hXTip, float speed, float accel, float decel)
+        public override int SetVelocity(global::DriverLibrary.HXTip hXTip, float speed, float accel, float decel)
         {
             // The cached aspirate and dispense parameters are updated before anything is sent, so
             // they keep the new values even when the command fails.
-            hXTip.AspirateParam.Speed = speed;
+            hXTip.AspirateParam.MaxSpeed = speed;
             hXTip.AspirateParam.Acc = accel;
-            hXTip.DispenseParam.Speed = speed;
+            hXTip.DispenseParam.MaxSpeed = speed;
             hXTip.DispenseParam.Acc = accel;
 
-            var hxAxis = GetHXAxis(hXTip);
+            var hxAxis = TypeAxis(hXTip);
             int velocity = (int)AxisUnitComputing(hxAxis, speed);
             int level = 11;
             int ret = -1;
@@ -47,7 +47,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
 
                 if (!CheckSendResult(hXTip, 100000)) break;
 
-                DriverLibrary.AlarmCodeType alarmCodeType;
+                global::DriverLibrary.AlarmCodeType alarmCodeType;
                 // The send result and the module's action result are combined, so both must
                 // succeed for ret to be 0.
                 ok &= ReceiveLiquidActionResult(hXTip, out alarmCodeType);
@@ -57,7 +57,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
             return ret;
         }
 
-        public override int CheckTipIsMounted(DriverLibrary.HXTip hXTip, out bool check)
+        public override int CheckTipIsMounted(global::DriverLibrary.HXTip hXTip, out bool check)
         {
             string sValue;
             bool ok;
@@ -67,7 +67,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
             {
                 // When tip detection or the tip itself is disabled, the tip counts as mounted
                 // without asking the module.
-                if (!hXTip.TipDetEnable || !hXTip.Enable)
+                if (!hXTip.IsCheckTip || !hXTip.Enable)
                 {
                     check = true;
                     ret = 0;
@@ -91,12 +91,12 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
             return ret;
         }
 
-        public override int Dispense(out DriverLibrary.AlarmCodeType alarmCode, DriverLibrary.HXTip hXTip, float volume, float suckbackVolume = 0, bool isSOPAReset = false)
+        public override int Dispense(out global::DriverLibrary.AlarmCodeType alarmCode, global::DriverLibrary.HXTip hXTip, float volume, float suckbackVolume = 0, bool isSOPAReset = false)
         {
             bool ok;
             int velocity;
-            alarmCode = DriverLibrary.AlarmCodeType.NONE;
-            var hxAxis = GetHXAxis(hXTip);
+            alarmCode = global::DriverLibrary.AlarmCodeType.NONE;
+            var hxAxis = TypeAxis(hXTip);
             int ret = -1;
             do
             {
@@ -114,7 +114,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                 {
                     // The tracked volume drops only when the module confirms the dispense. On
                     // failure the position is read back instead.
-                    hXTip.TipState.Volume = hXTip.TipState.Volume - volume;
+                    hXTip.TipState.VolumePosTheoretical = hXTip.TipState.VolumePosTheoretical - volume;
                 }
                 else
                 {
@@ -135,7 +135,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                     ok &= ReceiveLiquidActionResult(hXTip, out alarmCode);
                     if (ok)
                     {
-                        hXTip.TipState.Volume = hXTip.TipState.Volume - suckbackVolume;
+                        hXTip.TipState.VolumePosTheoretical = hXTip.TipState.VolumePosTheoretical - suckbackVolume;
                     }
                     else
                     {
@@ -149,12 +149,12 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
             return ret;
         }
 
-        public override int Dispense(out DriverLibrary.AlarmCodeType alarmCode, DriverLibrary.HXTip hXTip, float volume, bool isFollowup,
+        public override int Dispense(out global::DriverLibrary.AlarmCodeType alarmCode, global::DriverLibrary.HXTip hXTip, float volume, bool isFollowup,
             float followupSpeed, float followupDistance, float sectionalArea, float suckbackVolume = 0, bool isSOPAReset = false)
         {
             bool ok;
             int ret = -1;
-            alarmCode = DriverLibrary.AlarmCodeType.NONE;
+            alarmCode = global::DriverLibrary.AlarmCodeType.NONE;
             do
             {
                 // Only the non-followup path delegates to the plain dispense. When isFollowup is
@@ -171,7 +171,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
             return ret;
         }
 
-        public override int DropDiti(DriverLibrary.HXTip hXTip)
+        public override int DropDiti(global::DriverLibrary.HXTip hXTip)
         {
             //Tip版探针脱落
             bool ok;
@@ -189,12 +189,12 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
 
                 if (!CheckSendResult(hXTip, 100000)) break;
 
-                DriverLibrary.AlarmCodeType alarmCodeType;
+                global::DriverLibrary.AlarmCodeType alarmCodeType;
                 ok &= ReceiveLiquidActionResult(hXTip, out alarmCodeType);
                 if (ok)
                 {
                     // After a confirmed drop, the tip is treated as empty.
-                    hXTip.TipState.Volume = 0;
+                    hXTip.TipState.VolumePosTheoretical = 0;
                 }
                 else
                 {
@@ -212,7 +212,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
             return ret;
         }
 
-        public override int GetAirPressureValue(DriverLibrary.HXTip hXTip, out float value)
+        public override int GetAirPressureValue(global::DriverLibrary.HXTip hXTip, out float value)
         {
             bool ok;
             int ret = -1;
@@ -239,14 +239,14 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
             return ret;
         }
 
-        public override int SetTipParam(DriverLibrary.HXTip hXTip)
+        public override int SetTipParam(global::DriverLibrary.HXTip hXTip)
         {
             return 0;
         }
 
-        public override int SOPALiqDet(out DriverLibrary.AlarmCodeType alarmCode, DriverLibrary.HXTip hXTip, int delaytimeAfterMove = 200, int coefficient = 10, bool isExistLiquidInTip = false, Func<object> func = null)
+        public override int SOPALiqDet(out global::DriverLibrary.AlarmCodeType alarmCode, global::DriverLibrary.HXTip hXTip, int delaytimeAfterMove = 200, int coefficient = 10, bool isExistLiquidInTip = false, Func<object> func = null)
         {
-            alarmCode = DriverLibrary.AlarmCodeType.NONE;
+            alarmCode = global::DriverLibrary.AlarmCodeType.NONE;
             // When liquid detection is disabled, nothing is sent and -1 is returned.
             if (!hXTip.LiqDetEnable) return -1;
 
@@ -282,21 +282,21 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
             return ok ? 0 : -1;
         }
 
-        public override int GetLiquidPos(DriverLibrary.HXTip hXTip, out float value)
+        public override int GetLiquidPos(global::DriverLibrary.HXTip hXTip, out float value)
         {
             // This always reports position 0 with success.
             value = 0;
             return 0;
         }
 
-        public override int GetLiquidPos(List<DriverLibrary.HXTip> hXTips, out float[] value)
+        public override int GetLiquidPos(List<global::DriverLibrary.HXTip> hXTips, out float[] value)
         {
             // This always returns zeros, one per tip, or an empty array for a null list.
             value = hXTips != null ? new float[hXTips.Count] : new float[0];
             return 0;
         }
 
-        public override int Stop(DriverLibrary.HXTip hXTip)
+        public override int Stop(global::DriverLibrary.HXTip hXTip)
         {
             bool ok;
             int ret = -1;
@@ -315,7 +315,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
             return ret;
         }
 
-        public int GetTipState(DriverLibrary.HXTip hXTip)
+        public int GetTipState(global::DriverLibrary.HXTip hXTip)
         {
             bool ok;
             int ret = -1;

@@ -14,40 +14,57 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
     public partial class CALLAVIOTips : TipsBase
     {
         public static string tipFile;
-        private Thread remoteThread;
-        private XmlNode fieldNode;
+        private Thread GCmMKBO4w2;
+        private XmlNode zJBMHiEiS6;
         private string ip;
         private int port;
         private string localIp;
         private int localPort;
-        private object sendLock;
-        private byte[] receiveBuffer;
-        private byte[] sendBuffer;
-        private string lastMessage;
+        private object M5yMuhppSr = new object();
+        private byte[] riaMBPW1ig = new byte[0];
+        private byte[] QPBMNm0sN1 = new byte[0];
+        private string iOsMZVPkQk = string.Empty;
         private bool isConnected;
         private string deviceId;
-        private ManualResetEvent connectEvent;
-        private ManualResetEvent receiveEvent;
-        private TcpClientHelper tcpClient;
+        private ManualResetEvent L1mMhof6uS = new ManualResetEvent(false);
+        private ManualResetEvent xwLMkbXxrD = new ManualResetEvent(false);
+        private TcpClientHelper fgHMt2PMZ3;
         private float minValue;
         private float maxValue;
-        private Stopwatch heartbeatWatch;
-        private bool isRunning;
+        private Stopwatch QOjMEvAgil = new Stopwatch();
+        private bool cVTML8xxoS;
         private int sendInterval;
         private int retryCount;
         private int errorCount;
         private int readInterval;
         private int reconnectInterval;
         private int messageIndex;
-        private Dictionary<int, string> messageMap;
-        private object messageLock;
-        private byte address;
+        private Dictionary<int, string> hLmMjc1s76 = new Dictionary<int, string>();
+        private object ACoMViILyP = new object();
+        private byte oVKMgW8a1w;
         private object queueLock;
-        private Stopwatch sendWatch;
-        private int[] registerValues;
+        private Stopwatch RW6M9WmKlv = new Stopwatch();
+        private int[] wnoMSjT43F = new int[0];
         private object stateLock;
         private bool isSending;
         private Stopwatch reconnectWatch;
+        private bool oc1M8qG92t;
+        private int QXWMC7Vd4K = 3000;
+        private object Bu8Milh4J3 = new object();
+        private object x7ZMTW0fQt = new object();
+        private bool hRJMr5eugW;
+        private int hXJMAOHoZb, ilpM1weH8R, F2wMmYkpta, rh1MaJlQhK, eWeMePit8r, JIcMb7udEd;
+        private bool isInitData;
+        private string AddressConfig;
+
+        public CALLAVIOTips(string deviceName)
+        {
+            DeviceName = deviceName;
+            loadSetting();
+            fgHMt2PMZ3 = new TcpClientHelper(IP, Port);
+            fgHMt2PMZ3.AddDisconnectedHandler(OnListenPortStatusChanged);
+            fgHMt2PMZ3.AddDataReceivedHandler(OnListenPortDataReceived);
+        }
 
         public string IP
         {
@@ -115,7 +132,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
         /// <summary>
         /// 通过字段名和属性名获取节点属性值.
         /// </summary>
-        private string getAttribute(XmlNode fieldNode, string attribName, string defaultValue)
+        private string z49MI9DWLU(XmlNode fieldNode, string attribName, string defaultValue)
         {
             string retVal = defaultValue;
 
@@ -141,7 +158,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                 node = getFieldNode("RemoteAddr");
                 if (node != null)
                 {
-                    IP = (string)getAttribute(node, "para", "");
+                    IP = (string)z49MI9DWLU(node, "para", "");
                 }
 
                 node = getFieldNode("RemotePort");
@@ -150,7 +167,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                     // A missing "para" attribute yields "", which int.Parse rejects; the catch
                     // below then leaves Port unchanged, and because RemoteAddr is read first, IP
                     // may already be set.
-                    Port = int.Parse((string)getAttribute(node, "para", ""));
+                    Port = int.Parse((string)z49MI9DWLU(node, "para", ""));
                 }
             }
             catch (Exception)

@@ -27,7 +27,7 @@ namespace DriverManager.HXTip_Motion
         /// <summary>
         /// Motion Name
         /// </summary>
-        public string MotionName { get; set; } = StaticResource.STR_STRING_NULL;
+        public string MotionName { get; set; } = string.Empty;
         public uint BoundRate = 0;
         private bool disposed = false;
         private int ErrCode = 0;
@@ -161,9 +161,7 @@ namespace DriverManager.HXTip_Motion
                             },
                         };
 
-                        // The value read from StartSpeed1 replaces the one from StartSpeed in
-                        // AspirateParam.StartSpeed.
-                        newTip.AspirateParam.StartSpeed = ParseFloat(GetAttr(itemNode, "StartSpeed1", string.Empty));
+                        newTip.DispenseParam.StartSpeed = ParseFloat(GetAttr(itemNode, "StartSpeed1", string.Empty));
                         newTip.CalRatio = ParseFloat(GetAttr(itemNode, "CalRatio", string.Empty));
                         newTip.CalOffset = ParseFloat(GetAttr(itemNode, "CalOffset", string.Empty));
                         newTip.InitialPos = ParseFloat(GetAttr(itemNode, "InitialPos", string.Empty));
@@ -750,7 +748,7 @@ namespace DriverManager.HXTip_Motion
             // 移动针头轴
             for (int i = 0; i < ditiAxiss.Length; i++)
             {
-                res += card.MoveAbsAsync(ditiAxiss[i], hXTips[i].DropDitiPos, 100);
+                res += card.MoveAbsAsync(ditiAxiss[i], hXTips[i].DropDitiPos, (int)hXTips[i].DropDitiSpeed);
             }
             
             if (0 != res) return res;

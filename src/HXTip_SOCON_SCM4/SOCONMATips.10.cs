@@ -3,7 +3,6 @@ using DataRWDalDrive.Model;
 using DriverLibrary;
 using SOCON.API;
 using DriverManager.VelroTec;
-using SOCON.Utility;
 using System;
 using System.Threading;
 
@@ -28,7 +27,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                     {
                         if (_connected)
                         {
-                            Disconnect();
+                            Close();
                         }
                     }
                     else
@@ -38,22 +37,22 @@ namespace DriverManager.HXTip_SOCON_SCM4
                             // Disconnect runs before Connect so any half-open link is torn down
                             // first; Initialize follows because a fresh connection needs setup
                             // again.
-                            Disconnect();
-                            Connect();
-                            Initialize();
+                            Close();
+                            Open();
+                            Initial();
                         }
                         // The stopwatch limits the network probe to once every 10 seconds while
                         // the loop still ticks every second.
                         if (!fH8o5BfABg.IsRunning || fH8o5BfABg.Elapsed > TimeSpan.FromSeconds(10))
                         {
                             fH8o5BfABg.Restart();
-                            // The probe runs only when connected and GgIUTUnL5Z is 1; a failed
+                            // The probe runs only when connected and conType is 1; a failed
                             // probe just clears _connected, leaving the reconnect to the next
                             // pass.
-                            if (_connected && GgIUTUnL5Z == 1)
+                            if (_connected && conType == 1)
                             {
                                 int connectionState;
-                                if (!(DriverManager.VelroTec.NativeMethods.InternetGetConnectedState(out connectionState, 0) && SendPing(GetIPAddress())))
+                                if (!(DriverManager.VelroTec.NativeMethods.InternetGetConnectedState(out connectionState, 0) && DriverManager.VelroTec.NativeMethods.CheckNetStatus(GetIPAddress())))
                                 {
                                     _connected = false;
                                 }
@@ -82,7 +81,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
 
         private void ApplyTip(HXTip b)
         {
-            AddTip(b);
+            TipsCollect.Add(b);
         }
 
         private void GetTipPosition(HXTip b)

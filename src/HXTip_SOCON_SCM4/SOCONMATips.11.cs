@@ -1,10 +1,7 @@
 using DriverLibrary;
-using Socon.API.MetaData;
-using Socon.API.ModbusFactory;
-using Socon.API.SOCONAPI;
-using SOCON.API.SOCONAPI;
+using SOCON.API;
 using System.Data;
-using System.Security.Cryptography;
+using System.Linq;
 
 namespace DriverManager.HXTip_SOCON_SCM4 {
 	public partial class SOCONMATips : TipsBase {
@@ -14,13 +11,12 @@ namespace DriverManager.HXTip_SOCON_SCM4 {
 		/// <returns></returns>
 		public override int Init() {
 			//设置杆每页支持的数目
-			foreach (HXAxis axis in Driver.Axis) {
+			foreach (HXAxis axis in AxisCollect) {
 				if (axis.TipsList != null) {
 					for (int i = 0; i < 2; i++) {
-						// Matches tips whose id's unit digit equals AxisId*10+i+1, so only the
-						// first two slots (suffix 1 and 2) of each axis are registered; axis 3
-						// accepts ids ending in 31 or 32.
-						HXTip tip = axis.TipsList.Find(b => b.AxisId * 10 + i + 1 == UtilityHelper.UnitDigit(b.TipId));
+						// Matches tips whose id equals AxisId*10+i+1, so only the first two slots
+						// (suffix 1 and 2) of each axis are registered; axis 3 accepts ids 31 and 32.
+						HXTip tip = axis.TipsList.Find(b => b.AxisId * 10 + i + 1 == b.TipId);
 						if (tip != null) {
 							// Dictionary Add throws if the same TipId is registered twice, so Init
 							// must run only once per instance.
@@ -41,12 +37,12 @@ namespace DriverManager.HXTip_SOCON_SCM4 {
 		/// <returns></returns>
 		public override int ResetTip(HXTip tip, bool async = false) {
 			//使用缓冲关闭
-			Driver.PipDevice.CloseBuffer(tip.AxisId);
+			eFPUVC35kN.CloseBuffer(tip.AxisId);
 			// The base result is discarded and 0 is always returned; buffering is reopened only if
 			// the base call does not throw.
 			base.ResetTip(tip, async);
 			//打开缓冲
-			Driver.PipDevice.OpenBuffer(tip.AxisId);
+			eFPUVC35kN.OpenBuffer(tip.AxisId);
 			return 0;
 		}
 
@@ -62,7 +58,7 @@ namespace DriverManager.HXTip_SOCON_SCM4 {
 			DataRow row = GetTipInfo(tip.TipId);
 			if (row != null) {
 				row["vol_pos"] = offsetValue;
-				Driver.DataPropertyMd.SetTipInfoMd(row);
+				SetTipInfoMd(row);
 			}
 
 			// The stored row is updated before the device property, so a failed device write still
@@ -80,10 +76,10 @@ namespace DriverManager.HXTip_SOCON_SCM4 {
 			SetTipInfo(tip.TipId, SaveTipIndex.head_height, 0, nameof(SaveTipIndex.head_height));
 			// The state is read and written back unchanged, which matters only if HXTipState is a
 			// value type.
-			HXTipState tip_state = (HXTipState)Driver.Status.SubStatus[$"Tip_{tip.TipId}"];
-			Driver.Status.SubStatus[$"Tip_{tip.TipId}"] = tip_state;
+			HXTipState tip_state = tip.TipState;
+			tip.TipState = tip_state;
 
-			var axis = Driver.Axis.Find(b => b.AxisId == tip.AxisId);
+			var axis = AxisCollect.FirstOrDefault(b => b.AxisId == tip.AxisId);
 			if (axis != null) {
 				foreach (HXTip remote_tip in axis.TipsList) {
 					if (tip.TipId == remote_tip.TipId)
@@ -95,9 +91,9 @@ namespace DriverManager.HXTip_SOCON_SCM4 {
 					remote_tip.PreVolume = 0;
 					remote_tip.FluidDetect = TipFluidResult.UnProbe;
 
-					tip_state = (HXTipState)Driver.Status.SubStatus[$"Tip_{remote_tip.TipId}"];
+					tip_state = remote_tip.TipState;
 					tip_state.VolumePosTheoretical = 0;
-					Driver.Status.SubStatus[$"Tip_{remote_tip.TipId}"] = tip_state;
+					remote_tip.TipState = tip_state;
 				}
 			}
 
@@ -112,14 +108,14 @@ namespace DriverManager.HXTip_SOCON_SCM4 {
 		/// <returns></returns>
 		public override int AutoInitTipBegin(HXTip tip, int last_tip_id) {
 			//检查另一个针头状态
-			HXAxis xa = Driver.Axis.Find(b => b.AxisId - 10 == UtilityHelper.UnitDigit(tip.TipId));
+			HXAxis xa = AxisCollect.FirstOrDefault(b => b.AxisId - 10 == UtilityHelper.UnitDigit(tip.TipId));
 			if (xa != null) {
 				// The partner tip is reset only when the other axis's matching tip is already
 				// initialised.
 				HXTip remote = xa.TipsList.Find(b => b.AxisId * 10 + 1 == tip.TipId || b.AxisId * 10 + 2 == tip.TipId);
 				if (remote != null && remote.IsTipInited) {
 					//复位另一针头
-					int ret = this.InitTip(tip);
+					int ret = this.Home(remote);
 					if (ret != 0)
 						return ret;
 				}
@@ -136,14 +132,14 @@ namespace DriverManager.HXTip_SOCON_SCM4 {
 		/// <returns></returns>
 		public override int AutoInitTipEnd(HXTip tip, int last_tip_id) {
 			//检查另一个针头状态
-			HXAxis xa = Driver.Axis.Find(b => b.AxisId - 20 == UtilityHelper.UnitDigit(tip.TipId));
+			HXAxis xa = AxisCollect.FirstOrDefault(b => b.AxisId - 20 == UtilityHelper.UnitDigit(tip.TipId));
 			if (xa != null) {
 				HXTip remote = xa.TipsList.Find(b => b.AxisId * 10 + 1 == tip.TipId || b.AxisId * 10 + 2 == tip.TipId);
 				// Here the opposite holds: an uninitialised partner is flagged for axis init
 				// rather than reset directly.
 				if (remote != null && remote.IsTipInited == false) {
 					//复位另一针头
-					DriverRet setTip = Driver.PipDevice.SetTipDetectState(remote.TipId, TipDetectionState.InitAxis);
+					DriverRet setTip = eFPUVC35kN.SetTipDetectState(remote.TipId, TipDetectionState.InitAxis);
 					if (setTip != DriverRet.DR_OK)
 						return (int)setTip;
 				}

@@ -1,5 +1,4 @@
 using DriverLibrary;
-using SOCON.Utility;
 using SOCON.API;
 using SOCON.API.Utility;
 using System;
@@ -30,11 +29,11 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 eFPUVC35kN.ChannelNumber = (SCDeviceMA.ChannelNumberEnum)Ml6UpZQyrw;
                 // In multi-tip mode one command initialises every tip using the first tip's
                 // InitialMode, so TipsCollect must not be empty here.
-                if (IsMultiTipMode(TipsCollect.ToList()))
+                if (IsAllTips(TipsCollect.ToList()))
                 {
                     msg.Append(eFPUVC35kN?.SOPAInitialByMult(TipsCollect[0].InitialMode));
-                    TipsCollect.ToList().ForEach(OnTipInitial);
-                    TipsCollect.ToList().ForEach(OnTipInitialReset);
+                    TipsCollect.ToList().ForEach(GetTipPosition);
+                    TipsCollect.ToList().ForEach(t => t.TipState.VolumePosTheoretical = 0);
                 }
                 else
                 {
@@ -45,12 +44,12 @@ namespace DriverManager.HXTip_SOCON_SCM4
                         if (!tip.Enable)
                             continue;
                         msg.Append(eFPUVC35kN?.SOPAInitial(tip.TipId, tip.InitialMode));
-                        CheckTipReady(tip);
+                        GetPosition(tip);
                         tip.TipState.VolumePosTheoretical = 0;
                     }
                 }
                 IsRunning = false;
-                ShowError("初始化", msg.ToString());
+                LogHelperRecord("初始化", msg.ToString());
                 // Success only when no step returned error text; a null reply from an absent
                 // device also counts as success.
                 Result = string.IsNullOrEmpty(msg.ToString()) ? 0 : -1;
@@ -69,16 +68,15 @@ namespace DriverManager.HXTip_SOCON_SCM4
 
             if (_connected == false)//如果没有连接,则进行新的连接
             {
-                if (GgIUTUnL5Z == 0)//串口模式
+                if (conType == 0)//串口模式
                 {
                     string[] ConnectNameArr = System.IO.Ports.SerialPort.GetPortNames();
                     string[] comParams = GetComSetting().Split(new char[] { ',' });
-                    // Passes when any existing port name is contained in the configured first
-                    // field, so a setting like "COM10" also matches an existing "COM1".
-                    bool notFound = !Enumerable.Any<string>(ConnectNameArr, new Func<string, bool>(str => comParams[0].Contains(str)));
+                    // Passes when an existing port name equals the configured first field.
+                    bool notFound = !Enumerable.Any<string>(ConnectNameArr, new Func<string, bool>(str => comParams[0] == str));
                     if (notFound)
                     {
-                        LogManager.Error($"串口不存在：{GetComSetting()}");
+                        LogHelper.Error($"串口不存在：{GetComSetting()}");
                         return -1;
                     }
                     // Assumes the first field starts with a three-letter prefix followed by the
@@ -91,14 +89,14 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 {
                     // Network mode first checks the machine's own connectivity, then pings the
                     // device, before creating or reusing the device object.
-                    var flag = VelroTec.NativeMethods.InternetGetConnectedState(out int dwFlag, 0) ? Ping(GetIPAddress()) : false;
+                    var flag = VelroTec.NativeMethods.InternetGetConnectedState(out int dwFlag, 0) ? VelroTec.NativeMethods.CheckNetStatus(GetIPAddress()) : false;
 
                     if (flag)
                     {
                         if (eFPUVC35kN == null)
                         {
                             eFPUVC35kN = new SCDeviceMA();
-                            eFPUVC35kN.ConnectType = (e_ConnectType)GgIUTUnL5Z;
+                            eFPUVC35kN.ConnectType = (e_ConnectType)conType;
                         }
                         connResult = eFPUVC35kN.Connect(GetIPAddress(), GetNetPort()) ? 0 : -1;
                     }
@@ -113,7 +111,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                     connResult += version.Length > 0 ? 0 : -1;
                     if (version.Length > 0)
                     {
-                        LogManager.Info("连接成功，版本：" + version + "，IP：" + GetIPAddress());
+                        LogHelper.Info("连接成功，版本：" + version + "，IP：" + GetIPAddress());
                         foreach (var tip in TipsCollect)
                         {
                             GetPosition(tip);
@@ -146,7 +144,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
         {
             IsRunning = false;
             IsStop = false;
-            bool open = GgIUTUnL5Z == 0;
+            bool open = conType == 0;
             if (open)
             {
                 eFPUVC35kN?.ClosePort();
@@ -180,7 +178,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
         public override void Dispose()
         {
             StopCheckTipStatus();
-            LogManager.Info("断开连接 " + (GgIUTUnL5Z == 0 ? "串口" + GetComSetting() : "网络" + GetIPAddress()));
+            LogHelper.Info("断开连接 " + (conType == 0 ? "串口" + GetComSetting() : "网络" + GetIPAddress()));
             Dispose(true);
             GC.SuppressFinalize(this);
         }
@@ -221,7 +219,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 hXTip.TipState.VolumePosTheoretical = 0;
                 GetPosition(hXTip);
                 IsRunning = false;
-                ShowError("复位", msg);
+                LogHelperRecord("复位", msg);
                 Result = string.IsNullOrEmpty(msg) ? 0 : -1;
             }
             return Result;
@@ -239,7 +237,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             IsRunning = true;
             string msg = string.Empty;
             StringBuilder errors = new StringBuilder();
-            bool singleTipWaitAll = IsMultiTipMode(hXTips);
+            bool singleTipWaitAll = IsAllTips(hXTips);
             if (singleTipWaitAll)
             {
                 // All tips are homed by one broadcast command, so only the shared speed values are
@@ -275,7 +273,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 }
             }
             IsRunning = false;
-            ShowError("复位", errors.ToString());
+            LogHelperRecord("复位", errors.ToString());
             return string.IsNullOrEmpty(errors.ToString()) ? 0 : -1;
         }
     }

@@ -84,7 +84,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             int timeOut = 0;
             if (!_connected)
                 return -1;
-            if (!hXTip.IsEnable)
+            if (!hXTip.Enable)
                 return 0;
             IsRunning = true;
                 string feedback = string.Empty;
@@ -117,7 +117,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             GetPosition(hXTip);
             IsRunning = false;
             // The reply is logged at error level even when it is empty.
-            logger.Error(feedback);
+            LogHelper.Error(feedback);
             // This overload returns -1 on any reply text, whereas the multi-channel overload
             // returns 1.
             return string.IsNullOrEmpty(feedback)?0:-1;
@@ -167,7 +167,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             }
 
             IsRunning = false;
-            logger.Error(feedback);
+            LogHelper.Error(feedback);
             return string.IsNullOrEmpty(feedback.ToString()) ? 0 : 1;
         }
 
@@ -203,7 +203,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
         
             GetPosition(hXTip);
             IsRunning = false;
-            logger.Error(feedback);
+            LogHelper.Error(feedback);
             return string.IsNullOrEmpty(feedback) ? 0 : -1;
         }
 
@@ -215,18 +215,18 @@ namespace DriverManager.HXTip_SOCON_SCM4
             alarmCode = AlarmCodeType.AlarmCode_NoErr;
             if (!_connected)
                 return -1;
-            if (!hXTip.IsEnable)
+            if (!hXTip.Enable)
                 return 0;
             IsRunning = true;
                 string feedback = string.Empty;
-                    // Channel LcdPosition + 20 is passed to the device alongside the tip for level
+                    // The Z axis (unit digit of the tip id + 20) is passed to the device alongside the tip for level
                     // following, and both are waited on together. Liquid checking is applied only
                     // when the move is not air.
-                    feedback = eFPUVC35kN?.Aspirate(hXTip.TipId, volume, (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc, hXTip.LcdPosition + 20, isFollowup, (!isAir & aspirateChk && hXTip.IsCheckAspirate),
+                    feedback = eFPUVC35kN?.Aspirate(hXTip.TipId, volume, (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc, hXTip.TipId.UnitDigit() + 20, isFollowup, (!isAir & aspirateChk && hXTip.IsCheckAspirate),
                     followupSpeed: followupSpeed, followupDistance: followupDistance);
 
                     int timeOut = Math.Max((int)(volume / hXTip.AspirateParam.MaxSpeed * 10 * 2000), 10000);
-                    feedback += eFPUVC35kN?.WaitActionDone(new List<int>() { hXTip.TipId, hXTip.LcdPosition + 20 }, timeOut);
+                    feedback += eFPUVC35kN?.WaitActionDone(new List<int>() { hXTip.TipId, hXTip.TipId.UnitDigit() + 20 }, timeOut);
 
                     hXTip.TipState.VolumePosTheoretical = hXTip.TipState.VolumePosTheoretical + volume;
 
@@ -238,7 +238,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 GetPosition(hXTip);
 
             IsRunning = false;
-            logger.Error(feedback);
+            LogHelper.Error(feedback);
             return string.IsNullOrEmpty(feedback) ? 0 : -1;
         }
     }

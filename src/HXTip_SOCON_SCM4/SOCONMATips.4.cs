@@ -1,7 +1,6 @@
 #nullable enable
 using DriverLibrary;
 using SOCON.API;
-using SOCON.Utility;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -29,7 +28,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             #region 批量吸液
             // Batch mode needs a batch-capable tip set and one shared volume, because the batch
             // command takes only volumes[0].
-            if (IsBatchStandardOperation(hXTips) && volumes.Min() == volumes.Max())
+            if (IsAllTips(hXTips) && volumes.Min() == volumes.Max())
             {
                 HXTip curTip = hXTips[0];
                 string errinfo = string.Empty;
@@ -67,7 +66,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                     {
                         curTip = hXTips[i];
                         if (dict.ContainsKey(curTip.TipId))
-                            alarmCode[i] = GetAlarmCode(dict[curTip.TipId]);
+                            alarmCode[i] = HandlerErrorCode(dict[curTip.TipId]);
                     }
                 }
             }
@@ -95,13 +94,13 @@ namespace DriverManager.HXTip_SOCON_SCM4
                         tipIds.Add(UtilityHelper.UnitDigit(curTip.TipId) + 20);
                     allinfo.Append(errinfo = eFPUVC35kN?.WaitActionDone(tipIds, tipsWaitTime));
                     curTip.TipState.VolumePosTheoretical += volumes[i];
-                    alarmCode[i] = GetAlarmCode(errinfo);
+                    alarmCode[i] = HandlerErrorCode(errinfo);
                     GetPosition(curTip);
                 }
             }
             #endregion
             IsRunning = false;
-            SaveFunctionLog(nameof(SOCONMATips) + "-" + nameof(Aspirate), allinfo.ToString());
+            LogHelperRecord(nameof(SOCONMATips) + "-" + nameof(Aspirate), allinfo.ToString());
             // Any collected reply text counts as failure: 0 when empty, 1 otherwise.
             return string.IsNullOrEmpty(allinfo.ToString()) ? 0 : 1;
         }

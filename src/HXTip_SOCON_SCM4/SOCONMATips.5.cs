@@ -67,19 +67,19 @@ namespace DriverManager.HXTip_SOCON_SCM4
             // A threshold is sent only when it differs from the value cached on the tip, and the
             // cache is updated only when the board replies with an empty string. A failed write is
             // therefore retried next time.
-            if (hXTip.EmptyCheckThreshold != emptyThreshhold)
+            if (hXTip.DispenseEmptyThreshhold != emptyThreshhold)
             {
                 res = eFPUVC35kN?.SetEmptyCheckThreshold(hXTip.TipId, emptyThreshhold.ToString());
                 strBuilder.Append(res);
                 if (string.IsNullOrEmpty(res))
-                    hXTip.EmptyCheckThreshold = emptyThreshhold;
+                    hXTip.DispenseEmptyThreshhold = emptyThreshhold;
             }
-            if (hXTip.BlockCheckThreshold != blockThreshhold)
+            if (hXTip.DispenseBlockThreshhold != blockThreshhold)
             {
                 res = eFPUVC35kN?.SetBlockCheckThreshold(hXTip.TipId, blockThreshhold.ToString());
                 strBuilder.Append(res);
                 if (string.IsNullOrEmpty(res))
-                    hXTip.BlockCheckThreshold = blockThreshhold;
+                    hXTip.DispenseBlockThreshhold = blockThreshhold;
             }
             IsRunning = false;
 
@@ -99,7 +99,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
         {
             int returnValue = 0;
             //不需要检测的Tip视为已安装
-            if (!hXTip.IsCheckMounted || !hXTip.IsEnabled)
+            if (!hXTip.IsCheckTip || !hXTip.Enable)
             {
                 check = true;
                 return returnValue;
@@ -189,7 +189,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             // finished action.
             GetPosition(hXTip);
             IsRunning = false;
-            WriteActionLog("(SOCONTips2DropBase.Dispense) end.", str);
+            LogHelperRecord("(SOCONTips2DropBase.Dispense) end.", str);
             // Replies from the dispense command and from the wait are concatenated, and any text
             // in them marks the call as failed.
             returnValue = string.IsNullOrEmpty(str) ? 0 : -1;
@@ -264,7 +264,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             }
             //calculate returnValue param
             IsRunning = false;
-            WriteActionLog("(SOCONTips2DropBase.Dispense) end.", retSB.ToString());
+            LogHelperRecord("(SOCONTips2DropBase.Dispense) end.", retSB.ToString());
             return string.IsNullOrEmpty(retSB.ToString()) ? 0 : -1;
         }
 
@@ -286,7 +286,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             if (!_connected) return returnValue;
             // A disabled tip is skipped and reported as success, with no dispense sent and its
             // volume left unchanged.
-            if (!hXTip.IsEnabled)
+            if (!hXTip.Enable)
             {
                 returnValue = 0;
                 return returnValue;
@@ -312,7 +312,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
 
             GetPosition(hXTip);
             IsRunning = false;
-            WriteActionLog("(SOCONTips2DropBase.Dispense) end.", str);
+            LogHelperRecord("(SOCONTips2DropBase.Dispense) end.", str);
             //calculate returnValue param
             returnValue = string.IsNullOrEmpty(str) ? 0 : -1;
             return returnValue;
@@ -343,10 +343,10 @@ namespace DriverManager.HXTip_SOCON_SCM4
             //calculate timeout MS
             int timeoutMS = Math.Max((int)(volumes.Max() / hXTips[0].DispenseParam.MaxSpeed * 10 * 2000), 10000);
 
-            // A single DispenseByMult command is used only when isNeedParallelExec accepts the
+            // A single DispenseByMult command is used only when IsAllTips accepts the
             // tips, all volumes are equal, and all suckback volumes are equal or suckback was not
             // given. Otherwise each tip is sent its own command.
-            if (isNeedParallelExec(hXTips) && volumes.Min() == volumes.Max()
+            if (IsAllTips(hXTips) && volumes.Min() == volumes.Max()
                 && ((suckbackVolumes == null || suckbackVolumes.Length != hXTips.Count) ? true : suckbackVolumes.Min() == suckbackVolumes.Max()))
             {
                 HXTip hXTip = hXTips[0];
@@ -396,7 +396,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             }
             //calculate returnValue param
             IsRunning = false;
-            WriteActionLog("(SOCONTips2DropBase.Dispense) end.", retSB.ToString());
+            LogHelperRecord("(SOCONTips2DropBase.Dispense) end.", retSB.ToString());
             return string.IsNullOrEmpty(retSB.ToString()) ? 0 : -1;
         }
         #endregion

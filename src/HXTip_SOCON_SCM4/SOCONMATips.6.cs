@@ -1,5 +1,4 @@
 using DriverLibrary;
-using DriverManager.HXTip_Helper;
 using SOCON.API;
 using SOCON.API.Utility;
 using System;
@@ -60,7 +59,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 StringBuilder ret = new StringBuilder();
                 // When all channels share parameters, one multi-channel drop command replaces the
                 // per-channel commands. Disabled tips are not filtered on this path.
-                if (IsSameParm(hXTips))
+                if (IsAllTips(hXTips))
                 {
                     HXTip hXTip = hXTips[0];
                     ret.Append(eFPUVC35kN?.DropDitiByMult());
@@ -214,7 +213,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             ret.Append(eFPUVC35kN?.WaitActionDone(finaltid, 10000));
             // Any non-empty reply text is read as an alarm and makes the return value -1.
             if (ret.Length > 0)
-                alarmCode = GetAlarmCodeType(ret.ToString());
+                alarmCode = HandlerErrorCode(ret.ToString());
             GetPosition(hXTip);
             GetZPosition(hXTip);
             IsRunning = false;
@@ -238,7 +237,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
         /// <returns>完成，-1-失败</returns>
         public override int SOPALiqDet(out AlarmCodeType[] alarmCode, List<HXTip> hXTips, float movetoSpeed, float detSpeed, float[] startPos, float[] maxPos, bool isMicroVol = true, int delaytimeAfterMove = 200, int coefficient = 10, bool isExistLiquidInTip = false, List<Func<object>> funcs = null)
         {
-            // With a null list the alarm array is empty, but the IsSameParm call and the loops
+            // With a null list the alarm array is empty, but the IsAllTips call and the loops
             // below still use hXTips.
             alarmCode = (hXTips == null ? new AlarmCodeType[] { } : new AlarmCodeType[hXTips.Count]);
             IsRunning = true;
@@ -247,16 +246,16 @@ namespace DriverManager.HXTip_SOCON_SCM4
             // The single broadcast command is used only when every channel shares parameters and
             // all start and end positions are equal. Otherwise each channel gets its own command
             // with its own positions.
-            if (IsSameParm(hXTips) && startPos.Max() == startPos.Min() && maxPos.Max() == maxPos.Min())
+            if (IsAllTips(hXTips) && startPos.Max() == startPos.Min() && maxPos.Max() == maxPos.Min())
             {
                 HXTip hXTip = hXTips[0];
                 string str = string.Empty;
                 int tms = (int)Math.Ceiling(Math.Abs(maxPos[0] - startPos[0]) / detSpeed);
                 ret.Append(eFPUVC35kN?.LiqDetByMult(movetoSpeed, detSpeed, startPos[0], maxPos[0], coefficient, hXTip.LiqDecType, (isExistLiquidInTip ? 3 : hXTip.LiqDecMode), hXTip.LiqDetSpeed * 10, tms));
                 List<int> ltids = (from a in hXTips select a.TipId).ToList();
-                // Waits on each tip id and also on that id plus 10, so both axes tied to a channel
-                // have to report done before alarm codes are read.
-                ltids.AddRange((from a in hXTips select a.TipId + 10).ToList());
+                // Waits on each tip id and also on its Z axis (unit digit + 20) that ran the
+                // detection, so both have to report done before alarm codes are read.
+                ltids.AddRange((from a in hXTips select a.TipId.UnitDigit() + 20).ToList());
                 ret.Append(str = eFPUVC35kN?.WaitActionDone(ltids, 10000));
                 hXTips.ForEach(s => GetPosition(s));
                 // Throws if eFPUVC35kN is null, because str is then null.
@@ -278,7 +277,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                         // A channel that is missing from the reply keeps the NONE alarm code from
                         // the new array.
                         if (dictids.ContainsKey(hxt.TipId))
-                            alarmCode[i] = GetAlarmCodeType(dictids[hxt.TipId]);
+                            alarmCode[i] = HandlerErrorCode(dictids[hxt.TipId]);
                     }
                 }
             }
@@ -304,7 +303,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                     // received the LiqDet command.
                     ret.Append(str = eFPUVC35kN?.WaitActionDone(new List<int>() { hXTip.TipId, hXTip.TipId.UnitDigit() + 20 }, 10000));
                     if (str.Length > 0)
-                        alarmCode[i] = GetAlarmCodeType(str);
+                        alarmCode[i] = HandlerErrorCode(str);
                     GetPosition(hXTip);
                     GetZPosition(hXTip);
 
@@ -355,7 +354,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             // Empty replies are not logged, so only errors or data show up in the log.
             if (!string.IsNullOrEmpty(message))
             {
-                LogHelper.Instance.Info(process + " Hlj:" + message);
+                LogHelper.Info(process + " Hlj:" + message);
             }
         }
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Windows;
-using DataReadWrite;
 using DriverLibrary;
 using SOCON.API;
 
@@ -23,15 +22,15 @@ namespace DriverManager.HXTip_SOCON_SCM4
             if (!_connected) return -1;
             IsRunning = true;
             StringBuilder ret = new StringBuilder();
-            var List = hXTips.Select(s => AxisZ[s]).ToList();
-            List.AddRange(hXTips.Select(s => AxisY[s]).ToList());
-            List.AddRange(hXTips.Select(s => SvAxisZ[s]).ToList());
+            var List = hXTips.Select(s => s.TipId.UnitDigit() + 20).ToList();
+            List.AddRange(hXTips.Select(s => s.TipId.UnitDigit() + 10).ToList());
+            List.AddRange(hXTips.Select(s => s.TipId).ToList());
             ret.Append(eFPUVC35kN?.Stop(List));
             ret.Append(eFPUVC35kN?.WaitActionDone(List, 10000));
             // Tip status is reset even when the stop or the wait reports an error.
-            hXTips.ForEach(ResetTipStatus);
+            hXTips.ForEach(GetAllPositions);
             IsRunning = false;
-            WriteLogPro("急停", ret.ToString());
+            LogHelperRecord("急停", ret.ToString());
             return string.IsNullOrEmpty(ret.ToString()) ? 0 : 1;
         }
 
@@ -42,7 +41,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
         /// </summary>
         public int GetPosition(HXTip hXTip)
         {
-            lock (N2BoWeuakI)
+            lock (objRef)
             {
                 if (!_connected) return -1;
                 try
@@ -245,7 +244,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
         /// </summary>
         private float C2Speed80(HXAxis axis,int percent=100)
         {
-            return global::DriverLibrary.DeviceBase.GlobalSpeed * 0.01f * axis.MoveParam.Vm * percent * 0.01f;
+            return global::DriverLibrary.DeviceBase.GlobalSpeed * 0.01f * axis.MoveParam.MaxSpeed * percent * 0.01f;
         }
 
         /// <summary>
@@ -264,7 +263,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             ret.Append(eFPUVC35kN?.WaitActionDone(axis.AxisId + 10, 10000));
             axis.CurPos = 0f;
             IsRunning = false;
-            WriteLogPro("复位", ret.ToString());
+            LogHelperRecord("复位", ret.ToString());
             return string.IsNullOrEmpty(ret.ToString()) ? 0 : -1;
         }
 
@@ -292,9 +291,9 @@ namespace DriverManager.HXTip_SOCON_SCM4
             }
             // All homing moves are started first and then waited on together, so the axes home in
             // parallel.
-            ret.Append(eFPUVC35kN?.WaitActionDone(hXTips.Select(t => AxisDown[t]).ToList(), 10000));
+            ret.Append(eFPUVC35kN?.WaitActionDone(hXTips.Select(t => Tip2AxisY(t).AxisId + 10).ToList(), 10000));
             IsRunning = false;
-            WriteLogPro("复位", ret.ToString());
+            LogHelperRecord("复位", ret.ToString());
             return string.IsNullOrEmpty(ret.ToString()) ? 0 : -1;
         }
 
@@ -319,7 +318,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             ret.Append(eFPUVC35kN?.WaitActionDone(axis.AxisId + 10, timeout));
             axis.CurPos = position;
             IsRunning = false;
-            WriteLogPro("MoveY", ret.ToString());
+            LogHelperRecord("MoveY", ret.ToString());
             return string.IsNullOrEmpty(ret.ToString()) ? 0 : -1;
         }
     }

@@ -35,8 +35,8 @@ namespace DriverManager.HXTip_SOCON_SCM4
             for (int i = 0; i < hXTips.Count; i++)
             {
                 HXTip tip = hXTips[i];
-                HXAxis axis = GetAxis(tip);
-                float speed = GetMotorSpeedBySpeedRatio(axis, speedRatio);
+                HXAxis axis = Tip2AxisY(tip);
+                float speed = C2Speed80(axis, speedRatio);
                 // Each Y axis is started without waiting. The wait for all of them happens once,
                 // after the loop.
                 returnStr.Append(eFPUVC35kN?.MoveY(axis.AxisId, positionArray[i], speed));
@@ -44,11 +44,11 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 // whether or not the move then succeeds.
                 axis.CurPos = positionArray[i];
             }
-            // The wait uses Multid with no offset, unlike the Z and stop methods.
-            returnStr.Append(eFPUVC35kN?.WaitActionDone(hXTips.Select(p => (int)p.Multid).ToList(), 10000));
+            // The wait uses the Y ids (Multid plus 10), as the Y stop methods do.
+            returnStr.Append(eFPUVC35kN?.WaitActionDone(hXTips.Select(p => (int)p.Multid + 10).ToList(), 10000));
             IsRunning = false;
 
-            LOGGER.Debug(HXTipParam.CMD_MOVE_Y + ":" + returnStr.ToString());
+            LogHelper.Debug(HXTipParam.CMD_MOVE_Y + ":" + returnStr.ToString());
             // Each controller call returns text only when something goes wrong. Any text collected
             // means failure (-1), and an empty result means success (0).
             return string.IsNullOrEmpty(returnStr.ToString()) ? 0 : -1;
@@ -86,7 +86,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 return -1;
 
             IsRunning = true;
-            HXAxis axis = GetAxis(hXTip);
+            HXAxis axis = Tip2Z1Tip(hXTip);
             StringBuilder returnStr = new StringBuilder();
             // The fast homing speed is HomeVm, and the second speed is 60% of it. For example,
             // HomeVm 100 gives 60.
@@ -99,7 +99,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             axis.CurPos = 0f;
             IsRunning = false;
 
-            LOGGER.Debug(HXTipParam.CMD_HOME_Z + ":" + returnStr.ToString());
+            LogHelper.Debug(HXTipParam.CMD_HOME_Z + ":" + returnStr.ToString());
             return string.IsNullOrEmpty(returnStr.ToString()) ? 0 : -1;
         }
 
@@ -118,7 +118,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             for (int i = 0; i < hXTips.Count; i++)
             {
                 HXTip tip = hXTips[i];
-                HXAxis axis = GetAxis(tip);
+                HXAxis axis = Tip2Z1Tip(tip);
                 // This flag differs from the single-tip HomeZ. All axes are started first, and
                 // line 113 then waits on all of them at once.
                 returnStr.Append(eFPUVC35kN?.InitZ(axis.AxisId, axis.HomeParam.HomeVm, axis.HomeParam.HomeVm * 0.6f, 30000f, 100, 40, axis.InvertStep, false, false, false, 64));
@@ -127,7 +127,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             returnStr.Append(eFPUVC35kN?.WaitActionDone(hXTips.Select(p => (int)p.Multid + 20).ToList(), 10000));
             IsRunning = false;
 
-            LOGGER.Debug(HXTipParam.CMD_HOME_Z + ":" + returnStr.ToString());
+            LogHelper.Debug(HXTipParam.CMD_HOME_Z + ":" + returnStr.ToString());
             return string.IsNullOrEmpty(returnStr.ToString()) ? 0 : -1;
         }
 
@@ -144,9 +144,9 @@ namespace DriverManager.HXTip_SOCON_SCM4
 
             IsRunning = true;
             StringBuilder returnStr = new StringBuilder();
-            HXAxis axis = GetAxis(hXTip);
+            HXAxis axis = Tip2Z1Tip(hXTip);
             if (speedRatio <= 0) speedRatio = 20;
-            float speed = GetMotorSpeedBySpeedRatio(axis, speedRatio);
+            float speed = C2Speed80(axis, speedRatio);
             returnStr.Append(eFPUVC35kN?.MoveZ(axis.AxisId, position, speed, true, false));
             // The timeout scales with travel: twice the distance over speed, times 1000, and never
             // less than 10000. For example, travel 50 at speed 5 gives 50 / 5 * 2000 = 20000;
@@ -156,7 +156,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             axis.CurPos = position;
             IsRunning = false;
 
-            LOGGER.Debug(HXTipParam.CMD_MOVE_Z + ":" + returnStr.ToString());
+            LogHelper.Debug(HXTipParam.CMD_MOVE_Z + ":" + returnStr.ToString());
             return string.IsNullOrEmpty(returnStr.ToString()) ? 0 : -1;
         }
 
@@ -182,8 +182,8 @@ namespace DriverManager.HXTip_SOCON_SCM4
             // positionArray by index.
             if (IsAllTips(hXTips) && positionArray.Min() == positionArray.Max())
             {
-                HXAxis axis = GetAxis(hXTips[0]);
-                float speed = GetMotorSpeedBySpeedRatio(axis, speedRatio);
+                HXAxis axis = Tip2Z1Tip(hXTips[0]);
+                float speed = C2Speed80(axis, speedRatio);
                 returnStr.Append(eFPUVC35kN?.MoveZByMult(positionArray[0], speed));
                 // Every axis is assumed to share the first tip's speed and current position when
                 // the timeout is worked out.
@@ -194,8 +194,8 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 for (int i = 0; i < hXTips.Count; i++)
                 {
                     HXTip tip = hXTips[i];
-                    HXAxis axis = GetAxis(tip);
-                    float speed = GetMotorSpeedBySpeedRatio(axis, speedRatio);
+                    HXAxis axis = Tip2Z1Tip(tip);
+                    float speed = C2Speed80(axis, speedRatio);
                     returnStr.Append(eFPUVC35kN?.MoveZ(axis.AxisId, positionArray[i], speed, true, false));
                     // The timeout becomes the longest of all per-axis estimates, with 10000 as the
                     // floor, so the shared wait lasts as long as the slowest axis needs.
@@ -209,11 +209,11 @@ namespace DriverManager.HXTip_SOCON_SCM4
             if (returnStr.Length == 0)
             {
                 for (int i = 0; i < hXTips.Count; i++)
-                    GetAxis(hXTips[i]).CurPos = positionArray[i];
+                    Tip2Z1Tip(hXTips[i]).CurPos = positionArray[i];
             }
             IsRunning = false;
 
-            LOGGER.Debug(HXTipParam.CMD_MOVE_Z + ":" + returnStr.ToString());
+            LogHelper.Debug(HXTipParam.CMD_MOVE_Z + ":" + returnStr.ToString());
             return string.IsNullOrEmpty(returnStr.ToString()) ? 0 : -1;
         }
 
@@ -258,7 +258,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             GetYPosition(hXTip);
             IsRunning = false;
 
-            LOGGER.Debug(HXTipParam.CMD_STOP_Y + ":" + returnStr.ToString());
+            LogHelper.Debug(HXTipParam.CMD_STOP_Y + ":" + returnStr.ToString());
             // The stop methods return 1 on failure, not -1. Only a missing connection gives -1.
             return string.IsNullOrEmpty(returnStr.ToString()) ? 0 : 1;
         }
@@ -280,7 +280,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             hXTips.ForEach(p => GetYPosition(p));
             IsRunning = false;
 
-            LOGGER.Debug(HXTipParam.CMD_STOP_Y + ":" + returnStr.ToString());
+            LogHelper.Debug(HXTipParam.CMD_STOP_Y + ":" + returnStr.ToString());
             return string.IsNullOrEmpty(returnStr.ToString()) ? 0 : 1;
         }
 
@@ -303,7 +303,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             GetZPosition(hXTip);
             IsRunning = false;
 
-            LOGGER.Debug(HXTipParam.CMD_STOP_Z + ":" + returnStr.ToString());
+            LogHelper.Debug(HXTipParam.CMD_STOP_Z + ":" + returnStr.ToString());
             return string.IsNullOrEmpty(returnStr.ToString()) ? 0 : 1;
         }
 
@@ -327,7 +327,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             hXTips.ForEach(p => GetZPosition(p));
             IsRunning = false;
 
-            LOGGER.Debug(HXTipParam.CMD_STOP_Z + ":" + returnStr.ToString());
+            LogHelper.Debug(HXTipParam.CMD_STOP_Z + ":" + returnStr.ToString());
             return string.IsNullOrEmpty(returnStr.ToString()) ? 0 : 1;
         }
 
@@ -365,11 +365,11 @@ namespace DriverManager.HXTip_SOCON_SCM4
 
             for (int i = 0; i < hXTips.Count; i++)
             {
-                HXAxis axis = GetAxis(hXTips[i]);
+                HXAxis axis = Tip2Z1Tip(hXTips[i]);
                 // A speedRatio of 0 falls back to mTCUzhPomo. Once changed, that value is kept for
                 // the remaining tips.
                 if (speedRatio == 0) speedRatio = mTCUzhPomo;
-                float speed = GetMotorSpeedBySpeedRatio(axis, speedRatio);
+                float speed = C2Speed80(axis, speedRatio);
                 // Each pickup goes to positionArray[i] and then to positionArray[i] minus safePos.
                 returnStr.Append(eFPUVC35kN?.GetDiTi(axis.AxisId, positionArray[i], positionArray[i] - safePos, speed, false, false, false, 0));
                 // Each pickup is followed by a pause of ab8oym35pM before the next tip is started,
@@ -380,7 +380,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             returnStr.Append(eFPUVC35kN?.WaitActionDone(hXTips.Select(p => (int)p.Multid + 20).ToList(), 10000));
             // After a successful pickup, every tip's tracked position is set to safePos, not to
             // its own target.
-            if (returnStr.Length == 0) hXTips.ForEach(p => GetAxis(p).CurPos = safePos);
+            if (returnStr.Length == 0) hXTips.ForEach(p => Tip2Z1Tip(p).CurPos = safePos);
             IsRunning = false;
 
             return string.IsNullOrEmpty(returnStr.ToString()) ? 0 : 1;

@@ -27,14 +27,14 @@ namespace DriverManager.HXTip_SOCON_SCM4
 
             SetBusy(true);
             var builder = new StringBuilder();
-            var axis = GetMainAxis(base.TipsCollect[0]);
+            var axis = Tip2AxisY(base.TipsCollect[0]);
             // A zero or negative ratio is replaced by 20 so an unattended move never runs at full
             // speed.
             if (speedRatio <= 0)
                 speedRatio = 20; //保证无人操作时的速度安全
 
-            var maxSpeed = GetSpeed(axis, speedRatio);
-            builder.Append(eFPUVC35kN?.StartMove(axis.Current(), maxSpeed, distance));
+            var maxSpeed = C2Speed80(axis, speedRatio);
+            builder.Append(eFPUVC35kN?.StartMove(axis.CurPos, maxSpeed, distance));
             // Timeout is twice the estimated travel time in ms, with a floor of 10 s. With 8 tips
             // there are 7 gaps, so distance 9 at maxSpeed 10 gives 7*9/10*2000 = 12600 ms.
             int timeout = Math.Max((int)((Ml6UpZQyrw - 1) * distance / maxSpeed * 2000f), 10000);
@@ -46,9 +46,9 @@ namespace DriverManager.HXTip_SOCON_SCM4
             else
                 SeparationDistance = new float[Ml6UpZQyrw - 1];
 
-            base.TipsCollect.ToList().ForEach(UpdateTipSeparation);
+            base.TipsCollect.ToList().ForEach(GetTipYPosition);
             SetBusy(false);
-            LogResult("MoveSeparationDistance", builder.ToString());
+            LogHelperRecord("MoveSeparationDistance", builder.ToString());
             return string.IsNullOrEmpty(builder.ToString()) ? 0 : -1;
         }
 
@@ -66,11 +66,11 @@ namespace DriverManager.HXTip_SOCON_SCM4
 
             SetBusy(true);
             var builder = new StringBuilder();
-            var axis = GetMainAxis(base.TipsCollect[0]);
+            var axis = Tip2AxisY(base.TipsCollect[0]);
             if (speedRatio <= 0)
                 speedRatio = 20; //保证无人操作时的速度安全
 
-            var maxSpeed = GetSpeed(axis, speedRatio);
+            var maxSpeed = C2Speed80(axis, speedRatio);
             //所有间距值相同 就调用硬件计算移动
             if (distance.Min() == distance.Max())
             {
@@ -87,16 +87,16 @@ namespace DriverManager.HXTip_SOCON_SCM4
 
             // Timeout covers the travel from the current position to startPos plus the sum of all
             // gaps, doubled, with a 10 s floor.
-            int timeout = Math.Max((int)((Math.Abs(axis.Current() - startPos) + distance.Sum()) / maxSpeed * 2000f), 10000);
+            int timeout = Math.Max((int)((Math.Abs(axis.CurPos - startPos) + distance.Sum()) / maxSpeed * 2000f), 10000);
             builder.Append(eFPUVC35kN?.WaitActionDone(base.TipsCollect.Select(SeparationAxisNo).ToList(), timeout));
             if (builder.Length == 0)
                 Array.Copy(distance, SeparationDistance, SeparationDistance.Length);
             else
                 SeparationDistance = new float[Ml6UpZQyrw - 1];
 
-            base.TipsCollect.ToList().ForEach(UpdateTipSeparation);
+            base.TipsCollect.ToList().ForEach(GetTipYPosition);
             SetBusy(false);
-            LogResult("MoveSeparationDistance", builder.ToString());
+            LogHelperRecord("MoveSeparationDistance", builder.ToString());
             return string.IsNullOrEmpty(builder.ToString()) ? 0 : -1;
         }
 
@@ -110,11 +110,11 @@ namespace DriverManager.HXTip_SOCON_SCM4
 
             SetBusy(true);
             var builder = new StringBuilder();
-            var axis1 = GetMainAxis(base.TipsCollect[0]);
-            var axis2 = GetOtherAxis(base.TipsCollect[0]);
+            var axis1 = Tip2AxisY(base.TipsCollect[0]);
+            var axis2 = Tip2Z1Tip(base.TipsCollect[0]);
             // Main and other axes are homed together in one command, then each group is waited on
             // separately before the tips move.
-            builder.Append(eFPUVC35kN?.StartMove(axis1.Setting.MaxSpeed, axis1.Setting.MaxSpeed / 5f, 30000f, 120, 60, axis2.Setting.MaxSpeed, axis1.Setting.MaxSpeed / 5f, 50000f, 150, 20, axis1.Id, axis2.Id, 1, 1));
+            builder.Append(eFPUVC35kN?.StartMove(axis1.MoveParam.MaxSpeed, axis1.MoveParam.MaxSpeed / 5f, 30000f, 120, 60, axis2.MoveParam.MaxSpeed, axis2.MoveParam.MaxSpeed / 5f, 50000f, 150, 20, axis1.AxisId, axis2.AxisId, 1, 1));
             builder.Append(eFPUVC35kN?.WaitActionDone(base.TipsCollect.Select(MainAxisNo).ToList(), 10000));
             builder.Append(eFPUVC35kN?.WaitActionDone(base.TipsCollect.Select(OtherAxisNo).ToList(), 10000));
             // Tips are sent to their home position only after both arm axes have finished homing.
@@ -126,12 +126,12 @@ namespace DriverManager.HXTip_SOCON_SCM4
             {
                 // After a full home every gap is recorded as 9.
                 SeparationDistance = Enumerable.Repeat(9f, Ml6UpZQyrw - 1).ToArray();
-                base.TipsCollect.ToList().ForEach(ResetTipHomed);
-                base.TipsCollect.ToList().ForEach(UpdateTipSeparation);
+                base.TipsCollect.ToList().ForEach(GetAllPositions);
+                base.TipsCollect.ToList().ForEach(GetTipYPosition);
             }
 
             SetBusy(false);
-            LogResult("HomeAll", builder.ToString());
+            LogHelperRecord("HomeAll", builder.ToString());
             return string.IsNullOrEmpty(builder.ToString()) ? 0 : -1;
         }
 
@@ -144,21 +144,21 @@ namespace DriverManager.HXTip_SOCON_SCM4
             SetBusy(true);
 
             var builder = new StringBuilder();
-            var axis1 = GetMainAxis(base.TipsCollect[0]);
-            var axis2 = GetOtherAxis(base.TipsCollect[0]);
-            builder.Append(eFPUVC35kN?.StartMove(axis1.Setting.MaxSpeed, axis1.Setting.MaxSpeed / 5f, 30000f, 120, 60, axis2.Setting.MaxSpeed, axis1.Setting.MaxSpeed / 5f, 50000f, 150, 20, axis1.Id, axis2.Id, 1, 1));
+            var axis1 = Tip2AxisY(base.TipsCollect[0]);
+            var axis2 = Tip2Z1Tip(base.TipsCollect[0]);
+            builder.Append(eFPUVC35kN?.StartMove(axis1.MoveParam.MaxSpeed, axis1.MoveParam.MaxSpeed / 5f, 30000f, 120, 60, axis2.MoveParam.MaxSpeed, axis2.MoveParam.MaxSpeed / 5f, 50000f, 150, 20, axis1.AxisId, axis2.AxisId, 1, 1));
             builder.Append(eFPUVC35kN?.WaitActionDone(base.TipsCollect.Select(MainAxisNo).ToList(), 10000));
             builder.Append(eFPUVC35kN?.WaitActionDone(base.TipsCollect.Select(OtherAxisNo).ToList(), 10000));
 
             // Only the arm is homed here, so SeparationDistance is left unchanged.
             if (builder.Length == 0)
             {
-                base.TipsCollect.ToList().ForEach(ResetTipHomed);
-                base.TipsCollect.ToList().ForEach(UpdateTipSeparation);
+                base.TipsCollect.ToList().ForEach(GetAllPositions);
+                base.TipsCollect.ToList().ForEach(GetTipYPosition);
             }
 
             SetBusy(false);
-            LogResult("HomeAllArm", builder.ToString());
+            LogHelperRecord("HomeAllArm", builder.ToString());
             return string.IsNullOrEmpty(builder.ToString()) ? 0 : -1;
         }
 
@@ -169,12 +169,12 @@ namespace DriverManager.HXTip_SOCON_SCM4
         {
             // The lock keeps two callers from both seeing the flag false and starting two monitor
             // threads.
-            lock (rndooOdgT6)
+            lock (refreshFootDataObjRef)
             {
                 if (!MgxoFCWFB0)
                 {
                     MgxoFCWFB0 = true;
-                    Ee8UE18wEO = new Thread(new ThreadStart(CheckStatusLoop))
+                    Ee8UE18wEO = new Thread(new ThreadStart(CheckingNetWorkState))
                     {
                         IsBackground = true
                     };
@@ -189,7 +189,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
         public void StopCheckTipStatus()
         {
             int time = 0;
-            // Clearing the flag first lets CheckStatusLoop leave on its own before any abort.
+            // Clearing the flag first lets CheckingNetWorkState leave on its own before any abort.
             MgxoFCWFB0 = false;
             if (Ee8UE18wEO == null)
                 return;

@@ -1,9 +1,6 @@
 using DriverLibrary;
-using DriverManager.HXTip_SOCON_SCM4;
 using System;
 using System.Xml;
-using static DriverLibrary.HXAxis;
-using static DriverLibrary.HXTip;
 
 namespace DriverManager.HXTip_SOCON_SCM4
 {
@@ -29,7 +26,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             {
                 // Item(0) gives null when there is no "Info" node. The reads below then get a null
                 // node, and the null check only guards the loop.
-                XmlNode configInfoNode = (XmlNode)this.goIUS7yCZn.SelectNodes("Info").Item(0);
+                XmlNode configInfoNode = (XmlNode)this.xmlNode_Info.SelectNodes("Info").Item(0);
                 // Convert.ToInt32 throws on text that is not an integer, unlike the TryParse calls
                 // further down. A bad count therefore stops every tip and axis from loading.
                 this.Ml6UpZQyrw = Convert.ToInt32(this.PickXmlNodeValue(configInfoNode, "TipsCount", string.Empty));
@@ -37,9 +34,9 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 // count of 0 makes the size negative, which throws and ends the whole load.
                 SeparationDistance = new float[Ml6UpZQyrw - 1];
                 this.mTCUzhPomo = Convert.ToInt32(this.PickXmlNodeValue(configInfoNode, "ChgTipsXbr", "16"));
-                this.uclos4YSsV = Convert.ToInt32(this.PickXmlNodeValue(configInfoNode, "ChgTipsYbr", "16"));
+                this.reFreshTipInterval = Convert.ToInt32(this.PickXmlNodeValue(configInfoNode, "ChgTipsYbr", "16"));
                 this.ab8oym35pM = Convert.ToInt32(this.PickXmlNodeValue(configInfoNode, "AxisCount", "5"));
-                this.njCod4KCSB = Convert.ToInt32(this.PickXmlNodeValue(configInfoNode, "AsCfg", "5"));
+                this.sleepTimes = Convert.ToInt32(this.PickXmlNodeValue(configInfoNode, "AsCfg", "5"));
                 // When "Info" is missing no tips are added, but the "Para" section is still read.
                 if (configInfoNode != null)
                 {
@@ -84,7 +81,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
 
                         zScanLen = 0;
                         float.TryParse(this.PickXmlNodeValue(oneHxTipNode, "ZScanLength", string.Empty), out zScanLen);
-                        oneHxTip.ZPara.ScanLength = zScanLen;
+                        oneHxTip.ZPara.ZScanLength = zScanLen;
 
                         ///根据配置文件设定Y向距离值以及吸头Y偏移值
                         ySeperateDistance = 0;
@@ -187,9 +184,9 @@ namespace DriverManager.HXTip_SOCON_SCM4
 
                 // The same node variable is reused for "Para". A missing "Para" node behaves like
                 // a missing "Info" node: no axes are added.
-                configInfoNode = (XmlNode)this.goIUS7yCZn.SelectNodes("Para").Item(0);
+                configInfoNode = (XmlNode)this.xmlNode_Info.SelectNodes("Para").Item(0);
                 // Like TipsCount, a non-integer ParaCount throws and no axes load.
-                this.YQgUX1uvF4 = Convert.ToInt32(this.PickXmlNodeValue(configInfoNode, "ParaCount", string.Empty));
+                this.checkConnectSleepTimes = Convert.ToInt32(this.PickXmlNodeValue(configInfoNode, "ParaCount", string.Empty));
                 if (configInfoNode != null)
                 {
                     XmlNodeList paraNodeList = configInfoNode.ChildNodes;
@@ -201,7 +198,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                         oneAxis.ExternControlEnable = 0;
                         // AxisID, TipsID, Direction and PulsePerRound use Convert, so a bad value
                         // aborts this axis and all axes after it.
-                        oneAxis.AxisID = Convert.ToInt32(this.PickXmlNodeValue(paraNode, "AxisID", string.Empty));
+                        oneAxis.AxisId = Convert.ToInt32(this.PickXmlNodeValue(paraNode, "AxisID", string.Empty));
                         oneAxis.Name = this.PickXmlNodeValue(paraNode, "Name", string.Empty);
                         oneAxis.TipID = Convert.ToInt32(this.PickXmlNodeValue(paraNode, "TipsID", string.Empty));
                         oneAxis.Direction = Convert.ToInt32(this.PickXmlNodeValue(paraNode, "Direction", string.Empty));
@@ -239,7 +236,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                         oneAxis.TravelLength = travelLength;
                         axisHomeOffSet = 0;
                         float.TryParse(this.PickXmlNodeValue(paraNode, "HomeOffSet", string.Empty), out axisHomeOffSet);
-                        oneAxis.HomeOffSet = axisHomeOffSet;
+                        oneAxis.HomeOffset = axisHomeOffSet;
                         softLimitMin = 0;
                         float.TryParse(this.PickXmlNodeValue(paraNode, "SoftLimitMin", string.Empty), out softLimitMin);
                         oneAxis.SoftLimitMin = softLimitMin;
@@ -267,7 +264,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             {
                 // The error is logged and not rethrown. Callers cannot tell a partial load from a
                 // full one except by checking the collections.
-                log.WriteError("HXTipInitTipsAxes_SCM4读配置文件出错", e);
+                LogHelper.Error("HXTipInitTipsAxes_SCM4读配置文件出错", e);
             }
         }
     }

@@ -24,7 +24,7 @@ namespace DriverManager.HXTip_SOCON_ST1000
                 // A parse failure anywhere in this try jumps to the catch, so the emergency-stop
                 // axis section below is skipped as well. Tips already added to TipsCollect stay
                 // there.
-                XmlNode axisTipsNode = XMLAnalyze.GetXmlElement(Qf4vRVpVoJ, "AxisTips");
+                XmlNode axisTipsNode = XMLAnalyze.GetXmlElement(_config, "AxisTips");
                 // Convert.ToInt32 throws FormatException on an empty or non-numeric string, which
                 // ends the whole method. A null string gives 0.
                 Lmrqdh5sAS = Convert.ToInt32(GetAttributeValue(axisTipsNode, "offset", string.Empty));
@@ -149,7 +149,7 @@ namespace DriverManager.HXTip_SOCON_ST1000
 
                 // The same local is reused for the emergency-stop section. The earlier AxisTips
                 // node is not needed after this point.
-                axisTipsNode = XMLAnalyze.GetXmlElement(Qf4vRVpVoJ, "AxisEStopTips");
+                axisTipsNode = XMLAnalyze.GetXmlElement(_config, "AxisEStopTips");
 
                 // checkNum is required as well. An empty or non-numeric value throws before any
                 // axis is built.

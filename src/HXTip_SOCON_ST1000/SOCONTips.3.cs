@@ -85,7 +85,7 @@ namespace DriverManager.HXTip_SOCON_ST1000
             if (status.Length > 0)
                 alarmCode = GetUnitAlarm(status);
             GetPosition(hXTip);
-            deBvmKYk0b((string)KUYMIxTgqeMHd1wsM8D(4056), status);
+            UserLogInfo((string)KUYMIxTgqeMHd1wsM8D(4056), status);
             ret = string.IsNullOrEmpty(status) ? 0 : -1;
             return ret;
         }
@@ -130,7 +130,7 @@ namespace DriverManager.HXTip_SOCON_ST1000
                     alarmCode[i] = GetUnitAlarm(stateStr);
                 GetPosition(hXTip);
             }
-            deBvmKYk0b((string)KUYMIxTgqeMHd1wsM8D(4056), status.ToString());
+            UserLogInfo((string)KUYMIxTgqeMHd1wsM8D(4056), status.ToString());
             // This overload returns 1 on a non-empty status, where the single-tip overloads return
             // -1.
             return string.IsNullOrEmpty(status.ToString()) ? 0 : 1;
@@ -155,7 +155,7 @@ namespace DriverManager.HXTip_SOCON_ST1000
             if (status.Length > 0)
                 alarmCode = GetUnitAlarm(status);
             GetPosition(hXTip);
-            deBvmKYk0b((string)KUYMIxTgqeMHd1wsM8D(4056), status);
+            UserLogInfo((string)KUYMIxTgqeMHd1wsM8D(4056), status);
             ret = string.IsNullOrEmpty(status) ? 0 : -1;
             return ret;
         }

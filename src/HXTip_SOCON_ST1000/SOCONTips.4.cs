@@ -3,7 +3,6 @@ using SOCON.API;
 using System;
 using System.Collections.Generic;
 using System.Text;
-using SOCON.API.Interface;
 using System.Runtime.CompilerServices;
 
 namespace DriverManager.HXTip_SOCON_ST1000

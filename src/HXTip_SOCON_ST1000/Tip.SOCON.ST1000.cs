@@ -1,6 +1,5 @@
 using DriverLibrary;
 using DriverManager.HXTip_SOCON_ST1000.Model;
-using DriverManager.HXTip_SOCON_ST1000.Service;
 using WelbezoLogger;
 using Newtonsoft.Json;
 using SOCON.API;
@@ -245,7 +244,7 @@ namespace DriverManager.HXTip_SOCON_ST1000
         {
             // Serialises position refreshes, because the parallel loop in the multi-tip SOPALiqDet
             // calls this for several tips at once.
-            lock (OH2qUYX02m)
+            lock (_locker)
             {
                 if (!_connected)
                     return -1;
@@ -279,7 +278,7 @@ namespace DriverManager.HXTip_SOCON_ST1000
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void StartCheckAxisStatus()
         {
-            lock (aupqoM7NkX)
+            lock (comLock)
             {
                 // The flag stops a second monitor thread from starting when this is called again.
                 if (!axkqFhU6cE)
@@ -328,7 +327,7 @@ namespace DriverManager.HXTip_SOCON_ST1000
                     if (DeviceBase.IsEMGStop && DeviceBase.EMGStopType == 1)
                     {
                         if (_connected)
-                            DisConnect();
+                            Close();
                     }
                     else
                     {
@@ -336,21 +335,21 @@ namespace DriverManager.HXTip_SOCON_ST1000
                         {
                             // Disconnects before reconnecting so a half-open session is cleared
                             // before InitTips runs.
-                            DisConnect();
-                            ReConnect();
+                            Close();
+                            Open();
                             InitTips();
                         }
                         // The reachability check runs at most once every 10 seconds, and only when
-                        // Kj1vYQ3NHM is 1.
+                        // comPort is 1.
                         if (!jAlq5jk6h2.IsRunning || jAlq5jk6h2.Elapsed > TimeSpan.FromSeconds(10d))
                         {
                             jAlq5jk6h2.Restart();
-                            if (_connected && Kj1vYQ3NHM == 1)
+                            if (_connected && comPort == 1)
                             {
                                 int internetStatus = 0;
                                 int reserved = 0;
                                 bool isOnline = DriverManager.VelroTec.NativeMethods.InternetGetConnectedState(out internetStatus, reserved)
-                                    && IsHostConnected(kNovgIvi50());
+                                    && DriverManager.VelroTec.NativeMethods.CheckNetStatus(IP);
                                 // Marking the device disconnected here lets the next pass of the
                                 // loop run the reconnect path.
                                 if (!isOnline)

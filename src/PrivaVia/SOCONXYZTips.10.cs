@@ -70,20 +70,19 @@ namespace DriverManager.PrivaVia
         /// <summary> 重写InitTips  </summary>
         public override int InitTips()
         {
-            for (int i = 0; i < TipParams.Count; i++)
+            for (int i = 0; i < TipsCollect.Count; i++)
             {
-                HXTip tip = this.TipParams[i];
-                // Every enabled tip is set up with the same id, 1, not with its own TipId.
-                int socaId = 1;
+                HXTip tip = this.TipsCollect[i];
+                int socaId = tip.TipId;
                 float channelPos = CalYPos(tip);
 
                 // Disabled tips get no init or reset, and their position is not used.
                 if (tip.Enable)
                 {
                     //➢传入实例化类的最大单轴脉冲速度
-                    scDev.InitSOPA(socaId, MaxSpeed);
+                    InitSOPA(socaId, tip.MaxSpeed);
 
-                    scDev.SOPAReset(socaId,
+                    SOPAReset(socaId,
                                  channelPos,    //设置Y位置
                                  100,           //    Spd
                                  (float)tip.AspirateParam.StopSpeed,      //速度
@@ -123,7 +122,7 @@ namespace DriverManager.PrivaVia
             int id1 = 1;
             // The results are ORed together, so any failing step leaves the result nonzero, but
             // error codes from different steps merge into one value.
-            result |= scDev.AspirateSOCA(
+            result |= AspirateSOCA(
                 id,
                 dis,
                 (float)tip.AspirateParam.MaxSpeed,
@@ -143,13 +142,12 @@ namespace DriverManager.PrivaVia
                 vLimit
                );
 
-            result |= scDev.WaitActionDone(id, 3000);
+            result |= WaitActionDone(id, 3000);
             // The theoretical volume position is recorded only for the last operation in the
-            // context. TipParams is indexed by TipId here, so TipId must match the tip's place in
-            // the list.
+            // context.
             if (context.IsLastOperation)
-                this.TipParams[tip.TipId].TipState.VolumePosTheoretical = vol;
-            result |= scDev.WaitActionDone(id, 3000);
+                tip.TipState.VolumePosTheoretical = vol;
+            result |= WaitActionDone(id, 3000);
             return result;
         }
         /// <summary> 重写Mix</summary>
@@ -177,7 +175,7 @@ namespace DriverManager.PrivaVia
 
             // Dispense goes through the same aspirate command, with the foam check off and the
             // dispense empty and block thresholds in place of the aspirate ones.
-            result |= scDev.Aspirate(
+            result |= Aspirate(
                 id,
                 dis,
                 maxSpeed,
@@ -193,11 +191,11 @@ namespace DriverManager.PrivaVia
                 0);
 
             //取走残留状态
-            result |= scDev.WaitActionDone(id, 30000);
+            result |= WaitActionDone(id, 30000);
 
             //弹出
-            result |= scDev.Move(id, 30, maxSpeed, "y");
-            result |= scDev.WaitActionDone(id, 3000);
+            result |= Move(id, 30, maxSpeed, "y");
+            result |= WaitActionDone(id, 3000);
 
 
 
@@ -222,7 +220,7 @@ namespace DriverManager.PrivaVia
             string strVol = vol.ToString("#0.#");
             // An empty string is never sent; "0" takes its place.
             strVol = strVol == "" ? "0" : strVol;
-            result |= scDev.SetAspirateEmptyThreshhold(tipId, strVol);
+            result |= SetAspirateEmptyThreshhold(tipId, strVol);
 
             // The local threshold changes only after the controller accepts the new value, so a
             // failed send leaves the stored value as it was.
@@ -236,7 +234,7 @@ namespace DriverManager.PrivaVia
             int tipId = tip.TipId;
             string strVol = vol.ToString("#0.#");
             strVol = strVol == "" ? "0" : strVol;
-            result |= scDev.SetAspirateBlockThreshhold(tipId, strVol);
+            result |= SetAspirateBlockThreshhold(tipId, strVol);
 
             // The stored block threshold changes only on success, which keeps it equal to what the
             // controller holds.
@@ -250,7 +248,7 @@ namespace DriverManager.PrivaVia
             int tipId = tip.TipId;
             string strVol = vol.ToString("#0.#");
             strVol = strVol == "" ? "0" : strVol;
-            result |= scDev.SetAspirateFoamThreshhold(tipId, strVol);
+            result |= SetAspirateFoamThreshhold(tipId, strVol);
             // The stored foam threshold changes only on success, and a value of 0 or below also
             // turns the foam check off in Aspirate.
             if (result == 0) tip.FoamThreshhold = (float)vol;

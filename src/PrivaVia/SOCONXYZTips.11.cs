@@ -18,18 +18,18 @@ namespace DriverManager.PrivaVia
         /// <returns></returns>
         public override bool SetDispenseEmptyThreshhold()
         {
-            // Max throws InvalidOperationException when m_Tips is empty, so the tip list must hold
+            // Max throws InvalidOperationException when TipsCollect is empty, so the tip list must hold
             // at least one tip before this is called. This also applies to the other methods that
             // begin the same way.
-            int iEnable = m_Tips.Max(n => n.TipId);
-            int iTotal = m_Tips.Max(n => UtilityHelper.UnitDigit(n.TipId) + 10);
-            int iTotalHighLevel = m_Tips.Max(n => UtilityHelper.UnitDigit(n.TipId) + 20);
+            int iEnable = TipsCollect.Max(n => n.TipId);
+            int iTotal = TipsCollect.Max(n => UtilityHelper.UnitDigit(n.TipId) + 10);
+            int iTotalHighLevel = TipsCollect.Max(n => UtilityHelper.UnitDigit(n.TipId) + 20);
             // Only enabled tips get the empty-draw threshold. Disabled tips keep whatever value
             // they had.
-            List<HXTip> SetTipEnable = m_Tips.Where(n => n.Enable == true).ToList();
+            List<HXTip> SetTipEnable = TipsCollect.Where(n => n.Enable == true).ToList();
             foreach (HXTip item in SetTipEnable)
             {
-                var ret = p_Device.SetDispenseEmptyThreshhold(item.TipId, item.DispenseEmptyThreshhold.ToString());
+                var ret = p54WlMTxfC.SetDispenseEmptyThreshhold(item.TipId, item.DispenseEmptyThreshhold.ToString());
                 // The loop stops at the first failed command. Tips handled earlier keep the new
                 // threshold, so a false result can leave the tips partly configured.
                 if (ret == null)
@@ -48,9 +48,9 @@ namespace DriverManager.PrivaVia
         {
             // Unlike the empty-draw threshold, the blocked-needle threshold is sent to every tip,
             // whether enabled or not.
-            foreach (HXTip item in m_Tips)
+            foreach (HXTip item in TipsCollect)
             {
-                var ret = p_Device.SetDispenseBlockThreshhold(item.TipId, item.DispenseBlockThreshhold.ToString());
+                var ret = p54WlMTxfC.SetDispenseBlockThreshhold(item.TipId, item.DispenseBlockThreshhold.ToString());
                 if (ret == null)
                 {
                     return false;
@@ -65,10 +65,10 @@ namespace DriverManager.PrivaVia
         /// <returns></returns>
         public override bool CheckTipIsMounted()
         {
-            int iEnable = m_Tips.Max(n => n.TipId);
-            int iTotal = m_Tips.Max(n => UtilityHelper.UnitDigit(n.TipId) + 10);
-            int iTotalHighLevel = m_Tips.Max(n => UtilityHelper.UnitDigit(n.TipId) + 20);
-            List<HXTip> SetTipEnable = m_Tips.Where(n => n.Enable == true).ToList();
+            int iEnable = TipsCollect.Max(n => n.TipId);
+            int iTotal = TipsCollect.Max(n => UtilityHelper.UnitDigit(n.TipId) + 10);
+            int iTotalHighLevel = TipsCollect.Max(n => UtilityHelper.UnitDigit(n.TipId) + 20);
+            List<HXTip> SetTipEnable = TipsCollect.Where(n => n.Enable == true).ToList();
             if (SetTipEnable.Count == 0)
             {
                 return true;
@@ -89,7 +89,7 @@ namespace DriverManager.PrivaVia
                         {
                             continue;
                         }
-                        var TipMounted = p_Device.CheckTipIsMounted(item.ID);
+                        var TipMounted = p54WlMTxfC.CheckTipIsMounted(item.ID);
                     }
                 }
             }
@@ -102,10 +102,10 @@ namespace DriverManager.PrivaVia
         /// <param name="strAttribut"></param>
         public override void GetAttribut(string strAttribut)
         {
-            int iEnable = m_Tips.Max(n => n.TipId);
-            int iTotal = m_Tips.Max(n => UtilityHelper.UnitDigit(n.TipId) + 10);
-            int iTotalHighLevel = m_Tips.Max(n => UtilityHelper.UnitDigit(n.TipId) + 20);
-            List<HXTip> SetTipEnable = m_Tips.Where(n => n.Enable == true).ToList();
+            int iEnable = TipsCollect.Max(n => n.TipId);
+            int iTotal = TipsCollect.Max(n => UtilityHelper.UnitDigit(n.TipId) + 10);
+            int iTotalHighLevel = TipsCollect.Max(n => UtilityHelper.UnitDigit(n.TipId) + 20);
+            List<HXTip> SetTipEnable = TipsCollect.Where(n => n.Enable == true).ToList();
             if (SetTipEnable.Count == 0)
             {
                 return;
@@ -135,10 +135,10 @@ namespace DriverManager.PrivaVia
         /// <returns></returns>
         public override bool InitSOPA()
         {
-            int iEnable = m_Tips.Max(n => n.TipId);
-            int iTotal = m_Tips.Max(n => UtilityHelper.UnitDigit(n.TipId) + 10);
-            int iTotalHighLevel = m_Tips.Max(n => UtilityHelper.UnitDigit(n.TipId) + 20);
-            List<HXTip> SetTipEnable = m_Tips.Where(n => n.Enable == true).ToList();
+            int iEnable = TipsCollect.Max(n => n.TipId);
+            int iTotal = TipsCollect.Max(n => UtilityHelper.UnitDigit(n.TipId) + 10);
+            int iTotalHighLevel = TipsCollect.Max(n => UtilityHelper.UnitDigit(n.TipId) + 20);
+            List<HXTip> SetTipEnable = TipsCollect.Where(n => n.Enable == true).ToList();
             if (SetTipEnable.Count == 0)
             {
                 return true;
@@ -151,10 +151,10 @@ namespace DriverManager.PrivaVia
                 // A fresh builder is made for each tip, so no reply text carries over from one tip
                 // to the next.
                 StringBuilder sb = new StringBuilder();
-                // iEnable is the largest TipId in m_Tips, so every enabled tip passes this test.
+                // iEnable is the largest TipId in TipsCollect, so every enabled tip passes this test.
                 if (item.TipId <= iEnable)
                 {
-                    var p_sb = p_Device.InitSOPA(item.TipId, item.MaxVolume);
+                    var p_sb = p54WlMTxfC.InitSOPA(item.TipId, item.MaxVolume);
                     if (p_sb == null)
                     {
                         return false;
@@ -183,7 +183,7 @@ namespace DriverManager.PrivaVia
             pStateY.VolumePosTheoretical = 0;    //修正位置数据，供后续验证使用
             // Every argument except the tip id is a fixed value, so all tips are reset with
             // identical parameters.
-            var p_sb = p_Device.SOPAReset(pTip.TipId, 5000, 2000, 300000, 0, false, 10, 3, 0, 0);
+            var p_sb = p54WlMTxfC.SOPAReset(pTip.TipId, 5000, 2000, 300000, 0, false, 10, 3, 0, 0);
             if (p_sb == null)
             {
                 return false;
@@ -200,7 +200,7 @@ namespace DriverManager.PrivaVia
         public override bool InitX()
         {
             float fpAcc = 10;
-            List<HXTip> SetTipEnable = m_Tips.Where(n => n.Enable == true).ToList();
+            List<HXTip> SetTipEnable = TipsCollect.Where(n => n.Enable == true).ToList();
             if (SetTipEnable.Count == 0)
             {
                 return true;
@@ -211,13 +211,13 @@ namespace DriverManager.PrivaVia
                 if (item.XAxis == null || item.YAxis == null) continue;
                 // Homing parameters come from set "0" of the axis. The remaining numeric arguments
                 // are the same for every tip.
-                HXHomeParam pHomeParam = item.XAxis.GetHomeParams("0");
+                HXAxis.HomeParams pHomeParam = item.XAxis.GetHomeParams("0");
                 fpAcc = pHomeParam.HomeVm;
                 int iHomeMode = 0;
                 int dCalTime = 30000;
-                var iRes = p_Device.InitX(item.TipId, pHomeParam.HomeVh, pHomeParam.HomeVm,
+                var iRes = p54WlMTxfC.InitX(item.TipId, pHomeParam.HomeVh, pHomeParam.HomeVm,
                     item.XAxis.DaLiang, pHomeParam.HomeAcc, 1000, 1000, 30000, dCalTime,
-                    item.XAxis.ApproachLimitSensor, item.XAxis.ReverseDir, iHomeMode);
+                    item.XAxis.ApproachLimitSensor, item.XAxis.ReverseDirection, iHomeMode);
                 if (iRes == null)
                 {
                     return false;
@@ -233,7 +233,7 @@ namespace DriverManager.PrivaVia
             {
                 return false;
             }
-            DriverLibrary.HXMoveParam[] pMoveParam = new DriverLibrary.HXMoveParam[1];
+            HXAxis.MotionParams[] pMoveParam = new HXAxis.MotionParams[1];
             // Each axis uses its own move profile: "Move" for X, "Normal" for Y and "Idle" for Z.
             // Only the profile's MaxSpeed is used.
             pMoveParam[0] = pTip.XAxis.GetMoveParams("Move");
@@ -245,7 +245,7 @@ namespace DriverManager.PrivaVia
                   if ((float)ReCalVol == 0.0f)
                   {
                       SOCON.API.Utility.AlarmSettings AlarmSettings = new SOCON.API.Utility.AlarmSettings();
-                      var p_sb = p_Device.MoveX(pTip.TipId, Pos, fMaxSpeed, AlarmSettings);
+                      var p_sb = p54WlMTxfC.MoveX(pTip.TipId, Pos, fMaxSpeed, AlarmSettings);
                       if (p_sb == null)
                       {
                           return false;
@@ -258,7 +258,7 @@ namespace DriverManager.PrivaVia
                       // This deviation limit applies only to moves that carry a nonzero
                       // recalculated volume.
                       AlarmSettings.DeviationLimit = 200;
-                      var p_sb = p_Device.MoveX(pTip.TipId, Pos, fMaxSpeed, AlarmSettings);
+                      var p_sb = p54WlMTxfC.MoveX(pTip.TipId, Pos, fMaxSpeed, AlarmSettings);
                       if (p_sb == null)
                       {
                           return false;
@@ -271,7 +271,7 @@ namespace DriverManager.PrivaVia
         public override bool InitY()
         {
             float fpAcc = 10;
-            List<HXTip> SetTipEnable = m_Tips.Where(n => n.Enable == true).ToList();
+            List<HXTip> SetTipEnable = TipsCollect.Where(n => n.Enable == true).ToList();
             if (SetTipEnable.Count == 0)
             {
                 return true;
@@ -280,10 +280,10 @@ namespace DriverManager.PrivaVia
             {
                 // Y homing needs both the X and Y axes to be present, just as X homing does.
                 if (item.XAxis == null || item.YAxis == null) continue;
-                HXHomeParam pHomeParam = item.YAxis.GetHomeParams("0");
+                HXAxis.HomeParams pHomeParam = item.YAxis.GetHomeParams("0");
                 fpAcc = pHomeParam.HomeVm;
-                var iRes = p_Device.InitY(item.TipId, pHomeParam.HomeVh, pHomeParam.HomeVm,
-                     item.YAxis.DaLiang, 3000, 1000, 1000, item.YAxis.ReverseDir, 30000,
+                var iRes = p54WlMTxfC.InitY(item.TipId, pHomeParam.HomeVh, pHomeParam.HomeVm,
+                     item.YAxis.DaLiang, 3000, 1000, 1000, item.YAxis.ReverseDirection, 30000,
                     item.YAxis.ApproachLimitSensor, false, 0);
                 if (iRes == null)
                 {
@@ -299,11 +299,11 @@ namespace DriverManager.PrivaVia
             {
                 return false;
             }
-            DriverLibrary.HXMoveParam[] pMoveParam = new DriverLibrary.HXMoveParam[1];
+            HXAxis.MotionParams[] pMoveParam = new HXAxis.MotionParams[1];
             pMoveParam[0] = pTip.YAxis.GetMoveParams("Normal");
             {
                 float fMaxSpeed = pMoveParam[0].MaxSpeed;
-                var p_sb = p_Device.MoveY(pTip.TipId, Pos, fMaxSpeed);
+                var p_sb = p54WlMTxfC.MoveY(pTip.TipId, Pos, fMaxSpeed);
                 if (p_sb == null)
                 {
                     return false;
@@ -318,11 +318,11 @@ namespace DriverManager.PrivaVia
             {
                 return false;
             }
-            DriverLibrary.HXMoveParam[] pMoveParam = new DriverLibrary.HXMoveParam[1];
+            HXAxis.MotionParams[] pMoveParam = new HXAxis.MotionParams[1];
             pMoveParam[0] = pTip.ZAxis.GetMoveParams("Idle");
             {
                 float fMaxSpeed = pMoveParam[0].MaxSpeed;
-                var p_sb = p_Device.ZMove(pTip.TipId, Pos, fMaxSpeed);
+                var p_sb = p54WlMTxfC.ZMove(pTip.TipId, Pos, fMaxSpeed);
                 if (p_sb == null)
                 {
                     return false;
@@ -334,7 +334,7 @@ namespace DriverManager.PrivaVia
         public override bool InitZ()
         {
             float fpAcc = 10;
-            List<HXTip> SetTipEnable = m_Tips.Where(n => n.Enable == true).ToList();
+            List<HXTip> SetTipEnable = TipsCollect.Where(n => n.Enable == true).ToList();
             if (SetTipEnable.Count == 0)
             {
                 return true;
@@ -343,10 +343,10 @@ namespace DriverManager.PrivaVia
             {
                 // Z homing needs all three axes. A tip with only a Z axis is not homed.
                 if (item.XAxis == null || item.YAxis == null || item.ZAxis == null) continue;
-                HXHomeParam pHomeParam = item.ZAxis.GetHomeParams("0");
+                HXAxis.HomeParams pHomeParam = item.ZAxis.GetHomeParams("0");
                 fpAcc = pHomeParam.HomeVm;
-                var iRes = p_Device.InitZ(item.TipId, pHomeParam.HomeVh, pHomeParam.HomeVm,
-                    item.ZAxis.DaLiang, 30000, 0, 1, item.ZAxis.ReverseDir,
+                var iRes = p54WlMTxfC.InitZ(item.TipId, pHomeParam.HomeVh, pHomeParam.HomeVm,
+                    item.ZAxis.DaLiang, 30000, 0, 1, item.ZAxis.ReverseDirection,
                     false, false, 0);
                 if (iRes == null)
                 {
@@ -364,7 +364,7 @@ namespace DriverManager.PrivaVia
             }
             // The stop command takes only the tip id. The axis check decides only whether the
             // command is sent.
-            var p_sb = p_Device.Stop(pTip.TipId);
+            var p_sb = p54WlMTxfC.Stop(pTip.TipId);
             if (p_sb == null)
             {
                 return false;
@@ -378,7 +378,7 @@ namespace DriverManager.PrivaVia
             {
                 return false;
             }
-            var p_sb = p_Device.Stop(pTip.TipId);
+            var p_sb = p54WlMTxfC.Stop(pTip.TipId);
             if (p_sb == null)
             {
                 return false;
@@ -392,7 +392,7 @@ namespace DriverManager.PrivaVia
             {
                 return false;
             }
-            var p_sb = p_Device.Stop(pTip.TipId);
+            var p_sb = p54WlMTxfC.Stop(pTip.TipId);
             if (p_sb == null)
             {
                 return false;
@@ -402,7 +402,7 @@ namespace DriverManager.PrivaVia
      
         public override bool GetDiTiPos(HXTip pTip)
         {
-            int iEnable = m_Tips.Max(n => n.TipId);
+            int iEnable = TipsCollect.Max(n => n.TipId);
             // The conditions are tested in order, and the first matching substring wins. "GetDiTi"
             // always triggers the pickup. AspirateWaste and Dispense trigger it only while
             // FinishPoint is not 1. Any other command returns true without moving anything.
@@ -410,7 +410,7 @@ namespace DriverManager.PrivaVia
             {
                 // The pickup starts from the current positions of all three axes, so the tip must
                 // have X, Y and Z axes, or this throws.
-                var p_sb = p_Device.GetDiTi(pTip.TipId, pTip.XAxis.CurPos, pTip.YAxis.CurPos, pTip.ZAxis.CurPos, false, false, false, 10);
+                var p_sb = p54WlMTxfC.GetDiTi(pTip.TipId, pTip.XAxis.CurPos, pTip.YAxis.CurPos, pTip.ZAxis.CurPos, false, false, false, 10);
                 if (p_sb == null)
                 {
                     return false;
@@ -418,7 +418,7 @@ namespace DriverManager.PrivaVia
             }
             else if (pTip.TipState.CmdID.Contains("AspirateWaste") && pTip.FinishPoint != 1)
             {
-                var p_sb = p_Device.GetDiTi(pTip.TipId, pTip.XAxis.CurPos, pTip.YAxis.CurPos, pTip.ZAxis.CurPos, false, false, false, 10);
+                var p_sb = p54WlMTxfC.GetDiTi(pTip.TipId, pTip.XAxis.CurPos, pTip.YAxis.CurPos, pTip.ZAxis.CurPos, false, false, false, 10);
                 if (p_sb == null)
                 {
                     return false;
@@ -426,7 +426,7 @@ namespace DriverManager.PrivaVia
             }
             else if (pTip.TipState.CmdID.Contains("Dispense") && pTip.FinishPoint != 1)
             {
-                var p_sb = p_Device.GetDiTi(pTip.TipId, pTip.XAxis.CurPos, pTip.YAxis.CurPos, pTip.ZAxis.CurPos, false, false, false, 10);
+                var p_sb = p54WlMTxfC.GetDiTi(pTip.TipId, pTip.XAxis.CurPos, pTip.YAxis.CurPos, pTip.ZAxis.CurPos, false, false, false, 10);
                 if (p_sb == null)
                 {
                     return false;

@@ -20,7 +20,7 @@ namespace DriverManager.PrivaVia
             // lists, so a failure partway leaves a partial configuration with no other signal.
             try
             {
-                var node = LFGWu3bcj7.SelectSingleNode("tipsrange");
+                var node = m_xmlframe.SelectSingleNode("tipsrange");
                 j94WtaN1DE = Conversion.Int32(GetAttribute(node, "number", String.Empty));
                 // The array holds one slot per gap between tips, so "number" 5 gives 4 entries. A
                 // "number" of 0 gives a size of -1, which throws, so nothing is loaded and the
@@ -31,7 +31,7 @@ namespace DriverManager.PrivaVia
                 oJNWwTCA4b = Conversion.Int32(GetAttribute(node, "inSpeed", "100000"));
                 Y9jW6y4OLY = Conversion.Int32(GetAttribute(node, "inAcce", "100000"));
                 xL7WrggIkS = Conversion.Int32(GetAttribute(node, "outSpeed", "100000"));
-                v9UWAJP9sn = Conversion.Int32(GetAttribute(node, "outAcce", "100000"));
+                VR_HEATCLEAN = Conversion.Int32(GetAttribute(node, "outAcce", "100000"));
                 // Lines 26 to 31 call GetAttribute before this null check, so a missing
                 // "tipsrange" element relies on GetAttribute coping with a null node.
                 if (node != null)
@@ -68,7 +68,7 @@ namespace DriverManager.PrivaVia
                         Single.TryParse(GetAttribute(item, "ZDistance", String.Empty), out Single zDistance);
                         tip.Distance.Z = zDistance;
                         Single.TryParse(GetAttribute(item, "ADistance", String.Empty), out Single aDistance);
-                        tip.Coordinate.A = aDistance;
+                        tip.Distance.A = aDistance;
 
                         /*偏移*/
                         Single.TryParse(GetAttribute(item, "OffsetX", String.Empty), out Single offsetX);
@@ -128,10 +128,10 @@ namespace DriverManager.PrivaVia
 
                 // The axis section is read only after every tip has loaded. An exception in the
                 // tip loop means no axes are loaded.
-                node = LFGWu3bcj7.SelectSingleNode("pushandget");
+                node = m_xmlframe.SelectSingleNode("pushandget");
                 // The declared count is stored as given. The loop below adds one axis per child
                 // node regardless of this value.
-                qx7WGtKXE0 = Conversion.Int32(GetAttribute(node, "count", String.Empty));
+                VR_HEIGHT = Conversion.Int32(GetAttribute(node, "count", String.Empty));
 
                 if (node != null)
                 {
@@ -189,7 +189,7 @@ namespace DriverManager.PrivaVia
             }
             catch (Exception ex)
             {
-                WriteLog("加载速控送样装置提示出错", ex);
+                WriteLog("加载速控送样装置提示出错", ex.ToString());
             }
         }
         #endregion

@@ -38,7 +38,7 @@ namespace DriverManager.PrivaVia
                 tip.TipState.VolumePosTheoretical = 0;
             }
 
-            JE1WWDPNiG("初始化", res.ToString());
+            WriteLog("初始化", res.ToString());
             // Returns 0 only when no tip reported any error text; a single message from any tip
             // gives -1.
             return string.IsNullOrEmpty(res.ToString()) ? 0 : -1;
@@ -52,15 +52,15 @@ namespace DriverManager.PrivaVia
         {
             if (_connected) return 0;
             var r = -1;
-            if (vQyWBbpjAT == 0)
+            if (m_nConnectType == 0)
             {
                 // The serial setting is expected as "COMn,baud"; the port must be listed by the
                 // system before the number after "COM" and the baud rate are parsed.
-                var comParams = UXPWMiYRmx().Split(new char[] { ',' });
+                var comParams = tipName.Split(new char[] { ',' });
                 var portMissing = !SerialPort.GetPortNames().Any(p => p == comParams[0]);
                 if (portMissing)
                 {
-                    System.Windows.MessageBox.Show("串口不存在：" + UXPWMiYRmx());
+                    System.Windows.MessageBox.Show("串口不存在：" + tipName);
                     return -1;
                 }
                 var comNo = int.Parse(comParams[0].Substring(3));
@@ -72,15 +72,15 @@ namespace DriverManager.PrivaVia
                 int flags;
                 // The network path needs both a connected state and a successful ping of the
                 // controller IP before a connection is tried.
-                var ipsFine = NativeMethods.InternetGetConnectedState(out flags, 0) && new Ping().Send(YiBWntXiD6()).Status == IPStatus.Success;
+                var ipsFine = NativeMethods.InternetGetConnectedState(out flags, 0) && new Ping().Send(DeviceAddress).Status == IPStatus.Success;
                 if (ipsFine)
                 {
                     if (p54WlMTxfC is null)
                     {
                         p54WlMTxfC = new SCDeviceMA();
-                        p54WlMTxfC.ConnectType = (e_ConnectType)vQyWBbpjAT;
+                        p54WlMTxfC.ConnectType = (e_ConnectType)m_nConnectType;
                     }
-                    r = p54WlMTxfC.SOPAConnect(YiBWntXiD6(), RDPWH7osGP()) ? 0 : -1;
+                    r = p54WlMTxfC.SOPAConnect(DeviceAddress, DevicePort) ? 0 : -1;
                 }
             }
 
@@ -93,7 +93,7 @@ namespace DriverManager.PrivaVia
                 r += currentId.Length > 0 ? 0 : -1;
                 if (currentId.Length > 0)
                 {
-                    Console.WriteLine("枪头控制器[" + currentId + "] IP：" + YiBWntXiD6());
+                    Console.WriteLine("枪头控制器[" + currentId + "] IP：" + DeviceAddress);
                     foreach (HXTip tip in TipsCollect)
                     {
                         GetPosition(tip);
@@ -122,7 +122,7 @@ namespace DriverManager.PrivaVia
         {
             IsStop = false;
             IsAlarm = false;
-            if (vQyWBbpjAT == 0)
+            if (m_nConnectType == 0)
             {
                 // The serial connection only closes its port and keeps the device object; the
                 // network path disconnects, disposes it and drops the reference so that Open
@@ -151,7 +151,7 @@ namespace DriverManager.PrivaVia
         public override void Dispose()
         {
             StopCheckTipStatus();
-            Console.WriteLine("释放枪头控制器" + (vQyWBbpjAT == 0 ? "串口：" + UXPWMiYRmx() : "IP：" + YiBWntXiD6()));
+            Console.WriteLine("释放枪头控制器" + (m_nConnectType == 0 ? "串口：" + tipName : "IP：" + DeviceAddress));
             Dispose(true);
             GC.SuppressFinalize(this);
         }
@@ -185,7 +185,7 @@ namespace DriverManager.PrivaVia
             var msg = p54WlMTxfC?.SOPAReset(hXTip.TipId, 5000, 2000, 300000, 0, false, 10, 3, 0, 0);
             hXTip.TipState.VolumePosTheoretical = 0;
             GetPosition(hXTip);
-            JE1WWDPNiG("回原点", msg);
+            WriteLog("回原点", msg);
             return string.IsNullOrEmpty(msg) ? 0 : -1;
         }
 
@@ -216,7 +216,7 @@ namespace DriverManager.PrivaVia
                 strMessageAll.Append(p54WlMTxfC?.WaitActionDone(tip.TipId, 10000));
                 GetPosition(tip);
             }
-            JE1WWDPNiG("回原点", strMessageAll.ToString());
+            WriteLog("回原点", strMessageAll.ToString());
             return string.IsNullOrEmpty(strMessageAll.ToString()) ? 0 : -1;
         }
 
@@ -229,7 +229,7 @@ namespace DriverManager.PrivaVia
         /// </summary>
         /// <param name="alarmcode"></param>
         /// <returns></returns>
-        private AlarmCodeType GetAlarmType(string alarmcode)
+        private AlarmCodeType AlarmMsg2Code(string alarmcode)
         {
             // Cuts the code out of a text like "prefix:CODE,rest": the part after the first ':' up
             // to just before the first ','. With no ':' it starts at index 0; with no ',' it runs

@@ -1,6 +1,6 @@
 namespace DriverManager.PrivaVia
 {
-    using DriverLibrary;
+    using global::DriverLibrary;
     using DriverManager;
     using System.Collections.Generic;
     using System.Text;
@@ -20,7 +20,7 @@ namespace DriverManager.PrivaVia
             alarmCode = AlarmCodeType.NONE;
             if (!_connected) return -1;
             // A disabled tip is skipped and reported as success with no alarm.
-            if (!hXTip.IsEnable) return 0;
+            if (!hXTip.Enable) return 0;
             string cmd = string.Empty;
             cmd = isAir ?
                 p54WlMTxfC?.AspirateSOCA(hXTip.TipId, volume, (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc, false, false, false, 0f, 0f, 0f, 3, 0f, 0, 5000, 100f, 0f) :
@@ -36,7 +36,7 @@ namespace DriverManager.PrivaVia
             // The position is read back after the wait so it reflects where the move actually
             // ended.
             GetPosition(hXTip);
-            InvokeFormLog(StringId.GetStringId(10022), cmd);
+            WriteLog(StringId.GetStringId(10022), cmd);
             return string.IsNullOrEmpty(cmd) ? 0 : -1;
         }
 
@@ -77,7 +77,7 @@ namespace DriverManager.PrivaVia
                     alarmCode[i] = AlarmMsg2Code(msg);
                 GetPosition(hXTip);
             }
-            InvokeFormLog(StringId.GetStringId(10022), strbd.ToString());
+            WriteLog(StringId.GetStringId(10022), strbd.ToString());
             // The group overloads return 1 on error, not -1, so -1 means only not connected.
             return string.IsNullOrEmpty(strbd.ToString()) ? 0 : 1;
         }
@@ -108,7 +108,7 @@ namespace DriverManager.PrivaVia
             bool isLog = cmd.Length > 0;
             if (isLog) alarmCode = AlarmMsg2Code(cmd);
             GetPosition(hXTip);
-            InvokeFormLog(StringId.GetStringId(10022), cmd);
+            WriteLog(StringId.GetStringId(10022), cmd);
             return string.IsNullOrEmpty(cmd) ? 0 : -1;
         }
 
@@ -129,7 +129,7 @@ namespace DriverManager.PrivaVia
         {
             alarmCode = AlarmCodeType.NONE;
             if (!_connected) return -1;
-            if (!hXTip.IsEnable) return 0;
+            if (!hXTip.Enable) return 0;
             string cmd = string.Empty;
             // The second axis id, the tip's unit digit plus 20, is the Z axis driven alongside the
             // plunger for liquid-level following.
@@ -141,7 +141,7 @@ namespace DriverManager.PrivaVia
             bool isLog = cmd.Length > 0;
             if (isLog) alarmCode = AlarmMsg2Code(cmd);
             GetPosition(hXTip);
-            InvokeFormLog(StringId.GetStringId(10022), cmd);
+            WriteLog(StringId.GetStringId(10022), cmd);
             return string.IsNullOrEmpty(cmd) ? 0 : -1;
         }
 
@@ -185,7 +185,7 @@ namespace DriverManager.PrivaVia
                 alarmCode[i] = AlarmMsg2Code(msg);
                 GetPosition(hXTip);
             }
-            InvokeFormLog(StringId.GetStringId(10022), strbd.ToString());
+            WriteLog(StringId.GetStringId(10022), strbd.ToString());
             return string.IsNullOrEmpty(strbd.ToString()) ? 0 : 1;
         }
 

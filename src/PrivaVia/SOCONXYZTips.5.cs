@@ -1,6 +1,5 @@
 using DriverLibrary;
 using DriverLogRecorder;
-using Log.LogMessageAndLevel;
 using SOCON.API;
 using System;
 using System.Collections.Generic;
@@ -29,8 +28,8 @@ namespace DriverManager.PrivaVia
                 // The enable flag is stored on the tip before anything is sent. With all three
                 // checks off, no thresholds are written and the call returns 0, leaving the
                 // device's previous thresholds in place.
-                hXTip.IsAspirateCheck = isCheckEmpty | isCheckBlock | isCheckFoam;
-                if (hXTip.IsAspirateCheck)
+                hXTip.IsCheckAspirate = isCheckEmpty | isCheckBlock | isCheckFoam;
+                if (hXTip.IsCheckAspirate)
                 {
                     StringBuilder recvBuilder = new StringBuilder();
                     string recvStr = string.Empty;
@@ -64,7 +63,7 @@ namespace DriverManager.PrivaVia
                         foamThreshhold = qyNWmpbkX8;
                     }
 
-                    if (hXTip.AspirateEmptyThreshold != emptyThreshhold)
+                    if (hXTip.EmptyThreshhold != emptyThreshhold)
                     {
                         // Each threshold goes to the device only when it differs from the cached
                         // value on the tip. The cache is updated only when the reply string is
@@ -73,25 +72,25 @@ namespace DriverManager.PrivaVia
                         recvBuilder.Append(recvStr);
                         if (recvStr.Length == 0)
                         {
-                            hXTip.AspirateEmptyThreshold = emptyThreshhold;
+                            hXTip.EmptyThreshhold = emptyThreshhold;
                         }
                     }
-                    if (hXTip.AspiratePressureThreshhold != blockThreshhold)
+                    if (hXTip.BlockThreshhold != blockThreshhold)
                     {
                         recvStr = p54WlMTxfC?.SetCerrParSuckPress(hXTip.TipId, blockThreshhold.ToString());
                         recvBuilder.Append(recvStr);
                         if (recvStr.Length == 0)
                         {
-                            hXTip.AspiratePressureThreshhold = blockThreshhold;
+                            hXTip.BlockThreshhold = blockThreshhold;
                         }
                     }
-                    if (hXTip.FoamPressureThreshold != foamThreshhold)
+                    if (hXTip.FoamThreshhold != foamThreshhold)
                     {
                         recvStr = p54WlMTxfC?.SetCerrParFoam(hXTip.TipId, foamThreshhold.ToString());
                         recvBuilder.Append(recvStr);
                         if (recvStr.Length == 0)
                         {
-                            hXTip.FoamPressureThreshold = foamThreshhold;
+                            hXTip.FoamThreshhold = foamThreshhold;
                         }
                     }
 
@@ -129,8 +128,8 @@ namespace DriverManager.PrivaVia
             {
                 // With both checks off, nothing is sent and the cached thresholds stay as they
                 // were.
-                hXTip.IsDispenseCheck = isCheckEmpty | isCheckBlock;
-                if (hXTip.IsDispenseCheck)
+                hXTip.IsCheckDispense = isCheckEmpty | isCheckBlock;
+                if (hXTip.IsCheckDispense)
                 {
                     StringBuilder recvBuilder = new StringBuilder();
                     string recvStr = string.Empty;
@@ -153,22 +152,22 @@ namespace DriverManager.PrivaVia
                         blockThreshhold = WClWeXPehb;
                     }
 
-                    if (hXTip.DispenseEmptyThreshold != emptyThreshhold)
+                    if (hXTip.DispenseEmptyThreshhold != emptyThreshhold)
                     {
                         recvStr = p54WlMTxfC?.SetCerrParOutputEmpty(hXTip.TipId, emptyThreshhold.ToString());
                         recvBuilder.Append(recvStr);
                         if (recvStr.Length == 0)
                         {
-                            hXTip.DispenseEmptyThreshold = emptyThreshhold;
+                            hXTip.DispenseEmptyThreshhold = emptyThreshhold;
                         }
                     }
-                    if (hXTip.DispensePressureThreshold != blockThreshhold)
+                    if (hXTip.DispenseBlockThreshhold != blockThreshhold)
                     {
                         recvStr = p54WlMTxfC?.SetCerrParOutputPress(hXTip.TipId, blockThreshhold.ToString());
                         recvBuilder.Append(recvStr);
                         if (recvStr.Length == 0)
                         {
-                            hXTip.DispensePressureThreshold = blockThreshhold;
+                            hXTip.DispenseBlockThreshhold = blockThreshhold;
                         }
                     }
 
@@ -193,7 +192,7 @@ namespace DriverManager.PrivaVia
         {
             int errCode;
             // 非有效吸头默认已安装
-            if (!CheckActiveTip(hXTip) || !hXTip.IsEnable)
+            if (!hXTip.IsCheckTip || !hXTip.Enable)
             {
                 check = true;
                 errCode = 0;
@@ -259,7 +258,7 @@ namespace DriverManager.PrivaVia
                 }
                 // The position is read back after the wait, so it reflects the finished move.
                 GetPosition(hXTip);
-                UpdateMessage($"{LoggerNameController.HXTipName}-Dispense", recvStr);
+                WriteLog($"{LoggerNameController.HXTipName}-Dispense", recvStr);
                 // Success means the combined command and wait replies are empty. alarmCode stays
                 // at its normal value in every path.
                 if (string.IsNullOrEmpty(recvStr))
@@ -324,7 +323,7 @@ namespace DriverManager.PrivaVia
                     if (suckbackVolumes != null && suckbackVolumes.Length == hXTips.Count) hXTip.TipState.VolumePosTheoretical += suckbackVolumes[i];
                     GetPosition(hXTip);
                 }
-                UpdateMessage($"{LoggerNameController.HXTipName}-Dispense", recvBuilder.ToString());
+                WriteLog($"{LoggerNameController.HXTipName}-Dispense", recvBuilder.ToString());
                 // Any non-empty reply from any tip fails the whole batch, but the volumes of all
                 // tips have already been updated by this point.
                 return string.IsNullOrEmpty(recvBuilder.ToString()) ? 0 : -1;

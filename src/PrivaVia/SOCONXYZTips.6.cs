@@ -217,7 +217,7 @@ namespace DriverManager.PrivaVia
             ret = ret + p54WlMTxfC?.SetAxisBackClearance(hXTip.TipId, hXTip.Hysteresis.ToString());
             ret = ret + p54WlMTxfC?.SetAxisRunOutDistance(hXTip.TipId, hXTip.PostPloughOffset.ToString());
 
-            cam = xukWFWL9qY();
+            cam = GetZHXAxis();
             // The pulses-per-mm value is written only when it lies strictly between 0 and 1. The
             // home offset is always written. Neither of these replies is added to ret.
             if (0 < cam.PulsePerMm && cam.PulsePerMm < 1)
@@ -286,7 +286,7 @@ namespace DriverManager.PrivaVia
 
             // Only a non-empty reply is turned into an alarm code. Position is re-read whether
             // detection succeeded or not.
-            if (ret.Length > 0) alarmCode = do2WqbZqvp(ret.ToString());
+            if (ret.Length > 0) alarmCode = AlarmMsg2Code(ret.ToString());
             GetPosition(hXTip);
             GetZPosition(hXTip);
             WriteLog(Locale.SOCONXYZTips_LiquidLevelDetect, ret.ToString());//SOCON_XYZ液面探测
@@ -332,7 +332,7 @@ namespace DriverManager.PrivaVia
                 // throws.
                 ret.Append(result = p54WlMTxfC?.WaitActionDone(new List<int> { hXTip.TipId, hXTip.TipId.UnitDigit() + 20 },
                                                                10000));//wait Y and single channel Z done
-                if (result.Length > 0) alarmCode[i] = do2WqbZqvp(result);
+                if (result.Length > 0) alarmCode[i] = AlarmMsg2Code(result);
                 GetPosition(hXTip);
                 GetZPosition(hXTip);
             }
@@ -365,7 +365,7 @@ namespace DriverManager.PrivaVia
             // Empty replies are not logged, so only device replies, which are failures, reach the
             // log.
             if (string.IsNullOrEmpty(received)) return;
-            SaveLogProcessing.SaveLog(Locale.SOCONXYZTips_Exexuted + ":" + command + Locale.SOCONXYZTips_Receive + ":" + received);
+            LogHelper.Info(Locale.SOCONXYZTips_Exexuted + ":" + command + Locale.SOCONXYZTips_Receive + ":" + received);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -3,7 +3,6 @@ using SOCON.API.Utility;
 using System;
 using System.Text;
 using System.Runtime.CompilerServices;
-using SOCON.Kernel;
 using log4net;
 using DriverLibrary;
 using System.Collections.Generic;
@@ -40,7 +39,7 @@ namespace DriverManager.PrivaVia
             // Each controller call appends its error text, so an empty buffer means every call
             // succeeded; when the controller field is null the calls append nothing and the result
             // reads as success.
-            SendExceptionMessageToForm(GlobleResourceLanguage.GetLanguage(260), errorSb.ToString());
+            WriteLog(GlobleResourceLanguage.GetLanguage(260), errorSb.ToString());
 
             // Returns 1 rather than -1 on a controller error, unlike the other methods, so callers
             // must treat any nonzero value as failure.
@@ -68,12 +67,12 @@ namespace DriverManager.PrivaVia
                     HXAxis hXAxis = GetZHXAxis();
                     // The axis object converts to the controller axis number; a failure here or in
                     // the read returns -1 and leaves the cached position unchanged.
-                    position = p54WlMTxfC.GetPosition(Convert.ToInt32(hXAxis));
+                    position = p54WlMTxfC.GetPosition(hXAxis.AxisId);
                     hXAxis.Position = position; // 更新机械轴位置信息
-                    hXAxis.UpdateTime = DateTime.Now;
+                    hXAxis.PositionUpdateTime = DateTime.Now;
                     // Timestamp and flag are set together with the position so readers can tell a
                     // fresh hardware read from a value assumed after a move.
-                    hXAxis.PositionUpdated = true;
+                    hXAxis.IsPositionUpdated = true;
                     return 0;
                 }
 
@@ -93,10 +92,10 @@ namespace DriverManager.PrivaVia
                 try
                 {
                     HXAxis hXAxis = GetYHXAxis();
-                    position = p54WlMTxfC.GetPosition(Convert.ToInt32(hXAxis));
+                    position = p54WlMTxfC.GetPosition(hXAxis.AxisId);
                     hXAxis.Position = position;
-                    hXAxis.UpdateTime = DateTime.Now;
-                    hXAxis.PositionUpdated = true;
+                    hXAxis.PositionUpdateTime = DateTime.Now;
+                    hXAxis.IsPositionUpdated = true;
                     return 0;
                 }
 
@@ -116,10 +115,10 @@ namespace DriverManager.PrivaVia
                 try
                 {
                     HXAxis hXAxis = GetHXAxis();
-                    position = p54WlMTxfC.GetPosition(Convert.ToInt32(hXAxis));
+                    position = p54WlMTxfC.GetPosition(hXAxis.AxisId);
                     hXAxis.Position = position;
-                    hXAxis.UpdateTime = DateTime.Now;
-                    hXAxis.PositionUpdated = true;
+                    hXAxis.PositionUpdateTime = DateTime.Now;
+                    hXAxis.IsPositionUpdated = true;
                     return 0;
                 }
                 catch (Exception ex)
@@ -149,26 +148,26 @@ namespace DriverManager.PrivaVia
             // Creep and secondary speeds are one fifth of HomeSpeed; with HomeSpeed 50 both are
             // 10.
             errmsg.Append(p54WlMTxfC?.Home(
-                Convert.ToInt32(hXTipHomeX),
-                Convert.ToSingle(hXTipHomeX.HomeSpeed),
-                Convert.ToSingle(hXTipHomeX.HomeSpeed) / 5f,
-                Convert.ToSingle(hXTipHomeX.HomeSpeed) / 5f,
+                hXTipHomeX.AxisId,
+                Convert.ToSingle(hXTipHomeX.HomeParam.HomeSpeed),
+                Convert.ToSingle(hXTipHomeX.HomeParam.HomeSpeed) / 5f,
+                Convert.ToSingle(hXTipHomeX.HomeParam.HomeSpeed) / 5f,
                 30000f,
                 100,
                 100,
                 40,
-                hXTipHomeX.AlarmSettings,
+                AlarmSettings.None,
                 false,
                 true,
                 64));
             // Waits up to 10000 for the homing action to finish; a timeout comes back as error
             // text rather than an exception.
-            errmsg.Append(p54WlMTxfC?.WaitActionDone(Convert.ToInt32(hXTipHomeX), 10000));
+            errmsg.Append(p54WlMTxfC?.WaitActionDone(hXTipHomeX.AxisId, 10000));
             // The cached position is reset to zero right after homing, before any error check, so
             // a failed home still leaves Position at zero.
             hXTipHomeX.Position = 0f;
 
-            SendExceptionMessageToForm(GlobleResourceLanguage.GetLanguage(4864), errmsg.ToString());
+            WriteLog(GlobleResourceLanguage.GetLanguage(4864), errmsg.ToString());
             if (!string.IsNullOrWhiteSpace(errmsg.ToString()))
             {
                 return -1;
@@ -194,13 +193,13 @@ namespace DriverManager.PrivaVia
             }
             float speed = GetGlobalSpeed(hXAxis, speedRatio);
 
-            errmsg.Append(p54WlMTxfC?.MoveAbs(Convert.ToInt32(hXAxis), position, speed, AlarmSettings.None));
-            errmsg.Append(p54WlMTxfC?.WaitActionDone(Convert.ToInt32(hXAxis), 10000));
+            errmsg.Append(p54WlMTxfC?.MoveAbs(hXAxis.AxisId, position, speed, AlarmSettings.None));
+            errmsg.Append(p54WlMTxfC?.WaitActionDone(hXAxis.AxisId, 10000));
             // The cached position is set to the target even when the move or wait reported an
             // error, so it can differ from the real axis until a position read refreshes it.
             hXAxis.Position = position;
 
-            SendExceptionMessageToForm(GlobleResourceLanguage.GetLanguage(4878), errmsg.ToString());
+            WriteLog(GlobleResourceLanguage.GetLanguage(4878), errmsg.ToString());
             if (!string.IsNullOrWhiteSpace(errmsg.ToString()))
             {
                 return -1;
@@ -223,22 +222,22 @@ namespace DriverManager.PrivaVia
             // The Y homing call takes a different argument layout from X, so values cannot be
             // copied between the two calls position by position.
             errmsg.Append(p54WlMTxfC?.Home(
-                Convert.ToInt32(hXTipHomeY),
-                Convert.ToSingle(hXTipHomeY.HomeSpeed),
-                Convert.ToSingle(hXTipHomeY.HomeSpeed) / 5f,
+                hXTipHomeY.AxisId,
+                Convert.ToSingle(hXTipHomeY.HomeParam.HomeSpeed),
+                Convert.ToSingle(hXTipHomeY.HomeParam.HomeSpeed) / 5f,
                 30000f,
                 100,
                 40,
-                hXTipHomeY.AlarmSettings,
+                AlarmSettings.None,
                 false,
                 60,
                 true,
                 false,
                 64));
-            errmsg.Append(p54WlMTxfC?.WaitActionDone(Convert.ToInt32(hXTipHomeY), 10000));
+            errmsg.Append(p54WlMTxfC?.WaitActionDone(hXTipHomeY.AxisId, 10000));
             hXTipHomeY.Position = 0f;
 
-            SendExceptionMessageToForm(GlobleResourceLanguage.GetLanguage(4898), errmsg.ToString());
+            WriteLog(GlobleResourceLanguage.GetLanguage(4898), errmsg.ToString());
             if (!string.IsNullOrWhiteSpace(errmsg.ToString()))
             {
                 return -1;
@@ -268,11 +267,11 @@ namespace DriverManager.PrivaVia
             }
             float speed = GetGlobalSpeed(hXAxis, speedRatio);
 
-            errmsg.Append(p54WlMTxfC?.MoveAbs(Convert.ToInt32(hXAxis), position, speed));
-            errmsg.Append(p54WlMTxfC?.WaitActionDone(Convert.ToInt32(hXAxis), 10000));
+            errmsg.Append(p54WlMTxfC?.MoveAbs(hXAxis.AxisId, position, speed));
+            errmsg.Append(p54WlMTxfC?.WaitActionDone(hXAxis.AxisId, 10000));
             hXAxis.Position = position;
 
-            SendExceptionMessageToForm(GlobleResourceLanguage.GetLanguage(4912), errmsg.ToString());
+            WriteLog(GlobleResourceLanguage.GetLanguage(4912), errmsg.ToString());
             if (!string.IsNullOrWhiteSpace(errmsg.ToString()))
             {
                 return -1;
@@ -340,9 +339,9 @@ namespace DriverManager.PrivaVia
         [MethodImpl(MethodImplOptions.NoInlining)]
         float GetGlobalSpeed(HXAxis hXAxis, int rate = 100)
         {
-            // Worked example: GlobalSpeed 50, UpperLimit 200, rate 100 gives 50 * 0.01 * 200 * 100
+            // Worked example: GlobalSpeed 50, MaxSpeed 200, rate 100 gives 50 * 0.01 * 200 * 100
             // * 0.01 = 100; both factors are percentages scaling the axis upper limit.
-            return DeviceBase.GlobalSpeed * 0.01f * Convert.ToSingle(hXAxis.UpperLimit) * (float)rate * 0.01f;
+            return DeviceBase.GlobalSpeed * 0.01f * Convert.ToSingle(hXAxis.MotionParam.MaxSpeed) * (float)rate * 0.01f;
         }
     }
 }

@@ -30,18 +30,18 @@ namespace DriverManager.PrivaVia
             if (!_connected)
                 return -1;
 
-            zAxis = GetZAxis();
+            zAxis = GetZHXAxis();
             if (ReturnString == null) ReturnString = new StringBuilder();
 
             // Each controller call's reply is appended to one buffer, and an empty buffer
             // afterwards is the only success test, so any text returned by any call marks the
             // whole action as failed.
-            ReturnString.Append(p54WlMTxfC?.SCXYZ_Home(zAxis.Name(), Convert.ToSingle(zAxis.Vels()),
-                             Convert.ToSingle(zAxis.Vels()) * 0.6f, 30000, 100, 40, zAxis.PowerRatio(), false, true, false, 64));
+            ReturnString.Append(p54WlMTxfC?.SCXYZ_Home(zAxis.Name, Convert.ToSingle(zAxis.HomeParam.HomeSpeed),
+                             Convert.ToSingle(zAxis.HomeParam.HomeSpeed) * 0.6f, 30000, 100, 40, zAxis.InvertStep, false, true, false, 64));
 
             // Runs after the home move, so the position read back or reset here belongs to the
             // homed axis.
-            ReturnString.Append(p54WlMTxfC?.SCXYZ_HomeCurrentPosition(zAxis.Name(), 10000));
+            ReturnString.Append(p54WlMTxfC?.SCXYZ_HomeCurrentPosition(zAxis.Name, 10000));
 
             // The cached Z position is set to zero even when the controller returned an error, so
             // a failed home still leaves the cache reading zero.
@@ -146,8 +146,7 @@ namespace DriverManager.PrivaVia
             // told to halt.
             ReturnString.Append(p54WlMTxfC?.SCXYZ_HomeCurrentPosition(iAxisX, 10000));
 
-            // Refreshes the cached Y position, not X.
-            GetYPosition(hXTip);
+            GetXPosition(hXTip);
 
             WriteLog("StopMoveX：", ReturnString.ToString());
 
@@ -293,7 +292,7 @@ namespace DriverManager.PrivaVia
             bool bCheckZ = false;
 
             if (ReturnString == null) ReturnString = new StringBuilder();
-            ZHxAxis = GetZAxis();
+            ZHxAxis = GetZHXAxis();
 
             // A ratio of zero is taken to mean "use the stored default" rather than a standing
             // axis.
@@ -301,7 +300,7 @@ namespace DriverManager.PrivaVia
             if (bSpeedFalg)
                 speedRatio = oJNWwTCA4b;
 
-            fVels = GetAxisVels(ZHxAxis, speedRatio);
+            fVels = GetGlobalSpeed(ZHxAxis, speedRatio);
 
             // speedRatio2 follows the same zero-means-default rule, but the speed derived from it
             // is not passed to any command below.
@@ -309,20 +308,20 @@ namespace DriverManager.PrivaVia
             if (bSpeed2Flag)
                 speedRatio2 = Y9jW6y4OLY;
 
-            fZVelSpeed = GetAxisVels(ZHxAxis, speedRatio2);
+            fZVelSpeed = GetGlobalSpeed(ZHxAxis, speedRatio2);
 
             // The second position argument is position minus safePos; for example position 80 with
             // safePos 5 gives 75.
-            ReturnString.Append(p54WlMTxfC?.SCXYZ_MoveAbsWaitInPos(ZHxAxis.Name(), position, position - safePos, fVels, false, false, false, 0));
+            ReturnString.Append(p54WlMTxfC?.SCXYZ_MoveAbsWaitInPos(ZHxAxis.Name, position, position - safePos, fVels, false, false, false, 0));
 
             // The pause happens after the wait-in-position move and before the position calls that
             // follow it.
             Thread.Sleep(xL7WrggIkS);
 
-            ReturnString.Append(p54WlMTxfC?.SCXYZ_HomeCurrentPosition(ZHxAxis.Name(), 10000));
+            ReturnString.Append(p54WlMTxfC?.SCXYZ_HomeCurrentPosition(ZHxAxis.Name, 10000));
 
             // A second position call is issued using the tip's own name as the axis.
-            ReturnString.Append(p54WlMTxfC?.SCXYZ_HomeCurrentPosition(hXTip.Name(), 10000));
+            ReturnString.Append(p54WlMTxfC?.SCXYZ_HomeCurrentPosition(hXTip.Name, 10000));
 
             // The cached Z position is updated only when no call returned text, and it is set to
             // safePos rather than to the target position.
@@ -372,26 +371,26 @@ namespace DriverManager.PrivaVia
 
             if (ReturnString == null) ReturnString = new StringBuilder();
 
-            XHxAxis = GetXAxis();
-            YHxAxis = GetYAxis();
+            XHxAxis = GetHXAxis();
+            YHxAxis = GetYHXAxis();
 
             // A zero or negative ratio falls back to 20, whereas LoadTip falls back to a stored
             // value and only does so for exactly zero.
             if (speedRatio <= 0)
                 speedRatio = 20;
 
-            fXVels = GetAxisVels(XHxAxis, speedRatio);
-            fYVels = GetAxisVels(YHxAxis, speedRatio);
+            fXVels = GetGlobalSpeed(XHxAxis, speedRatio);
+            fYVels = GetGlobalSpeed(YHxAxis, speedRatio);
 
             // X is started without waiting for it to reach position, and Y then waits for its own
             // position, so both axes travel at the same time and only Y's arrival is awaited here.
-            ReturnString.Append(p54WlMTxfC?.SCXYZ_MoveAbs(XHxAxis.Name(), positionX, fXVels, default(AlarmSettings)));
+            ReturnString.Append(p54WlMTxfC?.SCXYZ_MoveAbs(XHxAxis.Name, positionX, fXVels, default(AlarmSettings)));
 
-            ReturnString.Append(p54WlMTxfC?.SCXYZ_MoveAbsWaitInPos(YHxAxis.Name(), positionY, fYVels));
+            ReturnString.Append(p54WlMTxfC?.SCXYZ_MoveAbsWaitInPos(YHxAxis.Name, positionY, fYVels));
 
-            ReturnString.Append(p54WlMTxfC?.SCXYZ_HomeCurrentPosition(XHxAxis.Name(), 10000));
+            ReturnString.Append(p54WlMTxfC?.SCXYZ_HomeCurrentPosition(XHxAxis.Name, 10000));
 
-            ReturnString.Append(p54WlMTxfC?.SCXYZ_HomeCurrentPosition(YHxAxis.Name(), 10000));
+            ReturnString.Append(p54WlMTxfC?.SCXYZ_HomeCurrentPosition(YHxAxis.Name, 10000));
 
             // Both cached positions are set to their targets even if a call returned an error.
             XHxAxis.CurPos = positionX;

@@ -38,20 +38,20 @@ namespace DriverManager.PrivaVia
                 // Z is started and waited on before X and Y move, so the vertical axis homes
                 // first.
                 HXAxis tipAxisX, tipAxisY, tipAxisZ;
-                tipAxisX = AxisX;
-                tipAxisY = AxisY;
-                tipAxisZ = AxisZ;
+                tipAxisX = GetHXAxis();
+                tipAxisY = GetYHXAxis();
+                tipAxisZ = GetZHXAxis();
                 //Z方向先回零
-                sbResult.Append(p54WlMTxfC?.MoveOrigin(tipAxisZ.nAXisNo, tipAxisZ.AxisMoveInfo.AxisHomeRate, tipAxisZ.AxisMoveInfo.AxisHomeRate * 0.6f,
-                    30000, 100, 40, tipAxisZ.AxisMoveInfo.HomeAcc, false, true, false, 64));
-                sbResult.Append(p54WlMTxfC?.WaitActionDone(tipAxisZ.nAXisNo, 10000));
+                sbResult.Append(p54WlMTxfC?.MoveOrigin(tipAxisZ.AxisId, tipAxisZ.HomeParam.HomeSpeed, tipAxisZ.HomeParam.HomeSpeed * 0.6f,
+                    30000, 100, 40, tipAxisZ.HomeParam.HomeAcc, false, true, false, 64));
+                sbResult.Append(p54WlMTxfC?.WaitActionDone(tipAxisZ.AxisId, 10000));
                 //X方向回正
-                sbResult.Append(p54WlMTxfC?.MoveOrigin(tipAxisX.nAXisNo, tipAxisX.AxisMoveInfo.AxisHomeRate, tipAxisX.AxisMoveInfo.AxisHomeRate / 5,
-                    tipAxisX.AxisMoveInfo.AxisHomeRate / 5, 30000, 100, 100, 40, tipAxisX.AxisMoveInfo.HomeAcc, false, true, 64));
-                sbResult.Append(p54WlMTxfC?.MoveTo(tipAxisY.nAXisNo, tipAxisY.AxisMoveInfo.AxisHomeRate, tipAxisY.AxisMoveInfo.AxisHomeRate / 5, 30000, 100, 40, tipAxisY.AxisMoveInfo.HomeAcc,
+                sbResult.Append(p54WlMTxfC?.MoveOrigin(tipAxisX.AxisId, tipAxisX.HomeParam.HomeSpeed, tipAxisX.HomeParam.HomeSpeed / 5,
+                    tipAxisX.HomeParam.HomeSpeed / 5, 30000, 100, 100, 40, tipAxisX.HomeParam.HomeAcc, false, true, 64));
+                sbResult.Append(p54WlMTxfC?.MoveTo(tipAxisY.AxisId, tipAxisY.HomeParam.HomeSpeed, tipAxisY.HomeParam.HomeSpeed / 5, 30000, 100, 40, tipAxisY.HomeParam.HomeAcc,
                     false, 60, true, false, 64));
                 // X and Y are waited on together, each with a 10000 ms limit.
-                sbResult.Append(p54WlMTxfC?.WaitActionDone(new List<int>() { tipAxisX.nAXisNo, tipAxisY.nAXisNo }, 10000));
+                sbResult.Append(p54WlMTxfC?.WaitActionDone(new List<int>() { tipAxisX.AxisId, tipAxisY.AxisId }, 10000));
 
                 //TipAz 1 to home
                 TipsCollect.ToList().ForEach(tip => tip.AZ1Home = false);
@@ -74,7 +74,7 @@ namespace DriverManager.PrivaVia
                 }
 
                 string result = sbResult.ToString();
-                logger.Debug("Home" + result);
+                LogHelper.Debug("Home" + result);
 
                 if (string.IsNullOrEmpty(result))
                 {
@@ -96,7 +96,7 @@ namespace DriverManager.PrivaVia
         public void StartCheckAxisStatus()
         {
             // The lock and flag ensure that only one watchdog thread is started.
-            lock (lCFWg79Ktx)
+            lock (g_locker_client)
             {
                 if (!PBsWV0EXi6)
                 {
@@ -148,7 +148,7 @@ namespace DriverManager.PrivaVia
                     {
                         if (_connected)
                         {
-                            DisConnect();
+                            Close();
                         }
                     }
                     else
@@ -157,9 +157,9 @@ namespace DriverManager.PrivaVia
                         {
                             // The device is disconnected before reconnecting, so Connect always
                             // starts from a closed state.
-                            DisConnect();
-                            Connect();
-                            FlushTimeDataLiqHandle();
+                            Close();
+                            Open();
+                            Initial();
                         }
 
                         // The loop runs about once a second, but this stopwatch limits the network
@@ -168,10 +168,10 @@ namespace DriverManager.PrivaVia
                         if (!kPZWE72OXO.IsRunning || kPZWE72OXO.Elapsed > TimeSpan.FromSeconds(10))
                         {
                             kPZWE72OXO.Restart();
-                            if (_connected && this.vQyWBbpjAT == 1)//是要检测连接状态的
+                            if (_connected && this.m_nConnectType == 1)//是要检测连接状态的
                             {
                                 int x = 0;
-                                bool connect = NativeMethods.InternetGetConnectedState(out x, 0) && PingApi.Ping(IP);
+                                bool connect = NativeMethods.InternetGetConnectedState(out x, 0) && NativeMethods.CheckNetStatus(DeviceAddress);
                                 if (!connect)
                                 {
                                     // This only marks the link as lost; the next pass reconnects

@@ -1,13 +1,14 @@
 namespace DriverManager.PrivaVia
 {
     using System;
+    using System.Collections.Generic;
     using System.Diagnostics;
     using System.IO;
     using System.Text;
     using System.Threading;
     using System.Xml;
     using DataRWDalDrive.Model;
-    using DriverLibrary;
+    using global::DriverLibrary;
     using SOCON.API;
     using SOCON.API.Utility;
     using utilitys;
@@ -15,52 +16,54 @@ namespace DriverManager.PrivaVia
     public partial class SOCONXYZTips : TipsBase
     {
         public static string tipFile;
-        private Thread OccupancyThread;
-        private SCDevice m_SCDevice = new SCDevice();
+        private Thread NOmWCqfnnp;
+        private SCDeviceMA p54WlMTxfC = new SCDeviceMA();
         private XmlNode m_xmlframe = null;
         private int m_nConnectType = 0;
         private string tipName { get; set; } = "THA1G23653NMX56";
         private string DeviceAddress { get; set; } = @"\Robot\XYZTip";
         private int DevicePort { get; set; } = 4001;
-        private int Baud = 115200;
+        private int VNbWZKLnDa = 115200;
         private uint TimeFrame = 100 * 1000;
-        private bool m_bThreadExit = false;
-        private int PR_STEP = 0;
-        private int VR_HEAT = 0;
-        private int VR_VOLTSTEP = 50;
-        private int VTHRESHOLD = 50;
+        private bool PBsWV0EXi6 = false;
+        private int j94WtaN1DE = 0;
+        private int oJNWwTCA4b = 0;
+        private int Y9jW6y4OLY = 50;
+        private int xL7WrggIkS = 50;
         private int VR_HEATCLEAN = 300;
         private int VR_HEIGHT = 300;
-        private float m_fAverage_60min = 0;
-        private float m_fAverage_30min = 0;
-        private float m_fAverage_15min = 0;
-        private float m_fAverage_5min = 0;
-        private float m_fAverage = 0;
+        private float TGhWbJMwBO = 0;
+        private float mK4W15sXV7 = 0;
+        private float qyNWmpbkX8 = 0;
+        private float s0wWaUx4Ba = 0;
+        private float WClWeXPehb = 0;
 
         private object g_locker_client = null; //=仪器链接时的锁
-        private object g_locker_client_data = null; //仪器数据相关操作的锁。
+        private object IKhWjvpx0k = null; //仪器数据相关操作的锁。
         private object g_locker_device = null; //=设备通信时的锁
 
-        private bool RecvThreadOffline = false;
-        private Stopwatch RecvThreadWatcher = new Stopwatch();
+        private bool VPBWhMJE9L = false;
+        private Stopwatch kPZWE72OXO = new Stopwatch();
+
+        /// <summary>
+        /// Attributes of the tips (which tips take which checks).
+        /// </summary>
+        private List<HXTipAttribut> m_Attribut = new List<HXTipAttribut>();
 
         private SOCONXYZTips()
         {
             this.g_locker_client = new object();
-            this.g_locker_client_data = new object();
+            this.IKhWjvpx0k = new object();
             this.g_locker_device = new object();
         }
 
         public SOCONXYZTips(string deviceName)
         {
             this.g_locker_client = new object();
-            this.g_locker_client_data = new object();
+            this.IKhWjvpx0k = new object();
             this.g_locker_device = new object();
 
-            // The background thread starts before tipFile and m_xmlframe are set, so anything it
-            // reads from them may still be null or from a previous instance, since tipFile is
-            // static.
-            StartOccupancyThread(this, deviceName);
+            Init(deviceName);
             SoftwareInformation si = BasisInfoManager.getSoftwareInformation();
             // tipFile is static and shared by every instance; each construction overwrites it.
             // Example: SoftwareType "A", empty SoftwareName gives BaseDirectory +
@@ -73,25 +76,25 @@ namespace DriverManager.PrivaVia
             // keep the field defaults.
             m_xmlframe = getXmlNode(deviceName);
             LoadConnectSettings();
-            LoadTipFile(tipFile);
+            Initialize(tipFile);
             LoadVoltageConfig();
             // Runs after LoadConnectSettings so m_nConnectType reflects the XML; the value is cast
             // without range checks.
-            SetConnectParameters(m_SCDevice, (e_ConnectType)m_nConnectType);
+            p54WlMTxfC.SetConnectType((e_ConnectType)m_nConnectType);
 
-            if (m_SCDevice != null)
+            if (p54WlMTxfC != null)
             {
                 // Slots 1 and 2 are registered as HW_None_Name and slot 3 as the tip device, in
                 // that order.
-                m_SCDevice.UpdateDevice(1, DeviceTypeEnum.HW_None_Name);
+                p54WlMTxfC.UpdateDevice(1, DeviceTypeEnum.HW_None_Name);
             }
-            if (m_SCDevice != null)
+            if (p54WlMTxfC != null)
             {
-                m_SCDevice.UpdateDevice(2, DeviceTypeEnum.HW_None_Name);
+                p54WlMTxfC.UpdateDevice(2, DeviceTypeEnum.HW_None_Name);
             }
-            if (m_SCDevice != null)
+            if (p54WlMTxfC != null)
             {
-                m_SCDevice.UpdateDevice(3, DeviceTypeEnum.HW_Tips_Name);
+                p54WlMTxfC.UpdateDevice(3, DeviceTypeEnum.HW_Tips_Name);
             }
         }
 
@@ -128,7 +131,7 @@ namespace DriverManager.PrivaVia
             }
         }
 
-        private string GetAttributeValue(XmlNode node, string attributeName, string defaultValue)
+        private string GetAttribute(XmlNode node, string attributeName, string defaultValue)
         {
             if (node == null)
             {
@@ -191,6 +194,98 @@ namespace DriverManager.PrivaVia
                     DevicePort = Convert.ToInt32(innerText4);
                 }
             }
+        }
+
+        /// <summary>
+        /// The frame has no voltage settings: nothing to load.
+        /// </summary>
+        private void LoadVoltageConfig()
+        {
+        }
+
+        /// <summary>
+        /// Marks a tip as taking part in a transfer or not: an inactive tip has no running command.
+        /// </summary>
+        private void TransferSetActive(HXTip tip, bool active)
+        {
+            if (!active)
+                tip.TipState.CmdID = string.Empty;
+        }
+
+        /// <summary>
+        /// Plunger position of a volume on the tip's calibration line.
+        /// </summary>
+        private float CalYPos(HXTip tip, float vol = 0)
+        {
+            return vol * tip.CalRatio + tip.CalOffset;
+        }
+
+        /// <summary>
+        /// Reads the named data of the enabled tips from the device (their plunger positions).
+        /// </summary>
+        private void GetData(string name)
+        {
+            foreach (HXTip tip in TipsCollect)
+            {
+                if (tip.Enable)
+                {
+                    GetLiquidPos(tip, out float value);
+                    tip.TipState.VolumePos = value;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Device commands with int results (0 done, -1 refused), as the TipsCollect pieces use them.
+        /// </summary>
+        private static int Result(string reply)
+        {
+            return string.IsNullOrEmpty(reply) ? 0 : -1;
+        }
+
+        private int InitSOPA(int id, float speed)
+        {
+            return Result(p54WlMTxfC?.InitSOPA(id, speed));
+        }
+
+        private int SOPAReset(int id, float position, float speed, float startSpeed, float acc, bool check, float p6, float p7, float p8, int mode)
+        {
+            return Result(p54WlMTxfC?.SOPAReset(id, position, speed, startSpeed, acc, check, p6, p7, p8, mode));
+        }
+
+        private int AspirateSOCA(int id, float vol, float maxSpeed, float startSpeed, float acc, bool foam, bool empty, bool block, float emptyValue, float blockValue, float foamValue, int levelMode, float probeSpeed, int id1, int timeout, float p15, float vLimit)
+        {
+            return Result(p54WlMTxfC?.AspirateSOCA(id, vol, maxSpeed, startSpeed, acc, foam, empty, block, emptyValue, blockValue, foamValue, levelMode, probeSpeed, id1, timeout, p15, vLimit));
+        }
+
+        private int Aspirate(int id, float vol, float maxSpeed, float startSpeed, float acc, bool p5, bool empty, bool block, float emptyValue, int p9, int timeout, float blockValue, float p12)
+        {
+            return Result(p54WlMTxfC?.AspirateSOCA(id, vol, maxSpeed, startSpeed, acc, p5, empty, block, emptyValue, p9, timeout, blockValue, p12));
+        }
+
+        private int WaitActionDone(int id, int timeout)
+        {
+            return Result(p54WlMTxfC?.WaitActionDone(id, timeout));
+        }
+
+        private int Move(int id, float position, float speed, string axis)
+        {
+            return Result(p54WlMTxfC?.Move(id, position, speed, axis));
+        }
+
+        private int SetAspirateEmptyThreshhold(int id, string value)
+        {
+            return Result(p54WlMTxfC?.SetCerrParEmpty(id, value));
+        }
+
+        private int SetAspirateBlockThreshhold(int id, string value)
+        {
+            return Result(p54WlMTxfC?.SetCerrParSuckPress(id, value));
+        }
+
+        private int SetAspirateFoamThreshhold(int id, string value)
+        {
+            return Result(p54WlMTxfC?.SetCerrParFoam(id, value));
         }
     }
 }

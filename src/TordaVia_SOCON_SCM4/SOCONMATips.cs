@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Data;
 using System.Text;
 using System.Xml;
 using System.Threading;
@@ -8,46 +10,56 @@ using System.IO;
 using DriverLibrary;
 using SOCON.API;
 
-namespace DriverManager.TordaVia_SOCON_SCM4
+namespace DriverManager.HXTip_SOCON_SCM4
 {
     public partial class SOCONMATips : TipsBase
     {
-        private SCDeviceMA test = new SCDeviceMA();
+        private SCDeviceMA eFPUVC35kN = new SCDeviceMA();
 
         public static String tipFile;
-        private Thread theCheckConnectThread;
+        private Thread Ee8UE18wEO;
         private XmlNode xmlNode_Info = null;
         private int conType = 0;
         private String path { get; set; } = "DD";
         private String IPAdress { get; set; } = "192.168.4.3";
         private int port { get; set; } = 4001;
-        private int baudrate = 115200;
+        private int GnuURhSAi8 = 115200;
         private uint Timeout = 100000;
 
-        private bool blueTooth = false;
+        private bool FJFUJecHIv = false;
 
-        private int refreshCount = 0;
-        private int checkData_End = 0;
+        private int Ml6UpZQyrw = 0;
+        private int mTCUzhPomo = 0;
         private int reFreshTipInterval = 50;
-        private int noConnectTimes = 50;
+        private int ab8oym35pM = 50;
         private int sleepTimes = 300;
         private int checkConnectSleepTimes = 300;
 
-        private float fastWarningTemp = 0;
-        private float fastMaxTemp = 0;
-        private float maxWarningTemp = 0;
-        private float footWarningTemp = 0;
-        private float maxFootTemp = 0;
+        private float r6QoIoPIZp = 0;
+        private float jB8o2Quu1F = 0;
+        private float cANoQGHadl = 0;
+        private float U08ovFNEjA = 0;
+        private float qugoqTOAJn = 0;
 
         private object objRef = new object();
 
-        private object refreshTipDataObjRef = new object();
+        private object YaooUwMnF2 = new object();
 
         private object refreshFootDataObjRef = new object();
 
-        private bool startChecked = false;
+        private bool MgxoFCWFB0 = false;
 
-        private Stopwatch sw_test = new Stopwatch();
+        private Stopwatch fH8o5BfABg = new Stopwatch();
+
+        /// <summary>
+        /// Tips registered for the database mode, by tip id.
+        /// </summary>
+        private Dictionary<int, bool> SupperedListDatabaseMode = new Dictionary<int, bool>();
+
+        /// <summary>
+        /// Tip info rows (state_pos, vol_pos, head_height), one per tip id.
+        /// </summary>
+        private DataTable tipInfo = new DataTable("TipInfo");
 
         private SOCONMATips()
         {
@@ -71,9 +83,9 @@ namespace DriverManager.TordaVia_SOCON_SCM4
             // resulted, 0 when nothing was found.
             xmlNode_Info = GetXmlNode_Info(deviceName);
             GetConnectInfo();
-            ReadXml(tipFile);
+            InitTipsAxes(tipFile);
             DriverUtility.GetVersion();
-            test.Connect((SOCON.API.Utility.e_ConnectType)conType);
+            eFPUVC35kN.Connect((SOCON.API.Utility.e_ConnectType)conType);
         }
 
         private XmlNode GetXmlNode_Info(String b)
@@ -114,7 +126,7 @@ namespace DriverManager.TordaVia_SOCON_SCM4
             return end;
         }
 
-        private string getXmlString(XmlNode b, string c, string e)
+        private string PickXmlNodeValue(XmlNode b, string c, string e)
         {
             string str;
             // Returns the default e when the node or the child selected by c is absent; a present
@@ -174,6 +186,110 @@ namespace DriverManager.TordaVia_SOCON_SCM4
                     port = Convert.ToInt32(xmlNode.InnerText.Trim());
                 }
             }
+        }
+
+        private string GetComSetting()
+        {
+            return path;
+        }
+
+        private string GetIPAddress()
+        {
+            return IPAdress;
+        }
+
+        private int GetNetPort()
+        {
+            return port;
+        }
+
+        /// <summary>
+        /// True when the list holds every tip of the head, so one broadcast command serves them all.
+        /// </summary>
+        private bool IsAllTips(List<HXTip> hXTips)
+        {
+            return hXTips.Count == Ml6UpZQyrw;
+        }
+
+        private void SetBusy(bool busy)
+        {
+            IsRunning = busy;
+        }
+
+        private void SetBreak(bool busy)
+        {
+            IsRunning = busy;
+        }
+
+        /// <summary>
+        /// Axis ids of a tip: its Y axis (separation and main arm axis), Z axis (other arm axis) and plunger.
+        /// </summary>
+        private int SeparationAxisNo(HXTip tip)
+        {
+            return tip.TipId.UnitDigit() + 10;
+        }
+
+        private int MainAxisNo(HXTip tip)
+        {
+            return tip.TipId.UnitDigit() + 10;
+        }
+
+        private int OtherAxisNo(HXTip tip)
+        {
+            return tip.TipId.UnitDigit() + 20;
+        }
+
+        private int TipAxisNo(HXTip tip)
+        {
+            return tip.TipId;
+        }
+
+        private int ArmAxisNo(HXTip tip)
+        {
+            return tip.TipId;
+        }
+
+        /// <summary>
+        /// The info row of a tip, added on first use.
+        /// </summary>
+        private DataRow GetTipInfo(int tipId)
+        {
+            if (tipInfo.Columns.Count == 0)
+            {
+                tipInfo.Columns.Add("tip_id", typeof(int));
+                tipInfo.Columns.Add(nameof(SaveTipIndex.state_pos), typeof(object));
+                tipInfo.Columns.Add(nameof(SaveTipIndex.vol_pos), typeof(float)).DefaultValue = 0f;
+                tipInfo.Columns.Add(nameof(SaveTipIndex.head_height), typeof(float)).DefaultValue = 0f;
+            }
+            foreach (DataRow row in tipInfo.Rows)
+            {
+                if ((int)row["tip_id"] == tipId)
+                    return row;
+            }
+            return tipInfo.Rows.Add(tipId);
+        }
+
+        private void SetTipInfo(int tipId, SaveTipIndex index, object value, string name)
+        {
+            GetTipInfo(tipId)[name] = value;
+        }
+
+        private void SetTipInfoMd(DataRow row)
+        {
+            row.AcceptChanges();
+        }
+
+        private float GetLiquidOffset(int tipId)
+        {
+            return (float)GetTipInfo(tipId)[nameof(SaveTipIndex.vol_pos)];
+        }
+
+        /// <summary>
+        /// Writes a property of the tip's channel; 0 done, -1 refused.
+        /// </summary>
+        private int SetProperty(HXTip tip, int index, float value)
+        {
+            return string.IsNullOrEmpty(eFPUVC35kN?.SetProperty(tip.TipId, index, value.ToString())) ? 0 : -1;
         }
     }
 }

@@ -134,24 +134,24 @@ namespace DriverManager.VelroTec
             Int32 result = 0;
             // Axes are set up in index order, and the loop returns on the first failure, so later
             // axes stay untouched.
-            for (int axisIndex = 0; axisIndex < UnbDIbPjii; ++axisIndex)
+            for (int axisIndex = 0; axisIndex < AxesCount; ++axisIndex)
             {
                 var axis = AxisCollect[axisIndex];
 
                 // Parameters are set and alarms cleared before the servo is enabled on each axis.
-                result = SetAxisParameter(axis);
+                result = SetAxisParam(axis);
                 if (result != 0)
                 {
                     return result;
                 }
 
-                result = ClearAlarm(axis);
+                result = ClearAxisAlarm(axis);
                 if (result != 0)
                 {
                     return result;
                 }
 
-                result = TurnServo(axis, true);
+                result = ServoOperation(axis, true);
                 if (result != 0)
                 {
                     return result;
@@ -181,13 +181,13 @@ namespace DriverManager.VelroTec
 
             // The heartbeat thread is created only once per instance. Later calls do nothing while
             // the field is set.
-            if (TTxDMTmiDg == null)
+            if (workerThread == null)
             {
-                TTxDMTmiDg = new Thread(ExecuteDefinateTask);
+                workerThread = new Thread(ExecuteDefinateTask);
                 // As a background thread, the endless loop does not keep the process alive on
                 // exit.
-                TTxDMTmiDg.IsBackground = true;
-                TTxDMTmiDg.Start();
+                workerThread.IsBackground = true;
+                workerThread.Start();
             }
 
         }

@@ -96,7 +96,7 @@ namespace DriverManager.VelroTec
                         if (brakeOutput != DecryptString(14302))
                         {
                             axis.UseBrake = true;
-                            axisBrakeOutputs.Add(axis, brakeOutput);
+                            axisMap1.Add(axis, brakeOutput);
                         }
                         // Same marker check as the brake: the servo-on output is registered only
                         // when one is configured.
@@ -104,7 +104,7 @@ namespace DriverManager.VelroTec
                         if (servoOnOutput != DecryptString(14302))
                         {
                             axis.UseServoOn = true;
-                            axisServoOnOutputs.Add(axis, servoOnOutput);
+                            axisMap2.Add(axis, servoOnOutput);
                         }
                         // Anything other than the exact match string, including an absent
                         // attribute, leaves the direction normal. The comparison is
@@ -132,12 +132,12 @@ namespace DriverManager.VelroTec
                         base.AxisCollect.Add(axis);
                         // The signal maps are keyed by the axis object and always get an entry,
                         // holding the marker default when the signal is not configured.
-                        axisPositiveLimitInputs.Add(axis, GetAttributeValue(xmldoc_node, DecryptString(14490), DecryptString(14302)));
-                        axisNegativeLimitInputs.Add(axis, GetAttributeValue(xmldoc_node, DecryptString(14510), DecryptString(14302)));
-                        axisHomeInputs.Add(axis, GetAttributeValue(xmldoc_node, DecryptString(14524), DecryptString(14302)));
-                        axisAlarmInputs.Add(axis, GetAttributeValue(xmldoc_node, DecryptString(14538), DecryptString(14302)));
-                        axisReadyInputs.Add(axis, GetAttributeValue(xmldoc_node, DecryptString(14556), DecryptString(14302)));
-                        axisAlarmClearOutputs.Add(axis, GetAttributeValue(xmldoc_node, DecryptString(14576), DecryptString(14302)));
+                        axisMap3.Add(axis, GetAttributeValue(xmldoc_node, DecryptString(14490), DecryptString(14302)));
+                        axisMap4.Add(axis, GetAttributeValue(xmldoc_node, DecryptString(14510), DecryptString(14302)));
+                        axisMap5.Add(axis, GetAttributeValue(xmldoc_node, DecryptString(14524), DecryptString(14302)));
+                        axisMap6.Add(axis, GetAttributeValue(xmldoc_node, DecryptString(14538), DecryptString(14302)));
+                        axisMap7.Add(axis, GetAttributeValue(xmldoc_node, DecryptString(14556), DecryptString(14302)));
+                        axisMap8.Add(axis, GetAttributeValue(xmldoc_node, DecryptString(14576), DecryptString(14302)));
                     }
                 }
 
@@ -156,9 +156,9 @@ namespace DriverManager.VelroTec
                         // An input Id that fails to parse becomes 0, so several malformed entries
                         // can share Id 0.
                         float.TryParse(GetAttributeValue(xmldoc_node, DecryptString(11728), string.Empty), out diId);
-                        di.Id = diId;
+                        di.SignalIndex = diId;
                         di.Name = GetAttributeValue(xmldoc_node, DecryptString(11754), string.Empty);
-                        di.InvertFlag = string.Equals(GetAttributeValue(xmldoc_node, DecryptString(11778), string.Empty), DecryptString(110));
+                        di.IsInvertSign = string.Equals(GetAttributeValue(xmldoc_node, DecryptString(11778), string.Empty), DecryptString(110));
                         base.DIsCollect.Add(di);
                     }
                 }
@@ -172,9 +172,9 @@ namespace DriverManager.VelroTec
                         dout.CardId = CardId;
                         float doId;
                         float.TryParse(GetAttributeValue(xmldoc_node, DecryptString(11728), string.Empty), out doId);
-                        dout.Id = doId;
+                        dout.SignalIndex = doId;
                         dout.Name = GetAttributeValue(xmldoc_node, DecryptString(11754), string.Empty);
-                        dout.OutvertFlag = string.Equals(GetAttributeValue(xmldoc_node, DecryptString(11778), string.Empty), DecryptString(110));
+                        dout.IsInvertSign = string.Equals(GetAttributeValue(xmldoc_node, DecryptString(11778), string.Empty), DecryptString(110));
                         int defaultState;
                         // DefaultState and HoldTime fall back to 0 when the value is present but
                         // not an integer. The string default applies only when the attribute is

@@ -4,13 +4,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using DriverLibrary;
-using Log;
 
 namespace DriverManager.VelroTec
 {
     public partial class ZMotionCard : CardBase
     {
-        public nint Handle => wppDOupDrW;
+        public nint Handle => g_handle;
 
         public override int Initial()
         {
@@ -28,7 +27,7 @@ namespace DriverManager.VelroTec
 
         public override int Open()
         {
-            lock (KobDPn6LsW)
+            lock (syncLock)
             {
                 int result = -1;
                 int flags = 0;
@@ -37,7 +36,7 @@ namespace DriverManager.VelroTec
                 {
                     return -1;
                 }
-                bool flag = NativeMethods.Ping(IP);
+                bool flag = NativeMethods.CheckNetStatus(IP);
                 if (!flag)
                 {
                     return -1;
@@ -45,15 +44,15 @@ namespace DriverManager.VelroTec
                 cszmcaux.zmcaux.ZAux_OpenEth(IP, out g_handle);
                 if (g_handle != IntPtr.Zero)
                 {
-                    HXLog.Instance.LogInfo(LocalizationHelper.GetChineseItem(14972) + IP);
-                    result = Connect();
+                    LogHelper.Info(LocalizationHelper.GetChineseItem(14972) + IP);
+                    result = IniAxis();
                     // The state is set to open whenever the handle is valid, even when Connect
                     // returns an error code.
-                    SetState(true);
+                    IsConnected = true;
                 }
                 else
                 {
-                    HXLog.Instance.LogError(LocalizationHelper.GetChineseItem(15038) + IP);
+                    LogHelper.Error(LocalizationHelper.GetChineseItem(15038) + IP);
                 }
                 return result;
             }
@@ -66,38 +65,38 @@ namespace DriverManager.VelroTec
                 return -1;
             }
             int result = 0;
-            int[] array = new int[UnbDIbPjii];
-            for (int num = 0; num < UnbDIbPjii; num++)
+            int[] array = new int[AxesCount];
+            for (int num = 0; num < AxesCount; num++)
             {
                 array[num] = base.AxisCollect[num].State;
             }
             // Motion is stopped before any axis is disabled, and ZAux_Close comes only after both,
             // since they need the handle still open.
-            result += RapidStop(2);
-            for (int num2 = 0; num2 < UnbDIbPjii; num2++)
+            result += StopMoveAll(2);
+            for (int num2 = 0; num2 < AxesCount; num2++)
             {
                 HXAxis hXAxis = base.AxisCollect[num2];
                 // Axes of the matching type stay enabled under either of the two matching modes;
                 // every other axis is disabled after the stop.
-                bool keepEnabled = (ciGDy7o9Ue == LocalizationHelper.GetChineseItem(15068) || ciGDy7o9Ue == LocalizationHelper.GetChineseItem(15084))
-                    && hXAxis.AxisType == LocalizationHelper.GetChineseItem(15106);
+                bool keepEnabled = (platform == LocalizationHelper.GetChineseItem(15068) || platform == LocalizationHelper.GetChineseItem(15084))
+                    && hXAxis.AxisType.ToString() == LocalizationHelper.GetChineseItem(15106);
                 if (!keepEnabled)
                 {
-                    result += SetAxisEnable(hXAxis, false);
+                    result += ServoOperation(hXAxis, false);
                 }
             }
             // Return codes are summed, so a nonzero result means at least one step failed but not
             // which one.
             result += cszmcaux.zmcaux.ZAux_Close(g_handle);
-            if (TTxDMTmiDg != null)
+            if (workerThread != null)
             {
-                TTxDMTmiDg.Abort();
+                workerThread.Abort();
             }
             // The handle is cleared so that the I/O methods return -1 afterwards and a second
             // Close does nothing.
             g_handle = IntPtr.Zero;
-            SetState(false);
-            HXLog.Instance.LogInfo(LocalizationHelper.GetChineseItem(15130) + IP);
+            IsConnected = false;
+            LogHelper.Info(LocalizationHelper.GetChineseItem(15130) + IP);
             return result;
         }
 

@@ -4,7 +4,7 @@ namespace DriverManager.VelroTec
     using System.Linq;
     using System.Runtime.CompilerServices;
 
-    using DriverLibrary;
+    using global::DriverLibrary;
 
 
     public partial class ZMotionCard : CardBase
@@ -25,14 +25,14 @@ namespace DriverManager.VelroTec
             // Find returns null when no axis has this ID, and the dictionary lookup on the next
             // line then fails.
             HXAxis axis = base.AxisCollect.ToList().Find(a => a.AxisID == axisId);
-            string key = ck1D2bt2f7[axis];
+            string key = axisMap5[axis];
             // The stored setting has the form "index_invert": the part before '_' is the input
             // number and the part after it picks the polarity.
             var strs = key.Split('_');
             int result = 0;
 
             // A home mode of -1 leaves the home input unconfigured and reports success.
-            if (axis.HomeCfg.Mode == -1)
+            if (axis.HomeParam.HomeMode == -1)
             {
                 return 0;
             }
@@ -73,7 +73,7 @@ namespace DriverManager.VelroTec
                 return -1;
             }
 
-            string key = nGZDQhY5AL[base.AxisCollect.ToList().Find(a => a.AxisID == axisId)];
+            string key = axisMap3[base.AxisCollect.ToList().Find(a => a.AxisID == axisId)];
             var strs = key.Split('_');
             int result = 0;
 
@@ -106,7 +106,7 @@ namespace DriverManager.VelroTec
                 return -1;
             }
 
-            string key = oSiDvvIU95[base.AxisCollect.ToList().Find(a => a.AxisID == axisId)];
+            string key = axisMap4[base.AxisCollect.ToList().Find(a => a.AxisID == axisId)];
             var strs = key.Split('_');
             int result = 0;
 
@@ -139,7 +139,7 @@ namespace DriverManager.VelroTec
                 return -1;
             }
 
-            string key = V5ADqsS0op[base.AxisCollect.ToList().Find(a => a.AxisID == axisId)];
+            string key = axisMap6[base.AxisCollect.ToList().Find(a => a.AxisID == axisId)];
             var strs = key.Split('_');
             int result = 0;
 
@@ -277,6 +277,14 @@ namespace DriverManager.VelroTec
             decel = GetConfigValue(axis.AxisCfg.DecelSP, speedRatio);
 
             return SetVelocitySP(axis, speed, accel, decel);
+        }
+
+        /// <summary>
+        /// A configured value scaled by a ratio in percent.
+        /// </summary>
+        private float GetConfigValue(float value, int ratio)
+        {
+            return value * ratio * 0.01f;
         }
     }
 }

@@ -6,18 +6,9 @@ using System.Linq;
 using cszmcaux;
 using DriverLibrary;
 using log4net;
-using DriverLibrary.Helper;
-using DriverLibrary.Warning;
 using System.Diagnostics;
-using DriverLibrary.DeviceConfig;
-using DriverManager.API;
 using System.Runtime.CompilerServices;
-using static DriverLibrary.Debug.StructurePrints;
 using static DriverLibrary.HXAxis;
-using DriverLibrary.Debug;
-using DriverManager.Control;
-using DataRWDal;
-using DriverLibrary.LinqExtensions;
 
 namespace DriverManager.VelroTec
 {
@@ -57,9 +48,9 @@ namespace DriverManager.VelroTec
 
             // The three return codes are added together, so the result is 0 when all three card
             // calls return 0.
-            retCOde = zmcaux.ZAux_Direct_SetForceSpeed(g_handle, MapToZMotionAxis(axis), forceSpeed);
-            retCOde += zmcaux.ZAux_Direct_SetStartMoveSpeed(g_handle, MapToZMotionAxis(axis), startSpeed);
-            retCOde += zmcaux.ZAux_Direct_SetEndMoveSpeed(g_handle, MapToZMotionAxis(axis), endSpeed);
+            retCOde = zmcaux.ZAux_Direct_SetForceSpeed(g_handle, Get_AxisId(axis), forceSpeed);
+            retCOde += zmcaux.ZAux_Direct_SetStartMoveSpeed(g_handle, Get_AxisId(axis), startSpeed);
+            retCOde += zmcaux.ZAux_Direct_SetEndMoveSpeed(g_handle, Get_AxisId(axis), endSpeed);
 
             rslt_val = retCOde;
             return rslt_val;
@@ -86,7 +77,7 @@ namespace DriverManager.VelroTec
             {
                 // The mode is passed straight to the card. The default of 2 decelerates to zero
                 // instead of stopping at once.
-                retCode = zmcaux.ZAux_Direct_Single_Cancel(g_handle, MapToZMotionAxis(axis), mode);
+                retCode = zmcaux.ZAux_Direct_Single_Cancel(g_handle, Get_AxisId(axis), mode);
                 return rslt_val = retCode;
             }
             else
@@ -120,12 +111,12 @@ namespace DriverManager.VelroTec
             {
                 // The busy and stop flags are set before any command is sent. They stay set even
                 // if the speed or move call below returns an error.
-                SetAxisBusy(true);
-                SetStopFlag(false);
-                sendCnt = SetAxisMotionSpeed(axis, speedRatio);
+                IsRunning = true;
+                IsStop = false;
+                sendCnt = SetVelocity(axis, speedRatio);
                 // The position is an absolute target in the card's coordinates. The single-axis
-                // calls translate the axis through MapToZMotionAxis.
-                sendCnt = cszmcaux.zmcaux.ZAux_Direct_Single_MoveAbs(g_handle, MapToZMotionAxis(axis), position);
+                // calls translate the axis through Get_AxisId.
+                sendCnt = cszmcaux.zmcaux.ZAux_Direct_Single_MoveAbs(g_handle, Get_AxisId(axis), position);
                 iRet = sendCnt;
                 return iRet;
             }
@@ -163,14 +154,14 @@ namespace DriverManager.VelroTec
             {
                 // The flags are updated before the explicit speed, acceleration and deceleration
                 // are written, so the move runs with these values.
-                SetAxisBusy(true);
-                SetStopFlag(false);
+                IsRunning = true;
+                IsStop = false;
 
-                sendCnt = SetAxisMotionSpeed(axis, speed, accel, decel);
+                sendCnt = SetVelocity(axis, speed, accel, decel);
 
                 // The speed and move codes are added, so a nonzero result means at least one of
                 // the two calls reported an error.
-                sendCnt += cszmcaux.zmcaux.ZAux_Direct_Single_MoveAbs(g_handle, MapToZMotionAxis(axis), position);
+                sendCnt += cszmcaux.zmcaux.ZAux_Direct_Single_MoveAbs(g_handle, Get_AxisId(axis), position);
 
                 iRet = sendCnt;
             }
@@ -199,12 +190,12 @@ namespace DriverManager.VelroTec
             bRet = g_handle == IntPtr.Zero;
             if (!bRet)
             {
-                SetAxisBusy(true);
-                SetStopFlag(false);
+                IsRunning = true;
+                IsStop = false;
                 //设置运动速度
-                sendCnt = SetAxisMotionSpeed(axis, speedRatio);
+                sendCnt = SetVelocity(axis, speedRatio);
                 // The distance is relative to the axis's current position, in mm.
-                sendCnt += cszmcaux.zmcaux.ZAux_Direct_Single_Move(g_handle, MapToZMotionAxis(axis), distance);
+                sendCnt += cszmcaux.zmcaux.ZAux_Direct_Single_Move(g_handle, Get_AxisId(axis), distance);
                 iRet = sendCnt;
             }
             else
@@ -236,12 +227,12 @@ namespace DriverManager.VelroTec
                 return -1;
             }
 
-            SetAxisBusy(true);
-            SetStopFlag(false);
+            IsRunning = true;
+            IsStop = false;
 
-            sendCnt = SetAxisMotionSpeed(axis, speed, accel, decel);
+            sendCnt = SetVelocity(axis, speed, accel, decel);
 
-            sendCnt += cszmcaux.zmcaux.ZAux_Direct_Single_Move(g_handle, MapToZMotionAxis(axis), distance);
+            sendCnt += cszmcaux.zmcaux.ZAux_Direct_Single_Move(g_handle, Get_AxisId(axis), distance);
             iRet = sendCnt;
 
 
@@ -269,19 +260,17 @@ namespace DriverManager.VelroTec
             bRet = g_handle == IntPtr.Zero;
             if (!bRet)
             {
-                SetAxisBusy(true);
-                SetStopFlag(false);
+                IsRunning = true;
+                IsStop = false;
 
-                // Here the card axis numbers are the raw enum values cast to int. MapToZMotionAxis
-                // is not used for them, unlike the single-axis moves.
-                axismap = axises.Select((val) => { return (int)val; }).ToArray();
+                axismap = axises.Select((val) => { return Get_AxisId(val); }).ToArray();
 
                 sendCnt = 0;
                 // Each axis gets its own ratio-scaled speed before the group is formed.
                 for (int i = 0; i < axises.Length; i++)
                 {
                     var axisEnum = axises[i];
-                    sendCnt += SetAxisMotionSpeed(axisEnum, speedRatio);
+                    sendCnt += SetVelocity(axisEnum, speedRatio);
                 }
 
                 // Base selects the axis group for the following interpolated move, so it must be
@@ -315,12 +304,12 @@ namespace DriverManager.VelroTec
                 return -1;
             }
 
-            SetAxisBusy(true);
-            SetStopFlag(false);
+            IsRunning = true;
+            IsStop = false;
 
             axismap = axises.Select((val) =>
              {
-                 return (int)val;
+                 return Get_AxisId(val);
              }).ToArray();
 
             sendCnt = 0;
@@ -328,7 +317,7 @@ namespace DriverManager.VelroTec
             {
                 var axisEnum = axises[i];
 
-                sendCnt += SetAxisMotionSpeed(axisEnum, speedRatio);
+                sendCnt += SetVelocity(axisEnum, speedRatio);
             }
 
             // Base has to be called before the relative move so that the distances go to the
@@ -364,13 +353,12 @@ namespace DriverManager.VelroTec
                 return -1;
             }
 
-            SetAxisBusy(true);
-            SetStopFlag(false);
+            IsRunning = true;
+            IsStop = false;
 
-            // Axis numbers come from the raw enum values, the same as in the other group moves.
             axismap = axises.Select((val) =>
             {
-                return (int)val;
+                return Get_AxisId(val);
             }).ToArray();
             sendCnt = 0;
             // No speed is set here. The merged move runs with whatever speeds were last written to
@@ -398,12 +386,12 @@ namespace DriverManager.VelroTec
                 return -1;
             }
 
-            SetAxisBusy(true);
-            SetStopFlag(false);
+            IsRunning = true;
+            IsStop = false;
 
             axismap = axises.Select((val) =>
             {
-                return (int)val;
+                return Get_AxisId(val);
             }).ToArray();
 
             sendCnt = 0;
@@ -413,7 +401,7 @@ namespace DriverManager.VelroTec
 
                 // Speeds are written through the SP variant because the move below is the SP form
                 // of the interpolated move.
-                sendCnt += SetAxisMotionSpeedSP(axisEnum, speedRatio);
+                sendCnt += SetVelocitySP(axisEnum, speedRatio);
             }
             // Base selects the group before the SP move, in the same way as the other group moves.
             sendCnt = cszmcaux.zmcaux.ZAux_Direct_Base(g_handle, axismap.Length, axismap);
@@ -424,6 +412,14 @@ namespace DriverManager.VelroTec
             return iRet;
         }
         #endregion
+
+        /// <summary>
+        /// The controller's number of the axis.
+        /// </summary>
+        private int Get_AxisId(HXAxis axis)
+        {
+            return axis.AxisId;
+        }
 
     }
 }

@@ -39,8 +39,8 @@ namespace DriverManager.VelroTec
                 || (axisPosTarget.Length != axisPosSafe.Length))
                 return -1;
 
-            SetRunning(true);
-            SetStopRequested(false);
+            IsRunning = true;
+            IsStop = false;
             ret = 0;
             lastAxisPos = -1;
 
@@ -50,9 +50,9 @@ namespace DriverManager.VelroTec
             // values before any move is issued.
             for (int i = 0; i < axises.Length; ++i)
             {
-                SetQpl(axises[i], true);
-                speed = GetRatioSpeed(GetMaxSpeed(GetAxisParam(axises[i])), speedRatio[0]);
-                ret += MoveSlaveOrMaster(axises[i], speed, 0, 0);
+                SetMerge(axises[i], true);
+                speed = GetConfigValue(axises[i].MoveParam.MaxSpeed, speedRatio[0]);
+                ret += SetVelocity(axises[i], speed, 0, 0);
             }
 
             #endregion
@@ -66,15 +66,15 @@ namespace DriverManager.VelroTec
                 // Position of the next axis before anything is issued for it; the wait loop
                 // compares against this to tell whether that axis has moved yet.
                 lastAxisPos = GetAxisPosition(axises[i + 1]);
-                SetAxisDone(Get_Handle(axises[i + 1]), false);
+                axises[i + 1].Status.axisIsOnTrigger = false;
 
                 #region 转成zmc的最高速度单位
                 // The second speed ratio applies from here on, for the trigger and safe moves,
                 // together with acceleration values of 1000.
-                speed = GetRatioSpeed(GetMaxSpeed(GetAxisParam(axises[i])), speedRatio[1]);
+                speed = GetConfigValue(axises[i].MoveParam.MaxSpeed, speedRatio[1]);
                 #endregion
 
-                ret += MoveSlaveOrMaster(axises[i], speed, 1000, 1000);
+                ret += SetVelocity(axises[i], speed, 1000, 1000);
 
                 #region 压下主轴
                 ret += ZAux_Direct_MoveAbsSp(g_handle, 1, new int[] { Get_AxisId(axises[i]) }, new float[] { axisPosTrigger[i] });
@@ -90,15 +90,15 @@ namespace DriverManager.VelroTec
                 #endregion
 
                 //等待从轴运动完成
-                while ((!IsAxisMoving(Get_Handle(axises[i + 1])) && Math.Abs(lastAxisPos - GetAxisPosition(axises[i + 1])) < 0.01)
-                    || !IsAxisDone(Get_Handle(axises[i + 1])))
+                while ((!IsAxisMoving(axises[i + 1]) && Math.Abs(lastAxisPos - GetAxisPosition(axises[i + 1])) < 0.01)
+                    || !IsAxisDone(axises[i + 1]))
                 {
                     // On a stop request the flag is cleared and -1 is returned right away, so the
                     // QPL settings of every axis are left switched on and the running flag is not
                     // reset here.
-                    if (IsStopRequested())
+                    if (IsStop)
                     {
-                        SetStopRequested(false);
+                        IsStop = false;
                         return -1;
                     }
                     Thread.Sleep(100);
@@ -106,13 +106,13 @@ namespace DriverManager.VelroTec
             }
 
             //最后一个轴回安全位置
-            speed = GetRatioSpeed(GetMaxSpeed(GetAxisParam(axises[axises.Length - 1])), speedRatio[1]);
-            ret += MoveSlaveOrMaster(axises[axises.Length - 1], speed, 1000, 1000);
+            speed = GetConfigValue(axises[axises.Length - 1].MoveParam.MaxSpeed, speedRatio[1]);
+            ret += SetVelocity(axises[axises.Length - 1], speed, 1000, 1000);
             ret += ZAux_Direct_MoveAbsSp(g_handle, 1, new int[] { Get_AxisId(axises[axises.Length - 1]) }, new float[] { axisPosSafe[axises.Length - 1] });
 
             for (int i = 0; i < axises.Length; ++i)
             {
-                SetQpl(axises[i], false);
+                SetMerge(axises[i], false);
             }
 
             // The return value is the sum of all the card call results, so any nonzero value means
@@ -158,8 +158,8 @@ namespace DriverManager.VelroTec
                 || (axisPosTarget.Length != axisPosSafe.Length))
                 return -1;
 
-            SetRunning(true);
-            SetStopRequested(false);
+            IsRunning = true;
+            IsStop = false;
 
             #region 联动准备
             ret = 0;
@@ -167,19 +167,19 @@ namespace DriverManager.VelroTec
             ox = posOffset[0].X;
             oy = posOffset[0].Y;
 
-            ret += SetQpl(axisX, true);
-            ret += SetQpl(axisY, true);
+            ret += SetMerge(axisX, true);
+            ret += SetMerge(axisY, true);
 
-            speed = GetRatioSpeed(GetMaxSpeed(GetAxisParam(axisX)), speedRatio[0]);
-            ret += MoveSlaveOrMaster(axisX, speed, 0, 0);
-            speed = GetRatioSpeed(GetMaxSpeed(GetAxisParam(axisY)), speedRatio[0]);
-            ret += MoveSlaveOrMaster(axisY, speed, 0, 0);
+            speed = GetConfigValue(axisX.MoveParam.MaxSpeed, speedRatio[0]);
+            ret += SetVelocity(axisX, speed, 0, 0);
+            speed = GetConfigValue(axisY.MoveParam.MaxSpeed, speedRatio[0]);
+            ret += SetVelocity(axisY, speed, 0, 0);
 
             for (int i = 0; i < axises.Length; ++i)
             {
-                ret += SetQpl(axises[i], true);
-                speed = GetRatioSpeed(GetMaxSpeed(GetAxisParam(axises[i])), speedRatio[0]);
-                ret += MoveSlaveOrMaster(axises[i], speed, 0, 0);
+                ret += SetMerge(axises[i], true);
+                speed = GetConfigValue(axises[i].MoveParam.MaxSpeed, speedRatio[0]);
+                ret += SetVelocity(axises[i], speed, 0, 0);
             }
             #endregion
 
@@ -189,10 +189,10 @@ namespace DriverManager.VelroTec
             for (int i = 0; i < axises.Length - 1; ++i)
             {
                 lastAxisPos = GetAxisPosition(axises[i + 1]);
-                SetAxisDone(Get_Handle(axises[i + 1]), false);
+                axises[i + 1].Status.axisIsOnTrigger = false;
 
-                speed = GetRatioSpeed(GetMaxSpeed(GetAxisParam(axises[i])), speedRatio[1]);
-                ret += MoveSlaveOrMaster(axises[i], speed, 1000, 1000);
+                speed = GetConfigValue(axises[i].MoveParam.MaxSpeed, speedRatio[1]);
+                ret += SetVelocity(axises[i], speed, 1000, 1000);
 
                 #region 压下主轴
                 ret += ZAux_Direct_MoveAbsSp(g_handle, 1, new int[] { Get_AxisId(axises[i]) }, new float[] { axisPosTrigger[i] });
@@ -228,12 +228,12 @@ namespace DriverManager.VelroTec
                 oy = posOffset[i + 1].Y;
 
                 //等待从轴运动完成
-                while ((!IsAxisMoving(Get_Handle(axises[i + 1])) && Math.Abs(lastAxisPos - GetAxisPosition(axises[i + 1])) < 0.01)
-                    || !IsAxisDone(Get_Handle(axises[i + 1])))
+                while ((!IsAxisMoving(axises[i + 1]) && Math.Abs(lastAxisPos - GetAxisPosition(axises[i + 1])) < 0.01)
+                    || !IsAxisDone(axises[i + 1]))
                 {
-                    if (IsStopRequested())
+                    if (IsStop)
                     {
-                        SetStopRequested(false);
+                        IsStop = false;
                         return -1;
                     }
                     Thread.Sleep(100);
@@ -243,16 +243,16 @@ namespace DriverManager.VelroTec
 
             #region 回安全位置
             //最后一个轴回安全位置
-            speed = GetRatioSpeed(GetMaxSpeed(GetAxisParam(axises[axises.Length - 1])), speedRatio[1]);
-            ret += MoveSlaveOrMaster(axises[axises.Length - 1], speed, 1000, 1000);
+            speed = GetConfigValue(axises[axises.Length - 1].MoveParam.MaxSpeed, speedRatio[1]);
+            ret += SetVelocity(axises[axises.Length - 1], speed, 1000, 1000);
             ret += ZAux_Direct_MoveAbsSp(g_handle, 1, new int[] { Get_AxisId(axises[axises.Length - 1]) }, new float[] { axisPosSafe[axises.Length - 1] });
             #endregion
 
-            ret += SetQpl(axisX, false);
-            ret += SetQpl(axisY, false);
+            ret += SetMerge(axisX, false);
+            ret += SetMerge(axisY, false);
             for (int i = 0; i < axises.Length; ++i)
             {
-                SetQpl(axises[i], false);
+                SetMerge(axises[i], false);
             }
 
             errorIndex = ret;
@@ -312,5 +312,23 @@ namespace DriverManager.VelroTec
             return ret;
         }
 
+        /// <summary>
+        /// Reads the feedback position of the axis.
+        /// </summary>
+        private float GetAxisPosition(HXAxis axis)
+        {
+            GetPosition(axis);
+            return axis.Position;
+        }
+
+        private bool IsAxisMoving(HXAxis axis)
+        {
+            return GetAxisStatus(axis) == 0 && axis.Status.IsMoving;
+        }
+
+        private bool IsAxisDone(HXAxis axis)
+        {
+            return !IsAxisMoving(axis);
+        }
     }
 }

@@ -22,32 +22,32 @@ namespace DriverManager.VelroTec
                 return -1;
             bResetState = 0;
             // The servo-enable result alone is returned; the output writes below do not change it.
-            bResetState = cszmcaux.zmcaux.ZAux_Direct_SetAxisEnable(g_handle, (int)axis, servoOn ? 1 : 0);
-            if (HasLimitReset(axis))
+            bResetState = cszmcaux.zmcaux.ZAux_Direct_SetAxisEnable(g_handle, axis.AxisId, servoOn ? 1 : 0);
+            if (axis.UseBrake)
             {
-                string LimitPName = YLRDoHUGBG[axis];
+                string LimitPName = axisMap1[axis];
                 // An empty output name means the axis has no such output configured and is
                 // reported as a failure after the drive enable was already sent.
                 if (LimitPName == "")
                     return -1;
                 HXDO XP_LimitResetState = DOsCollect.ToList().Find(a => a.DOName == LimitPName);
-                // StatusHigh inverts the output level: with it set, the output is driven low when
+                // IsInvertSign inverts the output level: with it set, the output is driven low when
                 // the servo is switched on.
-                this.SetDOBit(XP_LimitResetState.DOAddress, XP_LimitResetState.ByteAddress, XP_LimitResetState.StatusHigh ? !servoOn : servoOn, XP_LimitResetState.CardNo, XP_LimitResetState.NodeNo);
+                WriteDO(XP_LimitResetState.CardId, XP_LimitResetState.SignalIndex, XP_LimitResetState.IsInvertSign ? !servoOn : servoOn);
             }
-            if (HasServoReadyCheck(axis))
+            if (axis.UseServoOn)
             {
-                string ServoName = egUDUEKkWi[axis];
+                string ServoName = axisMap2[axis];
                 if (ServoName == "")
                     return -1;
-                HXDI ServoReady = DIsCollect.ToList().Find(IsServoReadyDI);
-                // The read result is discarded; the code relies on GetDIBit updating Status on the
+                HXDI ServoReady = DIsCollect.ToList().Find(a => a.Name == axisMap7[axis]);
+                // The read result is discarded; the code relies on ReadDI updating Value on the
                 // found input before it is checked.
-                this.GetDIBit(ServoReady.DIAddress, ServoReady.ByteAddress);
-                if (ServoReady.Status)
+                ReadDI(ServoReady.CardId, ServoReady.SignalIndex);
+                if (ServoReady.Value)
                 {
                     HXDO ServoDO = DOsCollect.ToList().Find(a => a.DOName == ServoName);
-                    this.SetDOBit(ServoDO.DOAddress, ServoDO.ByteAddress, ServoDO.StatusHigh ? !servoOn : servoOn, ServoDO.CardNo, ServoDO.NodeNo);
+                    WriteDO(ServoDO.CardId, ServoDO.SignalIndex, ServoDO.IsInvertSign ? !servoOn : servoOn);
                 }
             }
             return bResetState;
@@ -63,22 +63,20 @@ namespace DriverManager.VelroTec
             int mResult = 0;
             // An empty name or an output not found in the collection skips the pulse and returns
             // 0.
-            string AlarmName = QfDDFojUPN[axis];
+            string AlarmName = axisMap8[axis];
             if (AlarmName != "")
             {
                 HXDO AxisAlarm = DOsCollect.ToList().Find(a => a.DOName == AlarmName);
                 bool isAlarm = AxisAlarm != null;
                 if (isAlarm)
                 {
-                    mResult = this.SetDOBit(AxisAlarm.DOAddress, AxisAlarm.ByteAddress, AxisAlarm.StatusHigh ? true : false, AxisAlarm.CardNo, AxisAlarm.NodeNo);
+                    mResult = WriteDO(AxisAlarm.CardId, AxisAlarm.SignalIndex, AxisAlarm.IsInvertSign ? true : false);
                     // Pulses the alarm-clear output active, inactive, then active again, holding
-                    // each level 100 ms so the drive sees the edges; the second write's result is
-                    // added, but the third assignment overwrites the total, so only the last
-                    // write's result is returned.
+                    // each level 100 ms so the drive sees the edges; the results are added.
                     Thread.Sleep(100);
-                    mResult += this.SetDOBit(AxisAlarm.DOAddress, AxisAlarm.ByteAddress, !AxisAlarm.StatusHigh ? true : false, AxisAlarm.CardNo, AxisAlarm.NodeNo);
+                    mResult += WriteDO(AxisAlarm.CardId, AxisAlarm.SignalIndex, !AxisAlarm.IsInvertSign ? true : false);
                     Thread.Sleep(100);
-                    mResult = this.SetDOBit(AxisAlarm.DOAddress, AxisAlarm.ByteAddress, AxisAlarm.StatusHigh ? true : false, AxisAlarm.CardNo, AxisAlarm.NodeNo);
+                    mResult += WriteDO(AxisAlarm.CardId, AxisAlarm.SignalIndex, AxisAlarm.IsInvertSign ? true : false);
                     Thread.Sleep(100);
                 }
             }
@@ -101,26 +99,26 @@ namespace DriverManager.VelroTec
             bResetState = 0;
             if (pause)
             {
-                SaveMoveCoordSys(axis);
+                GetPosition(axis);
                 // Pauses only an axis that is moving and not already paused; otherwise returns 0
                 // without calling the card.
-                if (!GetAxisState(axis).IsPause && GetAxisState(axis).IsMoving)
+                if (!axis.Status.IsPause && axis.Status.IsMoving)
                 {
-                    bResetState = cszmcaux.zmcaux.ZAux_Direct_MovePause(g_handle, (int)axis, 0);
+                    bResetState = cszmcaux.zmcaux.ZAux_Direct_MovePause(g_handle, axis.AxisId, 0);
                     // The pause flag is set only when the card accepts the pause (return 0), so a
                     // failed call leaves the axis treated as still running.
-                    GetAxisState(axis).IsPause = bResetState == 0;
+                    axis.Status.IsPause = bResetState == 0;
                 }
             }
             else
             {
-                SaveMoveCoordSys(axis);
-                if (GetAxisState(axis).IsPause)
+                GetPosition(axis);
+                if (axis.Status.IsPause)
                 {
-                    bResetState = cszmcaux.zmcaux.ZAux_Direct_MoveResume(g_handle, (int)axis);
+                    bResetState = cszmcaux.zmcaux.ZAux_Direct_MoveResume(g_handle, axis.AxisId);
                     // The flag stays set if resume fails, so a later resume call retries instead
                     // of skipping the axis.
-                    GetAxisState(axis).IsPause = bResetState != 0;
+                    axis.Status.IsPause = bResetState != 0;
                 }
             }
             return bResetState;
@@ -139,20 +137,20 @@ namespace DriverManager.VelroTec
             bResetState = 0;
             // Every card call returns 0 on success, so the sum is 0 only when all calls succeed;
             // any nonzero total means at least one step failed, without saying which.
-            bResetState += cszmcaux.zmcaux.ZAux_Direct_SetAtype(g_handle, (int)axis, GetAxisHome(axis));
-            bResetState += cszmcaux.zmcaux.ZAux_Direct_SetInvertStep(g_handle, (int)axis, GetAxisDir(axis));//反向
-            bResetState += cszmcaux.zmcaux.ZAux_Direct_SetUnits(g_handle, (int)axis, GetAxisEC(axis));
+            bResetState += cszmcaux.zmcaux.ZAux_Direct_SetAtype(g_handle, axis.AxisId, axis.AxisType);
+            bResetState += cszmcaux.zmcaux.ZAux_Direct_SetInvertStep(g_handle, axis.AxisId, axis.ReverseDirection ? 1 : 0);//反向
+            bResetState += cszmcaux.zmcaux.ZAux_Direct_SetUnits(g_handle, axis.AxisId, axis.PulseEquivalent);
             // Start speed is forced to 0 before the speed percent is applied.
-            bResetState += cszmcaux.zmcaux.ZAux_Direct_SetLspeed(g_handle, (int)axis, 0f);
-            bResetState += this.SetAxisSpeedPercent(axis, 100);
-            bResetState += cszmcaux.zmcaux.ZAux_Direct_SetCreep(g_handle, (int)axis, GetAxisParams(axis).Creep);
-            bResetState += cszmcaux.zmcaux.ZAux_Direct_SetRsLimit(g_handle, (int)axis, GetAxisSoftLimitN(axis));
-            bResetState += cszmcaux.zmcaux.ZAux_Direct_SetFsLimit(g_handle, (int)axis, GetAxisSoftLimitP(axis));
-            bResetState += cszmcaux.zmcaux.ZAux_Direct_SetSramp(g_handle, (int)axis, GetAxisParams(axis).Smooth);
-            bResetState += this.SaveAxisPitch(GetCardNo(axis), (int)axis, 0f);
-            bResetState += this.SaveAxisEC(GetCardNo(axis), (int)axis, 0f);
-            bResetState += this.SaveAxisStartSpeed(GetCardNo(axis), (int)axis, 0f);
-            bResetState += this.SaveAxisSpeed(GetCardNo(axis), (int)axis, 0f);
+            bResetState += cszmcaux.zmcaux.ZAux_Direct_SetLspeed(g_handle, axis.AxisId, 0f);
+            bResetState += SetVelocity(axis, 100);
+            bResetState += cszmcaux.zmcaux.ZAux_Direct_SetCreep(g_handle, axis.AxisId, axis.HomeParam.HomeCreepSpeed);
+            bResetState += cszmcaux.zmcaux.ZAux_Direct_SetRsLimit(g_handle, axis.AxisId, axis.NegativeSoftLimit);
+            bResetState += cszmcaux.zmcaux.ZAux_Direct_SetFsLimit(g_handle, axis.AxisId, axis.PositiveSoftLimit);
+            bResetState += cszmcaux.zmcaux.ZAux_Direct_SetSramp(g_handle, axis.AxisId, axis.MotionParam.Jerk);
+            bResetState += this.SaveAxisPitch(axis.CardNo, axis.AxisId, 0f);
+            bResetState += this.SaveAxisEC(axis.CardNo, axis.AxisId, 0f);
+            bResetState += this.SaveAxisStartSpeed(axis.CardNo, axis.AxisId, 0f);
+            bResetState += this.SaveAxisSpeed(axis.CardNo, axis.AxisId, 0f);
             return bResetState;
         }
 
@@ -170,19 +168,30 @@ namespace DriverManager.VelroTec
             mReturn = 0;
             if (enable)
             {
-                mReturn += cszmcaux.zmcaux.ZAux_Direct_SetRsLimit(g_handle, (int)axis, GetAxisSoftLimitN(axis));
-                mReturn += cszmcaux.zmcaux.ZAux_Direct_SetFsLimit(g_handle, (int)axis, GetAxisSoftLimitP(axis));
+                mReturn += cszmcaux.zmcaux.ZAux_Direct_SetRsLimit(g_handle, axis.AxisId, axis.NegativeSoftLimit);
+                mReturn += cszmcaux.zmcaux.ZAux_Direct_SetFsLimit(g_handle, axis.AxisId, axis.PositiveSoftLimit);
             }
             else
             {
                 // Disabling soft limits widens them to -2e8..2e8 units instead of switching them
                 // off; a configured limit outside this range would still be tighter than these
                 // values.
-                mReturn += cszmcaux.zmcaux.ZAux_Direct_SetRsLimit(g_handle, (int)axis, -2e+08f);
-                mReturn += cszmcaux.zmcaux.ZAux_Direct_SetFsLimit(g_handle, (int)axis, 2e+08f);
+                mReturn += cszmcaux.zmcaux.ZAux_Direct_SetRsLimit(g_handle, axis.AxisId, -2e+08f);
+                mReturn += cszmcaux.zmcaux.ZAux_Direct_SetFsLimit(g_handle, axis.AxisId, 2e+08f);
             }
             return mReturn;
         }
         #endregion
+
+        /// <summary>
+        /// The card keeps no per-axis store for pitch, EC and speeds: nothing to save.
+        /// </summary>
+        private int SaveAxisPitch(int cardNo, int axisId, float value) => 0;
+
+        private int SaveAxisEC(int cardNo, int axisId, float value) => 0;
+
+        private int SaveAxisStartSpeed(int cardNo, int axisId, float value) => 0;
+
+        private int SaveAxisSpeed(int cardNo, int axisId, float value) => 0;
     }
 }

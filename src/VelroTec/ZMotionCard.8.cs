@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading;
 using cszmcaux;
 using DriverLibrary;
-using Log_Class;
 using System.Runtime.CompilerServices;
 
 namespace DriverManager.VelroTec
@@ -32,13 +31,13 @@ namespace DriverManager.VelroTec
             if (axis.HomeParam.HomeMode == -1)
             {
                 // Find returns null when no output matches, and the next line then throws.
-                HXDO homeDO = DOsCollect.ToList().Find(x => IsHomeDO(x, axis));
+                HXDO homeDO = DOsCollect.ToList().Find(x => (x as CardDOBase).Source == axis.PositiveHomePin);
 
-                result += SetDO(axis.CardNo, homeDO.Port, false, homeDO.Node, homeDO.Reverse);
+                result += WriteDO(axis.CardNo, homeDO.SignalIndex, false);
                 Thread.Sleep(300);
-                result += SetDO(axis.CardNo, homeDO.Port, true, homeDO.Node, homeDO.Reverse);
+                result += WriteDO(axis.CardNo, homeDO.SignalIndex, true);
                 Thread.Sleep(300);
-                result += SetDO(axis.CardNo, homeDO.Port, false, homeDO.Node, homeDO.Reverse);
+                result += WriteDO(axis.CardNo, homeDO.SignalIndex, false);
 
                 axis.Status.IsHomed = true;
                 axis.Status.HomeDone = true;
@@ -50,10 +49,10 @@ namespace DriverManager.VelroTec
             // Creep is a fifth of the homing speed, e.g. 50 gives 10.
             result += cszmcaux.zmcaux.ZAux_Direct_SetCreep(g_handle, axis.AxisNo, axis.HomeParam.HomeSpeed * 0.2f);
 
-            if (axis.HomeParam.Acc > 0f && axis.HomeParam.Dec > 0f)
+            if (axis.HomeParam.HomeAcc > 0f && axis.HomeParam.HomeDec > 0f)
             {
-                result += cszmcaux.zmcaux.ZAux_Direct_SetAccel(g_handle, axis.AxisNo, axis.HomeParam.Acc);
-                result += cszmcaux.zmcaux.ZAux_Direct_SetDecel(g_handle, axis.AxisNo, axis.HomeParam.Dec);
+                result += cszmcaux.zmcaux.ZAux_Direct_SetAccel(g_handle, axis.AxisNo, axis.HomeParam.HomeAcc);
+                result += cszmcaux.zmcaux.ZAux_Direct_SetDecel(g_handle, axis.AxisNo, axis.HomeParam.HomeDec);
             }
             else
             {

@@ -20,7 +20,7 @@ namespace DriverManager.VelroTec
         {
             // Holds cardLock for the whole poll so reconnect and status reads never interleave
             // with other card calls on the same handle.
-            lock (cardLock)
+            lock (ioLock)
             {
                 int ret = 0;
                 Int32 IdleValue = 0;
@@ -34,15 +34,15 @@ namespace DriverManager.VelroTec
                 if (g_handle == IntPtr.Zero)
                 {
                     Thread.Sleep(1000);
-                    ret = OpenCard();
+                    ret = Open();
                     if (ret != 0)
                         return ret;
                     Thread.Sleep(100);
-                    if (NeedCheckConnect(1000))
+                    if (IsDelayElapsed(1000))
                     {
                         // ret is 0 here after OpenCard succeeded, so += leaves exactly
                         // CheckConnect's code.
-                        ret += CheckConnect();
+                        ret += IniAxis();
                         if (ret != 0)
                             return ret;
                     }
@@ -66,7 +66,7 @@ namespace DriverManager.VelroTec
                 if (ret == 20009 || ret == 20010)
                 {
                     Console.WriteLine(string.Format("Card [{0}] connection lost", IP));
-                    ResetConnection();
+                    Open();
                     return ret;
                 }
                 if (ret != 0)
@@ -143,16 +143,16 @@ namespace DriverManager.VelroTec
 
                 // HomeMode -1 is homed by watching a digital input rather than the card's homing
                 // bit, so IsHoming is cleared here and never set.
-                if (axis.HomeConfig.HomeMode == -1)
+                if (axis.HomeParam.HomeMode == -1)
                 {
                     if (axis.Status.IsHomeRunning)
                     {
                         // Matches the DI one channel above HomeDecSRDIChannel. If no DI matches,
                         // unit is null and the next line throws.
-                        HXDI unit = DIsCollect.ToList().Find(X => X.Slot == (Int16?)axis.HomeDecSRDISlot && X.Channel == (Int16?)axis.HomeDecSRDIChannel + 1);
+                        HXDI unit = DIsCollect.ToList().Find(X => X.Slot == (Int16?)axis.HomeDecSRDISlot && X.Ch == (Int16?)axis.HomeDecSRDIChannel + 1);
                         // Stops reporting homing once ReadDI returns 0 while the collected value
                         // is true.
-                        if (ReadDI(axis.CardNo, unit.Address) == 0 && unit.Value)
+                        if (ReadDI(axis.CardNo, unit.SignalIndex) == 0 && unit.Value)
                         {
                             axis.Status.IsHoming = false;
                             axis.Status.IsMoving = false;

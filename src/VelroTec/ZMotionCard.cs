@@ -2,7 +2,7 @@ namespace DriverManager.VelroTec
 {
     using DataRWDalDrive;
     using DataRWDalDrive.Model;
-    using DriverLibrary;
+    using global::DriverLibrary;
     using System;
     using System.Collections.Generic;
     using System.Diagnostics;
@@ -38,6 +38,13 @@ namespace DriverManager.VelroTec
         private object ioLock;
         private Thread workerThread;
         private int instanceId;
+        private XmlNode xmlConfig => controllerNode?.OwnerDocument;
+        private int axisNumber;
+        private string AminCoffsets, AmaxCoffsets;
+        private int communicationMode;
+        private bool SVtD5UsP8d;
+        private int a0uD7uOfCZ;
+        private Timer statusTimer;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private ZMotionCard()
@@ -104,7 +111,7 @@ namespace DriverManager.VelroTec
             // does nothing while it is null.
             this.controllerNode = this.LoadControllerNode(deviceName);
             this.LoadCardSettings();
-            this.LoadAxisMapping(ZMotionCard.axisFile);
+            this.LoadConfig(ZMotionCard.axisFile);
             // The platform is recorded only after loading, so a failure in the calls above leaves
             // it as the empty string.
             this.platform = softwareInformation.PlatformsUsed;
@@ -123,7 +130,7 @@ namespace DriverManager.VelroTec
             // a double quote changes the query.
             XmlNode xmlNode = xmlDocument.SelectSingleNode("/Root/Controller[@id=\"" + b + "\"]");
             if (xmlNode != null)
-                return xmlNode.SelectSingleNode("/ControllerExternal");
+                return xmlNode.SelectSingleNode("ControllerExternal");
             return null;
         }
 
@@ -182,6 +189,19 @@ namespace DriverManager.VelroTec
                 // SetCommunicationMode is never called.
                 this.SetCommunicationMode(num);
             }
+        }
+
+        private void SetCommunicationMode(int mode)
+        {
+            this.communicationMode = mode;
+        }
+
+        /// <summary>
+        /// Text of the string table (hidden: the id as text).
+        /// </summary>
+        private string DecryptString(int id)
+        {
+            return id.ToString();
         }
 
         public string IP

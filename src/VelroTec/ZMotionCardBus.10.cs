@@ -26,7 +26,7 @@ namespace DriverManager.VelroTec
             float mFeedBack = 0;
             int state = receiver;
             // Every card call is skipped when there is no handle, and -1 is returned in that case.
-            bool noHandle = WTMhWlrVZW89yGx9xhZ(g_handle, IntPtr.Zero);
+            bool noHandle = g_handle == IntPtr.Zero;
             if (noHandle)
             {
                 state = -1;
@@ -36,14 +36,14 @@ namespace DriverManager.VelroTec
             mFeedBack = 0;
             // Each call overwrites receiver, so the value returned is the MPOS read's code alone.
             // A DPOS read failure does not show in the result.
-            receiver = zmcaux.ZAux_Direct_GetDpos(g_handle, AmVKBkr2P2WGn4t62po(axis), ref feedBack);
-            receiver = zmcaux.ZAux_Direct_GetMpos(g_handle, AmVKBkr2P2WGn4t62po(axis), ref mFeedBack);
-            DbTlxPEG7Kyd4pswjF3(axis, feedBack);
-            vn6tSwEo0hOsP8Brey7(axis, mFeedBack);
+            receiver = zmcaux.ZAux_Direct_GetDpos(g_handle, axis.AxisId, ref feedBack);
+            receiver = zmcaux.ZAux_Direct_GetMpos(g_handle, axis.AxisId, ref mFeedBack);
+            axis.CommandPosition = feedBack;
+            axis.Position = mFeedBack;
             // The cached positions are refreshed and marked before the result is returned, even
             // when the read code is nonzero.
-            j7UjVHE3fHC20cAk6hj(axis, true);
-            BoTducEcD9WVe1MsBvR(axis, ROFR5fEHYBoARJyknQY());
+            axis.IsPositionUpdated = true;
+            axis.PositionUpdateTime = DateTime.Now;
             state = receiver;
             return state;
         }
@@ -57,7 +57,7 @@ namespace DriverManager.VelroTec
         public override int SetPosition(HXAxis axis, float position, int selectedPosType = 3)
         {
             int ret = 0;
-            bool noHandle = WTMhWlrVZW89yGx9xhZ(g_handle, IntPtr.Zero);
+            bool noHandle = g_handle == IntPtr.Zero;
             bool mechanismFlag = false;
             bool virtualFlag = false;
             if (noHandle)
@@ -70,12 +70,12 @@ namespace DriverManager.VelroTec
             mechanismFlag = selectedPosType % 2 == 1;
             if (mechanismFlag)
             {
-                ret += zmcaux.ZAux_Direct_SetDpos(g_handle, AmVKBkr2P2WGn4t62po(axis), position);
+                ret += zmcaux.ZAux_Direct_SetDpos(g_handle, axis.AxisId, position);
             }
             virtualFlag = (selectedPosType / 2 == 1);
             if (virtualFlag)
             {
-                ret += zmcaux.ZAux_Direct_SetMpos(g_handle, AmVKBkr2P2WGn4t62po(axis), position);
+                ret += zmcaux.ZAux_Direct_SetMpos(g_handle, axis.AxisId, position);
             }
             // The result is the sum of the card return codes, so it is zero only when every call
             // that was made returned zero.
@@ -90,14 +90,14 @@ namespace DriverManager.VelroTec
         public override int StopMove(HXAxis axis, int mode = 2)
         {
             int receiver = 0, result = 0;
-            bool noHandle = WTMhWlrVZW89yGx9xhZ(g_handle, IntPtr.Zero);
+            bool noHandle = g_handle == IntPtr.Zero;
             if (noHandle)
             {
                 result = -1;
                 return result;
             }
             // This stops only the given axis, and mode is passed to the card unchanged.
-            receiver = zmcaux.ZAux_Direct_Single_Cancel(g_handle, AmVKBkr2P2WGn4t62po(axis), mode);
+            receiver = zmcaux.ZAux_Direct_Single_Cancel(g_handle, axis.AxisId, mode);
             result = receiver;
             return result;
         }
@@ -109,7 +109,7 @@ namespace DriverManager.VelroTec
         public override int StopMoveAll(int mode = 2)
         {
             int receiver = 0, result = 0;
-            bool noHandle = WTMhWlrVZW89yGx9xhZ(g_handle, IntPtr.Zero);
+            bool noHandle = g_handle == IntPtr.Zero;
             if (noHandle)
             {
                 result = -1;
@@ -124,7 +124,7 @@ namespace DriverManager.VelroTec
         #region 初始化
         static ZMotionCardBus()
         {
-            AwqrSSEpTLClV5gTm7o();
+            UpdateAvailableCardInfoWhenCreate();
             InitializeModule();
             // InitializeModule runs before the first GetText call in this constructor.
             axisFile = (string)ConcatText(GetBaseDirectory(GetCurrentDomain()), GetText(4292));
@@ -139,8 +139,8 @@ namespace DriverManager.VelroTec
             {
                 return ret;
             }
-            WcaQ1srXGBlwkCstXpC(ConcatText(GetText(16484), IP));
-            eUR4amEkbgT3Elhyw1E(this, 0, GetText(16526), 1f);
+            LogHelper.Info((string)ConcatText(GetText(16484), IP));
+            WriteUserVar(0, GetText(16526), 1f);
             Stopwatch timeTest = new Stopwatch();
             timeTest.Start();
             //开始等待板卡初始化完成
@@ -158,7 +158,7 @@ namespace DriverManager.VelroTec
             }
             // Only a flag of exactly 1 counts as ready, and a timeout gives -1.
             ret = feedBack == 1 ? 0 : -1;
-            WcaQ1srXGBlwkCstXpC(EhwJaoEwotTAr9JRPES(GetText(16554), (feedBack == 1 ? GetText(5996) : GetText(5918)), GetText(16580), IP));
+            LogHelper.Info(string.Concat(GetText(16554), (feedBack == 1 ? GetText(5996) : GetText(5918)), GetText(16580), IP));
             return ret;
         }
 
@@ -166,14 +166,14 @@ namespace DriverManager.VelroTec
         {
             // The null check keeps a second call from starting another scanner thread on the same
             // instance.
-            if (xJGxO0TPqK == null)
+            if (trdHeartbeat == null)
             {
-                xJGxO0TPqK = new Thread(CardScan);
+                trdHeartbeat = new Thread(CardScan);
                 // As a background thread it does not keep the process alive, and the endless loop
                 // ends only with the process.
-                xJGxO0TPqK.IsBackground = true;
+                trdHeartbeat.IsBackground = true;
                 //启动线程
-                xJGxO0TPqK.Start();
+                trdHeartbeat.Start();
             }
         }
         private void CardScan()
@@ -211,23 +211,23 @@ namespace DriverManager.VelroTec
             int num = 0;
             // Axes are set up in index order, and the first nonzero code stops the loop, leaving
             // later axes untouched. With a count of zero the method returns 0.
-            while (num < hxLxshI3to)
+            while (num < AxesCount)
             {
                 //循环构建控制卡的轴实例
                 hxAxis = AxisCollect[num];
                 // For each axis these three steps run in this order, and each one must return 0
                 // before the next runs.
-                ret = Ao2S54EnwvMjjbRjdw7(this, hxAxis);
+                ret = SetAxisParam(hxAxis);
                 if (ret != 0)
                 {
                     return ret;
                 }
-                ret = knXVrkEQjlWTrxsp4ww(this, hxAxis);
+                ret = ClearAxisAlarm(hxAxis);
                 if (ret != 0)
                 {
                     return ret;
                 }
-                ret = sJq8mEraikO4dRbboS2(this, hxAxis, true);
+                ret = ServoOperation(hxAxis, true);
                 if (ret != 0)
                 {
                     return ret;
@@ -295,9 +295,9 @@ namespace DriverManager.VelroTec
         {
             mlk6V0My5dP7y7U6vpo.ap9A8MfzjhjSB2M7ebq.JE5xT3ezel5EV();
         }
-        internal static object GetText(int id)
+        internal static string GetText(int id)
         {
-            return beWcuif8CwO8SXnX8qM.qDFJfafRNZVqbPx63gX.IhVlJicxwu(id);
+            return (string)beWcuif8CwO8SXnX8qM.qDFJfafRNZVqbPx63gX.IhVlJicxwu(id);
         }
         internal static int GetTickCount()
         {

@@ -1,6 +1,5 @@
 using cszmcaux;
 using DriverLibrary;
-using SOCON.Utility;
 using System;
 using System.Collections;
 using System.Linq;
@@ -10,12 +9,12 @@ namespace DriverManager.VelroTec
 {
     public partial class ZMotionCardBus : CardBase
     {
-        public IntPtr Handle => Obyxomo9eA;
+        public IntPtr Handle => g_handle;
 
         public override int Initial()
         {
             int result;
-            if (NativeMethods.CheckLocalNet(IP))
+            if (!NativeMethods.CheckNetStatus(IP))
             {
                 result = -1;
             }
@@ -32,7 +31,7 @@ namespace DriverManager.VelroTec
             int connectFlag = -1;
             // The lock serializes concurrent Open calls so two handles are never opened for the
             // same card at once.
-            lock (ff1xF6csaZ)
+            lock (rwlockCmd)
             {
                 int flags = 0;
                 bool funstate = NativeMethods.InternetGetConnectedState(out flags, 0);
@@ -40,7 +39,7 @@ namespace DriverManager.VelroTec
                 {
                     return -1;
                 }
-                if (!NativeMethods.PingIP(IP))
+                if (!NativeMethods.CheckNetStatus(IP))
                 {
                     return -1;
                 }
@@ -54,14 +53,14 @@ namespace DriverManager.VelroTec
                     {
                         // The return value is the result of axis setup, not of the open call; it
                         // stays -1 when the open or the status check fails.
-                        connectFlag = InitialAxis();
-                        Set_IsConnected(true); // 更新状态
+                        connectFlag = IniAxis();
+                        IsConnected = true; // 更新状态
                     }
                     else
                     {
                         zmcaux.ZAux_Close(g_handle);
                         g_handle = IntPtr.Zero; // 置空无效句柄
-                        Set_IsConnected(false); // 更新状态
+                        IsConnected = false; // 更新状态
                         LogHelper.Info(string.Format("Card {0} state check failed, connection closed", IP));
                     }
                 }
@@ -84,31 +83,40 @@ namespace DriverManager.VelroTec
             int result = 0;
             // Motion is stopped before any axis is disabled, and both happen before the handle is
             // closed, because every call needs a live handle.
-            result += RapidStop(2);
-            for (int index = 0; index < hxLxshI3to; index++)
+            result += StopMoveAll(2);
+            for (int index = 0; index < AxesCount; index++)
             {
                 HXAxis axis = base.AxisCollect[index];
                 // On these two models the axis named VirtualAxis is passed over, so no disable is
                 // sent to it.
-                if ((gM7HXjxXHJ == "ModelA" || gM7HXjxXHJ == "ModelB") && axis.Name == "VirtualAxis")
+                if ((_libraryVersion == "ModelA" || _libraryVersion == "ModelB") && axis.Name == "VirtualAxis")
                 {
                     continue;
                 }
-                result += AxisEnable(axis, false);
+                result += ServoOperation(axis, false);
             }
             // Return codes are summed, so any non-zero result means at least one step of the
             // shutdown failed; the steps are not abandoned after a failure.
             result += zmcaux.ZAux_Close(g_handle);
-            if (xJGxO0TPqK != null)
+            if (trdHeartbeat != null)
             {
-                xJGxO0TPqK.Join();
+                trdHeartbeat.Join();
             }
             // The handle is cleared only after the thread has been joined, so every public call
             // sees a disconnected card from here on and returns -1.
             g_handle = IntPtr.Zero;
-            Set_IsConnected(false); // 更新状态
+            IsConnected = false; // 更新状态
             LogHelper.Info(string.Format("Card {0} closed", IP));
             return result;
+        }
+
+        /// <summary>
+        /// 0 when the controller answers a read.
+        /// </summary>
+        private float GetCardStatus()
+        {
+            uint value = 0;
+            return zmcaux.ZAux_Direct_GetIn(g_handle, 0, ref value);
         }
 
         public override void Dispose()
@@ -139,11 +147,11 @@ namespace DriverManager.VelroTec
             var isFaluse = num == 0;
             if (isFaluse)
             {
-                HXDI regex = base.DIsCollect.ToList().Find((HXDI p) => p.ID == signalInex);
+                HXDI regex = base.DIsCollect.ToList().Find((HXDI p) => p.SignalIndex == signalInex);
                 if (regex != null)
                 {
                     // Only a raw value of 1 counts as on; any other value reads as off.
-                    regex.State = (pState == 1u);
+                    regex.Value = (pState == 1u);
                 }
             }
             return num;
@@ -170,10 +178,10 @@ namespace DriverManager.VelroTec
                 BitArray bits = new BitArray(pState);
                 for (int count_offset = 0; count_offset < num; count_offset++)
                 {
-                    HXDI regex = base.DIsCollect.ToList().FirstOrDefault((HXDI p) => p.ID == signalStartIndex + count_offset);
+                    HXDI regex = base.DIsCollect.ToList().FirstOrDefault((HXDI p) => p.SignalIndex == signalStartIndex + count_offset);
                     if (regex != null)
                     {
-                        regex.State = bits[count_offset];
+                        regex.Value = bits[count_offset];
                     }
                 }
             }
@@ -192,10 +200,10 @@ namespace DriverManager.VelroTec
             bool isFaluse = num == 0;
             if (isFaluse)
             {
-                HXDO regex = base.DOsCollect.ToList().Find((HXDO p) => p.ID == signalInex);
+                HXDO regex = base.DOsCollect.ToList().Find((HXDO p) => p.SignalIndex == signalInex);
                 if (regex != null)
                 {
-                    regex.State = (pState == 1u);
+                    regex.Value = (pState == 1u);
                 }
             }
             return num;

@@ -47,17 +47,17 @@ namespace DriverManager.VelroTec
             HXAxis haxis = AxisCollect.ToList().Find(p => p.ASI_MOTION_MPITCH == axisId);
             // The stored entry has the form "<input index>_<polarity>"; both parts must be present
             // or the split, index lookup or number conversion throws.
-            string strHomeIo = IsQxyji0QA[haxis];
+            string strHomeIo = axisSettings3[haxis];
 
             string[] strArray = strHomeIo.Split('_');
             ret = 0;
             // Only axis codes below 50 get a datum input; codes from 50 up to 64 report -1, and 65
             // and above return 0 without touching the card.
-            if (GetAxisCode(haxis) < 50)
+            if (haxis.AxisType < 50)
             {
                 // A home mode of -1 means this axis has no homing, so nothing is configured and
                 // success is returned.
-                if (GetHomeMode(GetHomeConfig(haxis)) == -1)
+                if (haxis.HomeParam.HomeMode == -1)
                     return 0;
 
                 // The input index is bound to the axis before its polarity is set.
@@ -76,7 +76,7 @@ namespace DriverManager.VelroTec
                     ret += cszmcaux.zmcaux.ZAux_Direct_SetInvertIn(g_handle, curInputBitIdx, 0);
                 }
             }
-            else if (GetAxisCode(haxis) < 65)
+            else if (haxis.AxisType < 65)
             {
                 ret = -1;
             }
@@ -93,7 +93,7 @@ namespace DriverManager.VelroTec
             int ret = 0;
             if (g_handle == IntPtr.Zero) return -1;
             HXAxis haxis = AxisCollect.ToList().Find(p => p.ASI_MOTION_MPITCH == axisId);
-            string strFwdLmtIo = tbKxdd1XnF[haxis];
+            string strFwdLmtIo = axisSettings1[haxis];
 
             string[] strArray = strFwdLmtIo.Split('_');
             // The limit input is assigned first and then its polarity is set, following the same
@@ -117,7 +117,7 @@ namespace DriverManager.VelroTec
             int ret = 0;
             if (g_handle == IntPtr.Zero) return -1;
             HXAxis haxis = AxisCollect.ToList().Find(p => p.ASI_MOTION_MPITCH == axisId);
-            string strRevLmtIo = EKExI5jjsk[haxis];
+            string strRevLmtIo = axisSettings2[haxis];
 
             string[] strArray = strRevLmtIo.Split('_');
             int curInputBitIdx = Convert.ToInt32(strArray[0]);
@@ -139,7 +139,7 @@ namespace DriverManager.VelroTec
             int ret = 0;
             if (g_handle == IntPtr.Zero) return -1;
             HXAxis haxis = AxisCollect.ToList().Find(p => p.ASI_MOTION_MPITCH == axisId);
-            string strAlarmIo = CfKx2sKVvi[haxis];
+            string strAlarmIo = axisSettings4[haxis];
 
             string[] strArray = strAlarmIo.Split('_');
             int curInputBitIdx = Convert.ToInt32(strArray[0]);
@@ -163,7 +163,7 @@ namespace DriverManager.VelroTec
             int ret = 0;
             if (g_handle == IntPtr.Zero) return -1;
             // The jog speed is scaled by speedRatio before motion starts.
-            ret += SetJogSpeed(axis, speedRatio);
+            ret += SetVelocity(axis, speedRatio);
             // The fast deceleration is set to the jog deceleration so that a stop interrupting the
             // jog uses it.
             ret += cszmcaux.zmcaux.ZAux_Direct_SetFastDec(g_handle, axis.ASI_MOTION_MPITCH, axis.TAxisParm.Jog_d_speed); // FAST_DEC

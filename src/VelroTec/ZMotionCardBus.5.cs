@@ -29,7 +29,7 @@ namespace DriverManager.VelroTec
             IsStop = false;
             // Each axis converts to its card axis number. Array order must match positionArray,
             // because the card pairs them by index.
-            int[] axisArray = axises.Select(axis => { return Convert.ToInt32(axis); }).ToArray();
+            int[] axisArray = axises.Select(axis => { return axis.AxisId; }).ToArray();
             int result = 0;
             foreach (var axis in axises)
             {
@@ -61,7 +61,7 @@ namespace DriverManager.VelroTec
             }
             IsRunning = true;
             IsStop = false;
-            int[] axisArray = axises.Select(axis => { return Convert.ToInt32(axis); }).ToArray();
+            int[] axisArray = axises.Select(axis => { return axis.AxisId; }).ToArray();
             int result = 0;
             foreach (var axis in axises)
             {
@@ -89,7 +89,7 @@ namespace DriverManager.VelroTec
             }
             IsRunning = true;
             IsStop = false;
-            int[] axisArray = axises.Select(axis => { return Convert.ToInt32(axis); }).ToArray();
+            int[] axisArray = axises.Select(axis => { return axis.AxisId; }).ToArray();
             int result = 0;
             // No speed is set here, so the move runs with whatever speed, accel and decel each
             // axis already holds.
@@ -120,7 +120,7 @@ namespace DriverManager.VelroTec
             ret += SetVelocity(axis, speedRatio);
             // This uses "=", not "+=", so the SetVelocity code from the line above is dropped and
             // only the move call's code is returned.
-            ret = ZAux_Direct_Single_MoveAbs(g_handle, Convert.ToInt32(axis), position);
+            ret = ZAux_Direct_Single_MoveAbs(g_handle, axis.AxisId, position);
             return ret;
         }
 
@@ -140,7 +140,7 @@ namespace DriverManager.VelroTec
             IsStop = false;
             int ret = 0;
             ret += SetVelocity(axis, speed, accel, decel);
-            ret += ZAux_Direct_Single_MoveAbs(g_handle, Convert.ToInt32(axis), position);
+            ret += ZAux_Direct_Single_MoveAbs(g_handle, axis.AxisId, position);
             return ret;
         }
 
@@ -161,7 +161,7 @@ namespace DriverManager.VelroTec
             IsStop = false;
             int ret = 0;
             ret += SetVelocity(axis, speedRatio);
-            ret += ZAux_Direct_Single_Move(g_handle, Convert.ToInt32(axis), distance);
+            ret += ZAux_Direct_Single_Move(g_handle, axis.AxisId, distance);
             return ret;
         }
 
@@ -181,7 +181,7 @@ namespace DriverManager.VelroTec
             IsStop = false;
             int ret = 0;
             ret += SetVelocity(axis, speed, accel, decel);
-            ret += ZAux_Direct_Single_Move(g_handle, Convert.ToInt32(axis), distance);
+            ret += ZAux_Direct_Single_Move(g_handle, axis.AxisId, distance);
             return ret;
         }
 
@@ -201,9 +201,9 @@ namespace DriverManager.VelroTec
             }
             // Preset speed, accel and decel are all scaled by the same ratio, so a 50 ratio halves
             // the acceleration as well as the speed.
-            float speed = TransformerSpeed(GetAxisParam(axis).Speed, speedRatio);
-            float accel = TransformerSpeed(GetAxisParam(axis).Accel, speedRatio);
-            float decel = TransformerSpeed(GetAxisParam(axis).Decel, speedRatio);
+            float speed = TransformerSpeed(axis.MotionParam.Speed, speedRatio);
+            float accel = TransformerSpeed(axis.MotionParam.Accel, speedRatio);
+            float decel = TransformerSpeed(axis.MotionParam.Decel, speedRatio);
             int ret = SetVelocity(axis, speed, accel, decel);
             return ret;
         }
@@ -218,9 +218,9 @@ namespace DriverManager.VelroTec
         {
             // No handle or ratio check is done here. A zero or negative ratio goes straight to
             // TransformerSpeed, unlike SetVelocity.
-            float forceSpeed = TransformerSpeed(GetAxisParam(axis).ForceSpeed, speedRatio);
-            float startSpeed = TransformerSpeed(GetAxisParam(axis).StartSpeed, speedRatio);
-            float endSpeed = TransformerSpeed(GetAxisParam(axis).EndSpeed, speedRatio);
+            float forceSpeed = TransformerSpeed(axis.MotionParam.ForceSpeed, speedRatio);
+            float startSpeed = TransformerSpeed(axis.MotionParam.StartSpeed, speedRatio);
+            float endSpeed = TransformerSpeed(axis.MotionParam.EndSpeed, speedRatio);
             int ret = SetVelocitySP(axis, forceSpeed, startSpeed, endSpeed);
             return ret;
         }
@@ -246,9 +246,9 @@ namespace DriverManager.VelroTec
             endSpeed = endSpeed * (DeviceBase.GlobalSpeed * 0.01f);
             // Error codes from the three setters are summed, so a nonzero total shows that at
             // least one failed but not which.
-            int ret = ZAux_Direct_SetForceSpeed(g_handle, Convert.ToInt32(axis), forceSpeed);
-            ret += ZAux_Direct_SetStartMoveSpeed(g_handle, Convert.ToInt32(axis), startSpeed);
-            ret += ZAux_Direct_SetEndMoveSpeed(g_handle, Convert.ToInt32(axis), endSpeed);
+            int ret = ZAux_Direct_SetForceSpeed(g_handle, axis.AxisId, forceSpeed);
+            ret += ZAux_Direct_SetStartMoveSpeed(g_handle, axis.AxisId, startSpeed);
+            ret += ZAux_Direct_SetEndMoveSpeed(g_handle, axis.AxisId, endSpeed);
             return ret;
         }
 
@@ -260,9 +260,17 @@ namespace DriverManager.VelroTec
             }
             // The mode is passed to the card unchanged and defaults to 2. Its meaning is defined
             // by the zmcaux cancel call.
-            int ret = ZAux_Direct_Single_Cancel(g_handle, Convert.ToInt32(axis), mode);
+            int ret = ZAux_Direct_Single_Cancel(g_handle, axis.AxisId, mode);
             return ret;
         }
         #endregion
+
+        /// <summary>
+        /// A configured value scaled by a ratio in percent.
+        /// </summary>
+        private float TransformerSpeed(float value, int ratio)
+        {
+            return value * ratio * 0.01f;
+        }
     }
 }

@@ -22,17 +22,17 @@ namespace DriverManager.VelroTec
             {
                 return -1;
             }
-            SetAsyncMoveState(true);
-            SetStopRequest(false);
+            IsRunning = true;
+            IsStop = false;
             int ret = 0;
             float posX = -1, v = 0;
             // Every axis gets sync enabled and the approach speed with zero accel and decel before
             // any move is queued.
             for (int i = 0; i < axises.Length; i++)
             {
-                SetAxisSyncEnable(axises[i], true);
-                v = lSpeedRatio(axises[i].axisParam.axisSpeed, speedRatio[0]);
-                ret += setSpeedPro(axises[i], v, 0, 0);
+                SetMerge(axises[i], true);
+                v = TransformerSpeed(axises[i].axisParam.axisSpeed, speedRatio[0]);
+                ret += SetVelocity(axises[i], v, 0, 0);
             }
             // Only the first axis goes straight to its target. Every later axis reaches its target
             // through the synchronized move that its predecessor triggers.
@@ -43,8 +43,8 @@ namespace DriverManager.VelroTec
                 // even if the in-motion flag lags.
                 posX = axises[i + 1].axisPosCurrentCommandValue;
                 axises[i + 1].axisStatus.axisIsOnTrigger = false;
-                v = lSpeedRatio(axises[i].axisParam.axisSpeed, speedRatio[1]);
-                ret += setSpeedPro(axises[i], v, 1000, 1000);
+                v = TransformerSpeed(axises[i].axisParam.axisSpeed, speedRatio[1]);
+                ret += SetVelocity(axises[i], v, 1000, 1000);
                 ret += cszmcaux.zmcaux.ZAux_Direct_MoveAbsSp(g_handle, 1, new int[] { axises[i].nodeId }, new float[] { axisPosTrigger[i] });
                 // The partner axis is given a relative distance, target minus current, so the move
                 // starts from the partner's position as it was passed in. For example, with
@@ -57,9 +57,9 @@ namespace DriverManager.VelroTec
                 // request clears the flag and returns -1 without turning off sync.
                 while ((!axises[i + 1].axisStatus.axisInMotion && Math.Abs(posX - axises[i + 1].axisPosCurrentCommandValue) < 0.01) || !axises[i + 1].axisStatus.axisIsOnTrigger)
                 {
-                    if (IsStopRequested())
+                    if (IsStop)
                     {
-                        SetStopRequest(false);
+                        IsStop = false;
                         return -1;
                     }
                     Thread.Sleep(100);
@@ -67,13 +67,13 @@ namespace DriverManager.VelroTec
             }
             // The last axis has no partner, so it only returns to its safe point at the trigger
             // speed.
-            v = lSpeedRatio(axises[axises.Length - 1].axisParam.axisSpeed, speedRatio[1]);
-            ret += setSpeedPro(axises[axises.Length - 1], v, 1000, 1000);
+            v = TransformerSpeed(axises[axises.Length - 1].axisParam.axisSpeed, speedRatio[1]);
+            ret += SetVelocity(axises[axises.Length - 1], v, 1000, 1000);
             ret += cszmcaux.zmcaux.ZAux_Direct_MoveAbsSp(g_handle, 1, new int[] { axises[axises.Length - 1].nodeId }, new float[] { axisPosSafe[axises.Length - 1] });
             // Sync is switched off only on normal completion. Its results are not added to ret.
             for (int i = 0; i < axises.Length; i++)
             {
-                SetAxisSyncEnable(axises[i], false);
+                SetMerge(axises[i], false);
             }
             // ret is the sum of the controller return codes, so it is 0 only if every call
             // returned 0.
@@ -92,33 +92,33 @@ namespace DriverManager.VelroTec
             {
                 return -1;
             }
-            SetAsyncMoveState(true);
-            SetStopRequest(false);
+            IsRunning = true;
+            IsStop = false;
             int ret = 0;
             float posX = -1, v = 0;
             // posOffset is indexed from 0 to axises.Length - 1. Entry 0 is the baseline, so the
             // first pair applies posOffset[1] minus posOffset[0].
             float posOffsetLastX = posOffset[0].X, posOffsetLastY = posOffset[0].Y;
             float posOffsetDecode = 0;
-            ret += SetAxisSyncEnable(axisX, true);
-            ret += SetAxisSyncEnable(axisY, true);
-            v = lSpeedRatio(axisX.axisParam.axisSpeed, speedRatio[0]);
-            ret += setSpeedPro(axisX, v, 0, 0);
-            v = lSpeedRatio(axisY.axisParam.axisSpeed, speedRatio[0]);
-            ret += setSpeedPro(axisY, v, 0, 0);
+            ret += SetMerge(axisX, true);
+            ret += SetMerge(axisY, true);
+            v = TransformerSpeed(axisX.axisParam.axisSpeed, speedRatio[0]);
+            ret += SetVelocity(axisX, v, 0, 0);
+            v = TransformerSpeed(axisY.axisParam.axisSpeed, speedRatio[0]);
+            ret += SetVelocity(axisY, v, 0, 0);
             for (int i = 0; i < axises.Length; i++)
             {
-                ret += SetAxisSyncEnable(axises[i], true);
-                v = lSpeedRatio(axises[i].axisParam.axisSpeed, speedRatio[0]);
-                ret += setSpeedPro(axises[i], v, 0, 0);
+                ret += SetMerge(axises[i], true);
+                v = TransformerSpeed(axises[i].axisParam.axisSpeed, speedRatio[0]);
+                ret += SetVelocity(axises[i], v, 0, 0);
             }
             ret += cszmcaux.zmcaux.ZAux_Direct_MoveAbsSp(g_handle, 1, new int[] { axises[0].nodeId }, new float[] { axisPosTarget[0] });
             for (int i = 0; i < axises.Length - 1; i++)
             {
                 posX = axises[i + 1].axisPosCurrentCommandValue;
                 axises[i + 1].axisStatus.axisIsOnTrigger = false;
-                v = lSpeedRatio(axises[i].axisParam.axisSpeed, speedRatio[1]);
-                ret += setSpeedPro(axises[i], v, 1000, 1000);
+                v = TransformerSpeed(axises[i].axisParam.axisSpeed, speedRatio[1]);
+                ret += SetVelocity(axises[i], v, 1000, 1000);
                 ret += cszmcaux.zmcaux.ZAux_Direct_MoveAbsSp(g_handle, 1, new int[] { axises[i].nodeId }, new float[] { axisPosTrigger[i] });
                 // Only the change in offset since the previous pair is sent, because the earlier
                 // offsets are already on the X axis. For example, offsets of 2 then 5 give a move
@@ -141,22 +141,22 @@ namespace DriverManager.VelroTec
                 posOffsetLastY = posOffset[i + 1].Y;
                 while ((!axises[i + 1].axisStatus.axisInMotion && Math.Abs(posX - axises[i + 1].axisPosCurrentCommandValue) < 0.01) || !axises[i + 1].axisStatus.axisIsOnTrigger)
                 {
-                    if (IsStopRequested())
+                    if (IsStop)
                     {
-                        SetStopRequest(false);
+                        IsStop = false;
                         return -1;
                     }
                     Thread.Sleep(100);
                 }
             }
-            v = lSpeedRatio(axises[axises.Length - 1].axisParam.axisSpeed, speedRatio[1]);
-            ret += setSpeedPro(axises[axises.Length - 1], v, 1000, 1000);
+            v = TransformerSpeed(axises[axises.Length - 1].axisParam.axisSpeed, speedRatio[1]);
+            ret += SetVelocity(axises[axises.Length - 1], v, 1000, 1000);
             ret += cszmcaux.zmcaux.ZAux_Direct_MoveAbsSp(g_handle, 1, new int[] { axises[axises.Length - 1].nodeId }, new float[] { axisPosSafe[axises.Length - 1] });
-            ret += SetAxisSyncEnable(axisX, false);
-            ret += SetAxisSyncEnable(axisY, false);
+            ret += SetMerge(axisX, false);
+            ret += SetMerge(axisY, false);
             for (int i = 0; i < axises.Length; i++)
             {
-                SetAxisSyncEnable(axises[i], false);
+                SetMerge(axises[i], false);
             }
             return ret;
         }

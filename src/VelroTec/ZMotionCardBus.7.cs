@@ -1,6 +1,5 @@
 using DriverLibrary;
 using SOCON.API;
-using SOCON.Utility;
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -19,9 +18,9 @@ namespace DriverManager.VelroTec
                 return -1;
             }
             var err = 0;
-            if (HasServoOnDO(axis))
+            if (axis.UseBrake)
             {
-                var doName = p0YxqrNl2Q[axis];
+                var doName = axisLinkMap[axis];
                 // A configured but empty output name counts as a setup error and aborts before any
                 // signal changes.
                 if (doName == "")
@@ -33,12 +32,12 @@ namespace DriverManager.VelroTec
                 {
                     // Inverted outputs are driven with the opposite level, so the drive still sees
                     // the logical servo state.
-                    err += SetBoolDO(g.Axis, g.Tag, g.InverseThrough ? !servoOn : servoOn, g.IsOutput, g.Name);
+                    err += WriteDO(g.CardId, g.SignalIndex, g.IsInvertSign ? !servoOn : servoOn);
                 }
             }
-            if (HasServoEnableDO(axis))
+            if (axis.UseServoOn)
             {
-                var doName = YoqxvgIDNN[axis];
+                var doName = combineAxisMap[axis];
                 if (doName == "")
                 {
                     return -1;
@@ -46,18 +45,18 @@ namespace DriverManager.VelroTec
                 var g = base.DOsCollect.ToList().Find(p => p.Name == doName);
                 if (g != null)
                 {
-                    err += SetBoolDO(g.Axis, g.Tag, g.InverseThrough ? !servoOn : servoOn, g.IsOutput, g.Name);
+                    err += WriteDO(g.CardId, g.SignalIndex, g.IsInvertSign ? !servoOn : servoOn);
                 }
             }
             // Only bus axes from 65 up get the drive clear and enable commands. Lower axes rely
             // only on the mapped outputs above.
-            if ((int)axis >= 65)
+            if (axis.AxisType >= 65)
             {
-                err += cszmcaux.zmcaux.ZAux_BusCmd_DriveClear(this.g_handle, (uint)axis, 0);
+                err += cszmcaux.zmcaux.ZAux_BusCmd_DriveClear(this.g_handle, (uint)axis.AxisId, 0);
                 // The 200 ms waits give the drive time to settle after the clear and after the
                 // enable change.
                 Thread.Sleep(200);
-                err += cszmcaux.zmcaux.ZAux_Direct_SetAxisEnable(this.g_handle, (int)axis, servoOn ? 1 : 0);
+                err += cszmcaux.zmcaux.ZAux_Direct_SetAxisEnable(this.g_handle, axis.AxisId, servoOn ? 1 : 0);
                 Thread.Sleep(200);
             }
             // Every call returns 0 on success, so a nonzero sum means at least one step failed.
@@ -70,9 +69,9 @@ namespace DriverManager.VelroTec
             var err = 0;
             // Axes below 50 clear their alarm by pulsing a mapped output, axes 50 to 64 have no
             // clear path and report -1, and axes from 65 up are bus drives.
-            if ((int)axis < 50)
+            if (axis.AxisType < 50)
             {
-                var doName = gE7xWJ29cd[axis];
+                var doName = axisSettings6[axis];
                 if (doName != "")
                 {
                     var g = base.DOsCollect.ToList().Find(p => p.Name == doName);
@@ -80,16 +79,16 @@ namespace DriverManager.VelroTec
                     {
                         // The output is driven inactive, then active, then inactive again, so the
                         // drive sees one rising and one falling edge and the output ends idle.
-                        err = SetBoolDO(g.Axis, g.Tag, g.InverseThrough, g.IsOutput, g.Name);
+                        err = WriteDO(g.CardId, g.SignalIndex, g.IsInvertSign);
                         Thread.Sleep(100);
-                        err += SetBoolDO(g.Axis, g.Tag, !g.InverseThrough, g.IsOutput, g.Name);
+                        err += WriteDO(g.CardId, g.SignalIndex, !g.IsInvertSign);
                         Thread.Sleep(100);
-                        err = SetBoolDO(g.Axis, g.Tag, g.InverseThrough, g.IsOutput, g.Name);
+                        err += WriteDO(g.CardId, g.SignalIndex, g.IsInvertSign);
                         Thread.Sleep(100);
                     }
                 }
             }
-            else if ((int)axis < 65)
+            else if (axis.AxisType < 65)
             {
                 err = -1;
             }
@@ -98,13 +97,13 @@ namespace DriverManager.VelroTec
                 // Bus axes are reset through the drive's CiA 402 controlword (0x6040): 128 is a
                 // fault reset, 6 shutdown and 15 enable operation. The order and the 100 ms gaps
                 // let the drive walk its state machine before the bus-level clear.
-                err = this.z_command(this.CardId, 0, (uint)axis, 0x6040, 0, 3, 128);
+                err = WriteSDO(this.CardId, 0, (uint)axis.AxisId, 0x6040, 0, 3, 128);
                 Thread.Sleep(100);
-                err += this.z_command(this.CardId, 0, (uint)axis, 0x6040, 0, 3, 6);
+                err += WriteSDO(this.CardId, 0, (uint)axis.AxisId, 0x6040, 0, 3, 6);
                 Thread.Sleep(100);
-                err += this.z_command(this.CardId, 0, (uint)axis, 0x6040, 0, 3, 15);
+                err += WriteSDO(this.CardId, 0, (uint)axis.AxisId, 0x6040, 0, 3, 15);
                 Thread.Sleep(100);
-                err += cszmcaux.zmcaux.ZAux_BusCmd_DriveClear(this.g_handle, (uint)axis, 0);
+                err += cszmcaux.zmcaux.ZAux_BusCmd_DriveClear(this.g_handle, (uint)axis.AxisId, 0);
             }
             return err;
         }
@@ -121,24 +120,24 @@ namespace DriverManager.VelroTec
             {
                 // Any go-back motion is stopped first so it cannot carry on after the pause or the
                 // resume.
-                StopGoback(axis);
+                GetPosition(axis);
                 // A pause is only issued once per motion. A second pause while already paused, or
                 // a pause on a stopped axis, does nothing and returns 0.
-                if (!CouldResumeMov((int)axis) && AxisRunning((int)axis))
+                if (!axis.Status.IsPause && axis.Status.IsMoving)
                 {
-                    err = cszmcaux.zmcaux.ZAux_Direct_MovePause(this.g_handle, (int)axis, 0);
-                    SetCouldResumeMov((int)axis, err == 0);
+                    err = cszmcaux.zmcaux.ZAux_Direct_MovePause(this.g_handle, axis.AxisId, 0);
+                    axis.Status.IsPause = err == 0;
                 }
             }
             else
             {
-                StopGoback(axis);
-                if (CouldResumeMov((int)axis))
+                GetPosition(axis);
+                if (axis.Status.IsPause)
                 {
-                    err = cszmcaux.zmcaux.ZAux_Direct_MoveResume(this.g_handle, (int)axis);
+                    err = cszmcaux.zmcaux.ZAux_Direct_MoveResume(this.g_handle, axis.AxisId);
                     // The resume flag stays set when the resume call fails, so a later resume can
                     // try again.
-                    SetCouldResumeMov((int)axis, err != 0);
+                    axis.Status.IsPause = err != 0;
                 }
             }
             return err;
@@ -152,21 +151,21 @@ namespace DriverManager.VelroTec
                 return -1;
             }
             var err = 0;
-            err += cszmcaux.zmcaux.ZAux_Direct_SetAtype(this.g_handle, (int)axis, (int)axis);
-            err += cszmcaux.zmcaux.ZAux_Direct_SetInvertStep(this.g_handle, (int)axis, InvertStepMode(axis));
-            err += cszmcaux.zmcaux.ZAux_Direct_SetUnits(this.g_handle, (int)axis, ThroughMUs(axis));
-            err += cszmcaux.zmcaux.ZAux_Direct_SetLspeed(this.g_handle, (int)axis, 0f);
-            err += this.SetSpeedRatio(axis, 100);
-            err += cszmcaux.zmcaux.ZAux_Direct_SetCreep(this.g_handle, (int)axis, AxisConfig(axis).Creepspeed);
-            err += cszmcaux.zmcaux.ZAux_Direct_SetRsLimit(this.g_handle, (int)axis, PulseLimitN(axis));
-            err += cszmcaux.zmcaux.ZAux_Direct_SetFsLimit(this.g_handle, (int)axis, PulseLimitP(axis));
-            err += cszmcaux.zmcaux.ZAux_Direct_SetSramp(this.g_handle, (int)axis, AxisConfig(axis).Scurvetime);
+            err += cszmcaux.zmcaux.ZAux_Direct_SetAtype(this.g_handle, axis.AxisId, axis.AxisType);
+            err += cszmcaux.zmcaux.ZAux_Direct_SetInvertStep(this.g_handle, axis.AxisId, axis.ReverseDirection ? 1 : 0);
+            err += cszmcaux.zmcaux.ZAux_Direct_SetUnits(this.g_handle, axis.AxisId, axis.PulseEquivalent);
+            err += cszmcaux.zmcaux.ZAux_Direct_SetLspeed(this.g_handle, axis.AxisId, 0f);
+            err += SetVelocity(axis, 100);
+            err += cszmcaux.zmcaux.ZAux_Direct_SetCreep(this.g_handle, axis.AxisId, axis.HomeParam.HomeCreepSpeed);
+            err += cszmcaux.zmcaux.ZAux_Direct_SetRsLimit(this.g_handle, axis.AxisId, axis.NegativeSoftLimit);
+            err += cszmcaux.zmcaux.ZAux_Direct_SetFsLimit(this.g_handle, axis.AxisId, axis.PositiveSoftLimit);
+            err += cszmcaux.zmcaux.ZAux_Direct_SetSramp(this.g_handle, axis.AxisId, axis.MotionParam.Jerk);
             // Speed, acceleration and deceleration start at zero, so the axis cannot move until a
             // motion command sets them.
-            err += this.ZAux_Direct_SetSpeed(HandleByAxis(axis), (int)axis, 0f);
-            err += this.ZAux_Direct_SetAccel(HandleByAxis(axis), (int)axis, 0f);
-            err += this.ZAux_Direct_SetDecel(HandleByAxis(axis), (int)axis, 0f);
-            err += this.ZAux_Direct_SetFastDec(HandleByAxis(axis), (int)axis, 0f);
+            err += cszmcaux.zmcaux.ZAux_Direct_SetSpeed(g_handle, axis.AxisId, 0f);
+            err += cszmcaux.zmcaux.ZAux_Direct_SetAccel(g_handle, axis.AxisId, 0f);
+            err += cszmcaux.zmcaux.ZAux_Direct_SetDecel(g_handle, axis.AxisId, 0f);
+            err += cszmcaux.zmcaux.ZAux_Direct_SetFastDec(g_handle, axis.AxisId, 0f);
             return err;
         }
 
@@ -180,14 +179,14 @@ namespace DriverManager.VelroTec
             var err = 0;
             if (enable)
             {
-                err += cszmcaux.zmcaux.ZAux_Direct_SetRsLimit(g_handle, (int)axis, PulseLimitN(axis));
-                err += cszmcaux.zmcaux.ZAux_Direct_SetFsLimit(g_handle, (int)axis, PulseLimitP(axis));
+                err += cszmcaux.zmcaux.ZAux_Direct_SetRsLimit(g_handle, axis.AxisId, axis.NegativeSoftLimit);
+                err += cszmcaux.zmcaux.ZAux_Direct_SetFsLimit(g_handle, axis.AxisId, axis.PositiveSoftLimit);
             }
             else
             {
                 //软限位未使能，需要屏蔽软限位位置
-                err += cszmcaux.zmcaux.ZAux_Direct_SetRsLimit(g_handle, (int)axis, -200000000);
-                err += cszmcaux.zmcaux.ZAux_Direct_SetFsLimit(g_handle, (int)axis, 200000000);
+                err += cszmcaux.zmcaux.ZAux_Direct_SetRsLimit(g_handle, axis.AxisId, -200000000);
+                err += cszmcaux.zmcaux.ZAux_Direct_SetFsLimit(g_handle, axis.AxisId, 200000000);
             }
             return err;
         }

@@ -22,7 +22,7 @@ namespace DriverManager.VelroTec
                 // one call failed.
                 return -1;
             }
-            SetStopState(false);
+            IsStopHome = false;
             int ret = 0;
 
             // AxisType below 50 is a plain pulse axis homed on the card; 50 to 64 is refused with
@@ -36,14 +36,14 @@ namespace DriverManager.VelroTec
                     //通过输出信号让驱动器自行回原
                     HXDO homeDO = base.DOsCollect.ToList().Find(t => (t as CardDOBase).Source == axis.PositiveHomePin);
                     // Find returns null when no output has the axis home pin as its Source, so
-                    // homeDO.Index would throw here.
-                    ret += SetOutput(axis.CardNo, homeDO.Index, false, homeDO.NodeNo, homeDO.SubIndex);
+                    // homeDO.SignalIndex would throw here.
+                    ret += WriteDO(axis.CardNo, homeDO.SignalIndex, false);
                     // The 300 ms waits hold each output level long enough for the drive to see the
                     // edge.
                     Thread.Sleep(300);
-                    ret += SetOutput(axis.CardNo, homeDO.Index, true, homeDO.NodeNo, homeDO.SubIndex);
+                    ret += WriteDO(axis.CardNo, homeDO.SignalIndex, true);
                     Thread.Sleep(300);
-                    ret += SetOutput(axis.CardNo, homeDO.Index, false, homeDO.NodeNo, homeDO.SubIndex);
+                    ret += WriteDO(axis.CardNo, homeDO.SignalIndex, false);
                     // Both homed flags are set as soon as the pulse is sent, without waiting for
                     // the drive to finish homing.
                     axis.Status.IsHomed = true;

@@ -18,7 +18,7 @@ namespace DriverManager.VelroTec
         /// </summary>
         public override int GetAxisStatus(HXAxis axis)
         {
-            lock (lockObj)
+            lock (SetDaloker)
             {
                 int num = 0;
                 int idle = 0;
@@ -33,7 +33,7 @@ namespace DriverManager.VelroTec
                 if (g_handle == IntPtr.Zero)
                 {
                     Thread.Sleep(1000);
-                    num = Connect();
+                    num = Open();
                     if (num != 0)
                     {
                         return num;
@@ -41,9 +41,9 @@ namespace DriverManager.VelroTec
                     Thread.Sleep(100);
                     // If WaitReady fails, InitCard is skipped and the status read below still runs
                     // on the new handle.
-                    if (WaitReady(1000))
+                    if (IsCheckIntervalElapsed(1000))
                     {
-                        num += InitCard();
+                        num += IniBus();
                         if (num != 0)
                         {
                             return num;
@@ -71,7 +71,7 @@ namespace DriverManager.VelroTec
                 if (num == 20009 || num == 20010)
                 {
                     Console.WriteLine(string.Format("控制卡通讯异常,正在重连,卡:{0}", IP));
-                    Reconnect();
+                    Open();
                     return num;
                 }
                 if (num != 0)
@@ -100,8 +100,8 @@ namespace DriverManager.VelroTec
                         {
                             // Find returns null if no DI has that logical index, and homeDi is
                             // used without a check.
-                            var homeDi = DIsCollect.ToList().Find(cs => cs.LgcIndex == axis.Ctrl.AxisCtrlCode.DicArmAlarm);
-                            if (ReadDI(axis.CardIdx, homeDi.LgcIndex) == 0 && homeDi.Value)
+                            var homeDi = DIsCollect.ToList().Find(cs => cs.Slot == axis.HomeDecSRDISlot && cs.Ch == axis.HomeDecSRDIChannel + 1);
+                            if (ReadDI(axis.CardIdx, homeDi.SignalIndex) == 0 && homeDi.Value)
                             {
                                 axis.Status.Homing = false;
                                 axis.Status.Moving = false;
@@ -178,7 +178,7 @@ namespace DriverManager.VelroTec
                     Console.WriteLine(msg);
                     OnAlarm(new AlarmEventArgs(0, msg));
                     Thread.Sleep(200);
-                    SetAxisEnable(axis, true);
+                    ServoOperation(axis, true);
                 }
                 axis.Status.CommError = bitValue;
 

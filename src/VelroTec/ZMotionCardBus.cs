@@ -89,6 +89,20 @@ namespace DriverManager.VelroTec
         /// </summary>
         private Dictionary<HXAxis, string> _errCodeAddress = new Dictionary<HXAxis, string>();
 
+        /// <summary>
+        /// 轴的刹车、伺服输出和正限位、负限位、原点、报警、就绪输入、清报警输出（配置的字符串）
+        /// </summary>
+        private Dictionary<HXAxis, string> axisLinkMap = new Dictionary<HXAxis, string>(), combineAxisMap = new Dictionary<HXAxis, string>(),
+            axisSettings1 = new Dictionary<HXAxis, string>(), axisSettings2 = new Dictionary<HXAxis, string>(), axisSettings3 = new Dictionary<HXAxis, string>(),
+            axisSettings4 = new Dictionary<HXAxis, string>(), axisSettings5 = new Dictionary<HXAxis, string>(), axisSettings6 = new Dictionary<HXAxis, string>();
+
+        private XmlNode configDocument;
+        private int axisCount;
+        private string AminCoffsets, AmaxCoffsets;
+        private bool LNWxUMEGlJ;
+        private int jVmxPdIUyg;
+        private Timer heartbeat;
+
         #endregion
 
         private bool _usePysaxis = false;
@@ -115,7 +129,7 @@ namespace DriverManager.VelroTec
 
         public ZMotionCardBus(string deviceName)
         {
-            InitializeComponent(deviceName);
+            SetDeviceName(this, deviceName);
 
             SoftwareInformation soft = new SoftwareInformationBLL().GetSoftwareInfo();
 
@@ -134,6 +148,13 @@ namespace DriverManager.VelroTec
         #endregion
 
         #region 总线方法
+        /// <summary>
+        /// The file is kept as it was read.
+        /// </summary>
+        private void ReWriteXml(string file)
+        {
+        }
+
         private XmlNode GetCardParameter(string deviceName)
         {
             XmlDocument xml = new XmlDocument();

@@ -15,7 +15,7 @@ namespace TorneRo.Sdk
                 throw new Exception("Failed to load TorneRo.Sdk library");
             // Every public static field of Native that is not an int is treated as a delegate slot
             // and bound to the export with the same name. This makes the field name the contract
-            // with the library, and a field with no matching export is passed a zero pointer.
+            // with the library, and a field with no matching export makes Initialize throw.
             foreach (var field in typeof(Native).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static))
             {
                 // Skips int fields. The const fields MAX_STRING_SIZE and MAX_ARRAY_SIZE are public
@@ -586,6 +586,62 @@ namespace TorneRo.Sdk
             public static Native.rm_get_servo_on_off_delegate rm_get_servo_on_off;
             public static Native.rm_stop_delegate rm_stop;
             public static Native.rm_debug_delegate rm_debug;
+
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void rm_set_exception_throw_delegate([MarshalAs(UnmanagedType.I1)] bool enable);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate IntPtr rm_get_exception_delegate();
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void rm_set_config_path_delegate(string path);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate IntPtr rm_create_modbus_rtu_delegate(string device, int baudrate, byte slave_id);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate IntPtr rm_create_modbus_tcp_delegate(string address, int port);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate IntPtr rm_create_modbus_rtu_tcp_delegate(string device, int baudrate, byte slave_id, int port);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate IntPtr rm_create_canopen_delegate(string device, int bitrate, byte node_id);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate IntPtr rm_create_mock_delegate(version_t version);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void rm_destroy_delegate(IntPtr handle);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate version_t rm_get_version_delegate(IntPtr handle);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate int rm_get_input_count_delegate(IntPtr handle);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate int rm_get_output_count_delegate(IntPtr handle);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate int rm_list_input_signal_delegate(IntPtr handle, IntPtr array_ptr);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void rm_set_input_signal_delegate(IntPtr handle, string signal, [MarshalAs(UnmanagedType.I1)] bool level);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] [return: MarshalAs(UnmanagedType.I1)] public delegate bool rm_get_input_signal_delegate(IntPtr handle, string signal);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] [return: MarshalAs(UnmanagedType.I1)] public delegate bool rm_get_output_signal_delegate(IntPtr handle, string signal);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate IntPtr rm_get_map_input_delegate(IntPtr handle, int port);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate IntPtr rm_get_map_output_delegate(IntPtr handle, int port);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void rm_set_map_input_delegate(IntPtr handle, string signal, int port);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void rm_set_map_output_delegate(IntPtr handle, string signal, int port);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void rm_config_motion_delegate(IntPtr handle, float velocity, float acceleration, float deacceleration);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void rm_move_to_delegate(IntPtr handle, float position);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void rm_go_home_delegate(IntPtr handle);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void rm_move_absolute_delegate(IntPtr handle, float position, float velocity, float acceleration, float deacceleration, float band);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void rm_push_delegate(IntPtr handle, float force, float distance, float velocity);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void rm_precise_push_delegate(IntPtr handle, float force, float distance, float velocity, float force_band, uint force_check_time);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] [return: MarshalAs(UnmanagedType.I1)] public delegate bool rm_wait_complete_delegate(IntPtr handle, uint timeout_ms);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] [return: MarshalAs(UnmanagedType.I1)] public delegate bool rm_is_moving_delegate(IntPtr handle);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] [return: MarshalAs(UnmanagedType.I1)] public delegate bool rm_is_reached_delegate(IntPtr handle);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] [return: MarshalAs(UnmanagedType.I1)] public delegate bool rm_is_push_empty_delegate(IntPtr handle);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void rm_set_command_delegate(IntPtr handle, int index, motion_command_t command);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate motion_command_t rm_get_command_delegate(IntPtr handle, int index);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void rm_execute_command_delegate(IntPtr handle, motion_command_t command);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void rm_trig_command_delegate(IntPtr handle, int index);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void rm_load_commands_delegate(IntPtr handle);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void rm_save_commands_delegate(IntPtr handle);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate float rm_position_delegate(IntPtr handle);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate float rm_velocity_delegate(IntPtr handle);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate float rm_torque_delegate(IntPtr handle);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate float rm_force_sensor_delegate(IntPtr handle);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate uint rm_error_code_delegate(IntPtr handle);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate int rm_list_parameters_delegate(IntPtr handle, IntPtr name_array, IntPtr info_array);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate int rm_list_enum_types_delegate(IntPtr handle, IntPtr array_ptr);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate int rm_list_enum_def_delegate(IntPtr handle, string enum_type, IntPtr name_array, IntPtr value_array);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate IntPtr rm_get_enum_type_string_delegate(IntPtr handle, string enum_type, int value);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate int rm_get_enum_type_value_delegate(IntPtr handle, string enum_type, string name);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void rm_get_parameter_delegate(IntPtr handle, string name, IntPtr value);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void rm_set_parameter_delegate(IntPtr handle, string name, IntPtr value);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void rm_load_parameters_delegate(IntPtr handle);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void rm_save_parameters_delegate(IntPtr handle);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void rm_reset_error_delegate(IntPtr handle);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void rm_set_servo_on_off_delegate(IntPtr handle, [MarshalAs(UnmanagedType.I1)] bool on);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] [return: MarshalAs(UnmanagedType.I1)] public delegate bool rm_get_servo_on_off_delegate(IntPtr handle);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void rm_stop_delegate(IntPtr handle);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void rm_debug_delegate(IntPtr handle, IntPtr info);
 
             /// <summary>
             /// Fixed width of each string entry and of the ByValTStr fields. The native layout uses

@@ -1,0 +1,10 @@
+namespace DriverLibrary
+{
+    /// <summary>
+    /// Channel properties written by index.
+    /// </summary>
+    public enum PropertyIndex
+    {
+        CalibValue
+    }
+}
