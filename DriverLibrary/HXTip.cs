@@ -20,7 +20,8 @@ namespace DriverLibrary
 
         public string Caption { get; set; }
 
-        public bool Enable { get; set; }
+        /// <summary>The channel is in use (loaders that have no such setting leave it on).</summary>
+        public bool Enable { get; set; } = true;
 
         public bool Visible { get; set; }
 
@@ -284,9 +285,10 @@ namespace DriverLibrary
 
         public LiquidLevelInfo LiquidLevel { get; set; } = new LiquidLevelInfo();
 
+        /// <summary>Sets the tip's number, the name users address it by.</summary>
         public void UserTipNo(string tipNo)
         {
-            TipNo = tipNo;
+            Name = TipNo = tipNo;
         }
 
         /// <summary>Name of the tip's axis in the driver's AxisCollect.</summary>

@@ -17,6 +17,64 @@ namespace Example
                 Console.WriteLine("Device " + device.Key + ": " + device.Value.GetType().Name);
             foreach (var component in components.ComponentDic)
                 Console.WriteLine("Component " + component.Key + ": " + component.Value.GetType().Name);
+
+            // Axes: initialize Axes_1 (ZMotion stand-in at 127.0.0.11), write a user variable and read it back.
+            AxesComp axes = (AxesComp)components.ComponentDic["Axes_1"];
+            float speed = 0;
+            bool axesOk = axes.Initialize() && axes.SetUserVar("Speed", 42.5f) && axes.card.ReadUserVar(0, "Speed", out speed) == 0;
+            Console.WriteLine("Axes_1: initialized " + axesOk + ", user variable Speed read back " + speed);
+            axes.Close();
+
+            // Support: Support_1 on the Ebyte IO module (127.0.0.41) and the AAF FFU (127.0.0.43:8802) stand-ins.
+            using (var io = new Devices.EbyteIoModule().Start())
+            using (var ffu = new Devices.AafFfu().Start())
+            {
+                SupportsComp support = (SupportsComp)components.ComponentDic["Support_1"];
+                int ffuSpeed = 0;
+                bool lamp = false;
+                bool supportOk = support.Initialize() && support.OpenFloodlight() && support.GetFloodlightStatus(1, out lamp)
+                    && support.SetFFUSpeed(1, 50) && support.GetFFUSpeed(1, out ffuSpeed);
+                Console.WriteLine("Support_1: initialized " + supportOk + ", floodlight on " + lamp + ", FFU speed read back " + ffuSpeed + " %");
+                DeviceManager.Instance.DeviceDic["FFU"].Dispose();
+                DeviceManager.Instance.DeviceDic["EbyteDAQ"].Dispose();
+            }
+
+            // Tips: Tips_1 on the ST1000 pipette (SOCON stand-in at 127.0.0.21): mount a tip, aspirate 100, dispense 40.
+            TipsComp tips = (TipsComp)components.ComponentDic["Tips_1"];
+            bool tipsOk = tips.Initialize() && tips.MountTip("Tip1") && tips.Aspirate(out _, "Tip1", 100f) && tips.Dispense(out _, "Tip1", 40f);
+            Console.WriteLine("Tips_1: mount, aspirate 100, dispense 40 " + tipsOk + ", held " + tips.GetTipByType("Tip1").TipState.VolumePos);
+            tips.Close();
+
+            // Tips_3 on the SOCON XYZ gantry (SOCON stand-in at 127.0.0.23): move X and Y to 10, 20.
+            TipsComp xyz = (TipsComp)components.ComponentDic["Tips_3"];
+            bool xyzOk = xyz.Initialize() && xyz.MoveAbsXY("T1", 10f, 20f);
+            Console.WriteLine("Tips_3: move XY " + xyzOk + ", X at " + xyz.GetAxisByType("X").CurPos + ", Y at " + xyz.GetAxisByType("Y").CurPos);
+            xyz.Close();
+
+            // Tips_5 on the Belbetor station (127.0.0.24:8802): aspirate 50, dispense 20; Tips_6 on the CALLAVIO pump (127.0.0.25:8802): drop the tip.
+            using (var station = (Devices.BelbetorStation)new Devices.BelbetorStation().Start())
+            using (var pump = (Devices.CallavioPump)new Devices.CallavioPump().Start())
+            {
+                station.Channels[1].Tip = pump.Channels["0"].Tip = true;
+                TipsComp belbetor = (TipsComp)components.ComponentDic["Tips_5"];
+                bool belbetorOk = belbetor.Initialize() && belbetor.Aspirate(out _, new[] { "Tip1" }, new[] { 50f }) && belbetor.Dispense(out _, "Tip1", 20f);
+                Console.WriteLine("Tips_5: aspirate 50, dispense 20 " + belbetorOk + ", station holds " + station.Channels[1].Volume);
+                TipsComp callavio = (TipsComp)components.ComponentDic["Tips_6"];
+                bool callavioOk = callavio.Initialize() && callavio.DropTip("");
+                Console.WriteLine("Tips_6: drop tip " + callavioOk + ", tip left on the pump " + pump.Channels["0"].Tip);
+                System.Threading.Thread.Sleep(50);
+                belbetor.Close();
+                callavio.Close();
+            }
+
+            // Grippers: Gripper_1 (HC gripper) on the HC servo drives stand-in (127.0.0.31:502): initialize, grip to 20.
+            using (new Devices.HCServoDrives().Start())
+            {
+                GrippersComp gripper = (GrippersComp)components.ComponentDic["Gripper_1"];
+                bool gripOk = gripper.Initialize() && gripper.Grip("Gripper1", 20);
+                Console.WriteLine("Gripper_1: initialize, grip to 20 " + gripOk + ", grip axis at " + gripper.GetAxisByType("HCGrip").CurPos);
+                gripper.Close();
+            }
             return 0;
         }
     }

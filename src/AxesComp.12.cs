@@ -285,7 +285,7 @@ namespace DriverManager
                     //移动左右两边到胶嘴准备位
                     result &= MoveAbsSingleSync(axisNames, Enumerable.Repeat(0f, axisNames.Count()).ToArray(), per, false, 60);
                 }
-
+                i1 += tempVolumes.Length;
 
             }
             return result;

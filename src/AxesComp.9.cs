@@ -91,11 +91,11 @@ namespace DriverManager
                     // consumes the request so the next call does not see it.
                     if (card.IsStop || stopwatch.ElapsedMilliseconds > timeOut * 1000)
                     {
-                        card.SetStop(false);
                         checkStop = true;
                         isCancel = true;
                         stopwatch.Stop();
                         WriteLog(string.Concat("Move check timeout: ", card.IsStop ? "stop requested" : "time over", ", axes: ", string.Join(", ", axisIds.Select(x => x.Name))));
+                        card.SetStop(false);
                         break;
                     }
 

@@ -97,12 +97,20 @@ namespace DriverManager
                     {
                         // Removing before adding keeps one subscription per signal when Initialize
                         // runs more than once, so a change is not forwarded twice.
-                        b.SignalChanged -= this.SignalChanged;
-                        b.SignalChanged += this.SignalChanged;
+                        b.SignalChanged -= this.OnSignalChanged;
+                        b.SignalChanged += this.OnSignalChanged;
                     }
                 });
             }
             return result;
+        }
+
+        /// <summary>
+        /// Forwards an alarm input's change to SignalChanged.
+        /// </summary>
+        private void OnSignalChanged(object sender, EventArgs e)
+        {
+            SignalChanged?.Invoke(sender, e);
         }
 
         public void Close()

@@ -76,9 +76,7 @@ namespace DriverManager
             }
             else
             {
-                // Real mode here always uses the fixed device key "DriverTips", not the deviceName
-                // given to the constructor.
-                tips = DeviceManager.Instance.DeviceDic["DriverTips"] as TipsBase;
+                tips = DeviceManager.Instance.DeviceDic[deviceName] as TipsBase;
             }
 
             // TipsAll and Axes are replaced with new collection references. Anything still bound
@@ -488,7 +486,7 @@ namespace DriverManager
                 return isSuccess;
             }
 
-            returnCode += tips.Dispense(out alarmCode, tip, volume, isFollowup, followupDistance, sectionalArea, suckbackVolume, 0f, false);
+            returnCode += tips.Dispense(out alarmCode, tip, volume, isFollowup, followupSpeed, followupDistance, sectionalArea, suckbackVolume, isSOPAReset);
             isSuccess = returnCode == 0;
             return isSuccess;
         }
@@ -1452,9 +1450,7 @@ namespace DriverManager
         {
             int returnCode = 0;
             HXTip tip = GetTipByType(tipName);
-            // The driver takes powerRatio before speedRatio2, so the order here differs from this
-            // method's parameter list.
-            returnCode = tips.LoadTip(tip, speedRatio, powerRatio, speedRatio2, safePos);
+            returnCode = tips.LoadTip(tip, speedRatio, speedRatio2, powerRatio, safePos);
 
             bool isSuccess = returnCode == 0;
             return isSuccess;
@@ -1471,8 +1467,7 @@ namespace DriverManager
         public bool LoadTip(IEnumerable<string> tipNames, int speedRatio = 100, int speedRatio2 = 100, int powerRatio = 80, float safePos = 0)
         {
             var myTipList = tipNames.Select(b => this.GetTipByType(b)).ToList();
-            // The same reordering applies: powerRatio is passed before speedRatio2.
-            int returnCode = tips.LoadTip(myTipList, speedRatio, powerRatio, speedRatio2, safePos);
+            int returnCode = tips.LoadTip(myTipList, speedRatio, speedRatio2, powerRatio, safePos);
 
             bool isSuccess = returnCode == 0;
             return isSuccess;

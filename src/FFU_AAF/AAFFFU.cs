@@ -280,13 +280,13 @@ namespace DriverManager.FFU_AAF
                         count++;
                     }
 
-                    // Only the length of the last matched frame is trimmed. The bytes that follow
-                    // it become the start of the buffer for the next receive.
+                    // The buffer up to the end of the last matched frame is dropped. The bytes that
+                    // follow it become the start of the buffer for the next receive.
                     if (head >= 0 && _receiveData.Length > head + dataLen - 1)
                     {
-                        byte[] tempData = new byte[_receiveData.Length - dataLen];
+                        byte[] tempData = new byte[_receiveData.Length - (head + dataLen)];
                         Array.Copy(_receiveData, head + dataLen, tempData, 0, _receiveData.Length - (head + dataLen));
-                        _receiveData = new byte[_receiveData.Length - dataLen];
+                        _receiveData = new byte[_receiveData.Length - (head + dataLen)];
                         tempData.CopyTo(_receiveData, 0);
                     }
                 }

@@ -985,7 +985,6 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
                     if (!_connected)
                     {
                         Open();
-                        Initial();
                     }
 
                     // The stopwatch is not running on the first pass, so the first keep-alive read

@@ -860,7 +860,7 @@ namespace DriverManager.HXGripper_DH
 					{
 						this.IsStop = false;//回零中，外部发送停止信号，不再回零
 					}
-                    if (!(num3 < 3))
+                    if (!(num3 < 3) && num != 0)
                     {
 						return -1;
                     }
@@ -1307,7 +1307,7 @@ namespace DriverManager.HXGripper_DH
             {
 				// The cached flag is refreshed from the live link on every pass, so an external
 				// drop is picked up within one 300 ms cycle.
-				this._connected = this._modbus != null && this._modbus.Connected;
+				lock (this.modbus_lock) this._connected = this._modbus != null && this._modbus.Connected;
 				if (DeviceBase.IsEMGStop && DeviceBase.EMGStopType == 1)
 				{
 					if (this._connected)

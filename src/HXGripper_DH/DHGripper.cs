@@ -334,6 +334,7 @@ namespace DriverManager.HXGripper_DH
             string axisName = strs[0];
             var axis = GetAxis(axisName);
             num = busAxisCtrl.StopMove(axis);
+            if (IsRunning) IsStop = true;
             return num;
         }
 
@@ -346,6 +347,7 @@ namespace DriverManager.HXGripper_DH
         {
             int num = 0;
             num = busAxisCtrl.StopMove(axis);
+            if (IsRunning) IsStop = true;
             return num;
         }
 
@@ -355,6 +357,7 @@ namespace DriverManager.HXGripper_DH
         /// <returns></returns>
         public override int StopMoveAll()
         {
+            if (IsRunning) IsStop = true;
             // Every axis is stopped even if one fails; the summed result is nonzero if any stop
             // failed.
             return busAxisCtrl.AxisCollect.ToList().Sum(delegate (HXAxis axis) { return busAxisCtrl.StopMove(axis); });
@@ -369,6 +372,7 @@ namespace DriverManager.HXGripper_DH
         {
             int num = 0;
             IsRunning = true;
+            IsStop = false;
             var strs = hXGripper.MotionCaption.Trim().Split(',');
             string axisName = strs[0];
             var axis = GetAxis(axisName);
@@ -427,6 +431,7 @@ namespace DriverManager.HXGripper_DH
                 return num;
             }
             IsRunning = true;
+            IsStop = false;
             var strs = hXGripper.MotionCaption.Trim().Split(',');
             string axisName = strs[1];
             var axis = GetAxis(axisName);

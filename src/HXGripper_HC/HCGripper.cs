@@ -300,15 +300,14 @@ namespace DriverManager.HXGripper_HC
             string gripAxisName = hXGripper.MotionCaption.Substring(0, hXGripper.MotionCaption.IndexOf(',')).Trim();
             string rotateAxisName = hXGripper.MotionCaption.Substring(hXGripper.MotionCaption.IndexOf(',') + 1).Trim();
             HXAxis gripAxis = GetAxis(gripAxisName);
-            // The home timeout is always passed as 60 here; the timeOut argument is not used.
-            ret = ioMotionDev.HomeMove(gripAxis, 60);
+            ret = ioMotionDev.HomeMove(gripAxis, timeOut);
             if (ret != 0)
             {
                 IsRunning = false;
                 return ret;
             }
             HXAxis rotateAxis = GetAxis(rotateAxisName);
-            ret = ioMotionDev.HomeMove(rotateAxis, 60);
+            ret = ioMotionDev.HomeMove(rotateAxis, timeOut);
             if (ret != 0)
             {
                 IsRunning = false;
@@ -327,7 +326,7 @@ namespace DriverManager.HXGripper_HC
             int ret = 0;
             IsRunning = true;
             IsStop = false;
-            ret = ioMotionDev.HomeMove(axis, 60);
+            ret = ioMotionDev.HomeMove(axis, timeOut);
             IsRunning = false;
             return ret;
         }
@@ -476,8 +475,7 @@ namespace DriverManager.HXGripper_HC
         public override int SetVelocity(HXGripper hXGripper, float speed, float accel, float decel)
         {
             int ret = 0;
-            // The axis is looked up by the gripper's Name, not by the names in MotionCaption.
-            HXAxis axis = GetAxis(hXGripper.Name);
+            HXAxis axis = GetAxis(hXGripper.MotionCaption.Substring(0, hXGripper.MotionCaption.IndexOf(',')).Trim());
             ret = ioMotionDev.SetVelocity(axis, speed, accel, decel);
             return ret;
         }
@@ -517,7 +515,7 @@ namespace DriverManager.HXGripper_HC
                 for (int ioIndex = 0; ioIndex < axisIds.Length; ioIndex++)
                 {
                     HXAxis axis = ioMotionDev.AxisCollect.ToList().Find(item => item.AxisId == axisIds[ioIndex].AxisId);
-                    if (axis.AxisState.IsAlarm)
+                    if (axis.AxisState.IsServoAlarm)
                     {
                         isAlarm = true;
                         ret = true;

@@ -928,7 +928,7 @@ namespace DriverManager.HXGripper_HC
                         IsStop = false;
                     }
 
-                    if (num3 >= 3)
+                    if (num3 >= 3 && num2 != 2)
                     {
                         return -1;
                     }
@@ -964,7 +964,7 @@ namespace DriverManager.HXGripper_HC
                         IsStop = false;
                     }
 
-                    if (num3 >= 3)
+                    if (num3 >= 3 && num2 != 1)
                     {
                         return -1;
                     }

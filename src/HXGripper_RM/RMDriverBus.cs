@@ -1175,7 +1175,7 @@ namespace DriverManager.HXGripper_RM
                         sucessTimes++;
                     } while (res != 0 && !IsStop && sucessTimes < 3);
                     if (IsStop) IsStop = false;
-                    if (sucessTimes >= 3) return -1;
+                    if (sucessTimes >= 3 && res != 0) return -1;
                     sucessTimes = 0;
                     // Waits 1 s before polling, then reads coil 1501 until it is true, a read
                     // fails, IsStop is set, or timeOut seconds have passed since the start. The

@@ -436,6 +436,7 @@ namespace DriverManager.HXGripper_RM
             string gripperAxis = motionNameParams[0];
             axisTemp = this.GetAxisByName(gripperAxis);
             result = bus_RMDriver.StopMove(axisTemp);
+            if (IsRunning) IsStop = true;
             return result;
         }
 
@@ -446,6 +447,7 @@ namespace DriverManager.HXGripper_RM
         {
             int result = 0;
             result = bus_RMDriver.StopMove(axis);
+            if (IsRunning) IsStop = true;
             return result;
         }
 
@@ -456,6 +458,7 @@ namespace DriverManager.HXGripper_RM
         {
             int result = 0;
             bus_RMDriver.AxisCollect.ToList().ForEach(x => result += bus_RMDriver.StopMove(x));
+            if (IsRunning) IsStop = true;
             return result;
         }
         #endregion
@@ -470,6 +473,7 @@ namespace DriverManager.HXGripper_RM
             int retVal = -1;
             int result = 0;
             this.IsRunning = true;
+            this.IsStop = false;
             string[] motionNameParams = hXGripper.MotionCaption.Trim().Split(',');
             string gripperAxis = motionNameParams[0];
             // The requested force is kept here; HomeMove resets it to 0.
@@ -523,6 +527,7 @@ namespace DriverManager.HXGripper_RM
             int retVal = -1;
             int result = 0;
             this.IsRunning = true;
+            this.IsStop = false;
             string[] motionNameParams = hXGripper.MotionCaption.Trim().Split(',');
             string gripperAxis = motionNameParams[0];
             fDefaultForce = force;//保存上次操作力度

@@ -1,5 +1,6 @@
 using DriverLibrary;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Xml;
@@ -24,10 +25,10 @@ namespace DriverManager.HXSupport_EbyteDAQ
         {
             DeviceName = deviceName;
             DataRWDalDrive.Model.SoftwareInformation software = DBAccessor.GetAvailableSoftwareInformation();
-            // The path is the SoftwareInfo.xml path with the device number, an optional "_" plus
-            // serial number, and ".xml" appended, e.g. device "A1" and serial "7" give
-            // "...SoftwareInfo.xmlA1_7.xml". This replaces the static default for every instance.
-            configFile = AppDomain.CurrentDomain.BaseDirectory + "\\Config\\SoftwareInfo\\SoftwareInfo.xml" + software.software_device_number
+            // The path is SoftwareInfo with the device number, an optional "_" plus serial number,
+            // and ".xml", e.g. device "A1" and serial "7" give "...SoftwareInfoA1_7.xml". This
+            // replaces the static default for every instance.
+            configFile = AppDomain.CurrentDomain.BaseDirectory + "\\Config\\SoftwareInfo\\SoftwareInfo" + software.software_device_number
                      + (string.IsNullOrEmpty(software.serial_number) ? string.Empty : "_" + software.serial_number) + ".xml";
             // Order matters: DAQName and the connect info are both read from _Setting, so it must
             // be loaded first.
@@ -49,10 +50,8 @@ namespace DriverManager.HXSupport_EbyteDAQ
                 XmlNode root = (XmlNode)xmlDocument.SelectSingleNode("//DAQ" + b + "Setting");
                 if (root != null)
                 {
-                    // The path starts with "/", so it is resolved from the document root rather
-                    // than from the matched node; the result is the document's Root element, or
-                    // null if there is none.
-                    empty = (XmlNode)root.SelectSingleNode("/Root");
+                    // The Root element below the matched node, or null if there is none.
+                    empty = (XmlNode)root.SelectSingleNode("Root");
                 }
             }             
             
@@ -112,10 +111,9 @@ namespace DriverManager.HXSupport_EbyteDAQ
         {
             try
             {
-                // "//ConnectInfo" searches the whole document, not only below _Setting. A null
-                // _Setting throws here and the exception is logged, so SupportId, Name and FFUName
-                // keep their existing values.
-                XmlNode configFileNode = (XmlNode)_Setting.SelectSingleNode("//ConnectInfo");
+                // A null _Setting throws here and the exception is logged, so SupportId, Name and
+                // FFUName keep their existing values.
+                XmlNode configFileNode = (XmlNode)_Setting.SelectSingleNode(".//ConnectInfo");
                 bool isok = configFileNode != null;
 
                 if (isok)
@@ -131,6 +129,14 @@ namespace DriverManager.HXSupport_EbyteDAQ
             {
                 LogHelper.Error("解析配置异常", ex);
             }
+        }
+
+        /// <summary>
+        /// The alarm inputs of the DAQ.
+        /// </summary>
+        public override List<HXDI> GetAlarmSign()
+        {
+            return _ebyteDAQControl.DIsCollect.ToList();
         }
 
         public override bool Connected

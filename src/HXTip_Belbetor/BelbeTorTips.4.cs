@@ -66,8 +66,10 @@ namespace DriverManager.HXTip_Belbetor
                         Thread.Sleep(m_nDelay);
 
                         //指令组成
-                        byte[] datas = new byte[6 + item.Length];
-                        // Frame layout, 6 + item.Length bytes: [0] fixed header, [1] command code,
+                        // Length and copy count the encoded bytes (the aspirate texts hold α, β).
+                        byte[] payload = Encoding.Default.GetBytes(item);
+                        byte[] datas = new byte[6 + payload.Length];
+                        // Frame layout, 6 + payload bytes: [0] fixed header, [1] command code,
                         // [2..3] payload length, [4..] payload, last two bytes the CRC.
                         datas[0] = 0xAA;
                         datas[1] = 0x45;
@@ -75,16 +77,16 @@ namespace DriverManager.HXTip_Belbetor
                         // BitConverter gives the low byte first on this platform, and the reversal
                         // puts the high byte first. Example: length 300 = 0x012C goes out as 01
                         // 2C.
-                        byte[] byChkID = BitConverter.GetBytes((ushort)item.Length);
+                        byte[] byChkID = BitConverter.GetBytes((ushort)payload.Length);
                         Array.Reverse(byChkID);
                         Array.Copy(byChkID, 0, datas, 2, 2);
-                        Array.Copy(Encoding.Default.GetBytes(item), 0, datas, 4, item.Length);
+                        Array.Copy(payload, 0, datas, 4, payload.Length);
                         // The CRC covers the header, command, length and payload, from offset 0
-                        // for item.Length + 4 bytes. Its two bytes are appended in the order
+                        // for payload + 4 bytes. Its two bytes are appended in the order
                         // CrcVerify returns them.
-                        byte[] crcdata = CrcVerify.CRC(datas, 0, item.Length + 4);
-                        datas[item.Length + 4] = crcdata[0];
-                        datas[item.Length + 5] = crcdata[1];
+                        byte[] crcdata = CrcVerify.CRC(datas, 0, payload.Length + 4);
+                        datas[payload.Length + 4] = crcdata[0];
+                        datas[payload.Length + 5] = crcdata[1];
 
                         //发送指令，如果为true，则说明发送成功
                         if (drvTcpHelper.Send(datas))

@@ -171,10 +171,9 @@ namespace DriverManager.HXTip_Belbetor
                 sb.Append(string.Join(",", ids) + "");
             }
             var f = SendString(sb.ToString());
-            // After a group home succeeds, each tip is homed again one at a time to reset its
-            // cached position. This sends a second command per tip.
+            // After a group home succeeds, each tip's cached position is reset.
             if (f)
-                hXTips.ForEach(t => HomeZ(t));
+                hXTips.ForEach(t => GetAxis(t).CurPos = 0);
             return f ? 0 : -1;
         }
 

@@ -36,6 +36,8 @@ namespace DriverManager.HXTip_Belbetor
                         // stay in TipsCollect, and the remaining tips and all axes are not read.
                         HXT.TipId = Convert.ToInt32(XMLHelper.GetValue(xNode, "点胶针嘴号", string.Empty));
                         HXT.Name = XMLHelper.GetValue(xNode, "名称", string.Empty);
+                        // The Z axis the nozzle moves on (an axis 名称 of AxisTips below).
+                        HXT.AxisName = XMLHelper.GetValue(xNode, "AxisName", string.Empty);
                         HXT.SetMSubTime(Convert.ToInt32(XMLHelper.GetValue(xNode, "复制次数", string.Empty)));
                         HXT.Caption = XMLHelper.GetValue(xNode, "名称", string.Empty);
                         float chl = 0;

@@ -70,7 +70,7 @@ namespace DriverManager.HXTip_Belbetor
                             continue;
                         // Per-tip commands carry their own volume. The last tip is followed by a
                         // #GATHER# list of the pure-axis tips instead of a separator.
-                        cmdBuilder.Append(string.Format("DISPA {0}_{1} {2} 0 {3} {4} 1000", hXTip.TipId, i < hXTips.Count - 1 ? "|" : "", (int)(volumes[i] * 100), (int)hXTip.AspirateParam.MaxSpeed, (int)sectionalArea));
+                        cmdBuilder.Append(string.Format("DISPA {0}_{1} {2} 0 {3} {4} 1000", hXTip.TipId, hXTip.LockedAxisId, (int)(volumes[i] * 100), (int)hXTip.AspirateParam.MaxSpeed, (int)sectionalArea));
                         if (i < hXTips.Count - 1)
                             cmdBuilder.Append('|');
                         else

@@ -22,6 +22,8 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
             // added before the failure stay in their collections, and later ones are not read.
             try
             {
+                // The settings of device S are its Field of TipConfig.xml.
+                this.zJBMHiEiS6 = getFieldNode(S);
                 var node = (XmlNode)this.zJBMHiEiS6.SelectSingleNode("Define");
 
                 hXJMAOHoZb = Convert.ToInt32(z49MI9DWLU(node, "sRx2", string.Empty));
@@ -99,10 +101,8 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                             float.TryParse(z49MI9DWLU(xmlNode2, "Key4498", "Default5574"), out value);
                             tipCollect.Param6 = value;
 
-                            // A single space is always appended, so an address read as "12" is
-                            // stored as "12 ". Code that compares or joins these addresses has to
-                            // expect the trailing space.
-                            tipCollect.Address = string.Concat(z49MI9DWLU(xmlNode2, "Address", string.Empty), " ");
+                            // The address is sent as read; the params below get a space appended.
+                            tipCollect.Address = z49MI9DWLU(xmlNode2, "Address", string.Empty);
                             tipCollect.Param7 = string.Concat(z49MI9DWLU(xmlNode2, "Key3024", string.Empty), " ");
                             // The fallback here is itself a space, so a missing value is stored as
                             // two spaces.

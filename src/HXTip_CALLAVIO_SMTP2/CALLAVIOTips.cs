@@ -61,6 +61,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
         {
             DeviceName = deviceName;
             loadSetting();
+            RunManager(deviceName);
             fgHMt2PMZ3 = new TcpClientHelper(IP, Port);
             fgHMt2PMZ3.AddDisconnectedHandler(OnListenPortStatusChanged);
             fgHMt2PMZ3.AddDataReceivedHandler(OnListenPortDataReceived);

@@ -119,9 +119,7 @@ namespace DriverManager.HXTip_SOCON_ST1000
             {
                 hXTip = hXTips[i];
                 stateStr = string.Empty;
-                // The timeout here is derived from the dispense max speed, not the aspirate one
-                // used for the single-tip overloads.
-                timeout = System.Math.Max((int)((volumes[i] / hXTip.DispenseParam.MaxSpeed * 10 * 2000)), 10000);
+                timeout = System.Math.Max((int)((volumes[i] / hXTip.AspirateParam.MaxSpeed * 10 * 2000)), 10000);
                 // Each tip's own reply is kept apart so its alarm is taken from that reply and not
                 // from the combined text.
                 status.Append(stateStr = Sjpv9l6Ss5?.WaitActionDone(hXTip.TipId, timeout));
@@ -148,8 +146,7 @@ namespace DriverManager.HXTip_SOCON_ST1000
             // The given speed and accel drive this move, but StartSpeed still comes from the tip's
             // stored parameters and decel is not passed on.
             status = isAir ? Sjpv9l6Ss5?.Aspirate(hXTip.TipId, volume, (int)speed, (int)hXTip.AspirateParam.StartSpeed, (int)accel) : Sjpv9l6Ss5?.Aspirate(hXTip.TipId, volume, (int)speed, (int)hXTip.AspirateParam.StartSpeed, (int)accel, aspirateChk && hXTip.IsCheckAspirate);
-            // The timeout still uses the stored aspirate MaxSpeed, not the speed passed in.
-            timeout = System.Math.Max((int)(volume / hXTip.AspirateParam.MaxSpeed * 10 * 2000), 10000);
+            timeout = System.Math.Max((int)(volume / speed * 10 * 2000), 10000);
             status += Sjpv9l6Ss5?.WaitActionDone(hXTip.TipId, timeout);
             hXTip.TipState.VolumePosTheoretical += volume;
             if (status.Length > 0)

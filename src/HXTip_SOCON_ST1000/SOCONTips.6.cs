@@ -35,11 +35,20 @@ namespace DriverManager.HXTip_SOCON_ST1000
         }
 
         /// <summary>
-        /// Builds the tips and axes from the configuration.
+        /// Builds the tips and axes from the configuration, then each tip's channel id (its Id) and
+        /// its tip-check and liquid-detection switches.
         /// </summary>
         private void ReadConfig(string path)
         {
             CreateTipsFromCfg(path);
+            foreach (HXTip tip in TipsCollect)
+            {
+                XmlNode node = _config.SelectSingleNode("AxisTips/*[@Id='" + tip.Id + "']");
+                tip.TipId = tip.Id;
+                tip.IsDiti = GetAttributeValue(node, "IsDiti", "") == "true";
+                tip.IsCheckTip = GetAttributeValue(node, "IsCheckTip", "") == "true";
+                tip.LiqDetEnable = GetAttributeValue(node, "LiqDetEnable", "") == "true";
+            }
         }
 
         private static string GetAttributeValue(XmlNode node, string name, string defaultValue)

@@ -145,28 +145,28 @@ namespace DriverManager.HXTip_SOCON_ST1000
             if (_config == null)
                 return;
 
-            XmlNode node = _config.SelectSingleNode("/com1");
+            XmlNode node = _config.SelectSingleNode("com1");
             if (node != null)
                 int.TryParse(node.InnerText.Trim(), out comPort);
 
-            // A comPort of 0 takes the address branch, and any other value reads the MAC and tipND
-            // instead.
+            // A comPort of 0 reads the serial port setting (COM), and any other value the network
+            // address (IP) and port instead.
             if (comPort == 0)
             {
-                node = _config.SelectSingleNode("/comport");
+                node = _config.SelectSingleNode("comport");
                 if (node != null)
-                    comIP = node.InnerText.Trim();
+                    COM = node.InnerText.Trim();
             }
             else
             {
-                node = _config.SelectSingleNode("/mac");
+                node = _config.SelectSingleNode("mac");
                 if (node != null)
-                    comMac = node.InnerText.Trim();
+                    IP = node.InnerText.Trim();
 
-                node = _config.SelectSingleNode("/tipND");
+                node = _config.SelectSingleNode("tipND");
                 // Unlike the TryParse above, this throws on non-numeric text.
                 if (node != null)
-                    tipND = Convert.ToInt32(node.InnerText.Trim());
+                    Port = Convert.ToInt32(node.InnerText.Trim());
             }
         }
 

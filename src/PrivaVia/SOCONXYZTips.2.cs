@@ -41,12 +41,12 @@ namespace DriverManager.PrivaVia
                     foreach (XmlNode item in node.ChildNodes)
                     {
                         HXTip tip = new HXTip();
-                        tip.TipIndex = Conversion.Int32(GetAttribute(item, "TipIndex", String.Empty));
+                        tip.TipId = Conversion.Int32(GetAttribute(item, "TipIndex", String.Empty));
                         tip.TrayNo = GetAttribute(item, "TrayNo", String.Empty);
                         tip.PassageIndex = Conversion.Int32(GetAttribute(item, "passageIndex", String.Empty));
                         tip.StationCodeIndex = Conversion.Int32(GetAttribute(item, "stationCodeIndex", String.Empty));
-                        // TrayNo is read a second time here and passed to UserTipNo, so the tip
-                        // number comes from the same attribute as the tray.
+                        // TrayNo is read a second time here and passed to UserTipNo, so the tip's
+                        // number (its name) comes from the same attribute as the tray.
                         tip.UserTipNo(GetAttribute(item, "TrayNo", String.Empty));
 
                         // TryParse leaves the value at 0 when an attribute is missing or
@@ -142,6 +142,9 @@ namespace DriverManager.PrivaVia
                         // them.
                         axis.PassageIndex = 0;
                         axis.AxisId = Conversion.Int32(GetAttribute(item, "AxisId", String.Empty));
+                        // The gantry's axes are numbered 1 X, 2 Y, 3 Z (as StopMoveX/Y/Z address them).
+                        axis.Axis = (EnumAxis)(axis.AxisId - 1);
+                        axis.Name = axis.Axis.ToString();
                         axis.TrayNo = GetAttribute(item, "TrayNo", String.Empty);
                         axis.PerNum = Conversion.Int32(GetAttribute(item, "PerNum", String.Empty));
                         axis.InOut = Conversion.Int32(GetAttribute(item, "InOutState", String.Empty));

@@ -143,18 +143,15 @@ namespace DriverManager.VelroTec
                 return -1;
             }
             int num = (int)(signalEndIndex - signalStartIndex + 1f);
-            // GetInMulti packs eight inputs per element, so the buffer holds ceil(count / 8) ints;
-            // for inputs 0..9, count is 10 and two ints are needed.
-            int[] array = new int[(num - 1) / 8 + 1];
+            // GetInMulti packs 32 inputs per element, so the buffer holds ceil(count / 32) ints.
+            int[] array = new int[(num - 1) / 32 + 1];
             int num2 = cszmcaux.zmcaux.ZAux_Direct_GetInMulti(g_handle, (int)signalStartIndex, (int)signalEndIndex, array);
             if (num2 != 0)
             {
                 return num2;
             }
-            // Each int carries one byte of input bits, so it is cut to a byte before BitArray
-            // unpacks them least significant bit first, giving bit i for input start + i.
-            byte[] value = ((IEnumerable<int>)array).Select(p => (byte)p).ToArray();
-            BitArray bitArray = new BitArray(value);
+            // BitArray unpacks the ints least significant bit first, giving bit i for input start + i.
+            BitArray bitArray = new BitArray(array);
             for (int i = 0; i < num; i++)
             {
                 // Find returns null when no DI has this index, and setting Value then throws;

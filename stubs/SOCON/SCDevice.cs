@@ -207,16 +207,14 @@ namespace SOCON.API
         }
 
         /// <summary>
-        /// Lowers the channel to its liquid surface; refused with no tip or no liquid in reach.
+        /// Lowers the channel to its liquid surface; refused with no liquid in reach.
         /// </summary>
         public string SOPALiqDet(int tipId, int sens, int speed, int type, bool p4, bool p5, int p6, int p7)
         {
             SimChannel ch = Channel(tipId, out string err);
             if (ch == null)
                 return err;
-            if (!ch.TipMounted)
-                return Refuse(tipId, "T1:1003", "no tip");
-            if (ch.LiquidSurface < ch.Z || ch.LiquidSurface > SimChannel.ZMax)
+            if (ch.LiquidSurface < 0 || ch.LiquidSurface > SimChannel.ZMax)
                 return Refuse(tipId, "L1:1004", "no liquid found");
             ch.Z = ch.LiquidSurface;
             return "";

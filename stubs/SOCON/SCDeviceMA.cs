@@ -392,10 +392,17 @@ namespace SOCON.API
             return MoveAxis(AxisOf(axisName), position);
         }
 
-        /// <summary>Goes down to <paramref name="position"/> and ends at <paramref name="endPosition"/>.</summary>
+        /// <summary>
+        /// Picks up tips: goes down to <paramref name="position"/>, where every channel of the head takes a tip,
+        /// and ends at <paramref name="endPosition"/>.
+        /// </summary>
         public string SCXYZ_MoveAbsWaitInPos(string axisName, float position, float endPosition, float speed, bool p4, bool p5, bool p6, int p7)
         {
-            return MoveAxis(AxisOf(axisName), endPosition);
+            string err = MoveAxis(AxisOf(axisName), endPosition);
+            if (err == "")
+                foreach (SimChannel ch in head.Channels.Values)
+                    ch.TipMounted = true;
+            return err;
         }
 
         /// <summary>Waits for a gantry axis to stand in position.</summary>

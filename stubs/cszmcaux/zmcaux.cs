@@ -46,6 +46,18 @@ namespace cszmcaux
             return Run(handle, axis, (c, a) => a.Add(new SimAxis.Segment { Value = value, Relative = relative, Datum = datum, Speed = a.Speed }, SimController.Now, SimController.Now));
         }
 
+        /// <summary>
+        /// The user variables the controller at ip holds (a copy; empty before it is opened).
+        /// </summary>
+        public static Dictionary<string, float> UserVarsAt(string ip)
+        {
+            lock (controllers)
+            {
+                SimController c;
+                return controllers.TryGetValue(ip, out c) ? new Dictionary<string, float>(c.UserVars) : new Dictionary<string, float>();
+            }
+        }
+
         public static int ZAux_OpenEth(string ipaddr, out IntPtr phandle)
         {
             phandle = IntPtr.Zero;

@@ -1,0 +1,240 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using Devices;
+using DriverManager.DriverLibrary;
+using Xunit;
+
+namespace DriverManager.Tests
+{
+    /// <summary>
+    /// One gripper of the sample unit: its component, gripper and axis names, its stand-in and grip axis there.
+    /// </summary>
+    public sealed class GripperCase
+    {
+        public string Component, Gripper, GripAxis;
+        public float Limit, Scale;
+        public ModbusTcpSlave Device;
+        public SimAxis Jaw;
+        public GrippersComp Comp => (GrippersComp)ComponentsManager.Instance.ComponentDic[Component];
+    }
+
+    /// <summary>
+    /// Starts the HC, DH and RM stand-ins, then initializes and homes the three grippers once.
+    /// </summary>
+    public sealed class GrippersFixture : IDisposable
+    {
+        public readonly HCServoDrives Hc = new HCServoDrives();
+        public readonly DHGripperDevice Dh = new DHGripperDevice();
+        public readonly RMGripperDevice Rm = new RMGripperDevice();
+        public readonly GripperCase[] Cases;
+
+        public GrippersFixture()
+        {
+            // A dropped GrippersComp's finalizer disposes its shared gripper device: let that happen now.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Hc.Start();
+            Dh.Start();
+            Rm.Start();
+            Cases = new[]
+            {
+                new GripperCase { Component = "Gripper_1", Gripper = "Gripper1", GripAxis = "HCGrip", Limit = 80, Scale = 1000, Device = Hc, Jaw = Hc.Axis(1) },
+                new GripperCase { Component = "Gripper_2", Gripper = "GripperDH1", GripAxis = "DHGrip", Limit = 100, Scale = 10, Device = Dh, Jaw = Dh.Grip },
+                new GripperCase { Component = "Gripper_3", Gripper = "GripperRM1", GripAxis = "RMGrip", Limit = 30, Scale = 1, Device = Rm, Jaw = Rm.Jaw },
+            };
+            Assert.Equal(new[] { true, true, true }, Each(g => g.Comp.Initialize() && g.Comp.HomeMove(g.Gripper, 10)));
+        }
+
+        /// <summary>
+        /// Runs job on the three grippers at once; returns its results in order.
+        /// </summary>
+        public bool[] Each(Func<GripperCase, bool> job)
+        {
+            var results = new bool[Cases.Length];
+            var threads = Cases.Select((g, i) => new Thread(() => results[i] = job(g))).ToArray();
+            Array.ForEach(threads, t => t.Start());
+            Array.ForEach(threads, t => t.Join());
+            return results;
+        }
+
+        public void Dispose()
+        {
+            foreach (var g in Cases)
+                g.Comp.gripper.Close();
+            Hc.Dispose();
+            Dh.Dispose();
+            Rm.Dispose();
+        }
+    }
+
+    [Collection("Grippers")]
+    public class GrippersTests : IClassFixture<GrippersFixture>
+    {
+        private static readonly bool[] All = { true, true, true };
+        private readonly GrippersFixture _f;
+
+        public GrippersTests(GrippersFixture fixture)
+        {
+            _f = fixture;
+        }
+
+        /// <summary>
+        /// Whether condition holds within 5 s (asked every 100 ms).
+        /// </summary>
+        private static bool Eventually(Func<bool> condition)
+        {
+            for (int i = 0; i < 50; i++, Thread.Sleep(100))
+                if (condition())
+                    return true;
+            return false;
+        }
+
+        /// <summary>
+        /// A grip target at least 25 away from where the jaws stand.
+        /// </summary>
+        private static float Far(GripperCase g) => g.Jaw.Pos / g.Scale > g.Limit / 2 ? 1 : g.Limit - 5;
+
+        /// <summary>
+        /// Starts a slow grip (1 % speed) on its own thread; the getter waits for its result and duration in seconds.
+        /// </summary>
+        private static Func<Tuple<bool, double>> SlowGrip(GripperCase g)
+        {
+            Tuple<bool, double> result = null;
+            var watch = Stopwatch.StartNew();
+            var thread = new Thread(() => result = Tuple.Create(g.Comp.Grip(g.Gripper, Far(g), 1, 0, 30), watch.Elapsed.TotalSeconds));
+            thread.Start();
+            return () => { thread.Join(); return result; };
+        }
+
+        [Fact]
+        public void InitializeConnectedAndClose()
+        {
+            Assert.Equal(All, _f.Each(g =>
+            {
+                g.Comp.Close();
+                bool closed = !g.Comp.Connected;
+                return closed && g.Comp.Initialize() && g.Comp.Connected;
+            }));
+            // The RM bus polls its status only from a homing on.
+            Assert.True(_f.Cases[2].Comp.HomeMove("GripperRM1", 10));
+        }
+
+        [Fact]
+        public void HomeMoveAndHomeMoveSingleAxisReturnTheJawsToZero()
+        {
+            Assert.Equal(All, _f.Each(g => g.Comp.Grip(g.Gripper, 10) && g.Jaw.Pos == 10 * g.Scale
+                && g.Comp.HomeMove(g.Gripper, 10) && g.Jaw.Pos == 0
+                && g.Comp.Grip(g.Gripper, 5) && g.Comp.HomeMoveSingleAxis(g.GripAxis, 10) && g.Jaw.Pos == 0
+                && !g.Comp.HomeMoveSingleAxis("NoSuchAxis", 1)));
+        }
+
+        [Fact]
+        public void GripAndRotateMoveTheAxesToTheTargets()
+        {
+            Assert.Equal(All, _f.Each(g => g.Comp.Grip(g.Gripper, 20) && g.Jaw.Pos == 20 * g.Scale && g.Comp.Rotate(g.Gripper, 90)));
+            Assert.Equal(9000, _f.Hc.Axis(2).Pos);
+            Assert.Equal(90, _f.Dh.Rotary.Pos);
+            // RM: a grip with a force moves to 3 short of the target, then pushes the rest.
+            Assert.True(_f.Cases[2].Comp.Grip("GripperRM1", 25, 100, 20));
+            Assert.Equal(25, _f.Rm.Jaw.Pos, 3);
+        }
+
+        [Fact]
+        public void StopMoveAndStopMoveAllEndTheWaitOfARunningGrip()
+        {
+            Assert.Equal(All, _f.Each(g =>
+            {
+                var grip = SlowGrip(g);
+                Thread.Sleep(1500);
+                bool stopped = g.Comp.StopMove(new[] { g.GripAxis });
+                var first = grip();
+                grip = SlowGrip(g);
+                Thread.Sleep(1500);
+                stopped &= g.Comp.StopMoveAll();
+                var second = grip();
+                return stopped && first.Item2 < 5 && second.Item2 < 5;
+            }));
+        }
+
+        [Fact]
+        public void CheckObjectInHandSeesAnObjectInTheJaws()
+        {
+            Assert.Equal(All, _f.Each(g => g.Comp.Grip(g.Gripper, 0)));
+            _f.Hc.Axis(1).Object = 30000;
+            _f.Dh.Grip.Object = 300;
+            _f.Rm.Jaw.Object = 23;
+            bool[] held, released;
+            try
+            {
+                // RM grips with a force: a push.
+                held = _f.Each(g => g.Comp.Grip(g.Gripper, g.Limit - 5, 100, g.Scale == 1 ? 20 : 0)
+                    && g.Jaw.Pos == g.Jaw.Object && g.Comp.CheckObjectInHand(g.Gripper, true, out bool check) && check);
+            }
+            finally
+            {
+                Array.ForEach(_f.Cases, g => g.Jaw.Object = null);
+            }
+            // A check may still see the state polled before the object left: ask again, for at most 5 s.
+            released = _f.Each(g => Eventually(() => g.Comp.CheckObjectInHand(g.Gripper, false, out bool check) && check));
+            Assert.Equal(All.Concat(All), held.Concat(released));
+        }
+
+        [Fact]
+        public void GripFailsOnAnExceptionReplyAndWorksAfterALostLink()
+        {
+            Assert.Equal(All, _f.Each(g =>
+            {
+                g.Device.ExceptionCode = 4;
+                bool refused = !g.Comp.Grip(g.Gripper, 10);
+                g.Device.ExceptionCode = 0;
+                g.Device.DropConnections();
+                return refused && g.Comp.Grip(g.Gripper, 15) && g.Jaw.Pos == 15 * g.Scale && g.Comp.Connected;
+            }));
+        }
+
+        [Fact]
+        public void GripTimesOutAndAnHcDriveAlarmEndsTheWait()
+        {
+            Assert.Equal(All, _f.Each(g => !g.Comp.Grip(g.Gripper, Far(g), 1, 0, 1) && g.Comp.StopMoveAll()));
+
+            var hc = _f.Cases[0];
+            var grip = SlowGrip(hc);
+            Thread.Sleep(1500);
+            _f.Hc.SetHolding(1, 18030, 1);
+            var result = grip();
+            _f.Hc.SetHolding(1, 18030, 0);
+            Assert.False(result.Item1);
+            Assert.True(result.Item2 < 10);
+            Assert.True(Eventually(() => !hc.Comp.GetAxisByType("HCGrip").AxisState.IsServoAlarm));
+        }
+
+        [Fact]
+        public void CheckPosIsInRangeRefusesPositionsOutsideTheLimits()
+        {
+            Assert.Equal(All, _f.Cases.Select(g => g.Comp.CheckPosIsInRange(g.GripAxis, g.Limit) && g.Comp.CheckPosIsInRange(g.GripAxis, 0)
+                && !g.Comp.CheckPosIsInRange(g.GripAxis, g.Limit + 0.1f) && !g.Comp.CheckPosIsInRange(g.GripAxis, -0.1f)
+                && !g.Comp.CheckPosIsInRange("NoSuchAxis", 1)));
+        }
+
+        [Fact]
+        public void SetSimulatorRunsJobsWithoutTheDevice()
+        {
+            var rm = _f.Cases[2].Comp;
+            double before = _f.Rm.Jaw.Pos;
+            rm.SetSimulator(true);
+            try
+            {
+                Assert.True(rm.Initialize() && rm.Connected);
+                Assert.True(rm.Grip("GripperRM1", 12) && rm.HomeMove("GripperRM1", 1) && rm.StopMoveAll());
+                Assert.Equal(before, _f.Rm.Jaw.Pos);
+            }
+            finally
+            {
+                rm.SetSimulator(false);
+            }
+            Assert.True(rm.Connected);
+        }
+    }
+}

@@ -1,0 +1,188 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DriverManager.DriverLibrary;
+using DriverManager.HXTip_SOCON_ST1000;
+using global::DriverLibrary;
+using SOCON.API;
+using Xunit;
+
+namespace DriverManager.Tests
+{
+    /// <summary>
+    /// The tips jobs on the sample unit's ST1000 pipette (Tips_1 on SOCONTips "Tips" at 127.0.0.21), through the
+    /// in-process SOCON stand-in. Tip1 has a fixed tip (the driver does not ask the head); Tip2 takes disposable
+    /// tips, and the ST1000 commands no pick-up, so its head never holds one.
+    /// </summary>
+    [Collection("TipsST1000")]
+    public class TipsST1000Tests : IClassFixture<TipsST1000Tests.Link>
+    {
+        private static readonly TipsComp tips = (TipsComp)ComponentsManager.Instance.ComponentDic["Tips_1"];
+        private static readonly SimChannel channel1 = SimHead.Get("127.0.0.21").Channels[1];
+        private readonly HXTip tip1;
+
+        /// <summary>Closes the link once the class has run.</summary>
+        public sealed class Link : IDisposable
+        {
+            public void Dispose()
+            {
+                tips.Close();
+                channel1.LiquidSurface = 100f;
+            }
+        }
+
+        public TipsST1000Tests()
+        {
+            // Initialize resets every plunger, so each test starts with empty channels.
+            Assert.True(tips.Initialize());
+            tip1 = tips.GetTipByType("Tip1");
+        }
+
+        [Fact]
+        public void InitializeConnectsAndHomeMoveEmptiesThePlungers()
+        {
+            Assert.True(tips.Connected);
+            Assert.Equal(new[] { 1, 2 }, tips.TipsAll.Select(t => t.TipId));
+            Assert.True(tips.Aspirate(out _, "Tip1", 50f));
+            Assert.Equal(50f, tip1.TipState.VolumePos, 3);
+            Assert.True(tips.HomeMove("Tip1"));
+            Assert.Equal(0f, tip1.TipState.VolumePos, 3);
+            Assert.True(tips.Aspirate(out _, "Tip1", 30f));
+            Assert.True(tips.HomeMove(new[] { "Tip1", "Tip2" }));
+            Assert.Equal(0f, tip1.TipState.VolumePos, 3);
+            Assert.Equal(0f, tip1.TipState.VolumePosTheoretical);
+        }
+
+        [Fact]
+        public void SingleChannelFormsHoldWhatIsAspiratedAndLetDispensedVolumeLeave()
+        {
+            Assert.True(tips.MountTip("Tip1"));
+            Assert.True(tips.LoadTip("Tip1"));
+            Assert.True(tips.Aspirate(out AlarmCodeType alarm, "Tip1", 100f));
+            Assert.Equal(AlarmCodeType.NOALARM, alarm);
+            Assert.True(tips.Aspirate(out _, "Tip1", 50f, 20f, 100f, 100f));
+            Assert.True(tips.Aspirate(out _, "Tip1", 20f, true, 5f, 2f, 1f));
+            Assert.Equal(170f, tip1.TipState.VolumePos, 3);
+            Assert.True(tips.Dispense(out _, "Tip1", 40f));
+            Assert.Equal(130f, tip1.TipState.VolumePos, 3);
+            // The follow-up form passes its suckback on: 30 leaves, 10 is drawn back.
+            Assert.True(tips.Dispense(out _, "Tip1", 30f, true, 5f, 2f, 1f, 10f));
+            Assert.Equal(110f, tip1.TipState.VolumePos, 3);
+            Assert.Equal(110f, tip1.TipState.VolumePosTheoretical, 3);
+        }
+
+        [Fact]
+        public void MultiChannelFormsRunTheListAndRefuseAChannelWithNoTip()
+        {
+            string[] one = { "Tip1" };
+            Assert.True(tips.MountTip(one));
+            Assert.True(tips.LoadTip(one));
+            Assert.True(tips.LoadTip(one, new[] { 10f }));
+            Assert.True(tips.Aspirate(out AlarmCodeType[] alarms, one, new[] { 80f }));
+            Assert.True(tips.Aspirate(out alarms, one, new[] { 20f }, true, 5f, 2f, 1f));
+            Assert.True(tips.Dispense(out alarms, one, new[] { 50f }, new[] { 5f }));
+            Assert.Equal(55f, tip1.TipState.VolumePos, 3);
+            Assert.True(tips.Dispense(out alarms, one, new[] { 15f }, true, 5f, 2f, 1f));
+            Assert.Equal(40f, tip1.TipState.VolumePos, 3);
+
+            // Tip2 is checked and holds no tip: the whole list is refused, Tip2's slot flagged.
+            Assert.True(tips.MountTip("Tip2"));
+            Assert.False(tips.Aspirate(out alarms, new[] { "Tip1", "Tip2" }, new[] { 10f, 10f }));
+            Assert.Equal(new[] { AlarmCodeType.NOALARM, AlarmCodeType.NOTIPISMOUNT }, alarms);
+            Assert.False(tips.Dispense(out alarms, new[] { "Tip2" }, new[] { 10f }));
+            Assert.Equal(40f, tip1.TipState.VolumePos, 3);
+        }
+
+        [Fact]
+        public void RefusalsOfTheCodeAndOfTheHead()
+        {
+            Assert.Null(tips.GetTipByType("Nope"));
+            Assert.Throws<NullReferenceException>(() => tips.Aspirate(out _, "Nope", 10f));
+            // No tip on a channel the driver checks.
+            Assert.False(tips.Aspirate(out AlarmCodeType alarm, "Tip2", 10f));
+            Assert.Equal(AlarmCodeType.NOTIPISMOUNT, alarm);
+            // Dispensing more than is held: refused, the held volume stays.
+            Assert.True(tips.Aspirate(out alarm, "Tip1", 10f));
+            Assert.False(tips.Dispense(out alarm, "Tip1", 20f));
+            Assert.Equal(10f, tip1.TipState.VolumePos, 3);
+            // Aspirating past the capacity: the head's refusal text maps to its alarm code.
+            Assert.False(tips.Aspirate(out alarm, "Tip1", 5000f));
+            Assert.Equal(AlarmCodeType.SendCmdFail, alarm);
+            // Nothing to eject: the ST1000 never picked a tip up.
+            Assert.False(tips.DropTip("Tip1"));
+            Assert.False(tips.DropTip(new[] { "Tip1", "Tip2" }));
+            Assert.Equal(0f, tip1.TipState.VolumePosTheoretical);
+        }
+
+        [Fact]
+        public void LiquidDetectionFindsTheSurfaceInReach()
+        {
+            channel1.LiquidSurface = 60f;
+            Assert.True(tips.SOPALiqDet(out AlarmCodeType alarm, "Tip1"));
+            Assert.True(tips.SOPALiqDet(out alarm, "Tip1", 10f, 5f, 0f, 100f));
+            Assert.True(tips.SOPALiqDet(out AlarmCodeType[] alarms, new[] { "Tip1" }));
+            Assert.True(tips.SOPALiqDet(out alarms, new[] { "Tip1" }, 10f, 5f, new[] { 0f }, new[] { 100f }));
+            Assert.Equal(60f, channel1.Z);
+
+            channel1.LiquidSurface = 500f;
+            Assert.False(tips.SOPALiqDet(out alarm, "Tip1"));
+            Assert.False(tips.SOPALiqDet(out alarms, new[] { "Tip1" }));
+            Assert.False(tips.SOPALiqDet(out alarm, "Tip2"));
+            Assert.Equal(AlarmCodeType.NOTIPISMOUNT, alarm);
+            channel1.LiquidSurface = 100f;
+        }
+
+        [Fact]
+        public void TipChecksThresholdsSpeedsAndAirPressure()
+        {
+            Assert.True(tips.CheckTipMound("Tip1", out bool mounted) && mounted);
+            Assert.True(tips.CheckTipMound("Tip2", out mounted) && !mounted);
+            Assert.True(tips.CheckTipMound(new[] { "Tip1", "Tip2" }, out bool[] each));
+            Assert.Equal(new[] { true, false }, each);
+            Assert.True(tips.CheckTipMound("Tip2", false, out mounted) && mounted);
+            Assert.True(tips.CheckTipMound("Tip2", true, out mounted, 0) && !mounted);
+            Assert.True(tips.CheckTipMound(new[] { "Tip1", "Tip2" }, true, out mounted, out List<string> failed));
+            Assert.Equal(new[] { "Tip2" }, failed);
+
+            Assert.True(tips.SetAspirateCheckParam("Tip1", true, false, true, 30, 40, 50));
+            Assert.Equal("30", channel1.Params["CPTMO"]);
+            Assert.Equal(new[] { 30f, 0f, 50f }, new[] { tip1.AspirateParam.EmptyThreshhold, tip1.AspirateParam.BlockThreshhold, tip1.AspirateParam.FoamThreshhold });
+            Assert.True(tips.SetAspirateCheckParam(new[] { "Tip1" }, true, true, false, new[] { 31 }, null, null));
+            Assert.Equal(31f, tip1.AspirateParam.EmptyThreshhold);
+            Assert.True(tips.SetDispenseCheckParam("Tip1", true, true, 60, 900));
+            Assert.Equal(new[] { 60f, 0f }, new[] { tip1.DispenseParam.EmptyThreshhold, tip1.DispenseParam.BlockThreshhold });
+            Assert.True(tips.SetDispenseCheckParam(new[] { "Tip1" }, true, false, new[] { 70 }, null));
+            Assert.Equal("70", channel1.Params["DPMO"]);
+
+            Assert.True(tips.SetVelocity("Tip1", 50f, 0f, 0f));
+            Assert.Equal(new[] { 500f, 250f, 20000f, 200000f }, new[] { tip1.AspirateParam.MaxSpeed, tip1.AspirateParam.StartSpeed, tip1.AspirateParam.Acc, tip1.DispenseParam.Acc });
+            Assert.True(tips.SetVelocity(new[] { "Tip1" }, 0f, 3f, 0f, 60f, 0f, 0f));
+            Assert.Equal(new[] { 1000f, 30f, 600f }, new[] { tip1.AspirateParam.MaxSpeed, tip1.AspirateParam.Acc, tip1.DispenseParam.MaxSpeed });
+
+            Assert.True(tips.GetAirPressureValue("Tip1", out float pressure));
+            Assert.True(tips.GetAirPressureValue(new[] { "Tip1", "Tip2" }, out float[] pressures));
+            Assert.Equal(new[] { 0f, 0f }, pressures);
+        }
+
+        [Fact]
+        public void AxisMovesAndStopGiveTheBaseAnswerAndSimulatorSwitchesBothWays()
+        {
+            string[] one = { "Tip1" };
+            Assert.True(tips.HomeX("Tip1") && tips.MoveAbsX("Tip1", 5f) && tips.StopMoveX("Tip1") && tips.MoveAbsXY("Tip1", 1f, 2f));
+            Assert.True(tips.HomeY("Tip1") && tips.HomeY(one) && tips.MoveAbsY("Tip1", 3f) && tips.MoveAbsY(one, new[] { 3f }));
+            Assert.True(tips.StopMoveY("Tip1") && tips.StopMoveY(one) && tips.HomeZ("Tip1") && tips.HomeZ(one));
+            Assert.True(tips.MoveAbsZ("Tip1", 4f) && tips.MoveAbsZ(one, new[] { 4f }) && tips.StopMoveZ("Tip1") && tips.StopMoveZ(one));
+            Assert.True(tips.HomeSeparationDistance() && tips.MoveSeparationDistance(9f) && tips.MoveSeparationDistance(0f, new[] { 9f }));
+            Assert.True(tips.HomeAll() && tips.HomeAllArm() && tips.Stop());
+            Assert.False(tips.CheckPosIsInRange("X", 0f));
+
+            TipsComp other = new TipsComp("Tips");
+            other.SetSimulator(true);
+            Assert.Equal(typeof(TipsBase), other.tips.GetType());
+            Assert.Empty(other.TipsAll);
+            other.SetSimulator(false);
+            Assert.IsType<SOCONTips>(other.tips);
+            Assert.Same(tips.tips, other.tips);
+        }
+    }
+}
