@@ -108,10 +108,24 @@ namespace DriverManager.Tests
             // Aspirating past the capacity: the head's refusal text maps to its alarm code.
             Assert.False(tips.Aspirate(out alarm, "Tip1", 5000f));
             Assert.Equal(AlarmCodeType.SendCmdFail, alarm);
-            // Nothing to eject: the ST1000 never picked a tip up.
+            // Nothing to eject: no tip was pressed on.
             Assert.False(tips.DropTip("Tip1"));
             Assert.False(tips.DropTip(new[] { "Tip1", "Tip2" }));
             Assert.Equal(0f, tip1.TipState.VolumePosTheoretical);
+        }
+
+        [Fact]
+        public void DropTipEjectsATipTheArmPressedOn()
+        {
+            // The arm, not the pipette, presses a disposable tip on: the head's tip sensor sees it.
+            SimChannel channel2 = SimHead.Get("127.0.0.21").Channels[2];
+            channel2.TipMounted = true;
+            Assert.True(tips.CheckTipMound("Tip2", out bool mounted) && mounted);
+            Assert.True(tips.Aspirate(out _, "Tip2", 10f));
+            Assert.True(tips.DropTip("Tip2"));
+            Assert.False(channel2.TipMounted);
+            Assert.Equal(0f, channel2.Volume);
+            Assert.True(tips.CheckTipMound("Tip2", out mounted) && !mounted);
         }
 
         [Fact]
