@@ -56,7 +56,7 @@ namespace DriverManager.HXTip_Belbetor
                 int result = -1;
                 int num2 = 0;
                 bool flag2 = NativeMethods.InternetGetConnectedState(out num2, 0);
-                flag2 &= IPAddress.IsLoopback(IPAddress.Parse(this.IP));
+                flag2 |= IPAddress.IsLoopback(IPAddress.Parse(this.IP));
                 if (flag2)
                 {
                     result = (this.drvTcpHelper.Connect() ? 0 : -1);
