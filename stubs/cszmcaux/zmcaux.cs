@@ -36,6 +36,17 @@ namespace cszmcaux
             }
         }
 
+        /// <summary>
+        /// Reads one value of an axis into value; 0 when the call is refused.
+        /// </summary>
+        private static int Read<T>(IntPtr handle, int axis, Func<SimController, SimAxis, T> get, ref T value)
+        {
+            T result = default(T);
+            int ret = Run(handle, axis, (c, a) => result = get(c, a));
+            value = result;
+            return ret;
+        }
+
         private static int Io(IntPtr handle, int io, Action<SimController> action)
         {
             return io < 0 || io >= 4096 ? ErrParam : Run(handle, 0, (c, a) => action(c));
@@ -148,13 +159,7 @@ namespace cszmcaux
 
         public static int ZAux_Direct_SetAxisEnable(IntPtr handle, int iaxis, int iValue) => Run(handle, iaxis, (c, a) => a.Enable = iValue);
 
-        public static int ZAux_Direct_GetAxisEnable(IntPtr handle, int iaxis, ref int piValue)
-        {
-            int value = 0;
-            int ret = Run(handle, iaxis, (c, a) => value = a.Enable);
-            piValue = value;
-            return ret;
-        }
+        public static int ZAux_Direct_GetAxisEnable(IntPtr handle, int iaxis, ref int piValue) => Read(handle, iaxis, (c, a) => a.Enable, ref piValue);
 
         public static int ZAux_Direct_SetUnits(IntPtr handle, int iaxis, float fValue) => Run(handle, iaxis, (c, a) => a.Units = fValue);
 
@@ -194,41 +199,17 @@ namespace cszmcaux
 
         public static int ZAux_Direct_SetZsmooth(IntPtr handle, int iaxis, float fValue) => Run(handle, iaxis, (c, a) => a.Zsmooth = fValue);
 
-        public static int ZAux_Direct_GetDpos(IntPtr handle, int iaxis, ref float pfValue)
-        {
-            float value = 0;
-            int ret = Run(handle, iaxis, (c, a) => value = a.Dpos);
-            pfValue = value;
-            return ret;
-        }
+        public static int ZAux_Direct_GetDpos(IntPtr handle, int iaxis, ref float pfValue) => Read(handle, iaxis, (c, a) => a.Dpos, ref pfValue);
 
-        public static int ZAux_Direct_GetMpos(IntPtr handle, int iaxis, ref float pfValue)
-        {
-            float value = 0;
-            int ret = Run(handle, iaxis, (c, a) => value = a.Mpos);
-            pfValue = value;
-            return ret;
-        }
+        public static int ZAux_Direct_GetMpos(IntPtr handle, int iaxis, ref float pfValue) => Read(handle, iaxis, (c, a) => a.Mpos, ref pfValue);
 
         public static int ZAux_Direct_SetDpos(IntPtr handle, int iaxis, float fValue) => Run(handle, iaxis, (c, a) => a.SetDpos(fValue, SimController.Now));
 
         public static int ZAux_Direct_SetMpos(IntPtr handle, int iaxis, float fValue) => Run(handle, iaxis, (c, a) => a.SetMpos(fValue, SimController.Now));
 
-        public static int ZAux_Direct_GetIfIdle(IntPtr handle, int iaxis, ref int piValue)
-        {
-            int value = 0;
-            int ret = Run(handle, iaxis, (c, a) => value = a.IsIdle ? 1 : 0);
-            piValue = value;
-            return ret;
-        }
+        public static int ZAux_Direct_GetIfIdle(IntPtr handle, int iaxis, ref int piValue) => Read(handle, iaxis, (c, a) => a.IsIdle ? 1 : 0, ref piValue);
 
-        public static int ZAux_Direct_GetAxisStatus(IntPtr handle, int iaxis, ref int piValue)
-        {
-            int value = 0;
-            int ret = Run(handle, iaxis, (c, a) => value = c.Status(iaxis));
-            piValue = value;
-            return ret;
-        }
+        public static int ZAux_Direct_GetAxisStatus(IntPtr handle, int iaxis, ref int piValue) => Read(handle, iaxis, (c, a) => c.Status(iaxis), ref piValue);
 
         public static int ZAux_Direct_Single_MoveAbs(IntPtr handle, int iaxis, float fDistance) => Queue(handle, iaxis, fDistance, false);
 
@@ -316,12 +297,6 @@ namespace cszmcaux
 
         public static int ZAux_BusCmd_Datum(IntPtr handle, uint iaxis, uint homemode) => Queue(handle, (int)iaxis, 0, false, true);
 
-        public static int ZAux_BusCmd_GetHomeStatus(IntPtr handle, uint iaxis, ref uint homestatus)
-        {
-            uint value = 0;
-            int ret = Run(handle, (int)iaxis, (c, a) => value = a.HomeStatus);
-            homestatus = value;
-            return ret;
-        }
+        public static int ZAux_BusCmd_GetHomeStatus(IntPtr handle, uint iaxis, ref uint homestatus) => Read(handle, (int)iaxis, (c, a) => a.HomeStatus, ref homestatus);
     }
 }
