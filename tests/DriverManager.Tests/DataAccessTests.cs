@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using DataRWDalDrive.DB;
 using DataRWDalDrive.Model;
 using DriverLibrary;
@@ -14,25 +13,8 @@ namespace DriverManager.Tests
     /// The data jobs through DBAccessor, each test on a fresh database made from the shipped schema.
     /// </summary>
     [Collection("Database")]
-    public class DataAccessTests : IDisposable
+    public class DataAccessTests : UnitDatabaseTest
     {
-        public DataAccessTests()
-        {
-            SqliteHelper.DatabaseFile = Path.Combine(Path.GetTempPath(), "dm-test-" + Guid.NewGuid().ToString("N") + ".db");
-            ResetUnitCache();
-        }
-
-        public void Dispose()
-        {
-            ResetUnitCache();
-            SqliteHelper.DatabaseFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DriverManager.db");
-        }
-
-        private static void ResetUnitCache()
-        {
-            typeof(DBAccessor).GetField("softwareInformation", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-        }
-
         [Fact]
         public void UnitRecordIsRowOneOrTheDefault()
         {

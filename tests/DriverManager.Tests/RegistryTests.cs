@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using DataRWDalDrive.DB;
 using DriverManager.DriverLibrary;
 using Xunit;
@@ -12,25 +11,12 @@ namespace DriverManager.Tests
     /// The two registries: the drivers of Data/&lt;unit&gt;_设备.xml and the components of Resources/&lt;unit&gt;_Config.xml.
     /// </summary>
     [Collection("Database")]
-    public class RegistryTests : IDisposable
+    public class RegistryTests : UnitDatabaseTest
     {
         public RegistryTests()
         {
-            SqliteHelper.DatabaseFile = Path.Combine(Path.GetTempPath(), "dm-test-" + Guid.NewGuid().ToString("N") + ".db");
-            ResetUnitCache();
             // The shared instances are built for the sample unit before any test changes the unit.
             Assert.NotNull(ComponentsManager.Instance);
-        }
-
-        public void Dispose()
-        {
-            ResetUnitCache();
-            SqliteHelper.DatabaseFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DriverManager.db");
-        }
-
-        private static void ResetUnitCache()
-        {
-            typeof(DBAccessor).GetField("softwareInformation", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }
 
         [Fact]
