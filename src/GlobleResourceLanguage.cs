@@ -1,13 +1,13 @@
 namespace DriverManager
 {
     /// <summary>
-    /// Language string table (hidden: an id stands for its text).
+    /// Language string table (hidden: an entry answers "Key" + its id).
     /// </summary>
     public static class GlobleResourceLanguage
     {
         public static string GetLanguage(int id)
         {
-            return id.ToString();
+            return "Key" + id;
         }
     }
 }

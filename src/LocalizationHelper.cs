@@ -1,13 +1,13 @@
 namespace DriverManager
 {
     /// <summary>
-    /// The program's text table. Its texts are hidden: an entry answers its id as text.
+    /// The program's text table. Its texts are hidden: an entry answers "Key" + its id.
     /// </summary>
     public static class LocalizationHelper
     {
         public static string GetChineseItem(int id)
         {
-            return id.ToString();
+            return "Key" + id;
         }
     }
 }

@@ -1,13 +1,13 @@
 namespace DriverManager
 {
     /// <summary>
-    /// String table of the drivers' messages (hidden: an id stands for its text).
+    /// String table of the drivers' messages (hidden: an entry answers "Key" + its id).
     /// </summary>
     public static class StringId
     {
         public static string GetStringId(int id)
         {
-            return id.ToString();
+            return "Key" + id;
         }
     }
 }

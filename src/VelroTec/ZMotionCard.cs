@@ -197,11 +197,11 @@ namespace DriverManager.VelroTec
         }
 
         /// <summary>
-        /// Text of the string table (hidden: the id as text).
+        /// Text of the string table (hidden: "Key" + the id).
         /// </summary>
         private string DecryptString(int id)
         {
-            return id.ToString();
+            return "Key" + id;
         }
 
         public string IP
