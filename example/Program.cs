@@ -51,7 +51,7 @@ namespace Example
             Console.WriteLine("Tips_3: move XY " + xyzOk + ", X at " + xyz.GetAxisByType("X").CurPos + ", Y at " + xyz.GetAxisByType("Y").CurPos);
             xyz.Close();
 
-            // Tips_5 on the Belbetor station (127.0.0.24:8802): aspirate 50, dispense 20; Tips_6 on the CALLAVIO pump (127.0.0.25:8802): drop the tip.
+            // Tips_5 on the Belbetor station (127.0.0.24:8802): aspirate 50, dispense 20; Tips_6 on the CALLAVIO pump (127.0.0.25:8802): aspirate 30, dispense 10.
             using (var station = (Devices.BelbetorStation)new Devices.BelbetorStation().Start())
             using (var pump = (Devices.CallavioPump)new Devices.CallavioPump().Start())
             {
@@ -60,8 +60,8 @@ namespace Example
                 bool belbetorOk = belbetor.Initialize() && belbetor.Aspirate(out _, new[] { "Tip1" }, new[] { 50f }) && belbetor.Dispense(out _, "Tip1", 20f);
                 Console.WriteLine("Tips_5: aspirate 50, dispense 20 " + belbetorOk + ", station holds " + station.Channels[1].Volume);
                 TipsComp callavio = (TipsComp)components.ComponentDic["Tips_6"];
-                bool callavioOk = callavio.Initialize() && callavio.DropTip("");
-                Console.WriteLine("Tips_6: drop tip " + callavioOk + ", tip left on the pump " + pump.Channels["0"].Tip);
+                bool callavioOk = callavio.Initialize() && callavio.Aspirate(out _, "Tip1", 30f) && callavio.Dispense(out _, "Tip1", 10f);
+                Console.WriteLine("Tips_6: aspirate 30, dispense 10 " + callavioOk + ", pump holds " + pump.Channels["0"].Volume);
                 System.Threading.Thread.Sleep(50);
                 belbetor.Close();
                 callavio.Close();

@@ -178,6 +178,10 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                             tipAxis.ZkWarning = value;
                             float.TryParse(z49MI9DWLU(xmlNode3, "Key3488", string.Empty), out value);
                             tipAxis.K035 = value;
+                            // Steps per ul of the pump (GetUmPerUl), under the id ZMotionCard reads
+                            // its PulseEquivalent with.
+                            float.TryParse(z49MI9DWLU(xmlNode3, "Key3434", string.Empty), out value);
+                            tipAxis.PulseEquivalent = value;
                             float.TryParse(z49MI9DWLU(xmlNode3, "Zd", string.Empty), out value);
                             tipAxis.Zd = value;
                             float.TryParse(z49MI9DWLU(xmlNode3, "symbol", string.Empty), out value);
@@ -199,6 +203,8 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                         }
                     }
                 }
+                // The aspirating tips move on the group's first axis (TypeAxis).
+                HXAxis.ASP_TIP = this.AxisCollect.FirstOrDefault();
             }
             catch (Exception ex)
             {
@@ -216,8 +222,8 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
             int result;
             try
             {
-                // This clears the loaded-data flag before ForceInit, so the driver counts as
-                // uninitialised until data is loaded again.
+                // This clears the initialised flag before ForceInit, which homes every tip and
+                // sets the flag again when that succeeds.
                 isInitData = false;
                 ForceInit(false);
                 // 0 means success. Any exception from ForceInit is logged and reported as -1.

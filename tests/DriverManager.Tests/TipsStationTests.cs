@@ -123,27 +123,46 @@ namespace DriverManager.Tests
         }
 
         [Fact]
-        public void CallavioHomesDropsAndReadsPressureButStopsAtItsHiddenAxisKeys()
+        public void CallavioAspiratesDispensesAndDropsOnThePump()
         {
-            // The point names come from a hidden key ("Xx"): the one point is named "".
+            // Initial homes every tip: the one point "Tip1" at address 0, on the axis of 10 steps a ul.
             Assert.True(callavio.Initialize());
             Assert.Contains("0", pump.Requests);
+            var channel = pump.Channels["0"];
+            channel.Tip = true;
+            Assert.True(callavio.SetVelocity("Tip1", 5f, 1f, 1f));
+            Assert.Equal(11, channel.Level);
+            Assert.True(callavio.Aspirate(out AlarmCodeType code, "Tip1", 12.5f));
+            Assert.Equal("0125", pump.Requests.Last(r => !r.StartsWith("CMD_TIP_STATE")));
+            Assert.True(callavio.Dispense(out code, "Tip1", 4f));
+            Assert.True(callavio.Dispense(out code, "Tip1", 2.5f, false, 0f, 0f, 0f));
+            Assert.Equal(6f, channel.Volume);
+            Assert.Equal(6f, callavio.GetTipByType("Tip1").TipState.VolumePosTheoretical);
+            Assert.True(callavio.HomeMove("Tip1"));
+            Assert.Equal(0f, channel.Volume);
+
+            // The loader reads no tip-detection flag; with the host's, the pump is asked.
+            callavio.GetTipByType("Tip1").IsCheckTip = true;
+            Assert.True(callavio.CheckTipMound("Tip1", out bool mounted) && mounted);
+            Assert.True(callavio.DropTip("Tip1"));
+            Assert.False(channel.Tip);
+            Assert.True(callavio.CheckTipMound("Tip1", out mounted));
+            Assert.False(mounted);
+        }
+
+        [Fact]
+        public void CallavioRefusesADispenseOfMoreThanIsHeld()
+        {
+            Assert.True(callavio.Initialize());
             pump.Channels["0"].Tip = true;
-            pump.Channels["0"].Volume = 3f;
-            Assert.True(callavio.HomeMove(""));
-            Assert.Equal(0f, pump.Channels["0"].Volume);
-            Assert.True(callavio.DropTip(""));
-            Assert.False(pump.Channels["0"].Tip);
-            // No tip left: the pump refuses with an error status.
-            Assert.False(callavio.DropTip(""));
-            pump.Channels["0"].Pressure = 7.25f;
-            Assert.True(callavio.GetAirPressureValue("", out float pressure));
-            Assert.Equal(7.25f, pressure);
-            // Aspirate, dispense and speeds need the point's axis; the axis keys are hidden
-            // (Key3296, ..), so no axis loads.
-            Assert.Empty(callavio.Axes);
-            Assert.Throws<InvalidOperationException>(() => callavio.Aspirate(out AlarmCodeType code, "", 5f));
-            Assert.Throws<InvalidOperationException>(() => callavio.SetVelocity("", 5f, 1f, 1f));
+            Assert.True(callavio.Aspirate(out AlarmCodeType code, "Tip1", 3f));
+            // The pump refuses with error 3; the position read that follows is a string-table
+            // token, which the pump refuses as any unknown command.
+            Assert.False(callavio.Dispense(out code, "Tip1", 5f));
+            Assert.Equal(AlarmCodeType.OUT_LIMIT, code);
+            Assert.Equal(3f, pump.Channels["0"].Volume);
+            Assert.Equal(3f, callavio.GetTipByType("Tip1").TipState.VolumePosTheoretical);
+            Assert.Contains("Key9390", pump.Requests);
         }
 
         [Fact]
@@ -152,7 +171,7 @@ namespace DriverManager.Tests
             Assert.True(callavio.Initialize());
             // Each command waits 3 s and is sent twice: this takes about 12 s.
             pump.Silent = true;
-            Assert.False(callavio.GetAirPressureValue("", out _));
+            Assert.False(callavio.GetAirPressureValue("Tip1", out _));
         }
 
         [Fact]
