@@ -35,6 +35,8 @@ namespace DriverManager.HXTip_Belbetor
                         // An unparsable tip number or copy count throws here. Tips already added
                         // stay in TipsCollect, and the remaining tips and all axes are not read.
                         HXT.TipId = Convert.ToInt32(XMLHelper.GetValue(xNode, "点胶针嘴号", string.Empty));
+                        // Each nozzle moves alone, so it is locked to its own id.
+                        HXT.LockedAxisId = HXT.TipId;
                         HXT.Name = XMLHelper.GetValue(xNode, "名称", string.Empty);
                         // The Z axis the nozzle moves on (an axis 名称 of AxisTips below).
                         HXT.AxisName = XMLHelper.GetValue(xNode, "AxisName", string.Empty);

@@ -118,11 +118,11 @@ namespace DriverManager.HXTip_Belbetor
                 float[] status = new float[hXTips.Count];
                 if (minTipId == maxTipId)
                 {
-                    resutlt = GetMultTipsVolume($"GET_XYM_SENSOR,{minTipId}", 8192, (int)DeviceType.DISPENSING_PIPETTE, hXTips.Count, out status);
+                    resutlt = GetMultTipsVolume($"GET_XYM_SENSOR,{minTipId}", 3 * 1024, (int)DeviceType.DISPENSING_PIPETTE, hXTips.Count, out status);
                 }
                 else
                 {
-                    resutlt = GetMultTipsVolume($"GET_XYM_SENSOR,{minTipId}-{maxTipId}", 8192, (int)DeviceType.DISPENSING_PIPETTE, hXTips.Count, out status);
+                    resutlt = GetMultTipsVolume($"GET_XYM_SENSOR,{minTipId}-{maxTipId}", 3 * 1024, (int)DeviceType.DISPENSING_PIPETTE, hXTips.Count, out status);
                 }
 
                 check = status.ToList().Select(i => i == 1).ToArray();
@@ -136,7 +136,7 @@ namespace DriverManager.HXTip_Belbetor
 
                 float[] status = new float[ids.Count];
 
-                resutlt = GetMultTipsVolume($"GET_XYM_SENSOR,{string.Join(",", ids)}", 8192, (int)DeviceType.DISPENSING_PIPETTE, ids.Count, out status);
+                resutlt = GetMultTipsVolume($"GET_XYM_SENSOR,{string.Join(",", ids)}", 3 * 1024, (int)DeviceType.DISPENSING_PIPETTE, ids.Count, out status);
 
                 for (var i = 0; i < hXTips.Count; i++)
                 {

@@ -46,8 +46,8 @@ namespace DriverManager.HXTip_Belbetor
                 volumes.Min() == volumes.Max() &&
                 (suckbackVolumes == null || suckbackVolumes.Length != hXTips.Count ? true : suckbackVolumes.Min() == suckbackVolumes.Max()))
                 {
-                    // An axis locked to itself is addressed by its id alone. Otherwise it is
-                    // addressed as "axis_locked".
+                    // One tip (min == max id) is addressed by its id alone, a run of tips as
+                    // "min_max".
                     if (axisId == lockedId)
                         cmdBuilder.Append(string.Format("DISPA {0} {1} {2} {3} 1000", axisId, (int)(volumes[0] * 100), (int)hXTip.AspirateParam.MaxSpeed, (int)sectionalArea));
                     else

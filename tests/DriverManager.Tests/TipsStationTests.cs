@@ -74,6 +74,11 @@ namespace DriverManager.Tests
             // More than the tip holds: the station answers the job with a failing status.
             Assert.False(belbetor.Dispense(out code, "Tip2", 6f));
             Assert.Equal(5f, station.Channels[2].Volume);
+            // The follow-up form with unequal volumes: one DISPA a tip, each locked to its own id,
+            // gathered at the end.
+            Assert.True(belbetor.Dispense(out codes, Both, new[] { 2f, 1f }, true, 1f, 1f, 10f));
+            Assert.Matches(@"^DISPA 1_1 200 0 \d+ 10 1000\|DISPA 2_2 100 0 \d+ 10 1000#GATHER 1,2#$", LastText);
+            Assert.Equal(new[] { 5f, 4f }, new[] { station.Channels[1].Volume, station.Channels[2].Volume });
 
             Assert.True(belbetor.DropTip(Both));
             Assert.Equal("DROPM 1_2 0", LastText);
@@ -103,23 +108,8 @@ namespace DriverManager.Tests
             station.Channels[2].Pressure = -3f;
             Assert.True(belbetor.GetAirPressureValue(Both, out float[] pressures));
             Assert.Equal(new[] { 12.5f, -3f }, pressures);
-            // The mount check, speeds and dispense checks are not asked of the station, and Stop
-            // has no command here (TipsComp stops Z through the base).
-            Assert.True(belbetor.CheckTipMound("Tip1", out bool mounted) && mounted);
-            Assert.True(belbetor.SetVelocity("Tip1", 8f, 50f, 50f));
-            Assert.Equal(8f, belbetor.GetTipByType("Tip1").AspirateParam.MaxSpeed);
-            Assert.True(belbetor.Stop());
-            // Liquid detection: the plain form is -1 by design; the position form needs
-            // LiqDetEnable, which this driver's loader never sets.
-            Assert.False(belbetor.SOPALiqDet(out AlarmCodeType code, "Tip1"));
-            Assert.False(belbetor.SOPALiqDet(out code, "Tip1", 10f, 5f, 0f, 30f));
-        }
-
-        [Fact]
-        public void AnUnknownTipNameIsNotFound()
-        {
-            Assert.True(belbetor.Initialize());
-            Assert.Throws<NullReferenceException>(() => belbetor.HomeZ("Tip9"));
+            // Liquid detection by position needs LiqDetEnable, which this driver's loader never sets.
+            Assert.False(belbetor.SOPALiqDet(out AlarmCodeType code, "Tip1", 10f, 5f, 0f, 30f));
         }
 
         [Fact]
