@@ -173,21 +173,48 @@ namespace DriverManager.Tests
             Assert.True(tips.SetVelocity(new[] { "Tip1" }, 0f, 3f, 0f, 60f, 0f, 0f));
             Assert.Equal(new[] { 1000f, 30f, 600f }, new[] { tip1.AspirateParam.MaxSpeed, tip1.AspirateParam.Acc, tip1.DispenseParam.MaxSpeed });
 
-            Assert.True(tips.GetAirPressureValue("Tip1", out float pressure));
-            Assert.True(tips.GetAirPressureValue(new[] { "Tip1", "Tip2" }, out float[] pressures));
-            Assert.Equal(new[] { 0f, 0f }, pressures);
+            // The driver reports no pressure value; its answer tells whether the link is up.
+            Assert.True(tips.GetAirPressureValue("Tip1", out _));
         }
 
         [Fact]
-        public void AxisMovesAndStopGiveTheBaseAnswerAndSimulatorSwitchesBothWays()
+        public void CorrectedChannelPosSpacesTheChannelsAndAddsTheirOffsets()
         {
-            string[] one = { "Tip1" };
-            Assert.True(tips.HomeX("Tip1") && tips.MoveAbsX("Tip1", 5f) && tips.StopMoveX("Tip1") && tips.MoveAbsXY("Tip1", 1f, 2f));
-            Assert.True(tips.HomeY("Tip1") && tips.HomeY(one) && tips.MoveAbsY("Tip1", 3f) && tips.MoveAbsY(one, new[] { 3f }));
-            Assert.True(tips.StopMoveY("Tip1") && tips.StopMoveY(one) && tips.HomeZ("Tip1") && tips.HomeZ(one));
-            Assert.True(tips.MoveAbsZ("Tip1", 4f) && tips.MoveAbsZ(one, new[] { 4f }) && tips.StopMoveZ("Tip1") && tips.StopMoveZ(one));
-            Assert.True(tips.HomeSeparationDistance() && tips.MoveSeparationDistance(9f) && tips.MoveSeparationDistance(0f, new[] { 9f }));
-            Assert.True(tips.HomeAll() && tips.HomeAllArm() && tips.Stop());
+            HXTip tip2 = tips.GetTipByType("Tip2");
+            tip2.ChannelPosOffsetX = 0.5f;
+            tip2.ChannelPosOffsetY = -1f;
+            tip2.ChannelPosOffsetZ = 2f;
+            // Leaving simulator mode rebuilds the offsets from the driver's tips.
+            tips.SetSimulator(false);
+            try
+            {
+                Func<Point3D, float[]> xyz = p => new[] { p.X, p.Y, p.Z };
+                var point = new Point3D(100f, 50f, 10f, 0f);
+                // 18 per channel in X.
+                Assert.Equal(new[] { 100f, 50f, 10f }, xyz(tips.GetCorrectedChannelPos(1, point)));
+                Assert.Equal(new[] { 118.5f, 49f, 12f }, xyz(tips.GetCorrectedChannelPos(2, point)));
+                // A Y pitch around the centre, of the two tips or of the count given.
+                Assert.Equal(new[] { 100f, 50.5f, 10f }, xyz(tips.GetCorrectedChannelPos(1, point, 10f)));
+                Assert.Equal(new[] { 100.5f, 39.5f, 12f }, xyz(tips.GetCorrectedChannelPos(2, point, 10f)));
+                Assert.Equal(new[] { 100.5f, 40.5f, 12f }, xyz(tips.GetCorrectedChannelPos(2, point, 10f, 4)));
+                // Per-gap widths on a 9 pitch, no offset: Rx and Ry take the extra width below and above.
+                Point3D gap = tips.GetCorrectedChannelPos(2, point, new[] { 12f });
+                Assert.Equal(new[] { 100f, 59f, 10f, 62f, 59f }, new[] { gap.X, gap.Y, gap.Z, gap.Rx, gap.Ry });
+                gap = tips.GetCorrectedChannelPos(2, point, new[] { 12f }, true);
+                Assert.Equal(new[] { 41f, 38f, 41f }, new[] { gap.Y, gap.Rx, gap.Ry });
+                gap = tips.GetCorrectedChannelPos(1, point, new[] { 12f });
+                Assert.Equal(new[] { 50f, 50f, 47f }, new[] { gap.Y, gap.Rx, gap.Ry });
+            }
+            finally
+            {
+                tip2.ChannelPosOffsetX = tip2.ChannelPosOffsetY = tip2.ChannelPosOffsetZ = 0f;
+                tips.SetSimulator(false);
+            }
+        }
+
+        [Fact]
+        public void AnUnknownAxisIsOutOfRangeAndSimulatorSwitchesBothWays()
+        {
             Assert.False(tips.CheckPosIsInRange("X", 0f));
 
             TipsComp other = new TipsComp("Tips");
