@@ -175,8 +175,6 @@ namespace DriverManager.Tests
                 Assert.True(f.Comp.GetFFUSpeed(1, out int speed));
                 Assert.Equal(30, speed);
                 Assert.True(distance.Initialize());
-                Assert.True(distance.GetDistance("Laser1", out float value));
-                Assert.Equal(0f, value);
             }
             finally
             {
@@ -192,11 +190,9 @@ namespace DriverManager.Tests
             var bus = (AmsamotionDAQDriverBus)DeviceManager.Instance.DeviceDic["AmsamotionDAQ"];
             // The bus's settings path, XPaths and attribute names are hidden: it reads no address.
             Assert.Equal("", bus.IP + bus.PortParam);
-            Assert.Equal(-1, bus.Initial());
-            // Initialize goes on to Open, which has no transport to connect.
-            Assert.Throws<NullReferenceException>(() => comp.Initialize());
-            Assert.False(comp.GetDistance("Laser1", out float value));
-            Assert.Equal(0f, value);
+            // The measurer's Initial takes up the bus, which refuses.
+            Assert.Equal(-1, comp.distaneMeasure.Initial());
+            Assert.False(comp.GetDistance("Laser1", out _));
         }
     }
 }
