@@ -147,12 +147,10 @@ namespace DriverManager.Tests
             Assert.Equal(All, _f.Each(g =>
             {
                 var grip = SlowGrip(g);
-                Thread.Sleep(1500);
-                bool stopped = g.Comp.StopMove(new[] { g.GripAxis });
+                bool stopped = Eventually(() => g.Jaw.Moving) && g.Comp.StopMove(new[] { g.GripAxis });
                 var first = grip();
                 grip = SlowGrip(g);
-                Thread.Sleep(1500);
-                stopped &= g.Comp.StopMoveAll();
+                stopped &= Eventually(() => g.Jaw.Moving) && g.Comp.StopMoveAll();
                 var second = grip();
                 return stopped && first.Item2 < 5 && second.Item2 < 5;
             }));
@@ -201,7 +199,7 @@ namespace DriverManager.Tests
 
             var hc = _f.Cases[0];
             var grip = SlowGrip(hc);
-            Thread.Sleep(1500);
+            Assert.True(Eventually(() => hc.Jaw.Moving));
             _f.Hc.SetHolding(1, 18030, 1);
             var result = grip();
             _f.Hc.SetHolding(1, 18030, 0);
