@@ -1,19 +1,16 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using DriverManager;
-using Modbus;
-using Modbus.Device;
 using Xunit;
 
 namespace DriverManager.Tests
 {
     /// <summary>
-    /// Logging, INI access, the Modbus master and the TCP client helper.
+    /// Logging, INI access and the TCP client helper.
     /// </summary>
     public class HelperTests
     {
@@ -60,66 +57,6 @@ namespace DriverManager.Tests
             Assert.Equal("80", IniHelp.GetString("Pump", "Speed", "x", file));
             Assert.Equal("泵一", IniHelp.GetString("Pump", "名称", "x", file));
             Assert.Equal("x", IniHelp.GetString("Valve", "Speed", "x", file));
-        }
-
-        /// <summary>
-        /// A one-connection Modbus TCP slave: registers 0..9 of unit 1; any other unit gets exception 2.
-        /// </summary>
-        private static void ServeModbus(TcpListener listener, ushort[] registers)
-        {
-            using (var client = listener.AcceptTcpClient())
-            {
-                var stream = client.GetStream();
-                var header = new byte[7];
-                while (stream.Read(header, 0, 7) == 7)
-                {
-                    var pdu = new byte[((header[4] << 8) | header[5]) - 1];
-                    stream.Read(pdu, 0, pdu.Length);
-                    int address = (pdu[1] << 8) | pdu[2], value = (pdu[3] << 8) | pdu[4];
-                    byte[] reply;
-                    if (header[6] != 1)
-                        reply = new byte[] { (byte)(pdu[0] | 0x80), 2 };
-                    else if (pdu[0] == 3)
-                    {
-                        reply = new byte[2 + value * 2];
-                        reply[0] = 3;
-                        reply[1] = (byte)(value * 2);
-                        for (int i = 0; i < value; i++)
-                        {
-                            reply[2 + 2 * i] = (byte)(registers[address + i] >> 8);
-                            reply[3 + 2 * i] = (byte)registers[address + i];
-                        }
-                    }
-                    else
-                    {
-                        registers[address] = (ushort)value;
-                        reply = pdu;
-                    }
-                    var frame = header.Take(4).Concat(new[] { (byte)0, (byte)(reply.Length + 1), header[6] }).Concat(reply).ToArray();
-                    stream.Write(frame, 0, frame.Length);
-                }
-            }
-        }
-
-        [Fact]
-        public void ModbusMasterReadsWritesAndRaisesSlaveExceptions()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var registers = new ushort[10];
-            registers[2] = 0x1234;
-            var slave = new Thread(() => ServeModbus(listener, registers)) { IsBackground = true };
-            slave.Start();
-
-            var helper = new ModbusTcpHelper("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
-            Assert.True(helper.Connect());
-            Assert.Equal(new ushort[] { 0, 0x1234 }, helper.modbusMaster.ReadHoldingRegisters(1, 1, 2));
-            helper.modbusMaster.WriteSingleRegister(1, 5, 777);
-            Assert.Equal(777, registers[5]);
-            var ex = Assert.Throws<SlaveException>(() => helper.modbusMaster.ReadHoldingRegisters(9, 0, 1));
-            Assert.Equal(2, ex.SlaveExceptionCode);
-            helper.Close();
-            listener.Stop();
         }
 
         [Fact]

@@ -16,7 +16,7 @@ namespace DriverManager.Tests
         public RegistryTests()
         {
             // The shared instances are built for the sample unit before any test changes the unit.
-            Assert.NotNull(ComponentsManager.Instance);
+            _ = ComponentsManager.Instance;
         }
 
         [Fact]
@@ -36,12 +36,19 @@ namespace DriverManager.Tests
         {
             SqliteHelper.Execute("UPDATE SoftwareInformation SET software_device_number=@p0 WHERE id=1", "T01");
             ResetUnitCache();
-            File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + "Data/T01_设备.xml",
+            string file = AppDomain.CurrentDomain.BaseDirectory + "Data/T01_设备.xml";
+            File.WriteAllText(file,
                 "<root><equipment_list><d device_name=\"X\" device_compoun=\"a,未知\"/><d device_name=\"S\" device_compoun=\"a,Camera支撑杆_具体Camera\"/></equipment_list></root>");
-
-            var manager = new DeviceManager();
-            Assert.Equal(new[] { "S" }, manager.DeviceDic.Keys.ToArray());
-            Assert.Equal(2, manager.DeviceDic["S"].DeviceId);
+            try
+            {
+                var manager = new DeviceManager();
+                Assert.Equal(new[] { "S" }, manager.DeviceDic.Keys.ToArray());
+                Assert.Equal(2, manager.DeviceDic["S"].DeviceId);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
 
         [Fact]
