@@ -88,7 +88,7 @@ namespace DataRWDalDrive.DB
         }
 
         /// <summary>
-        /// Runs a query whose first column of the first row is an integer, or null.
+        /// Runs a query; returns the first column of its first row as an integer, 0 when there is no row or the value is null.
         /// </summary>
         public static int Scalar(string sql, params object[] args)
         {
