@@ -16,7 +16,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
         /// <returns></returns>
         public override int Stop(List<HXTip> hXTips)
         {
-            // Stops the Z, Y and SvAxisZ axes of the given tips together and waits up to 10 s for
+            // Stops the Z and Y axes and the plunger of the given tips together and waits up to 10 s for
             // them to halt. Any text returned by the controller counts as a failure, giving 1.
             // With no controller object, the result is 0.
             if (!_connected) return -1;
@@ -27,7 +27,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             List.AddRange(hXTips.Select(s => s.TipId).ToList());
             ret.Append(eFPUVC35kN?.Stop(List));
             ret.Append(eFPUVC35kN?.WaitActionDone(List, 10000));
-            // Tip status is reset even when the stop or the wait reports an error.
+            // Positions are read back even when the stop or the wait reports an error.
             hXTips.ForEach(GetAllPositions);
             IsRunning = false;
             LogHelperRecord("急停", ret.ToString());
@@ -224,17 +224,15 @@ namespace DriverManager.HXTip_SOCON_SCM4
 
         private HXAxis Tip2AxisY(HXTip hXTip)
         {
-            // Takes the axis bound to this tip with AxisIndex 2, used here as the Y axis. First
-            // throws if there is no match.
-            var x = AxisCollect.First(s => s.InvertIDT == hXTip.TipIndex && s.AxisIndex == 2);
+            // Takes the tip's Y axis (its channel's id + 10). First throws if there is no match.
+            var x = AxisCollect.First(s => s.AxisId == SeparationAxisNo(hXTip));
             return x;
         }
 
         private HXAxis Tip2Z1Tip(HXTip hXTip)
         {
-            // Takes the axis with AxisIndex 1, used here as the Z axis. First throws if there is
-            // no match.
-            var x = AxisCollect.First(s => s.InvertIDT == hXTip.TipIndex && s.AxisIndex == 1);
+            // Takes the tip's Z axis (its channel's id + 20). First throws if there is no match.
+            var x = AxisCollect.First(s => s.AxisId == OtherAxisNo(hXTip));
             return x;
         }
 

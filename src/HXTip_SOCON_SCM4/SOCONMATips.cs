@@ -46,8 +46,9 @@ namespace DriverManager.HXTip_SOCON_SCM4
                         HXTip oneHxTip = new HXTip();
 
                         // These integer fields use Convert, so a missing or bad value here throws.
-                        // That drops this tip and every node after it, including all axes.
-                        oneHxTip.OrderingHXtip = Convert.ToInt32(this.PickXmlNodeValue(oneHxTipNode, "OrderingHXtip", string.Empty));
+                        // That drops this tip and every node after it, including all axes. The
+                        // tip's number is its channel: TipId, TipIndex and Multid are what the jobs read.
+                        oneHxTip.TipId = oneHxTip.TipIndex = oneHxTip.Multid = oneHxTip.OrderingHXtip = Convert.ToInt32(this.PickXmlNodeValue(oneHxTipNode, "OrderingHXtip", string.Empty));
                         oneHxTip.Name = this.PickXmlNodeValue(oneHxTipNode, "Name", string.Empty);
                         oneHxTip.CardID = Convert.ToInt32(this.PickXmlNodeValue(oneHxTipNode, "TipsCardID", string.Empty));
                         oneHxTip.NodeID = Convert.ToInt32(this.PickXmlNodeValue(oneHxTipNode, "TipsNodeID", string.Empty));
@@ -151,7 +152,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                         // A switch is on only when the text is exactly "1". "true", " 1" or a
                         // missing entry all leave it off.
                         oneHxTip.ExternControlEnable = this.PickXmlNodeValue(oneHxTipNode, "ExternControlEnable", string.Empty).Equals("1");
-                        oneHxTip.LiquidDetectEnable = this.PickXmlNodeValue(oneHxTipNode, "LiquidDetectEnable", string.Empty).Equals("1");
+                        oneHxTip.LiqDetEnable = oneHxTip.LiquidDetectEnable = this.PickXmlNodeValue(oneHxTipNode, "LiquidDetectEnable", string.Empty).Equals("1");
                         oneHxTip.PressureDetectEnable = this.PickXmlNodeValue(oneHxTipNode, "PressureDetectEnable", string.Empty).Equals("1");
 
                         tAxisID = 0;

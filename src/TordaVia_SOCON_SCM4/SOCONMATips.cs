@@ -129,15 +129,16 @@ namespace DriverManager.HXTip_SOCON_SCM4
         private string PickXmlNodeValue(XmlNode b, string c, string e)
         {
             string str;
-            // Returns the default e when the node or the child selected by c is absent; a present
-            // child is returned trimmed, even when empty.
+            // Returns the default e when the node or its attribute c is absent; a present
+            // attribute is returned trimmed, even when empty. Attributes, since every child of a
+            // section is an item.
             if (b == null)
             {
                 str = e;
             }
-            else if (b.SelectSingleNode(c) != null)
+            else if (b.SelectSingleNode("@" + c) != null)
             {
-                str = b.SelectSingleNode(c).InnerText.Trim();
+                str = b.SelectSingleNode("@" + c).InnerText.Trim();
             }
             else
             {

@@ -90,14 +90,14 @@ namespace SOCON.API
         }
 
         /// <summary>
-        /// Sends the plunger of a channel home: it holds nothing.
+        /// Sends the plunger of a channel home and on to <paramref name="position"/>: it holds that volume.
         /// </summary>
         public string SOPAReset(int tipId, float speed, float startSpeed, float acc, float position, bool check, float p6, float p7, float p8, int mode)
         {
             SimChannel ch = Channel(tipId, out string err);
             if (ch == null)
                 return err;
-            ch.Volume = 0;
+            ch.Volume = position;
             return "";
         }
 

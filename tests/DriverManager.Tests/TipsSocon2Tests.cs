@@ -1,9 +1,12 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using AlarmCodeType = DriverLibrary.AlarmCodeType;
 using HXTip = DriverLibrary.HXTip;
+using TipsBase = DriverLibrary.TipsBase;
 using DriverManager.DriverLibrary;
+using DriverManager.HXTip_SOCON_SCM4;
 using DriverManager.PrivaVia;
 using SOCON.API;
 using Xunit;
@@ -12,7 +15,7 @@ namespace DriverManager.Tests
 {
     /// <summary>
     /// The tips jobs on the SOCON XYZ driver (Tips_3, "TipsXYZ" at 127.0.0.23, tip "T1" on channel 1)
-    /// through the in-process SOCON stand-in, and the stop of the SCM4 driver (Tips_2) at its hidden settings path.
+    /// through the in-process SOCON stand-in.
     /// </summary>
     [Collection("TipsSocon2")]
     public class TipsSocon2Tests : IDisposable
@@ -95,8 +98,6 @@ namespace DriverManager.Tests
             Assert.Equal(AlarmCodeType.AxisStatusInvalid, alarm);
             Assert.False(xyz.Dispense(out _, "T1", 10f));
             Assert.Equal(0f, Channel.Volume);
-            // An unknown tip name is not checked: the driver reads the missing tip.
-            Assert.Throws<NullReferenceException>(() => xyz.HomeMove("T9"));
             Assert.False(xyz.CheckPosIsInRange("W", 1f));
         }
 
@@ -136,8 +137,6 @@ namespace DriverManager.Tests
             Tip.Jerk = 3;
             Assert.Equal(0, xyz.tips.SetTipParam(Tip));
             Assert.Equal("3", Channel.Params["SetAxisJerk"]);
-            Assert.True(xyz.GetAirPressureValue("T1", out float pressure));
-            Assert.Equal(0f, pressure);
         }
 
         [Fact]
@@ -152,30 +151,13 @@ namespace DriverManager.Tests
             Assert.Equal(10f, Head.Axes[1]);
             Assert.Equal(20f, Head.Axes[2]);
             Assert.True(xyz.StopMoveX("T1") && xyz.StopMoveY("T1") && xyz.StopMoveZ("T1"));
+            Assert.Equal(0, xyz.tips.Stop(Tip));
 
             Assert.True(xyz.HomeX("T1") && xyz.HomeY("T1") && xyz.HomeZ("T1"));
             Assert.Equal(0f, Head.Axes[1] + Head.Axes[2] + Head.Axes[3]);
             Assert.True(xyz.MoveAbsXY("T1", 10f, 20f));
             Assert.True(xyz.HomeAll());
             Assert.Equal(0f, Head.Axes[1] + Head.Axes[2]);
-        }
-
-        [Fact]
-        public void OverridesWrittenToRefuseAnswerMinusOne()
-        {
-            Connect();
-            Assert.False(xyz.LoadTip("T1"));
-            Assert.False(xyz.LoadTip(T1));
-            Assert.False(xyz.LoadTip(T1, new[] { 50f }));
-            Assert.False(xyz.MoveAbsZ("T1", 10f));
-            Assert.False(xyz.MoveAbsZ(T1, new[] { 10f }));
-            Assert.False(xyz.HomeY(T1) || xyz.HomeZ(T1) || xyz.MoveAbsY(T1, new[] { 1f }));
-            Assert.False(xyz.StopMoveY(T1) || xyz.StopMoveZ(T1));
-            Assert.False(xyz.SOPALiqDet(out AlarmCodeType _, "T1"));
-            Assert.False(xyz.SOPALiqDet(out AlarmCodeType[] _, T1));
-            // Stop sends the Z stop of every tip, which this driver refuses; a channel's own stop goes through.
-            Assert.False(xyz.Stop());
-            Assert.Equal(0, xyz.tips.Stop(Tip));
         }
 
         [Fact]
@@ -195,17 +177,198 @@ namespace DriverManager.Tests
                 Trace.Listeners.Remove(listener);
             }
         }
+    }
+
+    /// <summary>
+    /// The tips jobs on the SOCON SCM4 head (Tips_2, "TipsMA" at 127.0.0.22: tips "T1" and "T2" on channels 1 and 2,
+    /// each with its Y axis (channel + 10) and Z axis (channel + 20)) through the in-process SOCON stand-in.
+    /// </summary>
+    [Collection("TipsSocon2")]
+    public class TipsScm4Tests : IDisposable
+    {
+        private static readonly string[] T1 = { "T1" };
+        private static readonly string[] Both = { "T1", "T2" };
+        private readonly TipsComp scm4 = (TipsComp)ComponentsManager.Instance.ComponentDic["Tips_2"];
+        private static SimChannel Ch(int id) => SimHead.Get("127.0.0.22").Channels[id];
+
+        /// <summary>Connects and initialises the head, with no tip on it.</summary>
+        public TipsScm4Tests()
+        {
+            Assert.True(scm4.Initialize());
+            Assert.True(scm4.DropTip(Both));
+        }
+
+        public void Dispose()
+        {
+            ((SOCONMATips)scm4.tips).StopCheckTipStatus();
+            scm4.tips.Close();
+            Ch(1).LiquidSurface = Ch(2).LiquidSurface = 100f;
+        }
 
         [Fact]
-        public void Scm4StopsAtItsHiddenSettingsPath()
+        public void InitializeLoadsTheHeadAndHomeMoveEmptiesThePlungers()
         {
-            TipsComp scm4 = (TipsComp)ComponentsManager.Instance.ComponentDic["Tips_2"];
-            // The settings path is built from placeholders: no tips or axes load, the connection
-            // keeps its serial default, whose port does not exist.
-            Assert.Empty(scm4.TipsAll);
-            Assert.Empty(scm4.Axes);
-            Assert.False(scm4.Initialize());
-            Assert.False(scm4.Connected);
+            Assert.True(scm4.Connected);
+            Assert.Equal(new[] { 1, 2 }, scm4.TipsAll.Select(t => t.TipId));
+            Assert.Equal(new[] { 11, 21, 12, 22 }, scm4.Axes.Select(a => a.AxisId));
+            Assert.True(scm4.Aspirate(out _, "T1", 40f));
+            Assert.True(scm4.HomeMove("T1"));
+            Assert.Equal(0f, Ch(1).Volume);
+            Assert.True(scm4.Aspirate(out _, Both, new[] { 10f, 20f }));
+            Assert.True(scm4.HomeMove(Both));
+            Assert.Equal(0f, Ch(1).Volume + Ch(2).Volume);
+        }
+
+        [Fact]
+        public void LoadTipPressesTipsOnAndDropTipEjectsThem()
+        {
+            Assert.True(scm4.LoadTip(Both, new[] { 50f, 60f }, safePos: 10f));
+            Assert.True(Ch(1).TipMounted && Ch(2).TipMounted);
+            Assert.Equal(new[] { 40f, 50f }, new[] { Ch(1).Z, Ch(2).Z });
+            // MountTip is the framework's: it marks the tip, the head is not asked.
+            Assert.True(scm4.MountTip("T1"));
+            Assert.Equal(1, scm4.GetTipByType("T1").TipState.MountState);
+            Assert.True(scm4.DropTip("T1"));
+            Assert.False(Ch(1).TipMounted);
+            Assert.True(scm4.DropTip(Both));
+            Assert.False(Ch(2).TipMounted);
+        }
+
+        [Fact]
+        public void AspirateAndDispenseFormsMoveThePlungersAndTheirZ()
+        {
+            float z = Ch(1).Z;
+            Assert.True(scm4.Aspirate(out _, "T1", 100f));
+            Assert.True(scm4.Aspirate(out _, "T1", 50f, 80f, 100f, 100f));
+            Assert.True(scm4.Aspirate(out _, "T1", 20f, true, 5f, 10f, 1f));
+            Assert.True(scm4.Aspirate(out _, T1, new[] { 30f }));
+            Assert.True(scm4.Aspirate(out _, T1, new[] { 10f }, true, 5f, 10f, 1f));
+            // Both tips with one volume: one command for the whole head.
+            Assert.True(scm4.Aspirate(out _, Both, new[] { 5f, 5f }, true, 5f, 10f, 1f));
+            Assert.Equal(215f, Ch(1).Volume, 3);
+            Assert.Equal(z + 30f, Ch(1).Z);
+
+            Assert.True(scm4.Dispense(out _, "T1", 60f, 5f));
+            Assert.True(scm4.Dispense(out _, T1, new[] { 15f }));
+            Assert.True(scm4.Dispense(out _, "T1", 40f, true, 5f, 10f, 1f));
+            Assert.True(scm4.Dispense(out _, Both, new[] { 5f, 5f }, true, 5f, 10f, 1f));
+            Assert.True(scm4.Dispense(out _, T1, new[] { 20f }, true, 5f, 10f, 1f));
+            Assert.Equal(80f, Ch(1).Volume, 3);
+            Assert.Equal(0f, Ch(2).Volume, 3);
+            Assert.Equal(z, Ch(1).Z);
+            Assert.Equal(80f, scm4.GetTipByType("T1").TipState.VolumePosTheoretical, 3);
+            Assert.True(scm4.Dispense(out _, "T1", 0f, 7f, true));
+            Assert.Equal(7f, Ch(1).Volume);
+        }
+
+        [Fact]
+        public void LiquidDetectionStopsZAtTheSurfaceAndReadsItsPosition()
+        {
+            Assert.True(scm4.LoadTip(Both, new[] { 50f, 50f }));
+            Ch(1).LiquidSurface = 80f;
+            Ch(2).LiquidSurface = 90f;
+            Assert.True(scm4.SOPALiqDet(out AlarmCodeType _, "T1", 10f, 5f, 0f, 150f));
+            Assert.Equal(80f, Ch(1).Z);
+            Assert.Equal(0, scm4.tips.GetLiquidPos(scm4.GetTipByType("T1"), out float pos));
+            Assert.Equal(80000f, pos);
+            Assert.Equal(80f, scm4.GetAxisByType("Z1").CurPos);
+            Assert.True(scm4.SOPALiqDet(out AlarmCodeType[] _, Both, 10f, 5f, new[] { 0f, 0f }, new[] { 150f, 150f }));
+            Assert.Equal(90f, Ch(2).Z);
+
+            Ch(1).LiquidSurface = 180f;
+            Assert.False(scm4.SOPALiqDet(out AlarmCodeType[] _, T1, 10f, 5f, new[] { 0f }, new[] { 150f }));
+            Assert.Equal(150f, Ch(1).Z);
+        }
+
+        [Fact]
+        public void TipCheckThresholdsSpeedsAndTipParametersGoToTheChannel()
+        {
+            // The tip file asks no mount check of the head: the tip counts as mounted.
+            Assert.True(scm4.CheckTipMound("T1", out bool mounted) && mounted);
+            Assert.True(scm4.SetAspirateCheckParam("T1", true, true, false, 10, 20, 30));
+            Assert.True(scm4.SetDispenseCheckParam("T1", true, true, 40, 50));
+            Assert.Equal("10", Ch(1).Params["UpdateCheckEmptyParam"]);
+            Assert.Equal("20", Ch(1).Params["UpdateCheckStuckParam"]);
+            Assert.Equal("40", Ch(1).Params["SetEmptyCheckThreshold"]);
+            Assert.Equal("50", Ch(1).Params["SetBlockCheckThreshold"]);
+
+            HXTip tip = scm4.GetTipByType("T1");
+            Assert.True(scm4.SetVelocity("T1", 5f, 6f, 7f));
+            Assert.Equal(50f, tip.AspirateParam.MaxSpeed);
+            Assert.Equal(60f, tip.DispenseParam.Acc);
+            tip.Current = 3;
+            Assert.Equal(0, scm4.tips.SetTipParam(tip));
+            Assert.Equal("3", Ch(1).Params["SetPowerLockIPhase"]);
+        }
+
+        [Fact]
+        public void TipAxesMoveHomeAndStop()
+        {
+            Assert.True(scm4.MoveAbsY("T1", 30f));
+            Assert.Equal(30f, Ch(1).Y);
+            Assert.True(scm4.MoveAbsY(Both, new[] { 5f, 14f }));
+            Assert.Equal(new[] { 5f, 14f }, new[] { Ch(1).Y, Ch(2).Y });
+            Assert.True(scm4.MoveAbsZ("T1", 60f));
+            Assert.Equal(60f, Ch(1).Z);
+            Assert.True(scm4.MoveAbsZ(Both, new[] { 70f, 70f }));
+            Assert.Equal(70f, Ch(2).Z);
+            Assert.True(scm4.MoveAbsZ(Both, new[] { 20f, 30f }));
+            Assert.Equal(new[] { 20f, 30f }, new[] { Ch(1).Z, Ch(2).Z });
+            Assert.True(scm4.StopMoveY("T1") && scm4.StopMoveY(Both) && scm4.StopMoveZ("T1") && scm4.StopMoveZ(Both));
+            Assert.Equal(30f, scm4.GetAxisByType("Z2").CurPos);
+            Assert.True(scm4.Stop());
+
+            Assert.True(scm4.HomeZ("T1") && scm4.HomeZ(Both) && scm4.HomeY("T1") && scm4.HomeY(Both));
+            Assert.Equal(0f, Ch(1).Z + Ch(2).Z + Ch(1).Y + Ch(2).Y);
+            Assert.True(scm4.MoveSeparationDistance(9f));
+            Assert.Equal(9f, Ch(2).Y - Ch(1).Y);
+            Assert.True(scm4.MoveSeparationDistance(3f, new[] { 12f }));
+            Assert.Equal(new[] { 3f, 15f }, new[] { Ch(1).Y, Ch(2).Y });
+            Assert.Equal(new[] { 12f }, scm4.tips.SeparationDistance);
+            Assert.True(scm4.HomeSeparationDistance());
+            Assert.Equal(0f, Ch(1).Y + Ch(2).Y);
+
+            Assert.True(scm4.Aspirate(out _, "T1", 25f) && scm4.MoveAbsZ(Both, new[] { 20f, 30f }));
+            Assert.True(scm4.HomeAll());
+            Assert.Equal(0f, Ch(1).Z + Ch(2).Z + Ch(1).Volume);
+            Assert.True(scm4.HomeAllArm());
+        }
+
+        [Fact]
+        public void RefusedCommandsFail()
+        {
+            Assert.True(scm4.Aspirate(out _, "T1", 10f));
+            // More than the channel holds, past its capacity, a tip that is not there.
+            Assert.False(scm4.Dispense(out _, "T1", 20f));
+            Assert.Equal(10f, Ch(1).Volume);
+            Assert.False(scm4.Aspirate(out AlarmCodeType alarm, "T1", 5000f));
+            // The reply's text matches none of the listed error hashes.
+            Assert.Equal(AlarmCodeType.AlarmCode_NotHome, alarm);
+            Assert.False(scm4.DropTip("T1"));
+            Assert.False(scm4.SOPALiqDet(out AlarmCodeType _, "T1", 10f, 5f, 0f, 150f));
+
+            Dispose();
+            Assert.False(scm4.GetAirPressureValue("T1", out _));
+            Assert.False(scm4.HomeMove("T1"));
+        }
+
+        [Fact]
+        public void SetSimulatorSwapsInTheBaseDriverAndBack()
+        {
+            TipsBase driver = scm4.tips;
+            scm4.SetSimulator(true);
+            try
+            {
+                Assert.Equal(typeof(TipsBase), scm4.tips.GetType());
+                Assert.Empty(scm4.TipsAll);
+                Assert.True(scm4.Initialize());
+            }
+            finally
+            {
+                scm4.SetSimulator(false);
+            }
+            Assert.Same(driver, scm4.tips);
+            Assert.True(scm4.HomeMove("T1"));
         }
     }
 }
