@@ -45,6 +45,12 @@ namespace Example
             Console.WriteLine("Tips_1: mount, aspirate 100, dispense 40 " + tipsOk + ", held " + tips.GetTipByType("Tip1").TipState.VolumePos);
             tips.Close();
 
+            // Tips_2 on the SCM4 head (SOCON stand-in at 127.0.0.22): pick up tips at Z 50, aspirate 60, dispense 25 with T1.
+            TipsComp scm4 = (TipsComp)components.ComponentDic["Tips_2"];
+            bool scm4Ok = scm4.Initialize() && scm4.LoadTip(new[] { "T1", "T2" }, new[] { 50f, 50f }) && scm4.Aspirate(out _, "T1", 60f) && scm4.Dispense(out _, "T1", 25f);
+            Console.WriteLine("Tips_2: pick up tips, aspirate 60, dispense 25 " + scm4Ok + ", T1 holds " + scm4.GetTipByType("T1").TipState.VolumePosTheoretical);
+            scm4.Close();
+
             // Tips_3 on the SOCON XYZ gantry (SOCON stand-in at 127.0.0.23): move X and Y to 10, 20.
             TipsComp xyz = (TipsComp)components.ComponentDic["Tips_3"];
             bool xyzOk = xyz.Initialize() && xyz.MoveAbsXY("T1", 10f, 20f);
