@@ -273,13 +273,87 @@ namespace DriverLibrary
 
         public virtual int UpdateDI(int cardId, float signalIndex) => ReadDI(cardId, signalIndex);
 
-        /// <summary>Reads whether the axis is enabled into its status.</summary>
+        /// <summary>
+        /// Reads whether the axis is enabled into Status.Enabled, which IsServoOn reads. The cards
+        /// read it from the controller; here ServoOperation has already recorded it.
+        /// </summary>
         public virtual int GetAxisEnabled(HXAxis axis) => 0;
 
-        /// <summary>Arc through the middle point: the axes end at endPos.</summary>
-        public virtual int MoveToXYZCurAsync(HXAxis[] axises, float[] middlePos, float[] endPos, int speedRatio) => MoveAsync_Line_Abs(axises, endPos, speedRatio);
+        /// <summary>
+        /// Arc from where the axes stand through the middle point to endPos, in short line moves
+        /// of at most 10 degrees (one line when the three points lie in a line).
+        /// </summary>
+        public virtual int MoveToXYZCurAsync(HXAxis[] axises, float[] middlePos, float[] endPos, int speedRatio)
+        {
+            double[] p = StartOf(axises), u = Sub(Vec(middlePos), p), v = Sub(Vec(endPos), p), w = Cross(u, v);
+            double ww = Dot(w, w);
+            if (ww < 1e-9)
+                return MoveAsync_Line_Abs(axises, endPos, speedRatio);
+            // Centre of the circle through the three points, e1/e2 its axes in their plane.
+            double[] c = Add(p, Add(Cross(v, w), Dot(u, u) / (2 * ww), Cross(w, u), Dot(v, v) / (2 * ww)));
+            double[] r0 = Sub(p, c);
+            double radius = Math.Sqrt(Dot(r0, r0));
+            double[] e1 = Add(r0, 1 / radius, r0, 0), e2 = Cross(Add(w, 1 / Math.Sqrt(ww), w, 0), e1), re = Sub(Vec(endPos), c);
+            double angle = Math.Atan2(Dot(re, e2), Dot(re, e1));
+            if (angle <= 0)
+                angle += 2 * Math.PI;
+            int count = (int)Math.Ceiling(angle / (Math.PI / 18));
+            int ret = 0;
+            for (int k = 1; k <= count && ret == 0; k++)
+            {
+                double t = angle * k / count;
+                double[] q = Add(c, Add(e1, radius * Math.Cos(t), e2, radius * Math.Sin(t)));
+                ret = MoveAsync_Line_Abs(axises, k == count ? endPos : Floats(q, axises.Length), speedRatio);
+            }
+            return ret;
+        }
 
-        /// <summary>Spiral of whole circles about the center: X and Y end where they began, Z rises by height.</summary>
-        public virtual int MoveToXYZSpiral(HXAxis[] axises, float[] center, float circles, float pitch, float height, int speedRatio) => MoveRelativeAsync(axises[2], height, speedRatio);
+        /// <summary>
+        /// Spiral about the center (X, Y) from where the axes stand: whole circles counterclockwise,
+        /// the radius growing by pitch each circle while the third axis rises by height; in short
+        /// line moves, 36 a circle.
+        /// </summary>
+        public virtual int MoveToXYZSpiral(HXAxis[] axises, float[] center, float circles, float pitch, float height, int speedRatio)
+        {
+            double[] p = StartOf(axises);
+            double dx = p[0] - center[0], dy = p[1] - center[1];
+            double radius = Math.Sqrt(dx * dx + dy * dy), start = Math.Atan2(dy, dx);
+            int count = Math.Max(1, (int)Math.Ceiling(circles * 36));
+            int ret = 0;
+            for (int k = 1; k <= count && ret == 0; k++)
+            {
+                double t = (double)k / count, r = radius + pitch * circles * t, a = start + 2 * Math.PI * circles * t;
+                double[] q = { center[0] + r * Math.Cos(a), center[1] + r * Math.Sin(a), p[2] + height * t };
+                ret = MoveAsync_Line_Abs(axises, Floats(q, axises.Length), speedRatio);
+            }
+            return ret;
+        }
+
+        /// <summary>The command positions of up to three axes, read from the card.</summary>
+        private double[] StartOf(HXAxis[] axises)
+        {
+            double[] p = new double[3];
+            for (int i = 0; i < axises.Length && i < 3; i++)
+            {
+                GetPosition(axises[i]);
+                p[i] = axises[i].CommandPosition;
+            }
+            return p;
+        }
+
+        private static double[] Vec(float[] f) => new double[] { f[0], f[1], f.Length > 2 ? f[2] : 0 };
+
+        private static float[] Floats(double[] q, int n) => q.Take(n).Select(x => (float)x).ToArray();
+
+        private static double[] Sub(double[] a, double[] b) => new double[] { a[0] - b[0], a[1] - b[1], a[2] - b[2] };
+
+        /// <summary>a * ka + b * kb.</summary>
+        private static double[] Add(double[] a, double ka, double[] b, double kb) => new double[] { a[0] * ka + b[0] * kb, a[1] * ka + b[1] * kb, a[2] * ka + b[2] * kb };
+
+        private static double[] Add(double[] a, double[] b) => Add(a, 1, b, 1);
+
+        private static double Dot(double[] a, double[] b) => a[0] * b[0] + a[1] * b[1] + a[2] * b[2];
+
+        private static double[] Cross(double[] a, double[] b) => new double[] { a[1] * b[2] - a[2] * b[1], a[2] * b[0] - a[0] * b[2], a[0] * b[1] - a[1] * b[0] };
     }
 }

@@ -31,10 +31,17 @@ namespace DriverLibrary
             }
         }
 
+        private HXDIFunc? func;
+
         /// <summary>
-        /// What the input is wired to.
+        /// What the input is wired to: as set, or else the function its name is (an input named
+        /// EMERGENCY is the emergency stop).
         /// </summary>
-        public HXDIFunc Func { get; set; }
+        public HXDIFunc Func
+        {
+            get { return func ?? (Name != null && Enum.IsDefined(typeof(HXDIFunc), Name) ? (HXDIFunc)Enum.Parse(typeof(HXDIFunc), Name) : HXDIFunc.None); }
+            set { func = value; }
+        }
 
         /// <summary>
         /// Name, card, index and value under the names the components use.

@@ -153,13 +153,8 @@ namespace DriverManager
             HXDO hxdo = GetDOByName(signalStartName);
             if (hxdo != null)
             {
-                if (isRefresh)
-                {
-                    // Without a refresh, the value is the cached one, and errorFlag stays -1. The
-                    // method then returns false even though the value was set, so callers get true
-                    // only when a refresh was requested and succeeded.
-                    errorFlag = ReadDO(card, hxdo.CardNo, hxdo.DONo);
-                }
+                // Without a refresh, the value is the cached one.
+                errorFlag = isRefresh ? ReadDO(card, hxdo.CardNo, hxdo.DONo) : 0;
                 // The cached value is read after the refresh call, so it is returned even when
                 // that refresh failed.
                 value = hxdo.DOValue;

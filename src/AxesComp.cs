@@ -285,8 +285,8 @@ namespace DriverManager
         }
         #endregion
         /// <summary>
-        /// In simulator mode a new CardBase is created, and Axes, DIs and DOs keep their current
-        /// contents. In card mode the card is fetched by device name again and the three
+        /// In simulator mode a new CardBase is created that holds the same axes, and Axes, DIs and
+        /// DOs keep their current contents. In card mode the card is fetched by device name again and the three
         /// collections are rebound to it.
         /// </summary>
         public void SetSimulator(bool isSimulator)
@@ -294,7 +294,10 @@ namespace DriverManager
             this.IsSimulator = isSimulator;
             if (this.IsSimulator)
             {
+                // The simulated card drives the same axes.
                 this.card = new CardBase();
+                foreach (HXAxis axis in Axes)
+                    this.card.AxisCollect.Add(axis);
             }
             // 轴控制卡
             else

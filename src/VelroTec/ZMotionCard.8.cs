@@ -72,6 +72,9 @@ namespace DriverManager.VelroTec
             {
                 result += cszmcaux.zmcaux.ZAux_Direct_Single_Datum(g_handle, axis.AxisNo, axis.HomeParam.HomeMode);
             }
+            // GetAxisStatus marks the axis homed when the command has ended.
+            axis.Status.IsHomed = false;
+            axis.Status.HomeCommand = result == 0;
 
             return result;
         }

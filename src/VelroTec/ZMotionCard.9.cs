@@ -167,6 +167,13 @@ namespace DriverManager.VelroTec
                 }
                 else
                 {
+                    // A home command ends on the poll that sees the axis stand with the homing bit
+                    // off: the axis is homed.
+                    if (axis.Status.HomeCommand && IdleValue != 0 && (status >> 6 & 1) == 0)
+                    {
+                        axis.Status.HomeCommand = false;
+                        axis.Status.IsHomed = axis.Status.HomeDone = true;
+                    }
                     axis.Status.IsMoving = IdleValue == 0;
                     axis.Status.IsHoming = (status >> 6 & 1) == 1;
                 }
@@ -263,6 +270,20 @@ namespace DriverManager.VelroTec
                 axis.Status.UpdateTime = DateTime.Now;
                 return ret;
             }
+        }
+
+        /// <summary>
+        /// Reads the axis enable from the controller into Status.Enabled, which IsServoOn reads.
+        /// </summary>
+        public override int GetAxisEnabled(HXAxis axis)
+        {
+            if (g_handle == IntPtr.Zero)
+                return -1;
+            int enable = 0;
+            int ret = zmcaux.ZAux_Direct_GetAxisEnable(g_handle, axis.AxisId, ref enable);
+            if (ret == 0)
+                axis.Status.Enabled = enable == 1;
+            return ret;
         }
     }
 }

@@ -38,7 +38,11 @@ namespace DriverManager.VelroTec
         private object ioLock;
         private Thread workerThread;
         private int instanceId;
-        private XmlNode xmlConfig => controllerNode?.OwnerDocument;
+        /// <summary>
+        /// The card's own controller element: LoadConfig reads its axis, input, output and zone
+        /// sections beside ControllerExternal.
+        /// </summary>
+        private XmlNode xmlConfig => controllerNode?.ParentNode;
         private int axisNumber;
         private string AminCoffsets, AmaxCoffsets;
         private int communicationMode;

@@ -69,6 +69,21 @@ namespace cszmcaux
             }
         }
 
+        /// <summary>
+        /// Drives an input of the controller at ip, as the wiring would (the controller is made if
+        /// it is not there yet).
+        /// </summary>
+        public static void SetInputAt(string ip, int index, bool on)
+        {
+            lock (controllers)
+            {
+                SimController c;
+                if (!controllers.TryGetValue(ip, out c))
+                    controllers[ip] = c = new SimController();
+                c.Inputs[index] = on;
+            }
+        }
+
         public static int ZAux_OpenEth(string ipaddr, out IntPtr phandle)
         {
             phandle = IntPtr.Zero;
