@@ -18,11 +18,13 @@ namespace Example
             foreach (var component in components.ComponentDic)
                 Console.WriteLine("Component " + component.Key + ": " + component.Value.GetType().Name);
 
-            // Axes: initialize Axes_1 (ZMotion stand-in at 127.0.0.11), write a user variable and read it back.
+            // Axes: initialize Axes_1 (ZMotion stand-in at 127.0.0.11), start its status monitor, move X to 20.
             AxesComp axes = (AxesComp)components.ComponentDic["Axes_1"];
-            float speed = 0;
-            bool axesOk = axes.Initialize() && axes.SetUserVar("Speed", 42.5f) && axes.card.ReadUserVar(0, "Speed", out speed) == 0;
-            Console.WriteLine("Axes_1: initialized " + axesOk + ", user variable Speed read back " + speed);
+            bool axesOk = axes.Initialize();
+            axes.StartCheckAxisStatus();
+            axesOk &= axes.MoveAbsSingleSync("X", 20f) && axes.card.GetPosition(axes.GetAxisByType("X")) == 0;
+            Console.WriteLine("Axes_1: initialize, move X to 20 " + axesOk + ", X at " + axes.GetAxisByType("X").Position);
+            axes.StopCheckAxisStatus();
             axes.Close();
 
             // Support: Support_1 on the Ebyte IO module (127.0.0.41) and the AAF FFU (127.0.0.43:8802) stand-ins.

@@ -34,7 +34,7 @@ namespace DriverManager
                 {
                     HXAxis hXAxis = card.AxisCollect.ToList().Find(item => item == axisIds[i]);
                     // Clears the in-position flag, so a move counts as finished only after the
-                    // driver reports in position again.
+                    // status monitor's next poll sees the axis stand (that poll sets it again).
                     hXAxis.Status.IsInPosition = false;
                 }
 

@@ -18,8 +18,8 @@ namespace DriverManager.VelroTec
         /// </summary>
         public override int GetAxisStatus(HXAxis axis)
         {
-            // Holds cardLock for the whole poll so reconnect and status reads never interleave
-            // with other card calls on the same handle.
+            // Holds ioLock for the whole poll, so two polls (and their reconnects) never run at
+            // once; the move calls do not take it.
             lock (ioLock)
             {
                 int ret = 0;
@@ -40,8 +40,8 @@ namespace DriverManager.VelroTec
                     Thread.Sleep(100);
                     if (IsDelayElapsed(1000))
                     {
-                        // ret is 0 here after OpenCard succeeded, so += leaves exactly
-                        // CheckConnect's code.
+                        // ret is 0 here after Open succeeded, so += leaves exactly IniAxis's
+                        // code.
                         ret += IniAxis();
                         if (ret != 0)
                             return ret;
