@@ -286,8 +286,8 @@ namespace DriverManager
         #endregion
         /// <summary>
         /// In simulator mode a new CardBase is created that holds the same axes, and Axes, DIs and
-        /// DOs keep their current contents. In card mode the card is fetched by device name again and the three
-        /// collections are rebound to it.
+        /// DOs keep their current contents. In card mode the card is fetched by device name again
+        /// and the three collections are rebound to it.
         /// </summary>
         public void SetSimulator(bool isSimulator)
         {
