@@ -28,11 +28,11 @@ namespace DriverLibrary
         public int HoldTime { get; set; }
 
         /// <summary>
-        /// Delays (ms) before and after a write of the output.
+        /// Delays (ms) before and after a write of the output; the one after is the hold time.
         /// </summary>
         public int DelayTime { get; set; }
 
-        public int DelayTimeAfter { get; set; }
+        public int DelayTimeAfter { get => HoldTime; set => HoldTime = value; }
 
         /// <summary>
         /// Name, card, index, inversion and value under the names the components use.

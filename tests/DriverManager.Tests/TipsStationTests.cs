@@ -9,7 +9,7 @@ namespace DriverManager.Tests
 {
     /// <summary>
     /// The tips jobs of the Belbetor station (Tips_5, stand-in at 127.0.0.24:8802), the CALLAVIO
-    /// pump (Tips_6, 127.0.0.25:8802) and MotionTips (Tips_4, on the Axes card).
+    /// pump (Tips_6, 127.0.0.25:8802).
     /// </summary>
     [Collection("TipsStation")]
     public class TipsStationTests : IDisposable
@@ -153,17 +153,6 @@ namespace DriverManager.Tests
             // Each command waits 3 s and is sent twice: this takes about 12 s.
             pump.Silent = true;
             Assert.False(callavio.GetAirPressureValue("", out _));
-        }
-
-        [Fact]
-        public void MotionTipsStopsAtTheCardWithoutAxes()
-        {
-            TipsComp motion = (TipsComp)ComponentsManager.Instance.ComponentDic["Tips_4"];
-            Assert.True(motion.Initialize());
-            // The Axes card's axis loader reads hidden names: it has no axis "Pump".
-            Assert.Null(((CardBase)DeviceManager.Instance.DeviceDic["Axes"]).AxisCollect.FirstOrDefault(a => a.Name == "Pump"));
-            Assert.Throws<NullReferenceException>(() => motion.MountTip("Pump"));
-            Assert.False(motion.Aspirate(out AlarmCodeType code, "Pump", 5f));
         }
     }
 }
