@@ -53,16 +53,6 @@ namespace Example
             Console.WriteLine("Tips_3: move XY " + xyzOk + ", X at " + xyz.GetAxisByType("X").CurPos + ", Y at " + xyz.GetAxisByType("Y").CurPos);
             xyz.Close();
 
-            // Tips_4 (MotionTips) on the Axes card: with a tip on its sensor (input 4), mount and aspirate 50 with the Pump axis.
-            bool motionOk = axes.Initialize();
-            axes.StartCheckAxisStatus();
-            cszmcaux.zmcaux.SetInputAt("127.0.0.11", 4, true);
-            TipsComp motion = (TipsComp)components.ComponentDic["Tips_4"];
-            motionOk &= motion.Initialize() && motion.MountTip("Pump") && motion.Aspirate(out _, "Pump", 50f) && axes.card.GetPosition(axes.GetAxisByType("Pump")) == 0;
-            Console.WriteLine("Tips_4: mount, aspirate 50 " + motionOk + ", pump at " + axes.GetAxisByType("Pump").Position);
-            axes.StopCheckAxisStatus();
-            axes.Close();
-
             // Tips_5 on the Belbetor station (127.0.0.24:8802): aspirate 50, dispense 20; Tips_6 on the CALLAVIO pump (127.0.0.25:8802): drop the tip.
             using (var station = (Devices.BelbetorStation)new Devices.BelbetorStation().Start())
             using (var pump = (Devices.CallavioPump)new Devices.CallavioPump().Start())
@@ -87,6 +77,16 @@ namespace Example
                 Console.WriteLine("Gripper_1: initialize, grip to 20 " + gripOk + ", grip axis at " + gripper.GetAxisByType("HCGrip").CurPos);
                 gripper.Close();
             }
+
+            // Tips_4 (MotionTips) on the Axes card: with a tip on its sensor (input 4), mount and aspirate 50 with the Pump axis.
+            bool motionOk = axes.Initialize();
+            axes.StartCheckAxisStatus();
+            cszmcaux.zmcaux.SetInputAt("127.0.0.11", 4, true);
+            TipsComp motion = (TipsComp)components.ComponentDic["Tips_4"];
+            motionOk &= motion.Initialize() && motion.MountTip("Pump") && motion.Aspirate(out _, "Pump", 50f) && axes.card.GetPosition(axes.GetAxisByType("Pump")) == 0;
+            Console.WriteLine("Tips_4: mount, aspirate 50 " + motionOk + ", pump at " + axes.GetAxisByType("Pump").Position);
+            axes.StopCheckAxisStatus();
+            axes.Close();
             return 0;
         }
     }
