@@ -83,6 +83,16 @@ namespace Example
                 Console.WriteLine("Gripper_1: initialize, grip to 20 " + gripOk + ", grip axis at " + gripper.GetAxisByType("HCGrip").CurPos);
                 gripper.Close();
             }
+
+            // Tips_4 (MotionTips) on the Axes card: with a tip on its sensor (input 4), mount and aspirate 50 with the Pump axis.
+            bool motionOk = axes.Initialize();
+            axes.StartCheckAxisStatus();
+            cszmcaux.zmcaux.SetInputAt("127.0.0.11", 4, true);
+            TipsComp motion = (TipsComp)components.ComponentDic["Tips_4"];
+            motionOk &= motion.Initialize() && motion.MountTip("Pump") && motion.Aspirate(out _, "Pump", 50f) && axes.card.GetPosition(axes.GetAxisByType("Pump")) == 0;
+            Console.WriteLine("Tips_4: mount, aspirate 50 " + motionOk + ", pump at " + axes.GetAxisByType("Pump").Position);
+            axes.StopCheckAxisStatus();
+            axes.Close();
             return 0;
         }
     }
