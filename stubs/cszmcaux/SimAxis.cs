@@ -53,6 +53,15 @@ namespace cszmcaux
             Update(now);
         }
 
+        /// <summary>Where the axis stands when the moves buffered so far have ended.</summary>
+        public float End()
+        {
+            float end = current != null ? to : Dpos;
+            foreach (Segment segment in queue)
+                end = segment.Datum ? 0 : segment.Relative ? end + segment.Value : segment.Value;
+            return end;
+        }
+
         /// <summary>Starts a constant-speed move in the given direction (1 or -1).</summary>
         public void Jog(int dir, double now)
         {

@@ -60,7 +60,10 @@ namespace cszmcaux
             return status;
         }
 
-        /// <summary>Linear move of several axes that end together, at the first axis' speed.</summary>
+        /// <summary>
+        /// Linear move of several axes that end together, at the first axis' speed, from where the
+        /// moves buffered before it end.
+        /// </summary>
         public void MoveLinear(int[] axes, float[] values, bool relative)
         {
             double now = Now;
@@ -68,7 +71,7 @@ namespace cszmcaux
             for (int i = 0; i < axes.Length; i++)
             {
                 Axes[axes[i]].Update(now);
-                float d = relative ? values[i] : values[i] - Axes[axes[i]].Dpos;
+                float d = relative ? values[i] : values[i] - Axes[axes[i]].End();
                 sum += d * d;
             }
             float length = (float)Math.Sqrt(sum);
@@ -76,7 +79,7 @@ namespace cszmcaux
             for (int i = 0; i < axes.Length; i++)
             {
                 SimAxis axis = Axes[axes[i]];
-                float d = Math.Abs(relative ? values[i] : values[i] - axis.Dpos);
+                float d = Math.Abs(relative ? values[i] : values[i] - axis.End());
                 float share = length > 0 ? speed * d / length : speed;
                 axis.Add(new SimAxis.Segment { Value = values[i], Relative = relative, Speed = share }, now, now);
             }

@@ -14,7 +14,7 @@ namespace cszmcaux
         /// <summary>Returned for a handle that is not open (the cards then drop the link).</summary>
         public const int ErrHandle = 3402;
 
-        /// <summary>Returned for an axis or IO number out of range.</summary>
+        /// <summary>Returned for an axis or IO number out of range, or a user variable the controller's program does not hold.</summary>
         public const int ErrParam = 2002;
 
         private static readonly Dictionary<string, SimController> controllers = new Dictionary<string, SimController>();
@@ -57,16 +57,29 @@ namespace cszmcaux
             return Run(handle, axis, (c, a) => a.Add(new SimAxis.Segment { Value = value, Relative = relative, Datum = datum, Speed = a.Speed }, SimController.Now, SimController.Now));
         }
 
+        private static SimController At(string ip)
+        {
+            SimController c;
+            if (!controllers.TryGetValue(ip, out c))
+                controllers[ip] = c = new SimController();
+            return c;
+        }
+
         /// <summary>
-        /// The user variables the controller at ip holds (a copy; empty before it is opened).
+        /// The user variables the controller at ip holds: the live table, where a test presets what
+        /// the controller's program holds. A name not in it answers ErrParam.
         /// </summary>
         public static Dictionary<string, float> UserVarsAt(string ip)
         {
             lock (controllers)
-            {
-                SimController c;
-                return controllers.TryGetValue(ip, out c) ? new Dictionary<string, float>(c.UserVars) : new Dictionary<string, float>();
-            }
+                return At(ip).UserVars;
+        }
+
+        /// <summary>The input levels at the controller at ip (live), where a test sets what is wired to them.</summary>
+        public static bool[] InputsAt(string ip)
+        {
+            lock (controllers)
+                return At(ip).Inputs;
         }
 
         public static int ZAux_OpenEth(string ipaddr, out IntPtr phandle)
@@ -76,11 +89,8 @@ namespace cszmcaux
                 return ErrHandle;
             lock (controllers)
             {
-                SimController c;
-                if (!controllers.TryGetValue(ipaddr, out c))
-                    controllers[ipaddr] = c = new SimController();
                 phandle = new IntPtr(++lastHandle);
-                handles[phandle] = c;
+                handles[phandle] = At(ipaddr);
             }
             return 0;
         }
@@ -135,9 +145,10 @@ namespace cszmcaux
         public static int ZAux_Direct_GetUserVar(IntPtr handle, string pVarName, ref float pfValue)
         {
             float value = 0;
-            int ret = Run(handle, 0, (c, a) => c.UserVars.TryGetValue(pVarName, out value));
+            bool held = false;
+            int ret = Run(handle, 0, (c, a) => held = c.UserVars.TryGetValue(pVarName, out value));
             pfValue = value;
-            return ret;
+            return ret != 0 || held ? ret : ErrParam;
         }
 
         public static int ZAux_Direct_SetUserVar(IntPtr handle, string pVarName, float fValue)
