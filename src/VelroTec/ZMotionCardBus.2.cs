@@ -2,7 +2,9 @@ using DriverLibrary;
 using log4net;
 using SOCON.API;
 using System;
+using System.IO;
 using System.Linq;
+using System.Text;
 using System.Xml;
 
 namespace DriverManager.VelroTec
@@ -10,9 +12,9 @@ namespace DriverManager.VelroTec
     public partial class ZMotionCardBus : CardBase
     {
         /// <summary>
-        /// Fills the card's axis, input, output and zone collections from configDocument; sPath is
-        /// not read in this body. Collections are appended to, not cleared, so calling this twice
-        /// adds every entry again.
+        /// Fills the card's axis, input, output and zone collections from the root element of the
+        /// file sPath (configDocument); a missing file leaves them empty. Collections are appended
+        /// to, not cleared, so calling this twice adds every entry again.
         /// </summary>
         private void ReadConfig(string sPath)
         {
@@ -20,10 +22,17 @@ namespace DriverManager.VelroTec
             // and anything added before it stays in the collections.
             try
             {
+                if (!FileExists(sPath))
+                {
+                    return;
+                }
+                XmlDocument document = new XmlDocument();
+                LoadXmlText(document, File.ReadAllText(sPath, Encoding.UTF8));
+                this.configDocument = document.DocumentElement;
                 #region 轴参数配置
                 XmlNode AxisRoot = (XmlNode)SelectNode(this.configDocument, GetText(3250));
                 // The count comes from the section node itself, read before the null check below.
-                this.axisCount = ToInt32Value(this.GetInnerValue(AxisRoot, GetText(3262), string.Empty));
+                this.axisCount = ToInt32Value(this.GetNodeValue(AxisRoot, GetText(3262), string.Empty));
                 if (AxisRoot != null)
                 {
                     // Every child node counts as an axis, and the earlier axis count is not
@@ -34,76 +43,76 @@ namespace DriverManager.VelroTec
                         axis.CardId = this.CardId;
                         // ToInt handles the axis number; its result on an empty string depends on
                         // ToInt.
-                        axis.AxisId = ToInt32Value(this.GetInnerValue(axisNode, GetText(3280), string.Empty));
-                        axis.Name = this.GetInnerValue(axisNode, GetText(2350), string.Empty);
-                        string text = this.GetInnerValue(axisNode, GetText(3296), string.Empty);
+                        axis.AxisId = ToInt32Value(this.GetNodeValue(axisNode, GetText(3280), string.Empty));
+                        axis.Name = this.GetNodeValue(axisNode, GetText(2350), string.Empty);
+                        string text = this.GetNodeValue(axisNode, GetText(3296), string.Empty);
                         axis.AxisNo = ToInt32Value(text);
-                        string text2 = this.GetInnerValue(axisNode, GetText(3316), string.Empty);
+                        string text2 = this.GetNodeValue(axisNode, GetText(3316), string.Empty);
                         axis.AxisType = ToInt32Value(text2);
-                        string baseInputs = this.GetInnerValue(axisNode, GetText(14164), string.Empty);
+                        string baseInputs = this.GetNodeValue(axisNode, GetText(14164), string.Empty);
                         axis.Unit = baseInputs;
-                        string text3 = this.GetInnerValue(axisNode, GetText(3340), string.Empty);
+                        string text3 = this.GetNodeValue(axisNode, GetText(3340), string.Empty);
                         float num;
                         // TryParse's result is ignored; an empty or malformed value leaves 0, and
                         // this pattern repeats for the float fields below.
                         float.TryParse(text3, out num);
                         axis.MotionParam.StartSpeed = num;
-                        string text4 = this.GetInnerValue(axisNode, GetText(3356), string.Empty);
+                        string text4 = this.GetNodeValue(axisNode, GetText(3356), string.Empty);
                         float num2;
                         float.TryParse(text4, out num2);
                         axis.MotionParam.Speed = num2;
-                        string text5 = this.GetInnerValue(axisNode, GetText(3374), string.Empty);
+                        string text5 = this.GetNodeValue(axisNode, GetText(3374), string.Empty);
                         float num3;
                         float.TryParse(text5, out num3);
                         axis.MotionParam.Acc = num3;
-                        string text6 = this.GetInnerValue(axisNode, GetText(3392), string.Empty);
+                        string text6 = this.GetNodeValue(axisNode, GetText(3392), string.Empty);
                         axis.HomeParam.HomeMode = ToInt32Value(text6);
-                        string text7 = this.GetInnerValue(axisNode, GetText(3412), string.Empty);
+                        string text7 = this.GetNodeValue(axisNode, GetText(3412), string.Empty);
                         float homeValue2;
                         float.TryParse(text7, out homeValue2);
                         axis.HomeParam.HomeSpeed = homeValue2;
 
                         // These two flags fall back to a configured default text when the node is
                         // absent; if that text does not parse either, the flag becomes 0.
-                        string strIsUseAxisHardLimit = this.GetInnerValue(axisNode, GetText(14190), GetText(1926));
+                        string strIsUseAxisHardLimit = this.GetNodeValue(axisNode, GetText(14190), GetText(1926));
                         float useHardLimit;
                         float.TryParse(strIsUseAxisHardLimit, out useHardLimit);
                         axis.HomeParam.HomeCreepSpeed = useHardLimit;
-                        string strIsUseAxisHomeSensor = this.GetInnerValue(axisNode, GetText(14208), GetText(1926));
+                        string strIsUseAxisHomeSensor = this.GetNodeValue(axisNode, GetText(14208), GetText(1926));
                         float useHomeSensor;
                         float.TryParse(strIsUseAxisHomeSensor, out useHomeSensor);
                         axis.HomeParam.HomeAcc = useHomeSensor;
-                        string text14 = this.GetInnerValue(axisNode, GetText(14226), string.Empty);
+                        string text14 = this.GetNodeValue(axisNode, GetText(14226), string.Empty);
                         float homeValue3;
                         float.TryParse(text14, out homeValue3);
                         axis.HomeParam.HomeOffset = homeValue3;
-                        string text15 = this.GetInnerValue(axisNode, GetText(14250), GetText(14276));
+                        string text15 = this.GetNodeValue(axisNode, GetText(14250), GetText(14276));
                         float homeValue4;
                         float.TryParse(text15, out homeValue4);
                         axis.HomeParam.HomeTimeout = homeValue4;
 
-                        string text8 = this.GetInnerValue(axisNode, GetText(3434), string.Empty);
+                        string text8 = this.GetNodeValue(axisNode, GetText(3434), string.Empty);
                         float axisValue1;
                         float.TryParse(text8, out axisValue1);
                         axis.PulseEquivalent = axisValue1;
-                        string text9 = this.GetInnerValue(axisNode, GetText(3452), string.Empty);
+                        string text9 = this.GetNodeValue(axisNode, GetText(3452), string.Empty);
                         float axisValue2;
                         float.TryParse(text9, out axisValue2);
                         axis.PositiveSoftLimit = axisValue2;
-                        string text10 = this.GetInnerValue(axisNode, GetText(3470), string.Empty);
+                        string text10 = this.GetNodeValue(axisNode, GetText(3470), string.Empty);
                         float axisValue3;
                         float.TryParse(text10, out axisValue3);
                         axis.NegativeSoftLimit = axisValue3;
-                        string text11 = this.GetInnerValue(axisNode, GetText(3488), string.Empty);
+                        string text11 = this.GetNodeValue(axisNode, GetText(3488), string.Empty);
                         float axisValue4;
                         float.TryParse(text11, out axisValue4);
                         axis.InPositionRange = axisValue4;
-                        string text12 = this.GetInnerValue(axisNode, GetText(3526), string.Empty);
+                        string text12 = this.GetNodeValue(axisNode, GetText(3526), string.Empty);
                         float motionValue4;
                         float.TryParse(text12, out motionValue4);
                         axis.MotionParam.Dec = motionValue4;
 
-                        string text16 = this.GetInnerValue(axisNode, GetText(14284), GetText(14302));
+                        string text16 = this.GetNodeValue(axisNode, GetText(14284), GetText(14302));
                         // The axis is marked linked only when its value differs from the default;
                         // the raw text is kept in the map either way.
                         if (text16 != GetText(14302))
@@ -114,52 +123,52 @@ namespace DriverManager.VelroTec
                         // so one loop pass cannot collide with an earlier one unless the map
                         // already held entries from a previous call.
                         this.axisLinkMap.Add(axis, text16);
-                        string strCombineAxis = this.GetInnerValue(axisNode, GetText(14314), GetText(14302));
+                        string strCombineAxis = this.GetNodeValue(axisNode, GetText(14314), GetText(14302));
                         if (strCombineAxis != GetText(14302))
                         {
                             axis.UseServoOn = true;
                         }
                         this.combineAxisMap.Add(axis, strCombineAxis);
-                        string text13 = this.GetInnerValue(axisNode, GetText(3540), string.Empty);
+                        string text13 = this.GetNodeValue(axisNode, GetText(3540), string.Empty);
                         axis.ReverseDirection = string.Equals(text13, GetText(110));
 
-                        string strAxisType = this.GetInnerValue(axisNode, GetText(14332), string.Empty);
+                        string strAxisType = this.GetNodeValue(axisNode, GetText(14332), string.Empty);
                         float axisType;
                         float.TryParse(strAxisType, out axisType);
                         axis.MotionParam.Jerk = axisType;
 
-                        string strIsCloseAxisWhenMcStop = this.GetInnerValue(axisNode, GetText(14356), string.Empty);
+                        string strIsCloseAxisWhenMcStop = this.GetNodeValue(axisNode, GetText(14356), string.Empty);
                         float closeAxisWhenMcStop;
                         float.TryParse(strIsCloseAxisWhenMcStop, out closeAxisWhenMcStop);
                         axis.MotionParam.ManualSpeed = closeAxisWhenMcStop;
 
-                        string strIsLatchHomeSensorPhaseZ = this.GetInnerValue(axisNode, GetText(14380), string.Empty);
+                        string strIsLatchHomeSensorPhaseZ = this.GetNodeValue(axisNode, GetText(14380), string.Empty);
                         float latchHomeSensorPhaseZ;
                         float.TryParse(strIsLatchHomeSensorPhaseZ, out latchHomeSensorPhaseZ);
                         axis.MotionParam.ManualAcc = latchHomeSensorPhaseZ;
 
-                        string strIsUseLatchFunction = this.GetInnerValue(axisNode, GetText(14400), GetText(14438));
+                        string strIsUseLatchFunction = this.GetNodeValue(axisNode, GetText(14400), GetText(14438));
                         float useLatchFunction;
                         float.TryParse(strIsUseLatchFunction, out useLatchFunction);
                         axis.MoveTimeout = useLatchFunction;
 
-                        string text17 = this.GetInnerValue(axisNode, GetText(14448), GetText(110));
+                        string text17 = this.GetNodeValue(axisNode, GetText(14448), GetText(110));
                         axis.Enabled = string.Equals(text17, GetText(110));
 
                         // The axis is added before the last six settings are read, so if a later
                         // Add throws, the axis stays in the collection without them.
                         base.AxisCollect.Add(axis);
-                        string text18 = this.GetInnerValue(axisNode, GetText(14490), GetText(14302));
+                        string text18 = this.GetNodeValue(axisNode, GetText(14490), GetText(14302));
                         this.axisSettings1.Add(axis, text18);
-                        string text19 = this.GetInnerValue(axisNode, GetText(14510), GetText(14302));
+                        string text19 = this.GetNodeValue(axisNode, GetText(14510), GetText(14302));
                         this.axisSettings2.Add(axis, text19);
-                        string text20 = this.GetInnerValue(axisNode, GetText(14524), GetText(14302));
+                        string text20 = this.GetNodeValue(axisNode, GetText(14524), GetText(14302));
                         this.axisSettings3.Add(axis, text20);
-                        string text21 = this.GetInnerValue(axisNode, GetText(14538), GetText(14302));
+                        string text21 = this.GetNodeValue(axisNode, GetText(14538), GetText(14302));
                         this.axisSettings4.Add(axis, text21);
-                        string text22 = this.GetInnerValue(axisNode, GetText(14556), GetText(14302));
+                        string text22 = this.GetNodeValue(axisNode, GetText(14556), GetText(14302));
                         this.axisSettings5.Add(axis, text22);
-                        string text23 = this.GetInnerValue(axisNode, GetText(14576), GetText(14302));
+                        string text23 = this.GetNodeValue(axisNode, GetText(14576), GetText(14302));
                         this.axisSettings6.Add(axis, text23);
                     }
                 }
@@ -170,15 +179,15 @@ namespace DriverManager.VelroTec
                 AxisRoot = (XmlNode)SelectNode(this.configDocument, GetText(11718));
                 // These options are read from the section node even when it is missing, falling
                 // back to their default texts.
-                this.AminCoffsets = this.GetInnerValue(AxisRoot, GetText(14604), GetText(14648));
-                this.AmaxCoffsets = this.GetInnerValue(AxisRoot, GetText(14674), GetText(14714));
+                this.AminCoffsets = this.GetNodeValue(AxisRoot, GetText(14604), GetText(14648));
+                this.AmaxCoffsets = this.GetNodeValue(AxisRoot, GetText(14674), GetText(14714));
                 if (AxisRoot != null)
                 {
                     foreach (XmlNode axisNode in AxisRoot)
                     {
                         global::DriverLibrary.HXDI di = new global::DriverLibrary.HXDI();
                         di.CardId = this.CardId;
-                        string axisState = this.GetInnerValue(axisNode, GetText(11728), string.Empty);
+                        string axisState = this.GetNodeValue(axisNode, GetText(11728), string.Empty);
                         float num;
                         // This explicit reset is redundant with TryParse, which already sets 0 on
                         // failure; the input state stays 0 either way.
@@ -187,8 +196,8 @@ namespace DriverManager.VelroTec
                             num = 0f;
                         }
                         di.SignalIndex = num;
-                        di.Name = this.GetInnerValue(axisNode, GetText(11754), string.Empty);
-                        di.IsInvertSign = string.Equals(this.GetInnerValue(axisNode, GetText(11778), string.Empty), GetText(110));
+                        di.Name = this.GetNodeValue(axisNode, GetText(11754), string.Empty);
+                        di.IsInvertSign = string.Equals(this.GetNodeValue(axisNode, GetText(11778), string.Empty), GetText(110));
                         base.DIsCollect.Add(di);
                     }
                 }
@@ -202,18 +211,18 @@ namespace DriverManager.VelroTec
                     {
                         global::DriverLibrary.HXDO dout = new global::DriverLibrary.HXDO();
                         dout.CardId = this.CardId;
-                        string initState = this.GetInnerValue(axisNode, GetText(11728), string.Empty);
+                        string initState = this.GetNodeValue(axisNode, GetText(11728), string.Empty);
                         float initValue;
                         float.TryParse(initState, out initValue);
                         dout.SignalIndex = initValue;
-                        dout.Name = this.GetInnerValue(axisNode, GetText(11754), string.Empty);
-                        dout.IsInvertSign = string.Equals(this.GetInnerValue(axisNode, GetText(11778), string.Empty), GetText(110));
+                        dout.Name = this.GetNodeValue(axisNode, GetText(11754), string.Empty);
+                        dout.IsInvertSign = string.Equals(this.GetNodeValue(axisNode, GetText(11778), string.Empty), GetText(110));
                         int num;
                         // num is reused for both values; a failed parse sets it to 0 rather than
                         // keeping the first value.
-                        int.TryParse(this.GetInnerValue(axisNode, GetText(14736), GetText(1926)), out num);
+                        int.TryParse(this.GetNodeValue(axisNode, GetText(14736), GetText(1926)), out num);
                         dout.DefaultState = num;
-                        int.TryParse(this.GetInnerValue(axisNode, GetText(14758), GetText(1926)), out num);
+                        int.TryParse(this.GetNodeValue(axisNode, GetText(14758), GetText(1926)), out num);
                         dout.HoldTime = num;
                         base.DOsCollect.Add(dout);
                     }
@@ -227,22 +236,22 @@ namespace DriverManager.VelroTec
                     foreach (XmlNode axisNode in AxisRoot)
                     {
                         global::DriverLibrary.HXNoFlyZone area = new global::DriverLibrary.HXNoFlyZone();
-                        area.Id = int.Parse(this.GetInnerValue(axisNode, GetText(14814), string.Empty));
+                        area.Id = int.Parse(this.GetNodeValue(axisNode, GetText(14814), string.Empty));
                         // int.Parse throws on any non-numeric entry, which ends the whole load
                         // through the catch below, unlike the TryParse calls elsewhere. Empty
                         // entries are dropped first, so "1,,2" yields [1, 2].
-                        area.ActionTypes = this.GetInnerValue(axisNode, GetText(14828), string.Empty).Split(new char[]
+                        area.ActionTypes = this.GetNodeValue(axisNode, GetText(14828), string.Empty).Split(new char[]
                         {
                         ','
                         }, StringSplitOptions.RemoveEmptyEntries).Select(s => int.Parse(s)).ToList();
-                        area.Name = this.GetInnerValue(axisNode, GetText(2350), string.Empty);
+                        area.Name = this.GetNodeValue(axisNode, GetText(2350), string.Empty);
                         // No RemoveEmptyEntries here, so an empty value gives a single empty tag
                         // and "a,,b" gives three tags.
-                        area.AxisNames = this.GetInnerValue(axisNode, GetText(14854), string.Empty).Split(new char[]
+                        area.AxisNames = this.GetNodeValue(axisNode, GetText(14854), string.Empty).Split(new char[]
                         {
                         ','
                         });
-                        string[] set4 = this.GetInnerValue(axisNode, GetText(14882), string.Empty).Split(new char[]
+                        string[] set4 = this.GetNodeValue(axisNode, GetText(14882), string.Empty).Split(new char[]
                         {
                         ';'
                         }, StringSplitOptions.RemoveEmptyEntries);
@@ -277,7 +286,7 @@ namespace DriverManager.VelroTec
                                 area.Points[n] = point3D;
                             }
                         }
-                        string[] set5 = this.GetInnerValue(axisNode, GetText(14908), string.Empty).Split(new char[]
+                        string[] set5 = this.GetNodeValue(axisNode, GetText(14908), string.Empty).Split(new char[]
                         {
                         ';'
                         }, StringSplitOptions.RemoveEmptyEntries);
@@ -306,8 +315,8 @@ namespace DriverManager.VelroTec
                                 area.SafePoints[m] = point3D;
                             }
                         }
-                        area.IsEnabled = string.Equals(this.GetInnerValue(axisNode, GetText(14944), string.Empty), GetText(110));
-                        area.StopOnEnter = string.Equals(this.GetInnerValue(axisNode, GetText(3092), string.Empty), GetText(110));
+                        area.IsEnabled = string.Equals(this.GetNodeValue(axisNode, GetText(14944), string.Empty), GetText(110));
+                        area.StopOnEnter = string.Equals(this.GetNodeValue(axisNode, GetText(3092), string.Empty), GetText(110));
                         base.NoFlyZonesCollect.Add(area);
                     }
                 }
@@ -319,6 +328,16 @@ namespace DriverManager.VelroTec
                 // was only partly loaded.
                 this.LogError(GetText(3568), err);
             }
+        }
+
+        /// <summary>
+        /// The trimmed value of the node's attribute name, or defaultValue when the node or the
+        /// attribute is missing.
+        /// </summary>
+        private string GetNodeValue(XmlNode node, string name, string defaultValue)
+        {
+            object attribute = node == null ? null : GetAttribute(GetAttributes(node), name);
+            return attribute == null ? defaultValue : (string)TrimText(GetNodeValue(attribute));
         }
     }
 }

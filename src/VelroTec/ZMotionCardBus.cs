@@ -142,6 +142,9 @@ namespace DriverManager.VelroTec
             // LoadLib then depends on the node returned here.
             _cardParameterNode = GetCardParameter(deviceName);
             LoadLib();
+            // The axes, inputs, outputs and zones come from the file the static constructor names
+            // (base directory + string 4292); CardId must be loaded first.
+            ReadConfig((string)ConcatText(GetBaseDirectory(GetCurrentDomain()), GetText(4292)));
             ReWriteXml(axisFile);
             _libraryVersion = soft.NameSpace;
         }
