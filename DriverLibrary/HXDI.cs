@@ -31,10 +31,17 @@ namespace DriverLibrary
             }
         }
 
+        private HXDIFunc? func;
+
         /// <summary>
-        /// What the input is wired to.
+        /// What the input is wired to: as set, else the function its name names (an input named
+        /// EMERGENCY), else None.
         /// </summary>
-        public HXDIFunc Func { get; set; }
+        public HXDIFunc Func
+        {
+            get => func ?? (Enum.IsDefined(typeof(HXDIFunc), Name ?? "") ? (HXDIFunc)Enum.Parse(typeof(HXDIFunc), Name) : HXDIFunc.None);
+            set => func = value;
+        }
 
         /// <summary>
         /// Name, card, index and value under the names the components use.

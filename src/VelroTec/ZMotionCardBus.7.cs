@@ -63,6 +63,24 @@ namespace DriverManager.VelroTec
             return err;
         }
 
+        /// <summary>
+        /// Reads the axis enable from the controller into Status.Enabled, which IsServoOn reads.
+        /// </summary>
+        public override int GetAxisEnabled(HXAxis axis)
+        {
+            if (this.g_handle == IntPtr.Zero)
+            {
+                return -1;
+            }
+            int enable = 0;
+            int err = cszmcaux.zmcaux.ZAux_Direct_GetAxisEnable(this.g_handle, axis.AxisId, ref enable);
+            if (err == 0)
+            {
+                axis.Status.Enabled = enable == 1;
+            }
+            return err;
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override int ClearAxisAlarm(HXAxis axis)
         {

@@ -101,11 +101,13 @@ namespace DriverManager.VelroTec
             }
             ret += zmcaux.ZAux_BusCmd_SetDatumOffpos(this.g_handle, (uint)axis.MotionNum, axis.HomeParam.HomeOffset);
             ret += zmcaux.ZAux_BusCmd_Datum(this.g_handle, (uint)axis.MotionNum, (uint)axis.HomeParam.HomeMode);
-            // Bus homing only starts here; IsHoming is left for the caller to clear when the move
-            // completes.
+            // Bus homing only starts here; the status poll clears IsHoming and sets IsHomed when
+            // the move completes.
             axis.Status.IsHomeFailed = false;
             axis.Status.IsHoming = true;
             axis.Status.IsHomed = false;
+            // The status poll reads the home result once bit 6 drops after this command.
+            axis.Status.HomeCommand = true;
             return ret;
         }
     }

@@ -28,8 +28,8 @@ namespace DriverManager.VelroTec
                 string msg;
 
                 // A zero handle means the card was dropped earlier (see the 3402 branch). After a
-                // one-second pause the card is reconnected, and it is initialised only if it
-                // reports ready within 1000 ms.
+                // one-second pause the card is reopened, and IniBus runs again only if more than
+                // 1000 ms have passed since it last ran here.
                 if (g_handle == IntPtr.Zero)
                 {
                     Thread.Sleep(1000);
@@ -39,8 +39,8 @@ namespace DriverManager.VelroTec
                         return num;
                     }
                     Thread.Sleep(100);
-                    // If WaitReady fails, InitCard is skipped and the status read below still runs
-                    // on the new handle.
+                    // Within the interval IniBus is skipped and the status read below still runs on
+                    // the new handle.
                     if (IsCheckIntervalElapsed(1000))
                     {
                         num += IniBus();
@@ -85,6 +85,11 @@ namespace DriverManager.VelroTec
                     return num;
                 }
                 axis.Status.StatusCode = axisStatus;
+                // The positions are read before the motion flags, so an axis seen stopped already
+                // shows where it stands.
+                GetPosition(axis);
+                // The chained moves wait for this: the axis stands still.
+                axis.Status.axisIsOnTrigger = idle != 0;
 
                 // AxisType decides where Homing comes from: below 50 a HomeMode of -1 uses a
                 // digital input, 50 to 64 use status bit 6, and 65 and up also check the bus
@@ -98,8 +103,8 @@ namespace DriverManager.VelroTec
                         // homing.
                         if (axis.Status.Homing)
                         {
-                            // Find returns null if no DI has that logical index, and homeDi is
-                            // used without a check.
+                            // Find returns null if no DI has the axis' home slot and channel, and
+                            // homeDi is used without a check.
                             var homeDi = DIsCollect.ToList().Find(cs => cs.Slot == axis.HomeDecSRDISlot && cs.Ch == axis.HomeDecSRDIChannel + 1);
                             if (ReadDI(axis.CardIdx, homeDi.SignalIndex) == 0 && homeDi.Value)
                             {
@@ -143,6 +148,7 @@ namespace DriverManager.VelroTec
                             OnAlarm(new AlarmEventArgs(axisStatus, msg));
                         }
                         axis.Status.HomeFailed = hasError;
+                        axis.Status.IsHomed = !hasError;
                         axis.Status.HomeCommand = false;
                     }
                     axis.Status.Homing = homing;
@@ -347,6 +353,8 @@ namespace DriverManager.VelroTec
                 // HasError covers every fault flag except CommError, which is recorded without
                 // marking the axis in error.
                 axis.Status.HasError = hasError;
+                // The waits on a move end on IsAlarm.
+                axis.Status.IsAlarm = hasError;
                 axis.Status.Updated = true;
                 axis.Status.UpdateTime = DateTime.Now;
                 return num;
