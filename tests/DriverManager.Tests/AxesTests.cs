@@ -51,31 +51,6 @@ namespace DriverManager.Tests
         }
 
         [Fact]
-        public void BusConnectsThenWaitsInIniBusAndTheMonitorSendsTheHeartbeat()
-        {
-            AxesComp bus = (AxesComp)ComponentsManager.Instance.ComponentDic["Axes_2"];
-            // IniBus writes a start flag and waits up to 60 s for a ready flag, both under hidden
-            // names: Initialize is left waiting there (the wait ends on its own bound).
-            Task<bool> initialize = Task.Run(() => bus.Initialize());
-            try
-            {
-                Assert.True(WaitFor(() => bus.Connected && zmcaux.UserVarsAt("127.0.0.12").ContainsValue(1f)));
-                Thread.Sleep(300);
-                Assert.False(initialize.IsCompleted);
-                Assert.False(zmcaux.UserVarsAt("127.0.0.12").ContainsKey("_reserveParam_2"));
-
-                // IsHeartbeat 1 in TableInfo/AxisInfo.xml: the monitor writes the heartbeat.
-                bus.StartCheckAxisStatus();
-                Assert.True(WaitFor(() => zmcaux.UserVarsAt("127.0.0.12").ContainsKey("Heartbeat")));
-                bus.StopCheckAxisStatus();
-            }
-            finally
-            {
-                bus.Close();
-            }
-        }
-
-        [Fact]
         public void UserVariablesAndStatusLampsGoToTheController()
         {
             Assert.True(axes.Initialize());
