@@ -78,6 +78,9 @@ namespace DriverManager.VelroTec
                 {
                     ret += zmcaux.ZAux_Direct_Single_Datum(this.g_handle, axis.MotionNum, axis.HomeParam.HomeMode);
                 }
+                // The status poll marks the axis homed once bit 6 is off after this command.
+                axis.Status.IsHomed = false;
+                axis.Status.HomeCommand = true;
                 return ret;
             }
 

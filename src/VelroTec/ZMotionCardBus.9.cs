@@ -121,6 +121,11 @@ namespace DriverManager.VelroTec
                     {
                         axis.Status.Moving = idle == 0;
                         axis.Status.Homing = (axisStatus >> 6 & 1) == 1;
+                        if (axis.Status.HomeCommand && !axis.Status.Homing)
+                        {
+                            axis.Status.IsHomed = true;
+                            axis.Status.HomeCommand = false;
+                        }
                     }
                 }
                 else if (axis.AxisType < 65)

@@ -113,9 +113,10 @@ namespace DriverManager.Tests
             Assert.Equal(new[] { 0f, 0f, 0f, 0f }, new[] { "X", "Y", "Z", "Shaker" }.Select(Pos));
             Assert.True(bus.GetAxisByType("Shaker").Status.IsHomed);
 
-            Assert.True(bus.MoveAbsSingleSync("Y", 20));
-            Assert.True(bus.HomeMove(new[] { "Y" }));
-            Assert.Equal(0f, Pos("Y"));
+            // A bus axis and a pulse axis homed by the card.
+            Assert.True(bus.MoveAbsSingleSync(new[] { "Y", "左泵1" }, new[] { 20f, 500f }));
+            Assert.True(bus.HomeMove(new[] { "Y", "左泵1" }));
+            Assert.Equal(new[] { 0f, 0f }, new[] { Pos("Y"), Pos("左泵1") });
         }
 
         [Fact]
