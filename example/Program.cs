@@ -25,6 +25,17 @@ namespace Example
             Console.WriteLine("Axes_1: initialized " + axesOk + ", user variable Speed read back " + speed);
             axes.Close();
 
+            // Axes_2 on the bus card (ZMotion stand-in at 127.0.0.12): move X to 25 (the moves wait on the status monitor).
+            AxesComp bus = (AxesComp)components.ComponentDic["Axes_2"];
+            bool busOk = bus.Initialize();
+            bus.StartCheckAxisStatus();
+            busOk = busOk && bus.MoveAbsSingleSync("X", 25f);
+            var x = bus.GetAxisByType("X");
+            bus.card.GetPosition(x);
+            Console.WriteLine("Axes_2: initialized, moved X " + busOk + ", X at " + x.Position);
+            bus.StopCheckAxisStatus();
+            bus.Close();
+
             // Support: Support_1 on the Ebyte IO module (127.0.0.41) and the AAF FFU (127.0.0.43:8802) stand-ins.
             using (var io = new Devices.EbyteIoModule().Start())
             using (var ffu = new Devices.AafFfu().Start())
