@@ -57,19 +57,25 @@ namespace DriverManager.Tests
         [Fact]
         public void InitializeLoadsTheCardSettingsAndTheMonitorReadsHeartbeatAndEnable()
         {
+            // IniBus's ready flag is not held by the controller's program: it reads as an error,
+            // and Initialize goes on without the wait.
+            var vars = zmcaux.UserVarsAt(CardIp);
             bus.Close();
+            vars.Remove("Key16452");
+            vars.Remove("Key16526");
             Assert.True(bus.Initialize());
+            Assert.False(vars.ContainsKey("Key16526"));
             Assert.Equal(new[] { "X", "Y", "Z", "左泵1", "右泵2", "Shaker" }, bus.Axes.Select(a => a.Name));
             Assert.Equal(300f, bus.GetAxisByType("X").PositiveSoftLimit);
             Assert.Equal(4, bus.DIs.Count);
             Assert.Equal(8, bus.DOs.Count);
             Assert.Equal("Zone1", bus.card.NoFlyZonesCollect.Single().Name);
             // IsHeartbeat 1 in TableInfo/AxisInfo.xml.
-            Assert.Equal(1f, zmcaux.UserVarsAt(CardIp)["_reserveParam_2"]);
+            Assert.Equal(1f, vars["_reserveParam_2"]);
 
-            zmcaux.UserVarsAt(CardIp).Remove("Heartbeat");
+            vars.Remove("Heartbeat");
             bus.StartCheckAxisStatus();
-            Assert.True(WaitFor(() => zmcaux.UserVarsAt(CardIp).ContainsKey("Heartbeat")));
+            Assert.True(WaitFor(() => vars.ContainsKey("Heartbeat")));
             // The bus axes were enabled by the card's setup; the monitor reads that back.
             Assert.True(WaitFor(() => bus.GetAxisByType("X").IsServoOn()));
             bus.StopCheckAxisStatus();
@@ -81,7 +87,7 @@ namespace DriverManager.Tests
         }
 
         [Fact]
-        public void IniBusWaitsForTheReadyFlagAndPassesOverAnUnreadableOne()
+        public void IniBusWaitsForTheReadyFlag()
         {
             var vars = zmcaux.UserVarsAt(CardIp);
             bus.Close();
@@ -95,13 +101,6 @@ namespace DriverManager.Tests
             vars["Key16452"] = 1;
             Assert.True(initialize.Wait(3000));
             Assert.True(initialize.Result);
-
-            // A flag the controller's program does not hold reads as an error: no wait.
-            bus.Close();
-            vars.Remove("Key16452");
-            vars.Remove("Key16526");
-            Assert.True(bus.Initialize());
-            Assert.False(vars.ContainsKey("Key16526"));
         }
 
         [Fact]
