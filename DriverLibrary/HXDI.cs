@@ -34,13 +34,13 @@ namespace DriverLibrary
         private HXDIFunc? func;
 
         /// <summary>
-        /// What the input is wired to: as set, else the function its name names (an input named
-        /// EMERGENCY), else None.
+        /// What the input is wired to: as set, or else the function its name is (an input named
+        /// EMERGENCY is the emergency stop).
         /// </summary>
         public HXDIFunc Func
         {
-            get => func ?? (Enum.IsDefined(typeof(HXDIFunc), Name ?? "") ? (HXDIFunc)Enum.Parse(typeof(HXDIFunc), Name) : HXDIFunc.None);
-            set => func = value;
+            get { return func ?? (Name != null && Enum.IsDefined(typeof(HXDIFunc), Name) ? (HXDIFunc)Enum.Parse(typeof(HXDIFunc), Name) : HXDIFunc.None); }
+            set { func = value; }
         }
 
         /// <summary>

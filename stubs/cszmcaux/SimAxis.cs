@@ -17,6 +17,8 @@ namespace cszmcaux
             public bool Relative;
             public bool Datum;
             public float Speed;
+            /// <summary>Duration (s) of an interpolated move, shared by its axes; 0 = from the speed.</summary>
+            public double Time;
             public Action<double> Trigger;
         }
 
@@ -39,6 +41,18 @@ namespace cszmcaux
         /// <summary>Feedback position: follows the command position.</summary>
         public float Mpos => Dpos + mposOffset;
 
+        /// <summary>Command position once the buffered moves have ended.</summary>
+        public float End
+        {
+            get
+            {
+                float end = current != null ? to : Dpos;
+                foreach (Segment s in queue)
+                    end = s.Datum ? 0 : s.Relative ? end + s.Value : s.Value;
+                return end;
+            }
+        }
+
         public bool IsIdle => current == null && queue.Count == 0 && jogDir == 0;
 
         public bool IsHoming => current != null && current.Datum;
@@ -51,15 +65,6 @@ namespace cszmcaux
                 start = at;
             queue.Enqueue(segment);
             Update(now);
-        }
-
-        /// <summary>Where the axis stands when the moves buffered so far have ended.</summary>
-        public float End()
-        {
-            float end = current != null ? to : Dpos;
-            foreach (Segment segment in queue)
-                end = segment.Datum ? 0 : segment.Relative ? end + segment.Value : segment.Value;
-            return end;
         }
 
         /// <summary>Starts a constant-speed move in the given direction (1 or -1).</summary>
@@ -168,7 +173,7 @@ namespace cszmcaux
             SoftLimitHitN = to < RsLimit;
             to = Math.Max(RsLimit, Math.Min(FsLimit, to));
             float speed = segment.Speed > 0 ? segment.Speed : 1;
-            duration = segment.Trigger != null ? 0 : Math.Abs(to - from) / speed;
+            duration = segment.Trigger != null ? 0 : segment.Time > 0 ? segment.Time : Math.Abs(to - from) / speed;
             if (segment.Datum)
                 HomeStatus = 0;
         }

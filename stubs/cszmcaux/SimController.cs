@@ -71,7 +71,7 @@ namespace cszmcaux
             for (int i = 0; i < axes.Length; i++)
             {
                 Axes[axes[i]].Update(now);
-                float d = relative ? values[i] : values[i] - Axes[axes[i]].End();
+                float d = relative ? values[i] : values[i] - Axes[axes[i]].End;
                 sum += d * d;
             }
             float length = (float)Math.Sqrt(sum);
@@ -79,9 +79,9 @@ namespace cszmcaux
             for (int i = 0; i < axes.Length; i++)
             {
                 SimAxis axis = Axes[axes[i]];
-                float d = Math.Abs(relative ? values[i] : values[i] - axis.End());
+                float d = Math.Abs(relative ? values[i] : values[i] - axis.End);
                 float share = length > 0 ? speed * d / length : speed;
-                axis.Add(new SimAxis.Segment { Value = values[i], Relative = relative, Speed = share }, now, now);
+                axis.Add(new SimAxis.Segment { Value = values[i], Relative = relative, Speed = share, Time = speed > 0 ? length / speed : 0 }, now, now);
             }
         }
     }

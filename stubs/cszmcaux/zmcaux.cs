@@ -57,29 +57,34 @@ namespace cszmcaux
             return Run(handle, axis, (c, a) => a.Add(new SimAxis.Segment { Value = value, Relative = relative, Datum = datum, Speed = a.Speed }, SimController.Now, SimController.Now));
         }
 
-        private static SimController At(string ip)
-        {
-            SimController c;
-            if (!controllers.TryGetValue(ip, out c))
-                controllers[ip] = c = new SimController();
-            return c;
-        }
-
         /// <summary>
         /// The user variables the controller at ip holds: the live table, where a test presets what
-        /// the controller's program holds. A name not in it answers ErrParam.
+        /// the controller's program holds (the controller is made if it is not there yet).
         /// </summary>
         public static Dictionary<string, float> UserVarsAt(string ip)
         {
             lock (controllers)
-                return At(ip).UserVars;
+            {
+                SimController c;
+                if (!controllers.TryGetValue(ip, out c))
+                    controllers[ip] = c = new SimController();
+                return c.UserVars;
+            }
         }
 
-        /// <summary>The input levels at the controller at ip (live), where a test sets what is wired to them.</summary>
-        public static bool[] InputsAt(string ip)
+        /// <summary>
+        /// Drives an input of the controller at ip, as the wiring would (the controller is made if
+        /// it is not there yet).
+        /// </summary>
+        public static void SetInputAt(string ip, int index, bool on)
         {
             lock (controllers)
-                return At(ip).Inputs;
+            {
+                SimController c;
+                if (!controllers.TryGetValue(ip, out c))
+                    controllers[ip] = c = new SimController();
+                c.Inputs[index] = on;
+            }
         }
 
         public static int ZAux_OpenEth(string ipaddr, out IntPtr phandle)
@@ -89,8 +94,11 @@ namespace cszmcaux
                 return ErrHandle;
             lock (controllers)
             {
+                SimController c;
+                if (!controllers.TryGetValue(ipaddr, out c))
+                    controllers[ipaddr] = c = new SimController();
                 phandle = new IntPtr(++lastHandle);
-                handles[phandle] = At(ipaddr);
+                handles[phandle] = c;
             }
             return 0;
         }

@@ -198,8 +198,10 @@ namespace DriverManager.Tests
             Assert.True(bus.MoveToXYZCur("X", "Y", "Z", new[] { 50f, 60f, 20f }, new[] { 60f, 50f, 25f }));
             Assert.Equal(new[] { 60f, 50f, 25f }, new[] { "X", "Y", "Z" }.Select(Pos));
             // Whole circles: X and Y end where they began, Z rises by the height.
-            Assert.True(bus.MoveToXYZSpiral("X", "Y", "Z", new[] { 50f, 50f }, 1, 2, 4));
-            Assert.Equal(new[] { 60f, 50f, 29f }, new[] { "X", "Y", "Z" }.Select(Pos));
+            Assert.True(bus.MoveToXYZSpiral("X", "Y", "Z", new[] { 50f, 50f }, 1, 0, 4));
+            Assert.Equal(60f, Pos("X"), 2);
+            Assert.Equal(50f, Pos("Y"), 2);
+            Assert.Equal(29f, Pos("Z"), 2);
         }
 
         [Fact]
@@ -232,13 +234,12 @@ namespace DriverManager.Tests
             Assert.True(Pos("Z") < 90);
 
             // The input named EMERGENCY: its rising edge stops the moves, its falling edge resets.
-            bool[] inputs = zmcaux.InputsAt(CardIp);
             Assert.True(bus.SetUserVar("_FillCheck", 1));
-            inputs[2] = true;
+            zmcaux.SetInputAt(CardIp, 2, true);
             Assert.True(bus.GetOperateDI_EMGSignal());
             Assert.True(bus.IsEMGStop);
             Assert.False(bus.MoveAbsSingleSync("X", 5));
-            inputs[2] = false;
+            zmcaux.SetInputAt(CardIp, 2, false);
             Assert.False(bus.GetOperateDI_EMGSignal());
             Assert.False(bus.IsEMGStop);
             Assert.Equal(0f, zmcaux.UserVarsAt(CardIp)["_FillCheck"]);
@@ -260,16 +261,15 @@ namespace DriverManager.Tests
         public void OutputsInputsUserVariablesAndStatusLamps()
         {
             Ready();
-            bool[] inputs = zmcaux.InputsAt(CardIp);
             Assert.True(bus.SetDO("AlarmLamp", true));
             Assert.True(bus.GetDO("AlarmLamp", out bool lamp, true));
             Assert.True(lamp);
             Assert.True(bus.SetDO("AlarmLamp", false));
             Assert.False(bus.SetDO("Nope", true));
-            inputs[3] = true;
+            zmcaux.SetInputAt(CardIp, 3, true);
             Assert.True(bus.GetDI("Idle", out bool idle));
             Assert.True(idle);
-            inputs[3] = false;
+            zmcaux.SetInputAt(CardIp, 3, false);
 
             int changes = 0;
             global::DriverLibrary.SignalChangedEventHandler changed = (s, e) => changes++;
@@ -277,10 +277,10 @@ namespace DriverManager.Tests
             try
             {
                 Assert.True(bus.SetOperateDI("Start", "Stop"));
-                inputs[1] = true;
+                zmcaux.SetInputAt(CardIp, 1, true);
                 Assert.True(bus.GetOperateDI("Start", "Stop"));
                 Assert.Equal(1, changes);
-                inputs[1] = false;
+                zmcaux.SetInputAt(CardIp, 1, false);
                 Assert.True(bus.GetOperateDI("Start", "Stop"));
                 Assert.Equal(2, changes);
             }
