@@ -66,9 +66,7 @@ namespace cszmcaux
             lock (controllers)
             {
                 SimController c;
-                if (!controllers.TryGetValue(ip, out c))
-                    controllers[ip] = c = new SimController();
-                return c.UserVars;
+                return (controllers.TryGetValue(ip, out c) ? c : controllers[ip] = new SimController()).UserVars;
             }
         }
 
