@@ -213,8 +213,8 @@ namespace DriverLibrary
 
             public DateTime UpdatedTime { get => UpdateTime; set => UpdateTime = value; }
 
-            /// <summary>An alarm that ends the waits on this axis.</summary>
-            public bool IsAlarm { get; set; }
+            /// <summary>An alarm that ends the waits on this axis: the error the last poll saw.</summary>
+            public bool IsAlarm { get => HasError; set => HasError = value; }
 
             /// <summary>A servo drive alarm seen on two polls in a row.</summary>
             public bool IsServoAlarm { get; set; }

@@ -133,6 +133,12 @@ namespace DriverManager
                     {
                         break;
                     }
+
+                    iRet = card.GetPosition(axis);
+                    if (iRet != 0)
+                    {
+                        break;
+                    }
                 }
 
                 // The axis list is refreshed only after the scan, so changes to the card's

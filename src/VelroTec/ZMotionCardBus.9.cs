@@ -85,9 +85,6 @@ namespace DriverManager.VelroTec
                     return num;
                 }
                 axis.Status.StatusCode = axisStatus;
-                // The positions are read before the motion flags, so an axis seen stopped already
-                // shows where it stands.
-                GetPosition(axis);
                 // The chained moves wait for this: the axis stands still.
                 axis.Status.axisIsOnTrigger = idle != 0;
 
@@ -358,8 +355,6 @@ namespace DriverManager.VelroTec
                 // HasError covers every fault flag except CommError, which is recorded without
                 // marking the axis in error.
                 axis.Status.HasError = hasError;
-                // The waits on a move end on IsAlarm.
-                axis.Status.IsAlarm = hasError;
                 axis.Status.Updated = true;
                 axis.Status.UpdateTime = DateTime.Now;
                 return num;
