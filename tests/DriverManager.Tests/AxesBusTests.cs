@@ -261,6 +261,8 @@ namespace DriverManager.Tests
         public void OutputsInputsUserVariablesAndStatusLamps()
         {
             Ready();
+            // The inputs are read here only, not by the monitor as well.
+            bus.StopCheckAxisStatus();
             Assert.True(bus.SetDO("AlarmLamp", true));
             Assert.True(bus.GetDO("AlarmLamp", out bool lamp, true));
             Assert.True(lamp);
@@ -308,7 +310,9 @@ namespace DriverManager.Tests
                 for (int i = 0; i < 2; i++)
                     highest[i] = Math.Max(highest[i], Pos(pumps[i]));
             Assert.True(pump.Result);
-            Assert.Equal(new[] { 10000f, 3000f }, highest);
+            // Sampled: the first stroke of each pump (at most 10000) is its highest point.
+            Assert.InRange(highest[0], 9000f, 10000f);
+            Assert.InRange(highest[1], 2500f, 3000f);
             Assert.Equal(new[] { 0f, 0f }, pumps.Select(Pos));
             Assert.True(bus.GetDO("1-115", out bool valve, true));
             Assert.False(valve);
@@ -320,7 +324,8 @@ namespace DriverManager.Tests
                 for (int i = 0; i < 2; i++)
                     highest[i] = Math.Max(highest[i], Pos(pumps[i]));
             Assert.True(pump.Result);
-            Assert.Equal(new[] { 2000f, 4000f }, highest);
+            Assert.InRange(highest[0], 1500f, 2000f);
+            Assert.InRange(highest[1], 3500f, 4000f);
             Assert.False(bus.MovePump(new[] { "Nope1" }, new[] { 1f }, 100));
 
             // One turn a second (360 a second) for a second, then 2 turns by position.
