@@ -151,6 +151,8 @@ namespace DriverManager.Tests
             Assert.False(bus.CheckPosIsInRange("X", 350));
             Assert.True(bus.CheckPosIsInRange("X", 300));
             Assert.False(bus.CheckPosIsInRange("Nope", 1));
+            // An unknown axis reaches the card as null, and the card's code throws.
+            Assert.Throws<NullReferenceException>(() => bus.MoveAbsSingleSync("Nope", 5));
 
             // The controller stops the axis at its limit and flags it; the wait ends on the alarm.
             Assert.False(bus.MoveAbsSingleSync("X", 350));
