@@ -14,7 +14,7 @@ namespace cszmcaux
         /// <summary>Returned for a handle that is not open (the cards then drop the link).</summary>
         public const int ErrHandle = 3402;
 
-        /// <summary>Returned for an axis or IO number out of range.</summary>
+        /// <summary>Returned for an axis or IO number out of range, or a user variable the controller's program does not hold.</summary>
         public const int ErrParam = 2002;
 
         private static readonly Dictionary<string, SimController> controllers = new Dictionary<string, SimController>();
@@ -58,15 +58,12 @@ namespace cszmcaux
         }
 
         /// <summary>
-        /// The user variables the controller at ip holds (a copy; empty before it is opened).
+        /// The user variables the controller at ip holds: the live table, where a test presets what
+        /// the controller's program holds (the controller is made if it is not there yet).
         /// </summary>
         public static Dictionary<string, float> UserVarsAt(string ip)
         {
-            lock (controllers)
-            {
-                SimController c;
-                return controllers.TryGetValue(ip, out c) ? new Dictionary<string, float>(c.UserVars) : new Dictionary<string, float>();
-            }
+            return ControllerAt(ip).UserVars;
         }
 
         /// <summary>
@@ -75,12 +72,15 @@ namespace cszmcaux
         /// </summary>
         public static void SetInputAt(string ip, int index, bool on)
         {
+            ControllerAt(ip).Inputs[index] = on;
+        }
+
+        private static SimController ControllerAt(string ip)
+        {
             lock (controllers)
             {
                 SimController c;
-                if (!controllers.TryGetValue(ip, out c))
-                    controllers[ip] = c = new SimController();
-                c.Inputs[index] = on;
+                return controllers.TryGetValue(ip, out c) ? c : controllers[ip] = new SimController();
             }
         }
 
@@ -150,9 +150,10 @@ namespace cszmcaux
         public static int ZAux_Direct_GetUserVar(IntPtr handle, string pVarName, ref float pfValue)
         {
             float value = 0;
-            int ret = Run(handle, 0, (c, a) => c.UserVars.TryGetValue(pVarName, out value));
+            bool held = false;
+            int ret = Run(handle, 0, (c, a) => held = c.UserVars.TryGetValue(pVarName, out value));
             pfValue = value;
-            return ret;
+            return ret != 0 || held ? ret : ErrParam;
         }
 
         public static int ZAux_Direct_SetUserVar(IntPtr handle, string pVarName, float fValue)

@@ -14,8 +14,8 @@ using Point3D = global::DriverLibrary.Point3D;
 namespace DriverManager.Tests
 {
     /// <summary>
-    /// The axes jobs on the sample unit's two motion cards (Axes_1 on ZMotionCard "Axes" at 127.0.0.11,
-    /// Axes_2 on ZMotionCardBus "AxesBus" at 127.0.0.12), through the in-process ZMotion stand-in.
+    /// The axes jobs on Axes_1 (ZMotionCard "Axes" at 127.0.0.11), through the in-process ZMotion
+    /// stand-in (AxesBusTests has Axes_2).
     /// Axes_1 loads its axes, inputs, outputs and no-fly zone from Resources/AxisMap/ZMAxis_D03.xml.
     /// </summary>
     [Collection("Axes")]
@@ -83,31 +83,6 @@ namespace DriverManager.Tests
             Assert.False(axes.SetUserVar("Speed", 1));
             Assert.False(axes.StopMoveAll());
             Assert.False(axes.MovePause("X"));
-        }
-
-        [Fact]
-        public void BusConnectsThenWaitsInIniBusAndTheMonitorSendsTheHeartbeat()
-        {
-            AxesComp bus = (AxesComp)ComponentsManager.Instance.ComponentDic["Axes_2"];
-            // IniBus writes a start flag and waits up to 60 s for a ready flag, both under hidden
-            // names: Initialize is left waiting there (the wait ends on its own bound).
-            Task<bool> initialize = Task.Run(() => bus.Initialize());
-            try
-            {
-                Assert.True(WaitFor(() => bus.Connected && zmcaux.UserVarsAt("127.0.0.12").ContainsValue(1f)));
-                Thread.Sleep(300);
-                Assert.False(initialize.IsCompleted);
-                Assert.False(zmcaux.UserVarsAt("127.0.0.12").ContainsKey("_reserveParam_2"));
-
-                // IsHeartbeat 1 in TableInfo/AxisInfo.xml: the monitor writes the heartbeat.
-                bus.StartCheckAxisStatus();
-                Assert.True(WaitFor(() => zmcaux.UserVarsAt("127.0.0.12").ContainsKey("Heartbeat")));
-                bus.StopCheckAxisStatus();
-            }
-            finally
-            {
-                bus.Close();
-            }
         }
 
         [Fact]
