@@ -1,5 +1,6 @@
 // Stand-in for a ZMotion motion controller reached over Ethernet, simulated in process (used by zmcaux).
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 
@@ -16,7 +17,7 @@ namespace cszmcaux
         public readonly bool[] Inputs = new bool[4096];
         public readonly bool[] InvertIn = new bool[4096];
         public readonly bool[] Outputs = new bool[4096];
-        public readonly Dictionary<string, float> UserVars = new Dictionary<string, float>();
+        public readonly IDictionary<string, float> UserVars = new ConcurrentDictionary<string, float>();
         public readonly Dictionary<string, int> Sdo = new Dictionary<string, int>();
         public int[] BaseAxes = new int[0];
 

@@ -61,7 +61,7 @@ namespace cszmcaux
         /// The user variables the controller at ip holds: the live table, where a test presets what
         /// the controller's program holds (the controller is made if it is not there yet).
         /// </summary>
-        public static Dictionary<string, float> UserVarsAt(string ip)
+        public static IDictionary<string, float> UserVarsAt(string ip)
         {
             return ControllerAt(ip).UserVars;
         }
