@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
 using System.Threading;
@@ -19,10 +18,13 @@ namespace DriverManager.Tests
     /// Axes_1 loads its axes, inputs, outputs and no-fly zone from Resources/AxisMap/ZMAxis_D03.xml.
     /// </summary>
     [Collection("Axes")]
-    public class AxesTests : IDisposable
+    public class AxesTests : AxesCardTests, IDisposable
     {
         private const string CardIp = "127.0.0.11";
-        private readonly AxesComp axes = (AxesComp)ComponentsManager.Instance.ComponentDic["Axes_1"];
+
+        public AxesTests() : base("Axes_1")
+        {
+        }
 
         public void Dispose()
         {
@@ -34,14 +36,6 @@ namespace DriverManager.Tests
                 zmcaux.SetInputAt(CardIp, i, false);
         }
 
-        private static bool WaitFor(Func<bool> condition)
-        {
-            Stopwatch watch = Stopwatch.StartNew();
-            while (!condition() && watch.ElapsedMilliseconds < 3000)
-                Thread.Sleep(20);
-            return condition();
-        }
-
         /// <summary>Initializes the card and starts the status monitor the waits read, as the host does.</summary>
         private void Start()
         {
@@ -50,25 +44,6 @@ namespace DriverManager.Tests
         }
 
         private HXAxis Axis(string name) => axes.GetAxisByType(name);
-
-        /// <summary>Where the axis stands on the controller (its feedback position).</summary>
-        private float At(string name)
-        {
-            HXAxis axis = Axis(name);
-            Assert.Equal(0, axes.card.GetPosition(axis));
-            return axis.Position;
-        }
-
-        /// <summary>Runs the job and samples where the axes stand until it ends; the job must succeed.</summary>
-        private List<float[]> Track(Func<bool> job, params string[] names)
-        {
-            Task<bool> run = Task.Run(job);
-            var points = new List<float[]>();
-            while (!run.Wait(10))
-                points.Add(names.Select(At).ToArray());
-            Assert.True(run.Result);
-            return points;
-        }
 
         [Fact]
         public void InitializeConnectsTheCardAndCloseRefusesLaterCalls()

@@ -15,17 +15,16 @@ namespace DriverManager.Tests
     /// TipSensor (4) and its drop valve the output DropValve (14) of Resources/AxisMap/ZMAxis_D03.xml.
     /// </summary>
     [Collection("Axes")]
-    public class TipsMotionTests : IDisposable
+    public class TipsMotionTests : AxesCardTests, IDisposable
     {
         private const string CardIp = "127.0.0.11";
-        private readonly AxesComp axes = (AxesComp)ComponentsManager.Instance.ComponentDic["Axes_1"];
         private readonly TipsComp motion = (TipsComp)ComponentsManager.Instance.ComponentDic["Tips_4"];
 
         /// <summary>
         /// Opens the card and starts its status monitor (the waits read the state it polls), as the
         /// host does, binds the tips to the card and puts a tip on the sensor.
         /// </summary>
-        public TipsMotionTests()
+        public TipsMotionTests() : base("Axes_1")
         {
             Assert.True(axes.Initialize());
             axes.StartCheckAxisStatus();
@@ -42,15 +41,7 @@ namespace DriverManager.Tests
         }
 
         /// <summary>Where the pump axis stands on the controller.</summary>
-        private float Pump
-        {
-            get
-            {
-                HXAxis axis = axes.GetAxisByType("Pump");
-                Assert.Equal(0, axes.card.GetPosition(axis));
-                return axis.Position;
-            }
-        }
+        private float Pump => At("Pump");
 
         [Fact]
         public void InitializeBindsTheCard()
