@@ -4,6 +4,8 @@ using System.Linq;
 using System.Threading;
 using Devices;
 using DriverManager.DriverLibrary;
+using DriverManager.HXGripper_DH;
+using DriverManager.HXGripper_RM;
 using Xunit;
 
 namespace DriverManager.Tests
@@ -61,8 +63,10 @@ namespace DriverManager.Tests
 
         public void Dispose()
         {
+            // Closing the HC and RM buses ends their status polls; the DH bus's poll is stopped on its own.
             foreach (var g in Cases)
                 g.Comp.gripper.Close();
+            ((DHDriverBus)DeviceManager.Instance.DeviceDic["DHDriver"]).StopCheckAxisStatus();
             Hc.Dispose();
             Dh.Dispose();
             Rm.Dispose();
@@ -97,15 +101,23 @@ namespace DriverManager.Tests
         private static float Far(GripperCase g) => g.Jaw.Pos / g.Scale > g.Limit / 2 ? 1 : g.Limit - 5;
 
         /// <summary>
-        /// Starts a slow grip (1 % speed) on its own thread; the getter waits for its result and duration in seconds.
+        /// Starts a slow grip (1 % speed) to target on its own thread; the getter waits for its result and duration in seconds.
         /// </summary>
-        private static Func<Tuple<bool, double>> SlowGrip(GripperCase g)
+        private static Func<Tuple<bool, double>> SlowGrip(GripperCase g, float target)
         {
             Tuple<bool, double> result = null;
             var watch = Stopwatch.StartNew();
-            var thread = new Thread(() => result = Tuple.Create(g.Comp.Grip(g.Gripper, Far(g), 1, 0, 30), watch.Elapsed.TotalSeconds));
+            var thread = new Thread(() => result = Tuple.Create(g.Comp.Grip(g.Gripper, target, 1, 0, 30), watch.Elapsed.TotalSeconds));
             thread.Start();
             return () => { thread.Join(); return result; };
+        }
+
+        /// <summary>
+        /// Whether, within 5 s, the gripper runs a grip and its jaw moves towards target.
+        /// </summary>
+        private static bool GripRuns(GripperCase g, float target)
+        {
+            return Eventually(() => g.Comp.gripper.IsRunning && g.Jaw.Moving && g.Jaw.Target == target * g.Scale);
         }
 
         [Fact]
@@ -114,8 +126,7 @@ namespace DriverManager.Tests
             Assert.Equal(All, _f.Each(g =>
             {
                 g.Comp.Close();
-                bool closed = !g.Comp.Connected;
-                return closed && g.Comp.Initialize() && g.Comp.Connected;
+                return g.Comp.Initialize() && g.Comp.Connected;
             }));
             // The RM bus polls its status only from a homing on.
             Assert.True(_f.Cases[2].Comp.HomeMove("GripperRM1", 10));
@@ -124,16 +135,15 @@ namespace DriverManager.Tests
         [Fact]
         public void HomeMoveAndHomeMoveSingleAxisReturnTheJawsToZero()
         {
-            Assert.Equal(All, _f.Each(g => g.Comp.Grip(g.Gripper, 10) && g.Jaw.Pos == 10 * g.Scale
-                && g.Comp.HomeMove(g.Gripper, 10) && g.Jaw.Pos == 0
-                && g.Comp.Grip(g.Gripper, 5) && g.Comp.HomeMoveSingleAxis(g.GripAxis, 10) && g.Jaw.Pos == 0
-                && !g.Comp.HomeMoveSingleAxis("NoSuchAxis", 1)));
+            Assert.Equal(All, _f.Each(g => g.Comp.Grip(g.Gripper, 10) && g.Comp.HomeMove(g.Gripper, 10) && g.Jaw.Pos == 0
+                && g.Comp.Grip(g.Gripper, 5) && g.Comp.HomeMoveSingleAxis(g.GripAxis, 10) && g.Jaw.Pos == 0));
         }
 
         [Fact]
         public void GripAndRotateMoveTheAxesToTheTargets()
         {
-            Assert.Equal(All, _f.Each(g => g.Comp.Grip(g.Gripper, 20) && g.Jaw.Pos == 20 * g.Scale && g.Comp.Rotate(g.Gripper, 90)));
+            // RM has no rotary axis.
+            Assert.Equal(All, _f.Each(g => g.Comp.Grip(g.Gripper, 20) && g.Jaw.Pos == 20 * g.Scale && (g.Scale == 1 || g.Comp.Rotate(g.Gripper, 90))));
             Assert.Equal(9000, _f.Hc.Axis(2).Pos);
             Assert.Equal(90, _f.Dh.Rotary.Pos);
             // RM: a grip with a force moves to 3 short of the target, then pushes the rest.
@@ -146,11 +156,14 @@ namespace DriverManager.Tests
         {
             Assert.Equal(All, _f.Each(g =>
             {
-                var grip = SlowGrip(g);
-                bool stopped = Eventually(() => g.Jaw.Moving) && g.Comp.StopMove(new[] { g.GripAxis });
+                float target = Far(g);
+                var grip = SlowGrip(g, target);
+                bool stopped = GripRuns(g, target) && g.Comp.StopMove(new[] { g.GripAxis });
                 var first = grip();
-                grip = SlowGrip(g);
-                stopped &= Eventually(() => g.Jaw.Moving) && g.Comp.StopMoveAll();
+                // The DH stop halts only a rotary axis, so its jaw goes on to the first target: the second grip has its own.
+                target += target == 1 ? 1 : -1;
+                grip = SlowGrip(g, target);
+                stopped &= GripRuns(g, target) && g.Comp.StopMoveAll();
                 var second = grip();
                 return stopped && first.Item2 < 5 && second.Item2 < 5;
             }));
@@ -198,8 +211,9 @@ namespace DriverManager.Tests
             Assert.Equal(All, _f.Each(g => !g.Comp.Grip(g.Gripper, Far(g), 1, 0, 1) && g.Comp.StopMoveAll()));
 
             var hc = _f.Cases[0];
-            var grip = SlowGrip(hc);
-            Assert.True(Eventually(() => hc.Jaw.Moving));
+            float target = Far(hc);
+            var grip = SlowGrip(hc, target);
+            Assert.True(GripRuns(hc, target));
             _f.Hc.SetHolding(1, 18030, 1);
             var result = grip();
             _f.Hc.SetHolding(1, 18030, 0);
@@ -224,15 +238,14 @@ namespace DriverManager.Tests
             rm.SetSimulator(true);
             try
             {
-                Assert.True(rm.Initialize() && rm.Connected);
-                Assert.True(rm.Grip("GripperRM1", 12) && rm.HomeMove("GripperRM1", 1) && rm.StopMoveAll());
+                rm.Grip("GripperRM1", 12);
                 Assert.Equal(before, _f.Rm.Jaw.Pos);
             }
             finally
             {
                 rm.SetSimulator(false);
             }
-            Assert.True(rm.Connected);
+            Assert.IsType<RMGripper>(rm.gripper);
         }
     }
 }

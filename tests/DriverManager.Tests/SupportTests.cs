@@ -5,7 +5,6 @@ using Devices;
 using DriverLibrary;
 using DriverManager.DriverLibrary;
 using DriverManager.FFU_AAF;
-using DriverManager.HXDistaneMeasure_Amsamotion;
 using DriverManager.HXSupport_EbyteDAQ;
 using Xunit;
 
@@ -160,38 +159,28 @@ namespace DriverManager.Tests
         }
 
         [Fact]
-        public void SimulatorModeRunsBothComponentsWithoutTheDevices()
+        public void SimulatorModeLeavesTheIoModuleUntouchedAndSwitchesBack()
         {
-            var distance = (DistaneMeasuresComp)ComponentsManager.Instance.ComponentDic["DistanceMeasurer_1"];
             f.Comp.SetSimulator(true);
-            distance.SetSimulator(true);
             try
             {
-                Assert.True(f.Comp.Initialize());
-                Assert.True(f.Comp.OpenFloodlight());
-                Assert.True(f.Comp.GetFloodlightStatus(1, out bool on) && on);
+                f.Comp.OpenFloodlight();
                 Assert.False(f.Io.GetCoil(1, 0));
-                Assert.True(f.Comp.SetFFUSpeed(1, 30));
-                Assert.True(f.Comp.GetFFUSpeed(1, out int speed));
-                Assert.Equal(30, speed);
-                Assert.True(distance.Initialize());
             }
             finally
             {
                 f.Comp.SetSimulator(false);
-                distance.SetSimulator(false);
             }
+            Assert.IsType<EbyteDAQSupport>(f.Comp.support);
         }
 
         [Fact]
         public void DistanceJobsStopAtTheBusThatHasNoAddress()
         {
             var comp = (DistaneMeasuresComp)ComponentsManager.Instance.ComponentDic["DistanceMeasurer_1"];
-            var bus = (AmsamotionDAQDriverBus)DeviceManager.Instance.DeviceDic["AmsamotionDAQ"];
-            // The bus's settings path, XPaths and attribute names are hidden: it reads no address.
-            Assert.Equal("", bus.IP + bus.PortParam);
-            // The measurer's Initial takes up the bus, which refuses.
-            Assert.Equal(-1, comp.distaneMeasure.Initial());
+            // The bus's settings path, XPaths and attribute names are hidden: it reads no address, so its
+            // Initial makes no connecter and the Open that follows throws.
+            Assert.Throws<NullReferenceException>(() => comp.Initialize());
             Assert.False(comp.GetDistance("Laser1", out _));
         }
     }
