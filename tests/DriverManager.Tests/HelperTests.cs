@@ -29,34 +29,53 @@ namespace DriverManager.Tests
         [Fact]
         public void LogConfigureWritesLogsAndRemovesOldFiles()
         {
+            bool hadLogs = Directory.Exists("Logs");
             Directory.CreateDirectory("Logs");
             var old = Path.Combine("Logs", "old.log");
+            var log = Path.Combine("Logs", "test.log");
             File.WriteAllText(old, "old");
             File.SetCreationTime(old, DateTime.Now.AddDays(-10));
             File.SetLastWriteTime(old, DateTime.Now.AddDays(-10));
-            var config = Path.Combine(Path.GetTempPath(), "dm-log4net.config");
+            var config = Path.Combine(Path.GetTempPath(), "dm-log4net-" + Guid.NewGuid().ToString("N") + ".config");
             File.WriteAllText(config, "<log4net><appender name=\"f\" type=\"log4net.Appender.FileAppender\"><file value=\"Logs/test.log\" />"
                 + "<layout type=\"log4net.Layout.PatternLayout\"><conversionPattern value=\"%level %message%newline\" /></layout></appender>"
                 + "<root><level value=\"ALL\" /><appender-ref ref=\"f\" /></root></log4net>");
+            try
+            {
+                LogHelper.Configure(config, 7);
+                LogHelper.Error("open failed", new Exception("A", new Exception("B")));
 
-            LogHelper.Configure(config, 7);
-            LogHelper.Error("open failed", new Exception("A", new Exception("B")));
-            log4net.LogManager.Shutdown();
-
-            Assert.False(File.Exists(old));
-            Assert.Contains("ERROR open failed-LastException:A-Exception:B", File.ReadAllText(Path.Combine("Logs", "test.log")));
+                Assert.False(File.Exists(old));
+                Assert.Contains("ERROR open failed-LastException:A-Exception:B", File.ReadAllText(log));
+            }
+            finally
+            {
+                // Closes the file appender and leaves logging unconfigured, as the tests found it.
+                log4net.LogManager.GetRepository().ResetConfiguration();
+                File.Delete(config);
+                File.Delete(log);
+                if (!hadLogs)
+                    Directory.Delete("Logs", true);
+            }
         }
 
         [Fact]
         public void IniWriteThenRead()
         {
             var file = Path.Combine(Path.GetTempPath(), "dm-" + Guid.NewGuid().ToString("N") + ".ini");
-            IniHelp.WriteString("Pump", "Speed", "120", file);
-            IniHelp.WriteString("Pump", "名称", "泵一", file);
-            IniHelp.WriteString("Pump", "Speed", "80", file);
-            Assert.Equal("80", IniHelp.GetString("Pump", "Speed", "x", file));
-            Assert.Equal("泵一", IniHelp.GetString("Pump", "名称", "x", file));
-            Assert.Equal("x", IniHelp.GetString("Valve", "Speed", "x", file));
+            try
+            {
+                IniHelp.WriteString("Pump", "Speed", "120", file);
+                IniHelp.WriteString("Pump", "名称", "泵一", file);
+                IniHelp.WriteString("Pump", "Speed", "80", file);
+                Assert.Equal("80", IniHelp.GetString("Pump", "Speed", "x", file));
+                Assert.Equal("泵一", IniHelp.GetString("Pump", "名称", "x", file));
+                Assert.Equal("x", IniHelp.GetString("Valve", "Speed", "x", file));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
 
         [Fact]

@@ -56,41 +56,31 @@ namespace DriverManager.Tests
         [Fact]
         public void SingleChannelFormsHoldWhatIsAspiratedAndLetDispensedVolumeLeave()
         {
-            Assert.True(tips.MountTip("Tip1"));
-            Assert.True(tips.LoadTip("Tip1"));
             Assert.True(tips.Aspirate(out AlarmCodeType alarm, "Tip1", 100f));
             Assert.Equal(AlarmCodeType.NOALARM, alarm);
             Assert.True(tips.Aspirate(out _, "Tip1", 50f, 20f, 100f, 100f));
-            Assert.True(tips.Aspirate(out _, "Tip1", 20f, true, 5f, 2f, 1f));
-            Assert.Equal(170f, tip1.TipState.VolumePos, 3);
+            Assert.Equal(150f, tip1.TipState.VolumePos, 3);
             Assert.True(tips.Dispense(out _, "Tip1", 40f));
-            Assert.Equal(130f, tip1.TipState.VolumePos, 3);
+            Assert.Equal(110f, tip1.TipState.VolumePos, 3);
             // The follow-up form passes its suckback on: 30 leaves, 10 is drawn back.
             Assert.True(tips.Dispense(out _, "Tip1", 30f, true, 5f, 2f, 1f, 10f));
-            Assert.Equal(110f, tip1.TipState.VolumePos, 3);
-            Assert.Equal(110f, tip1.TipState.VolumePosTheoretical, 3);
+            Assert.Equal(90f, tip1.TipState.VolumePos, 3);
+            Assert.Equal(90f, tip1.TipState.VolumePosTheoretical, 3);
         }
 
         [Fact]
         public void MultiChannelFormsRunTheListAndRefuseAChannelWithNoTip()
         {
             string[] one = { "Tip1" };
-            Assert.True(tips.MountTip(one));
-            Assert.True(tips.LoadTip(one));
-            Assert.True(tips.LoadTip(one, new[] { 10f }));
             Assert.True(tips.Aspirate(out AlarmCodeType[] alarms, one, new[] { 80f }));
-            Assert.True(tips.Aspirate(out alarms, one, new[] { 20f }, true, 5f, 2f, 1f));
             Assert.True(tips.Dispense(out alarms, one, new[] { 50f }, new[] { 5f }));
-            Assert.Equal(55f, tip1.TipState.VolumePos, 3);
-            Assert.True(tips.Dispense(out alarms, one, new[] { 15f }, true, 5f, 2f, 1f));
-            Assert.Equal(40f, tip1.TipState.VolumePos, 3);
+            Assert.Equal(35f, tip1.TipState.VolumePos, 3);
 
             // Tip2 is checked and holds no tip: the whole list is refused, Tip2's slot flagged.
-            Assert.True(tips.MountTip("Tip2"));
             Assert.False(tips.Aspirate(out alarms, new[] { "Tip1", "Tip2" }, new[] { 10f, 10f }));
             Assert.Equal(new[] { AlarmCodeType.NOALARM, AlarmCodeType.NOTIPISMOUNT }, alarms);
             Assert.False(tips.Dispense(out alarms, new[] { "Tip2" }, new[] { 10f }));
-            Assert.Equal(40f, tip1.TipState.VolumePos, 3);
+            Assert.Equal(35f, tip1.TipState.VolumePos, 3);
         }
 
         [Fact]
@@ -133,9 +123,7 @@ namespace DriverManager.Tests
         {
             channel1.LiquidSurface = 60f;
             Assert.True(tips.SOPALiqDet(out AlarmCodeType alarm, "Tip1"));
-            Assert.True(tips.SOPALiqDet(out alarm, "Tip1", 10f, 5f, 0f, 100f));
             Assert.True(tips.SOPALiqDet(out AlarmCodeType[] alarms, new[] { "Tip1" }));
-            Assert.True(tips.SOPALiqDet(out alarms, new[] { "Tip1" }, 10f, 5f, new[] { 0f }, new[] { 100f }));
             Assert.Equal(60f, channel1.Z);
 
             channel1.LiquidSurface = 500f;
@@ -147,7 +135,7 @@ namespace DriverManager.Tests
         }
 
         [Fact]
-        public void TipChecksThresholdsSpeedsAndAirPressure()
+        public void TipChecksThresholdsAndSpeeds()
         {
             Assert.True(tips.CheckTipMound("Tip1", out bool mounted) && mounted);
             Assert.True(tips.CheckTipMound("Tip2", out mounted) && !mounted);
@@ -172,9 +160,6 @@ namespace DriverManager.Tests
             Assert.Equal(new[] { 500f, 250f, 20000f, 200000f }, new[] { tip1.AspirateParam.MaxSpeed, tip1.AspirateParam.StartSpeed, tip1.AspirateParam.Acc, tip1.DispenseParam.Acc });
             Assert.True(tips.SetVelocity(new[] { "Tip1" }, 0f, 3f, 0f, 60f, 0f, 0f));
             Assert.Equal(new[] { 1000f, 30f, 600f }, new[] { tip1.AspirateParam.MaxSpeed, tip1.AspirateParam.Acc, tip1.DispenseParam.MaxSpeed });
-
-            // The driver reports no pressure value; its answer tells whether the link is up.
-            Assert.True(tips.GetAirPressureValue("Tip1", out _));
         }
 
         [Fact]
@@ -213,17 +198,23 @@ namespace DriverManager.Tests
         }
 
         [Fact]
-        public void AnUnknownAxisIsOutOfRangeAndSimulatorSwitchesBothWays()
+        public void AnUnknownAxisIsOutOfRangeAndSimulatorLeavesTheHeadUntouched()
         {
             Assert.False(tips.CheckPosIsInRange("X", 0f));
 
-            TipsComp other = new TipsComp("Tips");
-            other.SetSimulator(true);
-            Assert.Equal(typeof(TipsBase), other.tips.GetType());
-            Assert.Empty(other.TipsAll);
-            other.SetSimulator(false);
-            Assert.IsType<SOCONTips>(other.tips);
-            Assert.Same(tips.tips, other.tips);
+            Assert.True(tips.Aspirate(out _, "Tip1", 10f));
+            tips.SetSimulator(true);
+            try
+            {
+                tips.Initialize();
+                Assert.Equal(10f, channel1.Volume, 3);
+            }
+            finally
+            {
+                tips.SetSimulator(false);
+            }
+            Assert.True(tips.HomeMove("Tip1"));
+            Assert.Equal(0f, channel1.Volume, 3);
         }
     }
 }

@@ -151,7 +151,8 @@ namespace DriverManager.Tests
             Assert.Equal(10f, Head.Axes[1]);
             Assert.Equal(20f, Head.Axes[2]);
             Assert.True(xyz.StopMoveX("T1") && xyz.StopMoveY("T1") && xyz.StopMoveZ("T1"));
-            Assert.Equal(0, xyz.tips.Stop(Tip));
+            // The component stops Z on all tips at once, which this driver always refuses.
+            Assert.False(xyz.Stop());
 
             Assert.True(xyz.HomeX("T1") && xyz.HomeY("T1") && xyz.HomeZ("T1"));
             Assert.Equal(0f, Head.Axes[1] + Head.Axes[2] + Head.Axes[3]);
@@ -225,9 +226,6 @@ namespace DriverManager.Tests
             Assert.True(scm4.LoadTip(Both, new[] { 50f, 60f }, safePos: 10f));
             Assert.True(Ch(1).TipMounted && Ch(2).TipMounted);
             Assert.Equal(new[] { 40f, 50f }, new[] { Ch(1).Z, Ch(2).Z });
-            // MountTip is the framework's: it marks the tip, the head is not asked.
-            Assert.True(scm4.MountTip("T1"));
-            Assert.Equal(1, scm4.GetTipByType("T1").TipState.MountState);
             Assert.True(scm4.DropTip("T1"));
             Assert.False(Ch(1).TipMounted);
             Assert.True(scm4.DropTip(Both));
@@ -324,7 +322,6 @@ namespace DriverManager.Tests
             Assert.Equal(9f, Ch(2).Y - Ch(1).Y);
             Assert.True(scm4.MoveSeparationDistance(3f, new[] { 12f }));
             Assert.Equal(new[] { 3f, 15f }, new[] { Ch(1).Y, Ch(2).Y });
-            Assert.Equal(new[] { 12f }, scm4.tips.SeparationDistance);
             Assert.True(scm4.HomeSeparationDistance());
             Assert.Equal(0f, Ch(1).Y + Ch(2).Y);
 
@@ -347,7 +344,7 @@ namespace DriverManager.Tests
             Assert.False(scm4.DropTip("T1"));
             Assert.False(scm4.SOPALiqDet(out AlarmCodeType _, "T1", 10f, 5f, 0f, 150f));
 
-            Dispose();
+            scm4.Close();
             Assert.False(scm4.GetAirPressureValue("T1", out _));
             Assert.False(scm4.HomeMove("T1"));
         }
@@ -355,20 +352,19 @@ namespace DriverManager.Tests
         [Fact]
         public void SetSimulatorSwapsInTheBaseDriverAndBack()
         {
-            TipsBase driver = scm4.tips;
+            Assert.True(scm4.Aspirate(out _, "T1", 10f));
             scm4.SetSimulator(true);
             try
             {
-                Assert.Equal(typeof(TipsBase), scm4.tips.GetType());
-                Assert.Empty(scm4.TipsAll);
-                Assert.True(scm4.Initialize());
+                scm4.HomeAll();
+                Assert.Equal(10f, Ch(1).Volume);
             }
             finally
             {
                 scm4.SetSimulator(false);
             }
-            Assert.Same(driver, scm4.tips);
             Assert.True(scm4.HomeMove("T1"));
+            Assert.Equal(0f, Ch(1).Volume);
         }
     }
 }

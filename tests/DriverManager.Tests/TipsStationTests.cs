@@ -132,12 +132,20 @@ namespace DriverManager.Tests
             Assert.Equal(0f, channel.Volume);
 
             // The loader reads no tip-detection flag; with the host's, the pump is asked.
-            callavio.GetTipByType("Tip1").IsCheckTip = true;
-            Assert.True(callavio.CheckTipMound("Tip1", out bool mounted) && mounted);
-            Assert.True(callavio.DropTip("Tip1"));
-            Assert.False(channel.Tip);
-            Assert.True(callavio.CheckTipMound("Tip1", out mounted));
-            Assert.False(mounted);
+            HXTip tip = callavio.GetTipByType("Tip1");
+            tip.IsCheckTip = true;
+            try
+            {
+                Assert.True(callavio.CheckTipMound("Tip1", out bool mounted) && mounted);
+                Assert.True(callavio.DropTip("Tip1"));
+                Assert.False(channel.Tip);
+                Assert.True(callavio.CheckTipMound("Tip1", out mounted));
+                Assert.False(mounted);
+            }
+            finally
+            {
+                tip.IsCheckTip = false;
+            }
         }
 
         [Fact]

@@ -6,8 +6,8 @@ using DataRWDalDrive.DB;
 namespace DriverManager.Tests
 {
     /// <summary>
-    /// Gives each test a fresh database made from the shipped schema and forgets the cached unit
-    /// record before and after it.
+    /// Gives each test a fresh database made from the shipped schema, deleted afterwards, and forgets
+    /// the cached unit record before and after it.
     /// </summary>
     public abstract class UnitDatabaseTest : IDisposable
     {
@@ -20,6 +20,7 @@ namespace DriverManager.Tests
         public void Dispose()
         {
             ResetUnitCache();
+            File.Delete(SqliteHelper.DatabaseFile);
             SqliteHelper.DatabaseFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DriverManager.db");
         }
 
