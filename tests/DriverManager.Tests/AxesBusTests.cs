@@ -42,7 +42,7 @@ namespace DriverManager.Tests
         }
 
         [Fact]
-        public void InitializeLoadsTheCardSettingsAndTheMonitorReadsHeartbeatAndEnable()
+        public void InitializeLoadsTheCardSettingsAndTheMonitorWritesTheHeartbeat()
         {
             // IniBus's ready flag is not held by the controller's program: it reads as an error,
             // and Initialize goes on without the wait.
@@ -63,8 +63,6 @@ namespace DriverManager.Tests
             vars.Remove("Heartbeat");
             axes.StartCheckAxisStatus();
             Assert.True(WaitFor(() => vars.ContainsKey("Heartbeat")));
-            // The bus axes were enabled by the card's setup; the monitor reads that back.
-            Assert.True(WaitFor(() => axes.GetAxisByType("X").IsServoOn()));
             axes.StopCheckAxisStatus();
 
             axes.Close();

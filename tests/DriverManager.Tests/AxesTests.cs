@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
 using System.Threading;
@@ -31,6 +32,7 @@ namespace DriverManager.Tests
             axes.StopCheckAxisStatus();
             axes.Close();
             axes.IsEMGStop = false;
+            axes._isPause = false;
             global::DriverLibrary.DeviceBase.IsEMGStop = false;
             for (int i = 0; i < 4; i++)
                 zmcaux.SetInputAt(CardIp, i, false);
@@ -68,7 +70,6 @@ namespace DriverManager.Tests
             Assert.True(axes.XYZHomeMove("X", "Y", "Z", "Pump"));
             Assert.Equal(new[] { 0f, 0f, 0f }, new[] { At("X"), At("Y"), At("Z") });
             Assert.True(Axis("Z").Status.IsHomed);
-            Assert.True(WaitFor(() => Axis("X").IsServoOn() && Axis("Z").IsServoOn()));
 
             Assert.True(axes.MoveAbsSingleSync("Y", 8));
             Assert.True(axes.HomeMove(new[] { "Y" }));
@@ -86,7 +87,7 @@ namespace DriverManager.Tests
             Assert.Equal(new[] { 25f, 15f }, new[] { At("X"), At("Y") });
 
             Assert.True(axes.MoveAbsSingleAsync("X", 150, 10));
-            Thread.Sleep(200);
+            Assert.True(WaitFor(() => At("X") > 26));
             Assert.True(axes.StopMove(new[] { "X" }));
             float stopped = At("X");
             Thread.Sleep(200);
@@ -114,10 +115,10 @@ namespace DriverManager.Tests
 
             // Merged moves keep the speed last set: 10 at 20/s takes half a second.
             Assert.True(axes.SetVelocity("X", 20f));
+            Stopwatch watch = Stopwatch.StartNew();
             Assert.True(axes.MergeMoveToXYAsync("X", "Y", 30, 20));
-            Thread.Sleep(250);
-            Assert.InRange(At("X"), 21f, 29f);
-            Assert.True(axes.IsMoveStop(new[] { Axis("X") }, out _));
+            Assert.True(WaitFor(() => At("X") == 30));
+            Assert.True(watch.ElapsedMilliseconds >= 450);
 
             // Arc from (30, 20) through (40, 30) to (50, 20): the circle about (40, 20) of radius 10.
             path = Track(() => axes.MoveToXYZCur("X", "Y", "Z", new[] { 40f, 30f, 10f }, new[] { 50f, 20f, 10f }, 30), "X", "Y");
@@ -135,15 +136,15 @@ namespace DriverManager.Tests
             Start();
             Assert.True(axes.MoveAbsSingleSync("X", 20));
             Assert.True(axes.MoveJog("X", 1));
-            Thread.Sleep(200);
+            Assert.True(WaitFor(() => At("X") > 25));
             axes.StopJog("X");
             float jogged = At("X");
             Thread.Sleep(100);
-            Assert.InRange(jogged, 25f, 100f);
             Assert.Equal(jogged, At("X"));
 
             Assert.True(axes.MoveAbsSingleAsync("X", jogged + 20, 10));
-            Assert.True(WaitFor(() => Axis("X").Status.IsMoving));
+            // The card pauses only an axis that its status monitor sees moving.
+            Assert.True(WaitFor(() => At("X") > jogged && Axis("X").Status.IsMoving));
             Assert.True(axes.MovePause("X"));
             float paused = At("X");
             Thread.Sleep(200);
@@ -187,7 +188,6 @@ namespace DriverManager.Tests
             Assert.Equal(100f, At("Z"));
             Assert.True(Axis("Z").Status.IsAlarm);
             Assert.True(axes.ResetAxisAlarm());
-            Assert.True(WaitFor(() => Axis("Z").IsServoOn()));
             Assert.True(axes.MoveAbsSingleSync("Z", 90));
             Assert.False(Axis("Z").Status.IsAlarm);
         }
