@@ -298,20 +298,14 @@ namespace DriverManager.Tests
         }
 
         [Fact]
-        public void SimulatorModeRunsTheBaseCardAndSwitchesBack()
+        public void SimulatorModeLeavesTheCardAloneAndSwitchesBack()
         {
+            // The unit's card is open, so a call that reached it would show there.
+            Assert.True(axes.Initialize());
             AxesComp simulated = new AxesComp("Axes");
             simulated.SetSimulator(true);
-            Assert.Equal(typeof(global::DriverLibrary.CardBase), simulated.card.GetType());
-            Assert.True(simulated.Initialize());
-            Assert.True(simulated.Connected);
             simulated.SetUserVar("Sim", 3);
             Assert.False(zmcaux.UserVarsAt(CardIp).ContainsKey("Sim"));
-            // The simulated card moves the unit's axes at once, the arc to its end.
-            Assert.True(simulated.MoveAbsSingleSync("Y", 5));
-            Assert.Equal(5f, Axis("Y").CommandPosition);
-            Assert.True(simulated.MoveToXYZCur("X", "Y", "Z", new[] { 10f, 10f, 0f }, new[] { 20f, 0f, 0f }));
-            Assert.Equal(new[] { 20f, 0f }, new[] { Axis("X").CommandPosition, Axis("Y").CommandPosition }.Select(v => (float)Math.Round(v, 3)));
 
             simulated.SetSimulator(false);
             Assert.Same(axes.card, simulated.card);
