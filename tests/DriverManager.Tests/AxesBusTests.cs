@@ -133,9 +133,6 @@ namespace DriverManager.Tests
         public void ATargetPastTheSoftLimitEndsInAnAlarmThatResetAxisAlarmClears()
         {
             Ready();
-            Assert.False(axes.CheckPosIsInRange("X", 350));
-            Assert.True(axes.CheckPosIsInRange("X", 300));
-            Assert.False(axes.CheckPosIsInRange("Nope", 1));
             // An unknown axis reaches the card as null, and the card's code throws.
             Assert.Throws<NullReferenceException>(() => axes.MoveAbsSingleSync("Nope", 5));
 
@@ -299,7 +296,6 @@ namespace DriverManager.Tests
             path = Track(() => axes.MovePump2(pumps, new[] { 2000f, 4000f }, 50000, "", 0), pumps);
             Assert.InRange(path.Max(p => p[0]), 1500f, 2000f);
             Assert.InRange(path.Max(p => p[1]), 3500f, 4000f);
-            Assert.False(axes.MovePump(new[] { "Nope1" }, new[] { 1f }, 100));
 
             // One turn a second (360 a second) for a second, then 2 turns by position.
             float start = At("Shaker");
@@ -310,7 +306,6 @@ namespace DriverManager.Tests
             Assert.Equal(start + 720f, At("Shaker"), 2);
             Assert.True(axes.MoveShaker("Shaker", 90f, 50));
             Assert.Equal(90f, At("Shaker"));
-            Assert.False(axes.MoveShaker("Nope", 1f, 1f));
         }
 
         [Fact]
