@@ -17,7 +17,6 @@ namespace DriverManager.Tests
     public class AxesBusTests : AxesCardTests, IDisposable
     {
         private const string CardIp = "127.0.0.12";
-        private static bool homed;
 
         public AxesBusTests() : base("Axes_2")
         {
@@ -31,14 +30,14 @@ namespace DriverManager.Tests
             global::DriverLibrary.DeviceBase.IsEMGStop = false;
         }
 
-        /// <summary>Connected, with the status monitor running (the moves wait on it).</summary>
+        /// <summary>Connected, with the status monitor running (the moves wait on it); homed if asked.</summary>
         private void Ready(bool home = false)
         {
             if (!axes.Connected)
                 Assert.True(axes.Initialize());
             axes.StartCheckAxisStatus();
-            if (home && !homed)
-                Assert.True(homed = axes.HomeMove(new[] { "X", "Y", "Z" }));
+            if (home)
+                Assert.True(axes.HomeMove(new[] { "X", "Y", "Z" }));
         }
 
         [Fact]
