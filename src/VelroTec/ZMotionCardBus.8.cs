@@ -78,9 +78,10 @@ namespace DriverManager.VelroTec
                 {
                     ret += zmcaux.ZAux_Direct_Single_Datum(this.g_handle, axis.MotionNum, axis.HomeParam.HomeMode);
                 }
-                // The status poll marks the axis homed once bit 6 is off after this command.
+                // The command counts only when the home calls succeeded; the status poll then marks
+                // the axis homed when it sees it stand with bit 6 off.
                 axis.Status.IsHomed = false;
-                axis.Status.HomeCommand = true;
+                axis.Status.HomeCommand = ret == 0;
                 return ret;
             }
 

@@ -118,7 +118,9 @@ namespace DriverManager.VelroTec
                     {
                         axis.Status.Moving = idle == 0;
                         axis.Status.Homing = (axisStatus >> 6 & 1) == 1;
-                        if (axis.Status.HomeCommand && !axis.Status.Homing)
+                        // A home command ends on the poll that sees the axis stand with the homing
+                        // bit off: the axis is homed.
+                        if (axis.Status.HomeCommand && idle != 0 && !axis.Status.Homing)
                         {
                             axis.Status.IsHomed = true;
                             axis.Status.HomeCommand = false;

@@ -103,6 +103,22 @@ namespace DriverManager.Tests
         }
 
         [Fact]
+        public void AHomeTheControllerRefusesIsNotReportedHomed()
+        {
+            Ready();
+            axes.StopCheckAxisStatus();
+            // The controller has dropped the link the card holds, so it refuses the pump's home calls.
+            zmcaux.ZAux_Close(((VelroTec.ZMotionCardBus)axes.card).Handle);
+            var pump = axes.GetAxisByType("左泵1");
+            Assert.NotEqual(0, axes.card.HomeMove(pump));
+            // Connected again, the monitor sees the pump stand with no homing under way.
+            axes.Close();
+            Ready();
+            Assert.True(axes.MoveAbsSingleSync("左泵1", 100));
+            Assert.False(pump.Status.IsHomed);
+        }
+
+        [Fact]
         public void SingleAxisMovesStandWhereSentAndStopOnRequest()
         {
             Ready();
