@@ -7,8 +7,9 @@ namespace DriverLibrary
 {
     /// <summary>
     /// Base of the motion cards: their axes, inputs, outputs and no-fly zones, and the card calls.
-    /// The virtuals are the simulator: they succeed without hardware and leave each axis where it
-    /// was sent.
+    /// The arc and the spiral are written here for every card: they move through the card's own
+    /// line moves. The other virtuals are the simulator: they succeed without hardware and leave
+    /// each axis where it was sent.
     /// </summary>
     public class CardBase : DeviceBase
     {

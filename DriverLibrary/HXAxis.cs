@@ -172,7 +172,10 @@ namespace DriverLibrary
 
             public DateTime UpdateTime { get; set; }
 
-            /// <summary>Homing, or a home command not yet seen running.</summary>
+            /// <summary>
+            /// Homing, or a home command still under way: HomeCommand stays set until the status
+            /// poll sees homing end.
+            /// </summary>
             public bool IsHomeRunning => IsHoming || HomeCommand;
 
             public int StatusCode { get => StatusValue; set => StatusValue = value; }
@@ -222,7 +225,10 @@ namespace DriverLibrary
             /// <summary>A servo drive alarm seen on the last poll only.</summary>
             public bool IsServoSuspectedAlarm { get; set; }
 
-            /// <summary>The chained move of this axis was triggered and ended.</summary>
+            /// <summary>
+            /// Whether the axis stands still, as the bus card's status poll reads it on every poll;
+            /// the bus card's chained moves clear it and wait for it to be set again.
+            /// </summary>
             public bool axisIsOnTrigger { get; set; }
 
             public bool axisInMotion => IsMoving;
