@@ -281,80 +281,121 @@ namespace DriverLibrary
         public virtual int GetAxisEnabled(HXAxis axis) => 0;
 
         /// <summary>
-        /// Arc from where the axes stand through the middle point to endPos, in short line moves
-        /// of at most 10 degrees (one line when the three points lie in a line).
+        /// Arc of the X, Y and Z axes from where they stand through the middle point to the end
+        /// point, on the circle through the three points, as line moves of at most 10 degrees each.
+        /// When the three points lie on a line, one line move to the end point.
         /// </summary>
         public virtual int MoveToXYZCurAsync(HXAxis[] axises, float[] middlePos, float[] endPos, int speedRatio)
         {
-            double[] p = StartOf(axises), u = Sub(Vec(middlePos), p), v = Sub(Vec(endPos), p), w = Cross(u, v);
-            double ww = Dot(w, w);
-            if (ww < 1e-9)
+            double[] start = CommandPositions(axises);
+            double[] toMiddle = new double[3];
+            double[] toEnd = new double[3];
+            for (int i = 0; i < 3; i++)
+            {
+                toMiddle[i] = middlePos[i] - start[i];
+                toEnd[i] = endPos[i] - start[i];
+            }
+            // The normal of the plane through the three points: zero when they lie on a line.
+            double[] normal = Cross(toMiddle, toEnd);
+            double normalSquared = Dot(normal, normal);
+            if (normalSquared < 1e-9)
                 return MoveAsync_Line_Abs(axises, endPos, speedRatio);
-            // Centre of the circle through the three points, e1/e2 its axes in their plane.
-            double[] c = Add(p, Add(Cross(v, w), Dot(u, u) / (2 * ww), Cross(w, u), Dot(v, v) / (2 * ww)));
-            double[] r0 = Sub(p, c);
-            double radius = Math.Sqrt(Dot(r0, r0));
-            double[] e1 = Add(r0, 1 / radius, r0, 0), e2 = Cross(Add(w, 1 / Math.Sqrt(ww), w, 0), e1), re = Sub(Vec(endPos), c);
-            double angle = Math.Atan2(Dot(re, e2), Dot(re, e1));
+
+            // The centre of the circle:
+            // start + (|toMiddle|^2 toEnd x normal + |toEnd|^2 normal x toMiddle) / (2 |normal|^2).
+            double[] acrossEnd = Cross(toEnd, normal);
+            double[] acrossMiddle = Cross(normal, toMiddle);
+            double[] center = new double[3];
+            double[] startFromCenter = new double[3];
+            double[] endFromCenter = new double[3];
+            for (int i = 0; i < 3; i++)
+            {
+                center[i] = start[i] + (acrossEnd[i] * Dot(toMiddle, toMiddle) + acrossMiddle[i] * Dot(toEnd, toEnd)) / (2 * normalSquared);
+                startFromCenter[i] = start[i] - center[i];
+                endFromCenter[i] = endPos[i] - center[i];
+            }
+            double radius = Math.Sqrt(Dot(startFromCenter, startFromCenter));
+
+            // Two unit vectors in the plane: towards the start, and a quarter turn on, the way the
+            // arc goes through the middle point.
+            double[] towardsStart = new double[3];
+            double[] quarterTurnOn = Cross(normal, startFromCenter);
+            for (int i = 0; i < 3; i++)
+            {
+                towardsStart[i] = startFromCenter[i] / radius;
+                quarterTurnOn[i] /= radius * Math.Sqrt(normalSquared);
+            }
+
+            // The angle the arc turns from the start to the end point: above 0, up to a whole circle.
+            double angle = Math.Atan2(Dot(endFromCenter, quarterTurnOn), Dot(endFromCenter, towardsStart));
             if (angle <= 0)
                 angle += 2 * Math.PI;
             int count = (int)Math.Ceiling(angle / (Math.PI / 18));
             int ret = 0;
-            for (int k = 1; k <= count && ret == 0; k++)
+            for (int step = 1; step <= count && ret == 0; step++)
             {
-                double t = angle * k / count;
-                double[] q = Add(c, Add(e1, radius * Math.Cos(t), e2, radius * Math.Sin(t)));
-                ret = MoveAsync_Line_Abs(axises, k == count ? endPos : Floats(q, axises.Length), speedRatio);
+                double turned = angle * step / count;
+                float[] point = new float[3];
+                for (int i = 0; i < 3; i++)
+                    point[i] = (float)(center[i] + towardsStart[i] * radius * Math.Cos(turned) + quarterTurnOn[i] * radius * Math.Sin(turned));
+                ret = MoveAsync_Line_Abs(axises, step == count ? endPos : point, speedRatio);
             }
             return ret;
         }
 
         /// <summary>
-        /// Spiral about the center (X, Y) from where the axes stand: whole circles counterclockwise,
-        /// the radius growing by pitch each circle while the third axis rises by height; in short
-        /// line moves, 36 a circle.
+        /// Spiral of the X, Y and Z axes about the center (X, Y) from where they stand: the given
+        /// number of circles counterclockwise (any number, fractions too), the radius growing by
+        /// pitch each circle while Z rises by height over the whole spiral; as line moves, 36 a
+        /// circle.
         /// </summary>
         public virtual int MoveToXYZSpiral(HXAxis[] axises, float[] center, float circles, float pitch, float height, int speedRatio)
         {
-            double[] p = StartOf(axises);
-            double dx = p[0] - center[0], dy = p[1] - center[1];
-            double radius = Math.Sqrt(dx * dx + dy * dy), start = Math.Atan2(dy, dx);
+            double[] start = CommandPositions(axises);
+            double offsetX = start[0] - center[0];
+            double offsetY = start[1] - center[1];
+            double startRadius = Math.Sqrt(offsetX * offsetX + offsetY * offsetY);
+            double startAngle = Math.Atan2(offsetY, offsetX);
             int count = Math.Max(1, (int)Math.Ceiling(circles * 36));
             int ret = 0;
-            for (int k = 1; k <= count && ret == 0; k++)
+            for (int step = 1; step <= count && ret == 0; step++)
             {
-                double t = (double)k / count, r = radius + pitch * circles * t, a = start + 2 * Math.PI * circles * t;
-                double[] q = { center[0] + r * Math.Cos(a), center[1] + r * Math.Sin(a), p[2] + height * t };
-                ret = MoveAsync_Line_Abs(axises, Floats(q, axises.Length), speedRatio);
+                double done = (double)step / count;
+                double radius = startRadius + pitch * circles * done;
+                double angle = startAngle + 2 * Math.PI * circles * done;
+                float[] point = new float[3];
+                point[0] = (float)(center[0] + radius * Math.Cos(angle));
+                point[1] = (float)(center[1] + radius * Math.Sin(angle));
+                point[2] = (float)(start[2] + height * done);
+                ret = MoveAsync_Line_Abs(axises, point, speedRatio);
             }
             return ret;
         }
 
-        /// <summary>The command positions of up to three axes, read from the card.</summary>
-        private double[] StartOf(HXAxis[] axises)
+        /// <summary>The command positions of the X, Y and Z axes, read from the card.</summary>
+        private double[] CommandPositions(HXAxis[] axises)
         {
-            double[] p = new double[3];
-            for (int i = 0; i < axises.Length && i < 3; i++)
+            double[] positions = new double[3];
+            for (int i = 0; i < 3; i++)
             {
                 GetPosition(axises[i]);
-                p[i] = axises[i].CommandPosition;
+                positions[i] = axises[i].CommandPosition;
             }
-            return p;
+            return positions;
         }
 
-        private static double[] Vec(float[] f) => new double[] { f[0], f[1], f.Length > 2 ? f[2] : 0 };
+        private static double Dot(double[] first, double[] second)
+        {
+            return first[0] * second[0] + first[1] * second[1] + first[2] * second[2];
+        }
 
-        private static float[] Floats(double[] q, int n) => q.Take(n).Select(x => (float)x).ToArray();
-
-        private static double[] Sub(double[] a, double[] b) => new double[] { a[0] - b[0], a[1] - b[1], a[2] - b[2] };
-
-        /// <summary>a * ka + b * kb.</summary>
-        private static double[] Add(double[] a, double ka, double[] b, double kb) => new double[] { a[0] * ka + b[0] * kb, a[1] * ka + b[1] * kb, a[2] * ka + b[2] * kb };
-
-        private static double[] Add(double[] a, double[] b) => Add(a, 1, b, 1);
-
-        private static double Dot(double[] a, double[] b) => a[0] * b[0] + a[1] * b[1] + a[2] * b[2];
-
-        private static double[] Cross(double[] a, double[] b) => new double[] { a[1] * b[2] - a[2] * b[1], a[2] * b[0] - a[0] * b[2], a[0] * b[1] - a[1] * b[0] };
+        private static double[] Cross(double[] first, double[] second)
+        {
+            double[] product = new double[3];
+            product[0] = first[1] * second[2] - first[2] * second[1];
+            product[1] = first[2] * second[0] - first[0] * second[2];
+            product[2] = first[0] * second[1] - first[1] * second[0];
+            return product;
+        }
     }
 }
