@@ -39,7 +39,14 @@ namespace DriverLibrary
         /// </summary>
         public HXDIFunc Func
         {
-            get { return func ?? (Name != null && Enum.IsDefined(typeof(HXDIFunc), Name) ? (HXDIFunc)Enum.Parse(typeof(HXDIFunc), Name) : HXDIFunc.None); }
+            get
+            {
+                if (func.HasValue)
+                    return func.Value;
+                if (Name != null && Enum.IsDefined(typeof(HXDIFunc), Name))
+                    return (HXDIFunc)Enum.Parse(typeof(HXDIFunc), Name);
+                return HXDIFunc.None;
+            }
             set { func = value; }
         }
 

@@ -297,7 +297,9 @@ namespace DriverManager
                 // The simulated card drives the same axes.
                 this.card = new CardBase();
                 foreach (HXAxis axis in Axes)
+                {
                     this.card.AxisCollect.Add(axis);
+                }
             }
             // 轴控制卡
             else

@@ -28,6 +28,7 @@ namespace Devices
             public int Error;
             /// <summary>Air pressure in the tip (the outside world).</summary>
             public float Pressure;
+            /// <summary>Speed level last set (CMD_SET_VELOCITY).</summary>
             public int Level;
         }
 
