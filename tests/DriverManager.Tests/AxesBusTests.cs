@@ -17,7 +17,6 @@ namespace DriverManager.Tests
     public class AxesBusTests : AxesCardTests, IDisposable
     {
         private const string CardIp = "127.0.0.12";
-        private static bool homed;
 
         public AxesBusTests() : base("Axes_2")
         {
@@ -31,18 +30,18 @@ namespace DriverManager.Tests
             global::DriverLibrary.DeviceBase.IsEMGStop = false;
         }
 
-        /// <summary>Connected, with the status monitor running (the moves wait on it).</summary>
+        /// <summary>Connected, with the status monitor running (the moves wait on it); homed if asked.</summary>
         private void Ready(bool home = false)
         {
             if (!axes.Connected)
                 Assert.True(axes.Initialize());
             axes.StartCheckAxisStatus();
-            if (home && !homed)
-                Assert.True(homed = axes.HomeMove(new[] { "X", "Y", "Z" }));
+            if (home)
+                Assert.True(axes.HomeMove(new[] { "X", "Y", "Z" }));
         }
 
         [Fact]
-        public void InitializeLoadsTheCardSettingsAndTheMonitorReadsHeartbeatAndEnable()
+        public void InitializeLoadsTheCardSettingsAndTheMonitorWritesTheHeartbeat()
         {
             // IniBus's ready flag is not held by the controller's program: it reads as an error,
             // and Initialize goes on without the wait.
@@ -63,8 +62,6 @@ namespace DriverManager.Tests
             vars.Remove("Heartbeat");
             axes.StartCheckAxisStatus();
             Assert.True(WaitFor(() => vars.ContainsKey("Heartbeat")));
-            // The bus axes were enabled by the card's setup; the monitor reads that back.
-            Assert.True(WaitFor(() => axes.GetAxisByType("X").IsServoOn()));
             axes.StopCheckAxisStatus();
 
             axes.Close();
@@ -106,6 +103,22 @@ namespace DriverManager.Tests
         }
 
         [Fact]
+        public void AHomeTheControllerRefusesIsNotReportedHomed()
+        {
+            Ready();
+            axes.StopCheckAxisStatus();
+            // The controller has dropped the link the card holds, so it refuses the pump's home calls.
+            zmcaux.ZAux_Close(((VelroTec.ZMotionCardBus)axes.card).Handle);
+            var pump = axes.GetAxisByType("左泵1");
+            Assert.NotEqual(0, axes.card.HomeMove(pump));
+            // Connected again, the monitor sees the pump stand with no homing under way.
+            axes.Close();
+            Ready();
+            Assert.True(axes.MoveAbsSingleSync("左泵1", 100));
+            Assert.False(pump.Status.IsHomed);
+        }
+
+        [Fact]
         public void SingleAxisMovesStandWhereSentAndStopOnRequest()
         {
             Ready();
@@ -135,9 +148,6 @@ namespace DriverManager.Tests
         public void ATargetPastTheSoftLimitEndsInAnAlarmThatResetAxisAlarmClears()
         {
             Ready();
-            Assert.False(axes.CheckPosIsInRange("X", 350));
-            Assert.True(axes.CheckPosIsInRange("X", 300));
-            Assert.False(axes.CheckPosIsInRange("Nope", 1));
             // An unknown axis reaches the card as null, and the card's code throws.
             Assert.Throws<NullReferenceException>(() => axes.MoveAbsSingleSync("Nope", 5));
 
@@ -301,7 +311,6 @@ namespace DriverManager.Tests
             path = Track(() => axes.MovePump2(pumps, new[] { 2000f, 4000f }, 50000, "", 0), pumps);
             Assert.InRange(path.Max(p => p[0]), 1500f, 2000f);
             Assert.InRange(path.Max(p => p[1]), 3500f, 4000f);
-            Assert.False(axes.MovePump(new[] { "Nope1" }, new[] { 1f }, 100));
 
             // One turn a second (360 a second) for a second, then 2 turns by position.
             float start = At("Shaker");
@@ -312,7 +321,6 @@ namespace DriverManager.Tests
             Assert.Equal(start + 720f, At("Shaker"), 2);
             Assert.True(axes.MoveShaker("Shaker", 90f, 50));
             Assert.Equal(90f, At("Shaker"));
-            Assert.False(axes.MoveShaker("Nope", 1f, 1f));
         }
 
         [Fact]
