@@ -228,16 +228,7 @@ namespace DriverManager.Tests
             Assert.True(global::DriverLibrary.DeviceBase.IsEMGStop);
             Assert.True(At("Z") < 90);
 
-            // The input named EMERGENCY: its rising edge stops the moves, its falling edge resets.
-            Assert.True(axes.SetUserVar("_FillCheck", 1));
-            zmcaux.SetInputAt(CardIp, 2, true);
-            Assert.True(axes.GetOperateDI_EMGSignal());
-            Assert.True(axes.IsEMGStop);
-            Assert.False(axes.MoveAbsSingleSync("X", 5));
-            zmcaux.SetInputAt(CardIp, 2, false);
-            Assert.False(axes.GetOperateDI_EMGSignal());
-            Assert.False(axes.IsEMGStop);
-            Assert.Equal(0f, zmcaux.UserVarsAt(CardIp)["_FillCheck"]);
+            EmergencyInputStopsTheJobsUntilItIsOff(CardIp, 2);
         }
 
         [Fact]

@@ -1,9 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
+using cszmcaux;
 using DriverManager.DriverLibrary;
 using Xunit;
 using HXAxis = global::DriverLibrary.HXAxis;
@@ -12,7 +11,7 @@ namespace DriverManager.Tests
 {
     /// <summary>
     /// What the tests that drive a motion card's axes share: the card's AxesComp, a bounded wait,
-    /// where an axis stands and the path of a running job.
+    /// where an axis stands, the path of a running job and the emergency input's stop.
     /// </summary>
     public abstract class AxesCardTests
     {
@@ -23,12 +22,24 @@ namespace DriverManager.Tests
             axes = (AxesComp)ComponentsManager.Instance.ComponentDic[component];
         }
 
-        protected static bool WaitFor(Func<bool> condition, int ms = 3000)
+        /// <summary>Whether condition holds within ms milliseconds (3 s unless given).</summary>
+        protected static bool WaitFor(Func<bool> condition, int ms = 3000) => Poll.Until(condition, ms);
+
+        /// <summary>
+        /// The EMERGENCY input (number input of the card at cardIp): on, it stops the jobs; off, it
+        /// clears the stop and resets the alarm variable.
+        /// </summary>
+        protected void EmergencyInputStopsTheJobsUntilItIsOff(string cardIp, int input)
         {
-            Stopwatch watch = Stopwatch.StartNew();
-            while (!condition() && watch.ElapsedMilliseconds < ms)
-                Thread.Sleep(20);
-            return condition();
+            Assert.True(axes.SetUserVar("_FillCheck", 1));
+            zmcaux.SetInputAt(cardIp, input, true);
+            Assert.True(axes.GetOperateDI_EMGSignal());
+            Assert.True(axes.IsEMGStop);
+            Assert.False(axes.MoveAbsSingleSync("X", 5));
+            zmcaux.SetInputAt(cardIp, input, false);
+            Assert.False(axes.GetOperateDI_EMGSignal());
+            Assert.False(axes.IsEMGStop);
+            Assert.Equal(0f, zmcaux.UserVarsAt(cardIp)["_FillCheck"]);
         }
 
         /// <summary>Where the axis stands on the controller (its feedback position).</summary>

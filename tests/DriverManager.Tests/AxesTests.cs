@@ -157,16 +157,7 @@ namespace DriverManager.Tests
             Assert.True(axes.StopMoveAll());
             Assert.True(global::DriverLibrary.DeviceBase.IsEMGStop);
 
-            // The EMERGENCY input: on stops the jobs, off clears the stop and resets the alarm variable.
-            Assert.True(axes.SetUserVar("_FillCheck", 1));
-            zmcaux.SetInputAt(CardIp, 3, true);
-            Assert.True(axes.GetOperateDI_EMGSignal());
-            Assert.True(axes.IsEMGStop);
-            Assert.False(axes.MoveAbsSingleSync("X", 5));
-            zmcaux.SetInputAt(CardIp, 3, false);
-            Assert.False(axes.GetOperateDI_EMGSignal());
-            Assert.False(axes.IsEMGStop);
-            Assert.Equal(0f, zmcaux.UserVarsAt(CardIp)["_FillCheck"]);
+            EmergencyInputStopsTheJobsUntilItIsOff(CardIp, 3);
             Assert.True(axes.ResetEMGSignalAlarm());
         }
 

@@ -85,17 +85,6 @@ namespace DriverManager.Tests
         }
 
         /// <summary>
-        /// Whether condition holds within 5 s (asked every 100 ms).
-        /// </summary>
-        private static bool Eventually(Func<bool> condition)
-        {
-            for (int i = 0; i < 50; i++, Thread.Sleep(100))
-                if (condition())
-                    return true;
-            return false;
-        }
-
-        /// <summary>
         /// A grip target at least 25 away from where the jaws stand.
         /// </summary>
         private static float Far(GripperCase g) => g.Jaw.Pos / g.Scale > g.Limit / 2 ? 1 : g.Limit - 5;
@@ -117,7 +106,7 @@ namespace DriverManager.Tests
         /// </summary>
         private static bool GripRuns(GripperCase g, float target)
         {
-            return Eventually(() => g.Comp.gripper.IsRunning && g.Jaw.Moving && g.Jaw.Target == target * g.Scale);
+            return Poll.Until(() => g.Comp.gripper.IsRunning && g.Jaw.Moving && g.Jaw.Target == target * g.Scale);
         }
 
         [Fact]
@@ -188,7 +177,7 @@ namespace DriverManager.Tests
                 Array.ForEach(_f.Cases, g => g.Jaw.Object = null);
             }
             // A check may still see the state polled before the object left: ask again, for at most 5 s.
-            released = _f.Each(g => Eventually(() => g.Comp.CheckObjectInHand(g.Gripper, false, out bool check) && check));
+            released = _f.Each(g => Poll.Until(() => g.Comp.CheckObjectInHand(g.Gripper, false, out bool check) && check));
             Assert.Equal(All.Concat(All), held.Concat(released));
         }
 
@@ -219,7 +208,7 @@ namespace DriverManager.Tests
             _f.Hc.SetHolding(1, 18030, 0);
             Assert.False(result.Item1);
             Assert.True(result.Item2 < 10);
-            Assert.True(Eventually(() => !hc.Comp.GetAxisByType("HCGrip").AxisState.IsServoAlarm));
+            Assert.True(Poll.Until(() => !hc.Comp.GetAxisByType("HCGrip").AxisState.IsServoAlarm));
         }
 
         [Fact]

@@ -3,7 +3,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using DriverManager;
 using Xunit;
 
@@ -14,18 +13,6 @@ namespace DriverManager.Tests
     /// </summary>
     public class HelperTests
     {
-        private static bool WaitFor(Func<bool> condition, int timeoutMs = 5000)
-        {
-            var end = DateTime.Now.AddMilliseconds(timeoutMs);
-            while (!condition())
-            {
-                if (DateTime.Now > end)
-                    return false;
-                Thread.Sleep(20);
-            }
-            return true;
-        }
-
         [Fact]
         public void LogConfigureWritesLogsAndRemovesOldFiles()
         {
@@ -99,7 +86,7 @@ namespace DriverManager.Tests
                 Assert.Equal(4, server.Receive(buffer));
                 Assert.Equal("ping", Encoding.ASCII.GetString(buffer));
                 server.Send(Encoding.ASCII.GetBytes("pong"));
-                Assert.True(WaitFor(() => received == "pong"));
+                Assert.True(Poll.Until(() => received == "pong"));
                 client.Close();
             }
             listener.Stop();

@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.Threading;
 using Devices;
 using DriverLibrary;
 using DriverManager.DriverLibrary;
@@ -50,18 +48,6 @@ namespace DriverManager.Tests
             f = fixture;
         }
 
-        private static bool Until(Func<bool> condition)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (watch.ElapsedMilliseconds > 5000)
-                    return false;
-                Thread.Sleep(50);
-            }
-            return true;
-        }
-
         [Fact]
         public void LampsSwitchAndReportTheirState()
         {
@@ -105,7 +91,7 @@ namespace DriverManager.Tests
         public void AnemographScalesTheAnalogInput()
         {
             f.Io.SetInput(1, 100, 12000);
-            Assert.True(Until(() => f.Comp.GetAnemograph(1, out float value) && value == 7625f));
+            Assert.True(Poll.Until(() => f.Comp.GetAnemograph(1, out float value) && value == 7625f));
         }
 
         [Fact]
@@ -117,7 +103,7 @@ namespace DriverManager.Tests
             try
             {
                 f.Io.SetDiscrete(1, 0, true);
-                Assert.True(Until(() => sender != null));
+                Assert.True(Poll.Until(() => sender != null));
                 Assert.Equal("AlarmStatus", ((HXDI)sender).Name);
                 Assert.True(f.Comp.GetFFUAlarmStatus(1, out bool alarm) && alarm);
             }
