@@ -126,6 +126,7 @@ namespace DriverManager
                     int retryCount = 0;
                     while (true)
                     {
+                        isStopped = true;
                         for (int i = 0; i < axisIds.Length; i++)
                         {
                             axis = card.AxisCollect.ToList().Find(x => x == axisIds[i]);
@@ -139,9 +140,30 @@ namespace DriverManager
 
                         bool isAllInPosition;
                         // This polls every 100 ms until every servo-on axis reports in position
-                        // again. It has no timeout or cancel check.
+                        // again. It ends early on emergency stop, card config error, cancel or timeout.
+                        stopwatch.Restart();
                         do
                         {
+                            if (!card.IsCardConfigOK | _isEMGStop || card.IsCancel || stopwatch.ElapsedMilliseconds > timeOut * 1000)
+                            {
+                                isStopped = true;
+                                isCancel = true;
+                                isAborted = true;
+                                stopwatch.Stop();
+                                Fb_LogMessage(string.Format("AxesMove Check_InPosition break, axes: {0}", string.Join(", ", axisIds.Select(x => x.Name))));
+                                break;
+                            }
+                            if (_isPause)
+                            {
+                                if (stopwatch.IsRunning)
+                                {
+                                    stopwatch.Stop();
+                                }
+                            }
+                            else if (!stopwatch.IsRunning)
+                            {
+                                stopwatch.Start();
+                            }
                             isAllInPosition = true;
                             for (int i = 0; i < axisIds.Length; i++)
                             {
@@ -154,6 +176,10 @@ namespace DriverManager
                             }
                             Thread.Sleep(100);
                         } while (!isAllInPosition);
+                        if (isAborted)
+                        {
+                            break;
+                        }
 
                         for (int i = 0; i < axisIds.Length; i++)
                         {
@@ -170,8 +196,8 @@ namespace DriverManager
                         }
 
                         // There are at most two passes, with retryCount 0 and then 1. isStopped is
-                        // never set back to true, so a deviation found on either pass makes the
-                        // method return false.
+                        // set back to true at the start of each pass, so only a deviation found on
+                        // the last pass makes the method return false.
                         if (isStopped || retryCount >= 1)
                         {
                             break;
