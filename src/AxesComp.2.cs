@@ -38,11 +38,10 @@ namespace DriverManager
             if (ret != 0) return false;
             if (!IsMoveStop(homeAxes.ToArray(), out _isHoming, 60, 500, false))
             {
-                // Z times out without reporting homing-in-progress: the flag and the result both
-                // take ret == 0, which is usually true here, so this path reports success without
-                // checking IsHome or applying the Z offset.
-                OowdGd5goh = ret == 0;
-                return ret == 0;
+                // Z times out without reporting homing-in-progress: Z is not confirmed at home, so
+                // the homed flag is cleared and the method fails.
+                OowdGd5goh = false;
+                return false;
             }
             if (_isHoming) return false;
             bool _isHomeFail = homeAxes.Exists(c => !c.AxisState.IsHome);
@@ -94,7 +93,7 @@ namespace DriverManager
                 ret += card.SetPosition(homeAxis, 0.0f, 3);
             }
             //获取偏移不为0的轴
-            List<HXAxis> offSetAxis = homeAxes.FindAll(c => c._homeOffset > 0);
+            List<HXAxis> offSetAxis = homeAxes.FindAll(c => c._homeOffset != 0f);
             if (offSetAxis.Count > 0)
             {
                 // The offset axes move together at speed 20, wait 1 s, then are zeroed at the
@@ -136,15 +135,15 @@ namespace DriverManager
                 ret += card.HomeMove(homeAxis, 60);
             }
             // The emergency-stop check comes after the home commands are already issued.
-            if (_isEMGStop) return false;
+            if (_isEMGStop) { RestoreHomeSoftLimits(homeAxes); return false; }
             bool _isHoming = false;
             // As in the group phase above, a timeout only counts toward ret and the method goes
             // on.
             ret += IsMoveStop(homeAxes.ToArray(), out _isHoming, 60, 500, false) ? 0 : -1;
-            if (_isHoming) return false;
+            if (_isHoming) { RestoreHomeSoftLimits(homeAxes); return false; }
 
             bool _isHomeFail = homeAxes.Exists(c => !c.AxisState.IsHome);
-            if (_isHomeFail) return false;
+            if (_isHomeFail) { RestoreHomeSoftLimits(homeAxes); return false; }
             OowdGd5goh = ret == 0;
 
             System.Threading.Thread.Sleep(1000);
@@ -152,7 +151,7 @@ namespace DriverManager
             {
                 ret += card.SetPosition(homeAxis, 0.0f, 3);
             }
-            List<HXAxis> offSetAxis = homeAxes.FindAll(c => c._homeOffset > 0);
+            List<HXAxis> offSetAxis = homeAxes.FindAll(c => c._homeOffset != 0f);
             if (offSetAxis.Count > 0)
             {
                 // Offsets are applied at speed 80, and the result counts toward ret without an
@@ -172,6 +171,14 @@ namespace DriverManager
             }
 
             return ret == 0;
+        }
+
+        private void RestoreHomeSoftLimits(List<HXAxis> axes)
+        {
+            foreach (var axis in axes)
+            {
+                card.SetAxisSoftLimit(axis, true);
+            }
         }
 
         /// <summary>
