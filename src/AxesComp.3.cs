@@ -82,12 +82,13 @@ namespace DriverManager
         {
             bool flag = false;
             GraphicsPath graphicsPath = new GraphicsPath();
+            int offsetY = (lineEnd.X - lineStart.X == lineEnd.Y - lineStart.Y) ? -1 : 1;
             graphicsPath.AddPolygon(new Point[4]
             {
                 lineStart,
                 lineEnd,
-                new Point(lineEnd.X + 1, lineEnd.Y + 1),
-                new Point(lineStart.X + 1, lineStart.Y + 1)
+                new Point(lineEnd.X + 1, lineEnd.Y + offsetY),
+                new Point(lineStart.X + 1, lineStart.Y + offsetY)
             });
             GraphicsPath graphicsPath2 = new GraphicsPath();
             graphicsPath2.AddRectangle(regionRect);
