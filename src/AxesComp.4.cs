@@ -23,7 +23,7 @@ namespace DriverManager
 			var srcPoint = new Point((Int32) GetAxisPosition(axes[0]), (Int32) GetAxisPosition(axes[1]));
 
 			// 目标点
-			var desPoint = new Point((Int32) xPos, (Int32) yPos);
+			var desPoint = new PointF(xPos, yPos);
 
 			// A single avoidance point gives a two-leg path, via that point and then to the
 			// target, with no distance comparison.
@@ -151,6 +151,11 @@ namespace DriverManager
 				return result;
 			}
 
+			if (moveRet != 0)
+			{
+				return result;
+			}
+
 			// An emergency stop raised during the X/Y move blocks the Z move.
 			if (_isEMGStop)
 			{
@@ -171,8 +176,8 @@ namespace DriverManager
 				return result;
 			}
 
-			// moveRet now holds only the Z command's return, so a failed X/Y command is reported
-			// through the stop check, not here.
+			// moveRet now holds only the Z command's return; a failed X/Y command has already
+			// returned above.
 			result = moveRet == 0;
 
 			return result;
