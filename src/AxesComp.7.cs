@@ -23,9 +23,9 @@ namespace DriverManager
         {
             var apr = new DataRWDalDrive.Access.SoftwareInformationAccess().QueryBy();
             AxisSet aset = null;
-            // CompareTo here is an ordinal string comparison, not a numeric one: "1.10.0" sorts
-            // before "1.2.5", so it counts as older. Only arm 3 reads this flag.
-            bool isPre125 = apr.SoftwareName.Contains("ProcessRobot_SW") && apr.SoftwareVersion.CompareTo("1.2.5") == -1;
+            // The version is compared numerically when it parses as a version, so "1.10.0" counts
+            // as newer than "1.2.5". Only arm 3 reads this flag.
+            bool isPre125 = apr.SoftwareName.Contains("ProcessRobot_SW") && IsVersionBefore(apr.SoftwareVersion, "1.2.5");
             if (armId == 2)
             {
                 if (apr.SoftwareName.Contains("BM.BufferRobot") && apr.SoftwareVersion.Contains("V2.3.0.9"))
@@ -142,6 +142,16 @@ namespace DriverManager
             // Returns null for any arm number other than 1 to 5, so callers must handle null. Each
             // other branch always returns a non-empty set.
             return aset;
+        }
+
+        private static bool IsVersionBefore(string version, string reference)
+        {
+            Version parsed;
+            if (Version.TryParse(version, out parsed))
+            {
+                return parsed < Version.Parse(reference);
+            }
+            return version.CompareTo(reference) == -1;
         }
         #endregion
     }
