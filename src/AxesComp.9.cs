@@ -132,6 +132,7 @@ namespace DriverManager
 
                         while (true)
                         {
+                            checkStop = true;
                             for (int i = 0; i < axisIds.Length; i++)
                             {
                                 checkAxis = card.AxisCollect.ToList().Find(item => item == axisIds[i]);
@@ -144,10 +145,16 @@ namespace DriverManager
                             }
 
                             bool isInPosition;
-                            // This wait has no timeout or cancel check; it ends only when every
-                            // servo-on axis reports in position.
+                            // This wait ends when every servo-on axis reports in position, or on
+                            // emergency stop, disconnect or the timeout.
+                            stopwatch.Restart();
                             do
                             {
+                                if (!card.IsConnected || _isEMGStop || stopwatch.ElapsedMilliseconds > timeOut * 1000)
+                                {
+                                    isCancel = true;
+                                    break;
+                                }
                                 isInPosition = true;
                                 for (int i = 0; i < axisIds.Length; i++)
                                 {
@@ -160,6 +167,14 @@ namespace DriverManager
                                 }
                                 Thread.Sleep(100);
                             } while (!isInPosition);
+                            stopwatch.Stop();
+
+                            if (isCancel)
+                            {
+                                checkStop = false;
+                                WriteLog(string.Concat("Position re-check canceled, axes: ", string.Join(", ", axisIds.Select(x => x.Name))));
+                                break;
+                            }
 
                             for (int i = 0; i < axisIds.Length; i++)
                             {
