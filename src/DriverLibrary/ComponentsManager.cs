@@ -136,11 +136,13 @@ namespace DriverManager.DriverLibrary
                 }
                 return;
             }
-            // Every child of root is read as one component. It needs name, type and comp_name
+            // Every element child of root is read as one component. It needs name, type and comp_name
             // attributes, and a missing attribute becomes an empty string.
             foreach (var item in nodeDeviceFile)
             {
                 XmlNode node = (XmlNode)item;
+                if (node.NodeType != XmlNodeType.Element)
+                    continue;
                 string sName = GetResourcesXmlAttributes(node, "name", string.Empty);
                 string sTypeName = GetResourcesXmlAttributes(node, "type", string.Empty);
                 // The type attribute must hold at least one comma, and only the part after the
