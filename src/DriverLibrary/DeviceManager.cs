@@ -64,6 +64,10 @@ namespace DriverManager.DriverLibrary
             // device receives.
             foreach (XmlNode node in deviceListNode)
             {
+                if (node.NodeType != XmlNodeType.Element)
+                {
+                    continue;
+                }
                 // The id is raised before the type is matched, so it is the node's 1-based
                 // position in the list; unknown types and skipped nodes still use up a number,
                 // giving gaps (third node gets 3 even if the second was ignored).
