@@ -116,6 +116,8 @@ namespace DriverManager.FFU_AAF
 
         private void ReadConfig()
         {
+            if (_childNodeFFU == null)
+                return;
             XmlNode xmlNode2 = (XmlNode)_childNodeFFU.SelectSingleNode("ID");
             if (xmlNode2 != null)
                 ID = int.Parse(xmlNode2.InnerXml.Trim());
