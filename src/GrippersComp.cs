@@ -112,8 +112,7 @@ namespace DriverManager
         /// </summary>
         public void Close()
         {
-            // Both Dispose and the finalizer reach this, so the gripper is disposed even when
-            // Dispose is never called.
+            // Dispose reaches this; the finalizer leaves the gripper to its other users.
             gripper?.Dispose();
         }
 
@@ -135,7 +134,8 @@ namespace DriverManager
             // This guard makes repeated Dispose calls close the gripper only once.
             if (!this.disposed)
             {
-                this.Close();
+                if (disposing)
+                    this.Close();
                 this.disposed = true;
             }
         }
