@@ -143,9 +143,9 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
             try
             {
                 XmlNode parentNode = nodeData.SelectSingleNode("Modbus");
-                // Convert.ToInt32 throws on the empty default, so a Modbus node without
-                // startAddress ends loading in the catch block before any channel is added.
-                RowModbusStartAddress = Convert.ToInt32( GetValueFromNode(parentNode, "startAddress", string.Empty));
+                // A Modbus node without startAddress, or no Modbus node, gives a start
+                // address of 0.
+                RowModbusStartAddress = Convert.ToInt32( GetValueFromNode(parentNode, "startAddress", "0"));
                 if (parentNode != null)
                 {
                     XmlNodeList nodeList = parentNode.ChildNodes;
@@ -337,7 +337,7 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
                         float min = allvalues.Min();
                         float max = allvalues.Max();
                         List<float> valueList = allvalues.ToList();
-                        valueList.RemoveAll(q => q < item.MinValue && q > item.MaxValue);
+                        valueList.RemoveAll(q => item.MinValue < item.MaxValue && (q < item.MinValue || q > item.MaxValue));
                         // Remove drops one occurrence of the lowest and the highest sample. For
                         // samples 1, 2, 3, 4, 5 this leaves 2, 3, 4, which average to 3. Five
                         // equal samples leave three equal ones.
