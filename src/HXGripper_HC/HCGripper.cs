@@ -161,10 +161,9 @@ namespace DriverManager.HXGripper_HC
             try
             {
                 XmlNode gripperCollection = m_XmlNode.SelectSingleNode("GripperCollection");
-                // An empty or missing pointCount converts to 0, because Convert.ToInt32 of an
-                // empty string or null returns 0 here. Any conversion error is caught below,
-                // leaving GrippersCollect partly filled.
-                ioPointCount = Convert.ToInt32(GetConfigValue(gripperCollection, "pointCount", string.Empty));
+                // A missing pointCount converts to 0 through the default value. Any conversion
+                // error is caught below, leaving GrippersCollect partly filled.
+                ioPointCount = Convert.ToInt32(GetConfigValue(gripperCollection, "pointCount", "0"));
 
                 if (gripperCollection != null)
                 {
@@ -174,7 +173,7 @@ namespace DriverManager.HXGripper_HC
                         hXGripper.GripperId = Convert.ToInt32(GetConfigValue(nodeChildNodes, "id", "0"));
                         hXGripper.Name = GetConfigValue(nodeChildNodes, "name", string.Empty);
                         hXGripper.MotionCaption = GetConfigValue(nodeChildNodes, "MotionCaption", string.Empty);
-                        hXGripper.BaseWidth = Convert.ToSingle(GetConfigValue(nodeChildNodes, "BaseWidth", string.Empty));
+                        hXGripper.BaseWidth = Convert.ToSingle(GetConfigValue(nodeChildNodes, "BaseWidth", "0"));
                         hXGripper.ReferencePanelWidth = Convert.ToSingle(GetConfigValue(nodeChildNodes, "ReferencePanelWidth", "0"));
                         hXGripper.ReferencePanelLength = Convert.ToSingle(GetConfigValue(nodeChildNodes, "ReferencePanelLength", "0"));
                         hXGripper.YieldStartAxisxPos = Convert.ToSingle(GetConfigValue(nodeChildNodes, "YieldStartAxisxPos", "0"));
@@ -318,6 +317,7 @@ namespace DriverManager.HXGripper_HC
             isRotate = false;
             isCancel = false;
             ioCurValue = 0.0f;
+            IsRunning = false;
             return ret;
         }
 
@@ -337,14 +337,14 @@ namespace DriverManager.HXGripper_HC
             string gripAxisName = hXGripper.MotionCaption.Substring(0, hXGripper.MotionCaption.IndexOf(',')).Trim();
             string rotateAxisName = hXGripper.MotionCaption.Substring(hXGripper.MotionCaption.IndexOf(',') + 1).Trim();
             HXAxis gripAxis = GetAxis(gripAxisName);
-            // If stopping the grip axis fails, the rotate axis is not stopped.
+            // If stopping the grip axis fails, the rotate axis is still stopped and the grip error is returned.
             ret = ioMotionDev.StopMove(gripAxis);
-            if (ret != 0)
-            {
-                return ret;
-            }
             HXAxis rotateAxis = GetAxis(rotateAxisName);
-            ret = ioMotionDev.StopMove(rotateAxis);
+            int rotateRet = ioMotionDev.StopMove(rotateAxis);
+            if (ret == 0)
+            {
+                ret = rotateRet;
+            }
             // IsStop is raised only while a move is running; IsMoveStop picks it up to end its
             // wait.
             if (IsRunning)
