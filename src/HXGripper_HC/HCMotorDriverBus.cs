@@ -1004,12 +1004,22 @@ namespace DriverManager.HXGripper_HC
                     axis.AxisState.IsUpdated = false;
                     Thread.Sleep(1000);
 
-                    // This waits for the monitor thread to refresh the axis. If polling is not
-                    // running, the wait never ends.
+                    // This waits for the monitor thread to refresh the axis. A stop or the
+                    // timeout ends the wait.
                     while (!axis.AxisState.IsUpdated)
                     {
                         // 线程阻塞等待状态更新完成
                         Thread.Sleep(100);
+                        if (IsStop)
+                        {
+                            IsStop = false;
+                            return -1;
+                        }
+
+                        if (stopwatch.ElapsedMilliseconds > (long)(timeOut * 1000))
+                        {
+                            return -1;
+                        }
                     }
 
                     // If the axis settles more than 2 units from zero, homing runs a second time.
