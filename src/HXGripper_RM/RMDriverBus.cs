@@ -1187,7 +1187,11 @@ namespace DriverManager.HXGripper_RM
                         res = ReadDiscretss(siteId, 1501, 1, out values);
                         if (watch.ElapsedMilliseconds > timeOut * 1000) return -1;
                     } while (res == 0 && !values[0] && !IsStop);
-                    if (IsStop) IsStop = false;
+                    if (IsStop)
+                    {
+                        IsStop = false;
+                        return -1;
+                    }
                 }
                 // IsStop is cleared inside the loop above, so this check only catches a stop that
                 // arrives after that point.
@@ -1495,7 +1499,7 @@ namespace DriverManager.HXGripper_RM
                 // Slot n's done bit is status[n + 5], so only slots 0–15 fit inside the 21 coils
                 // read. An empty slot list counts as true.
                 bool result = activeCmdNoStatusDic.TrueForAll(value => status[value + 5]);
-                axis.AxisState.IsMove = status[4] & result;
+                axis.AxisState.IsMove = !(status[4] & result);
                 axis.AxisState.IsUpdated = true;
                 axis.AxisState.UpdatedTime = DateTime.Now;
                 return res;
