@@ -148,7 +148,7 @@ namespace DriverManager.HXGripper_RM
                 XmlNode nodeGripper = gripperData.SelectSingleNode(Constant.XmlNodeGripperX);
                 // An empty DefaultForce attribute makes Convert.ToInt32 throw. The catch below
                 // then logs it, and no grippers are loaded at all.
-                iDefaultForce = Convert.ToInt32(GetAttrValue(nodeGripper, Constant.XmlRgitNodeDefaultForce, string.Empty));
+                iDefaultForce = Convert.ToInt32(GetAttrValue(nodeGripper, Constant.XmlRgitNodeDefaultForce, "0"));
                 if (null != nodeGripper)
                 {
                     foreach (XmlNode nodeItem in nodeGripper.ChildNodes)
@@ -569,19 +569,25 @@ namespace DriverManager.HXGripper_RM
             {
                 axis.IsCurPosUpdated = false;     //重获力值数据
             }
-            // This loop has no timeout. If the bus never sets IsCurPosUpdated again, for example
-            // after renew=true on a disconnected controller, the call blocks forever.
+            // This loop waits at most 60 seconds for the bus to set IsCurPosUpdated again, for
+            // example after renew=true on a disconnected controller, and then returns -1.
+            Stopwatch stopWatch = Stopwatch.StartNew();
             while (true)
             {
                 if (axis.IsCurPosUpdated) break;
+                else if (stopWatch.ElapsedMilliseconds > 60 * 1000)
+                {
+                    check = false;
+                    return -1;
+                }
                 else Thread.Sleep(100);
             }
             // "Held" means the measured force is strictly above the configured ForceThreshold.
             // With the default threshold of 0, any positive force counts as held.
             check = axis.CurForce > hXGripper.ForceThreshold;
             LogHelper.Debug($"{this.DeviceName}的当前力值是{axis.CurForce}");
-            // count is never changed, so this method always returns 0. The result is passed only
-            // through check.
+            // count is never changed, so this method returns 0 once the force value arrives. The
+            // result is passed only through check.
             return count;
         }
 
