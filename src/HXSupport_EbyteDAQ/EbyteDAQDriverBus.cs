@@ -903,22 +903,26 @@ namespace DriverManager.HXSupport_EbyteDAQ
 
 					if (_connected)
 					{
-						// Reads 2 discrete inputs from address 0, so bits has 2 entries; more than
-						// 2 configured DIs would index past the array.
+						// Reads 2 discrete inputs from address 0, so bits has 2 entries; configured
+						// DIs beyond the array are not updated.
 						result = ReadInputs(BusId, 0, 2, out bits);
 						if (result == 0)
 						{
-							for (int i = 0; i < DIsCollect.Count; i++)
+							for (int i = 0; i < DIsCollect.Count && i < bits.Length; i++)
 								DIsCollect[i].Value = bits[i];
 						}
 
-						// Reads 4 coils from address 0; the DO list must hold at most 4 entries
-						// and is mapped by position, not by SignalIndex.
+						// Reads 4 coils from address 0; each DO is mapped by its SignalIndex, and
+						// DOs whose index lies outside the read coils are not updated.
 						result = ReadCoils(BusId, 0, 4, out bits);
 						if (result == 0)
 						{
 							for (int i = 0; i < DOsCollect.Count; i++)
-								DOsCollect[i].Value = bits[i];
+							{
+								int coilIndex = (int)DOsCollect[i].SignalIndex;
+								if (coilIndex >= 0 && coilIndex < bits.Length)
+									DOsCollect[i].Value = bits[coilIndex];
+							}
 						}
 
 						// Two input registers from address 100; each raw value is divided by 1000,
@@ -927,7 +931,7 @@ namespace DriverManager.HXSupport_EbyteDAQ
 						result = ReadInputRegisters(BusId, 100, 2, out registers);
 						if (result == 0)
 						{
-							for (int i = 0; i < AIsCollect.Count; i++)
+							for (int i = 0; i < AIsCollect.Count && i < registers.Length; i++)
 								AIsCollect[i].Value = registers[i] / 1000f;
 						}
 					}
