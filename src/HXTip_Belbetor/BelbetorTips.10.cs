@@ -246,6 +246,7 @@ namespace DriverManager.HXTip_Belbetor
                 }
                 else
                 {
+                    int lastIdx = hXTips.FindLastIndex(t => t.Enable);
                     for (int i = 0; i < hXTips.Count; i++)
                     {
                         tip = hXTips[i];
@@ -253,10 +254,9 @@ namespace DriverManager.HXTip_Belbetor
                             continue;
                         // Each enabled tip gets its own "z.<id>>>pos" segment; every segment but
                         // the last carries "keep", and the final "|Z>>seq,[ids]" names the enabled
-                        // tips that run together. A disabled last tip ends the string with a bare
-                        // '|' and no seq segment.
-                        sb.Append($"z.{tip.TipId}>>pos,{((i < hXTips.Count - 1) ? "keep" : "")},{(int)(positionArray[i] * 1000)},{(int)(speedValue * 1000)}");
-                        if (i < hXTips.Count - 1)
+                        // tips that run together. The seq segment follows the last enabled tip.
+                        sb.Append($"z.{tip.TipId}>>pos,{((i < lastIdx) ? "keep" : "")},{(int)(positionArray[i] * 1000)},{(int)(speedValue * 1000)}");
+                        if (i < lastIdx)
                             sb.Append('|');
                         else
                             sb.Append("|Z>>seq,[" + string.Join(",", hXTips.FindAll(t => t.Enable).Select(t => t.TipId).ToArray()) + "]");
@@ -337,13 +337,14 @@ namespace DriverManager.HXTip_Belbetor
             }
             else
             {
+                int lastIdx = hXTips.FindLastIndex(t => t.Enable);
                 for (int i = 0; i < hXTips.Count; i++)
                 {
                     tip = hXTips[i];
                     if (!tip.Enable)
                         continue;
-                    sb.Append($"z.{tip.TipId}>>rel,{((i < hXTips.Count - 1) ? "keep" : "")},{(distanceArray[i] > 0 ? "up" : "down")},{(int)Math.Abs(distanceArray[i] * 1000)},{(int)(speedValue * 1000)}");
-                    if (i < hXTips.Count - 1)
+                    sb.Append($"z.{tip.TipId}>>rel,{((i < lastIdx) ? "keep" : "")},{(distanceArray[i] > 0 ? "up" : "down")},{(int)Math.Abs(distanceArray[i] * 1000)},{(int)(speedValue * 1000)}");
+                    if (i < lastIdx)
                         sb.Append('|');
                     else
                         sb.Append("|Z>>seq,[" + string.Join(",", hXTips.FindAll(t => t.Enable).Select(t => t.TipId).ToArray()) + "]");
