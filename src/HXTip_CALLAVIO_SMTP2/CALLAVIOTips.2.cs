@@ -29,7 +29,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                 hXJMAOHoZb = Convert.ToInt32(z49MI9DWLU(node, "sRx2", string.Empty));
                 this.AddressConfig = SetAddressConfig(z49MI9DWLU(node, "AddressConfig", "ST"));
                 ilpM1weH8R = Convert.ToInt32(z49MI9DWLU(node, "MinTemperature", "15"));
-                F2wMmYkpta = Convert.ToInt32(z49MI9DWLU(node, "MinTemperature", "15"));
+                F2wMmYkpta = Convert.ToInt32(z49MI9DWLU(node, "MaxTemperature", "15"));
                 rh1MaJlQhK = Convert.ToInt32(z49MI9DWLU(node, "MinHumidity", "5"));
                 eWeMePit8r = Convert.ToInt32(z49MI9DWLU(node, "MaxHumidity", "5"));
 
