@@ -132,9 +132,11 @@ namespace DriverManager.HXTip_SOCON_SCM4
             }
             else
             {
-                // On zero speed only MaxSpeed is reset; StartSpeed keeps its earlier value.
+                // On zero speed MaxSpeed is reset to the default and StartSpeed to half of it.
                 hXTip.AspirateParam.MaxSpeed = 1000;
+                hXTip.AspirateParam.StartSpeed = hXTip.AspirateParam.MaxSpeed / 2;
                 hXTip.DispenseParam.MaxSpeed = 1000;
+                hXTip.DispenseParam.StartSpeed = hXTip.DispenseParam.MaxSpeed / 2;
             }
             if (accel != 0)
             {
