@@ -288,6 +288,8 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 for (var i = 0; i < hXTips.Count; i++)
                 {
                     HXTip hXTip = hXTips[i];
+                    if (!hXTip.Enable || !hXTip.LiqDetEnable)
+                        continue;
                     // startPos and maxPos are indexed per tip, so both arrays must be at least as
                     // long as hXTips.
                     int tms = (int)Math.Ceiling(Math.Abs(maxPos[i] - startPos[i]) / detSpeed);
@@ -298,11 +300,13 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 for (var i = 0; i < hXTips.Count; i++)
                 {
                     HXTip hXTip = hXTips[i];
+                    if (!hXTip.Enable || !hXTip.LiqDetEnable)
+                        continue;
                     string str = string.Empty;
                     // For each channel this waits on the tip id and on the matching +20 id that
                     // received the LiqDet command.
                     ret.Append(str = eFPUVC35kN?.WaitActionDone(new List<int>() { hXTip.TipId, hXTip.TipId.UnitDigit() + 20 }, 10000));
-                    if (str.Length > 0)
+                    if (!string.IsNullOrEmpty(str))
                         alarmCode[i] = HandlerErrorCode(str);
                     GetPosition(hXTip);
                     GetZPosition(hXTip);
