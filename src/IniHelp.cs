@@ -10,10 +10,9 @@ namespace DriverManager
     public static class IniHelp
     {
         /// <summary>
-        /// No CharSet is given here, so strings are marshalled with the platform default. The reply
-        /// is written into a raw byte buffer.
+        /// Strings are marshalled as Unicode. The reply is written into a raw byte buffer as UTF-16.
         /// </summary>
-        [DllImport("kernel32", EntryPoint = "GetPrivateProfileString")]
+        [DllImport("kernel32", EntryPoint = "GetPrivateProfileString", CharSet = CharSet.Unicode)]
         private static extern int GetPrivateProfileString(string section, string key, string def, byte[] retVal, int size,
             string filePath);
 
@@ -32,13 +31,13 @@ namespace DriverManager
         /// <returns></returns>
         public static string GetString(string section, string key, string def, string filename)
         {
-            // The size passed is GetUpperBound(0), which is 254. Longer values come back cut
+            // The size passed is 254 characters. Longer values come back cut
             // short.
-            var temp = new byte[255];
+            var temp = new byte[255 * sizeof(char)];
             // i is the count of characters copied, without the terminating null. Missing sections
             // or keys yield def.
-            var i = GetPrivateProfileString(section, key, def, temp, temp.GetUpperBound(0), filename);
-            var result = Encoding.UTF8.GetString(temp, 0, i);
+            var i = GetPrivateProfileString(section, key, def, temp, temp.Length / sizeof(char) - 1, filename);
+            var result = Encoding.Unicode.GetString(temp, 0, i * sizeof(char));
             return result;
         }
 

@@ -1,6 +1,6 @@
-/* Stand-in for the kernel32.dll profile (INI) calls on Linux: GetPrivateProfileString (ANSI,
- * which Mono hands over as UTF-8) and WritePrivateProfileString (declared CharSet.Unicode, so
- * its strings arrive as UTF-16). The named file is read and written as UTF-8 text. */
+/* Stand-in for the kernel32.dll profile (INI) calls on Linux: GetPrivateProfileString and
+ * WritePrivateProfileString, both declared CharSet.Unicode, so their strings arrive as UTF-16 and
+ * the value read goes back as UTF-16. The named file is read and written as UTF-8 text. */
 #include <ctype.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -58,39 +58,6 @@ static int parse_line(char *line, char **a, char **b)
     return 2;
 }
 
-int GetPrivateProfileString(const char *section, const char *key, const char *def, char *ret, int size, const char *file)
-{
-    char *text = read_all(file), *line, *save = NULL, *a, *b;
-    const char *found = def ? def : "";
-    int in_section = 0, n;
-    if (text)
-    {
-        for (line = strtok_r(text, "\r\n", &save); line; line = strtok_r(NULL, "\r\n", &save))
-        {
-            int kind = parse_line(line, &a, &b);
-            if (kind == 1)
-                in_section = strcasecmp(a, section) == 0;
-            else if (kind == 2 && in_section && strcasecmp(a, key) == 0)
-            {
-                found = b;
-                break;
-            }
-        }
-    }
-    if (size <= 0)
-    {
-        free(text);
-        return 0;
-    }
-    n = (int)strlen(found);
-    if (n > size - 1)
-        n = size - 1;
-    memcpy(ret, found, n);
-    ret[n] = 0;
-    free(text);
-    return n;
-}
-
 static char *utf16_to_utf8(const uint16_t *w)
 {
     size_t len = 0, i = 0;
@@ -128,6 +95,57 @@ static char *utf16_to_utf8(const uint16_t *w)
     }
     *p = 0;
     return out;
+}
+
+/* Copies the value of key in [section] (def when missing) into ret as UTF-16, at most size - 1
+ * characters and a terminating 0; returns the characters copied. */
+int GetPrivateProfileString(const uint16_t *wsection, const uint16_t *wkey, const uint16_t *wdef, uint16_t *ret, int size, const uint16_t *wfile)
+{
+    char *section = utf16_to_utf8(wsection), *key = utf16_to_utf8(wkey), *def = utf16_to_utf8(wdef);
+    char *file = utf16_to_utf8(wfile), *text = file ? read_all(file) : NULL, *line, *save = NULL, *a, *b;
+    const unsigned char *p;
+    const char *found = def ? def : "";
+    int in_section = 0, n = 0;
+    if (text && section && key)
+    {
+        for (line = strtok_r(text, "\r\n", &save); line; line = strtok_r(NULL, "\r\n", &save))
+        {
+            int kind = parse_line(line, &a, &b);
+            if (kind == 1)
+                in_section = strcasecmp(a, section) == 0;
+            else if (kind == 2 && in_section && strcasecmp(a, key) == 0)
+            {
+                found = b;
+                break;
+            }
+        }
+    }
+    for (p = (const unsigned char *)found; size > 0 && *p && n < size - 1; n++)
+    {
+        uint32_t c = *p++;
+        if (c >= 0xF0)
+            c = ((c & 0x07) << 18) | ((p[0] & 0x3F) << 12) | ((p[1] & 0x3F) << 6) | (p[2] & 0x3F), p += 3;
+        else if (c >= 0xE0)
+            c = ((c & 0x0F) << 12) | ((p[0] & 0x3F) << 6) | (p[1] & 0x3F), p += 2;
+        else if (c >= 0xC0)
+            c = ((c & 0x1F) << 6) | (p[0] & 0x3F), p += 1;
+        if (c >= 0x10000)
+        {
+            if (n >= size - 2)
+                break;
+            ret[n++] = (uint16_t)(0xD800 + ((c - 0x10000) >> 10));
+            c = 0xDC00 + ((c - 0x10000) & 0x3FF);
+        }
+        ret[n] = (uint16_t)c;
+    }
+    if (size > 0)
+        ret[n] = 0;
+    free(text);
+    free(section);
+    free(key);
+    free(def);
+    free(file);
+    return n;
 }
 
 /* Sets key=val in [section], adding the section or key when missing; a NULL val deletes the key
