@@ -42,6 +42,7 @@ namespace DriverLibrary
         湿度异常,
         报警,
         紧急停机,
-        未知
+        未知,
+        AlmLmtPosZ
     }
 }

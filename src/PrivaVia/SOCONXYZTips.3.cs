@@ -267,7 +267,7 @@ namespace DriverManager.PrivaVia
                 case "OUT_LMT_POS_X":
                     return AlarmCodeType.AlmLmtPosX;
                 case "OUT_LMT_POS_Z":
-                    return AlarmCodeType.AlmLmtPosX;
+                    return AlarmCodeType.AlmLmtPosZ;
                 case "OUT_LMT_POS_Y":
                     return AlarmCodeType.AlmLmtPosY;
                 case "OUT_LMT_POS_J1":
