@@ -215,7 +215,9 @@ namespace DriverManager.PrivaVia
             else
             {
                 hXTip.AspirateParam.MaxSpeed = 1000f;
+                hXTip.AspirateParam.StartSpeed = hXTip.AspirateParam.MaxSpeed / 2f;
                 hXTip.DispenseParam.MaxSpeed = 1000f;
+                hXTip.DispenseParam.StartSpeed = hXTip.DispenseParam.MaxSpeed / 2f;
             }
             if (accel != 0)
             {
