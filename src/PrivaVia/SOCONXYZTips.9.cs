@@ -186,6 +186,7 @@ namespace DriverManager.PrivaVia
                 }
                 catch (Exception)
                 {
+                    Thread.Sleep(1000);
                 }
             }
         }
