@@ -138,6 +138,8 @@ namespace TorneRo.Sdk
         {
             // The flag is set before the native destroy runs. If rm_destroy reports an error, the
             // object still counts as destroyed and later calls stay no-ops.
+            if (axis.destroyed)
+                return;
             axis.destroyed = true;
             RunNative(delegate
             {
@@ -416,14 +418,16 @@ namespace TorneRo.Sdk
             byte[] value_array = new byte[4];
             Marshal.Copy(value, value_array, 0, 4);
             Marshal.FreeHGlobal(value);
-            // Any T other than int, bool or float is read from the first two bytes as a short. The
-            // cast back to T only succeeds when T is short itself.
+            // A ushort T is read from the first two bytes as a ushort. Any other T that is not int,
+            // bool or float is read as a short, and the cast back to T only succeeds when T is short.
             if (typeof(T) == typeof(int))
                 return (T)(object)BitConverter.ToInt32(value_array, 0);
             else if (typeof(T) == typeof(bool))
                 return (T)(object)BitConverter.ToBoolean(value_array, 0);
             else if (typeof(T) == typeof(float))
                 return (T)(object)BitConverter.ToSingle(value_array, 0);
+            else if (typeof(T) == typeof(ushort))
+                return (T)(object)BitConverter.ToUInt16(value_array, 0);
             else
                 return (T)(object)BitConverter.ToInt16(value_array, 0);
         });
@@ -769,9 +773,9 @@ namespace TorneRo.Sdk
                 EXCEPTION_RECORD record = (EXCEPTION_RECORD)Marshal.PtrToStructure(pointers.pExceptionRecord, typeof(EXCEPTION_RECORD));
                 if (code == 100 && record.NumberParameters != 0)
                 {
-                    // The first information slot holds a pointer to a RawException. Each slot is
-                    // declared as uint, so only 32 bits of that pointer are kept.
-                    IntPtr raw_ptr = (IntPtr)(long)record.ExceptionInformation[0];
+                    // The first information slot holds a pointer to a RawException. Native slots are
+                    // pointer-sized and start at offset 20 (32-bit) or 32 (64-bit), so it is read directly.
+                    IntPtr raw_ptr = Marshal.ReadIntPtr(pointers.pExceptionRecord, IntPtr.Size == 8 ? 32 : 20);
                     RawException rawException = (RawException)Marshal.PtrToStructure(raw_ptr, typeof(RawException));
                     exception = new Exception(rawException.message, ex);
                     exception.Data["line_number"] = rawException.line_number;
