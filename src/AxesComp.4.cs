@@ -19,7 +19,7 @@ namespace DriverManager
 			Int32 result = -1; // 返回值
 			HXAxis[] axes = { GetAxisByType(XName), GetAxisByType(YName) };
 			// The casts to Int32 truncate, so a position of 12.7 becomes 12. The distances below
-			// and the final waypoint use these truncated values.
+			// use these truncated values; the final waypoint keeps the target as given.
 			var srcPoint = new Point((Int32) GetAxisPosition(axes[0]), (Int32) GetAxisPosition(axes[1]));
 
 			// 目标点
