@@ -337,7 +337,9 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
                         float min = allvalues.Min();
                         float max = allvalues.Max();
                         List<float> valueList = allvalues.ToList();
-                        valueList.RemoveAll(q => item.MinValue < item.MaxValue && (q < item.MinValue || q > item.MaxValue));
+                        // The bus gives each sample as a fraction of the channel's MinValue..MaxValue
+                        // span, so a sample outside that range lies below 0 or above 1.
+                        valueList.RemoveAll(q => q < 0f || q > 1f);
                         // Remove drops one occurrence of the lowest and the highest sample. For
                         // samples 1, 2, 3, 4, 5 this leaves 2, 3, 4, which average to 3. Five
                         // equal samples leave three equal ones.
