@@ -129,15 +129,16 @@ namespace DriverManager
         }
 
         /// <summary>
-        /// Runs Close at most once, from Dispose or the finalizer; the disposing flag does not
-        /// change what is done.
+        /// Runs Close at most once, from Dispose; the finalizer leaves the support device to its
+        /// other users.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
             bool b = disposed;
             if (!b)
             {
-                this.Close();
+                if (disposing)
+                    this.Close();
                 disposed = true;
             }
         }
