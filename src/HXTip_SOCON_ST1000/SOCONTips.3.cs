@@ -177,10 +177,11 @@ namespace DriverManager.HXTip_SOCON_ST1000
             }
             else
             {
-                // On zero speed only the max speeds reset to 1000; the start speeds keep their
-                // previous values.
+                // On zero speed the max speeds reset to 1000 and the start speeds to half of it.
                 hXTip.AspirateParam.MaxSpeed = 1000f;
+                hXTip.AspirateParam.StartSpeed = hXTip.AspirateParam.MaxSpeed / 2f;
                 hXTip.DispenseParam.MaxSpeed = 1000f;
+                hXTip.DispenseParam.StartSpeed = hXTip.DispenseParam.MaxSpeed / 2f;
             }
             if (accel != 0)
             {
