@@ -258,8 +258,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 ltids.AddRange((from a in hXTips select a.TipId.UnitDigit() + 20).ToList());
                 ret.Append(str = eFPUVC35kN?.WaitActionDone(ltids, 10000));
                 hXTips.ForEach(s => GetPosition(s));
-                // Throws if eFPUVC35kN is null, because str is then null.
-                if (str.Length > 0)
+                if (!string.IsNullOrEmpty(str))
                 {
                     //1:2000,2:2200
                     string[] retgps = str.Split(',');
