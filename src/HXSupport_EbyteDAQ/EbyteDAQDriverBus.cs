@@ -903,13 +903,17 @@ namespace DriverManager.HXSupport_EbyteDAQ
 
 					if (_connected)
 					{
-						// Reads 2 discrete inputs from address 0, so bits has 2 entries; configured
-						// DIs beyond the array are not updated.
+						// Reads 2 discrete inputs from address 0; each DI is mapped by its SignalIndex,
+						// and DIs whose index lies outside the read inputs are not updated.
 						result = ReadInputs(BusId, 0, 2, out bits);
 						if (result == 0)
 						{
-							for (int i = 0; i < DIsCollect.Count && i < bits.Length; i++)
-								DIsCollect[i].Value = bits[i];
+							for (int i = 0; i < DIsCollect.Count; i++)
+							{
+								int inputIndex = (int)DIsCollect[i].SignalIndex;
+								if (inputIndex >= 0 && inputIndex < bits.Length)
+									DIsCollect[i].Value = bits[inputIndex];
+							}
 						}
 
 						// Reads 4 coils from address 0; each DO is mapped by its SignalIndex, and
