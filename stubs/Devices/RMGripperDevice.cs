@@ -9,8 +9,8 @@ namespace Devices
     /// RM gripper. Coils (acting on true): 1401 home, 1402 clear alarm, 1404 servo (off stops),
     /// 1405 stop, 1408+n run command slot n. Slot n = holding 5000+20n, int32 fields high word first:
     /// +0 type (3 move, 4 push), +2 position, +4 velocity, +12 push force, +14 push distance (all
-    /// x1000), +18 next slot. Status coils: 1501 homed, 1502 alarm, 1505 moving, 1506+n slot n in
-    /// the running chain. Input 0-1 position x1000, 6-7 fault code; holding 4-5 force as -10 x N.
+    /// x1000), +18 next slot. Status coils: 1501 homed, 1502 alarm, 1505 motion done, 1506+n slot n
+    /// done (cleared when a chain holding it starts, set when its step ends or the chain stops). Input 0-1 position x1000, 6-7 fault code; holding 4-5 force as -10 x N.
     /// </summary>
     public class RMGripperDevice : ModbusTcpSlave
     {
@@ -51,7 +51,7 @@ namespace Devices
 
         private void EndChain()
         {
-            _chain.ForEach(slot => SetCoil(1, 1506 + slot, false));
+            _chain.ForEach(slot => SetCoil(1, 1506 + slot, true));
             _chain.Clear();
             _step = -1;
         }
@@ -91,7 +91,7 @@ namespace Devices
                 EndChain();
                 for (int slot = address - 1408; slot >= 0 && slot < 16 && !_chain.Contains(slot); slot = Field(slot, 18))
                     _chain.Add(slot);
-                _chain.ForEach(slot => SetCoil(1, 1506 + slot, true));
+                _chain.ForEach(slot => SetCoil(1, 1506 + slot, false));
                 RunStep(0);
             }
         }
@@ -101,6 +101,7 @@ namespace Devices
             Jaw.Step(0.02);
             if (!Jaw.Moving && _step >= 0)
             {
+                SetCoil(1, 1506 + _chain[_step], true);
                 if (_step + 1 < _chain.Count)
                     RunStep(_step + 1);
                 else
@@ -111,7 +112,7 @@ namespace Devices
                 _homing = false;
                 SetCoil(1, 1501, Jaw.Pos == 0);
             }
-            SetCoil(1, 1505, Jaw.Moving);
+            SetCoil(1, 1505, !Jaw.Moving);
             SetInt32(0, (int)Math.Round(Jaw.Pos * 1000), true);
             SetInt32(4, (int)Math.Round(-10 * (Jaw.Held ? (_pushForce > 0 ? _pushForce : BlockedForce) : 0)), false);
         }
