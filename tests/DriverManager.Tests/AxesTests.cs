@@ -271,6 +271,7 @@ namespace DriverManager.Tests
             var rect = new Rectangle(40, 40, 21, 21);
             Assert.Equal(1, axes.LineThroughRegion(rect, new Point(20, 50), new Point(80, 50), zone));
             Assert.Equal(1, axes.LineThroughRegion(rect, new Point(30, 55), new Point(55, 30), zone));
+            Assert.Equal(1, axes.LineThroughRegion(rect, new Point(30, 30), new Point(70, 70), zone));
             Assert.Equal(0, axes.LineThroughRegion(rect, new Point(30, 39), new Point(39, 30), zone));
             Assert.Equal(0, axes.LineThroughRegion(rect, new Point(20, 50), new Point(20, 90), zone));
             Assert.Equal(-1, axes.LineThroughRegion(rect, new Point(20, 50), new Point(50, 50), zone));
