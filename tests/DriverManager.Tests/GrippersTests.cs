@@ -124,7 +124,7 @@ namespace DriverManager.Tests
         [Fact]
         public void HomeMoveAndHomeMoveSingleAxisReturnTheJawsToZero()
         {
-            Assert.Equal(All, _f.Each(g => g.Comp.Grip(g.Gripper, 10) && g.Comp.HomeMove(g.Gripper, 10) && g.Jaw.Pos == 0
+            Assert.Equal(All, _f.Each(g => g.Comp.Grip(g.Gripper, 10) && g.Comp.HomeMove(g.Gripper, 10) && !g.Comp.gripper.IsRunning && g.Jaw.Pos == 0
                 && g.Comp.Grip(g.Gripper, 5) && g.Comp.HomeMoveSingleAxis(g.GripAxis, 10) && g.Jaw.Pos == 0));
         }
 
