@@ -129,6 +129,20 @@ namespace DriverManager.Tests
         }
 
         [Fact]
+        public void AStopDuringAnRmHomingFailsTheHoming()
+        {
+            var rm = _f.Cases[2];
+            Assert.True(rm.Comp.Grip(rm.Gripper, 25));
+            bool homed = true;
+            var home = new Thread(() => homed = rm.Comp.HomeMove(rm.Gripper, 10));
+            home.Start();
+            Assert.True(Poll.Until(() => rm.Jaw.Moving && rm.Jaw.Target == 0) && rm.Comp.StopMove(new[] { rm.GripAxis }));
+            home.Join();
+            Assert.False(homed);
+            Assert.True(rm.Comp.HomeMove(rm.Gripper, 10));
+        }
+
+        [Fact]
         public void GripAndRotateMoveTheAxesToTheTargets()
         {
             // RM has no rotary axis.
