@@ -151,6 +151,10 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
                     XmlNodeList nodeList = parentNode.ChildNodes;
                     foreach (XmlNode node in nodeList)
                     {
+                        if (node.NodeType != XmlNodeType.Element)
+                        {
+                            continue;
+                        }
                         HXDistaneMeasure item = new HXDistaneMeasure();
                         item.MeasureId = Convert.ToInt32(GetValueFromNode(node, "id", "0"));
                         item.Name = GetValueFromNode(node, "name", string.Empty);
@@ -185,7 +189,7 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
                         int.TryParse(GetValueFromNode(node, "delayTimeToMeasureAfterMove", "0"), out int delayTimeToMeasureAfterMove);
                         item.DelayTimeToMeasureAfterMove = delayTimeToMeasureAfterMove;
 
-                        // Each child node of Modbus becomes one channel, in document order,
+                        // Each element child of Modbus becomes one channel, in document order,
                         // including nodes of any element name.
                         DistaneMeasureCollect.Add(item);
                     }

@@ -200,6 +200,8 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
                 {
                     foreach (XmlNode aiNode in aisNode.ChildNodes)
                     {
+                        if (aiNode.NodeType != XmlNodeType.Element)
+                            continue;
                         HXAI ai = new HXAI();
                         ai.CardId = BusId;
 

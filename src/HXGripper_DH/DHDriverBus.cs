@@ -288,6 +288,10 @@ namespace DriverManager.HXGripper_DH
 						while (enumerator.MoveNext())
 						{
 									XmlNode xmlNode2 = (XmlNode)enumerator.Current;
+									if (xmlNode2.NodeType != XmlNodeType.Element)
+									{
+										continue;
+									}
 									global::DriverLibrary.HXAxis axis = new global::DriverLibrary.HXAxis();
 									axis.CardId = this.BusId;
 									axis.AxisId = Convert.ToInt32(this.GetAttributeValue(xmlNode2, "axis_id", string.Empty));

@@ -128,6 +128,10 @@ namespace DriverManager.HXGripper_DH
                     // file is kept in GrippersCollect.
                     foreach (XmlNode childNode in node)
                     {
+                        if (childNode.NodeType != XmlNodeType.Element)
+                        {
+                            continue;
+                        }
                         var obj = new HXGripper();
                         // GRIPPERID defaults to "0.0", which Convert.ToInt32 cannot parse, so a
                         // missing id fails the whole load.

@@ -169,6 +169,10 @@ namespace DriverManager.HXGripper_HC
                 {
                     foreach (XmlNode nodeChildNodes in gripperCollection.ChildNodes)
                     {
+                        if (nodeChildNodes.NodeType != XmlNodeType.Element)
+                        {
+                            continue;
+                        }
                         HXGripper hXGripper = new HXGripper();
                         hXGripper.GripperId = Convert.ToInt32(GetConfigValue(nodeChildNodes, "id", "0"));
                         hXGripper.Name = GetConfigValue(nodeChildNodes, "name", string.Empty);

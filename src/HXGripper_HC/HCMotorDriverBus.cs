@@ -249,6 +249,10 @@ namespace DriverManager.HXGripper_HC
                     XmlNodeList xmlNodeList = xmlNode.ChildNodes;
                     foreach (XmlNode node in xmlNodeList)
                     {
+                        if (node.NodeType != XmlNodeType.Element)
+                        {
+                            continue;
+                        }
                         HXAxis hXAxis = new HXAxis();
 
                         hXAxis.CardId = BusId;

@@ -318,6 +318,10 @@ namespace DriverManager.HXGripper_RM
                 {
                     foreach (XmlNode dNode in axisList.ChildNodes)
                     {
+                        if (dNode.NodeType != XmlNodeType.Element)
+                        {
+                            continue;
+                        }
                         HXAxis axis = new HXAxis();
                         axis.CardId = BusId;
                         // Integer attributes such as axisID, type, invertStep and mode are

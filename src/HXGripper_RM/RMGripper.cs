@@ -153,6 +153,10 @@ namespace DriverManager.HXGripper_RM
                 {
                     foreach (XmlNode nodeItem in nodeGripper.ChildNodes)
                     {
+                        if (nodeItem.NodeType != XmlNodeType.Element)
+                        {
+                            continue;
+                        }
                         HXGripper hXGripper = new HXGripper();
                         hXGripper.GripperId = Convert.ToInt32(GetAttrValue(nodeItem, Constant.XmlNodeID, "0"));
                         hXGripper.Name = (GetAttrValue(nodeItem, Constant.XmlNodeName, string.Empty));

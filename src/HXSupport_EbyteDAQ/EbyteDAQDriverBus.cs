@@ -195,6 +195,8 @@ namespace DriverManager.HXSupport_EbyteDAQ
 				{
 					foreach (XmlNode item in listNode.ChildNodes)
 					{
+						if (item.NodeType != XmlNodeType.Element)
+							continue;
 						HXDI di = new HXDI();
 						di.CardId = BusId;
 						float signalIndex = 0f;
@@ -213,6 +215,8 @@ namespace DriverManager.HXSupport_EbyteDAQ
 				{
 					foreach (XmlNode item in listNode.ChildNodes)
 					{
+						if (item.NodeType != XmlNodeType.Element)
+							continue;
 						HXDO dout = new HXDO();
 						dout.CardId = BusId;
 						float signalIndex = 0f;
@@ -229,6 +233,8 @@ namespace DriverManager.HXSupport_EbyteDAQ
 				{
 					foreach (XmlNode item in listNode.ChildNodes)
 					{
+						if (item.NodeType != XmlNodeType.Element)
+							continue;
 						HXAI ai = new HXAI();
 						ai.CardId = BusId;
 						float signalIndex = 0f;

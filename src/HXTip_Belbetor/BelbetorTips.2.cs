@@ -27,10 +27,14 @@ namespace DriverManager.HXTip_Belbetor
 
                 if (gs != null)
                 {
-                    // Every child of BaseParameters is read as a tip, so non-tip children there
-                    // are also parsed as tips.
+                    // Every element child of BaseParameters is read as a tip, so non-tip elements
+                    // there are also parsed as tips.
                     foreach (XmlNode xNode in gs.ChildNodes)
                     {
+                        if (xNode.NodeType != XmlNodeType.Element)
+                        {
+                            continue;
+                        }
                         HXTip HXT = new HXTip();
                         // An unparsable tip number or copy count throws here. Tips already added
                         // stay in TipsCollect, and the remaining tips and all axes are not read.
@@ -66,7 +70,7 @@ namespace DriverManager.HXTip_Belbetor
                         float.TryParse(XMLHelper.GetValue(xNode, "MountOffsetX", string.Empty), out chl);
                         HXT.ChannelPosOffsetX = chl;
                         // Each tip also writes its offsets and glue size into these instance
-                        // fields. After the loop they hold the values of the last child node only.
+                        // fields. After the loop they hold the values of the last element only.
                         PXQ51HXLEv = chl;
                         float.TryParse(XMLHelper.GetValue(xNode, "MountOffsetY", string.Empty), out chl);
                         HXT.ChannelPosOffsetY = chl;
@@ -135,6 +139,10 @@ namespace DriverManager.HXTip_Belbetor
                 {
                     foreach (XmlNode xNode in gs.ChildNodes)
                     {
+                        if (xNode.NodeType != XmlNodeType.Element)
+                        {
+                            continue;
+                        }
                         HXAxis HXAxis = new HXAxis();
                         // Status starts at 0 for every axis before any configured value is
                         // applied.

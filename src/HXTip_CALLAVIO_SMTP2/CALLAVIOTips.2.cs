@@ -37,14 +37,18 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                 // loop is skipped when there is no Define node.
                 if (node != null)
                 {
-                    // Each child node of Define becomes one HXTip, in document order. Nothing here
-                    // removes duplicates, so a repeated entry is added twice.
+                    // Each element child of Define becomes one HXTip, in document order. Nothing
+                    // here removes duplicates, so a repeated entry is added twice.
                     System.Collections.IEnumerator enumerator = node.ChildNodes.GetEnumerator();
                     try
                     {
                         while (enumerator.MoveNext())
                         {
                             XmlNode xmlNode2 = (XmlNode)enumerator.Current;
+                            if (xmlNode2.NodeType != XmlNodeType.Element)
+                            {
+                                continue;
+                            }
 
                             tipCollect = new HXTip();
                             // Convert.ToInt32 throws on text that is not a number, such as the
@@ -135,8 +139,8 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
 
                 // The axis group is read only after all points have loaded without an exception.
                 XmlNode xmlNode = (XmlNode)this.zJBMHiEiS6.SelectSingleNode("AxisGroup");
-                // The Count value is stored as given. The loop below adds one axis per child node
-                // whatever Count says.
+                // The Count value is stored as given. The loop below adds one axis per child
+                // element whatever Count says.
                 this.JIcMb7udEd = Convert.ToInt32(z49MI9DWLU(xmlNode, "Count", string.Empty));
 
                 if (xmlNode != null)
@@ -147,6 +151,10 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                         while (enumerator2.MoveNext())
                         {
                             XmlNode xmlNode3 = (XmlNode)enumerator2.Current;
+                            if (xmlNode3.NodeType != XmlNodeType.Element)
+                            {
+                                continue;
+                            }
                             tipAxis = new HXAxis();
                             // Every axis starts with PowerDirection 0, because no setting here
                             // supplies it.

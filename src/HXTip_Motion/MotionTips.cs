@@ -139,6 +139,10 @@ namespace DriverManager.HXTip_Motion
                 {
                     foreach (XmlNode itemNode in sopasNode.ChildNodes)
                     {
+                        if (itemNode.NodeType != XmlNodeType.Element)
+                        {
+                            continue;
+                        }
                         HXTip newTip = new HXTip()
                         {
                             TipId = Convert.ToInt32(GetAttr(itemNode, "Id", string.Empty)),

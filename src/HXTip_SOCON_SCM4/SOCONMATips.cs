@@ -43,6 +43,10 @@ namespace DriverManager.HXTip_SOCON_SCM4
                     XmlNodeList tipNodeList = configInfoNode.ChildNodes;
                     foreach (XmlNode oneHxTipNode in tipNodeList)
                     {
+                        if (oneHxTipNode.NodeType != XmlNodeType.Element)
+                        {
+                            continue;
+                        }
                         HXTip oneHxTip = new HXTip();
 
                         // These integer fields use Convert, so a missing or bad value here throws.
@@ -193,6 +197,10 @@ namespace DriverManager.HXTip_SOCON_SCM4
                     XmlNodeList paraNodeList = configInfoNode.ChildNodes;
                     foreach (XmlNode paraNode in paraNodeList)
                     {
+                        if (paraNode.NodeType != XmlNodeType.Element)
+                        {
+                            continue;
+                        }
                         HXAxis oneAxis = new HXAxis();
                         // Axes always start with external control off. Unlike tips, this is never
                         // read from the file.

@@ -33,7 +33,11 @@ namespace DriverManager.HXTip_SOCON_ST1000
                 { 
                     foreach (XmlNode tipsNode in axisTipsNode.ChildNodes)
                     {
-                        // A new HXTip is made for each child node, so values never carry over
+                        if (tipsNode.NodeType != XmlNodeType.Element)
+                        {
+                            continue;
+                        }
+                        // A new HXTip is made for each element child, so values never carry over
                         // between entries.
                         tip = new HXTip();
 
@@ -159,6 +163,10 @@ namespace DriverManager.HXTip_SOCON_ST1000
                 {
                     foreach (XmlNode tipsNode in axisTipsNode.ChildNodes)
                     {
+                        if (tipsNode.NodeType != XmlNodeType.Element)
+                        {
+                            continue;
+                        }
                         HXAxis hxAxis = new HXAxis();
 
                         // Every axis starts with State 0, whatever the configuration says.

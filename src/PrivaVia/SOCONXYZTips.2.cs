@@ -36,10 +36,13 @@ namespace DriverManager.PrivaVia
                 // "tipsrange" element relies on GetAttribute coping with a null node.
                 if (node != null)
                 {
-                    // Every child node becomes a tip, including comments or whitespace nodes if
-                    // the document keeps them. Those would load with all values at their defaults.
+                    // Every element child becomes a tip; comments and whitespace nodes are skipped.
                     foreach (XmlNode item in node.ChildNodes)
                     {
+                        if (item.NodeType != XmlNodeType.Element)
+                        {
+                            continue;
+                        }
                         HXTip tip = new HXTip();
                         tip.TipId = Conversion.Int32(GetAttribute(item, "TipIndex", String.Empty));
                         tip.TrayNo = GetAttribute(item, "TrayNo", String.Empty);
@@ -130,13 +133,17 @@ namespace DriverManager.PrivaVia
                 // tip loop means no axes are loaded.
                 node = m_xmlframe.SelectSingleNode("pushandget");
                 // The declared count is stored as given. The loop below adds one axis per child
-                // node regardless of this value.
+                // element regardless of this value.
                 VR_HEIGHT = Conversion.Int32(GetAttribute(node, "count", String.Empty));
 
                 if (node != null)
                 {
                     foreach (XmlNode item in node.ChildNodes)
                     {
+                        if (item.NodeType != XmlNodeType.Element)
+                        {
+                            continue;
+                        }
                         HXAxis axis = new HXAxis();
                         // Push-and-get axes always use passage 0. No passage attribute is read for
                         // them.

@@ -130,8 +130,8 @@ namespace DriverManager.HXTip_SOCON_SCM4
         {
             string str;
             // Returns the default e when the node or its attribute c is absent; a present
-            // attribute is returned trimmed, even when empty. Attributes, since every child of a
-            // section is an item.
+            // attribute is returned trimmed, even when empty. Attributes, since every element child
+            // of a section is an item.
             if (b == null)
             {
                 str = e;

@@ -30,6 +30,10 @@ namespace DriverManager.VelroTec
                 {
                     foreach (XmlNode xmldoc_node in node.ChildNodes)
                     {
+                        if (xmldoc_node.NodeType != XmlNodeType.Element)
+                        {
+                            continue;
+                        }
                         HXAxis axis = new HXAxis();
                         axis.CardId = CardId;
                         // AxisId, AxisNo, AxisType and HomeMode use Convert.ToInt32, so a bad
@@ -150,6 +154,10 @@ namespace DriverManager.VelroTec
                 {
                     foreach (XmlNode xmldoc_node in node.ChildNodes)
                     {
+                        if (xmldoc_node.NodeType != XmlNodeType.Element)
+                        {
+                            continue;
+                        }
                         HXDI di = new HXDI();
                         di.CardId = CardId;
                         float diId;
@@ -168,6 +176,10 @@ namespace DriverManager.VelroTec
                 {
                     foreach (XmlNode xmldoc_node in node.ChildNodes)
                     {
+                        if (xmldoc_node.NodeType != XmlNodeType.Element)
+                        {
+                            continue;
+                        }
                         HXDO dout = new HXDO();
                         dout.CardId = CardId;
                         float doId;
@@ -193,6 +205,10 @@ namespace DriverManager.VelroTec
                 {
                     foreach (XmlNode xmldoc_node in node.ChildNodes)
                     {
+                        if (xmldoc_node.NodeType != XmlNodeType.Element)
+                        {
+                            continue;
+                        }
                         HXNoFlyZone zone = new HXNoFlyZone();
                         // int.Parse throws on an empty or malformed zone Id, and the catch then
                         // ends the whole load, including any zones after this one.

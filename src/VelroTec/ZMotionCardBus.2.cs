@@ -35,10 +35,14 @@ namespace DriverManager.VelroTec
                 this.axisCount = ToInt32Value(this.GetNodeValue(AxisRoot, GetText(3262), string.Empty));
                 if (AxisRoot != null)
                 {
-                    // Every child node counts as an axis, and the earlier axis count is not
+                    // Every element child counts as an axis, and the earlier axis count is not
                     // compared with how many are read here.
                     foreach (XmlNode axisNode in AxisRoot)
                     {
+                        if (axisNode.NodeType != XmlNodeType.Element)
+                        {
+                            continue;
+                        }
                         global::DriverLibrary.HXAxis axis = new global::DriverLibrary.HXAxis();
                         axis.CardId = this.CardId;
                         // ToInt handles the axis number; its result on an empty string depends on
@@ -185,6 +189,10 @@ namespace DriverManager.VelroTec
                 {
                     foreach (XmlNode axisNode in AxisRoot)
                     {
+                        if (axisNode.NodeType != XmlNodeType.Element)
+                        {
+                            continue;
+                        }
                         global::DriverLibrary.HXDI di = new global::DriverLibrary.HXDI();
                         di.CardId = this.CardId;
                         string axisState = this.GetNodeValue(axisNode, GetText(11728), string.Empty);
@@ -209,6 +217,10 @@ namespace DriverManager.VelroTec
                 {
                     foreach (XmlNode axisNode in AxisRoot)
                     {
+                        if (axisNode.NodeType != XmlNodeType.Element)
+                        {
+                            continue;
+                        }
                         global::DriverLibrary.HXDO dout = new global::DriverLibrary.HXDO();
                         dout.CardId = this.CardId;
                         string initState = this.GetNodeValue(axisNode, GetText(11728), string.Empty);
@@ -235,6 +247,10 @@ namespace DriverManager.VelroTec
                 {
                     foreach (XmlNode axisNode in AxisRoot)
                     {
+                        if (axisNode.NodeType != XmlNodeType.Element)
+                        {
+                            continue;
+                        }
                         global::DriverLibrary.HXNoFlyZone area = new global::DriverLibrary.HXNoFlyZone();
                         area.Id = int.Parse(this.GetNodeValue(axisNode, GetText(14814), string.Empty));
                         // int.Parse throws on any non-numeric entry, which ends the whole load
