@@ -35,7 +35,7 @@ namespace DriverManager.HXTip_Belbetor
                 {
                     this.SetWatchDog(false);
                     this.SetHeartBeat(false);
-                    this.RawWrite(this.MbG5GLVkvH.ToString());
+                    this.RawWrite(this._mainCommNumber.ToString());
                     num = 0;
                 }
             }
@@ -118,10 +118,10 @@ namespace DriverManager.HXTip_Belbetor
         protected virtual void Dispose(bool disposing)
         {
             // The flag makes repeated Dispose calls close the link only once.
-            if (!this.zsc5tkQVuv)
+            if (!this._disposed)
             {
                 this.Close();
-                this.zsc5tkQVuv = true;
+                this._disposed = true;
             }
         }
         #endregion
@@ -144,29 +144,29 @@ namespace DriverManager.HXTip_Belbetor
                 {
                     // Incoming chunks are appended to the bytes left over from earlier calls,
                     // because one frame may span several receives.
-                    if (this.vEL5DLN7ds.Length != 0)
+                    if (this._receiveBytes.Length != 0)
                     {
-                        byte[] array = new byte[this.vEL5DLN7ds.Length + state.ReceivedByte.Length];
-                        this.vEL5DLN7ds.CopyTo(array, 0);
-                        state.ReceivedByte.CopyTo(array, this.vEL5DLN7ds.Length);
-                        this.vEL5DLN7ds = new byte[array.Length];
-                        array.CopyTo(this.vEL5DLN7ds, 0);
+                        byte[] array = new byte[this._receiveBytes.Length + state.ReceivedByte.Length];
+                        this._receiveBytes.CopyTo(array, 0);
+                        state.ReceivedByte.CopyTo(array, this._receiveBytes.Length);
+                        this._receiveBytes = new byte[array.Length];
+                        array.CopyTo(this._receiveBytes, 0);
                     }
                     else
                     {
-                        this.vEL5DLN7ds = new byte[state.ReceivedByte.Length];
-                        state.ReceivedByte.CopyTo(this.vEL5DLN7ds, 0);
+                        this._receiveBytes = new byte[state.ReceivedByte.Length];
+                        state.ReceivedByte.CopyTo(this._receiveBytes, 0);
                     }
                     int num = -1;
                     int num2 = 0;
-                    for (int i = 0; i < this.vEL5DLN7ds.Length; i++)
+                    for (int i = 0; i < this._receiveBytes.Length; i++)
                     {
-                        if (this.vEL5DLN7ds[i] == 85)
+                        if (this._receiveBytes[i] == 85)
                         {
                             // A frame start is only usable once both length bytes have arrived.
                             // Otherwise scanning stops, and the partial frame stays buffered for
                             // the next receive.
-                            if (i + 4 >= this.vEL5DLN7ds.Length)
+                            if (i + 4 >= this._receiveBytes.Length)
                             {
                                 break;
                             }
@@ -174,51 +174,51 @@ namespace DriverManager.HXTip_Belbetor
                             // Bytes 3 and 4 hold a big-endian payload length, and the whole frame
                             // is that length plus 7. For example, 0x00 0x05 gives 5 + 7 = 12 bytes
                             // starting at the 0x55.
-                            int num3 = (int)this.vEL5DLN7ds[i + 3] * 256 + (int)this.vEL5DLN7ds[i + 4];
+                            int num3 = (int)this._receiveBytes[i + 3] * 256 + (int)this._receiveBytes[i + 4];
                             num2 = num3 + 7;
                             // A frame that is not yet complete is not cut out. Scanning continues,
                             // so a later 0x55 byte inside its payload can still be taken as a
                             // frame start.
-                            if (this.vEL5DLN7ds.Length >= num + num2)
+                            if (this._receiveBytes.Length >= num + num2)
                             {
                                 // This skips past the copied frame. The loop's own increment then
                                 // lands on the first byte after it.
                                 i += num2 - 1;
-                                this.bG35lScaZX = new byte[num2];
-                                Array.Copy(this.vEL5DLN7ds, num, this.bG35lScaZX, 0, num2);
+                                this._frameBytes = new byte[num2];
+                                Array.Copy(this._receiveBytes, num, this._frameBytes, 0, num2);
                                 if (this.DataProcess())
                                 {
                                     this.CmdQueueResetEvent.Set();
-                                    this.bG35lScaZX = new byte[0];
-                                    this.XAs5S03ZeM.Restart();
+                                    this._frameBytes = new byte[0];
+                                    this._replyHoldTimer.Restart();
                                     // After signalling a good frame, the receive path holds for up
                                     // to 3 seconds while the event stays signalled, polling every
                                     // 10 ms. The receive lock is held throughout.
-                                    while (this.CmdQueueResetEvent.WaitOne(1) && this.XAs5S03ZeM.Elapsed < TimeSpan.FromSeconds(3.0))
+                                    while (this.CmdQueueResetEvent.WaitOne(1) && this._replyHoldTimer.Elapsed < TimeSpan.FromSeconds(3.0))
                                     {
                                         Thread.Sleep(10);
                                     }
-                                    this.XAs5S03ZeM.Stop();
+                                    this._replyHoldTimer.Stop();
                                 }
                                 else
                                 {
-                                    this.bG35lScaZX = new byte[0];
+                                    this._frameBytes = new byte[0];
                                 }
                             }
                         }
                     }
                     // Cut the buffer at the end of the last frame seen, so leftover bytes wait for
                     // the next chunk.
-                    if (num >= 0 && this.vEL5DLN7ds.Length > num + num2 - 1)
+                    if (num >= 0 && this._receiveBytes.Length > num + num2 - 1)
                     {
-                        byte[] array3 = new byte[this.vEL5DLN7ds.Length - (num + num2)];
-                        Array.Copy(this.vEL5DLN7ds, num + num2, array3, 0, this.vEL5DLN7ds.Length - (num + num2));
-                        this.vEL5DLN7ds = new byte[this.vEL5DLN7ds.Length - (num + num2)];
-                        array3.CopyTo(this.vEL5DLN7ds, 0);
+                        byte[] array3 = new byte[this._receiveBytes.Length - (num + num2)];
+                        Array.Copy(this._receiveBytes, num + num2, array3, 0, this._receiveBytes.Length - (num + num2));
+                        this._receiveBytes = new byte[this._receiveBytes.Length - (num + num2)];
+                        array3.CopyTo(this._receiveBytes, 0);
                     }
-                    else if (num < 0 && Array.IndexOf(this.vEL5DLN7ds, (byte)85) < 0)
+                    else if (num < 0 && Array.IndexOf(this._receiveBytes, (byte)85) < 0)
                     {
-                        this.vEL5DLN7ds = new byte[0];
+                        this._receiveBytes = new byte[0];
                     }
                 }
                 catch (Exception ex)
@@ -265,41 +265,41 @@ namespace DriverManager.HXTip_Belbetor
                 bool flag = false;
                 // Seven bytes is the smallest frame, with a zero-length payload. Shorter input
                 // clears the result state and reports failure.
-                if (this.bG35lScaZX.Length < 7)
+                if (this._frameBytes.Length < 7)
                 {
                     this.IsGetData = false;
-                    this.FeL5By8jsi = string.Empty;
+                    this._responseText = string.Empty;
                     return flag;
                 }
                 this.IsGetData = false;
                 // Byte 1 is the command and byte 2 the status. A command not listed here leaves
                 // the flag false, so the frame counts as failed.
-                byte b = this.bG35lScaZX[1];
+                byte b = this._frameBytes[1];
                 switch (b)
                 {
                 // For this command, success requires status 4. The other groups below require
                 // status 1.
                 case 63:
-                    flag = (this.bG35lScaZX[1] == this.Cmd);
+                    flag = (this._frameBytes[1] == this.Cmd);
                     if (flag)
                     {
-                        this.IsGetData = (this.bG35lScaZX[2] == 4);
+                        this.IsGetData = (this._frameBytes[2] == 4);
                     }
                     break;
                 case 67:
                 case 69:
                 case 99:
                 case 101:
-                    flag = (this.bG35lScaZX[1] == this.Cmd);
+                    flag = (this._frameBytes[1] == this.Cmd);
                     if (flag)
                     {
-                        this.IsGetData = (this.bG35lScaZX[2] == 1);
+                        this.IsGetData = (this._frameBytes[2] == 1);
                     }
                     break;
                 // For these commands the result flag is set whatever the status byte holds.
                 case 81:
                 case 113:
-                    flag = (this.bG35lScaZX[1] == this.Cmd);
+                    flag = (this._frameBytes[1] == this.Cmd);
                     this.IsGetData = true;
                     break;
                 // This command is always accepted, and the 300 ms pause delays the caller before
@@ -311,14 +311,14 @@ namespace DriverManager.HXTip_Belbetor
                 }
                 string text;
                 // A status with no entry in the lookup is logged as unknown instead of throwing.
-                if (!this._cRCAlgorithm.TryGetValue((int)this.bG35lScaZX[2], out text))
+                if (!this._cRCAlgorithm.TryGetValue((int)this._frameBytes[2], out text))
                 {
                     text = "未知";
                 }
-                int num = (int)this.bG35lScaZX[3] * 256 + (int)this.bG35lScaZX[4];
+                int num = (int)this._frameBytes[3] * 256 + (int)this._frameBytes[4];
                 // The text payload starts at byte 5 and uses the length taken from bytes 3 and 4.
-                this.FeL5By8jsi = Encoding.ASCII.GetString(this.bG35lScaZX, 5, num);
-                LogHelper.Info(this.DeviceName + "的" + "处理数据" + "事件：" + "时间事件[" + this.GetHexString(this.bG35lScaZX) + "，" + this.bG35lScaZX[2] + text + "，" + this.FeL5By8jsi + "，" + (flag ? "" : "上位机下发命令执行错误") + "]");
+                this._responseText = Encoding.ASCII.GetString(this._frameBytes, 5, num);
+                LogHelper.Info(this.DeviceName + "的" + "处理数据" + "事件：" + "时间事件[" + this.GetHexString(this._frameBytes) + "，" + this._frameBytes[2] + text + "，" + this._responseText + "，" + (flag ? "" : "上位机下发命令执行错误") + "]");
                 return flag;
             }
             catch (Exception ex)

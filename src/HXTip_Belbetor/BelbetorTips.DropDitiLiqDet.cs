@@ -478,7 +478,7 @@ namespace DriverManager.HXTip_Belbetor
                         cmdBuilder.Append(string.Format("MR {0} RA {1} NV {2} RV {3} WAKEUP {0} RELMOVEA {0} {4} {6} {7} PG 0 RA 1000000 WAKEUP {0} {4}{5}",
                             hXTip.TipId, (int)(maxPos[i] * 1000), (int)(detSpeed * 1000), delaytimeAfterMove, hXTip.TipId, i < hXTips.Count - 1 ? "|" : "", timeout, isMicroVol ? 1 : 0));
                     }
-                    cmdBuilder.Append(string.Format("#GATHER {0}#", MbG5GLVkvH));
+                    cmdBuilder.Append(string.Format("#GATHER {0}#", _mainCommNumber));
                 }
                 isSuccess = SendString(cmdBuilder.ToString());
             

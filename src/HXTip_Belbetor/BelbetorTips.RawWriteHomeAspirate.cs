@@ -47,8 +47,8 @@ namespace DriverManager.HXTip_Belbetor
                     // one.
                     lock (DrvCommunObj)
                     {
-                        bG35lScaZX = new byte[0];
-                        vEL5DLN7ds = new byte[0];
+                        _frameBytes = new byte[0];
+                        _receiveBytes = new byte[0];
                     }
                     CmdQueueResetEvent.Reset();
                     Thread.Sleep(m_nDelay);
@@ -79,7 +79,7 @@ namespace DriverManager.HXTip_Belbetor
                         {
                             Cmd = 0;
                             CmdQueueResetEvent.Reset();
-                            error = FeL5By8jsi;
+                            error = _responseText;
                             LogHelper.Info(this + "[PIPET<==" + (IsGetData ? "成功" : "失败"));
                             return IsGetData;
                         }
@@ -123,16 +123,16 @@ namespace DriverManager.HXTip_Belbetor
             try
             {
                 Monitor.Enter(obj, ref lockTaken);
-                vEL5DLN7ds = new byte[0];
-                bG35lScaZX = new byte[0];
+                _receiveBytes = new byte[0];
+                _frameBytes = new byte[0];
             }
             finally
             {
                 if (lockTaken) Monitor.Exit(obj);
             }
             IsGetData = false;
-            FeL5By8jsi = string.Empty;
-            gp95RsE90v.Restart();
+            _responseText = string.Empty;
+            _positionReadTimer.Restart();
             for (int i = 0; i < 6; i = checked(i + 1))
             {
                 CmdQueueResetEvent.Set();

@@ -286,7 +286,7 @@ namespace DriverManager.HXTip_Belbetor {
         {
             // Single and list Z reads share this lock, so only one position request runs at a
             // time.
-            lock (vgv5ToNbiJ)
+            lock (_zPositionLock)
             {
                 int iResult = 0;
                 try
@@ -321,7 +321,7 @@ namespace DriverManager.HXTip_Belbetor {
 
         public int GetZPosition(List<HXTip> hXTips)
         {
-            lock (vgv5ToNbiJ)
+            lock (_zPositionLock)
             {
                 try
                 {

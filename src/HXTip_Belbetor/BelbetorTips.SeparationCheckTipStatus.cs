@@ -17,7 +17,7 @@ namespace DriverManager.HXTip_Belbetor
             bool isOk = RawWrite(string.Format(JOPCEj5nZf(), (int)(_distance * 1000)));
             if (isOk)
             {
-                qQTqlvauwhRmlIMn5a3(nvi5WY47XB(), 9f);
+                SetAxisCurPos(nvi5WY47XB(), 9f);
             }
             if (!isOk)
             {
@@ -28,7 +28,7 @@ namespace DriverManager.HXTip_Belbetor
 
         public override int MoveSeparationDistance(float distance, int speedRatio = 100)
         {
-            if (distance <= fhD5ZjEFpJ && !IsSimulation())
+            if (distance <= _minSeparationDistance && !IsSimulation())
             {
                 return -1;
             }
@@ -45,7 +45,7 @@ namespace DriverManager.HXTip_Belbetor
             bool isOk = RawWrite(_strCmd);
             if (isOk)
             {
-                qQTqlvauwhRmlIMn5a3(nvi5WY47XB(), distance);
+                SetAxisCurPos(nvi5WY47XB(), distance);
                 return 0;
             }
             return -1;
@@ -54,7 +54,7 @@ namespace DriverManager.HXTip_Belbetor
 
         public override int HomeAll()
         {
-            string _strCmd = string.Format(EwYQkmu7aY(), MbG5GLVkvH, MbG5GLVkvH);
+            string _strCmd = string.Format(EwYQkmu7aY(), _mainCommNumber, _mainCommNumber);
             bool isCompleted = RawWrite(_strCmd);
             if (isCompleted)
             {
@@ -62,7 +62,7 @@ namespace DriverManager.HXTip_Belbetor
                 // leaves positions and tips unchanged.
                 AxisCollect.ToList().ForEach(axis => { axis.CommandPosition = 0; });
                 TipsCollect.ToList().ForEach(tip => { tip.Clear(); });
-                qQTqlvauwhRmlIMn5a3(nvi5WY47XB(), 9f);
+                SetAxisCurPos(nvi5WY47XB(), 9f);
             }
             if (!isCompleted)
             {
@@ -74,31 +74,31 @@ namespace DriverManager.HXTip_Belbetor
         {
             lock (_statusMonitorExitLock)
             {
-                if (K7e500SrIS)
+                if (_checkTipStatusRunning)
                 {
                     return;
                 }
 
                 // The flag is set under the lock before the thread is created, so a second
                 // concurrent call returns early instead of starting another loop.
-                K7e500SrIS = true;
-                Bla5cj1lAL = new Thread(CheckTipStatusLoop);
-                SetThreadIsBackground(Bla5cj1lAL, true);
-                StartThread(Bla5cj1lAL);
+                _checkTipStatusRunning = true;
+                _checkTipStatusThread = new Thread(CheckTipStatusLoop);
+                SetThreadIsBackground(_checkTipStatusThread, true);
+                StartThread(_checkTipStatusThread);
             }
         }
 
         public void StopCheckTipStatus()
         {
             int _cycleStopCount = 0;
-            K7e500SrIS = false;
-            if (Bla5cj1lAL == null)
+            _checkTipStatusRunning = false;
+            if (_checkTipStatusThread == null)
             {
                 return;
             }
             // The flag is cleared first so the loop exits at its next check; the join-style wait
             // below only covers a thread still inside its 500 ms sleep.
-            while (IsThreadAlive(Bla5cj1lAL))
+            while (IsThreadAlive(_checkTipStatusThread))
             {
                 CmdQueueResetEvent.Set();
                 Thread.Sleep(10);
@@ -107,7 +107,7 @@ namespace DriverManager.HXTip_Belbetor
                 // retried on each later pass while it stays alive.
                 if (_cycleStopCount > 10)
                 {
-                    AbortThread(Bla5cj1lAL);
+                    AbortThread(_checkTipStatusThread);
                 }
             }
         }
@@ -118,7 +118,7 @@ namespace DriverManager.HXTip_Belbetor
         {
             int _zPosition = 0;
 
-            while (K7e500SrIS)
+            while (_checkTipStatusRunning)
             {
                 _connected = drvTcpHelper != null && drvTcpHelper.Connected;
 
@@ -140,11 +140,11 @@ namespace DriverManager.HXTip_Belbetor
 
                     // The position read runs at most once per 60 seconds: the timeout holds when
                     // the timer is not running or its elapsed time exceeds 60 s.
-                    bool _isTimeout = !IsStopwatchRunning(gp95RsE90v)
-                        || IsLonger(gp95RsE90v.Elapsed, TimeSpan.FromSeconds(60d));
+                    bool _isTimeout = !IsStopwatchRunning(_positionReadTimer)
+                        || IsLonger(_positionReadTimer.Elapsed, TimeSpan.FromSeconds(60d));
                     if (_isTimeout)
                     {
-                        gp95RsE90v.Restart();
+                        _positionReadTimer.Restart();
                         if (!EndEvent.WaitOne(1))
                         {
                             _zPosition = GetSDPosition();
@@ -175,7 +175,7 @@ namespace DriverManager.HXTip_Belbetor
 
         private static string NULPVhu7n5() => string.Empty;
 
-        private void qQTqlvauwhRmlIMn5a3(string axisName, float pos) => AxisCollect.First(axis => axis.Name == axisName).CurPos = pos;
+        private void SetAxisCurPos(string axisName, float pos) => AxisCollect.First(axis => axis.Name == axisName).CurPos = pos;
 
         static BelbetorTips()
         {
@@ -183,7 +183,7 @@ namespace DriverManager.HXTip_Belbetor
         }
         private void ResetTip(HXTip tip)
         {
-            qQTqlvauwhRmlIMn5a3(tip.AxisName, 0f);
+            SetAxisCurPos(tip.AxisName, 0f);
         }
     }
 }

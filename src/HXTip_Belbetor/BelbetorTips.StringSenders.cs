@@ -55,8 +55,8 @@ namespace DriverManager.HXTip_Belbetor
                             // Both buffers are emptied under DrvCommunObj, the same lock the
                             // receive side is expected to use. Leftover bytes from an earlier
                             // reply then cannot be taken as this command's answer.
-                            vEL5DLN7ds = new byte[0];
-                            bG35lScaZX = new byte[0];
+                            _receiveBytes = new byte[0];
+                            _frameBytes = new byte[0];
                         }
 
                         //重置事件，防止设备正好在发送所接收的数据
@@ -182,8 +182,8 @@ namespace DriverManager.HXTip_Belbetor
                     {
                         lock (DrvCommunObj)
                         {
-                            vEL5DLN7ds = new byte[0];
-                            bG35lScaZX = new byte[0];
+                            _receiveBytes = new byte[0];
+                            _frameBytes = new byte[0];
                         }
 
                         //重置事件，防止设备正好在发送所接收的数据
@@ -284,8 +284,8 @@ namespace DriverManager.HXTip_Belbetor
                     {
                         lock (DrvCommunObj)
                         {
-                            vEL5DLN7ds = new byte[0];
-                            bG35lScaZX = new byte[0];
+                            _receiveBytes = new byte[0];
+                            _frameBytes = new byte[0];
                         }
 
                         //重置事件，防止设备正好在发送所接收的数据
@@ -315,12 +315,12 @@ namespace DriverManager.HXTip_Belbetor
                             {
                                 Cmd = 0;
                                 CmdQueueResetEvent.Reset();
-                                // FeL5By8jsi is read after the event fires and before the next
+                                // _responseText is read after the event fires and before the next
                                 // command can take the lock, so it belongs to this exchange.
-                                result = FeL5By8jsi;
+                                result = _responseText;
                                 LogHelper.Info($"{this}外设响应（{(IsGetData ? "已做响应" : "未做响应")}）");
                                 // A reply can arrive with IsGetData false. In that case result may
-                                // still hold FeL5By8jsi while the method returns false.
+                                // still hold _responseText while the method returns false.
                                 return IsGetData;
                             }
                             else
@@ -387,8 +387,8 @@ namespace DriverManager.HXTip_Belbetor
                     {
                         lock (DrvCommunObj)
                         {
-                            vEL5DLN7ds = new byte[0];
-                            bG35lScaZX = new byte[0];
+                            _receiveBytes = new byte[0];
+                            _frameBytes = new byte[0];
                         }
 
                         //重置事件，防止设备正好在发送所接收的数据
@@ -457,7 +457,7 @@ namespace DriverManager.HXTip_Belbetor
         }
 
         /// <summary>
-        /// Command code 0x71. It clears label data and passes back FeL5By8jsi through result, with
+        /// Command code 0x71. It clears label data and passes back _responseText through result, with
         /// IsGetData deciding the return value.
         /// </summary>
         bool SendStringAndClearLabelData(string item, out string result)
@@ -486,8 +486,8 @@ namespace DriverManager.HXTip_Belbetor
                     {
                         lock (DrvCommunObj)
                         {
-                            vEL5DLN7ds = new byte[0];
-                            bG35lScaZX = new byte[0];
+                            _receiveBytes = new byte[0];
+                            _frameBytes = new byte[0];
                         }
 
                         //重置事件，防止设备正好在发送所接收的数据
@@ -517,7 +517,7 @@ namespace DriverManager.HXTip_Belbetor
                                 CmdQueueResetEvent.Reset();
                                 // As in SendStringAndGetString, result is filled even when
                                 // IsGetData is false and the method returns false.
-                                result = FeL5By8jsi;
+                                result = _responseText;
                                 LogHelper.Info($"{this}外设响应（{(IsGetData ? "已做响应" : "未做响应")}）");
                                 return IsGetData;
                             }

@@ -18,12 +18,12 @@ namespace DriverManager.HXTip_Belbetor
                 // Convert.ToInt32 throws FormatException on an empty string. If this key comes
                 // back with its empty default, the jump to the catch skips every tip and axis, and
                 // nothing is added to either list.
-                MbG5GLVkvH = Convert.ToInt32(XMLHelper.GetValue(gs, "主通讯", string.Empty));
+                _mainCommNumber = Convert.ToInt32(XMLHelper.GetValue(gs, "主通讯", string.Empty));
                 OpenBoardTemplateFile(XMLHelper.GetValue(gs, "配置模板文件", Kc.AppServer.CurProductName));
                 e9w56amhPh = Convert.ToInt32(XMLHelper.GetValue(gs, "支持点胶火poit数量", "0"));
-                Hs85rBBXaK = Convert.ToInt32(XMLHelper.GetValue(gs, "测高数量", "0"));
-                Q3O5AD66SP = Convert.ToInt32(XMLHelper.GetValue(gs, "Point总体数量", "0"));
-                leE5b3pa8I = Convert.ToInt32(XMLHelper.GetValue(gs, "胶阀总出口数量", "0"));
+                _heightMeasureCount = Convert.ToInt32(XMLHelper.GetValue(gs, "测高数量", "0"));
+                _pointCount = Convert.ToInt32(XMLHelper.GetValue(gs, "Point总体数量", "0"));
+                _glueValveOutletCount = Convert.ToInt32(XMLHelper.GetValue(gs, "胶阀总出口数量", "0"));
 
                 if (gs != null)
                 {
@@ -134,7 +134,7 @@ namespace DriverManager.HXTip_Belbetor
                 // The axis total is read before the null check on gs. A missing AxisTips node
                 // reaches Convert.ToInt32 with a null node, and the outcome depends on what
                 // XMLHelper.GetValue returns for it.
-                c645wsoGMI = Convert.ToInt32(XMLHelper.GetValue(gs, "总轴数", string.Empty));
+                _axisCount = Convert.ToInt32(XMLHelper.GetValue(gs, "总轴数", string.Empty));
                 if (gs != null)
                 {
                     foreach (XmlNode xNode in gs.ChildNodes)

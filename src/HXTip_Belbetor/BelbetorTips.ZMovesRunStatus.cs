@@ -46,7 +46,7 @@ namespace DriverManager.HXTip_Belbetor
         {
             // The shared lock serializes sensor queries so that replies on the same channel are
             // not interleaved.
-            lock (HcR5LjdwWI)
+            lock (_runStatusLock)
             {
                 try
                 {
@@ -80,7 +80,7 @@ namespace DriverManager.HXTip_Belbetor
         [MethodImpl(MethodImplOptions.NoInlining)]
         public int GetTipRunStatus(List<HXTip> hXTips)
         {
-            lock (HcR5LjdwWI)
+            lock (_runStatusLock)
             {
                 try
                 {

@@ -27,7 +27,7 @@ namespace DriverManager.HXTip_Belbetor
         /// </summary>
         public static string tipFile;
 
-        private Thread Bla5cj1lAL;
+        private Thread _checkTipStatusThread;
 
         private XmlNode _xn = null;
 
@@ -45,11 +45,11 @@ namespace DriverManager.HXTip_Belbetor
 
         private object DrvCommunObj = new object();
 
-        private byte[] vEL5DLN7ds = new byte[0];
+        private byte[] _receiveBytes = new byte[0];
 
-        private byte[] bG35lScaZX = new byte[0];
+        private byte[] _frameBytes = new byte[0];
 
-        private string FeL5By8jsi = string.Empty;
+        private string _responseText = string.Empty;
 
         private bool _exitFlag = false;
 
@@ -65,7 +65,7 @@ namespace DriverManager.HXTip_Belbetor
 
         private float _detectP = 22f;
 
-        private Stopwatch XAs5S03ZeM = new Stopwatch();
+        private Stopwatch _replyHoldTimer = new Stopwatch();
 
         private bool _machineStatusGeted = false;
 
@@ -116,7 +116,7 @@ namespace DriverManager.HXTip_Belbetor
             { 30, "HOT(FINISHED)" }
         };
 
-        private object HcR5LjdwWI = new object();
+        private object _runStatusLock = new object();
 
         private byte _machineStatus = 0;
 
@@ -126,13 +126,13 @@ namespace DriverManager.HXTip_Belbetor
 
         private object _statusMonitorExitLock = new object();
 
-        private object vgv5ToNbiJ = new object();
+        private object _zPositionLock = new object();
 
         private object _readTipExitLock = new object();
 
         private bool _forceExit = false;
 
-        private Stopwatch gp95RsE90v = new Stopwatch();
+        private Stopwatch _positionReadTimer = new Stopwatch();
 
         private byte Cmd = 0;
 
@@ -150,15 +150,15 @@ namespace DriverManager.HXTip_Belbetor
 
         private bool _bIsStop = false;
 
-        private bool zsc5tkQVuv = false;
+        private bool _disposed = false;
 
-        private bool K7e500SrIS = false;
+        private bool _checkTipStatusRunning = false;
 
         private bool _watchDog, _heartBeat;
 
-        private int MbG5GLVkvH, e9w56amhPh, Hs85rBBXaK, Q3O5AD66SP, leE5b3pa8I, c645wsoGMI;
+        private int _mainCommNumber, e9w56amhPh, _heightMeasureCount, _pointCount, _glueValveOutletCount, _axisCount;
 
-        private float fhD5ZjEFpJ, PXQ51HXLEv, O1g5mT2KIO, WXv5axRC6T, gA55euyb65, PSf5jCWjIe;
+        private float _minSeparationDistance, PXQ51HXLEv, O1g5mT2KIO, WXv5axRC6T, gA55euyb65, PSf5jCWjIe;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private BelbetorTips()
