@@ -68,17 +68,17 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
         public void StartCheckTipStatus()
         {
             // The check under the lock keeps concurrent calls from starting a second loop thread.
-            lock (x7ZMTW0fQt)
+            lock (checkTipStatusLock)
             {
-                if (!cVTML8xxoS)
+                if (!checkTipStatusRunning)
                 {
-                    cVTML8xxoS = true;
+                    checkTipStatusRunning = true;
 
-                    GCmMKBO4w2 = new Thread(CheckTipStatusLoop);
+                    checkTipStatusThread = new Thread(CheckTipStatusLoop);
 
-                    GCmMKBO4w2.IsBackground = true;
+                    checkTipStatusThread.IsBackground = true;
 
-                    GCmMKBO4w2.Start();
+                    checkTipStatusThread.Start();
                 }
             }
         }
@@ -87,34 +87,34 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
         {
             int count = 0;
 
-            cVTML8xxoS = false;
+            checkTipStatusRunning = false;
 
-            if (GCmMKBO4w2 == null)
+            if (checkTipStatusThread == null)
             {
                 return;
             }
 
             // Polls every 10 ms; after more than 10 tries the thread is forcibly ended, and the
             // loop keeps checking until it stops running.
-            while (GCmMKBO4w2.IsAlive)
+            while (checkTipStatusThread.IsAlive)
             {
-                xwLMkbXxrD.Set();
+                receiveEvent.Set();
 
                 Thread.Sleep(10);
 
                 count = count + 1;
                 if (count > 10)
                 {
-                    GCmMKBO4w2.Abort();
+                    checkTipStatusThread.Abort();
                 }
             }
         }
 
         private void CheckTipStatusLoop()
         {
-            while (cVTML8xxoS)
+            while (checkTipStatusRunning)
             {
-                _connected = fgHMt2PMZ3 != null && fgHMt2PMZ3.Connected;
+                _connected = tcpClient != null && tcpClient.Connected;
                 if (!_connected)
                 {
                     Open();
@@ -123,12 +123,12 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
 
                 // The tip refresh runs at most once per 10-second interval, although the loop
                 // wakes every second.
-                if (!RW6M9WmKlv.IsRunning
-                    || RW6M9WmKlv.Elapsed > TimeSpan.FromSeconds(10d))
+                if (!tipStateWatch.IsRunning
+                    || tipStateWatch.Elapsed > TimeSpan.FromSeconds(10d))
                 {
-                    RW6M9WmKlv.Restart();
+                    tipStateWatch.Restart();
 
-                    if (!L1mMhof6uS.WaitOne(1))
+                    if (!abortEvent.WaitOne(1))
                     {
                         foreach (var item in TipsCollect)
                         {

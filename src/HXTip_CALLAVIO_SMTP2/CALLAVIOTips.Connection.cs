@@ -16,65 +16,65 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnListenPortDataReceived(object sender, SocketArgs e)
         {
-            lock (ACoMViILyP)
+            lock (receiveLock)
             {
                 try
                 {
                     #region 鸿宇达的格式 暂时硬编码
-                    if (riaMBPW1ig.Length != 0)
+                    if (receiveBuffer.Length != 0)
                     {
                         // Appends the new bytes to whatever remained unframed from earlier
                         // receives.
-                        byte[] buffer = new byte[riaMBPW1ig.Length + e.ReceivedByte.Length];
-                        riaMBPW1ig.CopyTo(buffer, 0);
-                        e.ReceivedByte.CopyTo(buffer, riaMBPW1ig.Length);
-                        riaMBPW1ig = new byte[buffer.Length];
-                        buffer.CopyTo(riaMBPW1ig, 0);
+                        byte[] buffer = new byte[receiveBuffer.Length + e.ReceivedByte.Length];
+                        receiveBuffer.CopyTo(buffer, 0);
+                        e.ReceivedByte.CopyTo(buffer, receiveBuffer.Length);
+                        receiveBuffer = new byte[buffer.Length];
+                        buffer.CopyTo(receiveBuffer, 0);
                     }
                     else
                     {
-                        riaMBPW1ig = new byte[e.ReceivedByte.Length];
-                        e.ReceivedByte.CopyTo(riaMBPW1ig, 0);
+                        receiveBuffer = new byte[e.ReceivedByte.Length];
+                        e.ReceivedByte.CopyTo(receiveBuffer, 0);
                     }
                     int frameStart = -1;
                     int frameLength = 0;
-                    for (int num = 0; num < riaMBPW1ig.Length; num++)
+                    for (int num = 0; num < receiveBuffer.Length; num++)
                     {
-                        if (riaMBPW1ig[num] != '/')
+                        if (receiveBuffer[num] != '/')
                         {
                             continue;
                         }
                         int num2 = num + 3;
-                        for (; num2 < riaMBPW1ig.Length; num2++)
+                        for (; num2 < receiveBuffer.Length; num2++)
                         {
                             // A frame runs from '/' to the three-byte tail 0x03 0x0D 0x0A; the
                             // scan starts at num+3 so the shortest frame spans four bytes, e.g.
                             // '/' at 0 ends no earlier than index 3.
-                            if (riaMBPW1ig[num2 - 2] != 3 || riaMBPW1ig[num2 - 1] != 13 || riaMBPW1ig[num2] != 10)
+                            if (receiveBuffer[num2 - 2] != 3 || receiveBuffer[num2 - 1] != 13 || receiveBuffer[num2] != 10)
                             {
                                 continue;
                             }
                             frameStart = num;
                             frameLength = num2 - num + 1;
-                            QPBMNm0sN1 = new byte[frameLength];
-                            Array.Copy(riaMBPW1ig, frameStart, QPBMNm0sN1, 0, frameLength);
+                            frameBuffer = new byte[frameLength];
+                            Array.Copy(receiveBuffer, frameStart, frameBuffer, 0, frameLength);
                             if (ParseResponse())
                             {
-                                xwLMkbXxrD.Set();
-                                QPBMNm0sN1 = new byte[0];
-                                QOjMEvAgil.Restart();
+                                receiveEvent.Set();
+                                frameBuffer = new byte[0];
+                                replyHoldWatch.Restart();
                                 // After signalling the waiter, this polls for up to about 10 ms
                                 // while the event is still set, giving the sending thread a chance
                                 // to take the reply before the next frame is parsed.
-                                while (xwLMkbXxrD.WaitOne(1) && QOjMEvAgil.Elapsed < TimeSpan.FromMilliseconds(10))
+                                while (receiveEvent.WaitOne(1) && replyHoldWatch.Elapsed < TimeSpan.FromMilliseconds(10))
                                 {
                                     Thread.Sleep(1);
                                 }
-                                QOjMEvAgil.Stop();
+                                replyHoldWatch.Stop();
                             }
                             else
                             {
-                                QPBMNm0sN1 = new byte[0];
+                                frameBuffer = new byte[0];
                             }
                             break;
                         }
@@ -84,12 +84,12 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                     }
                     // Only the bytes after the last matched frame are kept for the next callback,
                     // so a partial frame split across two receives can still be completed.
-                    if (frameStart >= 0 && riaMBPW1ig.Length > frameStart + frameLength - 1)
+                    if (frameStart >= 0 && receiveBuffer.Length > frameStart + frameLength - 1)
                     {
-                        byte[] rest = new byte[riaMBPW1ig.Length - (frameStart + frameLength)];
-                        Array.Copy(riaMBPW1ig, frameStart + frameLength, rest, 0, riaMBPW1ig.Length - (frameStart + frameLength));
-                        riaMBPW1ig = new byte[riaMBPW1ig.Length - (frameStart + frameLength)];
-                        rest.CopyTo(riaMBPW1ig, 0);
+                        byte[] rest = new byte[receiveBuffer.Length - (frameStart + frameLength)];
+                        Array.Copy(receiveBuffer, frameStart + frameLength, rest, 0, receiveBuffer.Length - (frameStart + frameLength));
+                        receiveBuffer = new byte[receiveBuffer.Length - (frameStart + frameLength)];
+                        rest.CopyTo(receiveBuffer, 0);
                     }
                     #endregion
                 }
@@ -124,7 +124,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
         public override int Open()
         {
             #region 鸿宇达的格式 暂时硬编码
-            lock (Bu8Milh4J3)
+            lock (openLock)
             {
                 int err = -1;
                 // 快速检测网络状态
@@ -137,9 +137,9 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                 if (isConnected)
                 {
                     // 执行连接
-                    err = fgHMt2PMZ3.Connect() ? 0 : -1;
+                    err = tcpClient.Connect() ? 0 : -1;
                 }
-                _connected = err == 0 && fgHMt2PMZ3.Connected;
+                _connected = err == 0 && tcpClient.Connected;
                 // Status checking starts even when the connect failed.
                 StartCheckTipStatus();
                 return err;
@@ -160,12 +160,12 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
             SendConnectionEvent(this, false);
             SendConnectionStatus(this, false);
 
-            bool isOpen = fgHMt2PMZ3 != null;
+            bool isOpen = tcpClient != null;
             int err = 0;
 
             if (isOpen)
             {
-                fgHMt2PMZ3.Close();
+                tcpClient.Close();
             }
             TerminateWaitingFeedback();
             _connected = false;
@@ -191,10 +191,10 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
         protected virtual void Dispose(bool disposing)
         {
             // Close runs only once however often Dispose is called.
-            if (!hRJMr5eugW)
+            if (!disposed)
             {
                 Close();
-                hRJMr5eugW = true;
+                disposed = true;
             }
         }
         #endregion
@@ -222,23 +222,23 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                 bool flag = false;
                 // Replies shorter than 6 bytes are rejected and leave the result as failed with an
                 // empty field.
-                if (QPBMNm0sN1.Length >= 6)
+                if (frameBuffer.Length >= 6)
                 {
                     flag = true;
                     // Bit 0x20 of the third byte marks an error reply; the low five bits are the
                     // code, so 0x21 is error code 1 and 0x00 is success.
-                    string text = ((QPBMNm0sN1[2] & 0x20) == 0x20) ? "错误码=" : "状态码=";
-                    int num2 = (QPBMNm0sN1[2] & 0x1F);
-                    oc1M8qG92t = (num2 == 0);
-                    text += ((!hLmMjc1s76.ContainsKey(num2)) ? "响应代码异常" : hLmMjc1s76[num2]);
+                    string text = ((frameBuffer[2] & 0x20) == 0x20) ? "错误码=" : "状态码=";
+                    int num2 = (frameBuffer[2] & 0x1F);
+                    replyOk = (num2 == 0);
+                    text += ((!statusTexts.ContainsKey(num2)) ? "响应代码异常" : statusTexts[num2]);
                     // With a length of exactly 6 there is no payload between the header and the
                     // tail, so the status byte itself is reported as the field content.
-                    iOsMZVPkQk = (QPBMNm0sN1.Length > 6) ? Encoding.ASCII.GetString(QPBMNm0sN1, 3, QPBMNm0sN1.Length - 6) : QPBMNm0sN1[2].ToString();
-                    LogHelper.Info($"{GetType().ToString()} 收到鸿宇达指令响应 {ToHexString(QPBMNm0sN1)}，_rxData[2] = {QPBMNm0sN1[2]}，{text} 字段内容={iOsMZVPkQk}，收到的回复匹配发送指令={(flag ? "" : " 匹配")}！");
+                    replyText = (frameBuffer.Length > 6) ? Encoding.ASCII.GetString(frameBuffer, 3, frameBuffer.Length - 6) : frameBuffer[2].ToString();
+                    LogHelper.Info($"{GetType().ToString()} 收到鸿宇达指令响应 {ToHexString(frameBuffer)}，_rxData[2] = {frameBuffer[2]}，{text} 字段内容={replyText}，收到的回复匹配发送指令={(flag ? "" : " 匹配")}！");
                     return flag;
                 }
-                oc1M8qG92t = false;
-                iOsMZVPkQk = string.Empty;
+                replyOk = false;
+                replyText = string.Empty;
                 return flag;
             }
             catch (Exception ex)
@@ -258,28 +258,28 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool DecodeControlCmd(string sendCode, out string resonseJsonString)
         {
-            lock (M5yMuhppSr)
+            lock (sendLock)
             {
                 resonseJsonString = string.Empty;
                 #region CALLAVIO Format 暂时硬编码协议发送接收过程
 
-                // A set L1mMhof6uS event makes every command return false at once without touching
+                // A set abortEvent makes every command return false at once without touching
                 // the link.
-                if (L1mMhof6uS.WaitOne(1)) return false;
+                if (abortEvent.WaitOne(1)) return false;
                 if (!_connected)
                 {
                     Open();
                 }
                 if (_connected)
                 {
-                    lock (ACoMViILyP)
+                    lock (receiveLock)
                     {
                         // Buffers are cleared under the receive lock so leftovers from an earlier
                         // exchange cannot be parsed as this command's reply.
-                        riaMBPW1ig = new byte[0];
-                        QPBMNm0sN1 = new byte[0];
+                        receiveBuffer = new byte[0];
+                        frameBuffer = new byte[0];
                     }
-                    xwLMkbXxrD.Reset();
+                    receiveEvent.Reset();
                     // Gives any late data from a previous command time to arrive and be dropped
                     // before sending.
                     Thread.Sleep(100);
@@ -292,21 +292,21 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                         sendCodeToByte[sendCodeToByte.Length - 2] = 0x52;
                         sendCodeToByte[sendCodeToByte.Length - 1] = 0x0D;
                         Array.Copy(Encoding.ASCII.GetBytes(sendCode), 0, sendCodeToByte, 1, sendCode.Length);
-                        if (fgHMt2PMZ3.Send(sendCodeToByte))
+                        if (tcpClient.Send(sendCodeToByte))
                         {
                             // Keeps the first command byte while a reply is awaited and resets it
                             // to 0 once one arrives.
-                            oVKMgW8a1w = sendCodeToByte[1];
+                            sentCommandByte = sendCodeToByte[1];
                             LogHelper.Info($"{GetType().ToString()} [Send]:{sendCode}\t{ToHexString(sendCodeToByte)}");
-                            // QXWMC7Vd4K bounds the wait; on timeout the previous reply fields are
+                            // replyTimeout bounds the wait; on timeout the previous reply fields are
                             // left as they were and false is returned.
-                            if (xwLMkbXxrD.WaitOne(QXWMC7Vd4K))
+                            if (receiveEvent.WaitOne(replyTimeout))
                             {
-                                oVKMgW8a1w = 0;
-                                xwLMkbXxrD.Reset();
-                                resonseJsonString = iOsMZVPkQk;
-                                LogHelper.Info($"{GetType().ToString()} 命令执行{(oc1M8qG92t ? "成功" : "失败")}");
-                                return oc1M8qG92t;
+                                sentCommandByte = 0;
+                                receiveEvent.Reset();
+                                resonseJsonString = replyText;
+                                LogHelper.Info($"{GetType().ToString()} 命令执行{(replyOk ? "成功" : "失败")}");
+                                return replyOk;
                             }
                             LogHelper.Info($"{GetType().ToString()}  WaitFeedbackFlag 命令执行超时 sendCode = {sendCode}'");
                             return false;

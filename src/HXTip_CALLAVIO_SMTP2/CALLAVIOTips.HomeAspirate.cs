@@ -17,11 +17,11 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
 
         private bool SendStopCmd()
         {
-            lock (M5yMuhppSr)
+            lock (sendLock)
             {
                 // A set abort signal means TerminateWaitingFeedback is running, so init gives up
                 // rather than wait for a reply that will not come.
-                if (L1mMhof6uS.WaitOne(1)) return false;
+                if (abortEvent.WaitOne(1)) return false;
                 if (!_connected)
                 {
                     Open();
@@ -31,30 +31,30 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                     LogHelper.Info(DeviceName + "connection failed");
                     return false;
                 }
-                lock (ACoMViILyP)
+                lock (receiveLock)
                 {
                     // Both receive buffers are cleared under their own lock so stale bytes from an
                     // earlier exchange are not read as this reply.
-                    QPBMNm0sN1 = new byte[] { };
-                    riaMBPW1ig = new byte[] { };
+                    frameBuffer = new byte[] { };
+                    receiveBuffer = new byte[] { };
                 }
-                xwLMkbXxrD.Reset();
+                receiveEvent.Reset();
                 Thread.Sleep(100);
                 //发送
                 byte[] bytes = new byte[] { 0x2F, 0x54, 0x0D };
 
-                if (fgHMt2PMZ3.Send(bytes))
+                if (tcpClient.Send(bytes))
                 {
                     // The second byte is kept as the expected reply type, and cleared after a
                     // reply so later frames are not matched to this command.
-                    oVKMgW8a1w = bytes[1];
+                    sentCommandByte = bytes[1];
                     LogHelper.Info(DeviceName + " 发送：" + ToHexString(bytes));
-                    if (xwLMkbXxrD.WaitOne(QXWMC7Vd4K))
+                    if (receiveEvent.WaitOne(replyTimeout))
                     {
-                        oVKMgW8a1w = 0;
-                        xwLMkbXxrD.Reset();
-                        LogHelper.Info(DeviceName + " 返回：" + (oc1M8qG92t ? "TRUE" : "FALSE"));
-                        return oc1M8qG92t;
+                        sentCommandByte = 0;
+                        receiveEvent.Reset();
+                        LogHelper.Info(DeviceName + " 返回：" + (replyOk ? "TRUE" : "FALSE"));
+                        return replyOk;
                     }
                     else
                     {
@@ -75,25 +75,25 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
         /// </summary>
         public void TerminateWaitingFeedback()
         {
-            L1mMhof6uS.Set();
-            lock (ACoMViILyP)
+            abortEvent.Set();
+            lock (receiveLock)
             {
-                riaMBPW1ig = new byte[] { };
-                QPBMNm0sN1 = new byte[] { };
+                receiveBuffer = new byte[] { };
+                frameBuffer = new byte[] { };
             }
-            oc1M8qG92t = false; //清除并且终止指令执行
-            iOsMZVPkQk = string.Empty;
-            RW6M9WmKlv.Stop();
+            replyOk = false; //清除并且终止指令执行
+            replyText = string.Empty;
+            tipStateWatch.Stop();
             // The reply event is set six times, 10 ms apart, so a waiter that resets it between
             // tries is still released.
             for (int i = 0; i < 6; i++)
             {
-                xwLMkbXxrD.Set();
+                receiveEvent.Set();
                 Thread.Sleep(10);
             }
             // The abort signal is reset only after the releases above, so later commands are no
             // longer refused.
-            L1mMhof6uS.Reset();
+            abortEvent.Reset();
             LogHelper.Info(DeviceName + Encoding.ASCII.GetString(new byte[] { 47, 84, 13 }));
         }
         #endregion

@@ -22,9 +22,9 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
             bool ok;
             // Scan from the last entry down and take the highest index whose threshold is still
             // above the converted velocity. If no entry is above it, level stays 11.
-            for (int i = wnoMSjT43F.Length - 1; i >= 0; i--)
+            for (int i = velocityLevels.Length - 1; i >= 0; i--)
             {
-                if (velocity < wnoMSjT43F[i])
+                if (velocity < velocityLevels[i])
                 {
                     level = i;
                     break;

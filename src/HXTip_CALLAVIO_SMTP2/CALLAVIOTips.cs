@@ -14,46 +14,46 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
     public partial class CALLAVIOTips : TipsBase
     {
         public static string tipFile;
-        private Thread GCmMKBO4w2;
-        private XmlNode zJBMHiEiS6;
+        private Thread checkTipStatusThread;
+        private XmlNode fieldNode;
         private string ip;
         private int port;
         private string localIp;
         private int localPort;
-        private object M5yMuhppSr = new object();
-        private byte[] riaMBPW1ig = new byte[0];
-        private byte[] QPBMNm0sN1 = new byte[0];
-        private string iOsMZVPkQk = string.Empty;
+        private object sendLock = new object();
+        private byte[] receiveBuffer = new byte[0];
+        private byte[] frameBuffer = new byte[0];
+        private string replyText = string.Empty;
         private bool isConnected;
         private string deviceId;
-        private ManualResetEvent L1mMhof6uS = new ManualResetEvent(false);
-        private ManualResetEvent xwLMkbXxrD = new ManualResetEvent(false);
-        private TcpClientHelper fgHMt2PMZ3;
+        private ManualResetEvent abortEvent = new ManualResetEvent(false);
+        private ManualResetEvent receiveEvent = new ManualResetEvent(false);
+        private TcpClientHelper tcpClient;
         private float minValue;
         private float maxValue;
-        private Stopwatch QOjMEvAgil = new Stopwatch();
-        private bool cVTML8xxoS;
+        private Stopwatch replyHoldWatch = new Stopwatch();
+        private bool checkTipStatusRunning;
         private int sendInterval;
         private int retryCount;
         private int errorCount;
         private int readInterval;
         private int reconnectInterval;
         private int messageIndex;
-        private Dictionary<int, string> hLmMjc1s76 = new Dictionary<int, string>();
-        private object ACoMViILyP = new object();
-        private byte oVKMgW8a1w;
+        private Dictionary<int, string> statusTexts = new Dictionary<int, string>();
+        private object receiveLock = new object();
+        private byte sentCommandByte;
         private object queueLock;
-        private Stopwatch RW6M9WmKlv = new Stopwatch();
-        private int[] wnoMSjT43F = new int[0];
+        private Stopwatch tipStateWatch = new Stopwatch();
+        private int[] velocityLevels = new int[0];
         private object stateLock;
         private bool isSending;
         private Stopwatch reconnectWatch;
-        private bool oc1M8qG92t;
-        private int QXWMC7Vd4K = 3000;
-        private object Bu8Milh4J3 = new object();
-        private object x7ZMTW0fQt = new object();
-        private bool hRJMr5eugW;
-        private int hXJMAOHoZb, ilpM1weH8R, F2wMmYkpta, rh1MaJlQhK, eWeMePit8r, JIcMb7udEd;
+        private bool replyOk;
+        private int replyTimeout = 3000;
+        private object openLock = new object();
+        private object checkTipStatusLock = new object();
+        private bool disposed;
+        private int hXJMAOHoZb, minTemperature, maxTemperature, minHumidity, maxHumidity, axisCount;
         private bool isInitData;
         private string AddressConfig;
 
@@ -62,9 +62,9 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
             DeviceName = deviceName;
             loadSetting();
             RunManager(deviceName);
-            fgHMt2PMZ3 = new TcpClientHelper(IP, Port);
-            fgHMt2PMZ3.AddDisconnectedHandler(OnListenPortStatusChanged);
-            fgHMt2PMZ3.AddDataReceivedHandler(OnListenPortDataReceived);
+            tcpClient = new TcpClientHelper(IP, Port);
+            tcpClient.AddDisconnectedHandler(OnListenPortStatusChanged);
+            tcpClient.AddDataReceivedHandler(OnListenPortDataReceived);
         }
 
         public string IP
@@ -133,7 +133,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
         /// <summary>
         /// 通过字段名和属性名获取节点属性值.
         /// </summary>
-        private string z49MI9DWLU(XmlNode fieldNode, string attribName, string defaultValue)
+        private string getAttribute(XmlNode fieldNode, string attribName, string defaultValue)
         {
             string retVal = defaultValue;
 
@@ -159,7 +159,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                 node = getFieldNode("RemoteAddr");
                 if (node != null)
                 {
-                    IP = (string)z49MI9DWLU(node, "para", "");
+                    IP = (string)getAttribute(node, "para", "");
                 }
 
                 node = getFieldNode("RemotePort");
@@ -168,7 +168,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                     // A missing "para" attribute yields "", which int.Parse rejects; the catch
                     // below then leaves Port unchanged, and because RemoteAddr is read first, IP
                     // may already be set.
-                    Port = int.Parse((string)z49MI9DWLU(node, "para", ""));
+                    Port = int.Parse((string)getAttribute(node, "para", ""));
                 }
             }
             catch (Exception)
