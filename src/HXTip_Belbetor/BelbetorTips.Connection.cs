@@ -23,28 +23,27 @@ namespace DriverManager.HXTip_Belbetor
         {
             // Returns -1 without sending anything while not connected. The initial setting is only
             // sent on a live link.
-            int num = 0;
+            int result = 0;
             try
             {
-                bool enable = !this._connected;
-                if (enable)
+                if (!this._connected)
                 {
-                    num = -1;
+                    result = -1;
                 }
                 else
                 {
                     this.SetWatchDog(false);
                     this.SetHeartBeat(false);
                     this.RawWrite(this._mainCommNumber.ToString());
-                    num = 0;
+                    result = 0;
                 }
             }
             catch (Exception ex)
             {
                 LogHelper.Error("Initial" + "操作失败.", ex);
-                num = -1;
+                result = -1;
             }
-            return num;
+            return result;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -54,10 +53,10 @@ namespace DriverManager.HXTip_Belbetor
             lock (this._disconnectedLock)
             {
                 int result = -1;
-                int num2 = 0;
-                bool flag2 = NativeMethods.InternetGetConnectedState(out num2, 0);
-                flag2 |= IPAddress.IsLoopback(IPAddress.Parse(this.IP));
-                if (flag2)
+                int flags = 0;
+                bool online = NativeMethods.InternetGetConnectedState(out flags, 0);
+                online |= IPAddress.IsLoopback(IPAddress.Parse(this.IP));
+                if (online)
                 {
                     result = (this.drvTcpHelper.Connect() ? 0 : -1);
                 }
@@ -93,8 +92,7 @@ namespace DriverManager.HXTip_Belbetor
         {
             this.SetWatchDog(false);
             this.SetHeartBeat(false);
-            bool flag = this.drvTcpHelper != null;
-            if (flag)
+            if (this.drvTcpHelper != null)
             {
                 this.drvTcpHelper.Close();
             }
@@ -146,19 +144,19 @@ namespace DriverManager.HXTip_Belbetor
                     // because one frame may span several receives.
                     if (this._receiveBytes.Length != 0)
                     {
-                        byte[] array = new byte[this._receiveBytes.Length + state.ReceivedByte.Length];
-                        this._receiveBytes.CopyTo(array, 0);
-                        state.ReceivedByte.CopyTo(array, this._receiveBytes.Length);
-                        this._receiveBytes = new byte[array.Length];
-                        array.CopyTo(this._receiveBytes, 0);
+                        byte[] buffer = new byte[this._receiveBytes.Length + state.ReceivedByte.Length];
+                        this._receiveBytes.CopyTo(buffer, 0);
+                        state.ReceivedByte.CopyTo(buffer, this._receiveBytes.Length);
+                        this._receiveBytes = new byte[buffer.Length];
+                        buffer.CopyTo(this._receiveBytes, 0);
                     }
                     else
                     {
                         this._receiveBytes = new byte[state.ReceivedByte.Length];
                         state.ReceivedByte.CopyTo(this._receiveBytes, 0);
                     }
-                    int num = -1;
-                    int num2 = 0;
+                    int frameStart = -1;
+                    int frameLength = 0;
                     for (int i = 0; i < this._receiveBytes.Length; i++)
                     {
                         if (this._receiveBytes[i] == 85)
@@ -170,22 +168,22 @@ namespace DriverManager.HXTip_Belbetor
                             {
                                 break;
                             }
-                            num = i;
+                            frameStart = i;
                             // Bytes 3 and 4 hold a big-endian payload length, and the whole frame
                             // is that length plus 7. For example, 0x00 0x05 gives 5 + 7 = 12 bytes
                             // starting at the 0x55.
-                            int num3 = (int)this._receiveBytes[i + 3] * 256 + (int)this._receiveBytes[i + 4];
-                            num2 = num3 + 7;
+                            int payloadLength = this._receiveBytes[i + 3] * 256 + this._receiveBytes[i + 4];
+                            frameLength = payloadLength + 7;
                             // A frame that is not yet complete is not cut out. Scanning continues,
                             // so a later 0x55 byte inside its payload can still be taken as a
                             // frame start.
-                            if (this._receiveBytes.Length >= num + num2)
+                            if (this._receiveBytes.Length >= frameStart + frameLength)
                             {
                                 // This skips past the copied frame. The loop's own increment then
                                 // lands on the first byte after it.
-                                i += num2 - 1;
-                                this._frameBytes = new byte[num2];
-                                Array.Copy(this._receiveBytes, num, this._frameBytes, 0, num2);
+                                i += frameLength - 1;
+                                this._frameBytes = new byte[frameLength];
+                                Array.Copy(this._receiveBytes, frameStart, this._frameBytes, 0, frameLength);
                                 if (this.DataProcess())
                                 {
                                     this.CmdQueueResetEvent.Set();
@@ -209,14 +207,14 @@ namespace DriverManager.HXTip_Belbetor
                     }
                     // Cut the buffer at the end of the last frame seen, so leftover bytes wait for
                     // the next chunk.
-                    if (num >= 0 && this._receiveBytes.Length > num + num2 - 1)
+                    if (frameStart >= 0 && this._receiveBytes.Length > frameStart + frameLength - 1)
                     {
-                        byte[] array3 = new byte[this._receiveBytes.Length - (num + num2)];
-                        Array.Copy(this._receiveBytes, num + num2, array3, 0, this._receiveBytes.Length - (num + num2));
-                        this._receiveBytes = new byte[this._receiveBytes.Length - (num + num2)];
-                        array3.CopyTo(this._receiveBytes, 0);
+                        byte[] rest = new byte[this._receiveBytes.Length - (frameStart + frameLength)];
+                        Array.Copy(this._receiveBytes, frameStart + frameLength, rest, 0, this._receiveBytes.Length - (frameStart + frameLength));
+                        this._receiveBytes = new byte[this._receiveBytes.Length - (frameStart + frameLength)];
+                        rest.CopyTo(this._receiveBytes, 0);
                     }
-                    else if (num < 0 && Array.IndexOf(this._receiveBytes, (byte)85) < 0)
+                    else if (frameStart < 0 && Array.IndexOf(this._receiveBytes, (byte)85) < 0)
                     {
                         this._receiveBytes = new byte[0];
                     }
@@ -243,11 +241,11 @@ namespace DriverManager.HXTip_Belbetor
         private string GetHexString(byte[] buff)
         {
             StringBuilder stringBuilder = new StringBuilder();
-            for (int num = 0; num < buff.Length; num++)
+            for (int i = 0; i < buff.Length; i++)
             {
                 // The "X" format does not zero-pad, so 0x05 prints as "5" and 0xAB as "AB".
-                stringBuilder.Append(buff[num].ToString("X"));
-                if (num < buff.Length - 1)
+                stringBuilder.Append(buff[i].ToString("X"));
+                if (i < buff.Length - 1)
                 {
                     stringBuilder.Append(' ');
                 }
@@ -262,26 +260,25 @@ namespace DriverManager.HXTip_Belbetor
         {
             try
             {
-                bool flag = false;
+                bool accepted = false;
                 // Seven bytes is the smallest frame, with a zero-length payload. Shorter input
                 // clears the result state and reports failure.
                 if (this._frameBytes.Length < 7)
                 {
                     this.IsGetData = false;
                     this._responseText = string.Empty;
-                    return flag;
+                    return accepted;
                 }
                 this.IsGetData = false;
                 // Byte 1 is the command and byte 2 the status. A command not listed here leaves
                 // the flag false, so the frame counts as failed.
-                byte b = this._frameBytes[1];
-                switch (b)
+                switch (this._frameBytes[1])
                 {
                 // For this command, success requires status 4. The other groups below require
                 // status 1.
                 case 63:
-                    flag = (this._frameBytes[1] == this.Cmd);
-                    if (flag)
+                    accepted = (this._frameBytes[1] == this.Cmd);
+                    if (accepted)
                     {
                         this.IsGetData = (this._frameBytes[2] == 4);
                     }
@@ -290,8 +287,8 @@ namespace DriverManager.HXTip_Belbetor
                 case 69:
                 case 99:
                 case 101:
-                    flag = (this._frameBytes[1] == this.Cmd);
-                    if (flag)
+                    accepted = (this._frameBytes[1] == this.Cmd);
+                    if (accepted)
                     {
                         this.IsGetData = (this._frameBytes[2] == 1);
                     }
@@ -299,27 +296,27 @@ namespace DriverManager.HXTip_Belbetor
                 // For these commands the result flag is set whatever the status byte holds.
                 case 81:
                 case 113:
-                    flag = (this._frameBytes[1] == this.Cmd);
+                    accepted = (this._frameBytes[1] == this.Cmd);
                     this.IsGetData = true;
                     break;
                 // This command is always accepted, and the 300 ms pause delays the caller before
                 // it continues.
                 case 119:
-                    flag = true;
+                    accepted = true;
                     Thread.Sleep(300);
                     break;
                 }
-                string text;
+                string statusName;
                 // A status with no entry in the lookup is logged as unknown instead of throwing.
-                if (!this._cRCAlgorithm.TryGetValue((int)this._frameBytes[2], out text))
+                if (!this._cRCAlgorithm.TryGetValue(this._frameBytes[2], out statusName))
                 {
-                    text = "未知";
+                    statusName = "未知";
                 }
-                int num = (int)this._frameBytes[3] * 256 + (int)this._frameBytes[4];
+                int payloadLength = this._frameBytes[3] * 256 + this._frameBytes[4];
                 // The text payload starts at byte 5 and uses the length taken from bytes 3 and 4.
-                this._responseText = Encoding.ASCII.GetString(this._frameBytes, 5, num);
-                LogHelper.Info(this.DeviceName + "的" + "处理数据" + "事件：" + "时间事件[" + this.GetHexString(this._frameBytes) + "，" + this._frameBytes[2] + text + "，" + this._responseText + "，" + (flag ? "" : "上位机下发命令执行错误") + "]");
-                return flag;
+                this._responseText = Encoding.ASCII.GetString(this._frameBytes, 5, payloadLength);
+                LogHelper.Info(this.DeviceName + "的" + "处理数据" + "事件：" + "时间事件[" + this.GetHexString(this._frameBytes) + "，" + this._frameBytes[2] + statusName + "，" + this._responseText + "，" + (accepted ? "" : "上位机下发命令执行错误") + "]");
+                return accepted;
             }
             catch (Exception ex)
             {

@@ -25,19 +25,16 @@ namespace DriverManager.HXTip_Belbetor
                     error = string.Empty;
                     // TerminateWaitingFeedback sets this event; checking it on every pass lets a
                     // forced stop end the retry loop without sending again.
-                    bool flag = EndEvent.WaitOne(1);
-                    if (flag)
+                    if (EndEvent.WaitOne(1))
                     {
                         return false;
                     }
                     base._connected = (drvTcpHelper != null && drvTcpHelper.Connected);
-                    bool flag2 = !base._connected;
-                    if (flag2)
+                    if (!base._connected)
                     {
                         Open();
                     }
-                    bool flag3 = !base._connected;
-                    if (flag3)
+                    if (!base._connected)
                     {
                         LogHelper.Info(ToString() + "连接PIPET失败");
                         return false;
@@ -55,27 +52,25 @@ namespace DriverManager.HXTip_Belbetor
                     // Frame layout: two header bytes, a 2-byte big-endian payload length, the
                     // ASCII payload, then a 2-byte CRC over everything before it. A 3-character
                     // command gives a 9-byte frame with the CRC over bytes 0..6.
-                    byte[] array = new byte[checked(cmd.Length + 6)];
-                    array[0] = 170;
-                    array[1] = 81;
-                    byte[] array2 = BitConverter.GetBytes((ushort)cmd.Length);
+                    byte[] frame = new byte[checked(cmd.Length + 6)];
+                    frame[0] = 170;
+                    frame[1] = 81;
+                    byte[] lengthBytes = BitConverter.GetBytes((ushort)cmd.Length);
                     // BitConverter is little-endian on this platform, so the reversal puts the
                     // length high byte first; a length of 300 is sent as 0x01 0x2C.
-                    Array.Reverse(array2);
-                    Buffer.BlockCopy(array2, 0, array, 2, 2);
-                    Buffer.BlockCopy(Encoding.ASCII.GetBytes(cmd), 0, array, 4, cmd.Length);
-                    byte[] array3 = CrcVerify.CRC(array, 0, checked(cmd.Length + 4));
-                    array[checked(cmd.Length + 4)] = array3[0];
-                    array[checked(cmd.Length + 5)] = array3[1];
-                    bool flag6 = drvTcpHelper.Send(array);
-                    if (flag6)
+                    Array.Reverse(lengthBytes);
+                    Buffer.BlockCopy(lengthBytes, 0, frame, 2, 2);
+                    Buffer.BlockCopy(Encoding.ASCII.GetBytes(cmd), 0, frame, 4, cmd.Length);
+                    byte[] crc = CrcVerify.CRC(frame, 0, checked(cmd.Length + 4));
+                    frame[checked(cmd.Length + 4)] = crc[0];
+                    frame[checked(cmd.Length + 5)] = crc[1];
+                    if (drvTcpHelper.Send(frame))
                     {
                         // The sent command byte is stored before waiting so the reply can be
                         // matched to it; it is cleared once a reply arrives.
-                        Cmd = array[1];
-                        LogHelper.Info(this + "[PIPET" + cmd + "==>" + GetHexString(array));
-                        bool flag7 = CmdQueueResetEvent.WaitOne(m_nTimeOut);
-                        if (flag7)
+                        Cmd = frame[1];
+                        LogHelper.Info(this + "[PIPET" + cmd + "==>" + GetHexString(frame));
+                        if (CmdQueueResetEvent.WaitOne(m_nTimeOut))
                         {
                             Cmd = 0;
                             CmdQueueResetEvent.Reset();
@@ -87,8 +82,7 @@ namespace DriverManager.HXTip_Belbetor
                         // A timeout ends the loop when sub-mode recovery fails or the attempt
                         // count i reaches nSleepCount, so there are at most nSleepCount + 1
                         // attempts.
-                        bool flag8 = !Retry() || i >= nSleepCount;
-                        if (!flag8)
+                        if (Retry() && i < nSleepCount)
                         {
                             continue;
                         }
@@ -98,8 +92,7 @@ namespace DriverManager.HXTip_Belbetor
                     {
                         LogHelper.Info(this + "PIPET通讯通讯写入失败" + cmd);
                     }
-                    bool flag4 = !Retry() || i >= nSleepCount;
-                    if (flag4)
+                    if (!Retry() || i >= nSleepCount)
                     {
                         break;
                     }

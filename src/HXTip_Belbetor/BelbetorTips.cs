@@ -207,8 +207,7 @@ namespace DriverManager.HXTip_Belbetor
             // Matches the Device element whose Name attribute equals deviceName exactly. Only the
             // first match is used, and the COMSetting child is read from it.
             XmlNode xmlNode = xmlDocument.SelectSingleNode("//Device[@Name='" + deviceName + "']");
-            bool flag2 = xmlNode != null;
-            if (flag2)
+            if (xmlNode != null)
             {
                 result = xmlNode.SelectSingleNode("COMSetting");
             }
@@ -255,14 +254,12 @@ namespace DriverManager.HXTip_Belbetor
                 return;
             }
             XmlNode xmlNode = _xn.SelectSingleNode("ServerIP");
-            bool flag2 = xmlNode != null;
-            if (flag2)
+            if (xmlNode != null)
             {
                 IP = xmlNode.InnerText.Trim();
             }
             xmlNode = _xn.SelectSingleNode("ServerPort");
-            bool flag3 = xmlNode != null;
-            if (flag3)
+            if (xmlNode != null)
             {
                 // int.Parse throws FormatException or OverflowException on non-numeric or
                 // out-of-range text. That exception escapes the constructor, and no default is
@@ -270,15 +267,13 @@ namespace DriverManager.HXTip_Belbetor
                 Port = int.Parse(xmlNode.InnerText.Trim());
             }
             xmlNode = _xn.SelectSingleNode("RetryInterval");
-            bool flag6 = xmlNode != null;
-            if (flag6)
+            if (xmlNode != null)
             {
                 // The value is in milliseconds, matching the default of 50.
                 m_nDelay = int.Parse(xmlNode.InnerText.Trim());
             }
             xmlNode = _xn.SelectSingleNode("StatusMonitorInterval");
-            bool flag5 = xmlNode != null;
-            if (flag5)
+            if (xmlNode != null)
             {
                 // The value is in milliseconds. The default of 30000 means 30 seconds.
                 _machineStatusMonitorInterval = int.Parse(xmlNode.InnerText.Trim());
