@@ -38,24 +38,24 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                     }
                     int frameStart = -1;
                     int frameLength = 0;
-                    for (int num = 0; num < receiveBuffer.Length; num++)
+                    for (int start = 0; start < receiveBuffer.Length; start++)
                     {
-                        if (receiveBuffer[num] != '/')
+                        if (receiveBuffer[start] != '/')
                         {
                             continue;
                         }
-                        int num2 = num + 3;
-                        for (; num2 < receiveBuffer.Length; num2++)
+                        int end = start + 3;
+                        for (; end < receiveBuffer.Length; end++)
                         {
                             // A frame runs from '/' to the three-byte tail 0x03 0x0D 0x0A; the
-                            // scan starts at num+3 so the shortest frame spans four bytes, e.g.
+                            // scan starts at start+3 so the shortest frame spans four bytes, e.g.
                             // '/' at 0 ends no earlier than index 3.
-                            if (receiveBuffer[num2 - 2] != 3 || receiveBuffer[num2 - 1] != 13 || receiveBuffer[num2] != 10)
+                            if (receiveBuffer[end - 2] != 3 || receiveBuffer[end - 1] != 13 || receiveBuffer[end] != 10)
                             {
                                 continue;
                             }
-                            frameStart = num;
-                            frameLength = num2 - num + 1;
+                            frameStart = start;
+                            frameLength = end - start + 1;
                             frameBuffer = new byte[frameLength];
                             Array.Copy(receiveBuffer, frameStart, frameBuffer, 0, frameLength);
                             if (ParseResponse())
@@ -80,7 +80,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                         }
                         // Jumps the outer scan past the searched region, so a later '/' inside an
                         // already matched frame is not treated as a new frame start.
-                        num = num2;
+                        start = end;
                     }
                     // Only the bytes after the last matched frame are kept for the next callback,
                     // so a partial frame split across two receives can still be completed.
@@ -219,27 +219,27 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
         {
             try
             {
-                bool flag = false;
+                bool accepted = false;
                 // Replies shorter than 6 bytes are rejected and leave the result as failed with an
                 // empty field.
                 if (frameBuffer.Length >= 6)
                 {
-                    flag = true;
+                    accepted = true;
                     // Bit 0x20 of the third byte marks an error reply; the low five bits are the
                     // code, so 0x21 is error code 1 and 0x00 is success.
-                    string text = ((frameBuffer[2] & 0x20) == 0x20) ? "错误码=" : "状态码=";
-                    int num2 = (frameBuffer[2] & 0x1F);
-                    replyOk = (num2 == 0);
-                    text += ((!statusTexts.ContainsKey(num2)) ? "响应代码异常" : statusTexts[num2]);
+                    string statusText = ((frameBuffer[2] & 0x20) == 0x20) ? "错误码=" : "状态码=";
+                    int code = (frameBuffer[2] & 0x1F);
+                    replyOk = (code == 0);
+                    statusText += ((!statusTexts.ContainsKey(code)) ? "响应代码异常" : statusTexts[code]);
                     // With a length of exactly 6 there is no payload between the header and the
                     // tail, so the status byte itself is reported as the field content.
                     replyText = (frameBuffer.Length > 6) ? Encoding.ASCII.GetString(frameBuffer, 3, frameBuffer.Length - 6) : frameBuffer[2].ToString();
-                    LogHelper.Info($"{GetType().ToString()} 收到鸿宇达指令响应 {ToHexString(frameBuffer)}，_rxData[2] = {frameBuffer[2]}，{text} 字段内容={replyText}，收到的回复匹配发送指令={(flag ? "" : " 匹配")}！");
-                    return flag;
+                    LogHelper.Info($"{GetType().ToString()} 收到鸿宇达指令响应 {ToHexString(frameBuffer)}，_rxData[2] = {frameBuffer[2]}，{statusText} 字段内容={replyText}，收到的回复匹配发送指令={(accepted ? "" : " 匹配")}！");
+                    return accepted;
                 }
                 replyOk = false;
                 replyText = string.Empty;
-                return flag;
+                return accepted;
             }
             catch (Exception ex)
             {

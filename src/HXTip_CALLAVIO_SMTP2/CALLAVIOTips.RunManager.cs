@@ -24,7 +24,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
             {
                 // The settings of device S are its Field of TipConfig.xml.
                 this.fieldNode = getFieldNode(S);
-                var node = (XmlNode)this.fieldNode.SelectSingleNode("Define");
+                var node = this.fieldNode.SelectSingleNode("Define");
 
                 hXJMAOHoZb = Convert.ToInt32(getAttribute(node, "sRx2", string.Empty));
                 this.AddressConfig = SetAddressConfig(getAttribute(node, "AddressConfig", "ST"));
@@ -138,7 +138,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                 }
 
                 // The axis group is read only after all points have loaded without an exception.
-                XmlNode xmlNode = (XmlNode)this.fieldNode.SelectSingleNode("AxisGroup");
+                XmlNode xmlNode = this.fieldNode.SelectSingleNode("AxisGroup");
                 // The Count value is stored as given. The loop below adds one axis per child
                 // element whatever Count says.
                 this.axisCount = Convert.ToInt32(getAttribute(xmlNode, "Count", string.Empty));

@@ -201,7 +201,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                     GetTipPosition(hXTip);
                 }
 
-                if (ok) ret = (int)0;
+                if (ok) ret = 0;
                 else
                 {
                     ret = -1;
@@ -233,7 +233,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                 if (!ok) break;
 
                 ok = float.TryParse(sValue, out value);
-                ret = ok ? (int)0 : -1;
+                ret = ok ? 0 : -1;
             } while (false);
 
             return ret;
@@ -259,7 +259,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
             if (!CheckSendResult(hXTip, 100000)) return -1;
             ok &= ReceiveLiquidActionResult(hXTip, out alarmCode);
 
-            ok &= ACTIONResult(string.Format("A+T:{0}:D:{1}", hXTip.TipId, coefficient, isExistLiquidInTip ? 0 : (int)1));
+            ok &= ACTIONResult(string.Format("A+T:{0}:D:{1}", hXTip.TipId, coefficient, isExistLiquidInTip ? 0 : 1));
             if (!CheckSendResult(hXTip, 100000)) return -1;
 
             ok &= ReceiveLiquidActionResult(hXTip, out alarmCode);

@@ -159,7 +159,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                 node = getFieldNode("RemoteAddr");
                 if (node != null)
                 {
-                    IP = (string)getAttribute(node, "para", "");
+                    IP = getAttribute(node, "para", "");
                 }
 
                 node = getFieldNode("RemotePort");
@@ -168,7 +168,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                     // A missing "para" attribute yields "", which int.Parse rejects; the catch
                     // below then leaves Port unchanged, and because RemoteAddr is read first, IP
                     // may already be set.
-                    Port = int.Parse((string)getAttribute(node, "para", ""));
+                    Port = int.Parse(getAttribute(node, "para", ""));
                 }
             }
             catch (Exception)
