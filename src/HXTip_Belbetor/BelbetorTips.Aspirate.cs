@@ -26,8 +26,8 @@ namespace DriverManager.HXTip_Belbetor
                 // 7 with isAir becomes 3.
                 int cmdAprtChk = ((aspirateChk && firtstHXTip.IsCheckAspirate) ?
                         (isAir ?
-                            (int)firtstHXTip.AspirateCheckMode & 3:
-                            (int)firtstHXTip.AspirateCheckMode) :
+                            firtstHXTip.AspirateCheckMode & 3:
+                            firtstHXTip.AspirateCheckMode) :
                         0);
                 // Volume is sent in hundredths, truncated toward zero, so 12.345 becomes 1234. The
                 // next field is the max speed, and the one after it is that speed divided by 50,
@@ -41,8 +41,8 @@ namespace DriverManager.HXTip_Belbetor
             {
                 int cmdAprtChk = ((aspirateChk && firtstHXTip.IsCheckAspirate) ?
                         (isAir ?
-                            (int)firtstHXTip.AspirateCheckMode & 3 :
-                            (int)firtstHXTip.AspirateCheckMode) :
+                            firtstHXTip.AspirateCheckMode & 3 :
+                            firtstHXTip.AspirateCheckMode) :
                         0);
                 // Only enabled channels are listed here, so disabled tips receive no command even
                 // though the volumes are still indexed over all tips.
@@ -53,8 +53,8 @@ namespace DriverManager.HXTip_Belbetor
             {
                 int cmdAprtChk = ((aspirateChk && firtstHXTip.IsCheckAspirate) ?
                         (isAir ?
-                            (int)firtstHXTip.AspirateCheckMode & 3 :
-                            (int)firtstHXTip.AspirateCheckMode) :
+                            firtstHXTip.AspirateCheckMode & 3 :
+                            firtstHXTip.AspirateCheckMode) :
                         0);
                 var channelNOs = hXTips.FindAll(t => t.Enable).Select(t => t.TipId).ToArray();
                 // With differing volumes, each enabled channel gets its own move. The moves are
@@ -127,8 +127,8 @@ namespace DriverManager.HXTip_Belbetor
                 {
                     int cmdAprtChk = ((aspirateChk && firtstHXTip.IsCheckAspirate) ?
                             (isAir ?
-                                (int)firtstHXTip.AspirateCheckMode & 3 :
-                                (int)firtstHXTip.AspirateCheckMode) :
+                                firtstHXTip.AspirateCheckMode & 3 :
+                                firtstHXTip.AspirateCheckMode) :
                             0);
                     if (minChannelNO == maxChannelNO)
                         sBuilder.Append(string.Format("xh[{0}].aspp(ct0,lv,at{1})αxh[{2}].x(pm,pp{3},{4},{5},spd)#", minChannelNO, cmdAprtChk, minChannelNO, (int)(volumes[0] * 100), (int)firtstHXTip.AspirateParam.MaxSpeed, (int)sectionalArea));
@@ -139,8 +139,8 @@ namespace DriverManager.HXTip_Belbetor
                 {
                     int cmdAprtChk = ((aspirateChk && firtstHXTip.IsCheckAspirate) ?
                             (isAir ?
-                                (int)firtstHXTip.AspirateCheckMode & 3 :
-                                (int)firtstHXTip.AspirateCheckMode) :
+                                firtstHXTip.AspirateCheckMode & 3 :
+                                firtstHXTip.AspirateCheckMode) :
                             0);
                     var channelNOs = hXTips.FindAll(t => t.Enable).Select(t => t.TipId).ToArray();
 
@@ -150,8 +150,8 @@ namespace DriverManager.HXTip_Belbetor
                 {
                     int cmdAprtChk = ((aspirateChk && firtstHXTip.IsCheckAspirate) ?
                             (isAir ?
-                                (int)firtstHXTip.AspirateCheckMode & 3 :
-                                (int)firtstHXTip.AspirateCheckMode) :
+                                firtstHXTip.AspirateCheckMode & 3 :
+                                firtstHXTip.AspirateCheckMode) :
                             0);
                     var channelNOs = hXTips.FindAll(t => t.Enable).Select(t => t.TipId).ToArray();
                     sBuilder.Append(string.Format("xh[{0}].aspp(ct0,lv,at{1})α", string.Join(",", channelNOs), cmdAprtChk));

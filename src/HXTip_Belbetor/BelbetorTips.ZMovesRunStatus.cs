@@ -294,7 +294,7 @@ namespace DriverManager.HXTip_Belbetor
             float speedValue = GetSpeed(hXAxis, speedRatio);
             // Distance is sent as an unsigned magnitude with a direction word, so zero is sent as
             // "down" with a length of 0. Example: -2.5 becomes "down,2500".
-            bool flag = SendString($"z.{(int)hXTip.TipId},rel,{(distance > 0 ? "up" : "down")},{(int)(System.Math.Abs(distance) * 1000)},{(int)(speedValue * 1000)}");
+            bool flag = SendString($"z.{hXTip.TipId},rel,{(distance > 0 ? "up" : "down")},{(int)(System.Math.Abs(distance) * 1000)},{(int)(speedValue * 1000)}");
 
             if (flag)
             {
