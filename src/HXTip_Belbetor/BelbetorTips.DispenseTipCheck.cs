@@ -166,21 +166,21 @@ namespace DriverManager.HXTip_Belbetor
             }
             alarmCode = AlarmCodeType.None;
             // 移动液
-            bool flag;
+            bool sent;
             if (hXTip.Enable)
             {
                 // Volumes go out as whole hundredths, truncated: 12.345 becomes 1234. The second
                 // speed is half the maximum speed, using integer division, so 75 becomes 37.
                 var cmd = $"DIAN_YE,{hXTip.TipId},{(int)(volume * 100)},{(int)(suckbackVolume * 100)},{(int)hXTip.AspirateParam.MaxSpeed},{(int)hXTip.AspirateParam.MaxSpeed / 2}";
 
-                flag = SendString(cmd);
+                sent = SendString(cmd);
             }
             else
             {
-                flag = true;
+                sent = true;
             }
 
-            if (flag)
+            if (sent)
             {
                 // Expected volume falls by the dispensed amount and rises by the suckback. A
                 // disabled tip counts as a success, so its volume still changes.
@@ -194,7 +194,7 @@ namespace DriverManager.HXTip_Belbetor
                 alarmCode = ParseAlarmCode(hXTip.TipState.State);
             }
 
-            result = flag ? 0 : -1;
+            result = sent ? 0 : -1;
             return result;
         }
 
@@ -225,21 +225,21 @@ namespace DriverManager.HXTip_Belbetor
                 return Dispense(out alarmCode, hXTip, volume, suckbackVolume, false);
             }
 
-            bool flag1;
+            bool sent;
             if (hXTip.Enable)
             {
                 // In follow-up mode the command takes the cross-section area instead of a
                 // suckback, and the suckback is neither sent nor added back.
                 var cmd = $"DIAN_YEII,{hXTip.TipId},{(int)(volume * 100)},{(int)hXTip.AspirateParam.MaxSpeed},{(int)sectionalArea}";
 
-                flag1 = SendString(cmd);
+                sent = SendString(cmd);
             }
             else
             {
-                flag1 = true;
+                sent = true;
             }
 
-            if (flag1)
+            if (sent)
             {
                 hXTip.TipState.VolumePosTheoretical -= volume;
             }
@@ -249,7 +249,7 @@ namespace DriverManager.HXTip_Belbetor
                 alarmCode = ParseAlarmCode(hXTip.TipState.State);
             }
 
-            return flag1 ? 0 : -1;
+            return sent ? 0 : -1;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

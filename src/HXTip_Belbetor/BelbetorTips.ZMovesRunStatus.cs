@@ -141,10 +141,10 @@ namespace DriverManager.HXTip_Belbetor
                 return -1;
             // CurPos is reset to 0 only when the device acknowledges the home command. A disabled
             // tip is reported as a failure.
-            bool flag = SendString($"z.{hXTip.TipId}");
-            if (flag)
+            bool sent = SendString($"z.{hXTip.TipId}");
+            if (sent)
                 GetAxis(hXTip).CurPos = 0;
-            return flag ? 0 : -1;
+            return sent ? 0 : -1;
         }
 
         /// <summary>
@@ -170,11 +170,11 @@ namespace DriverManager.HXTip_Belbetor
                 var ids = hXTips.FindAll(t => t.Enable).Select(t => t.TipId).ToArray();
                 sb.Append(string.Join(",", ids) + "");
             }
-            var f = SendString(sb.ToString());
+            var sent = SendString(sb.ToString());
             // After a group home succeeds, each tip's cached position is reset.
-            if (f)
+            if (sent)
                 hXTips.ForEach(t => GetAxis(t).CurPos = 0);
-            return f ? 0 : -1;
+            return sent ? 0 : -1;
         }
 
         /// <summary>
@@ -187,7 +187,7 @@ namespace DriverManager.HXTip_Belbetor
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override int MoveAbsZ(HXTip hXTip, float position, int speedRatio = 100)
         {
-            bool flag = false;
+            bool sent = false;
             if (!hXTip.Enable)
                 return -1;
             HXAxis hXAxis = GetAxis(hXTip);
@@ -202,11 +202,11 @@ namespace DriverManager.HXTip_Belbetor
             {
                 // Position and speed are sent in thousandths and truncated toward zero, e.g.
                 // 12.3456 becomes 12345.
-                flag = SendString($"z.{hXTip.TipId},pos,{(int)(position * 1000)},{(int)(speedValue * 1000)}");
-                if (flag)
+                sent = SendString($"z.{hXTip.TipId},pos,{(int)(position * 1000)},{(int)(speedValue * 1000)}");
+                if (sent)
                     hXAxis.CurPos = position;//更改轴的状态
             }
-            return flag ? 0 : -1;
+            return sent ? 0 : -1;
         }
 
         /// <summary>
@@ -219,7 +219,7 @@ namespace DriverManager.HXTip_Belbetor
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override int MoveAbsZ(List<HXTip> hXTips, float[] positionArray, int speedRatio = 100)
         {
-            bool flag = false;
+            bool sent = false;
             StringBuilder sb = new StringBuilder();
             HXTip tip;
             // Speed comes from the first tip's axis and is applied to every tip in the list, so an
@@ -262,8 +262,8 @@ namespace DriverManager.HXTip_Belbetor
                             sb.Append("|Z>>seq,[" + string.Join(",", hXTips.FindAll(t => t.Enable).Select(t => t.TipId).ToArray()) + "]");
                     }
                 }
-                flag = SendString(sb.ToString());
-                if (flag)
+                sent = SendString(sb.ToString());
+                if (sent)
                 {
                     // The cached positions are written for every tip, disabled ones included, and
                     // are indexed by list position, so positionArray must be at least as long as
@@ -274,7 +274,7 @@ namespace DriverManager.HXTip_Belbetor
                     }
                 }
             }
-            return flag ? 0 : -1;
+            return sent ? 0 : -1;
         }
 
         /// <summary>
@@ -294,16 +294,16 @@ namespace DriverManager.HXTip_Belbetor
             float speedValue = GetSpeed(hXAxis, speedRatio);
             // Distance is sent as an unsigned magnitude with a direction word, so zero is sent as
             // "down" with a length of 0. Example: -2.5 becomes "down,2500".
-            bool flag = SendString($"z.{hXTip.TipId},rel,{(distance > 0 ? "up" : "down")},{(int)(System.Math.Abs(distance) * 1000)},{(int)(speedValue * 1000)}");
+            bool sent = SendString($"z.{hXTip.TipId},rel,{(distance > 0 ? "up" : "down")},{(int)(System.Math.Abs(distance) * 1000)},{(int)(speedValue * 1000)}");
 
-            if (flag)
+            if (sent)
             {
                 // The cached position is updated by the signed distance only after the device
                 // acknowledges the move.
                 hXAxis.CurPos = hXAxis.CurPos + distance;
             }
 
-            return flag ? 0 : -1;
+            return sent ? 0 : -1;
         }
 
         /// <summary>
@@ -350,9 +350,9 @@ namespace DriverManager.HXTip_Belbetor
                         sb.Append("|Z>>seq,[" + string.Join(",", hXTips.FindAll(t => t.Enable).Select(t => t.TipId).ToArray()) + "]");
                 }
             }
-            bool flag = SendString(sb.ToString());
+            bool sent = SendString(sb.ToString());
 
-            if (flag)
+            if (sent)
             {
                 for (int i = 0; i < hXTips.Count; i++)
                 {
@@ -361,7 +361,7 @@ namespace DriverManager.HXTip_Belbetor
                     GetAxis(hXTips[i]).CurPos = distanceArray[i] + GetAxis(hXTips[i]).CurPos;
                 }
             }
-            return flag ? 0 : -1;
+            return sent ? 0 : -1;
         }
     }
 }

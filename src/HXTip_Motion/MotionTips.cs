@@ -434,7 +434,7 @@ namespace DriverManager.HXTip_Motion
         public override int CheckTipIsMounted(HXTip hXTip, out bool check)
         {
             int rec;
-            HXDI y;
+            HXDI tipCheckDI;
 
             // A tip that is disabled, or has checking turned off, is reported as mounted without
             // reading any input.
@@ -452,17 +452,17 @@ namespace DriverManager.HXTip_Motion
                 return -1;
             }
 
-            y = this.GetDI(hXTip.TipCheckSign);
+            tipCheckDI = this.GetDI(hXTip.TipCheckSign);
 
-            if (null == y)
+            if (null == tipCheckDI)
             {
                 return -1;
             }
 
             // The tip's presence is taken from the input's Value after ReadDI, and the return code
             // comes from ReadDI.
-            rec = card.ReadDI(y.CardId, y.SignalIndex);
-            check = y.Value;
+            rec = card.ReadDI(tipCheckDI.CardId, tipCheckDI.SignalIndex);
+            check = tipCheckDI.Value;
 
             return rec;
         }
