@@ -90,11 +90,11 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 string feedback = string.Empty;
                     if (isAir)//吸空气
                     {
-                        feedback = eFPUVC35kN?.Aspirate(hXTip.TipId, volume, (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc);
+                        feedback = soconDevice?.Aspirate(hXTip.TipId, volume, (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc);
                     }
                     else//吸液体
                     {
-                        feedback = eFPUVC35kN?.Aspirate(hXTip.TipId, volume, (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc, (aspirateChk && hXTip.IsCheckAspirate));
+                        feedback = soconDevice?.Aspirate(hXTip.TipId, volume, (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc, (aspirateChk && hXTip.IsCheckAspirate));
                 }
 
 
@@ -104,7 +104,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
 
             // If the device object is null, both calls return null and feedback stays empty, so
             // the move reports success.
-            feedback += eFPUVC35kN?.WaitActionDone(hXTip.TipId, timeOut);
+            feedback += soconDevice?.WaitActionDone(hXTip.TipId, timeOut);
                 // The tracked volume is raised before the reply is checked, so it also grows when
                 // the move fails.
                 hXTip.TipState.VolumePosTheoretical = hXTip.TipState.VolumePosTheoretical + volume;
@@ -140,11 +140,11 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 HXTip hXTip = hXTips[i];
                 if (isAir)//吸空气
                 {
-                    feedback += eFPUVC35kN?.Aspirate(hXTip.TipId, volumes[i], (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc);
+                    feedback += soconDevice?.Aspirate(hXTip.TipId, volumes[i], (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc);
                 }
                 else//吸液体
                 {
-                    feedback += eFPUVC35kN?.Aspirate(hXTip.TipId, volumes[i], (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc, (aspirateChk && hXTip.IsCheckAspirate));
+                    feedback += soconDevice?.Aspirate(hXTip.TipId, volumes[i], (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc, (aspirateChk && hXTip.IsCheckAspirate));
                 }
 
             }
@@ -158,7 +158,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 string feedbackLoc = string.Empty;
                 // feedbackLoc keeps only this channel's wait reply for its alarm code. Start
                 // replies only affect the overall return value.
-                feedback += feedbackLoc = eFPUVC35kN?.WaitActionDone(hXTip.TipId, timeOut);
+                feedback += feedbackLoc = soconDevice?.WaitActionDone(hXTip.TipId, timeOut);
                 hXTip.TipState.VolumePosTheoretical = hXTip.TipState.VolumePosTheoretical + volumes[n];
 
                 if (feedbackLoc.Length > 0) alarmCode[n] = HandlerErrorCode(feedbackLoc);
@@ -182,17 +182,17 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 string feedback = string.Empty;
                 if (isAir)//吸空气
                 {
-                    feedback = eFPUVC35kN?.Aspirate(hXTip.TipId, volume, (int)speed, (int)hXTip.AspirateParam.StartSpeed, (int)accel);
+                    feedback = soconDevice?.Aspirate(hXTip.TipId, volume, (int)speed, (int)hXTip.AspirateParam.StartSpeed, (int)accel);
                 }
                 else//吸液体
                 {
-                    feedback = eFPUVC35kN?.Aspirate(hXTip.TipId, volume, (int)speed, (int)hXTip.AspirateParam.StartSpeed, (int)accel, (aspirateChk && hXTip.IsCheckAspirate));
+                    feedback = soconDevice?.Aspirate(hXTip.TipId, volume, (int)speed, (int)hXTip.AspirateParam.StartSpeed, (int)accel, (aspirateChk && hXTip.IsCheckAspirate));
                 }
 
             // The timeout is still based on the tip's default MaxSpeed, not the custom speed. A
             // speed slower than MaxSpeed can therefore run past the wait.
             int timeOut = Math.Max((int)(volume / hXTip.AspirateParam.MaxSpeed * 10 * 2000), 10000);
-            feedback += eFPUVC35kN?.WaitActionDone(hXTip.TipId, timeOut);
+            feedback += soconDevice?.WaitActionDone(hXTip.TipId, timeOut);
 
                 hXTip.TipState.VolumePosTheoretical = hXTip.TipState.VolumePosTheoretical + volume;
 
@@ -222,11 +222,11 @@ namespace DriverManager.HXTip_SOCON_SCM4
                     // The Z axis (unit digit of the tip id + 20) is passed to the device alongside the tip for level
                     // following, and both are waited on together. Liquid checking is applied only
                     // when the move is not air.
-                    feedback = eFPUVC35kN?.Aspirate(hXTip.TipId, volume, (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc, hXTip.TipId.UnitDigit() + 20, isFollowup, (!isAir & aspirateChk && hXTip.IsCheckAspirate),
+                    feedback = soconDevice?.Aspirate(hXTip.TipId, volume, (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc, hXTip.TipId.UnitDigit() + 20, isFollowup, (!isAir & aspirateChk && hXTip.IsCheckAspirate),
                     followupSpeed: followupSpeed, followupDistance: followupDistance);
 
                     int timeOut = Math.Max((int)(volume / hXTip.AspirateParam.MaxSpeed * 10 * 2000), 10000);
-                    feedback += eFPUVC35kN?.WaitActionDone(new List<int>() { hXTip.TipId, hXTip.TipId.UnitDigit() + 20 }, timeOut);
+                    feedback += soconDevice?.WaitActionDone(new List<int>() { hXTip.TipId, hXTip.TipId.UnitDigit() + 20 }, timeOut);
 
                     hXTip.TipState.VolumePosTheoretical = hXTip.TipState.VolumePosTheoretical + volume;
 

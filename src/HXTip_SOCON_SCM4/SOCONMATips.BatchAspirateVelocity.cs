@@ -32,7 +32,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             {
                 HXTip curTip = hXTips[0];
                 string errinfo = string.Empty;
-                allinfo.Append(eFPUVC35kN?.AspirateByMult(volumes[0], (int)curTip.AspirateParam.MaxSpeed, (int)curTip.AspirateParam.StartSpeed, 
+                allinfo.Append(soconDevice?.AspirateByMult(volumes[0], (int)curTip.AspirateParam.MaxSpeed, (int)curTip.AspirateParam.StartSpeed, 
                     (int)curTip.AspirateParam.Acc, isFollowup, !isAir && aspirateChk && curTip.IsCheckAspirate, 
                     followupSpeed, followupDistance, false));
                 List<int> tipIds = hXTips.Select(i => i.TipId).ToList();
@@ -40,7 +40,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 // the wait could end before Z stops.
                 if(isFollowup)
                     tipIds.AddRange(hXTips.Select(i => UtilityHelper.UnitDigit(i.TipId) + SCDevice.FOLLOW_DEVICE_Z_BASE).ToList());
-                allinfo.Append(errinfo = eFPUVC35kN?.WaitActionDone(tipIds, tipsWaitTime));
+                allinfo.Append(errinfo = soconDevice?.WaitActionDone(tipIds, tipsWaitTime));
                 // Theoretical volume is added even when an alarm was reported; the alarm codes
                 // carry the failure.
                 hXTips.ForEach(i => i.TipState.VolumePosTheoretical += volumes[0]);
@@ -81,7 +81,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 for (int i = 0; i < hXTips.Count; i++)
                 {
                     curTip = hXTips[i];
-                    allinfo.Append(eFPUVC35kN?.AspirateWithZ(curTip.TipId, volumes[i], (int)curTip.AspirateParam.MaxSpeed,
+                    allinfo.Append(soconDevice?.AspirateWithZ(curTip.TipId, volumes[i], (int)curTip.AspirateParam.MaxSpeed,
                                            (int)curTip.AspirateParam.StartSpeed, (int)curTip.AspirateParam.Acc, UtilityHelper.UnitDigit(curTip.TipId) + 20,
                                            isFollowup, !isAir && aspirateChk && curTip.IsCheckAspirate,false,
                                            followupSpeed, followupDistance,0,0,false,0));
@@ -92,7 +92,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                     List<int> tipIds = new List<int>() { curTip.TipId };
                     if (isFollowup)
                         tipIds.Add(UtilityHelper.UnitDigit(curTip.TipId) + 20);
-                    allinfo.Append(errinfo = eFPUVC35kN?.WaitActionDone(tipIds, tipsWaitTime));
+                    allinfo.Append(errinfo = soconDevice?.WaitActionDone(tipIds, tipsWaitTime));
                     curTip.TipState.VolumePosTheoretical += volumes[i];
                     alarmCode[i] = HandlerErrorCode(errinfo);
                     GetPosition(curTip);
@@ -230,21 +230,21 @@ namespace DriverManager.HXTip_SOCON_SCM4
             // reply, so a failed update is resent on the next call.
             if (hXTip.EmptyThreshhold != emptyThreshhold)
             {
-                allinfo.Append(errInfo = eFPUVC35kN?.UpdateCheckEmptyParam(hXTip.TipId, emptyThreshhold.ToString()));
+                allinfo.Append(errInfo = soconDevice?.UpdateCheckEmptyParam(hXTip.TipId, emptyThreshhold.ToString()));
                 if (errInfo.Length == 0)
                     hXTip.EmptyThreshhold = emptyThreshhold;
             }
 
             if (hXTip.BlockThreshhold != blockThreshhold)
             {
-                allinfo.Append(errInfo = eFPUVC35kN?.UpdateCheckStuckParam(hXTip.TipId, blockThreshhold.ToString()));
+                allinfo.Append(errInfo = soconDevice?.UpdateCheckStuckParam(hXTip.TipId, blockThreshhold.ToString()));
                 if (errInfo.Length == 0)
                     hXTip.BlockThreshhold = blockThreshhold;
             }
 
             if (hXTip.FoamThreshhold != foamThreshhold)
             {
-                allinfo.Append(errInfo = eFPUVC35kN?.UpdateCheckFoamParam(hXTip.TipId, foamThreshhold.ToString()));
+                allinfo.Append(errInfo = soconDevice?.UpdateCheckFoamParam(hXTip.TipId, foamThreshhold.ToString()));
                 if (errInfo.Length == 0)
                     hXTip.FoamThreshhold = foamThreshhold;
             }

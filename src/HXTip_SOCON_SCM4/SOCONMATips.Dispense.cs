@@ -69,14 +69,14 @@ namespace DriverManager.HXTip_SOCON_SCM4
             // therefore retried next time.
             if (hXTip.DispenseEmptyThreshhold != emptyThreshhold)
             {
-                res = eFPUVC35kN?.SetEmptyCheckThreshold(hXTip.TipId, emptyThreshhold.ToString());
+                res = soconDevice?.SetEmptyCheckThreshold(hXTip.TipId, emptyThreshhold.ToString());
                 strBuilder.Append(res);
                 if (string.IsNullOrEmpty(res))
                     hXTip.DispenseEmptyThreshhold = emptyThreshhold;
             }
             if (hXTip.DispenseBlockThreshhold != blockThreshhold)
             {
-                res = eFPUVC35kN?.SetBlockCheckThreshold(hXTip.TipId, blockThreshhold.ToString());
+                res = soconDevice?.SetBlockCheckThreshold(hXTip.TipId, blockThreshhold.ToString());
                 strBuilder.Append(res);
                 if (string.IsNullOrEmpty(res))
                     hXTip.DispenseBlockThreshhold = blockThreshhold;
@@ -107,14 +107,14 @@ namespace DriverManager.HXTip_SOCON_SCM4
             IsRunning = true;
             check = false;
             bool isNotExec = !_connected;
-            if (isNotExec || eFPUVC35kN == null)
+            if (isNotExec || soconDevice == null)
             {
                 IsRunning = false;
                 returnValue = -1;
                 return returnValue;
             }
 
-            check = eFPUVC35kN.IsTipMounted(hXTip.TipId);
+            check = soconDevice.IsTipMounted(hXTip.TipId);
             IsRunning = false;
             returnValue = 0;
             return returnValue;
@@ -167,19 +167,19 @@ namespace DriverManager.HXTip_SOCON_SCM4
             if (isSOPAReset)
             {
                 //不用等待上一次吊吸信号
-                str = ((SCDevice)eFPUVC35kN)?.SOPAReset(hXTip.TipId, (int)hXTip.DispenseParam.MaxSpeed
+                str = ((SCDevice)soconDevice)?.SOPAReset(hXTip.TipId, (int)hXTip.DispenseParam.MaxSpeed
                  , (int)hXTip.DispenseParam.StartSpeed
                  , (int)hXTip.DispenseParam.Acc, suckbackVolume, false, 10, 3, 0, 0);
-                str += ((SCDevice)eFPUVC35kN)?.WaitActionDone(hXTip.TipId, timeoutMS);
+                str += ((SCDevice)soconDevice)?.WaitActionDone(hXTip.TipId, timeoutMS);
                 // On a SOPA reset, the theoretical position is set to the suckback volume itself
                 // rather than adjusted, so earlier consumption is dropped.
                 hXTip.TipState.VolumePosTheoretical = suckbackVolume;
             }
             else
             {
-                str = ((SCDevice)eFPUVC35kN)?.Dispense(hXTip.TipId, volume, (int)hXTip.DispenseParam.MaxSpeed,
+                str = ((SCDevice)soconDevice)?.Dispense(hXTip.TipId, volume, (int)hXTip.DispenseParam.MaxSpeed,
                            (int)hXTip.DispenseParam.StartSpeed, (int)hXTip.DispenseParam.Acc, suckbackVolume, 9000, 7000, 30, false, 0, 0, 5000, 100);
-                str += ((SCDevice)eFPUVC35kN)?.WaitActionDone(hXTip.TipId, timeoutMS);
+                str += ((SCDevice)soconDevice)?.WaitActionDone(hXTip.TipId, timeoutMS);
                 // Each dispense uses up `volume` and draws back `suckbackVolume`. For example,
                 // dispensing 5 with a suckback of 1 lowers the theoretical position by 4.
                 hXTip.TipState.VolumePosTheoretical += suckbackVolume - volume;
@@ -227,14 +227,14 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 HXTip hXTip = hXTips[i];
                 if (isSOPAReset)
                 {
-                    retSB.Append(((SCDevice)eFPUVC35kN)?.SOPAReset(hXTip.TipId, (int)hXTip.DispenseParam.MaxSpeed
+                    retSB.Append(((SCDevice)soconDevice)?.SOPAReset(hXTip.TipId, (int)hXTip.DispenseParam.MaxSpeed
                     , (int)hXTip.DispenseParam.StartSpeed, (int)hXTip.DispenseParam.Acc,
                     (suckbackVolumes == null || suckbackVolumes.Length != hXTips.Count) ? 0 : suckbackVolumes[i], false, 10, 3, 0, 0));
 
                 }
                 else
                 {
-                    retSB.Append(((SCDevice)eFPUVC35kN)?.Dispense(hXTip.TipId, volumes[i], (int)hXTip.DispenseParam.MaxSpeed,
+                    retSB.Append(((SCDevice)soconDevice)?.Dispense(hXTip.TipId, volumes[i], (int)hXTip.DispenseParam.MaxSpeed,
                          (int)hXTip.DispenseParam.StartSpeed, (int)hXTip.DispenseParam.Acc,
                         (suckbackVolumes == null || suckbackVolumes.Length != hXTips.Count) ? 0 : suckbackVolumes[i], 9000, 7000, 30, false, 0, 0, 5000, 100));
                 }
@@ -245,7 +245,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             {
                 HXTip hXTip = hXTips[i];
                 //wait action done
-                retSB.Append(((SCDevice)eFPUVC35kN)?.WaitActionDone(hXTip.TipId, timeoutMS));
+                retSB.Append(((SCDevice)soconDevice)?.WaitActionDone(hXTip.TipId, timeoutMS));
                 if (isSOPAReset)
                 {
                     // On a reset, the position is restarted at 0 before any suckback is added
@@ -297,7 +297,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
 
             // The Z axis passed for followup is the tip's unit digit plus 20, and the same axis is
             // added to the wait list below.
-            str = ((SCDevice)eFPUVC35kN)?.DispenseWithZ(hXTip.TipId, volume, (int)hXTip.DispenseParam.MaxSpeed,
+            str = ((SCDevice)soconDevice)?.DispenseWithZ(hXTip.TipId, volume, (int)hXTip.DispenseParam.MaxSpeed,
                      (int)hXTip.DispenseParam.StartSpeed, (int)hXTip.DispenseParam.Acc,
                      suckbackVolume, 9000, 7000, 30, false, 0, UtilityHelper.UnitDigit(hXTip.TipId) + 20
                      , isFollowup, followupSpeed, followupDistance);
@@ -307,7 +307,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             if (isFollowup) axisIds.Add(UtilityHelper.UnitDigit(hXTip.TipId) + 20);
 
             int timeoutMS = Math.Max((int)(volume / hXTip.DispenseParam.MaxSpeed * 10 * 2000), 10000);
-            str += ((SCDevice)eFPUVC35kN)?.WaitActionDone(axisIds, timeoutMS);
+            str += ((SCDevice)soconDevice)?.WaitActionDone(axisIds, timeoutMS);
             hXTip.TipState.VolumePosTheoretical += suckbackVolume - volume;
 
             GetPosition(hXTip);
@@ -352,7 +352,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 HXTip hXTip = hXTips[0];
                 // Because every tip dispenses the same amount here, the speed parameters and the
                 // volume are taken from the first tip alone.
-                retSB.Append(eFPUVC35kN?.DispenseByMult(volumes[0], (int)hXTip.DispenseParam.MaxSpeed,
+                retSB.Append(soconDevice?.DispenseByMult(volumes[0], (int)hXTip.DispenseParam.MaxSpeed,
                      (int)hXTip.DispenseParam.StartSpeed, (int)hXTip.DispenseParam.Acc,
                      (suckbackVolumes == null || suckbackVolumes.Length != hXTips.Count) ? 0 : suckbackVolumes[0], 9000, 7000, isFollowup, followupSpeed, followupDistance));
 
@@ -361,7 +361,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 // With followup, each tip's paired axis (TipId % 10 + 20) is also awaited. For
                 // example, tip 13 is paired with axis 23.
                 if (isFollowup) axisIds.AddRange(hXTips.Select((x) => x.TipId % 10 + 20).ToList());
-                retSB.Append(((SCDevice)eFPUVC35kN)?.WaitActionDone(axisIds, timeoutMS));
+                retSB.Append(((SCDevice)soconDevice)?.WaitActionDone(axisIds, timeoutMS));
                 hXTips.ForEach((x) => x.TipState.VolumePosTheoretical -= volumes[0]);
                 if (suckbackVolumes != null && suckbackVolumes.Length == hXTips.Count)
                     hXTips.ForEach((x) => x.TipState.VolumePosTheoretical += suckbackVolumes[0]);
@@ -376,7 +376,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 for (int i = 0; i < hXTips.Count; i++)
                 {
                     HXTip hXTip = hXTips[i];
-                    retSB.Append(((SCDevice)eFPUVC35kN)?.DispenseWithZ(hXTip.TipId, volumes[i], (int)hXTip.DispenseParam.MaxSpeed,
+                    retSB.Append(((SCDevice)soconDevice)?.DispenseWithZ(hXTip.TipId, volumes[i], (int)hXTip.DispenseParam.MaxSpeed,
                          (int)hXTip.DispenseParam.StartSpeed, (int)hXTip.DispenseParam.Acc,
                          (suckbackVolumes == null || suckbackVolumes.Length != hXTips.Count) ? 0 : suckbackVolumes[i], 9000, 7000, 30, false, 0,
                          UtilityHelper.UnitDigit(hXTip.TipId) + 20, isFollowup, followupSpeed, followupDistance));
@@ -387,7 +387,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                     //wait action done
                     List<int> axisIds = new List<int> { hXTip.TipId };
                     if (isFollowup) axisIds.Add(UtilityHelper.UnitDigit(hXTip.TipId) + 20);
-                    retSB.Append(((SCDevice)eFPUVC35kN)?.WaitActionDone(axisIds, timeoutMS));
+                    retSB.Append(((SCDevice)soconDevice)?.WaitActionDone(axisIds, timeoutMS));
                     hXTip.TipState.VolumePosTheoretical -= volumes[i];
                     if (suckbackVolumes != null && suckbackVolumes.Length == hXTips.Count)
                         hXTip.TipState.VolumePosTheoretical += suckbackVolumes[i];

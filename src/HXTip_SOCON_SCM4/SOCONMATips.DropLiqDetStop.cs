@@ -28,8 +28,8 @@ namespace DriverManager.HXTip_SOCON_SCM4
             // Break is released while the tip is dropped and the position is read, then engaged
             // again. The break is never re-engaged if the controller call throws.
             SetBreak(true);
-            ret = eFPUVC35kN?.DropDiti(hXTip.TipId);
-            ret += eFPUVC35kN?.WaitActionDone(hXTip.TipId, 10000);
+            ret = soconDevice?.DropDiti(hXTip.TipId);
+            ret += soconDevice?.WaitActionDone(hXTip.TipId, 10000);
             //设置状态值
             hXTip.TipState.VolumePosTheoretical = 0;
             GetPosition(hXTip);
@@ -62,8 +62,8 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 if (IsAllTips(hXTips))
                 {
                     HXTip hXTip = hXTips[0];
-                    ret.Append(eFPUVC35kN?.DropDitiByMult());
-                    ret.Append(eFPUVC35kN?.WaitActionDone((from a in hXTips select a.TipId).ToList(), 10000));
+                    ret.Append(soconDevice?.DropDitiByMult());
+                    ret.Append(soconDevice?.WaitActionDone((from a in hXTips select a.TipId).ToList(), 10000));
                     hXTips.ForEach(s =>
                         s.TipState.VolumePosTheoretical = 0);
                     hXTips.ForEach(s => GetPosition(s));
@@ -77,14 +77,14 @@ namespace DriverManager.HXTip_SOCON_SCM4
                         HXTip hXTip = hXTips[i];
                         if (!hXTip.Enable)
                             continue;
-                        ret.Append(eFPUVC35kN?.DropDiti(hXTip.TipId));
+                        ret.Append(soconDevice?.DropDiti(hXTip.TipId));
                     }
                     for (int i = 0; i < hXTips.Count; i++)
                     {
                         HXTip hXTip = hXTips[i];
                         if (!hXTip.Enable)
                             continue;
-                        ret.Append(eFPUVC35kN?.WaitActionDone(hXTip.TipId, 10000));
+                        ret.Append(soconDevice?.WaitActionDone(hXTip.TipId, 10000));
                         //设置状态值
                         hXTip.TipState.VolumePosTheoretical = 0;
                         GetPosition(hXTip);
@@ -127,12 +127,12 @@ namespace DriverManager.HXTip_SOCON_SCM4
             SetBreak(true);
             // The six parameters are sent one after another. Their replies are joined, so a
             // failure does not stop the later writes.
-            ret = eFPUVC35kN?.SetSpeedHighInPower(hXTip.TipId, hXTip.ForceSpeedHigh.ToString());
-            ret += eFPUVC35kN?.SetSpeedInitInPower(hXTip.TipId, hXTip.ForceSpeedInit.ToString());
-            ret += eFPUVC35kN?.SetSpeedHighInLoose(hXTip.TipId, hXTip.MoveSpeedHigh.ToString());
-            ret += eFPUVC35kN?.SetSpeedInitInLoose(hXTip.TipId, hXTip.MoveSpeedInit.ToString());
-            ret += eFPUVC35kN?.SetPowerLockIPhase(hXTip.TipId, hXTip.Current.ToString());
-            ret += eFPUVC35kN?.SetPowerUnLockIPhase(hXTip.TipId, hXTip.IdleCurrent.ToString());
+            ret = soconDevice?.SetSpeedHighInPower(hXTip.TipId, hXTip.ForceSpeedHigh.ToString());
+            ret += soconDevice?.SetSpeedInitInPower(hXTip.TipId, hXTip.ForceSpeedInit.ToString());
+            ret += soconDevice?.SetSpeedHighInLoose(hXTip.TipId, hXTip.MoveSpeedHigh.ToString());
+            ret += soconDevice?.SetSpeedInitInLoose(hXTip.TipId, hXTip.MoveSpeedInit.ToString());
+            ret += soconDevice?.SetPowerLockIPhase(hXTip.TipId, hXTip.Current.ToString());
+            ret += soconDevice?.SetPowerUnLockIPhase(hXTip.TipId, hXTip.IdleCurrent.ToString());
             SetBreak(false);
             LogHelperRecord("SetTipParam-SOCON SCM", ret);
             // Unlike DropDiti, a non-empty reply here returns -1.
@@ -207,10 +207,10 @@ namespace DriverManager.HXTip_SOCON_SCM4
             // The first argument is the unit digit of the tip id plus 20, the same id that Stop
             // addresses. When liquid is already in the tip, both the type and mode arguments are
             // forced to 3.
-            ret.Append(eFPUVC35kN?.LiqDet(hXTip.TipId.UnitDigit() + 20, movetoSpeed, detSpeed, startPos, maxPos, coefficient,
+            ret.Append(soconDevice?.LiqDet(hXTip.TipId.UnitDigit() + 20, movetoSpeed, detSpeed, startPos, maxPos, coefficient,
                 isExistLiquidInTip ? 3 : hXTip.LiqDecType, hXTip.TipId, hXTip.LiqDetSpeed * 10, isExistLiquidInTip ? 3 : hXTip.LiqDecMode, tms));
             int finaltid = hXTip.TipId;
-            ret.Append(eFPUVC35kN?.WaitActionDone(finaltid, 10000));
+            ret.Append(soconDevice?.WaitActionDone(finaltid, 10000));
             // Any non-empty reply text is read as an alarm and makes the return value -1.
             if (ret.Length > 0)
                 alarmCode = HandlerErrorCode(ret.ToString());
@@ -251,12 +251,12 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 HXTip hXTip = hXTips[0];
                 string str = string.Empty;
                 int tms = (int)Math.Ceiling(Math.Abs(maxPos[0] - startPos[0]) / detSpeed);
-                ret.Append(eFPUVC35kN?.LiqDetByMult(movetoSpeed, detSpeed, startPos[0], maxPos[0], coefficient, hXTip.LiqDecType, (isExistLiquidInTip ? 3 : hXTip.LiqDecMode), hXTip.LiqDetSpeed * 10, tms));
+                ret.Append(soconDevice?.LiqDetByMult(movetoSpeed, detSpeed, startPos[0], maxPos[0], coefficient, hXTip.LiqDecType, (isExistLiquidInTip ? 3 : hXTip.LiqDecMode), hXTip.LiqDetSpeed * 10, tms));
                 List<int> ltids = (from a in hXTips select a.TipId).ToList();
                 // Waits on each tip id and also on its Z axis (unit digit + 20) that ran the
                 // detection, so both have to report done before alarm codes are read.
                 ltids.AddRange((from a in hXTips select a.TipId.UnitDigit() + 20).ToList());
-                ret.Append(str = eFPUVC35kN?.WaitActionDone(ltids, 10000));
+                ret.Append(str = soconDevice?.WaitActionDone(ltids, 10000));
                 hXTips.ForEach(s => GetPosition(s));
                 if (!string.IsNullOrEmpty(str))
                 {
@@ -292,7 +292,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                     // startPos and maxPos are indexed per tip, so both arrays must be at least as
                     // long as hXTips.
                     int tms = (int)Math.Ceiling(Math.Abs(maxPos[i] - startPos[i]) / detSpeed);
-                    ret.Append(eFPUVC35kN?.LiqDet(hXTip.TipId.UnitDigit() + 20, movetoSpeed, detSpeed, startPos[i], maxPos[i], coefficient,
+                    ret.Append(soconDevice?.LiqDet(hXTip.TipId.UnitDigit() + 20, movetoSpeed, detSpeed, startPos[i], maxPos[i], coefficient,
                         hXTip.LiqDecType, hXTip.TipId, hXTip.LiqDetSpeed * 10, (isExistLiquidInTip ? 3 : hXTip.LiqDecMode), tms));
                 }
 
@@ -304,7 +304,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                     string str = string.Empty;
                     // For each channel this waits on the tip id and on the matching +20 id that
                     // received the LiqDet command.
-                    ret.Append(str = eFPUVC35kN?.WaitActionDone(new List<int>() { hXTip.TipId, hXTip.TipId.UnitDigit() + 20 }, 10000));
+                    ret.Append(str = soconDevice?.WaitActionDone(new List<int>() { hXTip.TipId, hXTip.TipId.UnitDigit() + 20 }, 10000));
                     if (!string.IsNullOrEmpty(str))
                         alarmCode[i] = HandlerErrorCode(str);
                     GetPosition(hXTip);
@@ -332,13 +332,13 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 return -1;
             }
             SetBreak(true);
-            if (eFPUVC35kN == null)
+            if (soconDevice == null)
             {
                 ret = null;
             }
             else
             {
-                ret = (object)eFPUVC35kN.GetZAxisLiquidPosE(hXTip.TipId);
+                ret = (object)soconDevice.GetZAxisLiquidPosE(hXTip.TipId);
             }
             // A reply that fails to parse, or a null reply, leaves value at 0. This still returns
             // 0.
@@ -376,8 +376,8 @@ namespace DriverManager.HXTip_SOCON_SCM4
             // Stops the tip id together with its +10 and +20 companion ids, then waits for all
             // three.
             List<int> tipIds = new List<int>() { hXTip.TipId, hXTip.TipId.UnitDigit() + 10, hXTip.TipId.UnitDigit() + 20 };
-            ret.Append(eFPUVC35kN?.Stop(tipIds));
-            ret.Append(eFPUVC35kN?.WaitActionDone(tipIds, 10000));
+            ret.Append(soconDevice?.Stop(tipIds));
+            ret.Append(soconDevice?.WaitActionDone(tipIds, 10000));
             GetPosition(hXTip);
             GetYPosition(hXTip);
             GetZPosition(hXTip);

@@ -14,21 +14,21 @@ namespace DriverManager.HXTip_SOCON_SCM4
 {
     public partial class SOCONMATips : TipsBase
     {
-        private SCDeviceMA eFPUVC35kN = new SCDeviceMA();
+        private SCDeviceMA soconDevice = new SCDeviceMA();
 
         public static String tipFile;
-        private Thread Ee8UE18wEO;
+        private Thread checkThread;
         private XmlNode xmlNode_Info = null;
         private int conType = 0;
         private String path { get; set; } = "DD";
         private String IPAdress { get; set; } = "192.168.4.3";
         private int port { get; set; } = 4001;
-        private int GnuURhSAi8 = 115200;
+        private int baudRate = 115200;
         private uint Timeout = 100000;
 
         private bool FJFUJecHIv = false;
 
-        private int Ml6UpZQyrw = 0;
+        private int tipsCount = 0;
         private int mTCUzhPomo = 0;
         private int reFreshTipInterval = 50;
         private int ab8oym35pM = 50;
@@ -47,7 +47,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
 
         private object refreshFootDataObjRef = new object();
 
-        private bool MgxoFCWFB0 = false;
+        private bool isCheckRunning = false;
 
         private Stopwatch fH8o5BfABg = new Stopwatch();
 
@@ -85,7 +85,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             GetConnectInfo();
             InitTipsAxes(tipFile);
             DriverUtility.GetVersion();
-            eFPUVC35kN.Connect((SOCON.API.Utility.e_ConnectType)conType);
+            soconDevice.Connect((SOCON.API.Utility.e_ConnectType)conType);
         }
 
         private XmlNode GetXmlNode_Info(String b)
@@ -209,7 +209,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
         /// </summary>
         private bool IsAllTips(List<HXTip> hXTips)
         {
-            return hXTips.Count == Ml6UpZQyrw;
+            return hXTips.Count == tipsCount;
         }
 
         private void SetBusy(bool busy)
@@ -290,7 +290,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
         /// </summary>
         private int SetProperty(HXTip tip, int index, float value)
         {
-            return string.IsNullOrEmpty(eFPUVC35kN?.SetProperty(tip.TipId, index, value.ToString())) ? 0 : -1;
+            return string.IsNullOrEmpty(soconDevice?.SetProperty(tip.TipId, index, value.ToString())) ? 0 : -1;
         }
     }
 }

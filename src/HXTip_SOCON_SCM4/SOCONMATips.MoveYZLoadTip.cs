@@ -39,13 +39,13 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 float speed = C2Speed80(axis, speedRatio);
                 // Each Y axis is started without waiting. The wait for all of them happens once,
                 // after the loop.
-                returnStr.Append(eFPUVC35kN?.MoveY(axis.AxisId, positionArray[i], speed));
+                returnStr.Append(soconDevice?.MoveY(axis.AxisId, positionArray[i], speed));
                 // The tracked position is set to the target as soon as the command is sent,
                 // whether or not the move then succeeds.
                 axis.CurPos = positionArray[i];
             }
             // The wait uses the Y ids (Multid plus 10), as the Y stop methods do.
-            returnStr.Append(eFPUVC35kN?.WaitActionDone(hXTips.Select(p => (int)p.Multid + 10).ToList(), 10000));
+            returnStr.Append(soconDevice?.WaitActionDone(hXTips.Select(p => (int)p.Multid + 10).ToList(), 10000));
             IsRunning = false;
 
             LogHelper.Debug(HXTipParam.CMD_MOVE_Y + ":" + returnStr.ToString());
@@ -90,10 +90,10 @@ namespace DriverManager.HXTip_SOCON_SCM4
             StringBuilder returnStr = new StringBuilder();
             // The fast homing speed is HomeVm, and the second speed is 60% of it. For example,
             // HomeVm 100 gives 60.
-            returnStr.Append(eFPUVC35kN?.InitZ(axis.AxisId, axis.HomeParam.HomeVm, axis.HomeParam.HomeVm * 0.6f, 30000f, 100, 40, axis.InvertStep, false, true, false, 64));
+            returnStr.Append(soconDevice?.InitZ(axis.AxisId, axis.HomeParam.HomeVm, axis.HomeParam.HomeVm * 0.6f, 30000f, 100, 40, axis.InvertStep, false, true, false, 64));
             // The wait uses the Z id (Multid plus 20) while the home command itself takes
             // axis.AxisId.
-            returnStr.Append(eFPUVC35kN?.WaitActionDone((int)hXTip.Multid + 20, 10000));
+            returnStr.Append(soconDevice?.WaitActionDone((int)hXTip.Multid + 20, 10000));
             // Homing defines the origin, so the tracked position is reset to 0 without reading it
             // back.
             axis.CurPos = 0f;
@@ -121,10 +121,10 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 HXAxis axis = Tip2Z1Tip(tip);
                 // This flag differs from the single-tip HomeZ. All axes are started first, and
                 // line 113 then waits on all of them at once.
-                returnStr.Append(eFPUVC35kN?.InitZ(axis.AxisId, axis.HomeParam.HomeVm, axis.HomeParam.HomeVm * 0.6f, 30000f, 100, 40, axis.InvertStep, false, false, false, 64));
+                returnStr.Append(soconDevice?.InitZ(axis.AxisId, axis.HomeParam.HomeVm, axis.HomeParam.HomeVm * 0.6f, 30000f, 100, 40, axis.InvertStep, false, false, false, 64));
                 axis.CurPos = 0f;
             }
-            returnStr.Append(eFPUVC35kN?.WaitActionDone(hXTips.Select(p => (int)p.Multid + 20).ToList(), 10000));
+            returnStr.Append(soconDevice?.WaitActionDone(hXTips.Select(p => (int)p.Multid + 20).ToList(), 10000));
             IsRunning = false;
 
             LogHelper.Debug(HXTipParam.CMD_HOME_Z + ":" + returnStr.ToString());
@@ -147,12 +147,12 @@ namespace DriverManager.HXTip_SOCON_SCM4
             HXAxis axis = Tip2Z1Tip(hXTip);
             if (speedRatio <= 0) speedRatio = 20;
             float speed = C2Speed80(axis, speedRatio);
-            returnStr.Append(eFPUVC35kN?.MoveZ(axis.AxisId, position, speed, true, false));
+            returnStr.Append(soconDevice?.MoveZ(axis.AxisId, position, speed, true, false));
             // The timeout scales with travel: twice the distance over speed, times 1000, and never
             // less than 10000. For example, travel 50 at speed 5 gives 50 / 5 * 2000 = 20000;
             // travel 10 at speed 5 gives 4000, so 10000 is used.
             int timeout = Math.Max((int)(Math.Abs(axis.CurPos - position) / speed * 2000f), 10000);
-            returnStr.Append(eFPUVC35kN?.WaitActionDone((int)hXTip.Multid + 20, timeout));
+            returnStr.Append(soconDevice?.WaitActionDone((int)hXTip.Multid + 20, timeout));
             axis.CurPos = position;
             IsRunning = false;
 
@@ -184,7 +184,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             {
                 HXAxis axis = Tip2Z1Tip(hXTips[0]);
                 float speed = C2Speed80(axis, speedRatio);
-                returnStr.Append(eFPUVC35kN?.MoveZByMult(positionArray[0], speed));
+                returnStr.Append(soconDevice?.MoveZByMult(positionArray[0], speed));
                 // Every axis is assumed to share the first tip's speed and current position when
                 // the timeout is worked out.
                 timeout = Math.Max((int)(Math.Abs(axis.CurPos - positionArray[0]) / speed * 2000f), 10000);
@@ -196,13 +196,13 @@ namespace DriverManager.HXTip_SOCON_SCM4
                     HXTip tip = hXTips[i];
                     HXAxis axis = Tip2Z1Tip(tip);
                     float speed = C2Speed80(axis, speedRatio);
-                    returnStr.Append(eFPUVC35kN?.MoveZ(axis.AxisId, positionArray[i], speed, true, false));
+                    returnStr.Append(soconDevice?.MoveZ(axis.AxisId, positionArray[i], speed, true, false));
                     // The timeout becomes the longest of all per-axis estimates, with 10000 as the
                     // floor, so the shared wait lasts as long as the slowest axis needs.
                     timeout = Math.Max((int)(Math.Abs(axis.CurPos - positionArray[i]) / speed * 2000f), timeout);
                 }
             }
-            returnStr.Append(eFPUVC35kN?.WaitActionDone(hXTips.Select(p => (int)p.Multid + 20).ToList(), timeout));
+            returnStr.Append(soconDevice?.WaitActionDone(hXTips.Select(p => (int)p.Multid + 20).ToList(), timeout));
 
             // Tracked positions are updated only when no command reported anything, so after a
             // failure CurPos keeps the last known value.
@@ -253,8 +253,8 @@ namespace DriverManager.HXTip_SOCON_SCM4
             // The Y axis id used with the controller is Multid plus 10. The Z methods use Multid
             // plus 20.
             int axisId = (int)hXTip.Multid + 10;
-            returnStr.Append(eFPUVC35kN?.Stop(axisId));
-            returnStr.Append(eFPUVC35kN?.WaitActionDone(axisId, 10000));
+            returnStr.Append(soconDevice?.Stop(axisId));
+            returnStr.Append(soconDevice?.WaitActionDone(axisId, 10000));
             GetYPosition(hXTip);
             IsRunning = false;
 
@@ -275,8 +275,8 @@ namespace DriverManager.HXTip_SOCON_SCM4
             IsRunning = true;
             StringBuilder returnStr = new StringBuilder();
             List<int> axisIds = hXTips.Select(p => (int)p.Multid + 10).ToList();
-            returnStr.Append(eFPUVC35kN?.Stop(axisIds));
-            returnStr.Append(eFPUVC35kN?.WaitActionDone(axisIds, 10000));
+            returnStr.Append(soconDevice?.Stop(axisIds));
+            returnStr.Append(soconDevice?.WaitActionDone(axisIds, 10000));
             hXTips.ForEach(p => GetYPosition(p));
             IsRunning = false;
 
@@ -298,8 +298,8 @@ namespace DriverManager.HXTip_SOCON_SCM4
             // The Z axis id used with the controller is Multid plus 20, the same id the move and
             // home methods wait on.
             int axisId = (int)hXTip.Multid + 20;
-            returnStr.Append(eFPUVC35kN?.Stop(axisId));
-            returnStr.Append(eFPUVC35kN?.WaitActionDone(axisId, 10000));
+            returnStr.Append(soconDevice?.Stop(axisId));
+            returnStr.Append(soconDevice?.WaitActionDone(axisId, 10000));
             GetZPosition(hXTip);
             IsRunning = false;
 
@@ -320,8 +320,8 @@ namespace DriverManager.HXTip_SOCON_SCM4
             StringBuilder returnStr = new StringBuilder();
             // Every listed Z axis is stopped in one call and then waited on together.
             List<int> axisIds = hXTips.Select(p => (int)p.Multid + 20).ToList();
-            returnStr.Append(eFPUVC35kN?.Stop(axisIds));
-            returnStr.Append(eFPUVC35kN?.WaitActionDone(axisIds, 10000));
+            returnStr.Append(soconDevice?.Stop(axisIds));
+            returnStr.Append(soconDevice?.WaitActionDone(axisIds, 10000));
             // After stopping, the position is read back from the controller, because the axis may
             // have halted short of its target.
             hXTips.ForEach(p => GetZPosition(p));
@@ -371,13 +371,13 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 if (speedRatio == 0) speedRatio = mTCUzhPomo;
                 float speed = C2Speed80(axis, speedRatio);
                 // Each pickup goes to positionArray[i] and then to positionArray[i] minus safePos.
-                returnStr.Append(eFPUVC35kN?.GetDiTi(axis.AxisId, positionArray[i], positionArray[i] - safePos, speed, false, false, false, 0));
+                returnStr.Append(soconDevice?.GetDiTi(axis.AxisId, positionArray[i], positionArray[i] - safePos, speed, false, false, false, 0));
                 // Each pickup is followed by a pause of ab8oym35pM before the next tip is started,
                 // so the tips are started one after another rather than all together.
                 Thread.Sleep(ab8oym35pM);
             }
-            returnStr.Append(eFPUVC35kN?.WaitActionDone(hXTips.Select(p => (int)p.Multid + 20).ToList(), 10000));
-            returnStr.Append(eFPUVC35kN?.WaitActionDone(hXTips.Select(p => (int)p.Multid + 20).ToList(), 10000));
+            returnStr.Append(soconDevice?.WaitActionDone(hXTips.Select(p => (int)p.Multid + 20).ToList(), 10000));
+            returnStr.Append(soconDevice?.WaitActionDone(hXTips.Select(p => (int)p.Multid + 20).ToList(), 10000));
             // After a successful pickup, every tip's tracked position is set to safePos, not to
             // its own target.
             if (returnStr.Length == 0) hXTips.ForEach(p => Tip2Z1Tip(p).CurPos = safePos);

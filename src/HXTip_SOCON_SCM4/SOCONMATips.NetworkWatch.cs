@@ -15,9 +15,9 @@ namespace DriverManager.HXTip_SOCON_SCM4
         /// </summary>
         private void CheckingNetWorkState()
         {
-            // Runs until the flag MgxoFCWFB0 goes false; each pass sleeps one second, so state
+            // Runs until the flag isCheckRunning goes false; each pass sleeps one second, so state
             // changes are seen within about a second.
-            while (MgxoFCWFB0)
+            while (isCheckRunning)
             {
                 try
                 {

@@ -23,15 +23,15 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 IsRunning = true;
                 IsStop = false;
                 StringBuilder msg = new StringBuilder();
-                // The limit array and channel count are both sized from Ml6UpZQyrw, e.g. 4 gives
+                // The limit array and channel count are both sized from tipsCount, e.g. 4 gives
                 // four limits of 1.0 and four channels, before any initialise command is sent.
-                eFPUVC35kN.SOPALimitMag(Enumerable.ToArray<float>(Enumerable.Repeat<float>(1f, Ml6UpZQyrw)));
-                eFPUVC35kN.ChannelNumber = (SCDeviceMA.ChannelNumberEnum)Ml6UpZQyrw;
+                soconDevice.SOPALimitMag(Enumerable.ToArray<float>(Enumerable.Repeat<float>(1f, tipsCount)));
+                soconDevice.ChannelNumber = (SCDeviceMA.ChannelNumberEnum)tipsCount;
                 // In multi-tip mode one command initialises every tip using the first tip's
                 // InitialMode, so TipsCollect must not be empty here.
                 if (IsAllTips(TipsCollect.ToList()))
                 {
-                    msg.Append(eFPUVC35kN?.SOPAInitialByMult(TipsCollect[0].InitialMode));
+                    msg.Append(soconDevice?.SOPAInitialByMult(TipsCollect[0].InitialMode));
                     TipsCollect.ToList().ForEach(GetTipPosition);
                     TipsCollect.ToList().ForEach(t => t.TipState.VolumePosTheoretical = 0);
                 }
@@ -43,7 +43,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                         // position.
                         if (!tip.Enable)
                             continue;
-                        msg.Append(eFPUVC35kN?.SOPAInitial(tip.TipId, tip.InitialMode));
+                        msg.Append(soconDevice?.SOPAInitial(tip.TipId, tip.InitialMode));
                         GetPosition(tip);
                         tip.TipState.VolumePosTheoretical = 0;
                     }
@@ -82,8 +82,8 @@ namespace DriverManager.HXTip_SOCON_SCM4
                     // Assumes the first field starts with a three-letter prefix followed by the
                     // port number, e.g. "COM3" gives 3; a non-numeric rest throws FormatException.
                     int portNo = int.Parse(comParams[0].Substring(3));
-                    GnuURhSAi8 = int.Parse(comParams[1]);
-                    connResult = eFPUVC35kN.OpenPort(portNo, GnuURhSAi8) ? 0 : -1;
+                    baudRate = int.Parse(comParams[1]);
+                    connResult = soconDevice.OpenPort(portNo, baudRate) ? 0 : -1;
                 }
                 else//IP模式
                 {
@@ -93,12 +93,12 @@ namespace DriverManager.HXTip_SOCON_SCM4
 
                     if (flag)
                     {
-                        if (eFPUVC35kN == null)
+                        if (soconDevice == null)
                         {
-                            eFPUVC35kN = new SCDeviceMA();
-                            eFPUVC35kN.ConnectType = (e_ConnectType)conType;
+                            soconDevice = new SCDeviceMA();
+                            soconDevice.ConnectType = (e_ConnectType)conType;
                         }
-                        connResult = eFPUVC35kN.Connect(GetIPAddress(), GetNetPort()) ? 0 : -1;
+                        connResult = soconDevice.Connect(GetIPAddress(), GetNetPort()) ? 0 : -1;
                     }
                 }
 
@@ -107,7 +107,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                     // Read the version from the first tip's id only after the port or socket
                     // opened; an empty version makes connResult -1 even though the link itself
                     // opened.
-                    string version = eFPUVC35kN.ReadVersion(TipsCollect[0].TipId);
+                    string version = soconDevice.ReadVersion(TipsCollect[0].TipId);
                     connResult += version.Length > 0 ? 0 : -1;
                     if (version.Length > 0)
                     {
@@ -121,7 +121,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                     {
                         // Called when no version came back; the outcome of this call does not
                         // change connResult.
-                        eFPUVC35kN.CheckConnect();
+                        soconDevice.CheckConnect();
                     }
                 }
                 _connected = connResult == 0;
@@ -147,11 +147,11 @@ namespace DriverManager.HXTip_SOCON_SCM4
             bool open = conType == 0;
             if (open)
             {
-                eFPUVC35kN?.ClosePort();
+                soconDevice?.ClosePort();
             }
             else
             {
-                SCDeviceMA device = eFPUVC35kN;
+                SCDeviceMA device = soconDevice;
                 if (device != null)
                 {
                     // Stop errors are ignored so the disconnect and release below still run.
@@ -162,10 +162,10 @@ namespace DriverManager.HXTip_SOCON_SCM4
                     catch (Exception)
                     {
                     }
-                    eFPUVC35kN.DisConnect();
-                    GC.SuppressFinalize(eFPUVC35kN);
+                    soconDevice.DisConnect();
+                    GC.SuppressFinalize(soconDevice);
                     // Cleared so the next network Open builds a new device object.
-                    eFPUVC35kN = null;
+                    soconDevice = null;
                 }
             }
             _connected = false;
@@ -191,9 +191,9 @@ namespace DriverManager.HXTip_SOCON_SCM4
 
                 // After Close in network mode this is already null, so this disconnect only runs
                 // in serial mode.
-                if (eFPUVC35kN != null)
+                if (soconDevice != null)
                 {
-                    eFPUVC35kN.DisConnect();
+                    soconDevice.DisConnect();
                 }
 
                 FJFUJecHIv = true;
@@ -215,7 +215,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             else
             {
                 IsRunning = true;
-                string msg = eFPUVC35kN?.SOPAReset(hXTip.TipId, 5000f, 2000f, 300000f, 0f, false, 10f, 3f, 0f, 0);
+                string msg = soconDevice?.SOPAReset(hXTip.TipId, 5000f, 2000f, 300000f, 0f, false, 10f, 3f, 0f, 0);
                 hXTip.TipState.VolumePosTheoretical = 0;
                 GetPosition(hXTip);
                 IsRunning = false;
@@ -242,10 +242,10 @@ namespace DriverManager.HXTip_SOCON_SCM4
             {
                 // All tips are homed by one broadcast command, so only the shared speed values are
                 // sent and per-tip Enable flags are not checked on this path.
-                errors.Append(eFPUVC35kN?.SOPAResetByMult(5000, 2000, 300000, 0));
+                errors.Append(soconDevice?.SOPAResetByMult(5000, 2000, 300000, 0));
                 // Waits for every listed tip with a 10000 timeout; errors from the command and
                 // from the wait are appended, and any text at all makes the result -1.
-                errors.Append(eFPUVC35kN?.WaitActionDone(hXTips.Select(t => t.TipId).ToList(), 10000));
+                errors.Append(soconDevice?.WaitActionDone(hXTips.Select(t => t.TipId).ToList(), 10000));
                 hXTips.ForEach(t => t.TipState.VolumePosTheoretical = 0);
                 hXTips.ForEach(t => GetPosition(t));
             }
@@ -258,7 +258,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                     HXTip tip = hXTips[i];
                     if (!tip.Enable)
                         continue;
-                    msg = eFPUVC35kN?.SOPAReset(tip.TipId, 5000f, 2000f, 300000f, 0f, false, 10f, 3f, 0f, 0);
+                    msg = soconDevice?.SOPAReset(tip.TipId, 5000f, 2000f, 300000f, 0f, false, 10f, 3f, 0f, 0);
                     tip.TipState.VolumePosTheoretical = 0;
                     if (msg != "")
                         errors.Append(msg);
@@ -268,7 +268,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                     HXTip tip = hXTips[i];
                     if (!tip.Enable)
                         continue;
-                    errors.Append(eFPUVC35kN?.WaitActionDone(tip.TipId, 10000));
+                    errors.Append(soconDevice?.WaitActionDone(tip.TipId, 10000));
                     GetPosition(tip);
                 }
             }

@@ -25,8 +25,8 @@ namespace DriverManager.HXTip_SOCON_SCM4
             var List = hXTips.Select(s => s.TipId.UnitDigit() + 20).ToList();
             List.AddRange(hXTips.Select(s => s.TipId.UnitDigit() + 10).ToList());
             List.AddRange(hXTips.Select(s => s.TipId).ToList());
-            ret.Append(eFPUVC35kN?.Stop(List));
-            ret.Append(eFPUVC35kN?.WaitActionDone(List, 10000));
+            ret.Append(soconDevice?.Stop(List));
+            ret.Append(soconDevice?.WaitActionDone(List, 10000));
             // Positions are read back even when the stop or the wait reports an error.
             hXTips.ForEach(GetAllPositions);
             IsRunning = false;
@@ -76,9 +76,9 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 try
                 {
                     var y = Tip2Z1Tip(hXTip);
-                    if (eFPUVC35kN != null)
+                    if (soconDevice != null)
                     {
-                        var pos = eFPUVC35kN.GetZ(y.AxisId);
+                        var pos = soconDevice.GetZ(y.AxisId);
                         y.CurPos = pos;
                         y.CurPosUpdatedTime = DateTime.Now;
                         y.IsCurPosUpdated = true;
@@ -107,9 +107,9 @@ namespace DriverManager.HXTip_SOCON_SCM4
                     {
                         var s = hXTips[i];
                         var y = Tip2Z1Tip(s);
-                        if (eFPUVC35kN != null)
+                        if (soconDevice != null)
                         {
-                            var pos = eFPUVC35kN.GetZ(y.AxisId);
+                            var pos = soconDevice.GetZ(y.AxisId);
                             y.CurPos = pos;
                             y.CurPosUpdatedTime = DateTime.Now;
                             y.IsCurPosUpdated = true;
@@ -131,9 +131,9 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 try
                 {
                     var y = Tip2AxisY(hXTip);
-                    if (eFPUVC35kN != null)
+                    if (soconDevice != null)
                     {
-                        var pos = eFPUVC35kN.GetY(y.AxisId);
+                        var pos = soconDevice.GetY(y.AxisId);
                         y.CurPos = pos;
                         y.CurPosUpdatedTime = DateTime.Now;
                         y.IsCurPosUpdated = true;
@@ -161,9 +161,9 @@ namespace DriverManager.HXTip_SOCON_SCM4
                     {
                         var s = hXTips[i];
                         var y = Tip2AxisY(s);
-                        if (eFPUVC35kN != null)
+                        if (soconDevice != null)
                         {
-                            var pos = eFPUVC35kN.GetY(y.AxisId);
+                            var pos = soconDevice.GetY(y.AxisId);
                             y.CurPos = pos;
                             y.CurPosUpdatedTime = DateTime.Now;
                             y.IsCurPosUpdated = true;
@@ -182,7 +182,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
         /// Refreshes every Y position, then stores the absolute gap between each pair of
         /// neighbouring tips in SeparationDistance. A gap is written only when it moves by more
         /// than 0.01, and nothing is written if the Y read fails. The loop assumes TipsCollect
-        /// holds at least Ml6UpZQyrw tips, in order.
+        /// holds at least tipsCount tips, in order.
         /// </summary>
         public int GetSDPosition()
         {
@@ -192,7 +192,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 int tipZPosInt = GetYPosition(TipsCollect.ToList());
                 if (tipZPosInt == 0)
                 {
-                    for (int i = 0; i < Ml6UpZQyrw - 1; i++)
+                    for (int i = 0; i < tipsCount - 1; i++)
                     {
                         absPos = Math.Abs(Tip2AxisY(TipsCollect[i]).CurPos - Tip2AxisY(TipsCollect[i + 1]).CurPos);
                         if (Math.Abs(SeparationDistance[i] - absPos) > 0.01f)
@@ -216,8 +216,8 @@ namespace DriverManager.HXTip_SOCON_SCM4
         /// <returns></returns>
         private bool ProhibitDrop(List<HXTip> lstTips)
         {
-            // True only when the list covers all Ml6UpZQyrw tips and every one has SideDrop B.
-            if (lstTips.Count != Ml6UpZQyrw) return false;
+            // True only when the list covers all tipsCount tips and every one has SideDrop B.
+            if (lstTips.Count != tipsCount) return false;
             var result = lstTips.TrueForAll(s => s.SideDrop == (int)enmTipSide.B);
             return result;
         }
@@ -256,9 +256,9 @@ namespace DriverManager.HXTip_SOCON_SCM4
             IsRunning = true;
             HXAxis axis = Tip2AxisY(hXTip);
             StringBuilder ret = new StringBuilder();
-            ret.Append(eFPUVC35kN?.InitY(axis.AxisId, axis.HomeParam.HomeVm, axis.HomeParam.HomeVm / 5, 30000f, 100, 40, axis.InvertStep, false, 60, true, false, 64));
+            ret.Append(soconDevice?.InitY(axis.AxisId, axis.HomeParam.HomeVm, axis.HomeParam.HomeVm / 5, 30000f, 100, 40, axis.InvertStep, false, 60, true, false, 64));
             // The wait uses AxisId + 10, not AxisId.
-            ret.Append(eFPUVC35kN?.WaitActionDone(axis.AxisId + 10, 10000));
+            ret.Append(soconDevice?.WaitActionDone(axis.AxisId + 10, 10000));
             axis.CurPos = 0f;
             IsRunning = false;
             LogHelperRecord("复位", ret.ToString());
@@ -283,13 +283,13 @@ namespace DriverManager.HXTip_SOCON_SCM4
             {
                 s = hXTips[i];
                 HXAxis axis = Tip2AxisY(s);
-                ret.Append(eFPUVC35kN?.InitY(axis.AxisId, axis.HomeParam.HomeVm, axis.HomeParam.HomeVm / 5, 30000f, 100, 40, axis.InvertStep, false, 60, true, false, 64));
+                ret.Append(soconDevice?.InitY(axis.AxisId, axis.HomeParam.HomeVm, axis.HomeParam.HomeVm / 5, 30000f, 100, 40, axis.InvertStep, false, 60, true, false, 64));
                 // CurPos is set to 0 as soon as homing starts, whether or not it succeeds.
                 axis.CurPos = 0f;
             }
             // All homing moves are started first and then waited on together, so the axes home in
             // parallel.
-            ret.Append(eFPUVC35kN?.WaitActionDone(hXTips.Select(t => Tip2AxisY(t).AxisId + 10).ToList(), 10000));
+            ret.Append(soconDevice?.WaitActionDone(hXTips.Select(t => Tip2AxisY(t).AxisId + 10).ToList(), 10000));
             IsRunning = false;
             LogHelperRecord("复位", ret.ToString());
             return string.IsNullOrEmpty(ret.ToString()) ? 0 : -1;
@@ -308,12 +308,12 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 speedRatio = 20;
             }
             float speed = C2Speed80(axis, speedRatio);
-            ret.Append(eFPUVC35kN?.MoveTo(axis.AxisId, position, speed));
+            ret.Append(soconDevice?.MoveTo(axis.AxisId, position, speed));
             // Timeout is twice the expected travel time in milliseconds, never below 10 s. Moving
             // 50 units at speed 10 gives 50 / 10 * 1000 * 2 = 10000 ms. It uses CurPos from before
             // the move, so a stale CurPos gives a wrong estimate.
             int timeout = Math.Max((int)(Math.Abs(axis.CurPos - position) / speed * 1000 * 2), 10000);
-            ret.Append(eFPUVC35kN?.WaitActionDone(axis.AxisId + 10, timeout));
+            ret.Append(soconDevice?.WaitActionDone(axis.AxisId + 10, timeout));
             axis.CurPos = position;
             IsRunning = false;
             LogHelperRecord("MoveY", ret.ToString());

@@ -34,17 +34,17 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 speedRatio = 20; //保证无人操作时的速度安全
 
             var maxSpeed = C2Speed80(axis, speedRatio);
-            builder.Append(eFPUVC35kN?.StartMove(axis.CurPos, maxSpeed, distance));
+            builder.Append(soconDevice?.StartMove(axis.CurPos, maxSpeed, distance));
             // Timeout is twice the estimated travel time in ms, with a floor of 10 s. With 8 tips
             // there are 7 gaps, so distance 9 at maxSpeed 10 gives 7*9/10*2000 = 12600 ms.
-            int timeout = Math.Max((int)((Ml6UpZQyrw - 1) * distance / maxSpeed * 2000f), 10000);
-            builder.Append(eFPUVC35kN?.WaitActionDone(base.TipsCollect.Select(SeparationAxisNo).ToList(), timeout));
+            int timeout = Math.Max((int)((tipsCount - 1) * distance / maxSpeed * 2000f), 10000);
+            builder.Append(soconDevice?.WaitActionDone(base.TipsCollect.Select(SeparationAxisNo).ToList(), timeout));
             // Any text appended by StartMove or WaitActionDone counts as failure, so the recorded
             // spacing is kept only when the builder is still empty.
             if (builder.Length == 0)
-                SeparationDistance = Enumerable.Repeat(distance, Ml6UpZQyrw - 1).ToArray();
+                SeparationDistance = Enumerable.Repeat(distance, tipsCount - 1).ToArray();
             else
-                SeparationDistance = new float[Ml6UpZQyrw - 1];
+                SeparationDistance = new float[tipsCount - 1];
 
             base.TipsCollect.ToList().ForEach(GetTipYPosition);
             SetBusy(false);
@@ -74,7 +74,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             //所有间距值相同 就调用硬件计算移动
             if (distance.Min() == distance.Max())
             {
-                builder.Append(eFPUVC35kN?.StartMove(startPos, maxSpeed, distance[0]));
+                builder.Append(soconDevice?.StartMove(startPos, maxSpeed, distance[0]));
             }
             else
             {
@@ -82,17 +82,17 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 // shared with the move.
                 var holeCompensation = new float[distance.Length];
                 Array.Copy(distance, holeCompensation, distance.Length);
-                builder.Append(eFPUVC35kN?.StartMove(startPos, maxSpeed, holeCompensation));
+                builder.Append(soconDevice?.StartMove(startPos, maxSpeed, holeCompensation));
             }
 
             // Timeout covers the travel from the current position to startPos plus the sum of all
             // gaps, doubled, with a 10 s floor.
             int timeout = Math.Max((int)((Math.Abs(axis.CurPos - startPos) + distance.Sum()) / maxSpeed * 2000f), 10000);
-            builder.Append(eFPUVC35kN?.WaitActionDone(base.TipsCollect.Select(SeparationAxisNo).ToList(), timeout));
+            builder.Append(soconDevice?.WaitActionDone(base.TipsCollect.Select(SeparationAxisNo).ToList(), timeout));
             if (builder.Length == 0)
                 Array.Copy(distance, SeparationDistance, SeparationDistance.Length);
             else
-                SeparationDistance = new float[Ml6UpZQyrw - 1];
+                SeparationDistance = new float[tipsCount - 1];
 
             base.TipsCollect.ToList().ForEach(GetTipYPosition);
             SetBusy(false);
@@ -114,18 +114,18 @@ namespace DriverManager.HXTip_SOCON_SCM4
             var axis2 = Tip2Z1Tip(base.TipsCollect[0]);
             // Main and other axes are homed together in one command, then each group is waited on
             // separately before the tips move.
-            builder.Append(eFPUVC35kN?.StartMove(axis1.MoveParam.MaxSpeed, axis1.MoveParam.MaxSpeed / 5f, 30000f, 120, 60, axis2.MoveParam.MaxSpeed, axis2.MoveParam.MaxSpeed / 5f, 50000f, 150, 20, axis1.AxisId, axis2.AxisId, 1, 1));
-            builder.Append(eFPUVC35kN?.WaitActionDone(base.TipsCollect.Select(MainAxisNo).ToList(), 10000));
-            builder.Append(eFPUVC35kN?.WaitActionDone(base.TipsCollect.Select(OtherAxisNo).ToList(), 10000));
+            builder.Append(soconDevice?.StartMove(axis1.MoveParam.MaxSpeed, axis1.MoveParam.MaxSpeed / 5f, 30000f, 120, 60, axis2.MoveParam.MaxSpeed, axis2.MoveParam.MaxSpeed / 5f, 50000f, 150, 20, axis1.AxisId, axis2.AxisId, 1, 1));
+            builder.Append(soconDevice?.WaitActionDone(base.TipsCollect.Select(MainAxisNo).ToList(), 10000));
+            builder.Append(soconDevice?.WaitActionDone(base.TipsCollect.Select(OtherAxisNo).ToList(), 10000));
             // Tips are sent to their home position only after both arm axes have finished homing.
-            builder.Append(eFPUVC35kN?.StartMove(base.TipsCollect[0].HomePosition));
-            builder.Append(eFPUVC35kN?.WaitActionDone(base.TipsCollect.Select(TipAxisNo).ToList(), 10000));
-            builder.Append(eFPUVC35kN?.StartMove(5000f, 2000f, 300000f, 0f));
-            builder.Append(eFPUVC35kN?.WaitActionDone(base.TipsCollect.Select(ArmAxisNo).ToList(), 10000));
+            builder.Append(soconDevice?.StartMove(base.TipsCollect[0].HomePosition));
+            builder.Append(soconDevice?.WaitActionDone(base.TipsCollect.Select(TipAxisNo).ToList(), 10000));
+            builder.Append(soconDevice?.StartMove(5000f, 2000f, 300000f, 0f));
+            builder.Append(soconDevice?.WaitActionDone(base.TipsCollect.Select(ArmAxisNo).ToList(), 10000));
             if (builder.Length == 0)
             {
                 // After a full home every gap is recorded as 9.
-                SeparationDistance = Enumerable.Repeat(9f, Ml6UpZQyrw - 1).ToArray();
+                SeparationDistance = Enumerable.Repeat(9f, tipsCount - 1).ToArray();
                 base.TipsCollect.ToList().ForEach(GetAllPositions);
                 base.TipsCollect.ToList().ForEach(GetTipYPosition);
             }
@@ -146,9 +146,9 @@ namespace DriverManager.HXTip_SOCON_SCM4
             var builder = new StringBuilder();
             var axis1 = Tip2AxisY(base.TipsCollect[0]);
             var axis2 = Tip2Z1Tip(base.TipsCollect[0]);
-            builder.Append(eFPUVC35kN?.StartMove(axis1.MoveParam.MaxSpeed, axis1.MoveParam.MaxSpeed / 5f, 30000f, 120, 60, axis2.MoveParam.MaxSpeed, axis2.MoveParam.MaxSpeed / 5f, 50000f, 150, 20, axis1.AxisId, axis2.AxisId, 1, 1));
-            builder.Append(eFPUVC35kN?.WaitActionDone(base.TipsCollect.Select(MainAxisNo).ToList(), 10000));
-            builder.Append(eFPUVC35kN?.WaitActionDone(base.TipsCollect.Select(OtherAxisNo).ToList(), 10000));
+            builder.Append(soconDevice?.StartMove(axis1.MoveParam.MaxSpeed, axis1.MoveParam.MaxSpeed / 5f, 30000f, 120, 60, axis2.MoveParam.MaxSpeed, axis2.MoveParam.MaxSpeed / 5f, 50000f, 150, 20, axis1.AxisId, axis2.AxisId, 1, 1));
+            builder.Append(soconDevice?.WaitActionDone(base.TipsCollect.Select(MainAxisNo).ToList(), 10000));
+            builder.Append(soconDevice?.WaitActionDone(base.TipsCollect.Select(OtherAxisNo).ToList(), 10000));
 
             // Only the arm is homed here, so SeparationDistance is left unchanged.
             if (builder.Length == 0)
@@ -171,14 +171,14 @@ namespace DriverManager.HXTip_SOCON_SCM4
             // threads.
             lock (refreshFootDataObjRef)
             {
-                if (!MgxoFCWFB0)
+                if (!isCheckRunning)
                 {
-                    MgxoFCWFB0 = true;
-                    Ee8UE18wEO = new Thread(new ThreadStart(CheckingNetWorkState))
+                    isCheckRunning = true;
+                    checkThread = new Thread(new ThreadStart(CheckingNetWorkState))
                     {
                         IsBackground = true
                     };
-                    Ee8UE18wEO.Start();
+                    checkThread.Start();
                 }
             }
         }
@@ -190,18 +190,18 @@ namespace DriverManager.HXTip_SOCON_SCM4
         {
             int time = 0;
             // Clearing the flag first lets CheckingNetWorkState leave on its own before any abort.
-            MgxoFCWFB0 = false;
-            if (Ee8UE18wEO == null)
+            isCheckRunning = false;
+            if (checkThread == null)
                 return;
 
             // Waits in 100 ms steps; after about 1 s the thread is aborted on every later pass
             // until it stops.
-            while (Ee8UE18wEO.IsAlive)
+            while (checkThread.IsAlive)
             {
                 Thread.Sleep(100);
                 time++;
                 if (time > 10)
-                    Ee8UE18wEO.Abort();
+                    checkThread.Abort();
             }
         }
     }

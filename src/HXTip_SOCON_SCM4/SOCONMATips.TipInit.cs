@@ -37,12 +37,12 @@ namespace DriverManager.HXTip_SOCON_SCM4 {
 		/// <returns></returns>
 		public override int ResetTip(HXTip tip, bool async = false) {
 			//使用缓冲关闭
-			eFPUVC35kN.CloseBuffer(tip.AxisId);
+			soconDevice.CloseBuffer(tip.AxisId);
 			// The base result is discarded and 0 is always returned; buffering is reopened only if
 			// the base call does not throw.
 			base.ResetTip(tip, async);
 			//打开缓冲
-			eFPUVC35kN.OpenBuffer(tip.AxisId);
+			soconDevice.OpenBuffer(tip.AxisId);
 			return 0;
 		}
 
@@ -139,7 +139,7 @@ namespace DriverManager.HXTip_SOCON_SCM4 {
 				// rather than reset directly.
 				if (remote != null && remote.IsTipInited == false) {
 					//复位另一针头
-					DriverRet setTip = eFPUVC35kN.SetTipDetectState(remote.TipId, TipDetectionState.InitAxis);
+					DriverRet setTip = soconDevice.SetTipDetectState(remote.TipId, TipDetectionState.InitAxis);
 					if (setTip != DriverRet.DR_OK)
 						return (int)setTip;
 				}

@@ -29,10 +29,10 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 XmlNode configInfoNode = (XmlNode)this.xmlNode_Info.SelectNodes("Info").Item(0);
                 // Convert.ToInt32 throws on text that is not an integer, unlike the TryParse calls
                 // further down. A bad count therefore stops every tip and axis from loading.
-                this.Ml6UpZQyrw = Convert.ToInt32(this.PickXmlNodeValue(configInfoNode, "TipsCount", string.Empty));
+                this.tipsCount = Convert.ToInt32(this.PickXmlNodeValue(configInfoNode, "TipsCount", string.Empty));
                 // One gap between each pair of neighbouring tips, so 8 tips give 7 entries. A
                 // count of 0 makes the size negative, which throws and ends the whole load.
-                SeparationDistance = new float[Ml6UpZQyrw - 1];
+                SeparationDistance = new float[tipsCount - 1];
                 this.mTCUzhPomo = Convert.ToInt32(this.PickXmlNodeValue(configInfoNode, "ChgTipsXbr", "16"));
                 this.reFreshTipInterval = Convert.ToInt32(this.PickXmlNodeValue(configInfoNode, "ChgTipsYbr", "16"));
                 this.ab8oym35pM = Convert.ToInt32(this.PickXmlNodeValue(configInfoNode, "AxisCount", "5"));
