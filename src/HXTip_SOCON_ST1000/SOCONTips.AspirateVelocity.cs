@@ -72,12 +72,12 @@ namespace DriverManager.HXTip_SOCON_ST1000
             alarmCode = AlarmCodeType.Normal;
             bool dontConnected = !_connected;
             if (dontConnected) return ret;
-            status = isAir ? Sjpv9l6Ss5?.Aspirate(hXTip.TipId, volume, (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc) : Sjpv9l6Ss5?.Aspirate(hXTip.TipId, volume, (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc, aspirateChk && hXTip.IsCheckAspirate);
+            status = isAir ? soconDevice?.Aspirate(hXTip.TipId, volume, (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc) : soconDevice?.Aspirate(hXTip.TipId, volume, (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc, aspirateChk && hXTip.IsCheckAspirate);
             // The wait scales with volume over the aspirate max speed, with a 10000 floor.
             // Example: volume 100 at MaxSpeed 1000 gives 100/1000*10*2000 = 2000, so 10000 is
             // used.
             timeout = System.Math.Max((int)(volume / hXTip.AspirateParam.MaxSpeed * 10 * 2000), 10000);
-            status += Sjpv9l6Ss5?.WaitActionDone(hXTip.TipId, timeout);
+            status += soconDevice?.WaitActionDone(hXTip.TipId, timeout);
             // The theoretical volume grows by the requested amount even when the device reported
             // an error.
             hXTip.TipState.VolumePosTheoretical += volume;
@@ -108,11 +108,11 @@ namespace DriverManager.HXTip_SOCON_ST1000
                 hXTip = hXTips[i];
                 if (isAir)
                 {
-                    status.Append(Sjpv9l6Ss5?.Aspirate(hXTip.TipId, volumes[i], (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc));
+                    status.Append(soconDevice?.Aspirate(hXTip.TipId, volumes[i], (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc));
                 }
                 else
                 {
-                    status.Append(Sjpv9l6Ss5?.Aspirate(hXTip.TipId, volumes[i], (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc, aspirateChk && hXTip.IsCheckAspirate));
+                    status.Append(soconDevice?.Aspirate(hXTip.TipId, volumes[i], (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc, aspirateChk && hXTip.IsCheckAspirate));
                 }
             }
             for (int i = 0; i < hXTips.Count; i++)
@@ -122,7 +122,7 @@ namespace DriverManager.HXTip_SOCON_ST1000
                 timeout = System.Math.Max((int)((volumes[i] / hXTip.AspirateParam.MaxSpeed * 10 * 2000)), 10000);
                 // Each tip's own reply is kept apart so its alarm is taken from that reply and not
                 // from the combined text.
-                status.Append(stateStr = Sjpv9l6Ss5?.WaitActionDone(hXTip.TipId, timeout));
+                status.Append(stateStr = soconDevice?.WaitActionDone(hXTip.TipId, timeout));
                 hXTip.TipState.VolumePosTheoretical += volumes[i];
                 if (stateStr.Length > 0)
                     alarmCode[i] = GetUnitAlarm(stateStr);
@@ -145,9 +145,9 @@ namespace DriverManager.HXTip_SOCON_ST1000
             if (dontConnected) return ret;
             // The given speed and accel drive this move, but StartSpeed still comes from the tip's
             // stored parameters and decel is not passed on.
-            status = isAir ? Sjpv9l6Ss5?.Aspirate(hXTip.TipId, volume, (int)speed, (int)hXTip.AspirateParam.StartSpeed, (int)accel) : Sjpv9l6Ss5?.Aspirate(hXTip.TipId, volume, (int)speed, (int)hXTip.AspirateParam.StartSpeed, (int)accel, aspirateChk && hXTip.IsCheckAspirate);
+            status = isAir ? soconDevice?.Aspirate(hXTip.TipId, volume, (int)speed, (int)hXTip.AspirateParam.StartSpeed, (int)accel) : soconDevice?.Aspirate(hXTip.TipId, volume, (int)speed, (int)hXTip.AspirateParam.StartSpeed, (int)accel, aspirateChk && hXTip.IsCheckAspirate);
             timeout = System.Math.Max((int)(volume / speed * 10 * 2000), 10000);
-            status += Sjpv9l6Ss5?.WaitActionDone(hXTip.TipId, timeout);
+            status += soconDevice?.WaitActionDone(hXTip.TipId, timeout);
             hXTip.TipState.VolumePosTheoretical += volume;
             if (status.Length > 0)
                 alarmCode = GetUnitAlarm(status);

@@ -45,7 +45,7 @@ namespace DriverManager.HXTip_SOCON_ST1000
             // the same settings sends nothing to the device.
             if (hXTip.AspirateParam.EmptyThreshhold != emptyThreshhold)
             {
-                log_ChkLqlSensR0_100 = Sjpv9l6Ss5?.SetCPTMO(hXTip.TipId, emptyThreshhold.ToString());
+                log_ChkLqlSensR0_100 = soconDevice?.SetCPTMO(hXTip.TipId, emptyThreshhold.ToString());
                 sb_ChkLqlSensR0_100_cmd.Append(log_ChkLqlSensR0_100);
                 // The cached threshold changes only when the device returned no text. After a
                 // failed write the cached value still differs, so the next call sends it again.
@@ -55,7 +55,7 @@ namespace DriverManager.HXTip_SOCON_ST1000
 
             if (hXTip.AspirateParam.BlockThreshhold != blockThreshhold)
             {
-                log_ChkLqlSensR0_100 = Sjpv9l6Ss5?.SetCHMO(hXTip.TipId, blockThreshhold.ToString());
+                log_ChkLqlSensR0_100 = soconDevice?.SetCHMO(hXTip.TipId, blockThreshhold.ToString());
                 sb_ChkLqlSensR0_100_cmd.Append(log_ChkLqlSensR0_100);
                 if (log_ChkLqlSensR0_100.Length == 0)
                     hXTip.AspirateParam.BlockThreshhold = blockThreshhold;
@@ -63,7 +63,7 @@ namespace DriverManager.HXTip_SOCON_ST1000
 
             if (hXTip.AspirateParam.FoamThreshhold != foamThreshhold)
             {
-                log_ChkLqlSensR0_100 = Sjpv9l6Ss5?.SetCAMO(hXTip.TipId, foamThreshhold.ToString());
+                log_ChkLqlSensR0_100 = soconDevice?.SetCAMO(hXTip.TipId, foamThreshhold.ToString());
                 sb_ChkLqlSensR0_100_cmd.Append(log_ChkLqlSensR0_100);
                 if (log_ChkLqlSensR0_100.Length == 0)
                     hXTip.AspirateParam.FoamThreshhold = foamThreshhold;
@@ -101,7 +101,7 @@ namespace DriverManager.HXTip_SOCON_ST1000
 
             if (hXTip.DispenseParam.EmptyThreshhold != emptyThreshhold)
             {
-                log_ChkLqlSensR0_100 = Sjpv9l6Ss5?.SetDPMO(hXTip.TipId, emptyThreshhold.ToString());
+                log_ChkLqlSensR0_100 = soconDevice?.SetDPMO(hXTip.TipId, emptyThreshhold.ToString());
                 sb_ChkLqlSensR0_100_cmd.Append(log_ChkLqlSensR0_100);
                 if (log_ChkLqlSensR0_100.Length == 0)
                     hXTip.DispenseParam.EmptyThreshhold = emptyThreshhold;
@@ -109,7 +109,7 @@ namespace DriverManager.HXTip_SOCON_ST1000
 
             if (hXTip.DispenseParam.BlockThreshhold != blockThreshhold)
             {
-                log_ChkLqlSensR0_100 = Sjpv9l6Ss5?.SetDPFO(hXTip.TipId, blockThreshhold.ToString());
+                log_ChkLqlSensR0_100 = soconDevice?.SetDPFO(hXTip.TipId, blockThreshhold.ToString());
                 sb_ChkLqlSensR0_100_cmd.Append(log_ChkLqlSensR0_100);
                 if (log_ChkLqlSensR0_100.Length == 0)
                     hXTip.DispenseParam.BlockThreshhold = blockThreshhold;
@@ -135,10 +135,10 @@ namespace DriverManager.HXTip_SOCON_ST1000
             if (!_connected)
                 return -1;
 
-            if (Sjpv9l6Ss5 == null)
+            if (soconDevice == null)
                 return -1;
 
-            check = Sjpv9l6Ss5.CheckTipIsMounted(hXTip.TipId);
+            check = soconDevice.CheckTipIsMounted(hXTip.TipId);
             return 0;
         }
 
@@ -167,13 +167,13 @@ namespace DriverManager.HXTip_SOCON_ST1000
             if (!_connected)
                 return -1;
 
-            log = Sjpv9l6Ss5?.Dispense(hXTip.TipId, volume, (int)hXTip.DispenseParam.MaxSpeed, (int)hXTip.DispenseParam.StartSpeed, (int)hXTip.DispenseParam.Acc, suckbackVolume, 9000.0f, 7000.0f, 30, false, 0f, 0, 5000, 100f);
+            log = soconDevice?.Dispense(hXTip.TipId, volume, (int)hXTip.DispenseParam.MaxSpeed, (int)hXTip.DispenseParam.StartSpeed, (int)hXTip.DispenseParam.Acc, suckbackVolume, 9000.0f, 7000.0f, 30, false, 0f, 0, 5000, 100f);
             // Wait time in ms is volume / MaxSpeed * 10 * 2000, with a floor of 10000. For
             // example, 100 / 50 * 20000 = 40000. Anything that computes to less than 10000 waits
             // 10000.
             int timeout = Math.Max((int)(volume / hXTip.DispenseParam.MaxSpeed * 10f * 2000f), 10000);
 
-            log = log + Sjpv9l6Ss5?.WaitActionDone(hXTip.TipId, timeout);
+            log = log + soconDevice?.WaitActionDone(hXTip.TipId, timeout);
 
             // The theoretical volume drops by the net amount dispensed. For example, dispensing
             // 100 with a suckback of 5 lowers it by 95. This update happens even when the device
@@ -207,14 +207,14 @@ namespace DriverManager.HXTip_SOCON_ST1000
                     // Every dispense is started before any wait, so the tips move together.
                     // Suckback applies only when the array length equals the tip count; otherwise
                     // every tip uses 0.
-                    stringBuilder.Append(Sjpv9l6Ss5?.Dispense(hXTip.TipId, volumes[i], (int)hXTip.DispenseParam.MaxSpeed, (int)hXTip.DispenseParam.StartSpeed, (int)hXTip.DispenseParam.Acc, (suckbackVolumes != null && suckbackVolumes.Length == hXTips.Count) ? suckbackVolumes[i] : 0f, 9000f, 7000f, 30, false, 0f, 0, 5000, 100f));
+                    stringBuilder.Append(soconDevice?.Dispense(hXTip.TipId, volumes[i], (int)hXTip.DispenseParam.MaxSpeed, (int)hXTip.DispenseParam.StartSpeed, (int)hXTip.DispenseParam.Acc, (suckbackVolumes != null && suckbackVolumes.Length == hXTips.Count) ? suckbackVolumes[i] : 0f, 9000f, 7000f, 30, false, 0f, 0, 5000, 100f));
                 }
                 for (int j = 0; j < hXTips.Count; j++)
                 {
                     HXTip hXTip2 = hXTips[j];
                     // Uses the same timeout rule as the single-tip dispense: at least 10000 ms.
                     int num = Math.Max((int)(volumes[j] / hXTip2.DispenseParam.MaxSpeed * 10f * 2000f), 10000);
-                    stringBuilder.Append(Sjpv9l6Ss5?.WaitActionDone(hXTip2.TipId, num));
+                    stringBuilder.Append(soconDevice?.WaitActionDone(hXTip2.TipId, num));
                     // The volume is updated per tip whatever text the device returned.
                     hXTip2.TipState.VolumePosTheoretical -= volumes[j];
                     if (suckbackVolumes != null && suckbackVolumes.Length == hXTips.Count)
@@ -238,8 +238,8 @@ namespace DriverManager.HXTip_SOCON_ST1000
             if (!_connected)
                 return -1;
 
-            reasult = Sjpv9l6Ss5?.DropDiti(hXTip.TipId);
-            reasult = reasult + Sjpv9l6Ss5?.WaitActionDone(hXTip.TipId, 10000);
+            reasult = soconDevice?.DropDiti(hXTip.TipId);
+            reasult = reasult + soconDevice?.WaitActionDone(hXTip.TipId, 10000);
 
             // After ejecting, the theoretical volume is reset to 0 even if the eject reported an
             // error.
@@ -273,7 +273,7 @@ namespace DriverManager.HXTip_SOCON_ST1000
                     {
                         // All ejects are issued first and then each is waited on with a fixed
                         // 10000 ms timeout.
-                        stringBuilder.Append(Sjpv9l6Ss5?.DropDiti(hXTip.TipId));
+                        stringBuilder.Append(soconDevice?.DropDiti(hXTip.TipId));
                     }
                 }
                 for (int j = 0; j < hXTips.Count; j++)
@@ -281,7 +281,7 @@ namespace DriverManager.HXTip_SOCON_ST1000
                     HXTip hXTip2 = hXTips[j];
                     if (hXTip2.Enable)
                     {
-                        stringBuilder.Append(Sjpv9l6Ss5?.WaitActionDone(hXTip2.TipId, 10000));
+                        stringBuilder.Append(soconDevice?.WaitActionDone(hXTip2.TipId, 10000));
                         hXTip2.TipState.VolumePosTheoretical = 0f;
                         GetPosition(hXTip2);
                     }

@@ -30,8 +30,8 @@ namespace DriverManager.HXTip_SOCON_ST1000
         /// </summary>
         private void SetIDevice(SCDevice device, e_ConnectType connectType)
         {
-            Sjpv9l6Ss5 = device;
-            Sjpv9l6Ss5.SetConnectType(connectType);
+            soconDevice = device;
+            soconDevice.SetConnectType(connectType);
         }
 
         /// <summary>
@@ -81,7 +81,7 @@ namespace DriverManager.HXTip_SOCON_ST1000
         /// </summary>
         private TipRunState GetState(HXTip hXTip)
         {
-            string msg = Sjpv9l6Ss5?.WaitActionDone(hXTip.TipId, 0);
+            string msg = soconDevice?.WaitActionDone(hXTip.TipId, 0);
             return new TipRunState { Code = string.IsNullOrEmpty(msg) ? StateEnum.Idle : StateEnum.Alarm };
         }
 

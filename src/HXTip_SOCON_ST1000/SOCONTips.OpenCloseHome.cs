@@ -34,7 +34,7 @@ namespace DriverManager
                         if (!hXTip.Enable)
                             continue;
 
-                        msg = this.Sjpv9l6Ss5?.SOPAReset(hXTip.TipId, 5000, 2000, 300000, 0, false, 10, 3, 0, 0);
+                        msg = this.soconDevice?.SOPAReset(hXTip.TipId, 5000, 2000, 300000, 0, false, 10, 3, 0, 0);
                         CheckAlarm(hXTip);
                         // When the device object is null, msg is null. Appending null adds
                         // nothing, so that channel counts as success.
@@ -75,14 +75,14 @@ namespace DriverManager
                     // "COM3,115200" gives port 3 and baud 115200. A missing comma part makes the
                     // parse throw.
                     int port = int.Parse(com[0].Substring(3));
-                    EkHvz7Zaup = int.Parse(com[1]);
-                    connectState = Sjpv9l6Ss5.scapi_CommOpenCom(port, EkHvz7Zaup) ? 0 : -1;
+                    comBaudRate = int.Parse(com[1]);
+                    connectState = soconDevice.scapi_CommOpenCom(port, comBaudRate) ? 0 : -1;
                     if (connectState != 0)
                     {
                         return connectState;
                     }
 
-                    connectState = Sjpv9l6Ss5.scapi_CommInitSPI(BaudRate);
+                    connectState = soconDevice.scapi_CommInitSPI(BaudRate);
                 }
                 else
                 {
@@ -92,13 +92,13 @@ namespace DriverManager
                     {
                         // In network mode the device object is created here on first use, or again
                         // after Close cleared it.
-                        if (Sjpv9l6Ss5 == null)
+                        if (soconDevice == null)
                         {
-                            Sjpv9l6Ss5 = new SOCON.API.SCDeviceMA();
-                            Sjpv9l6Ss5.SetConnectType((SOCON.API.Utility.e_ConnectType)comPort);
+                            soconDevice = new SOCON.API.SCDeviceMA();
+                            soconDevice.SetConnectType((SOCON.API.Utility.e_ConnectType)comPort);
                         }
 
-                        connectState = Sjpv9l6Ss5.scapi_CommOpenNet(IP, Port) ? 0 : -1;
+                        connectState = soconDevice.scapi_CommOpenNet(IP, Port) ? 0 : -1;
                     }
                 }
 
@@ -106,7 +106,7 @@ namespace DriverManager
                 {
                     // The version is read through the first tip's id, so TipsCollect must hold at
                     // least one tip here.
-                    string version = Sjpv9l6Ss5.SOPAGetVersion(TipsCollect[0].TipId);
+                    string version = soconDevice.SOPAGetVersion(TipsCollect[0].TipId);
                     // An empty version string turns a successful open into -1, and the else branch
                     // disconnects so no half-open link is left.
                     connectState += version.Length > 0 ? 0 : -1;
@@ -126,7 +126,7 @@ namespace DriverManager
                     }
                     else
                     {
-                        Sjpv9l6Ss5.scapi_Disconnect();
+                        soconDevice.scapi_Disconnect();
                     }
                 }
 
@@ -147,23 +147,23 @@ namespace DriverManager
 
                 if (comPort == 0)
                 {
-                    Sjpv9l6Ss5?.scapi_CommCloseCom();
+                    soconDevice?.scapi_CommCloseCom();
                 }
-                else if (Sjpv9l6Ss5 != null)
+                else if (soconDevice != null)
                 {
                     // A failure to save parameters must not stop the link from closing, so it is
                     // ignored.
                     try
                     {
-                        Sjpv9l6Ss5.CommSavePara();
+                        soconDevice.CommSavePara();
                     }
                     catch (Exception)
                     { }
-                    Sjpv9l6Ss5.CommClose();
-                    GC.SuppressFinalize(Sjpv9l6Ss5);
+                    soconDevice.CommClose();
+                    GC.SuppressFinalize(soconDevice);
                     // Clearing the reference lets the next network Open create and configure a
                     // fresh device object.
-                    Sjpv9l6Ss5 = null;
+                    soconDevice = null;
                 }
                 _connected = false;
                 return 0;
@@ -184,9 +184,9 @@ namespace DriverManager
                 if (!JToqyFjdKj)
                 {
                     Close();
-                    if (Sjpv9l6Ss5 != null)
+                    if (soconDevice != null)
                     {
-                        Sjpv9l6Ss5.scapi_CommClose();
+                        soconDevice.scapi_CommClose();
                     }
                     JToqyFjdKj = true;
                 }
@@ -205,7 +205,7 @@ namespace DriverManager
                 }
                 string msg;
 
-                msg = Sjpv9l6Ss5?.SOPAReset(hXTip.TipId, 5000, 2000, 300000, 0, false, 10, 3, 0, 0);
+                msg = soconDevice?.SOPAReset(hXTip.TipId, 5000, 2000, 300000, 0, false, 10, 3, 0, 0);
                 hXTip.TipState.VolumePosTheoretical = 0;
                 GetPosition(hXTip);
 
@@ -233,7 +233,7 @@ namespace DriverManager
                     {
                         continue;
                     }
-                    msg = Sjpv9l6Ss5?.SOPAReset(hXTip.TipId, 5000, 2000, 300000, 0, false, 10, 3, 0, 0);
+                    msg = soconDevice?.SOPAReset(hXTip.TipId, 5000, 2000, 300000, 0, false, 10, 3, 0, 0);
                     hXTip.TipState.VolumePosTheoretical = 0;
                     if (msg != "")
                         sb.Append(msg);
@@ -248,7 +248,7 @@ namespace DriverManager
                         continue;
                     }
 
-                    sb.Append(Sjpv9l6Ss5?.WaitActionDone(hXTip.TipId, 10000));
+                    sb.Append(soconDevice?.WaitActionDone(hXTip.TipId, 10000));
                     GetPosition(hXTip);
                 }
 

@@ -15,10 +15,10 @@ namespace DriverManager.HXTip_SOCON_ST1000
     {
         #region Fields
 
-        private SCDevice Sjpv9l6Ss5 = new SCDevice();
+        private SCDevice soconDevice = new SCDevice();
 
         public static string tipFile;
-        private Thread grCv0NG3E4;
+        private Thread checkThread;
         private XmlNode _config = null;
 
         private int comPort = 0;
@@ -31,9 +31,9 @@ namespace DriverManager.HXTip_SOCON_ST1000
 
         private int m_nCount = 0;
         private uint BaudRate = 100000;
-        private bool axkqFhU6cE = false;
+        private bool isCheckRunning = false;
 
-        private int EkHvz7Zaup = 115200;
+        private int comBaudRate = 115200;
         private int portIndex = 0;
 
         private float m_weight = 0.0F;
@@ -85,7 +85,7 @@ namespace DriverManager.HXTip_SOCON_ST1000
 
             // comPort is cast straight to the connect type, so it stays 0 when no config or no
             // com1 value was found.
-            SetIDevice(Sjpv9l6Ss5, (SOCON.API.Utility.e_ConnectType)comPort);
+            SetIDevice(soconDevice, (SOCON.API.Utility.e_ConnectType)comPort);
         }
 
         private XmlNode GetXmlFile(string deviceName)

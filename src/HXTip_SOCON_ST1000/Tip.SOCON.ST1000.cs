@@ -32,8 +32,8 @@ namespace DriverManager.HXTip_SOCON_ST1000
             string result = "";
             // Every SDK call returns an error text, and an empty concatenation means success; when
             // the SDK object is null the result stays empty and 0 is returned.
-            result += Sjpv9l6Ss5?.SetTipParam(hXTip.TipId, (DeviceModel.GetNameByID(hXTip.TipId)).ToString());
-            result += Sjpv9l6Ss5?.SetUeVolume(hXTip.TipId, hXTip.UeVolume);
+            result += soconDevice?.SetTipParam(hXTip.TipId, (DeviceModel.GetNameByID(hXTip.TipId)).ToString());
+            result += soconDevice?.SetUeVolume(hXTip.TipId, hXTip.UeVolume);
             int rt = -1;
             WelbezoLog_WriteInfo("VelroTec ?", result);
             if (string.IsNullOrEmpty(result))
@@ -58,8 +58,8 @@ namespace DriverManager.HXTip_SOCON_ST1000
             float pos = hXTip.TipState.VolumePos;
             // A non-empty result from either the start or the 10000 wait call makes the method
             // return -1, but the dispense step below still runs.
-            string result = Sjpv9l6Ss5?.SOPALiqDet(hXTip.TipId, hXTip.LiqDecSens, hXTip.LiqDetSpeed, hXTip.LiqDecType, false, false, 0, 0);
-            result = result + Sjpv9l6Ss5?.WaitActionDone(hXTip.TipId, 10000);
+            string result = soconDevice?.SOPALiqDet(hXTip.TipId, hXTip.LiqDecSens, hXTip.LiqDetSpeed, hXTip.LiqDecType, false, false, 0, 0);
+            result = result + soconDevice?.WaitActionDone(hXTip.TipId, 10000);
 
             // The caller's callback runs after the wait finishes, and any exception it throws is
             // swallowed so detection still completes.
@@ -113,7 +113,7 @@ namespace DriverManager.HXTip_SOCON_ST1000
                         hXTip = hXTips[i];
                         // Detection is started on every tip first, then waited on in parallel, so
                         // the tips move at the same time.
-                        stringBuilder.Append(Sjpv9l6Ss5?.SOPALiqDet(hXTip.TipId, hXTip.LiqDecSens, hXTip.LiqDetSpeed, hXTip.LiqDecType, false, false, 0, 0));
+                        stringBuilder.Append(soconDevice?.SOPALiqDet(hXTip.TipId, hXTip.LiqDecSens, hXTip.LiqDetSpeed, hXTip.LiqDecType, false, false, 0, 0));
                     }
                 }
                 Parallel.ForEach(hXTips, (tip, loopState, index) =>
@@ -172,9 +172,9 @@ namespace DriverManager.HXTip_SOCON_ST1000
             if (!_connected)
                 return rt;
 
-            if (Sjpv9l6Ss5 != null)
+            if (soconDevice != null)
             {
-                valueff = Sjpv9l6Ss5.GetLiquidPos(hXTip.TipId);
+                valueff = soconDevice.GetLiquidPos(hXTip.TipId);
                 // Converts the raw device reading into the same units as TipState.VolumePos by a
                 // fixed factor, e.g. a raw 1000 gives about 4.909.
                 value = valueff * 0.0049087466f;
@@ -200,7 +200,7 @@ namespace DriverManager.HXTip_SOCON_ST1000
             int rt = -1;
             if (_connected == false)
                 return rt;
-            result += Sjpv9l6Ss5?.Stop(hXTip.TipId);
+            result += soconDevice?.Stop(hXTip.TipId);
             WelbezoLog_WriteInfo("VelroTec ?", result);
             // Refreshes the stored position after stopping; its result does not change the return
             // value.
@@ -221,7 +221,7 @@ namespace DriverManager.HXTip_SOCON_ST1000
                 for (int i = 0; i < hXTips.Count; i++)
                 {
                     hXTip = hXTips[i];
-                    result.Append(Sjpv9l6Ss5?.Stop(hXTip.TipId));
+                    result.Append(soconDevice?.Stop(hXTip.TipId));
                     GetPosition(hXTip);
                 }
             }
@@ -281,12 +281,12 @@ namespace DriverManager.HXTip_SOCON_ST1000
             lock (comLock)
             {
                 // The flag stops a second monitor thread from starting when this is called again.
-                if (!axkqFhU6cE)
+                if (!isCheckRunning)
                 {
-                    axkqFhU6cE = true;
-                    grCv0NG3E4 = new Thread(TipsStatuCheck);
-                    grCv0NG3E4.IsBackground = true;
-                    grCv0NG3E4.Start();
+                    isCheckRunning = true;
+                    checkThread = new Thread(TipsStatuCheck);
+                    checkThread.IsBackground = true;
+                    checkThread.Start();
                 }
             }
         }
@@ -298,17 +298,17 @@ namespace DriverManager.HXTip_SOCON_ST1000
         public void StopCheckTipStatus()
         {
             int waitCount = 0;
-            axkqFhU6cE = false;
-            if (grCv0NG3E4 == null)
+            isCheckRunning = false;
+            if (checkThread == null)
                 return;
             // Waits about one second (10 polls of 100 ms) for the loop to exit on its own, then
             // calls Abort on every later poll until the thread ends.
-            while (grCv0NG3E4.IsAlive)
+            while (checkThread.IsAlive)
             {
                 Thread.Sleep(100);
                 waitCount++;
                 if (waitCount > 10)
-                    grCv0NG3E4.Abort();
+                    checkThread.Abort();
             }
         }
 
@@ -318,7 +318,7 @@ namespace DriverManager.HXTip_SOCON_ST1000
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void TipsStatuCheck()
         {
-            while (axkqFhU6cE)
+            while (isCheckRunning)
             {
                 try
                 {
