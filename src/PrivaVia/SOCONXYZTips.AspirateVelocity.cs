@@ -23,9 +23,9 @@ namespace DriverManager.PrivaVia
             if (!hXTip.Enable) return 0;
             string cmd = string.Empty;
             cmd = isAir ?
-                p54WlMTxfC?.AspirateSOCA(hXTip.TipId, volume, (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc, false, false, false, 0f, 0f, 0f, 3, 0f, 0, 5000, 100f, 0f) :
-                p54WlMTxfC?.AspirateSOCA(hXTip.TipId, volume, (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc, false, aspirateChk && hXTip.IsCheckAspirate, false, 0f, 0f, 0f, 3, 0f, 0, 5000, 100f, 0f);
-            cmd += p54WlMTxfC?.WaitActionDone(hXTip.TipId, 10000);
+                soconDevice?.AspirateSOCA(hXTip.TipId, volume, (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc, false, false, false, 0f, 0f, 0f, 3, 0f, 0, 5000, 100f, 0f) :
+                soconDevice?.AspirateSOCA(hXTip.TipId, volume, (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc, false, aspirateChk && hXTip.IsCheckAspirate, false, 0f, 0f, 0f, 3, 0f, 0, 5000, 100f, 0f);
+            cmd += soconDevice?.WaitActionDone(hXTip.TipId, 10000);
             // The theoretical volume is added even when the controller reported an error, so it
             // tracks the request rather than what was confirmed.
             hXTip.TipState.VolumePosTheoretical += volume;
@@ -61,15 +61,15 @@ namespace DriverManager.PrivaVia
             for (int i = 0; i < hXTips.Count; i++)
             {
                 var hXTip = hXTips[i];
-                strbd.Append(isAir ? p54WlMTxfC?.AspirateSOCA(hXTip.TipId, volumes[i], (float)(int)hXTip.AspirateParam.MaxSpeed, (float)(int)hXTip.AspirateParam.StartSpeed, (float)(int)hXTip.AspirateParam.Acc, false, false, false, 0f, 0f, 0f, 3, 0f, 0, 5000, 100f, 0f) :
-                    p54WlMTxfC?.AspirateSOCA(hXTip.TipId, volumes[i], (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc, false, aspirateChk && hXTip.IsCheckAspirate, false, 0f, 0f, 0f, 3, 0f, 0, 5000, 100f, 0f));
+                strbd.Append(isAir ? soconDevice?.AspirateSOCA(hXTip.TipId, volumes[i], (float)(int)hXTip.AspirateParam.MaxSpeed, (float)(int)hXTip.AspirateParam.StartSpeed, (float)(int)hXTip.AspirateParam.Acc, false, false, false, 0f, 0f, 0f, 3, 0f, 0, 5000, 100f, 0f) :
+                    soconDevice?.AspirateSOCA(hXTip.TipId, volumes[i], (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc, false, aspirateChk && hXTip.IsCheckAspirate, false, 0f, 0f, 0f, 3, 0f, 0, 5000, 100f, 0f));
             }
             // Disabled tips are not skipped in the group overloads, unlike the single-tip ones.
             for (int i = 0; i < hXTips.Count; i++)
             {
                 var hXTip = hXTips[i];
                 string msg = string.Empty;
-                strbd.Append(msg = p54WlMTxfC?.WaitActionDone(hXTip.TipId, 10000));
+                strbd.Append(msg = soconDevice?.WaitActionDone(hXTip.TipId, 10000));
                 hXTip.TipState.VolumePosTheoretical += volumes[i];
                 // The wait message alone decides this tip's alarm; errors from issuing the command
                 // only affect the overall result.
@@ -101,9 +101,9 @@ namespace DriverManager.PrivaVia
             // only; decel is not used.
             string cmd = string.Empty;
             cmd = isAir ?
-                p54WlMTxfC?.AspirateSOCA(hXTip.TipId, volume, (int)speed, (int)hXTip.AspirateParam.StartSpeed, (int)accel, false, false, false, 0f, 0, 5000, 100f, 0f) :
-                p54WlMTxfC?.AspirateSOCA(hXTip.TipId, volume, (int)speed, (int)hXTip.AspirateParam.StartSpeed, (int)accel, aspirateChk && hXTip.IsCheckAspirate, false, false, 0f, 0, 5000, 100f, 0f);
-            cmd += p54WlMTxfC?.WaitActionDone(hXTip.TipId, 10000);
+                soconDevice?.AspirateSOCA(hXTip.TipId, volume, (int)speed, (int)hXTip.AspirateParam.StartSpeed, (int)accel, false, false, false, 0f, 0, 5000, 100f, 0f) :
+                soconDevice?.AspirateSOCA(hXTip.TipId, volume, (int)speed, (int)hXTip.AspirateParam.StartSpeed, (int)accel, aspirateChk && hXTip.IsCheckAspirate, false, false, 0f, 0, 5000, 100f, 0f);
+            cmd += soconDevice?.WaitActionDone(hXTip.TipId, 10000);
             hXTip.TipState.VolumePosTheoretical += volume;
             bool isLog = cmd.Length > 0;
             if (isLog) alarmCode = AlarmMsg2Code(cmd);
@@ -133,10 +133,10 @@ namespace DriverManager.PrivaVia
             string cmd = string.Empty;
             // The second axis id, the tip's unit digit plus 20, is the Z axis driven alongside the
             // plunger for liquid-level following.
-            cmd = p54WlMTxfC?.AspirateWithZ(hXTip.TipId, volume, (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc,
+            cmd = soconDevice?.AspirateWithZ(hXTip.TipId, volume, (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc,
                 UtilityHelper.UnitDigit(hXTip.TipId) + 20, isFollowup, !isAir & aspirateChk && hXTip.IsCheckAspirate, false, followupSpeed, followupDistance, 0f, 0f, false, 0f);
             // The wait always includes the Z axis here, even when isFollowup is false.
-            cmd += p54WlMTxfC?.WaitActionDone(new List<int> { hXTip.TipId, UtilityHelper.UnitDigit(hXTip.TipId) + 20 }, 10000);
+            cmd += soconDevice?.WaitActionDone(new List<int> { hXTip.TipId, UtilityHelper.UnitDigit(hXTip.TipId) + 20 }, 10000);
             hXTip.TipState.VolumePosTheoretical += volume;
             bool isLog = cmd.Length > 0;
             if (isLog) alarmCode = AlarmMsg2Code(cmd);
@@ -166,7 +166,7 @@ namespace DriverManager.PrivaVia
             for (int i = 0; i < hXTips.Count; i++)
             {
                 var hXTip = hXTips[i];
-                strbd.Append(p54WlMTxfC?.AspirateWithZ(hXTip.TipId, volumes[i], (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc,
+                strbd.Append(soconDevice?.AspirateWithZ(hXTip.TipId, volumes[i], (int)hXTip.AspirateParam.MaxSpeed, (int)hXTip.AspirateParam.StartSpeed, (int)hXTip.AspirateParam.Acc,
                         UtilityHelper.UnitDigit(hXTip.TipId) + 20, isFollowup, !isAir & aspirateChk && hXTip.IsCheckAspirate, followupSpeed: followupSpeed, followupDistance: followupDistance));
             }
             // msg is shared across iterations, so each pass overwrites the previous tip's message.
@@ -178,7 +178,7 @@ namespace DriverManager.PrivaVia
                 // In the group form the Z axis is waited on only when following, unlike the
                 // single-tip form.
                 if (isFollowup) filter.Add(UtilityHelper.UnitDigit(hXTip.TipId) + 20);
-                strbd.Append(msg = p54WlMTxfC?.WaitActionDone(filter, 10000));
+                strbd.Append(msg = soconDevice?.WaitActionDone(filter, 10000));
                 hXTip.TipState.VolumePosTheoretical += volumes[i];
                 // Unlike the other group overload, the code maps the message even when it is
                 // empty.

@@ -68,7 +68,7 @@ namespace DriverManager.PrivaVia
                         // Each threshold goes to the device only when it differs from the cached
                         // value on the tip. The cache is updated only when the reply string is
                         // empty, so a failed write is sent again on the next call.
-                        recvStr = p54WlMTxfC?.SetCerrParEmpty(hXTip.TipId, emptyThreshhold.ToString());
+                        recvStr = soconDevice?.SetCerrParEmpty(hXTip.TipId, emptyThreshhold.ToString());
                         recvBuilder.Append(recvStr);
                         if (recvStr.Length == 0)
                         {
@@ -77,7 +77,7 @@ namespace DriverManager.PrivaVia
                     }
                     if (hXTip.BlockThreshhold != blockThreshhold)
                     {
-                        recvStr = p54WlMTxfC?.SetCerrParSuckPress(hXTip.TipId, blockThreshhold.ToString());
+                        recvStr = soconDevice?.SetCerrParSuckPress(hXTip.TipId, blockThreshhold.ToString());
                         recvBuilder.Append(recvStr);
                         if (recvStr.Length == 0)
                         {
@@ -86,7 +86,7 @@ namespace DriverManager.PrivaVia
                     }
                     if (hXTip.FoamThreshhold != foamThreshhold)
                     {
-                        recvStr = p54WlMTxfC?.SetCerrParFoam(hXTip.TipId, foamThreshhold.ToString());
+                        recvStr = soconDevice?.SetCerrParFoam(hXTip.TipId, foamThreshhold.ToString());
                         recvBuilder.Append(recvStr);
                         if (recvStr.Length == 0)
                         {
@@ -154,7 +154,7 @@ namespace DriverManager.PrivaVia
 
                     if (hXTip.DispenseEmptyThreshhold != emptyThreshhold)
                     {
-                        recvStr = p54WlMTxfC?.SetCerrParOutputEmpty(hXTip.TipId, emptyThreshhold.ToString());
+                        recvStr = soconDevice?.SetCerrParOutputEmpty(hXTip.TipId, emptyThreshhold.ToString());
                         recvBuilder.Append(recvStr);
                         if (recvStr.Length == 0)
                         {
@@ -163,7 +163,7 @@ namespace DriverManager.PrivaVia
                     }
                     if (hXTip.DispenseBlockThreshhold != blockThreshhold)
                     {
-                        recvStr = p54WlMTxfC?.SetCerrParOutputPress(hXTip.TipId, blockThreshhold.ToString());
+                        recvStr = soconDevice?.SetCerrParOutputPress(hXTip.TipId, blockThreshhold.ToString());
                         recvBuilder.Append(recvStr);
                         if (recvStr.Length == 0)
                         {
@@ -204,7 +204,7 @@ namespace DriverManager.PrivaVia
                 if (isConnected)
                 {
                     // This queries the device on every call rather than trusting cached tip state.
-                    check = p54WlMTxfC.ReadCerr(hXTip.TipId);
+                    check = soconDevice.ReadCerr(hXTip.TipId);
                     errCode = 0;
                 }
                 else
@@ -241,8 +241,8 @@ namespace DriverManager.PrivaVia
                 string recvStr = string.Empty;
                 if (isSOPAReset)
                 {
-                    recvStr = p54WlMTxfC?.SOPAReset(hXTip.TipId, (int)hXTip.DispenseParam.MaxSpeed, (int)hXTip.DispenseParam.StartSpeed, (int)hXTip.DispenseParam.Acc, suckbackVolume);
-                    recvStr += p54WlMTxfC?.WaitActionDone(hXTip.TipId);
+                    recvStr = soconDevice?.SOPAReset(hXTip.TipId, (int)hXTip.DispenseParam.MaxSpeed, (int)hXTip.DispenseParam.StartSpeed, (int)hXTip.DispenseParam.Acc, suckbackVolume);
+                    recvStr += soconDevice?.WaitActionDone(hXTip.TipId);
                     // A reset sets the theoretical volume position absolutely to the suckback
                     // volume. A plain dispense adjusts it relative to the current value. For
                     // example, a position of 50 with volume 20 and suckback 5 becomes 35.
@@ -250,8 +250,8 @@ namespace DriverManager.PrivaVia
                 }
                 else
                 {
-                    recvStr = p54WlMTxfC?.Dispense(hXTip.TipId, volume, (int)hXTip.DispenseParam.MaxSpeed, (int)hXTip.DispenseParam.StartSpeed, (int)hXTip.DispenseParam.Acc, suckbackVolume);
-                    recvStr += p54WlMTxfC?.WaitActionDone(hXTip.TipId);
+                    recvStr = soconDevice?.Dispense(hXTip.TipId, volume, (int)hXTip.DispenseParam.MaxSpeed, (int)hXTip.DispenseParam.StartSpeed, (int)hXTip.DispenseParam.Acc, suckbackVolume);
+                    recvStr += soconDevice?.WaitActionDone(hXTip.TipId);
                     // The theoretical volume is updated whether or not the device reported an
                     // error in its reply.
                     hXTip.TipState.VolumePosTheoretical += suckbackVolume - volume;
@@ -294,19 +294,19 @@ namespace DriverManager.PrivaVia
                     {
                         // Per-tip suckback is used only when the array length matches the tip
                         // count. Otherwise every tip gets 0.
-                        recvBuilder.Append(p54WlMTxfC?.SOPAReset(hXTip.TipId, (int)hXTip.DispenseParam.MaxSpeed, (int)hXTip.DispenseParam.StartSpeed, (int)hXTip.DispenseParam.Acc, suckbackVolumes != null && suckbackVolumes.Length == hXTips.Count ? suckbackVolumes[i] : 0));
+                        recvBuilder.Append(soconDevice?.SOPAReset(hXTip.TipId, (int)hXTip.DispenseParam.MaxSpeed, (int)hXTip.DispenseParam.StartSpeed, (int)hXTip.DispenseParam.Acc, suckbackVolumes != null && suckbackVolumes.Length == hXTips.Count ? suckbackVolumes[i] : 0));
                     }
                     else
                     {
                         // volumes must have at least as many entries as hXTips, since it is
                         // indexed without a length check.
-                        recvBuilder.Append(p54WlMTxfC?.Dispense(hXTip.TipId, volumes[i], (int)hXTip.DispenseParam.MaxSpeed, (int)hXTip.DispenseParam.StartSpeed, (int)hXTip.DispenseParam.Acc, suckbackVolumes != null && suckbackVolumes.Length == hXTips.Count ? suckbackVolumes[i] : 0));
+                        recvBuilder.Append(soconDevice?.Dispense(hXTip.TipId, volumes[i], (int)hXTip.DispenseParam.MaxSpeed, (int)hXTip.DispenseParam.StartSpeed, (int)hXTip.DispenseParam.Acc, suckbackVolumes != null && suckbackVolumes.Length == hXTips.Count ? suckbackVolumes[i] : 0));
                     }
                 }
                 for (int i = 0; i < hXTips.Count; i++)
                 {
                     hXTip = hXTips[i];
-                    recvBuilder.Append(p54WlMTxfC?.WaitActionDone(hXTip.TipId));
+                    recvBuilder.Append(soconDevice?.WaitActionDone(hXTip.TipId));
                     if (isSOPAReset)
                     {
                         // Unlike the single-tip overload, a reset zeroes the volume position here,

@@ -37,7 +37,7 @@ namespace DriverManager.PrivaVia
                 // channel counts as a successful dispense. The Z action id is the last digit of
                 // the tip id plus 20, and the same id is passed to WaitActionDone when follow-up
                 // is on.
-                ret = p54WlMTxfC?.DispenseWithZ(hXTip.TipId,
+                ret = soconDevice?.DispenseWithZ(hXTip.TipId,
                                                 volume,
                                                 (int)hXTip.DispenseParam.MaxSpeed,
                                                 (int)hXTip.DispenseParam.StartSpeed,
@@ -56,7 +56,7 @@ namespace DriverManager.PrivaVia
                 // moves Z; otherwise the wait would cover an action that was never started.
                 actIds = new List<int> { hXTip.TipId };
                 if (isFollowup) actIds.Add(hXTip.TipId.UnitDigit() + 20);
-                ret = ret + p54WlMTxfC?.WaitActionDone(actIds, 10000);//wait Y and single channel Z done
+                ret = ret + soconDevice?.WaitActionDone(actIds, 10000);//wait Y and single channel Z done
                 // The theoretical volume falls by the dispensed volume and rises by the suck-back.
                 // For example, dispensing 50 with 5 suck-back lowers it by 45.
                 hXTip.TipState.VolumePosTheoretical += suckbackVolume - volume;
@@ -88,7 +88,7 @@ namespace DriverManager.PrivaVia
                 hXTip = hXTips[i];
                 // Suck-back is used only when its array has one entry per tip. Otherwise every tip
                 // gets 0, and the volume update further down applies the same rule.
-                ret.Append(p54WlMTxfC?.DispenseWithZ(hXTip.TipId,
+                ret.Append(soconDevice?.DispenseWithZ(hXTip.TipId,
                                                      volumes[i],
                                                      (int)hXTip.DispenseParam.MaxSpeed,
                                                      (int)hXTip.DispenseParam.StartSpeed,
@@ -109,7 +109,7 @@ namespace DriverManager.PrivaVia
                 hXTip = hXTips[i];
                 List<int> actIds = new List<int> { hXTip.TipId };
                 if (isFollowup) actIds.Add(hXTip.TipId.UnitDigit() + 20);
-                ret.Append(p54WlMTxfC?.WaitActionDone(actIds, 10000));//wait Y and single channel Z done
+                ret.Append(soconDevice?.WaitActionDone(actIds, 10000));//wait Y and single channel Z done
                 hXTip.TipState.VolumePosTheoretical -= volumes[i];
                 if (suckbackVolumes != null && suckbackVolumes.Length == hXTips.Count) hXTip.TipState.VolumePosTheoretical += suckbackVolumes[i];
                 GetPosition(hXTip);
@@ -133,8 +133,8 @@ namespace DriverManager.PrivaVia
             }
             else
             {
-                ret = p54WlMTxfC?.DropDiti(hXTip.TipId);
-                ret = ret + p54WlMTxfC?.WaitActionDone(hXTip.TipId, 10000);//wait single channel Z done
+                ret = soconDevice?.DropDiti(hXTip.TipId);
+                ret = ret + soconDevice?.WaitActionDone(hXTip.TipId, 10000);//wait single channel Z done
                 // Once the tip is ejected, no liquid is held, so the theoretical volume is reset
                 // to 0.
                 hXTip.TipState.VolumePosTheoretical = 0;
@@ -159,13 +159,13 @@ namespace DriverManager.PrivaVia
             {
                 hXTip = hXTips[i];
                 if (!hXTip.Enable) continue;
-                ret.Append(p54WlMTxfC?.DropDiti(hXTip.TipId));
+                ret.Append(soconDevice?.DropDiti(hXTip.TipId));
             }
             for (int i = 0; i < hXTips.Count; i++)
             {
                 hXTip = hXTips[i];
                 if (!hXTip.Enable) continue;
-                ret.Append(p54WlMTxfC?.WaitActionDone(hXTip.TipId, 10000));//wait single channel Z done
+                ret.Append(soconDevice?.WaitActionDone(hXTip.TipId, 10000));//wait single channel Z done
                 hXTip.TipState.VolumePosTheoretical = 0;
                 GetPosition(hXTip);
             }
@@ -209,22 +209,22 @@ namespace DriverManager.PrivaVia
             string ret;//返回值
             HXAxis cam;//轴号
             if (!_connected) return -1;
-            ret = p54WlMTxfC?.SetAxisJerk(hXTip.TipId, hXTip.Jerk.ToString());
-            ret = ret + p54WlMTxfC?.SetAxisMaxSpeed(hXTip.TipId, hXTip.MaxSpeed.ToString());
-            ret = ret + p54WlMTxfC?.SetAxisAcceleration(hXTip.TipId, hXTip.Min_Acc.ToString());
-            ret = ret + p54WlMTxfC?.SetAxisDeceleration(hXTip.TipId, hXTip.Min_Dec.ToString());
-            ret = ret + p54WlMTxfC?.SetActDecelerateStopEnable(hXTip.TipId, hXTip.ActDecelerateStopEnable.ToString());
-            ret = ret + p54WlMTxfC?.SetAxisBackClearance(hXTip.TipId, hXTip.Hysteresis.ToString());
-            ret = ret + p54WlMTxfC?.SetAxisRunOutDistance(hXTip.TipId, hXTip.PostPloughOffset.ToString());
+            ret = soconDevice?.SetAxisJerk(hXTip.TipId, hXTip.Jerk.ToString());
+            ret = ret + soconDevice?.SetAxisMaxSpeed(hXTip.TipId, hXTip.MaxSpeed.ToString());
+            ret = ret + soconDevice?.SetAxisAcceleration(hXTip.TipId, hXTip.Min_Acc.ToString());
+            ret = ret + soconDevice?.SetAxisDeceleration(hXTip.TipId, hXTip.Min_Dec.ToString());
+            ret = ret + soconDevice?.SetActDecelerateStopEnable(hXTip.TipId, hXTip.ActDecelerateStopEnable.ToString());
+            ret = ret + soconDevice?.SetAxisBackClearance(hXTip.TipId, hXTip.Hysteresis.ToString());
+            ret = ret + soconDevice?.SetAxisRunOutDistance(hXTip.TipId, hXTip.PostPloughOffset.ToString());
 
             cam = GetZHXAxis();
             // The pulses-per-mm value is written only when it lies strictly between 0 and 1. The
             // home offset is always written. Neither of these replies is added to ret.
             if (0 < cam.PulsePerMm && cam.PulsePerMm < 1)
             {
-                p54WlMTxfC?.SetAxisPulsePerMm(cam.AxisID, cam.PulsePerMm);
+                soconDevice?.SetAxisPulsePerMm(cam.AxisID, cam.PulsePerMm);
             }
-            p54WlMTxfC?.SetAxisHomeOffset(cam.AxisID, cam.HomeOffset);
+            soconDevice?.SetAxisHomeOffset(cam.AxisID, cam.HomeOffset);
 
             WriteLog("SetTipParam", ret);
             if (string.IsNullOrEmpty(ret))
@@ -271,7 +271,7 @@ namespace DriverManager.PrivaVia
             // example, going from 10 to 35 at 10 gives 3.
             waitAct = (int)Math.Ceiling(Math.Abs(maxPos - startPos) / detSpeed);
 
-            ret.Append(p54WlMTxfC?.LiqDet(hXTip.TipId.UnitDigit() + 20,
+            ret.Append(soconDevice?.LiqDet(hXTip.TipId.UnitDigit() + 20,
                                           movetoSpeed,
                                           detSpeed,
                                           startPos,
@@ -282,7 +282,7 @@ namespace DriverManager.PrivaVia
                                           hXTip.LiqDetSpeed * 10,
                                           isExistLiquidInTip ? 3 : hXTip.LiqDecMode,
                                           waitAct));//液面探测
-            ret.Append(p54WlMTxfC?.WaitActionDone(hXTip.TipId, 10000));//wait single channel Z done
+            ret.Append(soconDevice?.WaitActionDone(hXTip.TipId, 10000));//wait single channel Z done
 
             // Only a non-empty reply is turned into an alarm code. Position is re-read whether
             // detection succeeded or not.
@@ -312,7 +312,7 @@ namespace DriverManager.PrivaVia
 
                 waitAct = (int)Math.Ceiling(Math.Abs(maxPos[i] - startPos[i]) / detSpeed);
 
-                ret.Append(p54WlMTxfC?.LiqDet(hXTip.TipId.UnitDigit() + 20,
+                ret.Append(soconDevice?.LiqDet(hXTip.TipId.UnitDigit() + 20,
                                               movetoSpeed,
                                               detSpeed,
                                               startPos[i],
@@ -330,7 +330,7 @@ namespace DriverManager.PrivaVia
                 // result holds this tip's own reply, so each alarm code maps to the tip at the
                 // same index. A null device object leaves result null, and reading its Length then
                 // throws.
-                ret.Append(result = p54WlMTxfC?.WaitActionDone(new List<int> { hXTip.TipId, hXTip.TipId.UnitDigit() + 20 },
+                ret.Append(result = soconDevice?.WaitActionDone(new List<int> { hXTip.TipId, hXTip.TipId.UnitDigit() + 20 },
                                                                10000));//wait Y and single channel Z done
                 if (result.Length > 0) alarmCode[i] = AlarmMsg2Code(result);
                 GetPosition(hXTip);
@@ -348,7 +348,7 @@ namespace DriverManager.PrivaVia
             if(_connected)
             {
                 // A reply that cannot be parsed leaves value at 0, yet the method still returns 0.
-                float.TryParse(p54WlMTxfC?.ReadActLastPos(hXTip.TipId), out value);
+                float.TryParse(soconDevice?.ReadActLastPos(hXTip.TipId), out value);
                 result = 0;
             }
             else
@@ -386,8 +386,8 @@ namespace DriverManager.PrivaVia
                 // Stops the tip axis and both of its related action ids, the last digit plus 10
                 // and plus 20, then re-reads every position.
                 actId = new List<int> { hXTip.TipId, hXTip.TipId.UnitDigit() + 10, hXTip.TipId.UnitDigit() + 20 };
-                ret.Append(p54WlMTxfC?.Stop(actId));//停止动作
-                ret.Append(p54WlMTxfC?.WaitActionDone(actId, 10000));//等待动作完成
+                ret.Append(soconDevice?.Stop(actId));//停止动作
+                ret.Append(soconDevice?.WaitActionDone(actId, 10000));//等待动作完成
 
                 GetPosition(hXTip); 
                 GetYPosition(hXTip);

@@ -42,25 +42,25 @@ namespace DriverManager.PrivaVia
                 tipAxisY = GetYHXAxis();
                 tipAxisZ = GetZHXAxis();
                 //Z方向先回零
-                sbResult.Append(p54WlMTxfC?.MoveOrigin(tipAxisZ.AxisId, tipAxisZ.HomeParam.HomeSpeed, tipAxisZ.HomeParam.HomeSpeed * 0.6f,
+                sbResult.Append(soconDevice?.MoveOrigin(tipAxisZ.AxisId, tipAxisZ.HomeParam.HomeSpeed, tipAxisZ.HomeParam.HomeSpeed * 0.6f,
                     30000, 100, 40, tipAxisZ.HomeParam.HomeAcc, false, true, false, 64));
-                sbResult.Append(p54WlMTxfC?.WaitActionDone(tipAxisZ.AxisId, 10000));
+                sbResult.Append(soconDevice?.WaitActionDone(tipAxisZ.AxisId, 10000));
                 //X方向回正
-                sbResult.Append(p54WlMTxfC?.MoveOrigin(tipAxisX.AxisId, tipAxisX.HomeParam.HomeSpeed, tipAxisX.HomeParam.HomeSpeed / 5,
+                sbResult.Append(soconDevice?.MoveOrigin(tipAxisX.AxisId, tipAxisX.HomeParam.HomeSpeed, tipAxisX.HomeParam.HomeSpeed / 5,
                     tipAxisX.HomeParam.HomeSpeed / 5, 30000, 100, 100, 40, tipAxisX.HomeParam.HomeAcc, false, true, 64));
-                sbResult.Append(p54WlMTxfC?.MoveTo(tipAxisY.AxisId, tipAxisY.HomeParam.HomeSpeed, tipAxisY.HomeParam.HomeSpeed / 5, 30000, 100, 40, tipAxisY.HomeParam.HomeAcc,
+                sbResult.Append(soconDevice?.MoveTo(tipAxisY.AxisId, tipAxisY.HomeParam.HomeSpeed, tipAxisY.HomeParam.HomeSpeed / 5, 30000, 100, 40, tipAxisY.HomeParam.HomeAcc,
                     false, 60, true, false, 64));
                 // X and Y are waited on together, each with a 10000 ms limit.
-                sbResult.Append(p54WlMTxfC?.WaitActionDone(new List<int>() { tipAxisX.AxisId, tipAxisY.AxisId }, 10000));
+                sbResult.Append(soconDevice?.WaitActionDone(new List<int>() { tipAxisX.AxisId, tipAxisY.AxisId }, 10000));
 
                 //TipAz 1 to home
                 TipsCollect.ToList().ForEach(tip => tip.AZ1Home = false);
-                sbResult.Append(p54WlMTxfC?.WaitActionDone(TipsCollect.Select(tip => tip.TipId).ToList(), 10000));
+                sbResult.Append(soconDevice?.WaitActionDone(TipsCollect.Select(tip => tip.TipId).ToList(), 10000));
                 TipsCollect.ToList().ForEach(tip => tip.AZ1Home = false);
-                sbResult.Append(p54WlMTxfC?.WaitActionDone(TipsCollect.Select(tip => tip.TipId).ToList(), 10000));
+                sbResult.Append(soconDevice?.WaitActionDone(TipsCollect.Select(tip => tip.TipId).ToList(), 10000));
 
                 // Success is judged only by the collected text: every driver call must return an
-                // empty string, and any returned text marks homing as failed. When p54WlMTxfC is
+                // empty string, and any returned text marks homing as failed. When soconDevice is
                 // null, each ?. call yields null, which appends nothing, so it also counts as
                 // success.
                 bool index = sbResult.ToString().Length == 0;
@@ -98,12 +98,12 @@ namespace DriverManager.PrivaVia
             // The lock and flag ensure that only one watchdog thread is started.
             lock (g_locker_client)
             {
-                if (!PBsWV0EXi6)
+                if (!isCheckRunning)
                 {
-                    PBsWV0EXi6 = true;
-                    NOmWCqfnnp = new Thread(CheckAxis);
-                    NOmWCqfnnp.IsBackground = true;
-                    NOmWCqfnnp.Start(); //起动监视线程
+                    isCheckRunning = true;
+                    checkThread = new Thread(CheckAxis);
+                    checkThread.IsBackground = true;
+                    checkThread.Start(); //起动监视线程
                 }
             }
         }
@@ -115,19 +115,19 @@ namespace DriverManager.PrivaVia
         {
             int i = 0;
             // Clearing the flag lets CheckAxis leave its loop after the current pass.
-            PBsWV0EXi6 = false;
-            if (NOmWCqfnnp == null)
+            isCheckRunning = false;
+            if (checkThread == null)
             {
                 return;
             }
             // The thread gets about 1 s (10 × 100 ms) to finish before Abort is called.
-            while (NOmWCqfnnp.IsAlive)
+            while (checkThread.IsAlive)
             {
                 Thread.Sleep(100);
                 i++;
                 if (i > 10)
                 {
-                    NOmWCqfnnp.Abort();
+                    checkThread.Abort();
                 }
             }
         }
@@ -137,7 +137,7 @@ namespace DriverManager.PrivaVia
         /// </summary>
         private void CheckAxis()
         {
-            while (PBsWV0EXi6)
+            while (isCheckRunning)
             {
                 // Exceptions are swallowed so one failing pass does not end the watchdog thread.
                 try

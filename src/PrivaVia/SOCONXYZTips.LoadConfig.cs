@@ -21,11 +21,11 @@ namespace DriverManager.PrivaVia
             try
             {
                 var node = m_xmlframe.SelectSingleNode("tipsrange");
-                j94WtaN1DE = Conversion.Int32(GetAttribute(node, "number", String.Empty));
+                tipsCount = Conversion.Int32(GetAttribute(node, "number", String.Empty));
                 // The array holds one slot per gap between tips, so "number" 5 gives 4 entries. A
                 // "number" of 0 gives a size of -1, which throws, so nothing is loaded and the
                 // error is only logged.
-                SeparationDistance = new Single[j94WtaN1DE - 1];
+                SeparationDistance = new Single[tipsCount - 1];
                 // A missing attribute falls back to 100000. The same default applies to all four
                 // in/out speed and acceleration values.
                 oJNWwTCA4b = Conversion.Int32(GetAttribute(node, "inSpeed", "100000"));

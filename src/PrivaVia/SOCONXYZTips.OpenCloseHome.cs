@@ -31,7 +31,7 @@ namespace DriverManager.PrivaVia
                 if (!tip.Enable) continue;
                 // Each enabled tip appends whatever error text the controller returns, so an empty
                 // result means every tip initialised without error.
-                res.Append(p54WlMTxfC?.dos_INITIAL(tip.TipId, tip.SpeedXY_Initial));
+                res.Append(soconDevice?.dos_INITIAL(tip.TipId, tip.SpeedXY_Initial));
                 GetPosition(tip);
                 // The theoretical volume position is reset to 0 after initialising, so later
                 // volume tracking starts from the home position.
@@ -64,8 +64,8 @@ namespace DriverManager.PrivaVia
                     return -1;
                 }
                 var comNo = int.Parse(comParams[0].Substring(3));
-                VNbWZKLnDa = int.Parse(comParams[1]);
-                r = p54WlMTxfC.SOPAConnect(comNo, VNbWZKLnDa) ? 0 : -1;
+                baudRate = int.Parse(comParams[1]);
+                r = soconDevice.SOPAConnect(comNo, baudRate) ? 0 : -1;
             }
             else
             {
@@ -75,19 +75,19 @@ namespace DriverManager.PrivaVia
                 var ipsFine = NativeMethods.InternetGetConnectedState(out flags, 0) && new Ping().Send(DeviceAddress).Status == IPStatus.Success;
                 if (ipsFine)
                 {
-                    if (p54WlMTxfC is null)
+                    if (soconDevice is null)
                     {
-                        p54WlMTxfC = new SCDeviceMA();
-                        p54WlMTxfC.ConnectType = (e_ConnectType)m_nConnectType;
+                        soconDevice = new SCDeviceMA();
+                        soconDevice.ConnectType = (e_ConnectType)m_nConnectType;
                     }
-                    r = p54WlMTxfC.SOPAConnect(DeviceAddress, DevicePort) ? 0 : -1;
+                    r = soconDevice.SOPAConnect(DeviceAddress, DevicePort) ? 0 : -1;
                 }
             }
 
             if (r == 0)
             {
                 //检查机械手id
-                var currentId = p54WlMTxfC?.SOPAGetId(TipsCollect[0].TipId);
+                var currentId = soconDevice?.SOPAGetId(TipsCollect[0].TipId);
                 // The link only counts as good if the first tip's controller returns a non-empty
                 // id; otherwise the connection is dropped and Open returns -1.
                 r += currentId.Length > 0 ? 0 : -1;
@@ -101,7 +101,7 @@ namespace DriverManager.PrivaVia
                 }
                 else
                 {
-                    p54WlMTxfC.Disconnect();
+                    soconDevice.Disconnect();
                 }
             }
 
@@ -127,18 +127,18 @@ namespace DriverManager.PrivaVia
                 // The serial connection only closes its port and keeps the device object; the
                 // network path disconnects, disposes it and drops the reference so that Open
                 // creates a new one.
-                p54WlMTxfC?.ClosePort();
+                soconDevice?.ClosePort();
             }
-            else if (p54WlMTxfC != null)
+            else if (soconDevice != null)
             {
                 try
                 {
-                    p54WlMTxfC.SOPADisconnect();
+                    soconDevice.SOPADisconnect();
                 }
                 catch (Exception) {; }
-                p54WlMTxfC.Dispose();
-                GC.SuppressFinalize(p54WlMTxfC);
-                p54WlMTxfC = null;
+                soconDevice.Dispose();
+                GC.SuppressFinalize(soconDevice);
+                soconDevice = null;
             }
             _connected = false;
             return 0;
@@ -165,9 +165,9 @@ namespace DriverManager.PrivaVia
             // Guards against running cleanup twice when Dispose is called more than once.
             if (VPBWhMJE9L) return;
             Close();
-            if (p54WlMTxfC != null)
+            if (soconDevice != null)
             {
-                p54WlMTxfC.UnInit();
+                soconDevice.UnInit();
             }
             VPBWhMJE9L = true;
         }
@@ -182,7 +182,7 @@ namespace DriverManager.PrivaVia
             if (!_connected) return -1;
             if (!hXTip.Enable) return 0;
             // Homing a disabled tip counts as success and sends nothing to the controller.
-            var msg = p54WlMTxfC?.SOPAReset(hXTip.TipId, 5000, 2000, 300000, 0, false, 10, 3, 0, 0);
+            var msg = soconDevice?.SOPAReset(hXTip.TipId, 5000, 2000, 300000, 0, false, 10, 3, 0, 0);
             hXTip.TipState.VolumePosTheoretical = 0;
             GetPosition(hXTip);
             WriteLog("回原点", msg);
@@ -204,7 +204,7 @@ namespace DriverManager.PrivaVia
                 if (!tip.Enable) continue;
                 // All enabled tips are told to reset first and are then waited on in a second
                 // pass, so their homing moves can run together instead of one after another.
-                msg = p54WlMTxfC?.SOPAReset(tip.TipId, 5000, 2000, 300000, 0, false, 10, 3, 0, 0);
+                msg = soconDevice?.SOPAReset(tip.TipId, 5000, 2000, 300000, 0, false, 10, 3, 0, 0);
                 tip.TipState.VolumePosTheoretical = 0;
                 if (msg != "") strMessageAll.Append(msg);
             }
@@ -213,7 +213,7 @@ namespace DriverManager.PrivaVia
                 if (!tip.Enable) continue;
                 // Each wait is limited to 10000 per tip, and any text it returns is added to the
                 // error result.
-                strMessageAll.Append(p54WlMTxfC?.WaitActionDone(tip.TipId, 10000));
+                strMessageAll.Append(soconDevice?.WaitActionDone(tip.TipId, 10000));
                 GetPosition(tip);
             }
             WriteLog("回原点", strMessageAll.ToString());

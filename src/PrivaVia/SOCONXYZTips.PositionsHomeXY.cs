@@ -29,9 +29,9 @@ namespace DriverManager.PrivaVia
             (from o in hXTips select o.Index * 2 + 1).ToList().ForEach(i => transferAction.Add(i));
             (from o in hXTips select o.Index * 2 + 2).ToList().ForEach(i => transferAction.Add(i));
             //停止机械手动作
-            errorSb.Append(p54WlMTxfC?.Stop(transferAction));
+            errorSb.Append(soconDevice?.Stop(transferAction));
             //等待机械手动作停止完成
-            errorSb.Append(p54WlMTxfC?.WaitActionDone(transferAction, 10000));
+            errorSb.Append(soconDevice?.WaitActionDone(transferAction, 10000));
 
             // Tips are marked inactive whether or not the stop reported errors.
             hXTips.ForEach(o => TransferSetActive(o, false));
@@ -67,7 +67,7 @@ namespace DriverManager.PrivaVia
                     HXAxis hXAxis = GetZHXAxis();
                     // The axis object converts to the controller axis number; a failure here or in
                     // the read returns -1 and leaves the cached position unchanged.
-                    position = p54WlMTxfC.GetPosition(hXAxis.AxisId);
+                    position = soconDevice.GetPosition(hXAxis.AxisId);
                     hXAxis.Position = position; // 更新机械轴位置信息
                     hXAxis.PositionUpdateTime = DateTime.Now;
                     // Timestamp and flag are set together with the position so readers can tell a
@@ -92,7 +92,7 @@ namespace DriverManager.PrivaVia
                 try
                 {
                     HXAxis hXAxis = GetYHXAxis();
-                    position = p54WlMTxfC.GetPosition(hXAxis.AxisId);
+                    position = soconDevice.GetPosition(hXAxis.AxisId);
                     hXAxis.Position = position;
                     hXAxis.PositionUpdateTime = DateTime.Now;
                     hXAxis.IsPositionUpdated = true;
@@ -115,7 +115,7 @@ namespace DriverManager.PrivaVia
                 try
                 {
                     HXAxis hXAxis = GetHXAxis();
-                    position = p54WlMTxfC.GetPosition(hXAxis.AxisId);
+                    position = soconDevice.GetPosition(hXAxis.AxisId);
                     hXAxis.Position = position;
                     hXAxis.PositionUpdateTime = DateTime.Now;
                     hXAxis.IsPositionUpdated = true;
@@ -147,7 +147,7 @@ namespace DriverManager.PrivaVia
 
             // Creep and secondary speeds are one fifth of HomeSpeed; with HomeSpeed 50 both are
             // 10.
-            errmsg.Append(p54WlMTxfC?.Home(
+            errmsg.Append(soconDevice?.Home(
                 hXTipHomeX.AxisId,
                 Convert.ToSingle(hXTipHomeX.HomeParam.HomeSpeed),
                 Convert.ToSingle(hXTipHomeX.HomeParam.HomeSpeed) / 5f,
@@ -162,7 +162,7 @@ namespace DriverManager.PrivaVia
                 64));
             // Waits up to 10000 for the homing action to finish; a timeout comes back as error
             // text rather than an exception.
-            errmsg.Append(p54WlMTxfC?.WaitActionDone(hXTipHomeX.AxisId, 10000));
+            errmsg.Append(soconDevice?.WaitActionDone(hXTipHomeX.AxisId, 10000));
             // The cached position is reset to zero right after homing, before any error check, so
             // a failed home still leaves Position at zero.
             hXTipHomeX.Position = 0f;
@@ -193,8 +193,8 @@ namespace DriverManager.PrivaVia
             }
             float speed = GetGlobalSpeed(hXAxis, speedRatio);
 
-            errmsg.Append(p54WlMTxfC?.MoveAbs(hXAxis.AxisId, position, speed, AlarmSettings.None));
-            errmsg.Append(p54WlMTxfC?.WaitActionDone(hXAxis.AxisId, 10000));
+            errmsg.Append(soconDevice?.MoveAbs(hXAxis.AxisId, position, speed, AlarmSettings.None));
+            errmsg.Append(soconDevice?.WaitActionDone(hXAxis.AxisId, 10000));
             // The cached position is set to the target even when the move or wait reported an
             // error, so it can differ from the real axis until a position read refreshes it.
             hXAxis.Position = position;
@@ -221,7 +221,7 @@ namespace DriverManager.PrivaVia
 
             // The Y homing call takes a different argument layout from X, so values cannot be
             // copied between the two calls position by position.
-            errmsg.Append(p54WlMTxfC?.Home(
+            errmsg.Append(soconDevice?.Home(
                 hXTipHomeY.AxisId,
                 Convert.ToSingle(hXTipHomeY.HomeParam.HomeSpeed),
                 Convert.ToSingle(hXTipHomeY.HomeParam.HomeSpeed) / 5f,
@@ -234,7 +234,7 @@ namespace DriverManager.PrivaVia
                 true,
                 false,
                 64));
-            errmsg.Append(p54WlMTxfC?.WaitActionDone(hXTipHomeY.AxisId, 10000));
+            errmsg.Append(soconDevice?.WaitActionDone(hXTipHomeY.AxisId, 10000));
             hXTipHomeY.Position = 0f;
 
             WriteLog(GlobleResourceLanguage.GetLanguage(4898), errmsg.ToString());
@@ -267,8 +267,8 @@ namespace DriverManager.PrivaVia
             }
             float speed = GetGlobalSpeed(hXAxis, speedRatio);
 
-            errmsg.Append(p54WlMTxfC?.MoveAbs(hXAxis.AxisId, position, speed));
-            errmsg.Append(p54WlMTxfC?.WaitActionDone(hXAxis.AxisId, 10000));
+            errmsg.Append(soconDevice?.MoveAbs(hXAxis.AxisId, position, speed));
+            errmsg.Append(soconDevice?.WaitActionDone(hXAxis.AxisId, 10000));
             hXAxis.Position = position;
 
             WriteLog(GlobleResourceLanguage.GetLanguage(4912), errmsg.ToString());
@@ -303,7 +303,7 @@ namespace DriverManager.PrivaVia
             // Valid only when the list length equals the expected tip-group count and every entry
             // holds exactly TipCount tips; an empty list passes only if that expected count is
             // zero.
-            if (tips.Count != j94WtaN1DE) return false;
+            if (tips.Count != tipsCount) return false;
             var res = tips.TrueForAll(o => o.Count == base.TipCount);
 
             return res;

@@ -29,7 +29,7 @@ namespace DriverManager.PrivaVia
             List<HXTip> SetTipEnable = TipsCollect.Where(n => n.Enable == true).ToList();
             foreach (HXTip item in SetTipEnable)
             {
-                var ret = p54WlMTxfC.SetDispenseEmptyThreshhold(item.TipId, item.DispenseEmptyThreshhold.ToString());
+                var ret = soconDevice.SetDispenseEmptyThreshhold(item.TipId, item.DispenseEmptyThreshhold.ToString());
                 // The loop stops at the first failed command. Tips handled earlier keep the new
                 // threshold, so a false result can leave the tips partly configured.
                 if (ret == null)
@@ -50,7 +50,7 @@ namespace DriverManager.PrivaVia
             // whether enabled or not.
             foreach (HXTip item in TipsCollect)
             {
-                var ret = p54WlMTxfC.SetDispenseBlockThreshhold(item.TipId, item.DispenseBlockThreshhold.ToString());
+                var ret = soconDevice.SetDispenseBlockThreshhold(item.TipId, item.DispenseBlockThreshhold.ToString());
                 if (ret == null)
                 {
                     return false;
@@ -89,7 +89,7 @@ namespace DriverManager.PrivaVia
                         {
                             continue;
                         }
-                        var TipMounted = p54WlMTxfC.CheckTipIsMounted(item.ID);
+                        var TipMounted = soconDevice.CheckTipIsMounted(item.ID);
                     }
                 }
             }
@@ -154,7 +154,7 @@ namespace DriverManager.PrivaVia
                 // iEnable is the largest TipId in TipsCollect, so every enabled tip passes this test.
                 if (item.TipId <= iEnable)
                 {
-                    var p_sb = p54WlMTxfC.InitSOPA(item.TipId, item.MaxVolume);
+                    var p_sb = soconDevice.InitSOPA(item.TipId, item.MaxVolume);
                     if (p_sb == null)
                     {
                         return false;
@@ -183,7 +183,7 @@ namespace DriverManager.PrivaVia
             pStateY.VolumePosTheoretical = 0;    //修正位置数据，供后续验证使用
             // Every argument except the tip id is a fixed value, so all tips are reset with
             // identical parameters.
-            var p_sb = p54WlMTxfC.SOPAReset(pTip.TipId, 5000, 2000, 300000, 0, false, 10, 3, 0, 0);
+            var p_sb = soconDevice.SOPAReset(pTip.TipId, 5000, 2000, 300000, 0, false, 10, 3, 0, 0);
             if (p_sb == null)
             {
                 return false;
@@ -215,7 +215,7 @@ namespace DriverManager.PrivaVia
                 fpAcc = pHomeParam.HomeVm;
                 int iHomeMode = 0;
                 int dCalTime = 30000;
-                var iRes = p54WlMTxfC.InitX(item.TipId, pHomeParam.HomeVh, pHomeParam.HomeVm,
+                var iRes = soconDevice.InitX(item.TipId, pHomeParam.HomeVh, pHomeParam.HomeVm,
                     item.XAxis.DaLiang, pHomeParam.HomeAcc, 1000, 1000, 30000, dCalTime,
                     item.XAxis.ApproachLimitSensor, item.XAxis.ReverseDirection, iHomeMode);
                 if (iRes == null)
@@ -245,7 +245,7 @@ namespace DriverManager.PrivaVia
                   if ((float)ReCalVol == 0.0f)
                   {
                       SOCON.API.Utility.AlarmSettings AlarmSettings = new SOCON.API.Utility.AlarmSettings();
-                      var p_sb = p54WlMTxfC.MoveX(pTip.TipId, Pos, fMaxSpeed, AlarmSettings);
+                      var p_sb = soconDevice.MoveX(pTip.TipId, Pos, fMaxSpeed, AlarmSettings);
                       if (p_sb == null)
                       {
                           return false;
@@ -258,7 +258,7 @@ namespace DriverManager.PrivaVia
                       // This deviation limit applies only to moves that carry a nonzero
                       // recalculated volume.
                       AlarmSettings.DeviationLimit = 200;
-                      var p_sb = p54WlMTxfC.MoveX(pTip.TipId, Pos, fMaxSpeed, AlarmSettings);
+                      var p_sb = soconDevice.MoveX(pTip.TipId, Pos, fMaxSpeed, AlarmSettings);
                       if (p_sb == null)
                       {
                           return false;
@@ -282,7 +282,7 @@ namespace DriverManager.PrivaVia
                 if (item.XAxis == null || item.YAxis == null) continue;
                 HXAxis.HomeParams pHomeParam = item.YAxis.GetHomeParams("0");
                 fpAcc = pHomeParam.HomeVm;
-                var iRes = p54WlMTxfC.InitY(item.TipId, pHomeParam.HomeVh, pHomeParam.HomeVm,
+                var iRes = soconDevice.InitY(item.TipId, pHomeParam.HomeVh, pHomeParam.HomeVm,
                      item.YAxis.DaLiang, 3000, 1000, 1000, item.YAxis.ReverseDirection, 30000,
                     item.YAxis.ApproachLimitSensor, false, 0);
                 if (iRes == null)
@@ -303,7 +303,7 @@ namespace DriverManager.PrivaVia
             pMoveParam[0] = pTip.YAxis.GetMoveParams("Normal");
             {
                 float fMaxSpeed = pMoveParam[0].MaxSpeed;
-                var p_sb = p54WlMTxfC.MoveY(pTip.TipId, Pos, fMaxSpeed);
+                var p_sb = soconDevice.MoveY(pTip.TipId, Pos, fMaxSpeed);
                 if (p_sb == null)
                 {
                     return false;
@@ -322,7 +322,7 @@ namespace DriverManager.PrivaVia
             pMoveParam[0] = pTip.ZAxis.GetMoveParams("Idle");
             {
                 float fMaxSpeed = pMoveParam[0].MaxSpeed;
-                var p_sb = p54WlMTxfC.ZMove(pTip.TipId, Pos, fMaxSpeed);
+                var p_sb = soconDevice.ZMove(pTip.TipId, Pos, fMaxSpeed);
                 if (p_sb == null)
                 {
                     return false;
@@ -345,7 +345,7 @@ namespace DriverManager.PrivaVia
                 if (item.XAxis == null || item.YAxis == null || item.ZAxis == null) continue;
                 HXAxis.HomeParams pHomeParam = item.ZAxis.GetHomeParams("0");
                 fpAcc = pHomeParam.HomeVm;
-                var iRes = p54WlMTxfC.InitZ(item.TipId, pHomeParam.HomeVh, pHomeParam.HomeVm,
+                var iRes = soconDevice.InitZ(item.TipId, pHomeParam.HomeVh, pHomeParam.HomeVm,
                     item.ZAxis.DaLiang, 30000, 0, 1, item.ZAxis.ReverseDirection,
                     false, false, 0);
                 if (iRes == null)
@@ -364,7 +364,7 @@ namespace DriverManager.PrivaVia
             }
             // The stop command takes only the tip id. The axis check decides only whether the
             // command is sent.
-            var p_sb = p54WlMTxfC.Stop(pTip.TipId);
+            var p_sb = soconDevice.Stop(pTip.TipId);
             if (p_sb == null)
             {
                 return false;
@@ -378,7 +378,7 @@ namespace DriverManager.PrivaVia
             {
                 return false;
             }
-            var p_sb = p54WlMTxfC.Stop(pTip.TipId);
+            var p_sb = soconDevice.Stop(pTip.TipId);
             if (p_sb == null)
             {
                 return false;
@@ -392,7 +392,7 @@ namespace DriverManager.PrivaVia
             {
                 return false;
             }
-            var p_sb = p54WlMTxfC.Stop(pTip.TipId);
+            var p_sb = soconDevice.Stop(pTip.TipId);
             if (p_sb == null)
             {
                 return false;
@@ -410,7 +410,7 @@ namespace DriverManager.PrivaVia
             {
                 // The pickup starts from the current positions of all three axes, so the tip must
                 // have X, Y and Z axes, or this throws.
-                var p_sb = p54WlMTxfC.GetDiTi(pTip.TipId, pTip.XAxis.CurPos, pTip.YAxis.CurPos, pTip.ZAxis.CurPos, false, false, false, 10);
+                var p_sb = soconDevice.GetDiTi(pTip.TipId, pTip.XAxis.CurPos, pTip.YAxis.CurPos, pTip.ZAxis.CurPos, false, false, false, 10);
                 if (p_sb == null)
                 {
                     return false;
@@ -418,7 +418,7 @@ namespace DriverManager.PrivaVia
             }
             else if (pTip.TipState.CmdID.Contains("AspirateWaste") && pTip.FinishPoint != 1)
             {
-                var p_sb = p54WlMTxfC.GetDiTi(pTip.TipId, pTip.XAxis.CurPos, pTip.YAxis.CurPos, pTip.ZAxis.CurPos, false, false, false, 10);
+                var p_sb = soconDevice.GetDiTi(pTip.TipId, pTip.XAxis.CurPos, pTip.YAxis.CurPos, pTip.ZAxis.CurPos, false, false, false, 10);
                 if (p_sb == null)
                 {
                     return false;
@@ -426,7 +426,7 @@ namespace DriverManager.PrivaVia
             }
             else if (pTip.TipState.CmdID.Contains("Dispense") && pTip.FinishPoint != 1)
             {
-                var p_sb = p54WlMTxfC.GetDiTi(pTip.TipId, pTip.XAxis.CurPos, pTip.YAxis.CurPos, pTip.ZAxis.CurPos, false, false, false, 10);
+                var p_sb = soconDevice.GetDiTi(pTip.TipId, pTip.XAxis.CurPos, pTip.YAxis.CurPos, pTip.ZAxis.CurPos, false, false, false, 10);
                 if (p_sb == null)
                 {
                     return false;

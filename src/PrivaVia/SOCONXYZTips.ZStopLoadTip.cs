@@ -36,12 +36,12 @@ namespace DriverManager.PrivaVia
             // Each controller call's reply is appended to one buffer, and an empty buffer
             // afterwards is the only success test, so any text returned by any call marks the
             // whole action as failed.
-            ReturnString.Append(p54WlMTxfC?.SCXYZ_Home(zAxis.Name, Convert.ToSingle(zAxis.HomeParam.HomeSpeed),
+            ReturnString.Append(soconDevice?.SCXYZ_Home(zAxis.Name, Convert.ToSingle(zAxis.HomeParam.HomeSpeed),
                              Convert.ToSingle(zAxis.HomeParam.HomeSpeed) * 0.6f, 30000, 100, 40, zAxis.InvertStep, false, true, false, 64));
 
             // Runs after the home move, so the position read back or reset here belongs to the
             // homed axis.
-            ReturnString.Append(p54WlMTxfC?.SCXYZ_HomeCurrentPosition(zAxis.Name, 10000));
+            ReturnString.Append(soconDevice?.SCXYZ_HomeCurrentPosition(zAxis.Name, 10000));
 
             // The cached Z position is set to zero even when the controller returned an error, so
             // a failed home still leaves the cache reading zero.
@@ -141,10 +141,10 @@ namespace DriverManager.PrivaVia
 
             if (ReturnString == null) ReturnString = new StringBuilder();
 
-            ReturnString.Append(p54WlMTxfC?.SCXYZ_Stop(iAxisX));
+            ReturnString.Append(soconDevice?.SCXYZ_Stop(iAxisX));
             // Runs only after the stop command, so the position is taken once the axis has been
             // told to halt.
-            ReturnString.Append(p54WlMTxfC?.SCXYZ_HomeCurrentPosition(iAxisX, 10000));
+            ReturnString.Append(soconDevice?.SCXYZ_HomeCurrentPosition(iAxisX, 10000));
 
             GetXPosition(hXTip);
 
@@ -169,8 +169,8 @@ namespace DriverManager.PrivaVia
 
             if (ReturnString == null) ReturnString = new StringBuilder();
 
-            ReturnString.Append(p54WlMTxfC?.SCXYZ_Stop(iAxisY));
-            ReturnString.Append(p54WlMTxfC?.SCXYZ_HomeCurrentPosition(iAxisY, 10000));
+            ReturnString.Append(soconDevice?.SCXYZ_Stop(iAxisY));
+            ReturnString.Append(soconDevice?.SCXYZ_HomeCurrentPosition(iAxisY, 10000));
 
             GetYPosition(hXTip);
 
@@ -213,8 +213,8 @@ namespace DriverManager.PrivaVia
 
             // Stop comes before the position call so the position reported belongs to a halted
             // axis.
-            ReturnString.Append(p54WlMTxfC?.SCXYZ_Stop(iAxisZ));
-            ReturnString.Append(p54WlMTxfC?.SCXYZ_HomeCurrentPosition(iAxisZ, 10000));
+            ReturnString.Append(soconDevice?.SCXYZ_Stop(iAxisZ));
+            ReturnString.Append(soconDevice?.SCXYZ_HomeCurrentPosition(iAxisZ, 10000));
 
             // Refreshes the cached Z position after the stop.
             GetZPosition(hXTip);
@@ -312,16 +312,16 @@ namespace DriverManager.PrivaVia
 
             // The second position argument is position minus safePos; for example position 80 with
             // safePos 5 gives 75.
-            ReturnString.Append(p54WlMTxfC?.SCXYZ_MoveAbsWaitInPos(ZHxAxis.Name, position, position - safePos, fVels, false, false, false, 0));
+            ReturnString.Append(soconDevice?.SCXYZ_MoveAbsWaitInPos(ZHxAxis.Name, position, position - safePos, fVels, false, false, false, 0));
 
             // The pause happens after the wait-in-position move and before the position calls that
             // follow it.
             Thread.Sleep(xL7WrggIkS);
 
-            ReturnString.Append(p54WlMTxfC?.SCXYZ_HomeCurrentPosition(ZHxAxis.Name, 10000));
+            ReturnString.Append(soconDevice?.SCXYZ_HomeCurrentPosition(ZHxAxis.Name, 10000));
 
             // A second position call is issued using the tip's own name as the axis.
-            ReturnString.Append(p54WlMTxfC?.SCXYZ_HomeCurrentPosition(hXTip.Name, 10000));
+            ReturnString.Append(soconDevice?.SCXYZ_HomeCurrentPosition(hXTip.Name, 10000));
 
             // The cached Z position is updated only when no call returned text, and it is set to
             // safePos rather than to the target position.
@@ -384,13 +384,13 @@ namespace DriverManager.PrivaVia
 
             // X is started without waiting for it to reach position, and Y then waits for its own
             // position, so both axes travel at the same time and only Y's arrival is awaited here.
-            ReturnString.Append(p54WlMTxfC?.SCXYZ_MoveAbs(XHxAxis.Name, positionX, fXVels, default(AlarmSettings)));
+            ReturnString.Append(soconDevice?.SCXYZ_MoveAbs(XHxAxis.Name, positionX, fXVels, default(AlarmSettings)));
 
-            ReturnString.Append(p54WlMTxfC?.SCXYZ_MoveAbsWaitInPos(YHxAxis.Name, positionY, fYVels));
+            ReturnString.Append(soconDevice?.SCXYZ_MoveAbsWaitInPos(YHxAxis.Name, positionY, fYVels));
 
-            ReturnString.Append(p54WlMTxfC?.SCXYZ_HomeCurrentPosition(XHxAxis.Name, 10000));
+            ReturnString.Append(soconDevice?.SCXYZ_HomeCurrentPosition(XHxAxis.Name, 10000));
 
-            ReturnString.Append(p54WlMTxfC?.SCXYZ_HomeCurrentPosition(YHxAxis.Name, 10000));
+            ReturnString.Append(soconDevice?.SCXYZ_HomeCurrentPosition(YHxAxis.Name, 10000));
 
             // Both cached positions are set to their targets even if a call returned an error.
             XHxAxis.CurPos = positionX;

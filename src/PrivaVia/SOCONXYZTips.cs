@@ -16,17 +16,17 @@ namespace DriverManager.PrivaVia
     public partial class SOCONXYZTips : TipsBase
     {
         public static string tipFile;
-        private Thread NOmWCqfnnp;
-        private SCDeviceMA p54WlMTxfC = new SCDeviceMA();
+        private Thread checkThread;
+        private SCDeviceMA soconDevice = new SCDeviceMA();
         private XmlNode m_xmlframe = null;
         private int m_nConnectType = 0;
         private string tipName { get; set; } = "THA1G23653NMX56";
         private string DeviceAddress { get; set; } = @"\Robot\XYZTip";
         private int DevicePort { get; set; } = 4001;
-        private int VNbWZKLnDa = 115200;
+        private int baudRate = 115200;
         private uint TimeFrame = 100 * 1000;
-        private bool PBsWV0EXi6 = false;
-        private int j94WtaN1DE = 0;
+        private bool isCheckRunning = false;
+        private int tipsCount = 0;
         private int oJNWwTCA4b = 0;
         private int Y9jW6y4OLY = 50;
         private int xL7WrggIkS = 50;
@@ -80,21 +80,21 @@ namespace DriverManager.PrivaVia
             LoadVoltageConfig();
             // Runs after LoadConnectSettings so m_nConnectType reflects the XML; the value is cast
             // without range checks.
-            p54WlMTxfC.SetConnectType((e_ConnectType)m_nConnectType);
+            soconDevice.SetConnectType((e_ConnectType)m_nConnectType);
 
-            if (p54WlMTxfC != null)
+            if (soconDevice != null)
             {
                 // Slots 1 and 2 are registered as HW_None_Name and slot 3 as the tip device, in
                 // that order.
-                p54WlMTxfC.UpdateDevice(1, DeviceTypeEnum.HW_None_Name);
+                soconDevice.UpdateDevice(1, DeviceTypeEnum.HW_None_Name);
             }
-            if (p54WlMTxfC != null)
+            if (soconDevice != null)
             {
-                p54WlMTxfC.UpdateDevice(2, DeviceTypeEnum.HW_None_Name);
+                soconDevice.UpdateDevice(2, DeviceTypeEnum.HW_None_Name);
             }
-            if (p54WlMTxfC != null)
+            if (soconDevice != null)
             {
-                p54WlMTxfC.UpdateDevice(3, DeviceTypeEnum.HW_Tips_Name);
+                soconDevice.UpdateDevice(3, DeviceTypeEnum.HW_Tips_Name);
             }
         }
 
@@ -245,47 +245,47 @@ namespace DriverManager.PrivaVia
 
         private int InitSOPA(int id, float speed)
         {
-            return Result(p54WlMTxfC?.InitSOPA(id, speed));
+            return Result(soconDevice?.InitSOPA(id, speed));
         }
 
         private int SOPAReset(int id, float position, float speed, float startSpeed, float acc, bool check, float p6, float p7, float p8, int mode)
         {
-            return Result(p54WlMTxfC?.SOPAReset(id, position, speed, startSpeed, acc, check, p6, p7, p8, mode));
+            return Result(soconDevice?.SOPAReset(id, position, speed, startSpeed, acc, check, p6, p7, p8, mode));
         }
 
         private int AspirateSOCA(int id, float vol, float maxSpeed, float startSpeed, float acc, bool foam, bool empty, bool block, float emptyValue, float blockValue, float foamValue, int levelMode, float probeSpeed, int id1, int timeout, float p15, float vLimit)
         {
-            return Result(p54WlMTxfC?.AspirateSOCA(id, vol, maxSpeed, startSpeed, acc, foam, empty, block, emptyValue, blockValue, foamValue, levelMode, probeSpeed, id1, timeout, p15, vLimit));
+            return Result(soconDevice?.AspirateSOCA(id, vol, maxSpeed, startSpeed, acc, foam, empty, block, emptyValue, blockValue, foamValue, levelMode, probeSpeed, id1, timeout, p15, vLimit));
         }
 
         private int Aspirate(int id, float vol, float maxSpeed, float startSpeed, float acc, bool p5, bool empty, bool block, float emptyValue, int p9, int timeout, float blockValue, float p12)
         {
-            return Result(p54WlMTxfC?.AspirateSOCA(id, vol, maxSpeed, startSpeed, acc, p5, empty, block, emptyValue, p9, timeout, blockValue, p12));
+            return Result(soconDevice?.AspirateSOCA(id, vol, maxSpeed, startSpeed, acc, p5, empty, block, emptyValue, p9, timeout, blockValue, p12));
         }
 
         private int WaitActionDone(int id, int timeout)
         {
-            return Result(p54WlMTxfC?.WaitActionDone(id, timeout));
+            return Result(soconDevice?.WaitActionDone(id, timeout));
         }
 
         private int Move(int id, float position, float speed, string axis)
         {
-            return Result(p54WlMTxfC?.Move(id, position, speed, axis));
+            return Result(soconDevice?.Move(id, position, speed, axis));
         }
 
         private int SetAspirateEmptyThreshhold(int id, string value)
         {
-            return Result(p54WlMTxfC?.SetCerrParEmpty(id, value));
+            return Result(soconDevice?.SetCerrParEmpty(id, value));
         }
 
         private int SetAspirateBlockThreshhold(int id, string value)
         {
-            return Result(p54WlMTxfC?.SetCerrParSuckPress(id, value));
+            return Result(soconDevice?.SetCerrParSuckPress(id, value));
         }
 
         private int SetAspirateFoamThreshhold(int id, string value)
         {
-            return Result(p54WlMTxfC?.SetCerrParFoam(id, value));
+            return Result(soconDevice?.SetCerrParFoam(id, value));
         }
     }
 }
