@@ -152,25 +152,21 @@ namespace DriverManager.PrivaVia
                 return;
             }
             XmlNode xmlNode = m_xmlframe.SelectSingleNode("ConnectType");
-            bool flag = xmlNode != null;
-            if (flag)
+            if (xmlNode != null)
             {
                 string innerText = xmlNode.InnerText.Trim();
                 // On a parse failure TryParse sets m_nConnectType to 0, which selects the TCP
                 // branch below.
                 int.TryParse(innerText, out this.m_nConnectType);
             }
-            bool flag2 = this.m_nConnectType == 0;
-            if (flag2)
+            if (this.m_nConnectType == 0)
             {
                 // With connect type 0, the TCPAddress text is stored in tipName, not
                 // DeviceAddress.
                 xmlNode = m_xmlframe.SelectSingleNode("TCPAddress");
-                bool flag3 = xmlNode != null;
-                if (flag3)
+                if (xmlNode != null)
                 {
-                    string innerText2 = xmlNode.InnerText.Trim();
-                    tipName = innerText2;
+                    tipName = xmlNode.InnerText.Trim();
                 }
             }
             else
@@ -178,20 +174,16 @@ namespace DriverManager.PrivaVia
                 // For any nonzero type, CleanFrame supplies DeviceAddress and Height supplies
                 // DevicePort.
                 xmlNode = m_xmlframe.SelectSingleNode("CleanFrame");
-                bool flag4 = xmlNode != null;
-                if (flag4)
+                if (xmlNode != null)
                 {
-                    string innerText3 = xmlNode.InnerText.Trim();
-                    DeviceAddress = innerText3;
+                    DeviceAddress = xmlNode.InnerText.Trim();
                 }
                 xmlNode = m_xmlframe.SelectSingleNode("Height");
-                bool flag5 = xmlNode != null;
-                if (flag5)
+                if (xmlNode != null)
                 {
-                    string innerText4 = xmlNode.InnerText.Trim();
                     // Convert.ToInt32 throws on non-numeric or overflowing text, unlike the
                     // TryParse above, which aborts construction.
-                    DevicePort = Convert.ToInt32(innerText4);
+                    DevicePort = Convert.ToInt32(xmlNode.InnerText.Trim());
                 }
             }
         }
