@@ -338,7 +338,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             }
             else
             {
-                ret = (object)soconDevice.GetZAxisLiquidPosE(hXTip.TipId);
+                ret = soconDevice.GetZAxisLiquidPosE(hXTip.TipId);
             }
             // A reply that fails to parse, or a null reply, leaves value at 0. This still returns
             // 0.

@@ -89,9 +89,9 @@ namespace DriverManager.HXTip_SOCON_SCM4
                 {
                     // Network mode first checks the machine's own connectivity, then pings the
                     // device, before creating or reusing the device object.
-                    var flag = VelroTec.NativeMethods.InternetGetConnectedState(out int dwFlag, 0) ? VelroTec.NativeMethods.CheckNetStatus(GetIPAddress()) : false;
+                    var isReachable = VelroTec.NativeMethods.InternetGetConnectedState(out int dwFlag, 0) ? VelroTec.NativeMethods.CheckNetStatus(GetIPAddress()) : false;
 
-                    if (flag)
+                    if (isReachable)
                     {
                         if (soconDevice == null)
                         {
@@ -144,8 +144,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
         {
             IsRunning = false;
             IsStop = false;
-            bool open = conType == 0;
-            if (open)
+            if (conType == 0)
             {
                 soconDevice?.ClosePort();
             }

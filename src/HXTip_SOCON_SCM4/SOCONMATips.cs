@@ -26,7 +26,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
             {
                 // Item(0) gives null when there is no "Info" node. The reads below then get a null
                 // node, and the null check only guards the loop.
-                XmlNode configInfoNode = (XmlNode)this.xmlNode_Info.SelectNodes("Info").Item(0);
+                XmlNode configInfoNode = this.xmlNode_Info.SelectNodes("Info").Item(0);
                 // Convert.ToInt32 throws on text that is not an integer, unlike the TryParse calls
                 // further down. A bad count therefore stops every tip and axis from loading.
                 this.tipsCount = Convert.ToInt32(this.PickXmlNodeValue(configInfoNode, "TipsCount", string.Empty));
@@ -189,7 +189,7 @@ namespace DriverManager.HXTip_SOCON_SCM4
 
                 // The same node variable is reused for "Para". A missing "Para" node behaves like
                 // a missing "Info" node: no axes are added.
-                configInfoNode = (XmlNode)this.xmlNode_Info.SelectNodes("Para").Item(0);
+                configInfoNode = this.xmlNode_Info.SelectNodes("Para").Item(0);
                 // Like TipsCount, a non-integer ParaCount throws and no axes load.
                 this.checkConnectSleepTimes = Convert.ToInt32(this.PickXmlNodeValue(configInfoNode, "ParaCount", string.Empty));
                 if (configInfoNode != null)
