@@ -49,7 +49,7 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
         }
 
         private Thread ctrlCyn;
-        private long vaildMdbsCn = 0;
+        private long pendingWrites = 0;
         private object mbsLock = new object();
 
         private Dictionary<int, string> lastStatusDic = new Dictionary<int, string>();
@@ -71,7 +71,7 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
         /// </summary> 
         private AmsamotionDAQDriverBus()
         {
-            this.vaildMdbsCn = 0;
+            this.pendingWrites = 0;
             this.mbsLock = new object();
             this.lastStatusDic = new Dictionary<int, string>();
         }
@@ -81,7 +81,7 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
             this.DeviceName = deviceName;
             this.BusId = 0;
             iConnecter = null;
-            this.vaildMdbsCn = 0;
+            this.pendingWrites = 0;
             this.mbsLock = new object();
             this.lockObj = new object();
             this.lastStatusDic = new Dictionary<int, string>();
@@ -333,9 +333,9 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
         {
             int iDateLen = 0;
 
-            // Writers raise vaildMdbsCn before taking mbsLock, so a reader waits here until no
+            // Writers raise pendingWrites before taking mbsLock, so a reader waits here until no
             // write is pending. Writes therefore get the bus ahead of queued reads.
-            while (Interlocked.Read(ref this.vaildMdbsCn) > 0)
+            while (Interlocked.Read(ref this.pendingWrites) > 0)
                 Thread.Sleep(10);
 
             lock (this.mbsLock)
@@ -390,9 +390,9 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
         {
             int iDateLen = 0;
 
-            // Raised before the lock and lowered in finally, so readers spinning on vaildMdbsCn
+            // Raised before the lock and lowered in finally, so readers spinning on pendingWrites
             // hold back until this write has finished or failed.
-            Interlocked.Increment(ref this.vaildMdbsCn);
+            Interlocked.Increment(ref this.pendingWrites);
 
             lock (this.mbsLock)
             {
@@ -437,7 +437,7 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
                 }
                 finally
                 {
-                    Interlocked.Decrement(ref this.vaildMdbsCn);
+                    Interlocked.Decrement(ref this.pendingWrites);
                 }
             }
 
@@ -453,7 +453,7 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
         {
             int iDateLen = 0;
 
-            while (Interlocked.Read(ref this.vaildMdbsCn) > 0)
+            while (Interlocked.Read(ref this.pendingWrites) > 0)
                 Thread.Sleep(10);
 
             lock (this.mbsLock)
@@ -502,7 +502,7 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
         {
             int iDateLen = 0;
 
-            while (Interlocked.Read(ref this.vaildMdbsCn) > 0)
+            while (Interlocked.Read(ref this.pendingWrites) > 0)
                 Thread.Sleep(10);
 
             lock (this.mbsLock)
@@ -553,7 +553,7 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
         {
             int iDateLen = 0;
 
-            while (Interlocked.Read(ref this.vaildMdbsCn) > 0)
+            while (Interlocked.Read(ref this.pendingWrites) > 0)
                 Thread.Sleep(10);
 
             lock (this.mbsLock)
@@ -619,7 +619,7 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
         {
             int iDateLen = 0;
 
-            while (Interlocked.Read(ref this.vaildMdbsCn) > 0)
+            while (Interlocked.Read(ref this.pendingWrites) > 0)
                 Thread.Sleep(10);
 
             lock (this.mbsLock)
@@ -670,7 +670,7 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
         {
             int iDateLen = 0;
 
-            while (Interlocked.Read(ref this.vaildMdbsCn) > 0)
+            while (Interlocked.Read(ref this.pendingWrites) > 0)
                 Thread.Sleep(10);
 
             lock (this.mbsLock)
@@ -766,7 +766,7 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
 
             // Same write-priority counter as in WriteCoil. The finally below must always run, or
             // every reader would spin forever.
-            Interlocked.Increment(ref this.vaildMdbsCn);
+            Interlocked.Increment(ref this.pendingWrites);
 
             lock (this.mbsLock)
             {
@@ -811,7 +811,7 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
                 }
                 finally
                 {
-                    Interlocked.Decrement(ref this.vaildMdbsCn);
+                    Interlocked.Decrement(ref this.pendingWrites);
                 }
             }
 

@@ -46,7 +46,7 @@ namespace DriverManager.HXGripper_HC
 
         private Thread updateStatusThread;
 
-        private long task_cycle_tick_cnt_ = 0L;
+        private long pendingWrites = 0L;
 
         private object updateStatusLockObj = new object();
 
@@ -484,7 +484,7 @@ namespace DriverManager.HXGripper_HC
             int result;
             // Reads spin here while any write is pending, so a queued write gets the lock ahead of
             // a waiting read.
-            while (Interlocked.Read(ref task_cycle_tick_cnt_) > 0L)
+            while (Interlocked.Read(ref pendingWrites) > 0L)
             {
                 Thread.Sleep(10);
             }
@@ -551,7 +551,7 @@ namespace DriverManager.HXGripper_HC
             ushort[] siData = null;
 
             // 等待写操作完成，用于防止读写操作冲突
-            while (Interlocked.Read(ref task_cycle_tick_cnt_) > 0L)
+            while (Interlocked.Read(ref pendingWrites) > 0L)
             {
                 Thread.Sleep(10);
             }
@@ -640,7 +640,7 @@ namespace DriverManager.HXGripper_HC
         {
             // The counter is raised before taking the lock. It stays raised for the whole write,
             // including the early return -1, because of the finally block.
-            Interlocked.Increment(ref task_cycle_tick_cnt_);
+            Interlocked.Increment(ref pendingWrites);
             lock (updateStatusLockObj)
             {
                 try
@@ -683,7 +683,7 @@ namespace DriverManager.HXGripper_HC
                 }
                 finally
                 {
-                    Interlocked.Decrement(ref task_cycle_tick_cnt_);
+                    Interlocked.Decrement(ref pendingWrites);
                 }
             }
         }

@@ -82,7 +82,7 @@ namespace DriverManager.HXGripper_RM
         /// <summary>
         /// 等待中的写操作计数
         /// </summary>
-        long lockTimestamp = 0;
+        long pendingWrites = 0;
 
         /// <summary>
         /// 锁
@@ -166,7 +166,7 @@ namespace DriverManager.HXGripper_RM
             siteId = 1;
             Port = 502;
             AxisCollect = new ObservableCollection<HXAxis>();
-            lockTimestamp = 0;
+            pendingWrites = 0;
             writeLockObj = new object();
             driveStatusDic = new Dictionary<int, float[]>();
         }
@@ -186,7 +186,7 @@ namespace DriverManager.HXGripper_RM
             siteId = 1;
             Port = 502;
             AxisCollect = new ObservableCollection<HXAxis>();
-            lockTimestamp = 0;
+            pendingWrites = 0;
             writeLockObj = new object();
             driveStatusDic = new Dictionary<int, float[]>();
             DeviceName = deviceName;
@@ -526,14 +526,14 @@ namespace DriverManager.HXGripper_RM
         /// <returns></returns>
         private int ReadDiscretss(int slaveAddress, int startAddress, int numberOfPoints, out bool[] discretss)
         {
-            // Reads give way to writes. lockTimestamp counts writes that are waiting or running,
+            // Reads give way to writes. pendingWrites counts writes that are waiting or running,
             // and a reader spins here until it is zero, so the background poll cannot keep taking
             // writeLockObj ahead of a motion command.
-            bool useLock = Interlocked.Read(ref lockTimestamp) > 0;
+            bool useLock = Interlocked.Read(ref pendingWrites) > 0;
             while (useLock)
             {
                 Thread.Sleep(10);
-                useLock = Interlocked.Read(ref lockTimestamp) > 0;
+                useLock = Interlocked.Read(ref pendingWrites) > 0;
             }
             object lockObj = writeLockObj;
             bool lockTaken = false;
@@ -609,7 +609,7 @@ namespace DriverManager.HXGripper_RM
             // The count goes up before the lock is requested, so readers already see a pending
             // write while this thread waits for the monitor. The inner finally brings it back down
             // on every path.
-            Interlocked.Increment(ref lockTimestamp);
+            Interlocked.Increment(ref pendingWrites);
             object lockObj = writeLockObj;
             bool lockTaken = false;
             try
@@ -666,7 +666,7 @@ namespace DriverManager.HXGripper_RM
                 }
                 finally
                 {
-                    Interlocked.Decrement(ref lockTimestamp);
+                    Interlocked.Decrement(ref pendingWrites);
                 }
             }
             finally
@@ -685,11 +685,11 @@ namespace DriverManager.HXGripper_RM
         /// <returns></returns>
         private int ReadRMRegisters(int slaveAddress, int startAddress, int numberOfPoints, out int value)
         {
-            bool useLock = Interlocked.Read(ref lockTimestamp) > 0;
+            bool useLock = Interlocked.Read(ref pendingWrites) > 0;
             while (useLock)
             {
                 Thread.Sleep(10);
-                useLock = Interlocked.Read(ref lockTimestamp) > 0;
+                useLock = Interlocked.Read(ref pendingWrites) > 0;
             }
             object lockObj = writeLockObj;
             bool lockTaken = false;
@@ -757,11 +757,11 @@ namespace DriverManager.HXGripper_RM
         /// <returns></returns>
         private int ReadRMRegisters_ReadHoldingRegisters(int slaveAddress, int startAddress, int numberOfPoints, out int value)
         {
-            bool useLock = Interlocked.Read(ref lockTimestamp) > 0;
+            bool useLock = Interlocked.Read(ref pendingWrites) > 0;
             while (useLock)
             {
                 Thread.Sleep(10);
-                useLock = Interlocked.Read(ref lockTimestamp) > 0;
+                useLock = Interlocked.Read(ref pendingWrites) > 0;
             }
             object lockObj = writeLockObj;
             bool lockTaken = false;
@@ -829,11 +829,11 @@ namespace DriverManager.HXGripper_RM
         /// <returns></returns>
         private int ReadRMRegistersRaw(int slaveAddress, int startAddress, int numberOfPoints, out ushort[] value)
         {
-            bool useLock = Interlocked.Read(ref lockTimestamp) > 0;
+            bool useLock = Interlocked.Read(ref pendingWrites) > 0;
             while (useLock)
             {
                 Thread.Sleep(10);
-                useLock = Interlocked.Read(ref lockTimestamp) > 0;
+                useLock = Interlocked.Read(ref pendingWrites) > 0;
             }
             object lockObj = writeLockObj;
             bool lockTaken = false;
@@ -923,7 +923,7 @@ namespace DriverManager.HXGripper_RM
         /// <returns></returns>
         private int WriteSingleRMRegister(int slaveAddress, int startAddress, ushort value)
         {
-            Interlocked.Increment(ref lockTimestamp);
+            Interlocked.Increment(ref pendingWrites);
             object lockObj = writeLockObj;
             bool lockTaken = false;
             try
@@ -980,7 +980,7 @@ namespace DriverManager.HXGripper_RM
                 }
                 finally
                 {
-                    Interlocked.Decrement(ref lockTimestamp);
+                    Interlocked.Decrement(ref pendingWrites);
                 }
             }
             finally
@@ -998,7 +998,7 @@ namespace DriverManager.HXGripper_RM
         /// <returns></returns>
         private int WriteRMRegisters(int slaveAddress, int startAddress, ushort[] value)
         {
-            Interlocked.Increment(ref lockTimestamp);
+            Interlocked.Increment(ref pendingWrites);
             object lockObj = writeLockObj;
             bool lockTaken = false;
             try
@@ -1055,7 +1055,7 @@ namespace DriverManager.HXGripper_RM
                 }
                 finally
                 {
-                    Interlocked.Decrement(ref lockTimestamp);
+                    Interlocked.Decrement(ref pendingWrites);
                 }
             }
             finally

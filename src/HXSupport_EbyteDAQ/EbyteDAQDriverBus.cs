@@ -29,7 +29,7 @@ namespace DriverManager.HXSupport_EbyteDAQ
 
 		private Thread threadCheckInputStatus;
 
-		private long modbusFaultCounter;
+		private long pendingWrites;
 		private object modbus_lockObject;
 		private Dictionary<int, string> ioErrorNumberDict;
 
@@ -68,7 +68,7 @@ namespace DriverManager.HXSupport_EbyteDAQ
 			_DOsCollect = new ObservableCollection<HXDO>();
 			_AIsCollect = new ObservableCollection<HXAI>();
 
-			modbusFaultCounter = 0;
+			pendingWrites = 0;
 			modbus_lockObject = new object();
 			ioErrorNumberDict = new Dictionary<int, string>();
 
@@ -94,7 +94,7 @@ namespace DriverManager.HXSupport_EbyteDAQ
 			_DOsCollect = new ObservableCollection<HXDO>();
 			_AIsCollect = new ObservableCollection<HXAI>();
 
-			modbusFaultCounter = 0;
+			pendingWrites = 0;
 			modbus_lockObject = new object();
 			ioErrorNumberDict = new Dictionary<int, string>();
 
@@ -365,9 +365,9 @@ namespace DriverManager.HXSupport_EbyteDAQ
 
 		private int ReadCoils(int slaveAddress, int startAddress, int count, out bool[] values)
 		{
-			// Writers raise modbusFaultCounter before taking the lock, so readers wait here and a
+			// Writers raise pendingWrites before taking the lock, so readers wait here and a
 			// pending write gets the bus ahead of the next poll.
-			while (Interlocked.Read(ref modbusFaultCounter) > 0)
+			while (Interlocked.Read(ref pendingWrites) > 0)
 				Thread.Sleep(10);
 
 			lock (modbus_lockObject)
@@ -417,7 +417,7 @@ namespace DriverManager.HXSupport_EbyteDAQ
 		{
 			// Raised before the lock and lowered in finally, so waiting readers resume even when
 			// the write throws or returns early.
-			Interlocked.Increment(ref modbusFaultCounter);
+			Interlocked.Increment(ref pendingWrites);
 			lock (modbus_lockObject)
 			{
 				try
@@ -461,14 +461,14 @@ namespace DriverManager.HXSupport_EbyteDAQ
 				}
 				finally
 				{
-					Interlocked.Decrement(ref modbusFaultCounter);
+					Interlocked.Decrement(ref pendingWrites);
 				}
 			}
 		}
 
 		private int ReadInputs(int slaveAddress, int startAddress, int count, out bool[] values)
 		{
-			while (Interlocked.Read(ref modbusFaultCounter) > 0)
+			while (Interlocked.Read(ref pendingWrites) > 0)
 				Thread.Sleep(10);
 
 			lock (modbus_lockObject)
@@ -510,7 +510,7 @@ namespace DriverManager.HXSupport_EbyteDAQ
 
 		private int ReadInputRegistersInt(int slaveAddress, int startAddress, int count, out int value)
 		{
-			while (Interlocked.Read(ref modbusFaultCounter) > 0)
+			while (Interlocked.Read(ref pendingWrites) > 0)
 				Thread.Sleep(10);
 
 			lock (modbus_lockObject)
@@ -553,7 +553,7 @@ namespace DriverManager.HXSupport_EbyteDAQ
 
 		private int ReadInputRegisters(int slaveAddress, int startAddress, int count, out ushort[] values)
 		{
-			while (Interlocked.Read(ref modbusFaultCounter) > 0)
+			while (Interlocked.Read(ref pendingWrites) > 0)
 				Thread.Sleep(10);
 
 			lock (modbus_lockObject)
@@ -605,7 +605,7 @@ namespace DriverManager.HXSupport_EbyteDAQ
 
 		private int ReadHoldingRegistersInt(int slaveAddress, int startAddress, int count, out int value)
 		{
-			while (Interlocked.Read(ref modbusFaultCounter) > 0)
+			while (Interlocked.Read(ref pendingWrites) > 0)
 				Thread.Sleep(10);
 
 			lock (modbus_lockObject)
@@ -648,7 +648,7 @@ namespace DriverManager.HXSupport_EbyteDAQ
 
 		private int ReadHoldingRegisters(int slaveAddress, int startAddress, int count, out ushort[] values)
 		{
-			while (Interlocked.Read(ref modbusFaultCounter) > 0)
+			while (Interlocked.Read(ref pendingWrites) > 0)
 				Thread.Sleep(10);
 
 			lock (modbus_lockObject)
@@ -700,7 +700,7 @@ namespace DriverManager.HXSupport_EbyteDAQ
 
 		public int WriteSingleRegister(int slaveAddress, int startAddress, ushort data)
 		{
-			Interlocked.Increment(ref modbusFaultCounter);
+			Interlocked.Increment(ref pendingWrites);
 			lock (modbus_lockObject)
 			{
 				try
@@ -744,14 +744,14 @@ namespace DriverManager.HXSupport_EbyteDAQ
 				}
 				finally
 				{
-					Interlocked.Decrement(ref modbusFaultCounter);
+					Interlocked.Decrement(ref pendingWrites);
 				}
 			}
 		}
 
 		private int WriteMultipleRegisters(int slaveAddress, int startAddress, ushort[] values)
 		{
-			Interlocked.Increment(ref modbusFaultCounter);
+			Interlocked.Increment(ref pendingWrites);
 			lock (modbus_lockObject)
 			{
 				try
@@ -795,7 +795,7 @@ namespace DriverManager.HXSupport_EbyteDAQ
 				}
 				finally
 				{
-					Interlocked.Decrement(ref modbusFaultCounter);
+					Interlocked.Decrement(ref pendingWrites);
 				}
 			}
 		}
