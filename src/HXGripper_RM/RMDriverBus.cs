@@ -32,7 +32,7 @@ namespace DriverManager.HXGripper_RM
         /// <summary>
         /// 节点
         /// </summary>
-        private XmlNode xmlNodeNoUse;
+        private XmlNode paramNode;
 
         /// <summary>
         /// 总线号
@@ -145,7 +145,7 @@ namespace DriverManager.HXGripper_RM
         /// <summary>
         /// 状态查询是否运行
         /// </summary>
-        bool locnetStatus = false;
+        bool isCheckRunning = false;
 
         /// <summary>
         /// 上次重连时间戳
@@ -158,7 +158,7 @@ namespace DriverManager.HXGripper_RM
         private RMDriverBus()
         {
             mc = null;
-            xmlNodeNoUse = null;
+            paramNode = null;
             master = null;
             PortParam = "COM3";
             IP = "127.0.0.1";
@@ -178,7 +178,7 @@ namespace DriverManager.HXGripper_RM
         public RMDriverBus(string deviceName)
         {
             mc = null;
-            xmlNodeNoUse = null;
+            paramNode = null;
             master = null;
             PortParam = "COM3";
             IP = "127.0.0.1";
@@ -190,11 +190,11 @@ namespace DriverManager.HXGripper_RM
             writeLockObj = new object();
             driveStatusDic = new Dictionary<int, float[]>();
             DeviceName = deviceName;
-            var st = (SoftwareInformation)DBAccessor.GetAvailableSoftwareInformation();
+            var st = DBAccessor.GetAvailableSoftwareInformation();
             // Overwrites the static path for every instance. The folder name is the device number,
             // followed by _serial when a serial number is set.
             axisFile = AppDomain.CurrentDomain.BaseDirectory + "Setting/DriverSet/" + st.software_device_number + (string.IsNullOrEmpty(st.serial_number) ? string.Empty : String.Concat("_", st.serial_number)) + "/RmDriverBus.xml";
-            xmlNodeNoUse = LoadConfig(deviceName);
+            paramNode = LoadConfig(deviceName);
             LoadPortParam();
             GetConfig(axisFile);
         }
@@ -261,18 +261,18 @@ namespace DriverManager.HXGripper_RM
         /// </summary>
         private void LoadPortParam()
         {
-            if (xmlNodeNoUse == null) return;
+            if (paramNode == null) return;
             XmlNode node;
             bool flag;
 
-            node = xmlNodeNoUse.SelectSingleNode("CardId");
+            node = paramNode.SelectSingleNode("CardId");
             flag = node != null;
             if (flag)
             {
                 // If the value does not parse, TryParse sets BusId to 0.
                 int.TryParse(node.InnerXml.Trim(), out BusId);
             }
-            node = xmlNodeNoUse.SelectSingleNode("PortParam");
+            node = paramNode.SelectSingleNode("PortParam");
             flag = node != null;
             string text;
             if (flag)
@@ -284,7 +284,7 @@ namespace DriverManager.HXGripper_RM
                 text = string.Empty;
             }
             PortParam = text;
-            node = xmlNodeNoUse.SelectSingleNode("IP");
+            node = paramNode.SelectSingleNode("IP");
             flag = node != null;
             if (flag)
             {
@@ -295,7 +295,7 @@ namespace DriverManager.HXGripper_RM
                 text = string.Empty;
             }
             IP = text;
-            node = xmlNodeNoUse.SelectSingleNode("Port");
+            node = paramNode.SelectSingleNode("Port");
             flag = node != null;
             if (!flag) return;
             // A non-numeric Port throws here and stops the constructor.
@@ -310,7 +310,7 @@ namespace DriverManager.HXGripper_RM
         {
             try
             {
-                var axisList = xmlNodeNoUse.SelectSingleNode("AxisList");
+                var axisList = paramNode.SelectSingleNode("AxisList");
                 // If the count is missing or not a number, Convert throws, and the catch leaves
                 // the axis list empty. The same happens when there is no Param node.
                 axisCount = Convert.ToInt32(GetXmlSubNodeValue(axisList, "count", string.Empty));
@@ -467,7 +467,7 @@ namespace DriverManager.HXGripper_RM
         /// </summary>
         /// <param name="value"></param>
         /// <returns></returns>
-        private int ModbusWrite(ushort[] value)
+        private int RegistersToInt(ushort[] value)
         {
             // Turns the registers into an int. One register is read as a signed 16-bit value, so
             // 0xFFFF gives -1. With two registers the first is the high word: [0x0001, 0x0002]
@@ -709,7 +709,7 @@ namespace DriverManager.HXGripper_RM
                     {
                         if (!Connected) return -1;
                         var ushorts = master.modbusMaster.ReadInputRegisters((byte)slaveAddress, (ushort)startAddress, (ushort)numberOfPoints);
-                        value = ModbusWrite(ushorts);
+                        value = RegistersToInt(ushorts);
                         Thread.Sleep(100);
                         res = 0;
                     }
@@ -781,7 +781,7 @@ namespace DriverManager.HXGripper_RM
                     {
                         if (!Connected) return -1;
                         var ushorts = master.modbusMaster.ReadHoldingRegisters((byte)slaveAddress, (ushort)startAddress, (ushort)numberOfPoints);
-                        value = ModbusWrite(ushorts);
+                        value = RegistersToInt(ushorts);
                         Thread.Sleep(100);
                         res = 0;
                     }
@@ -1089,7 +1089,7 @@ namespace DriverManager.HXGripper_RM
         /// <returns></returns>
         private int WriteRMRegisters(int slaveAddress, int startAddress, int value)
         {
-            // High word first, the mirror of ModbusWrite. For example, 1500 is sent as [0x0000,
+            // High word first, the mirror of RegistersToInt. For example, 1500 is sent as [0x0000,
             // 0x05DC] and -1 as [0xFFFF, 0xFFFF].
             ushort[] wValue = new ushort[2];
             byte[] buffer = BitConverter.GetBytes(value);
@@ -1551,9 +1551,9 @@ namespace DriverManager.HXGripper_RM
 
                 // The flag guards against a second start, so at most one poll thread runs per
                 // instance.
-                if (!locnetStatus)
+                if (!isCheckRunning)
                 {
-                    locnetStatus = true;
+                    isCheckRunning = true;
                     checkStatusThread = new Thread(CheckAxisStatusInfo);
                     checkStatusThread.IsBackground = true;
                     checkStatusThread.Start();
@@ -1580,7 +1580,7 @@ namespace DriverManager.HXGripper_RM
                 int timeIn = 0;
                 // The poll loop sees the cleared flag on its next cycle. The wait is about 1 s,
                 // and after that Abort is called on every 100 ms pass while the thread is alive.
-                locnetStatus = false;
+                isCheckRunning = false;
                 bool result = checkStatusThread != null;
                 if (result)
                 {
@@ -1608,7 +1608,7 @@ namespace DriverManager.HXGripper_RM
         private void CheckAxisStatusInfo()
         {
             int status = 0;
-            while (locnetStatus)
+            while (isCheckRunning)
             {
                 foreach (var axis in AxisCollect)
                 {
