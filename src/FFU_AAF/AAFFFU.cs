@@ -27,7 +27,7 @@ namespace DriverManager.FFU_AAF
         private byte[] _dataBytes = new byte[0];
         private string _ack = string.Empty;
         private bool _isReceived = false;
-        private byte[] _sendData = new byte[0];
+        private byte[] _replyData = new byte[0];
         private AutoResetEvent _resetEvent = new AutoResetEvent(false);
         private TcpClientHelper _client;
         private float _zero_speed_min = 16f;
@@ -64,7 +64,7 @@ namespace DriverManager.FFU_AAF
         /// 加载配置文件- IP & ID
         /// </summary>
         /// <returns></returns>
-        private XmlNode LoadConfig(string b)
+        private XmlNode LoadConfig(string deviceName)
         {
             // This returns null if the file is missing, if no Device element has this DeviceName,
             // or if that element has no Parameter child.
@@ -73,10 +73,10 @@ namespace DriverManager.FFU_AAF
                 string text = GetReaderText(tipFile);
                 XmlDocument xmlDocument = new XmlDocument();
                 xmlDocument.LoadXml(text);
-                XmlNode xmlNode = xmlDocument.SelectSingleNode("AAFFFUConfig/Device[@DeviceName='" + b + "']");
+                XmlNode xmlNode = xmlDocument.SelectSingleNode("AAFFFUConfig/Device[@DeviceName='" + deviceName + "']");
                 if (xmlNode != null)
                 {
-                    XmlNode xmlNode2 = (XmlNode)xmlNode.SelectSingleNode("Parameter");
+                    XmlNode xmlNode2 = xmlNode.SelectSingleNode("Parameter");
                     return xmlNode2;
                 }
             }
@@ -110,7 +110,7 @@ namespace DriverManager.FFU_AAF
             if (node == null || node.Attributes[name] == null)
                 result = @default;
             else
-                result = ((XmlNode)node.Attributes[name]).Value.Trim();
+                result = node.Attributes[name].Value.Trim();
             return result;
         }
 
@@ -118,17 +118,17 @@ namespace DriverManager.FFU_AAF
         {
             if (_childNodeFFU == null)
                 return;
-            XmlNode xmlNode2 = (XmlNode)_childNodeFFU.SelectSingleNode("ID");
-            if (xmlNode2 != null)
-                ID = int.Parse(xmlNode2.InnerXml.Trim());
+            XmlNode idNode = _childNodeFFU.SelectSingleNode("ID");
+            if (idNode != null)
+                ID = int.Parse(idNode.InnerXml.Trim());
 
-            XmlNode xmlNode = (XmlNode)_childNodeFFU.SelectSingleNode("IP");
-            if (xmlNode != null)
-                IP = xmlNode.InnerXml.Trim();
+            XmlNode ipNode = _childNodeFFU.SelectSingleNode("IP");
+            if (ipNode != null)
+                IP = ipNode.InnerXml.Trim();
 
-            XmlNode xmlNode3 = (XmlNode)_childNodeFFU.SelectSingleNode("SpeedMaxValue");
-            if (xmlNode3 != null)
-                SpeedMax = float.Parse(xmlNode3.InnerXml.Trim());
+            XmlNode speedMaxNode = _childNodeFFU.SelectSingleNode("SpeedMaxValue");
+            if (speedMaxNode != null)
+                SpeedMax = float.Parse(speedMaxNode.InnerXml.Trim());
         }
 
         public override int Initial()
@@ -271,7 +271,7 @@ namespace DriverManager.FFU_AAF
                                 Array.Copy(_receiveData, head, _dataBytes, 0, dataLen);
                                 analyseMessage();
                                 // This releases the thread blocked in SendAndWait. It runs after
-                                // analyseMessage, so _isReceived and _sendData are already filled
+                                // analyseMessage, so _isReceived and _replyData are already filled
                                 // when that thread wakes.
                                 _resetEvent.Set();
                                 _dataBytes = new byte[0];
@@ -346,19 +346,19 @@ namespace DriverManager.FFU_AAF
                     // handler. The payload starts at index 3, just after the header and the two
                     // echoed bytes.
                     int length = (_dataBytes[0] >> 5 & 0x07);
-                    _sendData = new byte[length];
+                    _replyData = new byte[length];
                     if (length > 0)
                     {
-                        // _sendData holds the reply payload, not the request. GetFFUSpeed reads
+                        // _replyData holds the reply payload, not the request. GetFFUSpeed reads
                         // the speed from its first byte.
-                        System.Array.Copy(_dataBytes, 3, _sendData, 0, length);
+                        System.Array.Copy(_dataBytes, 3, _replyData, 0, length);
                     }
-                    LogHelper.Debug(DeviceName + " 发送: " + ByteToBinaryStr(_dataBytes) + " 接收: " + ByteToBinaryStr(_sendData));
+                    LogHelper.Debug(DeviceName + " 发送: " + ByteToBinaryStr(_dataBytes) + " 接收: " + ByteToBinaryStr(_replyData));
                 }
                 else
                 {
                     _isReceived = false;
-                    _sendData = new byte[0];
+                    _replyData = new byte[0];
                 }
             }
             catch (Exception ex) { LogHelper.Error(DeviceName + "-solveRecvceDatasovle  错误", ex); }
@@ -369,7 +369,7 @@ namespace DriverManager.FFU_AAF
             _receiveData = new byte[0];
             _dataBytes = new byte[0];
             _isReceived = false;
-            _sendData = new byte[0];
+            _replyData = new byte[0];
             // An AutoResetEvent lets one waiter through per Set. Setting it 10 times, 50 ms apart,
             // keeps it signalled for about half a second, so a sender still waiting or about to
             // wait returns instead of running into the full timeout.
@@ -393,11 +393,11 @@ namespace DriverManager.FFU_AAF
             temp[3] = GetCheckSum(temp, 0, temp.Length - 1);
             bool bRelt = SendAndWait(temp);
 
-            if (bRelt && _isReceived && _sendData.Length != 0)
+            if (bRelt && _isReceived && _replyData.Length != 0)
             {
                 // The unit reports speed on a 0 to 250 scale, and this converts it to percent. For
                 // example 125 / 250 * 100 gives 50.
-                speedRate = (int)Math.Round((_sendData[0] / 250f) * 100f);
+                speedRate = (int)Math.Round((_replyData[0] / 250f) * 100f);
             }
 
             return bRelt ? 0 : -1;
@@ -443,7 +443,7 @@ namespace DriverManager.FFU_AAF
         /// The lock allows only one request and reply exchange at a time, because the shared reply
         /// fields are overwritten by each exchange.
         /// </summary>
-        private bool SendAndWait(byte[] b)
+        private bool SendAndWait(byte[] frame)
         {
             object obj = this._sendLocker;
             bool lockTaken = false;
@@ -469,30 +469,28 @@ namespace DriverManager.FFU_AAF
                     this._dataBytes = new byte[0];
                     this._resetEvent.Reset();
                     Thread.Sleep(100);
-                    bool flag2 = this._client.Send(b);
-                    if (flag2)
+                    if (this._client.Send(frame))
                     {
-                        this._sendBytes = new byte[b.Length];
-                        b.CopyTo(this._sendBytes, 0);
-                        LogHelper.Debug(DeviceName + " 发送: " + ByteToBinaryStr(b));
+                        this._sendBytes = new byte[frame.Length];
+                        frame.CopyTo(this._sendBytes, 0);
+                        LogHelper.Debug(DeviceName + " 发送: " + ByteToBinaryStr(frame));
                         // The result is true only if the event was signalled and analyseMessage
                         // accepted a frame. A release by TerminateWaitingFeedback clears
                         // _isReceived, so that case returns false.
-                        bool flag3 = this._resetEvent.WaitOne(this._setSpeedTimeout);
-                        if (flag3)
+                        if (this._resetEvent.WaitOne(this._setSpeedTimeout))
                         {
                             LogHelper.Debug(DeviceName + " 收到: " + (this._isReceived ? "发送成功" : "发送失败"));
                             result = this._isReceived;
                         }
                         else
                         {
-                            LogHelper.Debug(DeviceName + " 等待接收超时！" + ByteToBinaryStr(b));
+                            LogHelper.Debug(DeviceName + " 等待接收超时！" + ByteToBinaryStr(frame));
                             result = false;
                         }
                     }
                     else
                     {
-                        LogHelper.Debug(DeviceName + " 发送失败: " + ByteToBinaryStr(b));
+                        LogHelper.Debug(DeviceName + " 发送失败: " + ByteToBinaryStr(frame));
                         result = false;
                     }
                 }
@@ -517,7 +515,7 @@ namespace DriverManager.FFU_AAF
                 if (!isThreadRunning)
                 {
                     isThreadRunning = true;
-                    _checkWorkThread = new Thread(new ThreadStart(f_IAR_ThreadWork));
+                    _checkWorkThread = new Thread(new ThreadStart(CheckStatusLoop));
                     _checkWorkThread.IsBackground = true;
                     _checkWorkThread.Start();
                 }
@@ -558,7 +556,7 @@ namespace DriverManager.FFU_AAF
         /// The thread polls every 500 ms. During an emergency stop of type 1 it closes the link and
         /// does not reconnect. At all other times it reopens a dropped link.
         /// </summary>
-        private void f_IAR_ThreadWork()
+        private void CheckStatusLoop()
         {
             Stopwatch stopWatch = new Stopwatch();
             while (isThreadRunning)
