@@ -34,14 +34,14 @@ namespace DriverManager.HXSupport_EbyteDAQ
 		private Dictionary<int, string> ioErrorNumberDict;
 
 		private bool disposed_by_app;
-		private object writeDO_lockObject;
-		private object setAxisParam_lockObject;
+		private object open_lockObject;
+		private object checkThread_lockObject;
 		/// <summary>
 		/// 状态更新线程状态标志
 		/// </summary>
 		private bool threadCheckInputStatusFlag;
 
-		private int readDIElaspedTime;
+		private int lastReconnectTick;
 
 		public string PortParam { get => _PortParam; set => _PortParam = value; }
 		public string IP { get => _IP; set => _IP = value; }
@@ -73,11 +73,11 @@ namespace DriverManager.HXSupport_EbyteDAQ
 			ioErrorNumberDict = new Dictionary<int, string>();
 
 
-			this.writeDO_lockObject = new object();
-			this.setAxisParam_lockObject = new object();
+			this.open_lockObject = new object();
+			this.checkThread_lockObject = new object();
 			threadCheckInputStatusFlag = false;
 
-			this.readDIElaspedTime = Environment.TickCount;
+			this.lastReconnectTick = Environment.TickCount;
 		}
 
 		public EbyteDAQDriverBus(string deviceName)
@@ -99,14 +99,14 @@ namespace DriverManager.HXSupport_EbyteDAQ
 			ioErrorNumberDict = new Dictionary<int, string>();
 
 
-			this.writeDO_lockObject = new object();
-			this.setAxisParam_lockObject = new object();
+			this.open_lockObject = new object();
+			this.checkThread_lockObject = new object();
 			threadCheckInputStatusFlag = false;
 
-			this.readDIElaspedTime = Environment.TickCount;
+			this.lastReconnectTick = Environment.TickCount;
 
 			DeviceName = deviceName;
-			SoftwareInformation sinfo =(SoftwareInformation) DBAccessor.GetAvailableSoftwareInformation();
+			SoftwareInformation sinfo = DBAccessor.GetAvailableSoftwareInformation();
 			// Replaces the static default path for every instance: Bin\<device number>\[<serial
 			// number>\]axis.xml, the serial folder being left out when empty.
 			EbyteDAQDriverBus.axisFile = AppDomain.CurrentDomain.BaseDirectory + "Bin\\" + sinfo.software_device_number + (string.IsNullOrEmpty(sinfo.serial_number) ? string.Empty : "\\" + sinfo.serial_number) + "\\axis.xml";
@@ -275,9 +275,9 @@ namespace DriverManager.HXSupport_EbyteDAQ
 
 		public override int Open()
 		{
-			// Shares writeDO_lockObject with nothing else shown, so Open runs one at a time; it is
+			// Shares open_lockObject with nothing else shown, so Open runs one at a time; it is
 			// also called from inside the modbus lock by the helpers and the poll thread.
-			lock (writeDO_lockObject)
+			lock (open_lockObject)
 			{
 				int result = 0;
 				bool online = true;
@@ -857,7 +857,7 @@ namespace DriverManager.HXSupport_EbyteDAQ
 
 		public void StartCheckIOStatus()
 		{
-			lock (setAxisParam_lockObject)
+			lock (checkThread_lockObject)
 			{
 				if (!threadCheckInputStatusFlag)
 				{
@@ -986,15 +986,15 @@ namespace DriverManager.HXSupport_EbyteDAQ
 			// TickCount wraps to negative after about 24.9 days; when now is not greater than the
 			// stored tick, a smaller value is taken as a wrap and counts as elapsed. An equal
 			// value does not.
-			if (now > readDIElaspedTime)
-				elapsed = now - readDIElaspedTime > interval;
+			if (now > lastReconnectTick)
+				elapsed = now - lastReconnectTick > interval;
 			else
-				elapsed = now < readDIElaspedTime;
+				elapsed = now < lastReconnectTick;
 
 			if (!elapsed)
 				return false;
 
-			readDIElaspedTime = now;
+			lastReconnectTick = now;
 			return true;
 		}
 	}
