@@ -32,32 +32,31 @@ namespace DriverManager.HXSupport_EbyteDAQ
                      + (string.IsNullOrEmpty(software.serial_number) ? string.Empty : "_" + software.serial_number) + ".xml";
             // Order matters: DAQName and the connect info are both read from _Setting, so it must
             // be loaded first.
-            _Setting = SetValueReadFromConfig(deviceName);
+            _Setting = LoadSettingNode(deviceName);
             ConfigInformation();
             InitHxSupport(configFile);
         }
-        private XmlNode SetValueReadFromConfig(string b)
+        private XmlNode LoadSettingNode(string deviceName)
         {
-            bool flag = File.Exists(configFile);             
-            XmlNode empty = null;
-            if (flag)
+            XmlNode settingRoot = null;
+            if (File.Exists(configFile))
             {
                 string xmlText = ReadXmlValue(configFile);
                 XmlDocument xmlDocument = new XmlDocument();
                 xmlDocument.LoadXml(xmlText);
                 // Looks for an element named "DAQ" + deviceName + "Setting" anywhere in the file;
                 // with deviceName "Main" that is DAQMainSetting.
-                XmlNode root = (XmlNode)xmlDocument.SelectSingleNode("//DAQ" + b + "Setting");
+                XmlNode root = xmlDocument.SelectSingleNode("//DAQ" + deviceName + "Setting");
                 if (root != null)
                 {
                     // The Root element below the matched node, or null if there is none.
-                    empty = (XmlNode)root.SelectSingleNode("Root");
+                    settingRoot = root.SelectSingleNode("Root");
                 }
             }             
             
             // Null when the file is missing, the setting node is absent or there is no Root
             // element; callers must handle a null setting.
-            return empty;
+            return settingRoot;
         }
         private string ReadXmlValue(string XmlFilePath)
         {
@@ -98,7 +97,7 @@ namespace DriverManager.HXSupport_EbyteDAQ
         {
             if (_Setting != null)
             {
-                XmlNode daqNode = (XmlNode)_Setting.SelectSingleNode("daqName");
+                XmlNode daqNode = _Setting.SelectSingleNode("daqName");
                 if (daqNode != null)
                 {
                     // Without a daqName element, DAQName keeps "EbyteDAQ", and that key is then
@@ -113,7 +112,7 @@ namespace DriverManager.HXSupport_EbyteDAQ
             {
                 // A null _Setting throws here and the exception is logged, so SupportId, Name and
                 // FFUName keep their existing values.
-                XmlNode configFileNode = (XmlNode)_Setting.SelectSingleNode(".//ConnectInfo");
+                XmlNode configFileNode = _Setting.SelectSingleNode(".//ConnectInfo");
                 bool isok = configFileNode != null;
 
                 if (isok)
