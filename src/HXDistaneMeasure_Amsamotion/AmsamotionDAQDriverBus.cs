@@ -48,7 +48,7 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
             set { aisCollect = value; }
         }
 
-        private Thread ctrlCyn;
+        private Thread checkThread;
         private long pendingWrites = 0;
         private object mbsLock = new object();
 
@@ -58,7 +58,7 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
         bool isDisposed = false;
 
         private object lockObj = new object();
-        private object lockObj1 = new object();
+        private object checkThreadLock = new object();
 
         bool NeedRun = false;
 
@@ -926,43 +926,43 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
         /// </summary>
         public void StartCheckStatus()
         {
-            // Guarded by lockObj1 and NeedRun, so repeated Open calls start only one monitor
+            // Guarded by checkThreadLock and NeedRun, so repeated Open calls start only one monitor
             // thread.
-            lock (this.lockObj1)
+            lock (this.checkThreadLock)
             {
                 if (this.NeedRun)
                     return;
 
                 this.NeedRun = true;
 
-                this.ctrlCyn = new Thread(CheckStatusLoop);
+                this.checkThread = new Thread(CheckStatusLoop);
                 // A background thread does not keep the process alive on exit.
-                this.ctrlCyn.IsBackground = true;
+                this.checkThread.IsBackground = true;
 
-                this.ctrlCyn.Start();
+                this.checkThread.Start();
             }
         }
 
         public void StopCheckStatus()
         {
-            int iCyn = 0;
+            int waitCount = 0;
 
             // The loop sees this within its one-second sleep. After about a second of waiting the
             // thread is aborted, and Abort is repeated on each later check while it is still
             // alive.
             this.NeedRun = false;
 
-            if (this.ctrlCyn == null)
+            if (this.checkThread == null)
                 return;
 
-            while (this.ctrlCyn.IsAlive)
+            while (this.checkThread.IsAlive)
             {
                 Thread.Sleep(100);
 
-                iCyn++;
+                waitCount++;
 
-                if (iCyn > 10)
-                    this.ctrlCyn.Abort();
+                if (waitCount > 10)
+                    this.checkThread.Abort();
             }
         }
 
