@@ -102,12 +102,12 @@ namespace DriverManager.HXGripper_DH
         private Dictionary<int, string> errorDic;
 		#endregion
 
-		private int plcSpaceTimeMin = 0;
+		private int lastReconnectTick = 0;
 		#region 初始化
 
 		private DHDriverBus()
         {
-			plcSpaceTimeMin = GetSysTickCount();
+			lastReconnectTick = GetSysTickCount();
 			errorDic = new Dictionary<int, string>()
             {
                 {4,"限位报警"},
@@ -119,7 +119,7 @@ namespace DriverManager.HXGripper_DH
 
         public DHDriverBus(string deviceName)
         {
-			plcSpaceTimeMin = GetSysTickCount();
+			lastReconnectTick = GetSysTickCount();
 			errorDic = new Dictionary<int, string>()
 			{
 				{4,"限位报警"},
@@ -270,7 +270,7 @@ namespace DriverManager.HXGripper_DH
 		#endregion
 
 		#region 初始化连接配置
-		private void InitAxisConfig(string b) 
+		private void InitAxisConfig(string filePath) 
 		{
 			try
 			{
@@ -480,7 +480,7 @@ namespace DriverManager.HXGripper_DH
         #endregion
 
         #region 读取寄存器
-        private int ReadRegisters(int b, int c, int e, out int n)
+        private int ReadRegisters(int slaveId, int address, int count, out int value)
         {
             // Reads wait here while any write is pending, because writers bump keepWait before
             // they take modbus_lock. This lets a queued write go ahead of the 300 ms polling
@@ -491,7 +491,7 @@ namespace DriverManager.HXGripper_DH
             }
             lock (this.modbus_lock)
             {
-                n = 0;
+                value = 0;
                 this.Connected = this._modbus.Connected;
                 if (!this.Connected && this.CanReconnect(1000))
                 {
@@ -510,8 +510,8 @@ namespace DriverManager.HXGripper_DH
                         {
                             return -1;
                         }
-                        ushort[] values = this._modbus.modbusMaster.ReadHoldingRegisters((byte)b, (ushort)c, (ushort)e);
-                        n = this.RegistersToInt(values);
+                        ushort[] values = this._modbus.modbusMaster.ReadHoldingRegisters((byte)slaveId, (ushort)address, (ushort)count);
+                        value = this.RegistersToInt(values);
                         Thread.Sleep(100);
                         num = 0;
                     }
@@ -551,7 +551,7 @@ namespace DriverManager.HXGripper_DH
                 return num;
             }
         }
-        private int ReadRegisterValues(int b, int c, int e, out ushort[] n)
+        private int ReadRegisterValues(int slaveId, int address, int count, out ushort[] values)
         {
 			while (Interlocked.Read(ref this.keepWait) > 0L)
 			{
@@ -559,7 +559,7 @@ namespace DriverManager.HXGripper_DH
 			}
             lock (this.modbus_lock)
             {
-                n = new ushort[2];
+                values = new ushort[2];
 				this.Connected = this._modbus.Connected;
 				if (!this.Connected && this.CanReconnect(1000))
 				{
@@ -576,7 +576,7 @@ namespace DriverManager.HXGripper_DH
 						{
 							return -1;
 						}
-						n = this._modbus.modbusMaster.ReadHoldingRegisters((byte)b, (ushort)c, (ushort)e);
+						values = this._modbus.modbusMaster.ReadHoldingRegisters((byte)slaveId, (ushort)address, (ushort)count);
 						Thread.Sleep(100);
 						num = 0;
 					}
@@ -615,19 +615,19 @@ namespace DriverManager.HXGripper_DH
         #endregion
 
         #region 读寄存器 输入寄存器封装
-        private int ReadSingleRegister(int b, int c, out int e)
+        private int ReadSingleRegister(int slaveId, int address, out int value)
         {
-            return this.ReadRegisters(b, c, 1, out e);
+            return this.ReadRegisters(slaveId, address, 1, out value);
         }
 
-        private int ReadDoubleRegister(int b, int c, out int e)
+        private int ReadDoubleRegister(int slaveId, int address, out int value)
         {
-            return this.ReadRegisters(b, c, 2, out e);
+            return this.ReadRegisters(slaveId, address, 2, out value);
         }
         #endregion
 
         #region 写寄存器
-        private int WriteSingleRegister(int b, int c, ushort e)
+        private int WriteSingleRegister(int slaveId, int address, ushort value)
         {
             // The increment comes before the lock so that readers spinning on keepWait hold back.
             // The decrement sits in the finally block, so an early return or an exception cannot
@@ -653,7 +653,7 @@ namespace DriverManager.HXGripper_DH
 							{
 								return -1;
 							}
-							this._modbus.modbusMaster.WriteSingleRegister((byte)b, (ushort)c, e);
+							this._modbus.modbusMaster.WriteSingleRegister((byte)slaveId, (ushort)address, value);
 							Thread.Sleep(100);
 							num = 0;
 						}
@@ -698,7 +698,7 @@ namespace DriverManager.HXGripper_DH
 				}
             }
         }
-        private int WriteRegisters(int b, int c, ushort[] e)
+        private int WriteRegisters(int slaveId, int address, ushort[] values)
         {
             Interlocked.Increment(ref this.keepWait);
             lock (this.modbus_lock)
@@ -722,7 +722,7 @@ namespace DriverManager.HXGripper_DH
 								return -1;
 							}
 
-							this._modbus.modbusMaster.WriteMultipleRegisters((byte)b, (ushort)c, e);
+							this._modbus.modbusMaster.WriteMultipleRegisters((byte)slaveId, (ushort)address, values);
 							Thread.Sleep(100);
 							num = 0;
 						}
@@ -768,44 +768,44 @@ namespace DriverManager.HXGripper_DH
             }
         }
 
-        private int WriteShort(int b, int c, short e)
+        private int WriteShort(int slaveId, int address, short value)
         {
             ushort[] array = new ushort[1];
-            byte[] bytes = BitConverter.GetBytes(e);
+            byte[] bytes = BitConverter.GetBytes(value);
             array[0] = BitConverter.ToUInt16(bytes, 0);
-            return this.WriteRegisters(b, c, array);
+            return this.WriteRegisters(slaveId, address, array);
         }
 
-        private int WriteUShort(int b, int c, ushort e)
+        private int WriteUShort(int slaveId, int address, ushort value)
         {
-            ushort[] e2 = new ushort[]
+            ushort[] values = new ushort[]
             {
-        e
+        value
             };
-            return this.WriteRegisters(b, c, e2);
+            return this.WriteRegisters(slaveId, address, values);
         }
 
-        private int WriteInt(int b, int c, int e)
+        private int WriteInt(int slaveId, int address, int value)
         {
             ushort[] array = new ushort[2];
-            byte[] bytes = BitConverter.GetBytes(e);
+            byte[] bytes = BitConverter.GetBytes(value);
             // Unlike RegistersToInt, this puts the low word first: 65538 is written as {0x0002,
             // 0x0001}. The read and write word orders are not the same.
             array[0] = BitConverter.ToUInt16(bytes, 0);
             array[1] = BitConverter.ToUInt16(bytes, 2);
-            return this.WriteRegisters(b, c, array);
+            return this.WriteRegisters(slaveId, address, array);
         }
 
-        private int WriteShorts(int b, int c, short e, short n)
+        private int WriteShorts(int slaveId, int address, short highWord, short lowWord)
         {
             ushort[] array = new ushort[2];
-            // The second argument n goes into the first register and e into the second, which is
+            // The second argument lowWord goes into the first register and highWord into the second, which is
             // the reverse of the parameter order.
-            byte[] bytes = BitConverter.GetBytes(n);
+            byte[] bytes = BitConverter.GetBytes(lowWord);
             array[0] = BitConverter.ToUInt16(bytes, 0);
-            bytes = BitConverter.GetBytes(e);
+            bytes = BitConverter.GetBytes(highWord);
             array[1] = BitConverter.ToUInt16(bytes, 0);
-            return this.WriteRegisters(b, c, array);
+            return this.WriteRegisters(slaveId, address, array);
         }
 		#endregion
 
@@ -921,13 +921,13 @@ namespace DriverManager.HXGripper_DH
         }
 
         #region 角度转换
-        private float ToPulse(global::DriverLibrary.HXAxis b, float c)
+        private float ToPulse(global::DriverLibrary.HXAxis axis, float position)
         {
-            return (float)b.DaLiang * c;
+            return axis.DaLiang * position;
         }
-        private float ToPosition(global::DriverLibrary.HXAxis b, float c)
+        private float ToPosition(global::DriverLibrary.HXAxis axis, float pulse)
         {
-            return c / (float)b.DaLiang;
+            return pulse / axis.DaLiang;
         }
         #endregion
         #region 设置气缸速度
@@ -1358,17 +1358,17 @@ namespace DriverManager.HXGripper_DH
         #region 重连间隔判断
 
         /// <summary>
-        /// 距上次重连超过 <paramref name="abortCount" /> 毫秒或系统计时回绕时返回 true，并记录当前时间。
+        /// 距上次重连超过 <paramref name="interval" /> 毫秒或系统计时回绕时返回 true，并记录当前时间。
         /// </summary>
-        private bool CanReconnect(int abortCount = 1000)
+        private bool CanReconnect(int interval = 1000)
         {
             int currentTime = GetSysTickCount();
             // Ticks are compared as int, so a negative difference after Environment.TickCount
             // wraps also allows a reconnect. The timestamp is updated only when a reconnect is
-            // allowed, which caps attempts at about one per abortCount ms.
-            if (currentTime - plcSpaceTimeMin > abortCount || currentTime < plcSpaceTimeMin)
+            // allowed, which caps attempts at about one per interval ms.
+            if (currentTime - lastReconnectTick > interval || currentTime < lastReconnectTick)
             {
-                plcSpaceTimeMin = currentTime;
+                lastReconnectTick = currentTime;
                 return true;
             }
             return false;
