@@ -79,28 +79,28 @@ namespace DriverManager.HXGripper_HC
         /// <summary>
         /// 读取机械手配置
         /// </summary>
-        /// <param name="atgripperID"></param>
+        /// <param name="atDeviceName"></param>
         /// <returns></returns>
-        private XmlNode ReadGripperConfig(string atgripperID)
+        private XmlNode ReadGripperConfig(string atDeviceName)
         {
-            string ltempID1 = "";
-            XmlNode lxml1 = null;
+            string configText = "";
+            XmlNode deviceNode = null;
             if (!File.Exists(gripperFile))
                 return null;
-            ltempID1 = ReadConfigFile(gripperFile);
+            configText = ReadConfigFile(gripperFile);
             XmlDocument xml = new XmlDocument();
             // No resolver is set, so external entities and DTD references in the file are not
             // fetched.
             xml.XmlResolver = null;
-            xml.LoadXml(ltempID1);
+            xml.LoadXml(configText);
             // The device name is inserted into the XPath without escaping, so a name containing a
             // quote breaks the query.
-            lxml1 = xml.SelectSingleNode("//FENTATRAWinObj/DriversCfg/DevCfg[@Name='" + atgripperID + "']");
-            if (lxml1 == null)
+            deviceNode = xml.SelectSingleNode("//FENTATRAWinObj/DriversCfg/DevCfg[@Name='" + atDeviceName + "']");
+            if (deviceNode == null)
             {
                 return null;
             }
-            return lxml1.SelectSingleNode("GripperCfg");
+            return deviceNode.SelectSingleNode("GripperCfg");
         }
         /// <summary>
         /// 设备读文件
