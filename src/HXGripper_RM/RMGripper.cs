@@ -22,7 +22,7 @@ namespace DriverManager.HXGripper_RM
         private XmlNode gripperData = null;
         private bool isDisposed = false;
         private int iDefaultForce = 0;
-        private float fDefaultForce = 0.0f;
+        private float fLastForce = 0.0f;
 
         #endregion
 
@@ -385,7 +385,7 @@ namespace DriverManager.HXGripper_RM
         {
             int result = 0;
             this.IsRunning = true;
-            this.fDefaultForce = 0;
+            this.fLastForce = 0;
             this.ClearAlarm(hXGripper);//清除夹爪报警
 
             // MotionCaption is "gripAxis[,rotateAxis]". Index 1 is read only when RotateEnable is
@@ -420,7 +420,7 @@ namespace DriverManager.HXGripper_RM
         public override int HomeMove(HXAxis axis, int timeOut = 60)
         {
             this.IsRunning = true;
-            this.fDefaultForce = 0;
+            this.fLastForce = 0;
             int result = bus_RMDriver.HomeMove(axis, timeOut);
             bus_RMDriver.StartCheckAxisStatus();
 
@@ -481,7 +481,7 @@ namespace DriverManager.HXGripper_RM
             string[] motionNameParams = hXGripper.MotionCaption.Trim().Split(',');
             string gripperAxis = motionNameParams[0];
             // The requested force is kept here; HomeMove resets it to 0.
-            fDefaultForce = force;//保存上次操作力度
+            fLastForce = force;//保存上次操作力度
             HXAxis axis = GetAxisByName(gripperAxis);
             // A force of exactly 0 selects a plain absolute move instead of a push.
             if (force == 0f)
@@ -493,19 +493,19 @@ namespace DriverManager.HXGripper_RM
                 // Force grip: the last 3 units of travel are done as the push stroke. Example:
                 // position 10 gives a move to 7 and then a 3-unit push. Position 2 gives a push of
                 // 2 starting from 0.
-                float f = 3;
-                if (position <= f)
+                float pushDistance = 3;
+                if (position <= pushDistance)
                 {
-                    f = position;
+                    pushDistance = position;
                     position = 0f;
                 }
                 else
                 {
-                    position -= f;
+                    position -= pushDistance;
                 }
                 // The push speed is half of speedRatio, using integer division, so speedRatio 1
                 // gives a push speed of 0.
-                result = bus_RMDriver.Push(axis, 1, position, f, speedRatio, speedRatio / 2, force);
+                result = bus_RMDriver.Push(axis, 1, position, pushDistance, speedRatio, speedRatio / 2, force);
             }
 
             if (result != 0)
@@ -534,7 +534,7 @@ namespace DriverManager.HXGripper_RM
             this.IsStop = false;
             string[] motionNameParams = hXGripper.MotionCaption.Trim().Split(',');
             string gripperAxis = motionNameParams[0];
-            fDefaultForce = force;//保存上次操作力度
+            fLastForce = force;//保存上次操作力度
             HXAxis axis = GetAxisByName(gripperAxis);
             if (force == 0f)
             {
