@@ -160,10 +160,10 @@ namespace DriverManager
 
             try
             {
-                int flag = 0;
+                int res = 0;
                 // A record is identified by version, arm, region, direction and area; any
                 // differing key makes a new record.
-                GripperCoordinate gripperCoordinate = (GripperCoordinate)GripperCoordinateDB.Get(GetAvailableSoftwareInformation().software_information_id, armId, region, direction, areaId);
+                GripperCoordinate gripperCoordinate = GripperCoordinateDB.Get(GetAvailableSoftwareInformation().software_information_id, armId, region, direction, areaId);
                 if (gripperCoordinate == null)
                 {
                     // Same max-plus-one id rule as for lattices. The margin sign rule matches
@@ -187,7 +187,7 @@ namespace DriverManager
                         area_id = areaId,
                         area_name = areaName
                     };
-                    flag = GripperCoordinateDB.Add(gripperCoordinate);
+                    res = GripperCoordinateDB.Add(gripperCoordinate);
                 }
                 else
                 {
@@ -201,9 +201,9 @@ namespace DriverManager
                     gripperCoordinate.aviod_offset_Y = point.AviodOffsetY;
                     gripperCoordinate.aviod_offset_Z = point.AviodOffsetZ;
                     gripperCoordinate.aviod_offset_rotational = point.AviodOffsetR;
-                    flag = GripperCoordinateDB.Update(gripperCoordinate);
+                    res = GripperCoordinateDB.Update(gripperCoordinate);
                 }
-                return flag > 0;
+                return res > 0;
 
             }
             catch (Exception e)
