@@ -189,7 +189,7 @@ namespace DriverManager.DriverLibrary
         /// <returns></returns>
         private XmlNode ReadDeviceFile(){
             bool isFileExist;
-            string path="";
+            string xmlText="";
             XmlDocument xmlDocument;
             XmlNode BssXmlNode = null;
             // The loop body always breaks on its first pass; it only gives an early exit when the
@@ -202,10 +202,10 @@ namespace DriverManager.DriverLibrary
                 {
                     break;
                 }       
-                path = ReadAllText(deviceFile);
+                xmlText = ReadAllText(deviceFile);
                 xmlDocument = new XmlDocument();
                 // Malformed XML throws XmlException out of the constructor.
-                xmlDocument.LoadXml(path);
+                xmlDocument.LoadXml(xmlText);
                 // The // prefix finds the first equipment_list element at any depth, not only
                 // under the root.
                 deviceListNode = xmlDocument.SelectSingleNode("//equipment_list");
