@@ -106,8 +106,7 @@ namespace DriverManager.HXGripper_DH
         private void ParseMotionInformation()
         {
             XmlNode node = gripperConfigNode.SelectSingleNode("MotionName");
-            bool flag = node != null;
-            if (flag)
+            if (node != null)
             {
                 string motionName = node.InnerXml.Trim();
                 MotionName = motionName;
@@ -235,8 +234,7 @@ namespace DriverManager.HXGripper_DH
         /// <returns></returns>
         public override int Close()
         {
-            bool flag;
-            if (flag = busAxisCtrl != null)
+            if (busAxisCtrl != null)
             {
                 busAxisCtrl.Close();
             }
@@ -260,8 +258,7 @@ namespace DriverManager.HXGripper_DH
         /// <param name="disposing"></param>
         protected virtual void Dispose(bool disposing)
         {
-            bool flag = !_disposed;
-            if (flag)
+            if (!_disposed)
             {
                 this.Close();
                 _disposed = true;
@@ -479,9 +476,8 @@ namespace DriverManager.HXGripper_DH
             var strs = hXGripper.MotionCaption.Trim().Split(',');
             string axisName = strs[0];
             var axis = GetAxis(axisName);
-            bool flag;
             // renew forces a wait for a fresh status reading instead of using the last one.
-            if (flag = renew)
+            if (renew)
             {
                 axis.AxisState.IsUpdated = false;
             }
