@@ -203,12 +203,10 @@ namespace DriverManager.HXGripper_DH
             try
             {
 
-                bool flag = node != null;
                 string result;
-                if (flag)
+                if (node != null)
                 {
-                    bool flag2 = node.Attributes[attrs] != null;
-                    if (flag2)
+                    if (node.Attributes[attrs] != null)
                     {
                         result = node.Attributes[attrs].Value.Trim();
                         return result;
@@ -279,8 +277,7 @@ namespace DriverManager.HXGripper_DH
 				// bad numeric attribute on a child throws too, leaving only the axes parsed before
 				// it.
 				this.startAxisIndex = Convert.ToInt32(this.GetAttributeValue(xmlNode, "start_axis_index", string.Empty));
-				bool flag = xmlNode != null;
-				if (flag)
+				if (xmlNode != null)
 				{
 					IEnumerator enumerator = xmlNode.ChildNodes.GetEnumerator();
 					try
@@ -332,8 +329,7 @@ namespace DriverManager.HXGripper_DH
 					finally
 					{
 						IDisposable disposable = enumerator as IDisposable;
-						bool flag2 = disposable != null;
-						if (flag2)
+						if (disposable != null)
 						{
 							disposable.Dispose();
 						}
@@ -353,22 +349,19 @@ namespace DriverManager.HXGripper_DH
         {
             // A serial setting takes priority over an IP. When neither is set, no link is created
             // and the call returns -1.
-            bool flag = PortParam != null && !string.IsNullOrEmpty(PortParam);
-            if (flag)
+            if (PortParam != null && !string.IsNullOrEmpty(PortParam))
             {
                 _modbus = new ModbusRtuHelper(PortParam);
             }
             else
             {
-                bool flag2 = IP != null && !string.IsNullOrEmpty(IP);
-                if (flag2)
+                if (IP != null && !string.IsNullOrEmpty(IP))
                 {
                     _modbus = new ModbusTcpHelper(IP, Port);
                 }
             }
-            bool flag3 = _modbus != null;
             int result;
-            if (flag3)
+            if (_modbus != null)
             {
                 result = 0;
             }
@@ -526,8 +519,7 @@ namespace DriverManager.HXGripper_DH
                         LogHelper.Error("IO Exception:", ex2);
                         // Only this localized socket-timeout text forces a reconnect. Any other
                         // IOException is retried on the same connection.
-                        bool flag4 = ex2.Message.Contains("已连接的一方在一段时间后没有正确答复或连接的主机没有反应");
-                        if (flag4)
+                        if (ex2.Message.Contains("已连接的一方在一段时间后没有正确答复或连接的主机没有反应"))
                         {
                             this.Close();
                             this.Open();
@@ -589,8 +581,7 @@ namespace DriverManager.HXGripper_DH
 					catch (IOException ex2)
 					{
 						LogHelper.Error("IO Exception:", ex2);
-						bool flag4 = ex2.Message.Contains("已连接的一方在一段时间后没有正确答复或连接的主机没有反应");
-						if (flag4)
+						if (ex2.Message.Contains("已连接的一方在一段时间后没有正确答复或连接的主机没有反应"))
 						{
 							this.Close();
 							this.Open();
@@ -666,8 +657,7 @@ namespace DriverManager.HXGripper_DH
 						catch (IOException ex2)
 						{
 							LogHelper.Error("IO Exception:", ex2);
-							bool flag4 = ex2.Message.Contains("已连接的一方在一段时间后没有正确答复或连接的主机没有反应");
-							if (flag4)
+							if (ex2.Message.Contains("已连接的一方在一段时间后没有正确答复或连接的主机没有反应"))
 							{
 								Close();
 								Open();
@@ -735,8 +725,7 @@ namespace DriverManager.HXGripper_DH
 						catch (IOException ex2)
 						{
 							LogHelper.Error("IO Exception:", ex2);
-							bool flag4 = ex2.Message.Contains("已连接的一方在一段时间后没有正确答复或连接的主机没有反应");
-							if (flag4)
+							if (ex2.Message.Contains("已连接的一方在一段时间后没有正确答复或连接的主机没有反应"))
 							{
 								Close();
 								Open();
@@ -940,9 +929,8 @@ namespace DriverManager.HXGripper_DH
         public int SetVelocity(global::DriverLibrary.HXAxis axis, float speed)
         {
             int num = -1;
-            bool flag = !this.Connected;
             int result;
-            if (flag)
+            if (!this.Connected)
             {
                 result = -1;
             }
@@ -977,9 +965,8 @@ namespace DriverManager.HXGripper_DH
         public int SetVelocityDPS(global::DriverLibrary.HXAxis axis, float dps)
         {
             int num = -1;
-            bool flag = !this.Connected;
             int result;
-            if (flag)
+            if (!this.Connected)
             {
                 result = -1;
             }
@@ -1014,9 +1001,8 @@ namespace DriverManager.HXGripper_DH
         /// <param name="value"></param>
         public int SetForce(global::DriverLibrary.HXAxis axis,float value = 0)
         {
-			bool flag3 = !this.Connected;
 			int result;
-			if (flag3)
+			if (!this.Connected)
 			{
 				result = -1;
 			}
@@ -1024,30 +1010,26 @@ namespace DriverManager.HXGripper_DH
 			{
 				// A stored Force above 100 is reset to 20, not clamped to 100. This is unlike the
 				// value argument below.
-				bool flag = axis.Force < 20f;
-				if (flag)
+				if (axis.Force < 20f)
 				{
 					axis.Force = 20f;
 				}
 				else
 				{
-					bool flag2 = axis.Force > 100f;
-					if (flag2)
+					if (axis.Force > 100f)
 					{
 						axis.Force = 20f;
 					}
 				}
 				// A value of 0 means use axis.Force. Non-zero arguments are clamped to the range
 				// 20 to 100 before being written.
-				bool flag4 = value != 0f && value < 20f;
-				if (flag4)
+				if (value != 0f && value < 20f)
 				{
 					value = 20f;
 				}
 				else
 				{
-					bool flag5 = value > 100f;
-					if (flag5)
+					if (value > 100f)
 					{
 						value = 100f;
 					}
@@ -1072,8 +1054,7 @@ namespace DriverManager.HXGripper_DH
 		/// <returns></returns>
 		public int MoveAbs(global::DriverLibrary.HXAxis axis, float position, int speedRatio = 100)
         {
-            bool flag = !this.Connected;
-            if (flag)
+            if (!this.Connected)
             {
                 return -1;
             }
@@ -1104,8 +1085,7 @@ namespace DriverManager.HXGripper_DH
         /// <returns></returns>
         public int RotateAbs(global::DriverLibrary.HXAxis axis, float angle, int speedRatio = 100)
         {
-            bool flag = !this.Connected;
-            if (flag)
+            if (!this.Connected)
             {
                 return -1;
             }
@@ -1134,16 +1114,14 @@ namespace DriverManager.HXGripper_DH
         /// <returns></returns>
         public int StopMove(global::DriverLibrary.HXAxis axis)
         {
-            bool flag = !this.Connected;
-            if (flag)
+            if (!this.Connected)
             {
                 return -1;
             }
             int num = 0;
             // Only rotary axes get a stop command written to the device. For a gripper, this call
             // just sets IsStop, which ends a HomeMove wait loop.
-            bool flag2 = axis.IsRotateAxis;
-            if (flag2)
+            if (axis.IsRotateAxis)
             {
                 num = this.WriteShort(Node, 1282, 1);
             }
@@ -1189,8 +1167,7 @@ namespace DriverManager.HXGripper_DH
 					// The alarm is raised only on the change from no alarm to a known alarm code,
 					// so a standing alarm is logged once. Codes not in errorDic set IsAlarm
 					// without raising an event.
-					bool flag = !axis.AxisState.IsAlarm && alarm != 0 && this.errorDic.ContainsKey(alarm);
-					if (flag)
+					if (!axis.AxisState.IsAlarm && alarm != 0 && this.errorDic.ContainsKey(alarm))
 					{
 						string message = string.Format("Axis has error:{0},alarm info:{1},ip:{2},port param:{3},axis id:{4},axis name:{5}", new object[]
 						{

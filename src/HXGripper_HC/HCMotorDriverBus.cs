@@ -387,9 +387,8 @@ namespace DriverManager.HXGripper_HC
             // Polling is stopped before the drives are disabled, so the monitor does not compete
             // for the bus while the connection closes.
             StopCheckAxisStatus();
-            bool flag = Connected;
             int result;
-            if (flag)
+            if (Connected)
             {
                 // Only the first axisCount axes, taken from the ResetIndex attribute, are
                 // disabled. This count is separate from the number of Axis child nodes. If it is
@@ -505,8 +504,7 @@ namespace DriverManager.HXGripper_HC
                 {
                     try
                     {
-                        bool flag2 = !Connected;
-                        if (flag2)
+                        if (!Connected)
                         {
                             return -1;
                         }
@@ -575,8 +573,7 @@ namespace DriverManager.HXGripper_HC
                     try
                     {
                         // 如果通信接口（plcModbus）未打开，则直接返回失败
-                        bool flag2 = !Connected;
-                        if (flag2)
+                        if (!Connected)
                         {
                             return -1;
                         }
@@ -654,8 +651,7 @@ namespace DriverManager.HXGripper_HC
                     {
                         try
                         {
-                            bool flag = !Connected;
-                            if (flag)
+                            if (!Connected)
                             {
                                 return -1;
                             }
@@ -814,8 +810,7 @@ namespace DriverManager.HXGripper_HC
         [MethodImpl(MethodImplOptions.NoInlining)]
         public int SetAxisParam(HXAxis axis)
         {
-            bool flag3 = !Connected;
-            if (flag3)
+            if (!Connected)
             {
                 return -1;
             }
@@ -823,14 +818,12 @@ namespace DriverManager.HXGripper_HC
             // Register 18010 takes the mode value 3. HomeMove on the Y_Roller axis switches it to
             // 2 and then restores 3.
             int num = PAR0_WriteSingle(axis.AxisId, 18010, 3);
-            bool flag2 = num != 0;
-            if (flag2)
+            if (num != 0)
             {
                 return num;
             }
 
-            bool flag4 = axis.IsRotateAxis;
-            if (flag4)
+            if (axis.IsRotateAxis)
             {
                 num = SetVelocityDPS(axis, axis.MoveParam.MaxSpeed, axis.MoveParam.MaxAcc, axis.MoveParam.MaxDec);
                 if (num != 0)
@@ -906,8 +899,7 @@ namespace DriverManager.HXGripper_HC
                 Stopwatch stopwatch = Stopwatch.StartNew();
                 // Only the axis named Y_Roller switches mode before homing. It tries up to three
                 // times until the value 2 reads back.
-                bool flag2 = axis.Name == "Y_Roller";
-                if (flag2)
+                if (axis.Name == "Y_Roller")
                 {
                     do
                     {
@@ -1052,8 +1044,7 @@ namespace DriverManager.HXGripper_HC
             }
             finally
             {
-                bool flag15 = axis.Name == "Y_Roller";
-                if (flag15)
+                if (axis.Name == "Y_Roller")
                 {
                     // This always runs on Y_Roller, even after an error or a timeout, so mode 3 is
                     // restored.
@@ -1163,8 +1154,7 @@ namespace DriverManager.HXGripper_HC
             num *= DeviceBase.GlobalSpeed * 0.01f;
             int result;
             int num2 = PAR0_Write32_2Reg(axis.AxisId, 17360, (int)(num * 10f));
-            bool flag = num2 != 0;
-            if (flag)
+            if (num2 != 0)
             {
                 result = num2;
             }
@@ -1216,9 +1206,8 @@ namespace DriverManager.HXGripper_HC
             float num2 = dps * 41.5f;
             num2 *= DeviceBase.GlobalSpeed * 0.01f;
             int num = PAR0_Write32_2Reg(axis.AxisId, 17360, (int)(num2 * 10f));
-            bool flag = num != 0;
             int result;
-            if (flag)
+            if (num != 0)
             {
                 result = num;
             }
@@ -1243,9 +1232,8 @@ namespace DriverManager.HXGripper_HC
         {
             int num;
 
-            bool flag = !Connected;
             int result;
-            if (flag)
+            if (!Connected)
             {
                 result = -1;
             }
@@ -1256,8 +1244,7 @@ namespace DriverManager.HXGripper_HC
                 // so home speeds must stay between 0 and 6553.5.
                 num = PAR0_WriteSingle(axis.AxisId, 17554, (ushort)(num2 * 10f));
 
-                bool flag2 = num != 0;
-                if (flag2)
+                if (num != 0)
                 {
                     result = num;
                 }
@@ -1282,9 +1269,8 @@ namespace DriverManager.HXGripper_HC
         public int SetHomeVelocityDPS(HXAxis axis, float speed, float accel, float decel)
         {
             int num;
-            bool flag = !Connected;
             int result;
-            if (flag)
+            if (!Connected)
             {
                 result = -1;
             }
@@ -1294,8 +1280,7 @@ namespace DriverManager.HXGripper_HC
                 float num2 = speed * 41.5f;
                 num = PAR0_WriteSingle(axis.AxisId, 17554, (ushort)(num2 * 10f));
 
-                bool flag2 = num != 0;
-                if (flag2)
+                if (num != 0)
                 {
                     result = num;
                 }
@@ -1318,8 +1303,7 @@ namespace DriverManager.HXGripper_HC
         [MethodImpl(MethodImplOptions.NoInlining)]
         public int MoveAbs(HXAxis axis, float position, int speedRatio = 100)
         {
-            bool flag = !Connected;
-            if (flag)
+            if (!Connected)
             {
                 return -1;
             }
@@ -1358,8 +1342,7 @@ namespace DriverManager.HXGripper_HC
         [MethodImpl(MethodImplOptions.NoInlining)]
         public int RotateAbs(HXAxis axis, float angle, int speedRatio = 100)
         {
-            bool flag = !Connected;
-            if (flag)
+            if (!Connected)
             {
                 return -1;
             }
@@ -1566,8 +1549,7 @@ namespace DriverManager.HXGripper_HC
             int num2;
             int result;
             int num = ReadSingleReg(axis.AxisId, 18001, out num2);
-            bool flag = num != 0;
-            if (flag)
+            if (num != 0)
             {
                 result = num;
             }

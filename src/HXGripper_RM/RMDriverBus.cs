@@ -1588,8 +1588,7 @@ namespace DriverManager.HXGripper_RM
                     {
                         Thread.Sleep(100);
                         timeIn++;
-                        bool flag = timeIn > 10;
-                        if (flag)
+                        if (timeIn > 10)
                         {
                             checkStatusThread.Abort();
                         }

@@ -162,8 +162,7 @@ namespace DriverManager.HXSupport_EbyteDAQ
             result = _ebyteDAQControl.Initial();
             // An FFU device is used only when FFUName is configured; otherwise fan speed goes
             // through the DAQ's own register.
-            bool flag = !string.IsNullOrEmpty(_hXSupport.FFUName);
-            if (flag)
+            if (!string.IsNullOrEmpty(_hXSupport.FFUName))
             {
                 _ffuControl = Singleton<DriverManager.DriverLibrary.DeviceManager>.Instance.DeviceDic[_hXSupport.FFUName] as global::DriverLibrary.FFUBase;
             }
@@ -174,13 +173,11 @@ namespace DriverManager.HXSupport_EbyteDAQ
         public override int Open()
         {
             int result = 0;
-            bool flag = !_ebyteDAQControl.Connected;
-            if (flag)
+            if (!_ebyteDAQControl.Connected)
             {
                 result = _ebyteDAQControl.Open();
             }
-            bool flag2 = _ffuControl != null && !_ffuControl.Connected;
-            if (flag2)
+            if (_ffuControl != null && !_ffuControl.Connected)
             {
                 // The return codes are added together, so a nonzero total means at least one open
                 // did not return 0.
@@ -212,8 +209,7 @@ namespace DriverManager.HXSupport_EbyteDAQ
         }
         protected virtual void Dispose(bool disposing)
         {
-            bool flag = !_disposed;
-            if (flag)
+            if (!_disposed)
             {
                 // Close is safe to reach repeatedly; the _disposed flag only stops Close from
                 // running again through Dispose.
@@ -231,8 +227,7 @@ namespace DriverManager.HXSupport_EbyteDAQ
         private int ActiveFloodLight(int id, string name, bool value)
         {
             int result;
-            bool flag2 = !_ebyteDAQControl.Connected;
-            if (flag2)
+            if (!_ebyteDAQControl.Connected)
             {
                 result = -1;
             }
@@ -240,8 +235,7 @@ namespace DriverManager.HXSupport_EbyteDAQ
             {
                 int ret = 0;
                 HXDO dO = _ebyteDAQControl.DOsCollect.FirstOrDefault((HXDO light) => light.Name == name);
-                bool flag3 = dO != null;
-                if (flag3)
+                if (dO != null)
                 {
                     ret = _ebyteDAQControl.WriteDO(dO, value);
                     if (ret == 0)
