@@ -892,10 +892,10 @@ namespace DriverManager.HXGripper_HC
 
                 IsStop = false;
                 int num = 0;
-                int num2 = 0;
-                int num5 = 0;
-                int num3 = 0;
-                int num4 = 1;
+                int readValue = 0;
+                int startValue = 0;
+                int tries = 0;
+                int passes = 1;
                 Stopwatch stopwatch = Stopwatch.StartNew();
                 // Only the axis named Y_Roller switches mode before homing. It tries up to three
                 // times until the value 2 reads back.
@@ -909,31 +909,31 @@ namespace DriverManager.HXGripper_HC
                             return num;
                         }
 
-                        num = ReadSingleReg(axis.AxisId, 18010, out num2);
+                        num = ReadSingleReg(axis.AxisId, 18010, out readValue);
                         if (num != 0)
                         {
                             return num;
                         }
 
-                        num3++;
+                        tries++;
                     }
-                    while (num2 != 2 && !IsStop && num3 < 3);
+                    while (readValue != 2 && !IsStop && tries < 3);
 
                     if (IsStop)
                     {
                         IsStop = false;
                     }
 
-                    if (num3 >= 3 && num2 != 2)
+                    if (tries >= 3 && readValue != 2)
                     {
                         return -1;
                     }
 
-                    num3 = 0;
+                    tries = 0;
                     Thread.Sleep(1000);
                 }
 
-                for (int i = 0; i < num4; i++)
+                for (int i = 0; i < passes; i++)
                 {
                     do
                     {
@@ -945,34 +945,34 @@ namespace DriverManager.HXGripper_HC
                             return num;
                         }
 
-                        num = ReadSingleReg(axis.AxisId, 17551, out num2);
+                        num = ReadSingleReg(axis.AxisId, 17551, out readValue);
                         if (num != 0)
                         {
                             return num;
                         }
 
-                        num3++;
+                        tries++;
                     }
-                    while (num2 != 1 && !IsStop && num3 < 3);
+                    while (readValue != 1 && !IsStop && tries < 3);
 
                     if (IsStop)
                     {
                         IsStop = false;
                     }
 
-                    if (num3 >= 3 && num2 != 1)
+                    if (tries >= 3 && readValue != 1)
                     {
                         return -1;
                     }
 
-                    num3 = 0;
+                    tries = 0;
                     Thread.Sleep(1000);
                     bool flag11;
                     do
                     {
                         Thread.Sleep(100);
-                        num = ReadSingleReg(axis.AxisId, 17552, out num2);
-                        num += ReadSingleReg(axis.AxisId, 17551, out num5);
+                        num = ReadSingleReg(axis.AxisId, 17552, out readValue);
+                        num += ReadSingleReg(axis.AxisId, 17551, out startValue);
                         // The timeout is measured from the start of HomeMove, so the mode switch
                         // and any second pass use up the same budget.
                         if (stopwatch.ElapsedMilliseconds > (long)(timeOut * 1000))
@@ -983,7 +983,7 @@ namespace DriverManager.HXGripper_HC
                         // The loop waits while 17552 reads 0 and 17551 still reads 1, which means
                         // homing is still running. Any read error, a stop, or the timeout ends the
                         // wait.
-                        flag11 = (num == 0 && num2 == 0 && num5 == 1 && !IsStop);
+                        flag11 = (num == 0 && readValue == 0 && startValue == 1 && !IsStop);
                     }
                     while (flag11);
 
@@ -1019,10 +1019,10 @@ namespace DriverManager.HXGripper_HC
                     }
 
                     // If the axis settles more than 2 units from zero, homing runs a second time.
-                    // num4 only grows to 2, so there are at most two passes.
+                    // passes only grows to 2, so there are at most two passes.
                     if (Math.Abs(axis.CurPos) > 2f)
                     {
-                        num4 = 2;
+                        passes = 2;
                     }
                 }
 
@@ -1034,7 +1034,7 @@ namespace DriverManager.HXGripper_HC
 
                 // On success, the result is only the read status of 17553. The value read is
                 // discarded.
-                num = ReadSingleReg(axis.AxisId, 17553, out num2);
+                num = ReadSingleReg(axis.AxisId, 17553, out readValue);
                 return num;
             }
             catch (Exception ex)
