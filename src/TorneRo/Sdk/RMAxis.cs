@@ -63,9 +63,9 @@ namespace TorneRo.Sdk
         /// only when no error is pending; otherwise the error is turned into a managed exception
         /// carrying the message plus line_number and src_file in Data.
         /// </summary>
-        private static T InvokeNative<T>(Func<T> b)
+        private static T InvokeNative<T>(Func<T> call)
         {
-            T result = b();
+            T result = call();
             // The error check must come after the call so that it observes the error raised by
             // that call.
             IntPtr intPtr = Native.rm_get_exception();
@@ -80,9 +80,9 @@ namespace TorneRo.Sdk
             throw ex;
         }
 
-        private static void RunNative(Action b)
+        private static void RunNative(Action call)
         {
-            b();
+            call();
             IntPtr intPtr = Native.rm_get_exception();
             if (intPtr == IntPtr.Zero)
                 return;
@@ -438,22 +438,19 @@ namespace TorneRo.Sdk
             {
                 IntPtr intPtr = Marshal.AllocHGlobal(4);
                 byte[] array = null;
-                bool flag = typeof(T) == typeof(int);
-                if (flag)
+                if (typeof(T) == typeof(int))
                 {
                     array = BitConverter.GetBytes((int)(object)value);
                 }
                 else
                 {
-                    bool flag2 = typeof(T) == typeof(bool);
-                    if (flag2)
+                    if (typeof(T) == typeof(bool))
                     {
                         array = BitConverter.GetBytes((bool)(object)value);
                     }
                     else
                     {
-                        bool flag3 = typeof(T) == typeof(float);
-                        if (flag3)
+                        if (typeof(T) == typeof(float))
                         {
                             array = BitConverter.GetBytes((float)(object)value);
                         }
