@@ -48,8 +48,8 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
             set { aisCollect = value; }
         }
 
-        private Thread ctrlCyn;
-        private long vaildMdbsCn = 0;
+        private Thread checkThread;
+        private long pendingWrites = 0;
         private object mbsLock = new object();
 
         private Dictionary<int, string> lastStatusDic = new Dictionary<int, string>();
@@ -58,7 +58,7 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
         bool isDisposed = false;
 
         private object lockObj = new object();
-        private object lockObj1 = new object();
+        private object checkThreadLock = new object();
 
         bool NeedRun = false;
 
@@ -71,7 +71,7 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
         /// </summary> 
         private AmsamotionDAQDriverBus()
         {
-            this.vaildMdbsCn = 0;
+            this.pendingWrites = 0;
             this.mbsLock = new object();
             this.lastStatusDic = new Dictionary<int, string>();
         }
@@ -81,7 +81,7 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
             this.DeviceName = deviceName;
             this.BusId = 0;
             iConnecter = null;
-            this.vaildMdbsCn = 0;
+            this.pendingWrites = 0;
             this.mbsLock = new object();
             this.lockObj = new object();
             this.lastStatusDic = new Dictionary<int, string>();
@@ -333,9 +333,9 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
         {
             int iDateLen = 0;
 
-            // Writers raise vaildMdbsCn before taking mbsLock, so a reader waits here until no
+            // Writers raise pendingWrites before taking mbsLock, so a reader waits here until no
             // write is pending. Writes therefore get the bus ahead of queued reads.
-            while (Interlocked.Read(ref this.vaildMdbsCn) > 0)
+            while (Interlocked.Read(ref this.pendingWrites) > 0)
                 Thread.Sleep(10);
 
             lock (this.mbsLock)
@@ -390,9 +390,9 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
         {
             int iDateLen = 0;
 
-            // Raised before the lock and lowered in finally, so readers spinning on vaildMdbsCn
+            // Raised before the lock and lowered in finally, so readers spinning on pendingWrites
             // hold back until this write has finished or failed.
-            Interlocked.Increment(ref this.vaildMdbsCn);
+            Interlocked.Increment(ref this.pendingWrites);
 
             lock (this.mbsLock)
             {
@@ -437,7 +437,7 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
                 }
                 finally
                 {
-                    Interlocked.Decrement(ref this.vaildMdbsCn);
+                    Interlocked.Decrement(ref this.pendingWrites);
                 }
             }
 
@@ -453,7 +453,7 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
         {
             int iDateLen = 0;
 
-            while (Interlocked.Read(ref this.vaildMdbsCn) > 0)
+            while (Interlocked.Read(ref this.pendingWrites) > 0)
                 Thread.Sleep(10);
 
             lock (this.mbsLock)
@@ -502,7 +502,7 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
         {
             int iDateLen = 0;
 
-            while (Interlocked.Read(ref this.vaildMdbsCn) > 0)
+            while (Interlocked.Read(ref this.pendingWrites) > 0)
                 Thread.Sleep(10);
 
             lock (this.mbsLock)
@@ -553,7 +553,7 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
         {
             int iDateLen = 0;
 
-            while (Interlocked.Read(ref this.vaildMdbsCn) > 0)
+            while (Interlocked.Read(ref this.pendingWrites) > 0)
                 Thread.Sleep(10);
 
             lock (this.mbsLock)
@@ -619,7 +619,7 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
         {
             int iDateLen = 0;
 
-            while (Interlocked.Read(ref this.vaildMdbsCn) > 0)
+            while (Interlocked.Read(ref this.pendingWrites) > 0)
                 Thread.Sleep(10);
 
             lock (this.mbsLock)
@@ -670,7 +670,7 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
         {
             int iDateLen = 0;
 
-            while (Interlocked.Read(ref this.vaildMdbsCn) > 0)
+            while (Interlocked.Read(ref this.pendingWrites) > 0)
                 Thread.Sleep(10);
 
             lock (this.mbsLock)
@@ -766,7 +766,7 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
 
             // Same write-priority counter as in WriteCoil. The finally below must always run, or
             // every reader would spin forever.
-            Interlocked.Increment(ref this.vaildMdbsCn);
+            Interlocked.Increment(ref this.pendingWrites);
 
             lock (this.mbsLock)
             {
@@ -811,7 +811,7 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
                 }
                 finally
                 {
-                    Interlocked.Decrement(ref this.vaildMdbsCn);
+                    Interlocked.Decrement(ref this.pendingWrites);
                 }
             }
 
@@ -926,43 +926,43 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
         /// </summary>
         public void StartCheckStatus()
         {
-            // Guarded by lockObj1 and NeedRun, so repeated Open calls start only one monitor
+            // Guarded by checkThreadLock and NeedRun, so repeated Open calls start only one monitor
             // thread.
-            lock (this.lockObj1)
+            lock (this.checkThreadLock)
             {
                 if (this.NeedRun)
                     return;
 
                 this.NeedRun = true;
 
-                this.ctrlCyn = new Thread(CheckStatusLoop);
+                this.checkThread = new Thread(CheckStatusLoop);
                 // A background thread does not keep the process alive on exit.
-                this.ctrlCyn.IsBackground = true;
+                this.checkThread.IsBackground = true;
 
-                this.ctrlCyn.Start();
+                this.checkThread.Start();
             }
         }
 
         public void StopCheckStatus()
         {
-            int iCyn = 0;
+            int waitCount = 0;
 
             // The loop sees this within its one-second sleep. After about a second of waiting the
             // thread is aborted, and Abort is repeated on each later check while it is still
             // alive.
             this.NeedRun = false;
 
-            if (this.ctrlCyn == null)
+            if (this.checkThread == null)
                 return;
 
-            while (this.ctrlCyn.IsAlive)
+            while (this.checkThread.IsAlive)
             {
                 Thread.Sleep(100);
 
-                iCyn++;
+                waitCount++;
 
-                if (iCyn > 10)
-                    this.ctrlCyn.Abort();
+                if (waitCount > 10)
+                    this.checkThread.Abort();
             }
         }
 

@@ -102,12 +102,12 @@ namespace DriverManager.HXGripper_DH
         private Dictionary<int, string> errorDic;
 		#endregion
 
-		private int plcSpaceTimeMin = 0;
+		private int lastReconnectTick = 0;
 		#region 初始化
 
 		private DHDriverBus()
         {
-			plcSpaceTimeMin = GetSysTickCount();
+			lastReconnectTick = GetSysTickCount();
 			errorDic = new Dictionary<int, string>()
             {
                 {4,"限位报警"},
@@ -119,7 +119,7 @@ namespace DriverManager.HXGripper_DH
 
         public DHDriverBus(string deviceName)
         {
-			plcSpaceTimeMin = GetSysTickCount();
+			lastReconnectTick = GetSysTickCount();
 			errorDic = new Dictionary<int, string>()
 			{
 				{4,"限位报警"},
@@ -203,12 +203,10 @@ namespace DriverManager.HXGripper_DH
             try
             {
 
-                bool flag = node != null;
                 string result;
-                if (flag)
+                if (node != null)
                 {
-                    bool flag2 = node.Attributes[attrs] != null;
-                    if (flag2)
+                    if (node.Attributes[attrs] != null)
                     {
                         result = node.Attributes[attrs].Value.Trim();
                         return result;
@@ -270,7 +268,7 @@ namespace DriverManager.HXGripper_DH
 		#endregion
 
 		#region 初始化连接配置
-		private void InitAxisConfig(string b) 
+		private void InitAxisConfig(string filePath) 
 		{
 			try
 			{
@@ -279,8 +277,7 @@ namespace DriverManager.HXGripper_DH
 				// bad numeric attribute on a child throws too, leaving only the axes parsed before
 				// it.
 				this.startAxisIndex = Convert.ToInt32(this.GetAttributeValue(xmlNode, "start_axis_index", string.Empty));
-				bool flag = xmlNode != null;
-				if (flag)
+				if (xmlNode != null)
 				{
 					IEnumerator enumerator = xmlNode.ChildNodes.GetEnumerator();
 					try
@@ -332,8 +329,7 @@ namespace DriverManager.HXGripper_DH
 					finally
 					{
 						IDisposable disposable = enumerator as IDisposable;
-						bool flag2 = disposable != null;
-						if (flag2)
+						if (disposable != null)
 						{
 							disposable.Dispose();
 						}
@@ -353,22 +349,19 @@ namespace DriverManager.HXGripper_DH
         {
             // A serial setting takes priority over an IP. When neither is set, no link is created
             // and the call returns -1.
-            bool flag = PortParam != null && !string.IsNullOrEmpty(PortParam);
-            if (flag)
+            if (PortParam != null && !string.IsNullOrEmpty(PortParam))
             {
                 _modbus = new ModbusRtuHelper(PortParam);
             }
             else
             {
-                bool flag2 = IP != null && !string.IsNullOrEmpty(IP);
-                if (flag2)
+                if (IP != null && !string.IsNullOrEmpty(IP))
                 {
                     _modbus = new ModbusTcpHelper(IP, Port);
                 }
             }
-            bool flag3 = _modbus != null;
             int result;
-            if (flag3)
+            if (_modbus != null)
             {
                 result = 0;
             }
@@ -480,7 +473,7 @@ namespace DriverManager.HXGripper_DH
         #endregion
 
         #region 读取寄存器
-        private int ReadRegisters(int b, int c, int e, out int n)
+        private int ReadRegisters(int slaveId, int address, int count, out int value)
         {
             // Reads wait here while any write is pending, because writers bump keepWait before
             // they take modbus_lock. This lets a queued write go ahead of the 300 ms polling
@@ -491,7 +484,7 @@ namespace DriverManager.HXGripper_DH
             }
             lock (this.modbus_lock)
             {
-                n = 0;
+                value = 0;
                 this.Connected = this._modbus.Connected;
                 if (!this.Connected && this.CanReconnect(1000))
                 {
@@ -510,8 +503,8 @@ namespace DriverManager.HXGripper_DH
                         {
                             return -1;
                         }
-                        ushort[] values = this._modbus.modbusMaster.ReadHoldingRegisters((byte)b, (ushort)c, (ushort)e);
-                        n = this.RegistersToInt(values);
+                        ushort[] values = this._modbus.modbusMaster.ReadHoldingRegisters((byte)slaveId, (ushort)address, (ushort)count);
+                        value = this.RegistersToInt(values);
                         Thread.Sleep(100);
                         num = 0;
                     }
@@ -526,8 +519,7 @@ namespace DriverManager.HXGripper_DH
                         LogHelper.Error("IO Exception:", ex2);
                         // Only this localized socket-timeout text forces a reconnect. Any other
                         // IOException is retried on the same connection.
-                        bool flag4 = ex2.Message.Contains("已连接的一方在一段时间后没有正确答复或连接的主机没有反应");
-                        if (flag4)
+                        if (ex2.Message.Contains("已连接的一方在一段时间后没有正确答复或连接的主机没有反应"))
                         {
                             this.Close();
                             this.Open();
@@ -551,7 +543,7 @@ namespace DriverManager.HXGripper_DH
                 return num;
             }
         }
-        private int ReadRegisterValues(int b, int c, int e, out ushort[] n)
+        private int ReadRegisterValues(int slaveId, int address, int count, out ushort[] values)
         {
 			while (Interlocked.Read(ref this.keepWait) > 0L)
 			{
@@ -559,7 +551,7 @@ namespace DriverManager.HXGripper_DH
 			}
             lock (this.modbus_lock)
             {
-                n = new ushort[2];
+                values = new ushort[2];
 				this.Connected = this._modbus.Connected;
 				if (!this.Connected && this.CanReconnect(1000))
 				{
@@ -576,7 +568,7 @@ namespace DriverManager.HXGripper_DH
 						{
 							return -1;
 						}
-						n = this._modbus.modbusMaster.ReadHoldingRegisters((byte)b, (ushort)c, (ushort)e);
+						values = this._modbus.modbusMaster.ReadHoldingRegisters((byte)slaveId, (ushort)address, (ushort)count);
 						Thread.Sleep(100);
 						num = 0;
 					}
@@ -589,8 +581,7 @@ namespace DriverManager.HXGripper_DH
 					catch (IOException ex2)
 					{
 						LogHelper.Error("IO Exception:", ex2);
-						bool flag4 = ex2.Message.Contains("已连接的一方在一段时间后没有正确答复或连接的主机没有反应");
-						if (flag4)
+						if (ex2.Message.Contains("已连接的一方在一段时间后没有正确答复或连接的主机没有反应"))
 						{
 							this.Close();
 							this.Open();
@@ -615,19 +606,19 @@ namespace DriverManager.HXGripper_DH
         #endregion
 
         #region 读寄存器 输入寄存器封装
-        private int ReadSingleRegister(int b, int c, out int e)
+        private int ReadSingleRegister(int slaveId, int address, out int value)
         {
-            return this.ReadRegisters(b, c, 1, out e);
+            return this.ReadRegisters(slaveId, address, 1, out value);
         }
 
-        private int ReadDoubleRegister(int b, int c, out int e)
+        private int ReadDoubleRegister(int slaveId, int address, out int value)
         {
-            return this.ReadRegisters(b, c, 2, out e);
+            return this.ReadRegisters(slaveId, address, 2, out value);
         }
         #endregion
 
         #region 写寄存器
-        private int WriteSingleRegister(int b, int c, ushort e)
+        private int WriteSingleRegister(int slaveId, int address, ushort value)
         {
             // The increment comes before the lock so that readers spinning on keepWait hold back.
             // The decrement sits in the finally block, so an early return or an exception cannot
@@ -653,7 +644,7 @@ namespace DriverManager.HXGripper_DH
 							{
 								return -1;
 							}
-							this._modbus.modbusMaster.WriteSingleRegister((byte)b, (ushort)c, e);
+							this._modbus.modbusMaster.WriteSingleRegister((byte)slaveId, (ushort)address, value);
 							Thread.Sleep(100);
 							num = 0;
 						}
@@ -666,8 +657,7 @@ namespace DriverManager.HXGripper_DH
 						catch (IOException ex2)
 						{
 							LogHelper.Error("IO Exception:", ex2);
-							bool flag4 = ex2.Message.Contains("已连接的一方在一段时间后没有正确答复或连接的主机没有反应");
-							if (flag4)
+							if (ex2.Message.Contains("已连接的一方在一段时间后没有正确答复或连接的主机没有反应"))
 							{
 								Close();
 								Open();
@@ -698,7 +688,7 @@ namespace DriverManager.HXGripper_DH
 				}
             }
         }
-        private int WriteRegisters(int b, int c, ushort[] e)
+        private int WriteRegisters(int slaveId, int address, ushort[] values)
         {
             Interlocked.Increment(ref this.keepWait);
             lock (this.modbus_lock)
@@ -722,7 +712,7 @@ namespace DriverManager.HXGripper_DH
 								return -1;
 							}
 
-							this._modbus.modbusMaster.WriteMultipleRegisters((byte)b, (ushort)c, e);
+							this._modbus.modbusMaster.WriteMultipleRegisters((byte)slaveId, (ushort)address, values);
 							Thread.Sleep(100);
 							num = 0;
 						}
@@ -735,8 +725,7 @@ namespace DriverManager.HXGripper_DH
 						catch (IOException ex2)
 						{
 							LogHelper.Error("IO Exception:", ex2);
-							bool flag4 = ex2.Message.Contains("已连接的一方在一段时间后没有正确答复或连接的主机没有反应");
-							if (flag4)
+							if (ex2.Message.Contains("已连接的一方在一段时间后没有正确答复或连接的主机没有反应"))
 							{
 								Close();
 								Open();
@@ -768,44 +757,44 @@ namespace DriverManager.HXGripper_DH
             }
         }
 
-        private int WriteShort(int b, int c, short e)
+        private int WriteShort(int slaveId, int address, short value)
         {
             ushort[] array = new ushort[1];
-            byte[] bytes = BitConverter.GetBytes(e);
+            byte[] bytes = BitConverter.GetBytes(value);
             array[0] = BitConverter.ToUInt16(bytes, 0);
-            return this.WriteRegisters(b, c, array);
+            return this.WriteRegisters(slaveId, address, array);
         }
 
-        private int WriteUShort(int b, int c, ushort e)
+        private int WriteUShort(int slaveId, int address, ushort value)
         {
-            ushort[] e2 = new ushort[]
+            ushort[] values = new ushort[]
             {
-        e
+        value
             };
-            return this.WriteRegisters(b, c, e2);
+            return this.WriteRegisters(slaveId, address, values);
         }
 
-        private int WriteInt(int b, int c, int e)
+        private int WriteInt(int slaveId, int address, int value)
         {
             ushort[] array = new ushort[2];
-            byte[] bytes = BitConverter.GetBytes(e);
+            byte[] bytes = BitConverter.GetBytes(value);
             // Unlike RegistersToInt, this puts the low word first: 65538 is written as {0x0002,
             // 0x0001}. The read and write word orders are not the same.
             array[0] = BitConverter.ToUInt16(bytes, 0);
             array[1] = BitConverter.ToUInt16(bytes, 2);
-            return this.WriteRegisters(b, c, array);
+            return this.WriteRegisters(slaveId, address, array);
         }
 
-        private int WriteShorts(int b, int c, short e, short n)
+        private int WriteShorts(int slaveId, int address, short highWord, short lowWord)
         {
             ushort[] array = new ushort[2];
-            // The second argument n goes into the first register and e into the second, which is
+            // The second argument lowWord goes into the first register and highWord into the second, which is
             // the reverse of the parameter order.
-            byte[] bytes = BitConverter.GetBytes(n);
+            byte[] bytes = BitConverter.GetBytes(lowWord);
             array[0] = BitConverter.ToUInt16(bytes, 0);
-            bytes = BitConverter.GetBytes(e);
+            bytes = BitConverter.GetBytes(highWord);
             array[1] = BitConverter.ToUInt16(bytes, 0);
-            return this.WriteRegisters(b, c, array);
+            return this.WriteRegisters(slaveId, address, array);
         }
 		#endregion
 
@@ -921,13 +910,13 @@ namespace DriverManager.HXGripper_DH
         }
 
         #region 角度转换
-        private float ToPulse(global::DriverLibrary.HXAxis b, float c)
+        private float ToPulse(global::DriverLibrary.HXAxis axis, float position)
         {
-            return (float)b.DaLiang * c;
+            return axis.DaLiang * position;
         }
-        private float ToPosition(global::DriverLibrary.HXAxis b, float c)
+        private float ToPosition(global::DriverLibrary.HXAxis axis, float pulse)
         {
-            return c / (float)b.DaLiang;
+            return pulse / axis.DaLiang;
         }
         #endregion
         #region 设置气缸速度
@@ -940,9 +929,8 @@ namespace DriverManager.HXGripper_DH
         public int SetVelocity(global::DriverLibrary.HXAxis axis, float speed)
         {
             int num = -1;
-            bool flag = !this.Connected;
             int result;
-            if (flag)
+            if (!this.Connected)
             {
                 result = -1;
             }
@@ -977,9 +965,8 @@ namespace DriverManager.HXGripper_DH
         public int SetVelocityDPS(global::DriverLibrary.HXAxis axis, float dps)
         {
             int num = -1;
-            bool flag = !this.Connected;
             int result;
-            if (flag)
+            if (!this.Connected)
             {
                 result = -1;
             }
@@ -1014,9 +1001,8 @@ namespace DriverManager.HXGripper_DH
         /// <param name="value"></param>
         public int SetForce(global::DriverLibrary.HXAxis axis,float value = 0)
         {
-			bool flag3 = !this.Connected;
 			int result;
-			if (flag3)
+			if (!this.Connected)
 			{
 				result = -1;
 			}
@@ -1024,30 +1010,26 @@ namespace DriverManager.HXGripper_DH
 			{
 				// A stored Force above 100 is reset to 20, not clamped to 100. This is unlike the
 				// value argument below.
-				bool flag = axis.Force < 20f;
-				if (flag)
+				if (axis.Force < 20f)
 				{
 					axis.Force = 20f;
 				}
 				else
 				{
-					bool flag2 = axis.Force > 100f;
-					if (flag2)
+					if (axis.Force > 100f)
 					{
 						axis.Force = 20f;
 					}
 				}
 				// A value of 0 means use axis.Force. Non-zero arguments are clamped to the range
 				// 20 to 100 before being written.
-				bool flag4 = value != 0f && value < 20f;
-				if (flag4)
+				if (value != 0f && value < 20f)
 				{
 					value = 20f;
 				}
 				else
 				{
-					bool flag5 = value > 100f;
-					if (flag5)
+					if (value > 100f)
 					{
 						value = 100f;
 					}
@@ -1072,8 +1054,7 @@ namespace DriverManager.HXGripper_DH
 		/// <returns></returns>
 		public int MoveAbs(global::DriverLibrary.HXAxis axis, float position, int speedRatio = 100)
         {
-            bool flag = !this.Connected;
-            if (flag)
+            if (!this.Connected)
             {
                 return -1;
             }
@@ -1104,8 +1085,7 @@ namespace DriverManager.HXGripper_DH
         /// <returns></returns>
         public int RotateAbs(global::DriverLibrary.HXAxis axis, float angle, int speedRatio = 100)
         {
-            bool flag = !this.Connected;
-            if (flag)
+            if (!this.Connected)
             {
                 return -1;
             }
@@ -1134,16 +1114,14 @@ namespace DriverManager.HXGripper_DH
         /// <returns></returns>
         public int StopMove(global::DriverLibrary.HXAxis axis)
         {
-            bool flag = !this.Connected;
-            if (flag)
+            if (!this.Connected)
             {
                 return -1;
             }
             int num = 0;
             // Only rotary axes get a stop command written to the device. For a gripper, this call
             // just sets IsStop, which ends a HomeMove wait loop.
-            bool flag2 = axis.IsRotateAxis;
-            if (flag2)
+            if (axis.IsRotateAxis)
             {
                 num = this.WriteShort(Node, 1282, 1);
             }
@@ -1189,8 +1167,7 @@ namespace DriverManager.HXGripper_DH
 					// The alarm is raised only on the change from no alarm to a known alarm code,
 					// so a standing alarm is logged once. Codes not in errorDic set IsAlarm
 					// without raising an event.
-					bool flag = !axis.AxisState.IsAlarm && alarm != 0 && this.errorDic.ContainsKey(alarm);
-					if (flag)
+					if (!axis.AxisState.IsAlarm && alarm != 0 && this.errorDic.ContainsKey(alarm))
 					{
 						string message = string.Format("Axis has error:{0},alarm info:{1},ip:{2},port param:{3},axis id:{4},axis name:{5}", new object[]
 						{
@@ -1358,17 +1335,17 @@ namespace DriverManager.HXGripper_DH
         #region 重连间隔判断
 
         /// <summary>
-        /// 距上次重连超过 <paramref name="abortCount" /> 毫秒或系统计时回绕时返回 true，并记录当前时间。
+        /// 距上次重连超过 <paramref name="interval" /> 毫秒或系统计时回绕时返回 true，并记录当前时间。
         /// </summary>
-        private bool CanReconnect(int abortCount = 1000)
+        private bool CanReconnect(int interval = 1000)
         {
             int currentTime = GetSysTickCount();
             // Ticks are compared as int, so a negative difference after Environment.TickCount
             // wraps also allows a reconnect. The timestamp is updated only when a reconnect is
-            // allowed, which caps attempts at about one per abortCount ms.
-            if (currentTime - plcSpaceTimeMin > abortCount || currentTime < plcSpaceTimeMin)
+            // allowed, which caps attempts at about one per interval ms.
+            if (currentTime - lastReconnectTick > interval || currentTime < lastReconnectTick)
             {
-                plcSpaceTimeMin = currentTime;
+                lastReconnectTick = currentTime;
                 return true;
             }
             return false;

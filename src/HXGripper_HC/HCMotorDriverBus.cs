@@ -46,7 +46,7 @@ namespace DriverManager.HXGripper_HC
 
         private Thread updateStatusThread;
 
-        private long task_cycle_tick_cnt_ = 0L;
+        private long pendingWrites = 0L;
 
         private object updateStatusLockObj = new object();
 
@@ -387,9 +387,8 @@ namespace DriverManager.HXGripper_HC
             // Polling is stopped before the drives are disabled, so the monitor does not compete
             // for the bus while the connection closes.
             StopCheckAxisStatus();
-            bool flag = Connected;
             int result;
-            if (flag)
+            if (Connected)
             {
                 // Only the first axisCount axes, taken from the ResetIndex attribute, are
                 // disabled. This count is separate from the number of Axis child nodes. If it is
@@ -484,7 +483,7 @@ namespace DriverManager.HXGripper_HC
             int result;
             // Reads spin here while any write is pending, so a queued write gets the lock ahead of
             // a waiting read.
-            while (Interlocked.Read(ref task_cycle_tick_cnt_) > 0L)
+            while (Interlocked.Read(ref pendingWrites) > 0L)
             {
                 Thread.Sleep(10);
             }
@@ -505,8 +504,7 @@ namespace DriverManager.HXGripper_HC
                 {
                     try
                     {
-                        bool flag2 = !Connected;
-                        if (flag2)
+                        if (!Connected)
                         {
                             return -1;
                         }
@@ -551,7 +549,7 @@ namespace DriverManager.HXGripper_HC
             ushort[] siData = null;
 
             // 等待写操作完成，用于防止读写操作冲突
-            while (Interlocked.Read(ref task_cycle_tick_cnt_) > 0L)
+            while (Interlocked.Read(ref pendingWrites) > 0L)
             {
                 Thread.Sleep(10);
             }
@@ -575,8 +573,7 @@ namespace DriverManager.HXGripper_HC
                     try
                     {
                         // 如果通信接口（plcModbus）未打开，则直接返回失败
-                        bool flag2 = !Connected;
-                        if (flag2)
+                        if (!Connected)
                         {
                             return -1;
                         }
@@ -640,7 +637,7 @@ namespace DriverManager.HXGripper_HC
         {
             // The counter is raised before taking the lock. It stays raised for the whole write,
             // including the early return -1, because of the finally block.
-            Interlocked.Increment(ref task_cycle_tick_cnt_);
+            Interlocked.Increment(ref pendingWrites);
             lock (updateStatusLockObj)
             {
                 try
@@ -654,8 +651,7 @@ namespace DriverManager.HXGripper_HC
                     {
                         try
                         {
-                            bool flag = !Connected;
-                            if (flag)
+                            if (!Connected)
                             {
                                 return -1;
                             }
@@ -683,7 +679,7 @@ namespace DriverManager.HXGripper_HC
                 }
                 finally
                 {
-                    Interlocked.Decrement(ref task_cycle_tick_cnt_);
+                    Interlocked.Decrement(ref pendingWrites);
                 }
             }
         }
@@ -814,8 +810,7 @@ namespace DriverManager.HXGripper_HC
         [MethodImpl(MethodImplOptions.NoInlining)]
         public int SetAxisParam(HXAxis axis)
         {
-            bool flag3 = !Connected;
-            if (flag3)
+            if (!Connected)
             {
                 return -1;
             }
@@ -823,14 +818,12 @@ namespace DriverManager.HXGripper_HC
             // Register 18010 takes the mode value 3. HomeMove on the Y_Roller axis switches it to
             // 2 and then restores 3.
             int num = PAR0_WriteSingle(axis.AxisId, 18010, 3);
-            bool flag2 = num != 0;
-            if (flag2)
+            if (num != 0)
             {
                 return num;
             }
 
-            bool flag4 = axis.IsRotateAxis;
-            if (flag4)
+            if (axis.IsRotateAxis)
             {
                 num = SetVelocityDPS(axis, axis.MoveParam.MaxSpeed, axis.MoveParam.MaxAcc, axis.MoveParam.MaxDec);
                 if (num != 0)
@@ -899,15 +892,14 @@ namespace DriverManager.HXGripper_HC
 
                 IsStop = false;
                 int num = 0;
-                int num2 = 0;
-                int num5 = 0;
-                int num3 = 0;
-                int num4 = 1;
+                int readValue = 0;
+                int startValue = 0;
+                int tries = 0;
+                int passes = 1;
                 Stopwatch stopwatch = Stopwatch.StartNew();
                 // Only the axis named Y_Roller switches mode before homing. It tries up to three
                 // times until the value 2 reads back.
-                bool flag2 = axis.Name == "Y_Roller";
-                if (flag2)
+                if (axis.Name == "Y_Roller")
                 {
                     do
                     {
@@ -917,31 +909,31 @@ namespace DriverManager.HXGripper_HC
                             return num;
                         }
 
-                        num = ReadSingleReg(axis.AxisId, 18010, out num2);
+                        num = ReadSingleReg(axis.AxisId, 18010, out readValue);
                         if (num != 0)
                         {
                             return num;
                         }
 
-                        num3++;
+                        tries++;
                     }
-                    while (num2 != 2 && !IsStop && num3 < 3);
+                    while (readValue != 2 && !IsStop && tries < 3);
 
                     if (IsStop)
                     {
                         IsStop = false;
                     }
 
-                    if (num3 >= 3 && num2 != 2)
+                    if (tries >= 3 && readValue != 2)
                     {
                         return -1;
                     }
 
-                    num3 = 0;
+                    tries = 0;
                     Thread.Sleep(1000);
                 }
 
-                for (int i = 0; i < num4; i++)
+                for (int i = 0; i < passes; i++)
                 {
                     do
                     {
@@ -953,34 +945,34 @@ namespace DriverManager.HXGripper_HC
                             return num;
                         }
 
-                        num = ReadSingleReg(axis.AxisId, 17551, out num2);
+                        num = ReadSingleReg(axis.AxisId, 17551, out readValue);
                         if (num != 0)
                         {
                             return num;
                         }
 
-                        num3++;
+                        tries++;
                     }
-                    while (num2 != 1 && !IsStop && num3 < 3);
+                    while (readValue != 1 && !IsStop && tries < 3);
 
                     if (IsStop)
                     {
                         IsStop = false;
                     }
 
-                    if (num3 >= 3 && num2 != 1)
+                    if (tries >= 3 && readValue != 1)
                     {
                         return -1;
                     }
 
-                    num3 = 0;
+                    tries = 0;
                     Thread.Sleep(1000);
                     bool flag11;
                     do
                     {
                         Thread.Sleep(100);
-                        num = ReadSingleReg(axis.AxisId, 17552, out num2);
-                        num += ReadSingleReg(axis.AxisId, 17551, out num5);
+                        num = ReadSingleReg(axis.AxisId, 17552, out readValue);
+                        num += ReadSingleReg(axis.AxisId, 17551, out startValue);
                         // The timeout is measured from the start of HomeMove, so the mode switch
                         // and any second pass use up the same budget.
                         if (stopwatch.ElapsedMilliseconds > (long)(timeOut * 1000))
@@ -991,7 +983,7 @@ namespace DriverManager.HXGripper_HC
                         // The loop waits while 17552 reads 0 and 17551 still reads 1, which means
                         // homing is still running. Any read error, a stop, or the timeout ends the
                         // wait.
-                        flag11 = (num == 0 && num2 == 0 && num5 == 1 && !IsStop);
+                        flag11 = (num == 0 && readValue == 0 && startValue == 1 && !IsStop);
                     }
                     while (flag11);
 
@@ -1027,10 +1019,10 @@ namespace DriverManager.HXGripper_HC
                     }
 
                     // If the axis settles more than 2 units from zero, homing runs a second time.
-                    // num4 only grows to 2, so there are at most two passes.
+                    // passes only grows to 2, so there are at most two passes.
                     if (Math.Abs(axis.CurPos) > 2f)
                     {
-                        num4 = 2;
+                        passes = 2;
                     }
                 }
 
@@ -1042,7 +1034,7 @@ namespace DriverManager.HXGripper_HC
 
                 // On success, the result is only the read status of 17553. The value read is
                 // discarded.
-                num = ReadSingleReg(axis.AxisId, 17553, out num2);
+                num = ReadSingleReg(axis.AxisId, 17553, out readValue);
                 return num;
             }
             catch (Exception ex)
@@ -1052,8 +1044,7 @@ namespace DriverManager.HXGripper_HC
             }
             finally
             {
-                bool flag15 = axis.Name == "Y_Roller";
-                if (flag15)
+                if (axis.Name == "Y_Roller")
                 {
                     // This always runs on Y_Roller, even after an error or a timeout, so mode 3 is
                     // restored.
@@ -1163,8 +1154,7 @@ namespace DriverManager.HXGripper_HC
             num *= DeviceBase.GlobalSpeed * 0.01f;
             int result;
             int num2 = PAR0_Write32_2Reg(axis.AxisId, 17360, (int)(num * 10f));
-            bool flag = num2 != 0;
-            if (flag)
+            if (num2 != 0)
             {
                 result = num2;
             }
@@ -1216,9 +1206,8 @@ namespace DriverManager.HXGripper_HC
             float num2 = dps * 41.5f;
             num2 *= DeviceBase.GlobalSpeed * 0.01f;
             int num = PAR0_Write32_2Reg(axis.AxisId, 17360, (int)(num2 * 10f));
-            bool flag = num != 0;
             int result;
-            if (flag)
+            if (num != 0)
             {
                 result = num;
             }
@@ -1243,9 +1232,8 @@ namespace DriverManager.HXGripper_HC
         {
             int num;
 
-            bool flag = !Connected;
             int result;
-            if (flag)
+            if (!Connected)
             {
                 result = -1;
             }
@@ -1256,8 +1244,7 @@ namespace DriverManager.HXGripper_HC
                 // so home speeds must stay between 0 and 6553.5.
                 num = PAR0_WriteSingle(axis.AxisId, 17554, (ushort)(num2 * 10f));
 
-                bool flag2 = num != 0;
-                if (flag2)
+                if (num != 0)
                 {
                     result = num;
                 }
@@ -1282,9 +1269,8 @@ namespace DriverManager.HXGripper_HC
         public int SetHomeVelocityDPS(HXAxis axis, float speed, float accel, float decel)
         {
             int num;
-            bool flag = !Connected;
             int result;
-            if (flag)
+            if (!Connected)
             {
                 result = -1;
             }
@@ -1294,8 +1280,7 @@ namespace DriverManager.HXGripper_HC
                 float num2 = speed * 41.5f;
                 num = PAR0_WriteSingle(axis.AxisId, 17554, (ushort)(num2 * 10f));
 
-                bool flag2 = num != 0;
-                if (flag2)
+                if (num != 0)
                 {
                     result = num;
                 }
@@ -1318,8 +1303,7 @@ namespace DriverManager.HXGripper_HC
         [MethodImpl(MethodImplOptions.NoInlining)]
         public int MoveAbs(HXAxis axis, float position, int speedRatio = 100)
         {
-            bool flag = !Connected;
-            if (flag)
+            if (!Connected)
             {
                 return -1;
             }
@@ -1358,8 +1342,7 @@ namespace DriverManager.HXGripper_HC
         [MethodImpl(MethodImplOptions.NoInlining)]
         public int RotateAbs(HXAxis axis, float angle, int speedRatio = 100)
         {
-            bool flag = !Connected;
-            if (flag)
+            if (!Connected)
             {
                 return -1;
             }
@@ -1566,8 +1549,7 @@ namespace DriverManager.HXGripper_HC
             int num2;
             int result;
             int num = ReadSingleReg(axis.AxisId, 18001, out num2);
-            bool flag = num != 0;
-            if (flag)
+            if (num != 0)
             {
                 result = num;
             }

@@ -32,7 +32,7 @@ namespace DriverManager.HXGripper_RM
         /// <summary>
         /// 节点
         /// </summary>
-        private XmlNode xmlNodeNoUse;
+        private XmlNode paramNode;
 
         /// <summary>
         /// 总线号
@@ -82,7 +82,7 @@ namespace DriverManager.HXGripper_RM
         /// <summary>
         /// 等待中的写操作计数
         /// </summary>
-        long lockTimestamp = 0;
+        long pendingWrites = 0;
 
         /// <summary>
         /// 锁
@@ -145,7 +145,7 @@ namespace DriverManager.HXGripper_RM
         /// <summary>
         /// 状态查询是否运行
         /// </summary>
-        bool locnetStatus = false;
+        bool isCheckRunning = false;
 
         /// <summary>
         /// 上次重连时间戳
@@ -158,7 +158,7 @@ namespace DriverManager.HXGripper_RM
         private RMDriverBus()
         {
             mc = null;
-            xmlNodeNoUse = null;
+            paramNode = null;
             master = null;
             PortParam = "COM3";
             IP = "127.0.0.1";
@@ -166,7 +166,7 @@ namespace DriverManager.HXGripper_RM
             siteId = 1;
             Port = 502;
             AxisCollect = new ObservableCollection<HXAxis>();
-            lockTimestamp = 0;
+            pendingWrites = 0;
             writeLockObj = new object();
             driveStatusDic = new Dictionary<int, float[]>();
         }
@@ -178,7 +178,7 @@ namespace DriverManager.HXGripper_RM
         public RMDriverBus(string deviceName)
         {
             mc = null;
-            xmlNodeNoUse = null;
+            paramNode = null;
             master = null;
             PortParam = "COM3";
             IP = "127.0.0.1";
@@ -186,15 +186,15 @@ namespace DriverManager.HXGripper_RM
             siteId = 1;
             Port = 502;
             AxisCollect = new ObservableCollection<HXAxis>();
-            lockTimestamp = 0;
+            pendingWrites = 0;
             writeLockObj = new object();
             driveStatusDic = new Dictionary<int, float[]>();
             DeviceName = deviceName;
-            var st = (SoftwareInformation)DBAccessor.GetAvailableSoftwareInformation();
+            var st = DBAccessor.GetAvailableSoftwareInformation();
             // Overwrites the static path for every instance. The folder name is the device number,
             // followed by _serial when a serial number is set.
             axisFile = AppDomain.CurrentDomain.BaseDirectory + "Setting/DriverSet/" + st.software_device_number + (string.IsNullOrEmpty(st.serial_number) ? string.Empty : String.Concat("_", st.serial_number)) + "/RmDriverBus.xml";
-            xmlNodeNoUse = LoadConfig(deviceName);
+            paramNode = LoadConfig(deviceName);
             LoadPortParam();
             GetConfig(axisFile);
         }
@@ -261,18 +261,18 @@ namespace DriverManager.HXGripper_RM
         /// </summary>
         private void LoadPortParam()
         {
-            if (xmlNodeNoUse == null) return;
+            if (paramNode == null) return;
             XmlNode node;
             bool flag;
 
-            node = xmlNodeNoUse.SelectSingleNode("CardId");
+            node = paramNode.SelectSingleNode("CardId");
             flag = node != null;
             if (flag)
             {
                 // If the value does not parse, TryParse sets BusId to 0.
                 int.TryParse(node.InnerXml.Trim(), out BusId);
             }
-            node = xmlNodeNoUse.SelectSingleNode("PortParam");
+            node = paramNode.SelectSingleNode("PortParam");
             flag = node != null;
             string text;
             if (flag)
@@ -284,7 +284,7 @@ namespace DriverManager.HXGripper_RM
                 text = string.Empty;
             }
             PortParam = text;
-            node = xmlNodeNoUse.SelectSingleNode("IP");
+            node = paramNode.SelectSingleNode("IP");
             flag = node != null;
             if (flag)
             {
@@ -295,7 +295,7 @@ namespace DriverManager.HXGripper_RM
                 text = string.Empty;
             }
             IP = text;
-            node = xmlNodeNoUse.SelectSingleNode("Port");
+            node = paramNode.SelectSingleNode("Port");
             flag = node != null;
             if (!flag) return;
             // A non-numeric Port throws here and stops the constructor.
@@ -310,7 +310,7 @@ namespace DriverManager.HXGripper_RM
         {
             try
             {
-                var axisList = xmlNodeNoUse.SelectSingleNode("AxisList");
+                var axisList = paramNode.SelectSingleNode("AxisList");
                 // If the count is missing or not a number, Convert throws, and the catch leaves
                 // the axis list empty. The same happens when there is no Param node.
                 axisCount = Convert.ToInt32(GetXmlSubNodeValue(axisList, "count", string.Empty));
@@ -467,7 +467,7 @@ namespace DriverManager.HXGripper_RM
         /// </summary>
         /// <param name="value"></param>
         /// <returns></returns>
-        private int ModbusWrite(ushort[] value)
+        private int RegistersToInt(ushort[] value)
         {
             // Turns the registers into an int. One register is read as a signed 16-bit value, so
             // 0xFFFF gives -1. With two registers the first is the high word: [0x0001, 0x0002]
@@ -526,14 +526,14 @@ namespace DriverManager.HXGripper_RM
         /// <returns></returns>
         private int ReadDiscretss(int slaveAddress, int startAddress, int numberOfPoints, out bool[] discretss)
         {
-            // Reads give way to writes. lockTimestamp counts writes that are waiting or running,
+            // Reads give way to writes. pendingWrites counts writes that are waiting or running,
             // and a reader spins here until it is zero, so the background poll cannot keep taking
             // writeLockObj ahead of a motion command.
-            bool useLock = Interlocked.Read(ref lockTimestamp) > 0;
+            bool useLock = Interlocked.Read(ref pendingWrites) > 0;
             while (useLock)
             {
                 Thread.Sleep(10);
-                useLock = Interlocked.Read(ref lockTimestamp) > 0;
+                useLock = Interlocked.Read(ref pendingWrites) > 0;
             }
             object lockObj = writeLockObj;
             bool lockTaken = false;
@@ -609,7 +609,7 @@ namespace DriverManager.HXGripper_RM
             // The count goes up before the lock is requested, so readers already see a pending
             // write while this thread waits for the monitor. The inner finally brings it back down
             // on every path.
-            Interlocked.Increment(ref lockTimestamp);
+            Interlocked.Increment(ref pendingWrites);
             object lockObj = writeLockObj;
             bool lockTaken = false;
             try
@@ -666,7 +666,7 @@ namespace DriverManager.HXGripper_RM
                 }
                 finally
                 {
-                    Interlocked.Decrement(ref lockTimestamp);
+                    Interlocked.Decrement(ref pendingWrites);
                 }
             }
             finally
@@ -685,11 +685,11 @@ namespace DriverManager.HXGripper_RM
         /// <returns></returns>
         private int ReadRMRegisters(int slaveAddress, int startAddress, int numberOfPoints, out int value)
         {
-            bool useLock = Interlocked.Read(ref lockTimestamp) > 0;
+            bool useLock = Interlocked.Read(ref pendingWrites) > 0;
             while (useLock)
             {
                 Thread.Sleep(10);
-                useLock = Interlocked.Read(ref lockTimestamp) > 0;
+                useLock = Interlocked.Read(ref pendingWrites) > 0;
             }
             object lockObj = writeLockObj;
             bool lockTaken = false;
@@ -709,7 +709,7 @@ namespace DriverManager.HXGripper_RM
                     {
                         if (!Connected) return -1;
                         var ushorts = master.modbusMaster.ReadInputRegisters((byte)slaveAddress, (ushort)startAddress, (ushort)numberOfPoints);
-                        value = ModbusWrite(ushorts);
+                        value = RegistersToInt(ushorts);
                         Thread.Sleep(100);
                         res = 0;
                     }
@@ -757,11 +757,11 @@ namespace DriverManager.HXGripper_RM
         /// <returns></returns>
         private int ReadRMRegisters_ReadHoldingRegisters(int slaveAddress, int startAddress, int numberOfPoints, out int value)
         {
-            bool useLock = Interlocked.Read(ref lockTimestamp) > 0;
+            bool useLock = Interlocked.Read(ref pendingWrites) > 0;
             while (useLock)
             {
                 Thread.Sleep(10);
-                useLock = Interlocked.Read(ref lockTimestamp) > 0;
+                useLock = Interlocked.Read(ref pendingWrites) > 0;
             }
             object lockObj = writeLockObj;
             bool lockTaken = false;
@@ -781,7 +781,7 @@ namespace DriverManager.HXGripper_RM
                     {
                         if (!Connected) return -1;
                         var ushorts = master.modbusMaster.ReadHoldingRegisters((byte)slaveAddress, (ushort)startAddress, (ushort)numberOfPoints);
-                        value = ModbusWrite(ushorts);
+                        value = RegistersToInt(ushorts);
                         Thread.Sleep(100);
                         res = 0;
                     }
@@ -829,11 +829,11 @@ namespace DriverManager.HXGripper_RM
         /// <returns></returns>
         private int ReadRMRegistersRaw(int slaveAddress, int startAddress, int numberOfPoints, out ushort[] value)
         {
-            bool useLock = Interlocked.Read(ref lockTimestamp) > 0;
+            bool useLock = Interlocked.Read(ref pendingWrites) > 0;
             while (useLock)
             {
                 Thread.Sleep(10);
-                useLock = Interlocked.Read(ref lockTimestamp) > 0;
+                useLock = Interlocked.Read(ref pendingWrites) > 0;
             }
             object lockObj = writeLockObj;
             bool lockTaken = false;
@@ -923,7 +923,7 @@ namespace DriverManager.HXGripper_RM
         /// <returns></returns>
         private int WriteSingleRMRegister(int slaveAddress, int startAddress, ushort value)
         {
-            Interlocked.Increment(ref lockTimestamp);
+            Interlocked.Increment(ref pendingWrites);
             object lockObj = writeLockObj;
             bool lockTaken = false;
             try
@@ -980,7 +980,7 @@ namespace DriverManager.HXGripper_RM
                 }
                 finally
                 {
-                    Interlocked.Decrement(ref lockTimestamp);
+                    Interlocked.Decrement(ref pendingWrites);
                 }
             }
             finally
@@ -998,7 +998,7 @@ namespace DriverManager.HXGripper_RM
         /// <returns></returns>
         private int WriteRMRegisters(int slaveAddress, int startAddress, ushort[] value)
         {
-            Interlocked.Increment(ref lockTimestamp);
+            Interlocked.Increment(ref pendingWrites);
             object lockObj = writeLockObj;
             bool lockTaken = false;
             try
@@ -1055,7 +1055,7 @@ namespace DriverManager.HXGripper_RM
                 }
                 finally
                 {
-                    Interlocked.Decrement(ref lockTimestamp);
+                    Interlocked.Decrement(ref pendingWrites);
                 }
             }
             finally
@@ -1089,7 +1089,7 @@ namespace DriverManager.HXGripper_RM
         /// <returns></returns>
         private int WriteRMRegisters(int slaveAddress, int startAddress, int value)
         {
-            // High word first, the mirror of ModbusWrite. For example, 1500 is sent as [0x0000,
+            // High word first, the mirror of RegistersToInt. For example, 1500 is sent as [0x0000,
             // 0x05DC] and -1 as [0xFFFF, 0xFFFF].
             ushort[] wValue = new ushort[2];
             byte[] buffer = BitConverter.GetBytes(value);
@@ -1551,9 +1551,9 @@ namespace DriverManager.HXGripper_RM
 
                 // The flag guards against a second start, so at most one poll thread runs per
                 // instance.
-                if (!locnetStatus)
+                if (!isCheckRunning)
                 {
-                    locnetStatus = true;
+                    isCheckRunning = true;
                     checkStatusThread = new Thread(CheckAxisStatusInfo);
                     checkStatusThread.IsBackground = true;
                     checkStatusThread.Start();
@@ -1580,7 +1580,7 @@ namespace DriverManager.HXGripper_RM
                 int timeIn = 0;
                 // The poll loop sees the cleared flag on its next cycle. The wait is about 1 s,
                 // and after that Abort is called on every 100 ms pass while the thread is alive.
-                locnetStatus = false;
+                isCheckRunning = false;
                 bool result = checkStatusThread != null;
                 if (result)
                 {
@@ -1588,8 +1588,7 @@ namespace DriverManager.HXGripper_RM
                     {
                         Thread.Sleep(100);
                         timeIn++;
-                        bool flag = timeIn > 10;
-                        if (flag)
+                        if (timeIn > 10)
                         {
                             checkStatusThread.Abort();
                         }
@@ -1608,7 +1607,7 @@ namespace DriverManager.HXGripper_RM
         private void CheckAxisStatusInfo()
         {
             int status = 0;
-            while (locnetStatus)
+            while (isCheckRunning)
             {
                 foreach (var axis in AxisCollect)
                 {

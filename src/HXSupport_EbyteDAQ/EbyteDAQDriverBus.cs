@@ -29,19 +29,19 @@ namespace DriverManager.HXSupport_EbyteDAQ
 
 		private Thread threadCheckInputStatus;
 
-		private long modbusFaultCounter;
+		private long pendingWrites;
 		private object modbus_lockObject;
 		private Dictionary<int, string> ioErrorNumberDict;
 
 		private bool disposed_by_app;
-		private object writeDO_lockObject;
-		private object setAxisParam_lockObject;
+		private object open_lockObject;
+		private object checkThread_lockObject;
 		/// <summary>
 		/// 状态更新线程状态标志
 		/// </summary>
 		private bool threadCheckInputStatusFlag;
 
-		private int readDIElaspedTime;
+		private int lastReconnectTick;
 
 		public string PortParam { get => _PortParam; set => _PortParam = value; }
 		public string IP { get => _IP; set => _IP = value; }
@@ -68,16 +68,16 @@ namespace DriverManager.HXSupport_EbyteDAQ
 			_DOsCollect = new ObservableCollection<HXDO>();
 			_AIsCollect = new ObservableCollection<HXAI>();
 
-			modbusFaultCounter = 0;
+			pendingWrites = 0;
 			modbus_lockObject = new object();
 			ioErrorNumberDict = new Dictionary<int, string>();
 
 
-			this.writeDO_lockObject = new object();
-			this.setAxisParam_lockObject = new object();
+			this.open_lockObject = new object();
+			this.checkThread_lockObject = new object();
 			threadCheckInputStatusFlag = false;
 
-			this.readDIElaspedTime = Environment.TickCount;
+			this.lastReconnectTick = Environment.TickCount;
 		}
 
 		public EbyteDAQDriverBus(string deviceName)
@@ -94,19 +94,19 @@ namespace DriverManager.HXSupport_EbyteDAQ
 			_DOsCollect = new ObservableCollection<HXDO>();
 			_AIsCollect = new ObservableCollection<HXAI>();
 
-			modbusFaultCounter = 0;
+			pendingWrites = 0;
 			modbus_lockObject = new object();
 			ioErrorNumberDict = new Dictionary<int, string>();
 
 
-			this.writeDO_lockObject = new object();
-			this.setAxisParam_lockObject = new object();
+			this.open_lockObject = new object();
+			this.checkThread_lockObject = new object();
 			threadCheckInputStatusFlag = false;
 
-			this.readDIElaspedTime = Environment.TickCount;
+			this.lastReconnectTick = Environment.TickCount;
 
 			DeviceName = deviceName;
-			SoftwareInformation sinfo =(SoftwareInformation) DBAccessor.GetAvailableSoftwareInformation();
+			SoftwareInformation sinfo = DBAccessor.GetAvailableSoftwareInformation();
 			// Replaces the static default path for every instance: Bin\<device number>\[<serial
 			// number>\]axis.xml, the serial folder being left out when empty.
 			EbyteDAQDriverBus.axisFile = AppDomain.CurrentDomain.BaseDirectory + "Bin\\" + sinfo.software_device_number + (string.IsNullOrEmpty(sinfo.serial_number) ? string.Empty : "\\" + sinfo.serial_number) + "\\axis.xml";
@@ -275,9 +275,9 @@ namespace DriverManager.HXSupport_EbyteDAQ
 
 		public override int Open()
 		{
-			// Shares writeDO_lockObject with nothing else shown, so Open runs one at a time; it is
+			// Shares open_lockObject with nothing else shown, so Open runs one at a time; it is
 			// also called from inside the modbus lock by the helpers and the poll thread.
-			lock (writeDO_lockObject)
+			lock (open_lockObject)
 			{
 				int result = 0;
 				bool online = true;
@@ -365,9 +365,9 @@ namespace DriverManager.HXSupport_EbyteDAQ
 
 		private int ReadCoils(int slaveAddress, int startAddress, int count, out bool[] values)
 		{
-			// Writers raise modbusFaultCounter before taking the lock, so readers wait here and a
+			// Writers raise pendingWrites before taking the lock, so readers wait here and a
 			// pending write gets the bus ahead of the next poll.
-			while (Interlocked.Read(ref modbusFaultCounter) > 0)
+			while (Interlocked.Read(ref pendingWrites) > 0)
 				Thread.Sleep(10);
 
 			lock (modbus_lockObject)
@@ -417,7 +417,7 @@ namespace DriverManager.HXSupport_EbyteDAQ
 		{
 			// Raised before the lock and lowered in finally, so waiting readers resume even when
 			// the write throws or returns early.
-			Interlocked.Increment(ref modbusFaultCounter);
+			Interlocked.Increment(ref pendingWrites);
 			lock (modbus_lockObject)
 			{
 				try
@@ -461,14 +461,14 @@ namespace DriverManager.HXSupport_EbyteDAQ
 				}
 				finally
 				{
-					Interlocked.Decrement(ref modbusFaultCounter);
+					Interlocked.Decrement(ref pendingWrites);
 				}
 			}
 		}
 
 		private int ReadInputs(int slaveAddress, int startAddress, int count, out bool[] values)
 		{
-			while (Interlocked.Read(ref modbusFaultCounter) > 0)
+			while (Interlocked.Read(ref pendingWrites) > 0)
 				Thread.Sleep(10);
 
 			lock (modbus_lockObject)
@@ -510,7 +510,7 @@ namespace DriverManager.HXSupport_EbyteDAQ
 
 		private int ReadInputRegistersInt(int slaveAddress, int startAddress, int count, out int value)
 		{
-			while (Interlocked.Read(ref modbusFaultCounter) > 0)
+			while (Interlocked.Read(ref pendingWrites) > 0)
 				Thread.Sleep(10);
 
 			lock (modbus_lockObject)
@@ -553,7 +553,7 @@ namespace DriverManager.HXSupport_EbyteDAQ
 
 		private int ReadInputRegisters(int slaveAddress, int startAddress, int count, out ushort[] values)
 		{
-			while (Interlocked.Read(ref modbusFaultCounter) > 0)
+			while (Interlocked.Read(ref pendingWrites) > 0)
 				Thread.Sleep(10);
 
 			lock (modbus_lockObject)
@@ -605,7 +605,7 @@ namespace DriverManager.HXSupport_EbyteDAQ
 
 		private int ReadHoldingRegistersInt(int slaveAddress, int startAddress, int count, out int value)
 		{
-			while (Interlocked.Read(ref modbusFaultCounter) > 0)
+			while (Interlocked.Read(ref pendingWrites) > 0)
 				Thread.Sleep(10);
 
 			lock (modbus_lockObject)
@@ -648,7 +648,7 @@ namespace DriverManager.HXSupport_EbyteDAQ
 
 		private int ReadHoldingRegisters(int slaveAddress, int startAddress, int count, out ushort[] values)
 		{
-			while (Interlocked.Read(ref modbusFaultCounter) > 0)
+			while (Interlocked.Read(ref pendingWrites) > 0)
 				Thread.Sleep(10);
 
 			lock (modbus_lockObject)
@@ -700,7 +700,7 @@ namespace DriverManager.HXSupport_EbyteDAQ
 
 		public int WriteSingleRegister(int slaveAddress, int startAddress, ushort data)
 		{
-			Interlocked.Increment(ref modbusFaultCounter);
+			Interlocked.Increment(ref pendingWrites);
 			lock (modbus_lockObject)
 			{
 				try
@@ -744,14 +744,14 @@ namespace DriverManager.HXSupport_EbyteDAQ
 				}
 				finally
 				{
-					Interlocked.Decrement(ref modbusFaultCounter);
+					Interlocked.Decrement(ref pendingWrites);
 				}
 			}
 		}
 
 		private int WriteMultipleRegisters(int slaveAddress, int startAddress, ushort[] values)
 		{
-			Interlocked.Increment(ref modbusFaultCounter);
+			Interlocked.Increment(ref pendingWrites);
 			lock (modbus_lockObject)
 			{
 				try
@@ -795,7 +795,7 @@ namespace DriverManager.HXSupport_EbyteDAQ
 				}
 				finally
 				{
-					Interlocked.Decrement(ref modbusFaultCounter);
+					Interlocked.Decrement(ref pendingWrites);
 				}
 			}
 		}
@@ -857,7 +857,7 @@ namespace DriverManager.HXSupport_EbyteDAQ
 
 		public void StartCheckIOStatus()
 		{
-			lock (setAxisParam_lockObject)
+			lock (checkThread_lockObject)
 			{
 				if (!threadCheckInputStatusFlag)
 				{
@@ -986,15 +986,15 @@ namespace DriverManager.HXSupport_EbyteDAQ
 			// TickCount wraps to negative after about 24.9 days; when now is not greater than the
 			// stored tick, a smaller value is taken as a wrap and counts as elapsed. An equal
 			// value does not.
-			if (now > readDIElaspedTime)
-				elapsed = now - readDIElaspedTime > interval;
+			if (now > lastReconnectTick)
+				elapsed = now - lastReconnectTick > interval;
 			else
-				elapsed = now < readDIElaspedTime;
+				elapsed = now < lastReconnectTick;
 
 			if (!elapsed)
 				return false;
 
-			readDIElaspedTime = now;
+			lastReconnectTick = now;
 			return true;
 		}
 	}
