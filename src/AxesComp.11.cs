@@ -48,8 +48,8 @@ namespace DriverManager
         {
             // The range names are stored even when a lookup below fails and the method returns
             // false.
-            av6d1TifMd = signalStartName;
-            rWfdmcet5B = signalEndName;
+            _operateSignalStartName = signalStartName;
+            _operateSignalEndName = signalEndName;
             var di1 = card.DIsCollect.FirstOrDefault(o => o.DIName == signalStartName);
             bool flag2 = di1 == null;
             if (flag2)

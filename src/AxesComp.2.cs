@@ -40,7 +40,7 @@ namespace DriverManager
             {
                 // Z times out without reporting homing-in-progress: Z is not confirmed at home, so
                 // the homed flag is cleared and the method fails.
-                OowdGd5goh = false;
+                _isHomed = false;
                 return false;
             }
             if (_isHoming) return false;
@@ -86,7 +86,7 @@ namespace DriverManager
             if (_isHomeFail) return false;
             // The flag is set before the offsets are applied and the servos re-enabled, and is set
             // again at the end once those steps are counted.
-            OowdGd5goh = ret == 0;
+            _isHomed = ret == 0;
             Thread.Sleep(1000);
             foreach (var homeAxis in homeAxes)
             {
@@ -112,7 +112,7 @@ namespace DriverManager
             ret += card.EnableAxis(axis2, true);
             ret += card.EnableAxis(axis3, true);
             ret += card.EnableAxis(axis4, true);
-            OowdGd5goh = ret == 0;
+            _isHomed = ret == 0;
             return ret == 0;
         }
 
@@ -144,7 +144,7 @@ namespace DriverManager
 
             bool _isHomeFail = homeAxes.Exists(c => !c.AxisState.IsHome);
             if (_isHomeFail) { RestoreHomeSoftLimits(homeAxes); return false; }
-            OowdGd5goh = ret == 0;
+            _isHomed = ret == 0;
 
             System.Threading.Thread.Sleep(1000);
             foreach (var homeAxis in homeAxes)

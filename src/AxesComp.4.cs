@@ -98,7 +98,7 @@ namespace DriverManager
 
 			Int32 moveRet = 0;
 
-			if (!OowdGd5goh)
+			if (!_isHomed)
 			{
 				return result;
 			}
@@ -196,7 +196,7 @@ namespace DriverManager
 
 			var result = false;
 
-			if (!OowdGd5goh)
+			if (!_isHomed)
 			{
 				return result;
 			}
@@ -250,7 +250,7 @@ namespace DriverManager
 
 			var moveRet = 0;
 
-			if (!OowdGd5goh)
+			if (!_isHomed)
 			{
 				return result;
 			}
@@ -319,7 +319,7 @@ namespace DriverManager
 
 			var moveRet = 0;
 
-			if (!OowdGd5goh)
+			if (!_isHomed)
 			{
 				return result;
 			}

@@ -22,9 +22,9 @@ namespace DriverManager
         public bool MergeMoveToXYAsync(string XName, string YName, float xPos, float yPos)
         {
             bool isSuccess = false;
-            // This method checks OowdGd5goh before the connection; the other moves skip that
+            // This method checks _isHomed before the connection; the other moves skip that
             // check.
-            if (!OowdGd5goh)
+            if (!_isHomed)
             {
                 return isSuccess;
             }

@@ -26,13 +26,13 @@ namespace DriverManager
             {
                 Monitor.Enter(lockObj, ref lockTaken);
                 // A second start while the thread is running does nothing.
-                if (!u3ndt7WuLL)
+                if (!_isMonitorRunning)
                 {
-                    u3ndt7WuLL = true;
-                    OdCdbUKlYe = new Thread(CheckAxisStatus);
+                    _isMonitorRunning = true;
+                    _monitorThread = new Thread(CheckAxisStatus);
                     // Background thread, so it never keeps the process alive on exit.
-                    OdCdbUKlYe.IsBackground = true;
-                    OdCdbUKlYe.Start();
+                    _monitorThread.IsBackground = true;
+                    _monitorThread.Start();
                 }
             }
             finally
@@ -51,20 +51,20 @@ namespace DriverManager
             int count = 0;
             // Clearing the flag first lets the loop in CheckAxisStatus see it and exit on its own
             // before any abort is needed.
-            u3ndt7WuLL = false;
-            if (OdCdbUKlYe == null)
+            _isMonitorRunning = false;
+            if (_monitorThread == null)
             {
                 return;
             }
             // Polls every 100 ms; after more than 10 polls (about 1.1 s) the thread is aborted,
             // and polling continues until the abort takes effect.
-            while (OdCdbUKlYe.IsAlive)
+            while (_monitorThread.IsAlive)
             {
                 Thread.Sleep(100);
                 count++;
                 if (count > 10)
                 {
-                    OdCdbUKlYe.Abort();
+                    _monitorThread.Abort();
                 }
             }
         }

@@ -106,7 +106,7 @@ namespace DriverManager
         {
             int iRet = 0;
             Stopwatch watch1 = new Stopwatch();
-            while (u3ndt7WuLL)
+            while (_isMonitorRunning)
             {
                 // The heartbeat is written on the first pass, then at most once every 3000 ms; the
                 // loop itself ticks about every 100 ms.
@@ -116,7 +116,7 @@ namespace DriverManager
                     watch1.Restart();
                 }
 
-                GetOperateDI(av6d1TifMd, rWfdmcet5B);
+                GetOperateDI(_operateSignalStartName, _operateSignalEndName);
 
                 foreach (var axis in Axes)
                 {

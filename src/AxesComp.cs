@@ -161,25 +161,25 @@ namespace DriverManager
 
         #region Public Properties
         int _ActionType = 1;
-        string av6d1TifMd = null;
-        string rWfdmcet5B = null;
+        string _operateSignalStartName = null;
+        string _operateSignalEndName = null;
 
         /// <summary>
         /// 是否为模拟模式.
         /// </summary>
         public bool IsSimulator { get; set; }
 
-        Thread OdCdbUKlYe;
+        Thread _monitorThread;
 
         /// <summary>
         /// Keeps the status monitor thread running.
         /// </summary>
-        volatile bool u3ndt7WuLL;
+        volatile bool _isMonitorRunning;
 
         /// <summary>
         /// Set when the last homing succeeded; moves to XY/XYZ need it.
         /// </summary>
-        bool OowdGd5goh;
+        bool _isHomed;
 
         public ObservableCollection<HXAxis> Axes = new ObservableCollection<HXAxis>();
         public ObservableCollection<HXDI> DIs = new ObservableCollection<HXDI>();
