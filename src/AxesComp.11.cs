@@ -19,8 +19,7 @@ namespace DriverManager
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool GetOperateDI(string signalStartName, string signalEndName)
         {
-            bool flag1 = (card.LoadDll(false) == false);
-            if (flag1)
+            if (!card.LoadDll(false))
             {
                 return false;
             }
@@ -51,14 +50,12 @@ namespace DriverManager
             _operateSignalStartName = signalStartName;
             _operateSignalEndName = signalEndName;
             var di1 = card.DIsCollect.FirstOrDefault(o => o.DIName == signalStartName);
-            bool flag2 = di1 == null;
-            if (flag2)
+            if (di1 == null)
             {
                 return false;
             }
             var di2 = card.DIsCollect.FirstOrDefault(o => o.DIName == signalEndName);
-            bool flag3 = di2 == null;
-            if (flag3)
+            if (di2 == null)
             {
                 return false;
             }
@@ -69,8 +66,7 @@ namespace DriverManager
             for (float diNo = di1.DINo; diNo <= di2.DINo; diNo++)
             {
                 var di3 = card.DIsCollect.FirstOrDefault(o => o.DINo == diNo);
-                bool flag4 = di3 == null;
-                if (flag4)
+                if (di3 == null)
                 {
                     continue;
                 }
@@ -111,8 +107,7 @@ namespace DriverManager
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool SetDO(string signalStartName, bool value)
         {
-            bool flag1 = (card.LoadDll(false) == false);
-            if (flag1)
+            if (!card.LoadDll(false))
             {
                 return false;
             }
@@ -144,8 +139,7 @@ namespace DriverManager
         public bool GetDO(string signalStartName, out bool value, bool isRefresh = false)
         {
             value = false;
-            bool flag1 = (card.LoadDll(false) == false);
-            if (flag1)
+            if (!card.LoadDll(false))
             {
                 return false;
             }
@@ -173,8 +167,7 @@ namespace DriverManager
         public bool GetDI(string signalStartName, out bool value)
         {
             value = false;
-            bool flag1 = (card.LoadDll(false) == false);
-            if (flag1)
+            if (!card.LoadDll(false))
             {
                 return false;
             }
@@ -203,8 +196,7 @@ namespace DriverManager
         public bool CheckPosIsInRange(string axisName, float pos)
         {
             HXAxis axis = GetAxisByType(axisName);
-            bool flag1 = axis == null;
-            if (flag1)
+            if (axis == null)
             {
                 return false;
             }
@@ -242,8 +234,7 @@ namespace DriverManager
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool SetStatusLampConfig(float twinkleTime = 5)
         {
-            bool flag1 = (card.LoadDll(false) == false);
-            if (flag1)
+            if (!card.LoadDll(false))
             {
                 return false;
             }
@@ -294,8 +285,7 @@ namespace DriverManager
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool ResetAxisAlarm()
         {
-            bool flag1 = (card.LoadDll(false) == false);
-            if (flag1)
+            if (!card.LoadDll(false))
             {
                 return false;
             }

@@ -11,11 +11,11 @@ namespace DriverManager
     {
         public int CheckForDetour(string XName, string YName, float xPos, float yPos, out HXNoFlyZone noFlyZone)
         {
-            int num = 0;
+            int result = 0;
             noFlyZone = null;
             if (card.NoFlyZonesCollect == null || card.NoFlyZonesCollect.Count == 0)
             {
-                return num;
+                return result;
             }
             // A zone matches only when its first axis is XName and its second is YName. With the
             // names swapped, no zone is found and 0 is returned.
@@ -23,7 +23,7 @@ namespace DriverManager
             if (hXNoFlyZone != null)
             {
                 noFlyZone = hXNoFlyZone;
-                HXAxis[] array = new HXAxis[2]
+                HXAxis[] axes = new HXAxis[2]
                 {
                     GetAxisByType(XName),
                     GetAxisByType(YName)
@@ -33,10 +33,9 @@ namespace DriverManager
                 Rectangle rect = new Rectangle((int)hXNoFlyZone.Area[0].X, (int)hXNoFlyZone.Area[0].Y, (int)(hXNoFlyZone.Area[1].X - hXNoFlyZone.Area[0].X + 1f), (int)(hXNoFlyZone.Area[1].Y - hXNoFlyZone.Area[0].Y + 1f));
                 // The start of the move is the current absolute position of both axes, cut down to
                 // whole units like the target.
-                int num2 = LineThroughRegion(rect, new Point((int)array[0].AbsPosition, (int)array[1].AbsPosition), new Point((int)xPos, (int)yPos), hXNoFlyZone);
-                num = num2;
+                result = LineThroughRegion(rect, new Point((int)axes[0].AbsPosition, (int)axes[1].AbsPosition), new Point((int)xPos, (int)yPos), hXNoFlyZone);
             }
-            return num;
+            return result;
         }
         
         /// <summary>
@@ -80,7 +79,7 @@ namespace DriverManager
         /// </summary>
         public int LineIntersectsRegion(Rectangle regionRect, Point lineStart, Point lineEnd)
         {
-            bool flag = false;
+            bool intersects = false;
             GraphicsPath graphicsPath = new GraphicsPath();
             int offsetY = (lineEnd.X - lineStart.X == lineEnd.Y - lineStart.Y) ? -1 : 1;
             graphicsPath.AddPolygon(new Point[4]
@@ -99,16 +98,15 @@ namespace DriverManager
                 int num = regionRect.Y;
                 while (num < regionRect.Y + regionRect.Height)
                 {
-                    bool flag3 = region.IsVisible(i, num);
-                    if (flag3)
+                    if (region.IsVisible(i, num))
                     {
-                        flag = true;
+                        intersects = true;
                         break;
                     }
                     num++;
                 }
                 // Stops both loops at the first hit.
-                if (!flag)
+                if (!intersects)
                 {
                     i++;
                     continue;
@@ -118,22 +116,22 @@ namespace DriverManager
             region.Dispose();
             graphicsPath2.Dispose();
             graphicsPath.Dispose();
-            return flag ? 1 : 0;
+            return intersects ? 1 : 0;
         }
         
         public int MergeMoveToXY(string XName, string YName, Point3D[] points, int speedRatio = 100)
         {
-            string[] array = new string[2]
+            string[] axisNames = new string[2]
             {
                 XName,
                 YName
             };
             // The result of each setup call is kept in flag, and any failure makes it false.
-            bool flag = SetMerge(array, true);
+            bool flag = SetMerge(axisNames, true);
             flag &= SetMergeParam(XName, 2, speedRatio);
-            for (int i = 0; i < array.Length; i++)
+            for (int i = 0; i < axisNames.Length; i++)
             {
-                string para = array[i];
+                string para = axisNames[i];
                 flag &= SetVelocity(para, speedRatio);
             }
             for (int i = 0; i < points.Length; i++)
@@ -148,14 +146,14 @@ namespace DriverManager
             // Waits 300 ms after the moves are queued before polling for stop.
             Thread.Sleep(300);
             bool limitAlarm = false;
-            HXAxis[] array2 = new HXAxis[2]
+            HXAxis[] axes = new HXAxis[2]
             {
                 GetAxisByType(XName),
                 GetAxisByType(YName)
             };
-            flag &= IsMoveStop(array2, out limitAlarm, 100, 500, true);
+            flag &= IsMoveStop(axes, out limitAlarm, 100, 500, true);
             // Merge mode is switched off even when the stop check failed.
-            flag &= SetMerge(array, false);
+            flag &= SetMerge(axisNames, false);
             // A limit alarm counts as failure even when every call succeeded.
             if (!flag || limitAlarm)
             {
@@ -166,40 +164,39 @@ namespace DriverManager
         
         public int MergeMoveToXY_SP(string XName, string YName, Point3D[] points, int speedRatio = 100)
         {
-            HXAxis[] array = new HXAxis[2]
+            HXAxis[] axes = new HXAxis[2]
             {
                 GetAxisByType(XName),
                 GetAxisByType(YName)
             };
-            string[] array2 = new string[2]
+            string[] axisNames = new string[2]
             {
                 XName,
                 YName
             };
-            bool flag = SetMerge(array2, true);
+            bool flag = SetMerge(axisNames, true);
             flag &= SetMergeParam(XName, 2, speedRatio);
-            bool flag2 = false;
+            bool limitAlarm = false;
             for (int i = 0; i < points.Length; i++)
             {
                 Point3D point3D = points[i];
                 // The card call reports success with 0, and any other value stops the sequence at
                 // that point.
-                flag = card.MergeMoveToXY(array, new float[2]
+                flag = card.MergeMoveToXY(axes, new float[2]
                 {
                     point3D.X,
                     point3D.Y
                 }, speedRatio) == 0;
-                bool flag3 = !flag;
-                if (flag3)
+                if (!flag)
                 {
                     return -1;
                 }
             }
             Thread.Sleep(300);
-            flag2 = false;
-            flag &= IsMoveStop(array, out flag2, 100, 500, true);
-            flag &= SetMerge(array2, false);
-            if (!flag || flag2)
+            limitAlarm = false;
+            flag &= IsMoveStop(axes, out limitAlarm, 100, 500, true);
+            flag &= SetMerge(axisNames, false);
+            if (!flag || limitAlarm)
             {
                 return -1;
             }
