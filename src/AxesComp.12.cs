@@ -413,7 +413,7 @@ namespace DriverManager
             int per;
             int ret;
 
-            bool b = false;
+            bool isCancel = false;
 
             vel = speed * 360;
             if (vel > axis.MoveParam.MaxSpeed)
@@ -444,12 +444,12 @@ namespace DriverManager
 
             ret = card.AbsMove(axis, pos, per);
 
-            if (!IsMoveStopThreadSafe(ref card, _isEMGStop, _isPause, new HXAxis[] { axis }, out b, timeout, 500, false))
+            if (!IsMoveStopThreadSafe(ref card, _isEMGStop, _isPause, new HXAxis[] { axis }, out isCancel, timeout, 500, false))
             {
                 return result;
             }
             // A true out value from the wait also makes the call report false.
-            if (b)
+            if (isCancel)
             {
                 return result;
             }

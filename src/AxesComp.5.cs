@@ -59,14 +59,14 @@ namespace DriverManager
             }
             tempresuit = card.MoveAbsSingleAsync(axisByType, pos, speedRadio);
 
-            bool flag = false;
+            bool isCancel = false;
             // IsMoveStop returning false and the out flag being set both mean failure. The result
             // code from the move is only used once the axis has stopped in time.
-            if (!IsMoveStop(new[] { axisByType }, out flag, timeOut, 500, isPosDeviationCheckEnable))
+            if (!IsMoveStop(new[] { axisByType }, out isCancel, timeOut, 500, isPosDeviationCheckEnable))
             {
                 return false;
             }
-            if (flag) return false;
+            if (isCancel) return false;
             return tempresuit == 0;
         }
         public bool MoveAbsSingleAsync(string axisName, float pos, int speedRadio = 100)
@@ -104,10 +104,10 @@ namespace DriverManager
                     // entries as axisNames. The axes are started in no fixed order.
                     Interlocked.Add(ref result, card.MoveAbsSingleAsync(axis, pos[i], speedRadio)); });
              
-            bool flag = false;
-            if (!IsMoveStop(axisList.ToArray(), out flag, timeOut, 500, isPosDeviationCheckEnable))
+            bool isCancel = false;
+            if (!IsMoveStop(axisList.ToArray(), out isCancel, timeOut, 500, isPosDeviationCheckEnable))
                 return false;
-            if (flag)
+            if (isCancel)
                 return false;
             return result == 0;
         }
@@ -136,14 +136,14 @@ namespace DriverManager
             if (_isEMGStop)
                 return false;
             axiesRetVal = card.MoveRelSingleAsync(axis, pos, speedRadio);
-            bool flag = false;
+            bool isCancel = false;
             // The timeout is fixed at 60 here, and the move is judged by both the start result and
             // the flag.
-            if (!IsMoveStop(new[] { axis }, out flag, 60, 500, isPosDeviationCheckEnable))
+            if (!IsMoveStop(new[] { axis }, out isCancel, 60, 500, isPosDeviationCheckEnable))
             {
                 return false;
             }
-            return (axiesRetVal == 0 && !flag);
+            return (axiesRetVal == 0 && !isCancel);
         }
         public bool MoveRelSingleSync(IEnumerable<string> axisNames, float[] pos, int speedRadio = 100, bool isPosDeviationCheckEnable = true)
         {
@@ -156,12 +156,12 @@ namespace DriverManager
                (axis, loopState, i) => {
                    Interlocked.Add(ref retVal, card.MoveRelSingleAsync(axis, pos[i], speedRadio));
                });
-            bool flag = false;
-            if (!IsMoveStop(axisList.ToArray(), out flag, 60, 500, isPosDeviationCheckEnable))
+            bool isCancel = false;
+            if (!IsMoveStop(axisList.ToArray(), out isCancel, 60, 500, isPosDeviationCheckEnable))
             {
                 return false;
             }
-            return retVal == 0 && !flag;
+            return retVal == 0 && !isCancel;
         }
 
         public bool MoveToXYZCurAsync(string XName, string YName, string ZName, float[] middlePos, float[] endPos, int speedRatio = 100)
@@ -270,20 +270,20 @@ namespace DriverManager
             result += card.MoveASynmoveAsync(x, y, z, axisPosCurrent, axisPosTrigger, axisPosTarget, axisPosSafe, speedRatio, posOffset);
             
 
-            bool flag = false;
-            if (!IsMoveStop(z, out flag, 60, 500, true))
+            bool isCancel = false;
+            if (!IsMoveStop(z, out isCancel, 60, 500, true))
             {
                 return false;
             }
-            if (flag) return false;
+            if (isCancel) return false;
             // Both calls wait on the Z axes only; X and Y are not polled here. The second wait
             // polls every 10 instead of 500 and only runs after the first has finished without a
             // flag.
-            if (!IsMoveStop(z, out flag, 60, 10, true))
+            if (!IsMoveStop(z, out isCancel, 60, 10, true))
             {
                 return false;
             }
-            if (flag) return false;
+            if (isCancel) return false;
             return result == 0;
         }
         public bool MoveASynmoveSync(IEnumerable<string> axisNames, float[] axisPosCurrent, float[] axisPosTrigger, float[] axisPosTarget, float[] axisPosSafe, int[] speedRatio)
@@ -300,12 +300,12 @@ namespace DriverManager
                 return false;
             result += card.MoveASynmoveAsync(axis, axisPosCurrent, axisPosTrigger, axisPosTarget, axisPosSafe, speedRatio);
 
-            bool flag = false;
-            if (!IsMoveStop(axis, out flag, 60, 500, true))
+            bool isCancel = false;
+            if (!IsMoveStop(axis, out isCancel, 60, 500, true))
             {
                 return false;
             }
-            if (flag) return false;
+            if (isCancel) return false;
             return result == 0;
         }
         public bool StopMove(IEnumerable<string> axiseNames)

@@ -105,15 +105,15 @@ namespace DriverManager
         private void CheckAxisStatus()
         {
             int iRet = 0;
-            Stopwatch watch1 = new Stopwatch();
+            Stopwatch heartbeatWatch = new Stopwatch();
             while (_isMonitorRunning)
             {
                 // The heartbeat is written on the first pass, then at most once every 3000 ms; the
                 // loop itself ticks about every 100 ms.
-                if (card.HeartbeatEnable && (!watch1.IsRunning || watch1.ElapsedMilliseconds > 3000))
+                if (card.HeartbeatEnable && (!heartbeatWatch.IsRunning || heartbeatWatch.ElapsedMilliseconds > 3000))
                 {
                     SetUserVar("Heartbeat", 1f, 0);
-                    watch1.Restart();
+                    heartbeatWatch.Restart();
                 }
 
                 GetOperateDI(_operateSignalStartName, _operateSignalEndName);
