@@ -273,17 +273,17 @@ namespace DriverManager.VelroTec
             // Environment.TickCount wraps to negative after about 24.9 days, so a current value
             // below the stored one counts as elapsed and resets the mark. With the mark at 1000
             // and delay 1000, a current of 2500 is elapsed and 1800 is not.
-            if (currentTimeL > a0uD7uOfCZ && currentTimeL - a0uD7uOfCZ > delay)
+            if (currentTimeL > lastCheckTick && currentTimeL - lastCheckTick > delay)
             {
                 isElapsed = true;
             }
             else
             {
-                isElapsed = currentTimeL < a0uD7uOfCZ;
+                isElapsed = currentTimeL < lastCheckTick;
             }
             if (isElapsed)
             {
-                a0uD7uOfCZ = currentTimeL;
+                lastCheckTick = currentTimeL;
                 result = true;
             }
             return result;

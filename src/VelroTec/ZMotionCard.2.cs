@@ -100,7 +100,7 @@ namespace DriverManager.VelroTec
                         if (brakeOutput != DecryptString(14302))
                         {
                             axis.UseBrake = true;
-                            axisMap1.Add(axis, brakeOutput);
+                            brakeOutputs.Add(axis, brakeOutput);
                         }
                         // Same marker check as the brake: the servo-on output is registered only
                         // when one is configured.
@@ -108,7 +108,7 @@ namespace DriverManager.VelroTec
                         if (servoOnOutput != DecryptString(14302))
                         {
                             axis.UseServoOn = true;
-                            axisMap2.Add(axis, servoOnOutput);
+                            servoOnOutputs.Add(axis, servoOnOutput);
                         }
                         // Anything other than the exact match string, including an absent
                         // attribute, leaves the direction normal. The comparison is
@@ -136,12 +136,12 @@ namespace DriverManager.VelroTec
                         base.AxisCollect.Add(axis);
                         // The signal maps are keyed by the axis object and always get an entry,
                         // holding the marker default when the signal is not configured.
-                        axisMap3.Add(axis, GetAttributeValue(xmldoc_node, DecryptString(14490), DecryptString(14302)));
-                        axisMap4.Add(axis, GetAttributeValue(xmldoc_node, DecryptString(14510), DecryptString(14302)));
-                        axisMap5.Add(axis, GetAttributeValue(xmldoc_node, DecryptString(14524), DecryptString(14302)));
-                        axisMap6.Add(axis, GetAttributeValue(xmldoc_node, DecryptString(14538), DecryptString(14302)));
-                        axisMap7.Add(axis, GetAttributeValue(xmldoc_node, DecryptString(14556), DecryptString(14302)));
-                        axisMap8.Add(axis, GetAttributeValue(xmldoc_node, DecryptString(14576), DecryptString(14302)));
+                        fwdLimitInputs.Add(axis, GetAttributeValue(xmldoc_node, DecryptString(14490), DecryptString(14302)));
+                        revLimitInputs.Add(axis, GetAttributeValue(xmldoc_node, DecryptString(14510), DecryptString(14302)));
+                        homeInputs.Add(axis, GetAttributeValue(xmldoc_node, DecryptString(14524), DecryptString(14302)));
+                        alarmInputs.Add(axis, GetAttributeValue(xmldoc_node, DecryptString(14538), DecryptString(14302)));
+                        servoReadyInputs.Add(axis, GetAttributeValue(xmldoc_node, DecryptString(14556), DecryptString(14302)));
+                        alarmClearOutputs.Add(axis, GetAttributeValue(xmldoc_node, DecryptString(14576), DecryptString(14302)));
                     }
                 }
 

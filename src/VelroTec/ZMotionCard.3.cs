@@ -108,12 +108,12 @@ namespace DriverManager.VelroTec
 
         protected virtual void Dispose(bool disposing)
         {
-            if (!SVtD5UsP8d)
+            if (!disposed)
             {
                 // The flag is set after Close, so Close runs once even when Dispose is called
                 // again.
                 Close();
-                SVtD5UsP8d = true;
+                disposed = true;
             }
         }
 

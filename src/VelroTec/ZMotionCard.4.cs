@@ -25,7 +25,7 @@ namespace DriverManager.VelroTec
             // Find returns null when no axis has this ID, and the dictionary lookup on the next
             // line then fails.
             HXAxis axis = base.AxisCollect.ToList().Find(a => a.AxisID == axisId);
-            string key = axisMap5[axis];
+            string key = homeInputs[axis];
             // The stored setting has the form "index_invert": the part before '_' is the input
             // number and the part after it picks the polarity.
             var strs = key.Split('_');
@@ -73,7 +73,7 @@ namespace DriverManager.VelroTec
                 return -1;
             }
 
-            string key = axisMap3[base.AxisCollect.ToList().Find(a => a.AxisID == axisId)];
+            string key = fwdLimitInputs[base.AxisCollect.ToList().Find(a => a.AxisID == axisId)];
             var strs = key.Split('_');
             int result = 0;
 
@@ -106,7 +106,7 @@ namespace DriverManager.VelroTec
                 return -1;
             }
 
-            string key = axisMap4[base.AxisCollect.ToList().Find(a => a.AxisID == axisId)];
+            string key = revLimitInputs[base.AxisCollect.ToList().Find(a => a.AxisID == axisId)];
             var strs = key.Split('_');
             int result = 0;
 
@@ -139,7 +139,7 @@ namespace DriverManager.VelroTec
                 return -1;
             }
 
-            string key = axisMap6[base.AxisCollect.ToList().Find(a => a.AxisID == axisId)];
+            string key = alarmInputs[base.AxisCollect.ToList().Find(a => a.AxisID == axisId)];
             var strs = key.Split('_');
             int result = 0;
 

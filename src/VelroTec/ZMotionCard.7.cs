@@ -25,7 +25,7 @@ namespace DriverManager.VelroTec
             bResetState = cszmcaux.zmcaux.ZAux_Direct_SetAxisEnable(g_handle, axis.AxisId, servoOn ? 1 : 0);
             if (axis.UseBrake)
             {
-                string LimitPName = axisMap1[axis];
+                string LimitPName = brakeOutputs[axis];
                 // An empty output name means the axis has no such output configured and is
                 // reported as a failure after the drive enable was already sent.
                 if (LimitPName == "")
@@ -37,10 +37,10 @@ namespace DriverManager.VelroTec
             }
             if (axis.UseServoOn)
             {
-                string ServoName = axisMap2[axis];
+                string ServoName = servoOnOutputs[axis];
                 if (ServoName == "")
                     return -1;
-                HXDI ServoReady = DIsCollect.ToList().Find(a => a.Name == axisMap7[axis]);
+                HXDI ServoReady = DIsCollect.ToList().Find(a => a.Name == servoReadyInputs[axis]);
                 // The read result is discarded; the code relies on ReadDI updating Value on the
                 // found input before it is checked.
                 ReadDI(ServoReady.CardId, ServoReady.SignalIndex);
@@ -63,7 +63,7 @@ namespace DriverManager.VelroTec
             int mResult = 0;
             // An empty name or an output not found in the collection skips the pulse and returns
             // 0.
-            string AlarmName = axisMap8[axis];
+            string AlarmName = alarmClearOutputs[axis];
             if (AlarmName != "")
             {
                 HXDO AxisAlarm = DOsCollect.ToList().Find(a => a.DOName == AlarmName);
