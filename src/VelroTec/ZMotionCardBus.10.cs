@@ -275,19 +275,19 @@ namespace DriverManager.VelroTec
         {
             int tick = GetTickCount();
             bool flagOK;
-            if (tick > jVmxPdIUyg)
+            if (tick > lastCheckTick)
             {
-                flagOK = tick - jVmxPdIUyg > interval;
+                flagOK = tick - lastCheckTick > interval;
             }
             else
             {
-                flagOK = tick < jVmxPdIUyg;
+                flagOK = tick < lastCheckTick;
             }
             if (!flagOK)
             {
                 return false;
             }
-            jVmxPdIUyg = tick;
+            lastCheckTick = tick;
             return true;
         }
         #endregion

@@ -116,23 +116,23 @@ namespace DriverManager.VelroTec
                         float.TryParse(text12, out motionValue4);
                         axis.MotionParam.Dec = motionValue4;
 
-                        string text16 = this.GetNodeValue(axisNode, GetText(14284), GetText(14302));
-                        // The axis is marked linked only when its value differs from the default;
+                        string brakeOutput = this.GetNodeValue(axisNode, GetText(14284), GetText(14302));
+                        // The axis is marked as braked only when its value differs from the default;
                         // the raw text is kept in the map either way.
-                        if (text16 != GetText(14302))
+                        if (brakeOutput != GetText(14302))
                         {
                             axis.UseBrake = true;
                         }
                         // Dictionary Add throws on a repeated key, but each axis is a new object,
                         // so one loop pass cannot collide with an earlier one unless the map
                         // already held entries from a previous call.
-                        this.axisLinkMap.Add(axis, text16);
-                        string strCombineAxis = this.GetNodeValue(axisNode, GetText(14314), GetText(14302));
-                        if (strCombineAxis != GetText(14302))
+                        this.brakeOutputs.Add(axis, brakeOutput);
+                        string servoOnOutput = this.GetNodeValue(axisNode, GetText(14314), GetText(14302));
+                        if (servoOnOutput != GetText(14302))
                         {
                             axis.UseServoOn = true;
                         }
-                        this.combineAxisMap.Add(axis, strCombineAxis);
+                        this.servoOnOutputs.Add(axis, servoOnOutput);
                         string text13 = this.GetNodeValue(axisNode, GetText(3540), string.Empty);
                         axis.ReverseDirection = string.Equals(text13, GetText(110));
 
@@ -162,18 +162,12 @@ namespace DriverManager.VelroTec
                         // The axis is added before the last six settings are read, so if a later
                         // Add throws, the axis stays in the collection without them.
                         base.AxisCollect.Add(axis);
-                        string text18 = this.GetNodeValue(axisNode, GetText(14490), GetText(14302));
-                        this.axisSettings1.Add(axis, text18);
-                        string text19 = this.GetNodeValue(axisNode, GetText(14510), GetText(14302));
-                        this.axisSettings2.Add(axis, text19);
-                        string text20 = this.GetNodeValue(axisNode, GetText(14524), GetText(14302));
-                        this.axisSettings3.Add(axis, text20);
-                        string text21 = this.GetNodeValue(axisNode, GetText(14538), GetText(14302));
-                        this.axisSettings4.Add(axis, text21);
-                        string text22 = this.GetNodeValue(axisNode, GetText(14556), GetText(14302));
-                        this.axisSettings5.Add(axis, text22);
-                        string text23 = this.GetNodeValue(axisNode, GetText(14576), GetText(14302));
-                        this.axisSettings6.Add(axis, text23);
+                        this.fwdLimitInputs.Add(axis, this.GetNodeValue(axisNode, GetText(14490), GetText(14302)));
+                        this.revLimitInputs.Add(axis, this.GetNodeValue(axisNode, GetText(14510), GetText(14302)));
+                        this.homeInputs.Add(axis, this.GetNodeValue(axisNode, GetText(14524), GetText(14302)));
+                        this.alarmInputs.Add(axis, this.GetNodeValue(axisNode, GetText(14538), GetText(14302)));
+                        this.servoReadyInputs.Add(axis, this.GetNodeValue(axisNode, GetText(14556), GetText(14302)));
+                        this.alarmClearOutputs.Add(axis, this.GetNodeValue(axisNode, GetText(14576), GetText(14302)));
                     }
                 }
 

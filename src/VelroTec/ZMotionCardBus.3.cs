@@ -128,10 +128,10 @@ namespace DriverManager.VelroTec
         protected virtual void Dispose(bool disposing)
         {
             // Close runs at most once through Dispose, even if Dispose is called again.
-            if (!LNWxUMEGlJ)
+            if (!disposed)
             {
                 Close();
-                LNWxUMEGlJ = true;
+                disposed = true;
             }
         }
 

@@ -47,7 +47,7 @@ namespace DriverManager.VelroTec
             HXAxis haxis = AxisCollect.ToList().Find(p => p.ASI_MOTION_MPITCH == axisId);
             // The stored entry has the form "<input index>_<polarity>"; both parts must be present
             // or the split, index lookup or number conversion throws.
-            string strHomeIo = axisSettings3[haxis];
+            string strHomeIo = homeInputs[haxis];
 
             string[] strArray = strHomeIo.Split('_');
             ret = 0;
@@ -93,7 +93,7 @@ namespace DriverManager.VelroTec
             int ret = 0;
             if (g_handle == IntPtr.Zero) return -1;
             HXAxis haxis = AxisCollect.ToList().Find(p => p.ASI_MOTION_MPITCH == axisId);
-            string strFwdLmtIo = axisSettings1[haxis];
+            string strFwdLmtIo = fwdLimitInputs[haxis];
 
             string[] strArray = strFwdLmtIo.Split('_');
             // The limit input is assigned first and then its polarity is set, following the same
@@ -117,7 +117,7 @@ namespace DriverManager.VelroTec
             int ret = 0;
             if (g_handle == IntPtr.Zero) return -1;
             HXAxis haxis = AxisCollect.ToList().Find(p => p.ASI_MOTION_MPITCH == axisId);
-            string strRevLmtIo = axisSettings2[haxis];
+            string strRevLmtIo = revLimitInputs[haxis];
 
             string[] strArray = strRevLmtIo.Split('_');
             int curInputBitIdx = Convert.ToInt32(strArray[0]);
@@ -139,7 +139,7 @@ namespace DriverManager.VelroTec
             int ret = 0;
             if (g_handle == IntPtr.Zero) return -1;
             HXAxis haxis = AxisCollect.ToList().Find(p => p.ASI_MOTION_MPITCH == axisId);
-            string strAlarmIo = axisSettings4[haxis];
+            string strAlarmIo = alarmInputs[haxis];
 
             string[] strArray = strAlarmIo.Split('_');
             int curInputBitIdx = Convert.ToInt32(strArray[0]);

@@ -20,7 +20,7 @@ namespace DriverManager.VelroTec
             var err = 0;
             if (axis.UseBrake)
             {
-                var doName = axisLinkMap[axis];
+                var doName = brakeOutputs[axis];
                 // A configured but empty output name counts as a setup error and aborts before any
                 // signal changes.
                 if (doName == "")
@@ -37,7 +37,7 @@ namespace DriverManager.VelroTec
             }
             if (axis.UseServoOn)
             {
-                var doName = combineAxisMap[axis];
+                var doName = servoOnOutputs[axis];
                 if (doName == "")
                 {
                     return -1;
@@ -89,7 +89,7 @@ namespace DriverManager.VelroTec
             // clear path and report -1, and axes from 65 up are bus drives.
             if (axis.AxisType < 50)
             {
-                var doName = axisSettings6[axis];
+                var doName = alarmClearOutputs[axis];
                 if (doName != "")
                 {
                     var g = base.DOsCollect.ToList().Find(p => p.Name == doName);

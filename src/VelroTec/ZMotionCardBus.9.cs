@@ -18,7 +18,7 @@ namespace DriverManager.VelroTec
         /// </summary>
         public override int GetAxisStatus(HXAxis axis)
         {
-            lock (SetDaloker)
+            lock (statusLock)
             {
                 int num = 0;
                 int idle = 0;

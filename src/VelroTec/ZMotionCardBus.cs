@@ -92,15 +92,15 @@ namespace DriverManager.VelroTec
         /// <summary>
         /// 轴的刹车、伺服输出和正限位、负限位、原点、报警、就绪输入、清报警输出（配置的字符串）
         /// </summary>
-        private Dictionary<HXAxis, string> axisLinkMap = new Dictionary<HXAxis, string>(), combineAxisMap = new Dictionary<HXAxis, string>(),
-            axisSettings1 = new Dictionary<HXAxis, string>(), axisSettings2 = new Dictionary<HXAxis, string>(), axisSettings3 = new Dictionary<HXAxis, string>(),
-            axisSettings4 = new Dictionary<HXAxis, string>(), axisSettings5 = new Dictionary<HXAxis, string>(), axisSettings6 = new Dictionary<HXAxis, string>();
+        private Dictionary<HXAxis, string> brakeOutputs = new Dictionary<HXAxis, string>(), servoOnOutputs = new Dictionary<HXAxis, string>(),
+            fwdLimitInputs = new Dictionary<HXAxis, string>(), revLimitInputs = new Dictionary<HXAxis, string>(), homeInputs = new Dictionary<HXAxis, string>(),
+            alarmInputs = new Dictionary<HXAxis, string>(), servoReadyInputs = new Dictionary<HXAxis, string>(), alarmClearOutputs = new Dictionary<HXAxis, string>();
 
         private XmlNode configDocument;
         private int axisCount;
         private string AminCoffsets, AmaxCoffsets;
-        private bool LNWxUMEGlJ;
-        private int jVmxPdIUyg;
+        private bool disposed;
+        private int lastCheckTick;
         private Timer heartbeat;
 
         #endregion
@@ -112,7 +112,7 @@ namespace DriverManager.VelroTec
 
         private object rwlockCmd = new object();
 
-        private object SetDaloker = new object();
+        private object statusLock = new object();
 
         /// <summary>
         /// 心跳线程
