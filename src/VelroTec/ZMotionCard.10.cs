@@ -214,8 +214,7 @@ namespace DriverManager.VelroTec
 
                 // After 5 consecutive failed pings the counter starts over. Each round takes at
                 // least the 1 s sleep plus up to a 500 ms ping timeout.
-                var flag = disConnectedCount >= 5;
-                if (flag)
+                if (disConnectedCount >= 5)
                 {
                     disConnectedCount = 0;
                 }

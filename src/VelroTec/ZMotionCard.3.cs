@@ -36,8 +36,7 @@ namespace DriverManager.VelroTec
                 {
                     return -1;
                 }
-                bool flag = NativeMethods.CheckNetStatus(IP);
-                if (!flag)
+                if (!NativeMethods.CheckNetStatus(IP))
                 {
                     return -1;
                 }
@@ -65,17 +64,17 @@ namespace DriverManager.VelroTec
                 return -1;
             }
             int result = 0;
-            int[] array = new int[AxesCount];
-            for (int num = 0; num < AxesCount; num++)
+            int[] axisStates = new int[AxesCount];
+            for (int i = 0; i < AxesCount; i++)
             {
-                array[num] = base.AxisCollect[num].State;
+                axisStates[i] = base.AxisCollect[i].State;
             }
             // Motion is stopped before any axis is disabled, and ZAux_Close comes only after both,
             // since they need the handle still open.
             result += StopMoveAll(2);
-            for (int num2 = 0; num2 < AxesCount; num2++)
+            for (int i = 0; i < AxesCount; i++)
             {
-                HXAxis hXAxis = base.AxisCollect[num2];
+                HXAxis hXAxis = base.AxisCollect[i];
                 // Axes of the matching type stay enabled under either of the two matching modes;
                 // every other axis is disabled after the stop.
                 bool keepEnabled = (platform == LocalizationHelper.GetChineseItem(15068) || platform == LocalizationHelper.GetChineseItem(15084))
@@ -123,17 +122,17 @@ namespace DriverManager.VelroTec
             {
                 return -1;
             }
-            uint num = 0u;
-            int num2 = cszmcaux.zmcaux.ZAux_Direct_GetIn(g_handle, (int)signalInex, ref num);
-            if (num2 == 0)
+            uint state = 0u;
+            int result = cszmcaux.zmcaux.ZAux_Direct_GetIn(g_handle, (int)signalInex, ref state);
+            if (result == 0)
             {
                 // As with the multi read, a missing DI entry makes Find return null and the
                 // assignment throw.
                 HXDI hXDI = base.DIsCollect.ToList().Find(p => p.SignalIndex == signalInex);
                 // Only the exact value 1 counts as on.
-                hXDI.Value = num == 1;
+                hXDI.Value = state == 1;
             }
-            return num2;
+            return result;
         }
 
         public override int ReadDIMulti(int cardId, float signalStartIndex, float signalEndIndex)
@@ -142,24 +141,24 @@ namespace DriverManager.VelroTec
             {
                 return -1;
             }
-            int num = (int)(signalEndIndex - signalStartIndex + 1f);
+            int count = (int)(signalEndIndex - signalStartIndex + 1f);
             // GetInMulti packs 32 inputs per element, so the buffer holds ceil(count / 32) ints.
-            int[] array = new int[(num - 1) / 32 + 1];
-            int num2 = cszmcaux.zmcaux.ZAux_Direct_GetInMulti(g_handle, (int)signalStartIndex, (int)signalEndIndex, array);
-            if (num2 != 0)
+            int[] states = new int[(count - 1) / 32 + 1];
+            int result = cszmcaux.zmcaux.ZAux_Direct_GetInMulti(g_handle, (int)signalStartIndex, (int)signalEndIndex, states);
+            if (result != 0)
             {
-                return num2;
+                return result;
             }
             // BitArray unpacks the ints least significant bit first, giving bit i for input start + i.
-            BitArray bitArray = new BitArray(array);
-            for (int i = 0; i < num; i++)
+            BitArray bitArray = new BitArray(states);
+            for (int i = 0; i < count; i++)
             {
                 // Find returns null when no DI has this index, and setting Value then throws;
                 // every index in the range must exist in DIsCollect.
                 HXDI hXDI = base.DIsCollect.ToList().Find(p => p.SignalIndex == signalStartIndex + i);
                 hXDI.Value = bitArray[i];
             }
-            return num2;
+            return result;
         }
 
         public override int ReadDO(int cardId, float signalInex)
@@ -168,14 +167,14 @@ namespace DriverManager.VelroTec
             {
                 return -1;
             }
-            uint num = 0u;
-            int num2 = cszmcaux.zmcaux.ZAux_Direct_GetOp(g_handle, (int)signalInex, ref num);
-            if (num2 == 0)
+            uint state = 0u;
+            int result = cszmcaux.zmcaux.ZAux_Direct_GetOp(g_handle, (int)signalInex, ref state);
+            if (result == 0)
             {
                 HXDO hXDO = base.DOsCollect.ToList().Find(p => p.SignalIndex == signalInex);
-                hXDO.Value = num == 1;
+                hXDO.Value = state == 1;
             }
-            return num2;
+            return result;
         }
 
         public override int WriteDO(int cardId, float signalInex, bool signal, int delayTime = 0, int delayTimeAfter = 0)
@@ -189,12 +188,12 @@ namespace DriverManager.VelroTec
                 Thread.Sleep(delayTime);
             }
             // The pause after the write happens only when the write succeeds.
-            int num = cszmcaux.zmcaux.ZAux_Direct_SetOp(g_handle, (int)signalInex, signal ? 1u : 0u);
-            if (num == 0 && delayTimeAfter > 0)
+            int result = cszmcaux.zmcaux.ZAux_Direct_SetOp(g_handle, (int)signalInex, signal ? 1u : 0u);
+            if (result == 0 && delayTimeAfter > 0)
             {
                 Thread.Sleep(delayTimeAfter);
             }
-            return num;
+            return result;
         }
 
         public override int DOInvert(int cardId, float signalInex)

@@ -22,7 +22,6 @@ namespace DriverManager.VelroTec
         public override int MoveASynmoveAsync(HXAxis[] axises, float[] axisPosCurrent, float[] axisPosTrigger, float[] axisPosTarget, float[] axisPosSafe, int[] speedRatio)
         {
             int ret = 0;
-            int errorIndex = -1;
 
             float lastAxisPos = 0;
             float speed;
@@ -117,8 +116,7 @@ namespace DriverManager.VelroTec
 
             // The return value is the sum of all the card call results, so any nonzero value means
             // at least one call failed. It does not say which call.
-            errorIndex = ret;
-            return errorIndex;
+            return ret;
         }
 
         /// <summary>
@@ -138,7 +136,6 @@ namespace DriverManager.VelroTec
         public override int MoveASynmoveAsync(HXAxis axisX, HXAxis axisY, HXAxis[] axises, float[] axisPosCurrent, float[] axisPosTrigger, float[] axisPosTarget, float[] axisPosSafe, int[] speedRatio, Point3D[] posOffset)
         {
             int ret = 0;
-            int errorIndex = -1;
             float speed;
 
             float lastAxisPos = 0;
@@ -255,8 +252,7 @@ namespace DriverManager.VelroTec
                 SetMerge(axises[i], false);
             }
 
-            errorIndex = ret;
-            return errorIndex;
+            return ret;
         }
 
         /// <summary>

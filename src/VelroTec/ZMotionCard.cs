@@ -122,7 +122,7 @@ namespace DriverManager.VelroTec
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private XmlNode LoadControllerNode(string b)
+        private XmlNode LoadControllerNode(string deviceName)
         {
             // A missing axis file is not an error here. It yields a null node, and the card keeps
             // its constructor defaults.
@@ -132,32 +132,32 @@ namespace DriverManager.VelroTec
             xmlDocument.LoadXml(this.ReadAllText(axisFile));
             // The device name is spliced into the XPath inside double quotes, so a name containing
             // a double quote changes the query.
-            XmlNode xmlNode = xmlDocument.SelectSingleNode("/Root/Controller[@id=\"" + b + "\"]");
+            XmlNode xmlNode = xmlDocument.SelectSingleNode("/Root/Controller[@id=\"" + deviceName + "\"]");
             if (xmlNode != null)
                 return xmlNode.SelectSingleNode("ControllerExternal");
             return null;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private string ReadAllText(string b)
+        private string ReadAllText(string path)
         {
             // FileShare.ReadWrite lets the file be read while another process has it open for
             // writing.
-            using (FileStream fileStream = new FileStream(b, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 using (StreamReader streamReader = new StreamReader(fileStream, Encoding.UTF8))
                     return streamReader.ReadToEnd();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private string GetAttributeValue(XmlNode b, string c, string e)
+        private string GetAttributeValue(XmlNode node, string name, string defaultValue)
         {
             string result;
-            // A null node or a missing attribute returns the default e. Otherwise the attribute
+            // A null node or a missing attribute returns the default. Otherwise the attribute
             // value is returned trimmed.
-            if (b != null && b.Attributes[c] != null)
-                result = b.Attributes[c].Value.Trim();
+            if (node != null && node.Attributes[name] != null)
+                result = node.Attributes[name].Value.Trim();
             else
-                result = e;
+                result = defaultValue;
             return result;
         }
 
@@ -184,14 +184,14 @@ namespace DriverManager.VelroTec
             xmlNode = this.controllerNode.SelectSingleNode("通信方式");
             if (xmlNode != null)
             {
-                // TryParse always assigns its out argument, so text that does not parse leaves num
+                // TryParse always assigns its out argument, so text that does not parse leaves mode
                 // at 0, not 1.
-                int num = 1;
-                string innerText2 = xmlNode.InnerText.Trim();
-                int.TryParse(innerText2, out num);
+                int mode = 1;
+                string modeText = xmlNode.InnerText.Trim();
+                int.TryParse(modeText, out mode);
                 // The mode is applied only when the element exists. Without it,
                 // SetCommunicationMode is never called.
-                this.SetCommunicationMode(num);
+                this.SetCommunicationMode(mode);
             }
         }
 
