@@ -135,7 +135,7 @@ namespace DriverManager.VelroTec
             float feedBack = 0;
             // A nonzero read code or a flag already at 1 returns 0 at once without starting the
             // card or waiting.
-            if (ReadUserVar(0, (string)GetText(16452), out feedBack) != 0 || feedBack == 1)
+            if (ReadUserVar(0, GetText(16452), out feedBack) != 0 || feedBack == 1)
             {
                 return ret;
             }
@@ -146,7 +146,7 @@ namespace DriverManager.VelroTec
             //开始等待板卡初始化完成
             while (true)
             {
-                if (ReadUserVar(0, (string)GetText(16452), out feedBack) == 0 && feedBack == 1)
+                if (ReadUserVar(0, GetText(16452), out feedBack) == 0 && feedBack == 1)
                 {
                     break;
                 }

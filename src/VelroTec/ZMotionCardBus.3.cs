@@ -34,8 +34,7 @@ namespace DriverManager.VelroTec
             lock (rwlockCmd)
             {
                 int flags = 0;
-                bool funstate = NativeMethods.InternetGetConnectedState(out flags, 0);
-                if (!funstate)
+                if (!NativeMethods.InternetGetConnectedState(out flags, 0))
                 {
                     return -1;
                 }
@@ -143,18 +142,17 @@ namespace DriverManager.VelroTec
                 return -1;
             }
             uint pState = 0u;
-            int num = zmcaux.ZAux_Direct_GetIn(g_handle, (int)signalInex, ref pState);
-            var isFaluse = num == 0;
-            if (isFaluse)
+            int ret = zmcaux.ZAux_Direct_GetIn(g_handle, (int)signalInex, ref pState);
+            if (ret == 0)
             {
-                HXDI regex = base.DIsCollect.ToList().Find((HXDI p) => p.SignalIndex == signalInex);
-                if (regex != null)
+                HXDI di = base.DIsCollect.ToList().Find((HXDI p) => p.SignalIndex == signalInex);
+                if (di != null)
                 {
                     // Only a raw value of 1 counts as on; any other value reads as off.
-                    regex.Value = (pState == 1u);
+                    di.Value = (pState == 1u);
                 }
             }
-            return num;
+            return ret;
         }
 
         public override int ReadDIMulti(int cardId, float signalStartIndex, float signalEndIndex)
@@ -165,23 +163,22 @@ namespace DriverManager.VelroTec
                 return -1;
             }
             // The range is inclusive at both ends, so start 0 and end 15 gives 16 channels.
-            int num = (int)(signalEndIndex - signalStartIndex + 1f);
-            // One int per 32 channels, rounded up: 33 channels (num 33) gives (32)/32+1 = 2 ints,
+            int count = (int)(signalEndIndex - signalStartIndex + 1f);
+            // One int per 32 channels, rounded up: 33 channels (count 33) gives (32)/32+1 = 2 ints,
             // so the native call has room for every bit.
-            int[] pState = new int[(num - 1) / 32 + 1];
+            int[] pState = new int[(count - 1) / 32 + 1];
             int res = zmcaux.ZAux_Direct_GetInMulti(g_handle, (int)signalStartIndex, (int)signalEndIndex, pState);
-            var isFalse = res == 0;
-            if (isFalse)
+            if (res == 0)
             {
                 // BitArray over int[] takes bits from the lowest bit of pState[0] upward, so bit
                 // count_offset is channel signalStartIndex + count_offset.
                 BitArray bits = new BitArray(pState);
-                for (int count_offset = 0; count_offset < num; count_offset++)
+                for (int count_offset = 0; count_offset < count; count_offset++)
                 {
-                    HXDI regex = base.DIsCollect.ToList().FirstOrDefault((HXDI p) => p.SignalIndex == signalStartIndex + count_offset);
-                    if (regex != null)
+                    HXDI di = base.DIsCollect.ToList().FirstOrDefault((HXDI p) => p.SignalIndex == signalStartIndex + count_offset);
+                    if (di != null)
                     {
-                        regex.Value = bits[count_offset];
+                        di.Value = bits[count_offset];
                     }
                 }
             }
@@ -196,17 +193,16 @@ namespace DriverManager.VelroTec
                 return -1;
             }
             uint pState = 0u;
-            int num = zmcaux.ZAux_Direct_GetOp(g_handle, (int)signalInex, ref pState);
-            bool isFaluse = num == 0;
-            if (isFaluse)
+            int ret = zmcaux.ZAux_Direct_GetOp(g_handle, (int)signalInex, ref pState);
+            if (ret == 0)
             {
-                HXDO regex = base.DOsCollect.ToList().Find((HXDO p) => p.SignalIndex == signalInex);
-                if (regex != null)
+                HXDO dout = base.DOsCollect.ToList().Find((HXDO p) => p.SignalIndex == signalInex);
+                if (dout != null)
                 {
-                    regex.Value = (pState == 1u);
+                    dout.Value = (pState == 1u);
                 }
             }
-            return num;
+            return ret;
         }
 
         public override int WriteDO(int cardId, float signalInex, bool signal, int delayTime = 0, int delayTimeAfter = 0)
@@ -220,13 +216,13 @@ namespace DriverManager.VelroTec
             {
                 Thread.Sleep(delayTime);
             }
-            int num = zmcaux.ZAux_Direct_SetOp(g_handle, (int)signalInex, signal ? 1u : 0u);
+            int ret = zmcaux.ZAux_Direct_SetOp(g_handle, (int)signalInex, signal ? 1u : 0u);
             // The delay after writing is applied only when the write succeeded.
-            if (num == 0 && delayTimeAfter > 0)
+            if (ret == 0 && delayTimeAfter > 0)
             {
                 Thread.Sleep(delayTimeAfter);
             }
-            return num;
+            return ret;
         }
 
         public override int DOInvert(int cardId, float signalInex)
@@ -254,8 +250,8 @@ namespace DriverManager.VelroTec
             {
                 return -1;
             }
-            int num = zmcaux.ZAux_Direct_GetUserVar(g_handle, varname, ref value);
-            return num;
+            int ret = zmcaux.ZAux_Direct_GetUserVar(g_handle, varname, ref value);
+            return ret;
         }
     }
 }

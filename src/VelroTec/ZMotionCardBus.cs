@@ -169,8 +169,8 @@ namespace DriverManager.VelroTec
                 return null;
             }
 
-            string aaa = ReadXmlFile(axisFile);
-            xml.LoadXml(aaa);
+            string xmlText = ReadXmlFile(axisFile);
+            xml.LoadXml(xmlText);
             // The device name is put straight into the XPath literal, so a name containing a
             // single quote breaks the query. When several Card entries match, only the first is
             // used.
