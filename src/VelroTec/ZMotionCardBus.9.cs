@@ -20,7 +20,7 @@ namespace DriverManager.VelroTec
         {
             lock (statusLock)
             {
-                int num = 0;
+                int ret = 0;
                 int idle = 0;
                 int axisStatus = 0;
                 bool bitValue = false;
@@ -33,28 +33,28 @@ namespace DriverManager.VelroTec
                 if (g_handle == IntPtr.Zero)
                 {
                     Thread.Sleep(1000);
-                    num = Open();
-                    if (num != 0)
+                    ret = Open();
+                    if (ret != 0)
                     {
-                        return num;
+                        return ret;
                     }
                     Thread.Sleep(100);
                     // Within the interval IniBus is skipped and the status read below still runs on
                     // the new handle.
                     if (IsCheckIntervalElapsed(1000))
                     {
-                        num += IniBus();
-                        if (num != 0)
+                        ret += IniBus();
+                        if (ret != 0)
                         {
-                            return num;
+                            return ret;
                         }
                     }
                 }
 
-                num = ZAux_Direct_GetIfIdle(g_handle, axis.AxisIdx, ref idle);
+                ret = ZAux_Direct_GetIfIdle(g_handle, axis.AxisIdx, ref idle);
                 // 3402 tears down the handle and heartbeat and returns, so the next poll takes the
                 // reconnect path above.
-                if (num == 3402)
+                if (ret == 3402)
                 {
                     Console.WriteLine(string.Format("控制卡连接已断开,卡:{0}", IP));
                     ZAux_Close(g_handle);
@@ -64,25 +64,25 @@ namespace DriverManager.VelroTec
                     }
                     g_handle = IntPtr.Zero;
                     IsConnected = false;
-                    return num;
+                    return ret;
                 }
                 // 20009/20010 reconnect at once, unlike 3402, and this poll returns without
                 // updating the status.
-                if (num == 20009 || num == 20010)
+                if (ret == 20009 || ret == 20010)
                 {
                     Console.WriteLine(string.Format("控制卡通讯异常,正在重连,卡:{0}", IP));
                     Open();
-                    return num;
+                    return ret;
                 }
-                if (num != 0)
+                if (ret != 0)
                 {
-                    return num;
+                    return ret;
                 }
 
-                num = ZAux_Direct_GetAxisStatus(g_handle, axis.AxisIdx, ref axisStatus);
-                if (num != 0)
+                ret = ZAux_Direct_GetAxisStatus(g_handle, axis.AxisIdx, ref axisStatus);
+                if (ret != 0)
                 {
-                    return num;
+                    return ret;
                 }
                 axis.Status.StatusCode = axisStatus;
                 // The chained moves wait for this: the axis stands still.
@@ -141,7 +141,7 @@ namespace DriverManager.VelroTec
                     if (axis.Status.HomeCommand && axis.Status.Homing && !homing)
                     {
                         uint homeStatus = 0;
-                        num = ZAux_BusCmd_GetHomeStatus(g_handle, (uint)axis.AxisIdx, ref homeStatus);
+                        ret = ZAux_BusCmd_GetHomeStatus(g_handle, (uint)axis.AxisIdx, ref homeStatus);
                         // HomeFailed is set only when CheckHomeResult is on; otherwise a nonzero
                         // home status is ignored.
                         if (homeStatus != 1 && axis.Status.CheckHomeResult)
@@ -345,12 +345,12 @@ namespace DriverManager.VelroTec
                     hasError = true;
                 }
 
-                // Only AxisType 65 and up refresh Enabled. Its return code replaces num, so a
+                // Only AxisType 65 and up refresh Enabled. Its return code replaces ret, so a
                 // failed enable read is what gets returned.
                 if (axis.AxisType >= 65)
                 {
                     int enable = 0;
-                    num = ZAux_Direct_GetAxisEnable(g_handle, axis.AxisIdx, ref enable);
+                    ret = ZAux_Direct_GetAxisEnable(g_handle, axis.AxisIdx, ref enable);
                     axis.Status.Enabled = enable == 1;
                 }
 
@@ -359,7 +359,7 @@ namespace DriverManager.VelroTec
                 axis.Status.HasError = hasError;
                 axis.Status.Updated = true;
                 axis.Status.UpdateTime = DateTime.Now;
-                return num;
+                return ret;
             }
         }
     }
