@@ -49,32 +49,32 @@ namespace DriverManager.VelroTec
                         // ToInt.
                         axis.AxisId = ToInt32Value(this.GetNodeValue(axisNode, GetText(3280), string.Empty));
                         axis.Name = this.GetNodeValue(axisNode, GetText(2350), string.Empty);
-                        string text = this.GetNodeValue(axisNode, GetText(3296), string.Empty);
-                        axis.AxisNo = ToInt32Value(text);
-                        string text2 = this.GetNodeValue(axisNode, GetText(3316), string.Empty);
-                        axis.AxisType = ToInt32Value(text2);
+                        string axisNoText = this.GetNodeValue(axisNode, GetText(3296), string.Empty);
+                        axis.AxisNo = ToInt32Value(axisNoText);
+                        string axisTypeText = this.GetNodeValue(axisNode, GetText(3316), string.Empty);
+                        axis.AxisType = ToInt32Value(axisTypeText);
                         string baseInputs = this.GetNodeValue(axisNode, GetText(14164), string.Empty);
                         axis.Unit = baseInputs;
-                        string text3 = this.GetNodeValue(axisNode, GetText(3340), string.Empty);
-                        float num;
+                        string startSpeedText = this.GetNodeValue(axisNode, GetText(3340), string.Empty);
+                        float startSpeed;
                         // TryParse's result is ignored; an empty or malformed value leaves 0, and
                         // this pattern repeats for the float fields below.
-                        float.TryParse(text3, out num);
-                        axis.MotionParam.StartSpeed = num;
-                        string text4 = this.GetNodeValue(axisNode, GetText(3356), string.Empty);
-                        float num2;
-                        float.TryParse(text4, out num2);
-                        axis.MotionParam.Speed = num2;
-                        string text5 = this.GetNodeValue(axisNode, GetText(3374), string.Empty);
-                        float num3;
-                        float.TryParse(text5, out num3);
-                        axis.MotionParam.Acc = num3;
-                        string text6 = this.GetNodeValue(axisNode, GetText(3392), string.Empty);
-                        axis.HomeParam.HomeMode = ToInt32Value(text6);
-                        string text7 = this.GetNodeValue(axisNode, GetText(3412), string.Empty);
-                        float homeValue2;
-                        float.TryParse(text7, out homeValue2);
-                        axis.HomeParam.HomeSpeed = homeValue2;
+                        float.TryParse(startSpeedText, out startSpeed);
+                        axis.MotionParam.StartSpeed = startSpeed;
+                        string speedText = this.GetNodeValue(axisNode, GetText(3356), string.Empty);
+                        float speed;
+                        float.TryParse(speedText, out speed);
+                        axis.MotionParam.Speed = speed;
+                        string accText = this.GetNodeValue(axisNode, GetText(3374), string.Empty);
+                        float acc;
+                        float.TryParse(accText, out acc);
+                        axis.MotionParam.Acc = acc;
+                        string homeModeText = this.GetNodeValue(axisNode, GetText(3392), string.Empty);
+                        axis.HomeParam.HomeMode = ToInt32Value(homeModeText);
+                        string homeSpeedText = this.GetNodeValue(axisNode, GetText(3412), string.Empty);
+                        float homeSpeed;
+                        float.TryParse(homeSpeedText, out homeSpeed);
+                        axis.HomeParam.HomeSpeed = homeSpeed;
 
                         // These two flags fall back to a configured default text when the node is
                         // absent; if that text does not parse either, the flag becomes 0.
@@ -86,35 +86,35 @@ namespace DriverManager.VelroTec
                         float useHomeSensor;
                         float.TryParse(strIsUseAxisHomeSensor, out useHomeSensor);
                         axis.HomeParam.HomeAcc = useHomeSensor;
-                        string text14 = this.GetNodeValue(axisNode, GetText(14226), string.Empty);
-                        float homeValue3;
-                        float.TryParse(text14, out homeValue3);
-                        axis.HomeParam.HomeOffset = homeValue3;
-                        string text15 = this.GetNodeValue(axisNode, GetText(14250), GetText(14276));
-                        float homeValue4;
-                        float.TryParse(text15, out homeValue4);
-                        axis.HomeParam.HomeTimeout = homeValue4;
+                        string homeOffsetText = this.GetNodeValue(axisNode, GetText(14226), string.Empty);
+                        float homeOffset;
+                        float.TryParse(homeOffsetText, out homeOffset);
+                        axis.HomeParam.HomeOffset = homeOffset;
+                        string homeTimeoutText = this.GetNodeValue(axisNode, GetText(14250), GetText(14276));
+                        float homeTimeout;
+                        float.TryParse(homeTimeoutText, out homeTimeout);
+                        axis.HomeParam.HomeTimeout = homeTimeout;
 
-                        string text8 = this.GetNodeValue(axisNode, GetText(3434), string.Empty);
-                        float axisValue1;
-                        float.TryParse(text8, out axisValue1);
-                        axis.PulseEquivalent = axisValue1;
-                        string text9 = this.GetNodeValue(axisNode, GetText(3452), string.Empty);
-                        float axisValue2;
-                        float.TryParse(text9, out axisValue2);
-                        axis.PositiveSoftLimit = axisValue2;
-                        string text10 = this.GetNodeValue(axisNode, GetText(3470), string.Empty);
-                        float axisValue3;
-                        float.TryParse(text10, out axisValue3);
-                        axis.NegativeSoftLimit = axisValue3;
-                        string text11 = this.GetNodeValue(axisNode, GetText(3488), string.Empty);
-                        float axisValue4;
-                        float.TryParse(text11, out axisValue4);
-                        axis.InPositionRange = axisValue4;
-                        string text12 = this.GetNodeValue(axisNode, GetText(3526), string.Empty);
-                        float motionValue4;
-                        float.TryParse(text12, out motionValue4);
-                        axis.MotionParam.Dec = motionValue4;
+                        string pulseEquivalentText = this.GetNodeValue(axisNode, GetText(3434), string.Empty);
+                        float pulseEquivalent;
+                        float.TryParse(pulseEquivalentText, out pulseEquivalent);
+                        axis.PulseEquivalent = pulseEquivalent;
+                        string positiveSoftLimitText = this.GetNodeValue(axisNode, GetText(3452), string.Empty);
+                        float positiveSoftLimit;
+                        float.TryParse(positiveSoftLimitText, out positiveSoftLimit);
+                        axis.PositiveSoftLimit = positiveSoftLimit;
+                        string negativeSoftLimitText = this.GetNodeValue(axisNode, GetText(3470), string.Empty);
+                        float negativeSoftLimit;
+                        float.TryParse(negativeSoftLimitText, out negativeSoftLimit);
+                        axis.NegativeSoftLimit = negativeSoftLimit;
+                        string inPositionRangeText = this.GetNodeValue(axisNode, GetText(3488), string.Empty);
+                        float inPositionRange;
+                        float.TryParse(inPositionRangeText, out inPositionRange);
+                        axis.InPositionRange = inPositionRange;
+                        string decText = this.GetNodeValue(axisNode, GetText(3526), string.Empty);
+                        float dec;
+                        float.TryParse(decText, out dec);
+                        axis.MotionParam.Dec = dec;
 
                         string brakeOutput = this.GetNodeValue(axisNode, GetText(14284), GetText(14302));
                         // The axis is marked as braked only when its value differs from the default;
@@ -133,8 +133,8 @@ namespace DriverManager.VelroTec
                             axis.UseServoOn = true;
                         }
                         this.servoOnOutputs.Add(axis, servoOnOutput);
-                        string text13 = this.GetNodeValue(axisNode, GetText(3540), string.Empty);
-                        axis.ReverseDirection = string.Equals(text13, GetText(110));
+                        string reverseDirectionText = this.GetNodeValue(axisNode, GetText(3540), string.Empty);
+                        axis.ReverseDirection = string.Equals(reverseDirectionText, GetText(110));
 
                         string strAxisType = this.GetNodeValue(axisNode, GetText(14332), string.Empty);
                         float axisType;
@@ -156,8 +156,8 @@ namespace DriverManager.VelroTec
                         float.TryParse(strIsUseLatchFunction, out useLatchFunction);
                         axis.MoveTimeout = useLatchFunction;
 
-                        string text17 = this.GetNodeValue(axisNode, GetText(14448), GetText(110));
-                        axis.Enabled = string.Equals(text17, GetText(110));
+                        string enabledText = this.GetNodeValue(axisNode, GetText(14448), GetText(110));
+                        axis.Enabled = string.Equals(enabledText, GetText(110));
 
                         // The axis is added before the last six settings are read, so if a later
                         // Add throws, the axis stays in the collection without them.
