@@ -298,14 +298,14 @@ namespace DriverManager
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool MoveShaker(string axisName, float speed, float time)
         {
-            bool r = false;
+            bool result = false;
             if (!card.Connected)
             {
-                return r;
+                return result;
             }
             if (_isEMGStop)
             {
-                return r;
+                return result;
             }
             int ret;
             float vel;
@@ -317,7 +317,7 @@ namespace DriverManager
             HXAxis hxAxis = GetAxisByType(axisName);
             if (hxAxis == null)
             {
-                return r;
+                return result;
             }
 
             // speed is multiplied by 360 and capped at MaxSpeed. Exactly 0 falls back to 360.
@@ -343,7 +343,7 @@ namespace DriverManager
                 if (_isEMGStop || DeviceBase.IsEMGStop || hxAxis.AxisStatus.IsAlarm)
                 {
                     card.StopAxis(hxAxis, 2);
-                    return r;
+                    return result;
                 }
                 // While paused, the axis is stopped and the stopwatch is halted. On resume, the
                 // velocity move is issued again and timing continues from where it stopped.
@@ -372,16 +372,16 @@ namespace DriverManager
             ret += card.StopAxis(hxAxis, 2);
             if (!IsMoveStopThreadSafe(ref card, _isEMGStop, _isPause, new HXAxis[] { hxAxis }, out isMotionDone, 10, 500, false))
             {
-                return r;
+                return result;
             }
             if (isMotionDone)
             {
-                return r;
+                return result;
             }
 
             // ret adds up every card return code, so true needs every call to have returned 0.
-            r = ret == 0;
-            return r;
+            result = ret == 0;
+            return result;
         }
 
         /// <summary>

@@ -208,13 +208,13 @@ namespace DriverManager.VelroTec
         {
             int ret = 0;
             HXAxis hxAxis;
-            int num = 0;
+            int axisIndex = 0;
             // Axes are set up in index order, and the first nonzero code stops the loop, leaving
             // later axes untouched. With a count of zero the method returns 0.
-            while (num < AxesCount)
+            while (axisIndex < AxesCount)
             {
                 //循环构建控制卡的轴实例
-                hxAxis = AxisCollect[num];
+                hxAxis = AxisCollect[axisIndex];
                 // For each axis these three steps run in this order, and each one must return 0
                 // before the next runs.
                 ret = SetAxisParam(hxAxis);
@@ -232,7 +232,7 @@ namespace DriverManager.VelroTec
                 {
                     return ret;
                 }
-                num++;
+                axisIndex++;
             }
             return ret;
         }

@@ -27,12 +27,12 @@ namespace DriverManager.VelroTec
                 {
                     return -1;
                 }
-                var g = base.DOsCollect.ToList().Find(p => p.Name == doName);
-                if (g != null)
+                var output = base.DOsCollect.ToList().Find(p => p.Name == doName);
+                if (output != null)
                 {
                     // Inverted outputs are driven with the opposite level, so the drive still sees
                     // the logical servo state.
-                    err += WriteDO(g.CardId, g.SignalIndex, g.IsInvertSign ? !servoOn : servoOn);
+                    err += WriteDO(output.CardId, output.SignalIndex, output.IsInvertSign ? !servoOn : servoOn);
                 }
             }
             if (axis.UseServoOn)
@@ -42,10 +42,10 @@ namespace DriverManager.VelroTec
                 {
                     return -1;
                 }
-                var g = base.DOsCollect.ToList().Find(p => p.Name == doName);
-                if (g != null)
+                var output = base.DOsCollect.ToList().Find(p => p.Name == doName);
+                if (output != null)
                 {
-                    err += WriteDO(g.CardId, g.SignalIndex, g.IsInvertSign ? !servoOn : servoOn);
+                    err += WriteDO(output.CardId, output.SignalIndex, output.IsInvertSign ? !servoOn : servoOn);
                 }
             }
             // Only bus axes from 65 up get the drive clear and enable commands. Lower axes rely
@@ -92,16 +92,16 @@ namespace DriverManager.VelroTec
                 var doName = alarmClearOutputs[axis];
                 if (doName != "")
                 {
-                    var g = base.DOsCollect.ToList().Find(p => p.Name == doName);
-                    if (g != null)
+                    var output = base.DOsCollect.ToList().Find(p => p.Name == doName);
+                    if (output != null)
                     {
                         // The output is driven inactive, then active, then inactive again, so the
                         // drive sees one rising and one falling edge and the output ends idle.
-                        err = WriteDO(g.CardId, g.SignalIndex, g.IsInvertSign);
+                        err = WriteDO(output.CardId, output.SignalIndex, output.IsInvertSign);
                         Thread.Sleep(100);
-                        err += WriteDO(g.CardId, g.SignalIndex, !g.IsInvertSign);
+                        err += WriteDO(output.CardId, output.SignalIndex, !output.IsInvertSign);
                         Thread.Sleep(100);
-                        err += WriteDO(g.CardId, g.SignalIndex, g.IsInvertSign);
+                        err += WriteDO(output.CardId, output.SignalIndex, output.IsInvertSign);
                         Thread.Sleep(100);
                     }
                 }
