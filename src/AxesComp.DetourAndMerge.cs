@@ -126,19 +126,19 @@ namespace DriverManager
                 XName,
                 YName
             };
-            // The result of each setup call is kept in flag, and any failure makes it false.
-            bool flag = SetMerge(axisNames, true);
-            flag &= SetMergeParam(XName, 2, speedRatio);
+            // The result of each setup call is kept in isSuccess, and any failure makes it false.
+            bool isSuccess = SetMerge(axisNames, true);
+            isSuccess &= SetMergeParam(XName, 2, speedRatio);
             for (int i = 0; i < axisNames.Length; i++)
             {
                 string para = axisNames[i];
-                flag &= SetVelocity(para, speedRatio);
+                isSuccess &= SetVelocity(para, speedRatio);
             }
             for (int i = 0; i < points.Length; i++)
             {
                 Point3D point3D = points[i];
-                flag = MergeMoveToXYAsync(XName, YName, point3D.X, point3D.Y);
-                if (!flag)
+                isSuccess = MergeMoveToXYAsync(XName, YName, point3D.X, point3D.Y);
+                if (!isSuccess)
                 {
                     return -1;
                 }
@@ -151,11 +151,11 @@ namespace DriverManager
                 GetAxisByType(XName),
                 GetAxisByType(YName)
             };
-            flag &= IsMoveStop(axes, out limitAlarm, 100, 500, true);
+            isSuccess &= IsMoveStop(axes, out limitAlarm, 100, 500, true);
             // Merge mode is switched off even when the stop check failed.
-            flag &= SetMerge(axisNames, false);
+            isSuccess &= SetMerge(axisNames, false);
             // A limit alarm counts as failure even when every call succeeded.
-            if (!flag || limitAlarm)
+            if (!isSuccess || limitAlarm)
             {
                 return -1;
             }
@@ -174,29 +174,29 @@ namespace DriverManager
                 XName,
                 YName
             };
-            bool flag = SetMerge(axisNames, true);
-            flag &= SetMergeParam(XName, 2, speedRatio);
+            bool isSuccess = SetMerge(axisNames, true);
+            isSuccess &= SetMergeParam(XName, 2, speedRatio);
             bool limitAlarm = false;
             for (int i = 0; i < points.Length; i++)
             {
                 Point3D point3D = points[i];
                 // The card call reports success with 0, and any other value stops the sequence at
                 // that point.
-                flag = card.MergeMoveToXY(axes, new float[2]
+                isSuccess = card.MergeMoveToXY(axes, new float[2]
                 {
                     point3D.X,
                     point3D.Y
                 }, speedRatio) == 0;
-                if (!flag)
+                if (!isSuccess)
                 {
                     return -1;
                 }
             }
             Thread.Sleep(300);
             limitAlarm = false;
-            flag &= IsMoveStop(axes, out limitAlarm, 100, 500, true);
-            flag &= SetMerge(axisNames, false);
-            if (!flag || limitAlarm)
+            isSuccess &= IsMoveStop(axes, out limitAlarm, 100, 500, true);
+            isSuccess &= SetMerge(axisNames, false);
+            if (!isSuccess || limitAlarm)
             {
                 return -1;
             }
