@@ -105,18 +105,18 @@ namespace DriverManager
         private void CheckAxisStatus()
         {
             int iRet = 0;
-            Stopwatch watch1 = new Stopwatch();
-            while (u3ndt7WuLL)
+            Stopwatch heartbeatWatch = new Stopwatch();
+            while (_isMonitorRunning)
             {
                 // The heartbeat is written on the first pass, then at most once every 3000 ms; the
                 // loop itself ticks about every 100 ms.
-                if (card.HeartbeatEnable && (!watch1.IsRunning || watch1.ElapsedMilliseconds > 3000))
+                if (card.HeartbeatEnable && (!heartbeatWatch.IsRunning || heartbeatWatch.ElapsedMilliseconds > 3000))
                 {
                     SetUserVar("Heartbeat", 1f, 0);
-                    watch1.Restart();
+                    heartbeatWatch.Restart();
                 }
 
-                GetOperateDI(av6d1TifMd, rWfdmcet5B);
+                GetOperateDI(_operateSignalStartName, _operateSignalEndName);
 
                 foreach (var axis in Axes)
                 {

@@ -20,32 +20,32 @@ namespace DriverManager.VelroTec
             var err = 0;
             if (axis.UseBrake)
             {
-                var doName = axisLinkMap[axis];
+                var doName = brakeOutputs[axis];
                 // A configured but empty output name counts as a setup error and aborts before any
                 // signal changes.
                 if (doName == "")
                 {
                     return -1;
                 }
-                var g = base.DOsCollect.ToList().Find(p => p.Name == doName);
-                if (g != null)
+                var output = base.DOsCollect.ToList().Find(p => p.Name == doName);
+                if (output != null)
                 {
                     // Inverted outputs are driven with the opposite level, so the drive still sees
                     // the logical servo state.
-                    err += WriteDO(g.CardId, g.SignalIndex, g.IsInvertSign ? !servoOn : servoOn);
+                    err += WriteDO(output.CardId, output.SignalIndex, output.IsInvertSign ? !servoOn : servoOn);
                 }
             }
             if (axis.UseServoOn)
             {
-                var doName = combineAxisMap[axis];
+                var doName = servoOnOutputs[axis];
                 if (doName == "")
                 {
                     return -1;
                 }
-                var g = base.DOsCollect.ToList().Find(p => p.Name == doName);
-                if (g != null)
+                var output = base.DOsCollect.ToList().Find(p => p.Name == doName);
+                if (output != null)
                 {
-                    err += WriteDO(g.CardId, g.SignalIndex, g.IsInvertSign ? !servoOn : servoOn);
+                    err += WriteDO(output.CardId, output.SignalIndex, output.IsInvertSign ? !servoOn : servoOn);
                 }
             }
             // Only bus axes from 65 up get the drive clear and enable commands. Lower axes rely
@@ -89,19 +89,19 @@ namespace DriverManager.VelroTec
             // clear path and report -1, and axes from 65 up are bus drives.
             if (axis.AxisType < 50)
             {
-                var doName = axisSettings6[axis];
+                var doName = alarmClearOutputs[axis];
                 if (doName != "")
                 {
-                    var g = base.DOsCollect.ToList().Find(p => p.Name == doName);
-                    if (g != null)
+                    var output = base.DOsCollect.ToList().Find(p => p.Name == doName);
+                    if (output != null)
                     {
                         // The output is driven inactive, then active, then inactive again, so the
                         // drive sees one rising and one falling edge and the output ends idle.
-                        err = WriteDO(g.CardId, g.SignalIndex, g.IsInvertSign);
+                        err = WriteDO(output.CardId, output.SignalIndex, output.IsInvertSign);
                         Thread.Sleep(100);
-                        err += WriteDO(g.CardId, g.SignalIndex, !g.IsInvertSign);
+                        err += WriteDO(output.CardId, output.SignalIndex, !output.IsInvertSign);
                         Thread.Sleep(100);
-                        err += WriteDO(g.CardId, g.SignalIndex, g.IsInvertSign);
+                        err += WriteDO(output.CardId, output.SignalIndex, output.IsInvertSign);
                         Thread.Sleep(100);
                     }
                 }

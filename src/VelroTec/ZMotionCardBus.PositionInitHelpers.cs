@@ -135,7 +135,7 @@ namespace DriverManager.VelroTec
             float feedBack = 0;
             // A nonzero read code or a flag already at 1 returns 0 at once without starting the
             // card or waiting.
-            if (ReadUserVar(0, (string)GetText(16452), out feedBack) != 0 || feedBack == 1)
+            if (ReadUserVar(0, GetText(16452), out feedBack) != 0 || feedBack == 1)
             {
                 return ret;
             }
@@ -146,7 +146,7 @@ namespace DriverManager.VelroTec
             //开始等待板卡初始化完成
             while (true)
             {
-                if (ReadUserVar(0, (string)GetText(16452), out feedBack) == 0 && feedBack == 1)
+                if (ReadUserVar(0, GetText(16452), out feedBack) == 0 && feedBack == 1)
                 {
                     break;
                 }
@@ -208,13 +208,13 @@ namespace DriverManager.VelroTec
         {
             int ret = 0;
             HXAxis hxAxis;
-            int num = 0;
+            int axisIndex = 0;
             // Axes are set up in index order, and the first nonzero code stops the loop, leaving
             // later axes untouched. With a count of zero the method returns 0.
-            while (num < AxesCount)
+            while (axisIndex < AxesCount)
             {
                 //循环构建控制卡的轴实例
-                hxAxis = AxisCollect[num];
+                hxAxis = AxisCollect[axisIndex];
                 // For each axis these three steps run in this order, and each one must return 0
                 // before the next runs.
                 ret = SetAxisParam(hxAxis);
@@ -232,7 +232,7 @@ namespace DriverManager.VelroTec
                 {
                     return ret;
                 }
-                num++;
+                axisIndex++;
             }
             return ret;
         }
@@ -275,19 +275,19 @@ namespace DriverManager.VelroTec
         {
             int tick = GetTickCount();
             bool flagOK;
-            if (tick > jVmxPdIUyg)
+            if (tick > lastCheckTick)
             {
-                flagOK = tick - jVmxPdIUyg > interval;
+                flagOK = tick - lastCheckTick > interval;
             }
             else
             {
-                flagOK = tick < jVmxPdIUyg;
+                flagOK = tick < lastCheckTick;
             }
             if (!flagOK)
             {
                 return false;
             }
-            jVmxPdIUyg = tick;
+            lastCheckTick = tick;
             return true;
         }
         #endregion
