@@ -34,9 +34,6 @@ namespace DriverManager.Tests
 
         public GrippersFixture()
         {
-            // A dropped GrippersComp's finalizer disposes its shared gripper device: let that happen now.
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
             Hc.Start();
             Dh.Start();
             Rm.Start();

@@ -63,9 +63,6 @@ namespace DriverManager.Tests
             SqliteHelper.Execute("UPDATE SoftwareInformation SET serial_number=@p0 WHERE id=1", "X");
             ResetUnitCache();
             var builtIn = new ComponentsManager().ComponentDic;
-            // These components share the registry's devices: their finalizers must not dispose them.
-            foreach (var component in builtIn.Values)
-                GC.SuppressFinalize(component);
             Assert.Equal(new[] { "Axes_1", "DistanceMeasurer_1", "Gripper_1", "Support_1", "Tips_1" }, builtIn.Keys.OrderBy(k => k).ToArray());
             Assert.IsType<GrippersComp>(builtIn["Gripper_1"]);
         }
