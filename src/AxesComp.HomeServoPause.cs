@@ -165,20 +165,22 @@ namespace DriverManager
             }
 
             System.Threading.Thread.Sleep(100);
-            foreach (var homeAxis in homeAxes)
-            {
-                ret += card.SetAxisSoftLimit(homeAxis, true);
-            }
+            ret += RestoreHomeSoftLimits(homeAxes);
 
             return ret == 0;
         }
 
-        private void RestoreHomeSoftLimits(List<HXAxis> axes)
+        /// <summary>
+        /// Switches the soft limits of the homed axes back on; returns the summed card results.
+        /// </summary>
+        private int RestoreHomeSoftLimits(List<HXAxis> axes)
         {
+            int ret = 0;
             foreach (var axis in axes)
             {
-                card.SetAxisSoftLimit(axis, true);
+                ret += card.SetAxisSoftLimit(axis, true);
             }
+            return ret;
         }
 
         /// <summary>
