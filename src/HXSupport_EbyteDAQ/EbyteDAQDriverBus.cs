@@ -111,8 +111,8 @@ namespace DriverManager.HXSupport_EbyteDAQ
 			// number>\]axis.xml, the serial folder being left out when empty.
 			EbyteDAQDriverBus.axisFile = AppDomain.CurrentDomain.BaseDirectory + "Bin\\" + sinfo.software_device_number + (string.IsNullOrEmpty(sinfo.serial_number) ? string.Empty : "\\" + sinfo.serial_number) + "\\axis.xml";
 
-			// GetNode returns null when the file or device entry is missing, and LoadCfg then
-			// dereferences node without a check.
+			// GetNode returns null when the file or device entry is missing; LoadCfg then leaves
+			// PortParam and IP empty, so Initial fails.
 			node = GetNode(deviceName);
 			LoadCfg();
 
@@ -165,6 +165,13 @@ namespace DriverManager.HXSupport_EbyteDAQ
 
 		private void LoadCfg()
 		{
+			if (node == null)
+			{
+				PortParam = string.Empty;
+				IP = string.Empty;
+				return;
+			}
+
 			XmlNode item = node.SelectSingleNode("BusId");
 			if (item != null)
 			{

@@ -131,6 +131,13 @@ namespace DriverManager.Tests
         }
 
         [Fact]
+        public void AnIoModuleMissingFromTheAxisFileHasNoLinkToOpen()
+        {
+            using (var bus = new EbyteDAQDriverBus("NoSuchModule"))
+                Assert.Equal(-1, bus.Initial());
+        }
+
+        [Fact]
         public void AnFfuThatDoesNotAnswerFailsTheSpeedAfterTheWait()
         {
             f.Ffu.Silent = true;
