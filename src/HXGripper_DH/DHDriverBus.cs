@@ -852,6 +852,7 @@ namespace DriverManager.HXGripper_DH
 					if (this.IsStop)
 					{
 						this.IsStop = false;//回零中，外部发送停止信号，不再回零
+						return -1;
 					}
                     if (!(num3 < 3) && num != 0)
                     {
@@ -879,10 +880,11 @@ namespace DriverManager.HXGripper_DH
 					if (this.IsStop)
 					{
 						this.IsStop = false;//回零中，外部发送停止信号，不再回零
+						return -1;
 					}
                 }
-				// This check is reached only if a stop came in after the last loop cleared the
-				// flag. Stops seen inside the loop fall through and return the last read result.
+				// A stop seen inside the loop fails the homing there; this check catches one that
+				// came in after the loop's last check.
 				if (this.IsStop)
 				{
 					this.IsStop = false;//回零中，外部发送停止信号，不再回零

@@ -126,17 +126,20 @@ namespace DriverManager.Tests
         }
 
         [Fact]
-        public void AStopDuringAnRmHomingFailsTheHoming()
+        public void AStopDuringAHomingFailsTheHoming()
         {
-            var rm = _f.Cases[2];
-            Assert.True(rm.Comp.Grip(rm.Gripper, 25));
-            bool homed = true;
-            var home = new Thread(() => homed = rm.Comp.HomeMove(rm.Gripper, 10));
-            home.Start();
-            Assert.True(Poll.Until(() => rm.Jaw.Moving && rm.Jaw.Target == 0) && rm.Comp.StopMove(new[] { rm.GripAxis }));
-            home.Join();
-            Assert.False(homed);
-            Assert.True(rm.Comp.HomeMove(rm.Gripper, 10));
+            // DH and RM; the DH bus waits 1 s before it polls the homing, so its stop may come once the jaw is home.
+            foreach (var g in new[] { _f.Cases[1], _f.Cases[2] })
+            {
+                Assert.True(g.Comp.Grip(g.Gripper, 25));
+                bool homed = true;
+                var home = new Thread(() => homed = g.Comp.HomeMove(g.Gripper, 10));
+                home.Start();
+                Assert.True(Poll.Until(() => (g.Jaw.Moving || g.Device == _f.Dh) && g.Jaw.Target == 0) && g.Comp.StopMove(new[] { g.GripAxis }));
+                home.Join();
+                Assert.False(homed);
+                Assert.True(g.Comp.HomeMove(g.Gripper, 10));
+            }
         }
 
         [Fact]
