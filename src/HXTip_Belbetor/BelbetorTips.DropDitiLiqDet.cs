@@ -414,9 +414,8 @@ namespace DriverManager.HXTip_Belbetor
             StringBuilder cmdBuilder = new StringBuilder();
             HXTip hXTip;
             HXAxis hxp = GetAxis(hXTips[0]);
-            // Unlike the single-tip overload, tip position is checked against maxPos rather than
-            // startPos.
-            if (IsSimulation() || CheckTipPos(hXTips, maxPos))
+            // As in the single-tip overload, tip position is checked against startPos.
+            if (IsSimulation() || CheckTipPos(hXTips, startPos))
             {
                 if (isExistLiquidInTip)
                 {

@@ -110,6 +110,10 @@ namespace DriverManager.Tests
             Assert.Equal(new[] { 12.5f, -3f }, pressures);
             // Liquid detection by position needs LiqDetEnable, which this driver's loader never sets.
             Assert.False(belbetor.SOPALiqDet(out AlarmCodeType code, "Tip1", 10f, 5f, 0f, 30f));
+            // The multi-tip form checks the start, as the single-tip one: past MaxMM it sends nothing.
+            station.Channels[1].Tip = station.Channels[2].Tip = true;
+            Assert.False(belbetor.SOPALiqDet(out AlarmCodeType[] codes, Both, 10f, 5f, new[] { 150f, 150f }, new[] { 30f, 30f }));
+            Assert.DoesNotContain(station.Requests, r => r.Value.StartsWith("MR "));
         }
 
         [Fact]
