@@ -191,18 +191,19 @@ namespace DriverManager.HXTip_Belbetor
                         Thread.Sleep(m_nDelay);
 
                         //指令组成
-                        byte[] datas = new byte[6 + item.Length];
+                        byte[] payload = Encoding.Default.GetBytes(item);
+                        byte[] datas = new byte[6 + payload.Length];
                         datas[0] = 0xAA;
                         // Only the command byte differs from SendString; the length and CRC fields
                         // are built the same way.
                         datas[1] = 0x65;
-                        byte[] byChkID = BitConverter.GetBytes((ushort)item.Length);
+                        byte[] byChkID = BitConverter.GetBytes((ushort)payload.Length);
                         Array.Reverse(byChkID);
                         Array.Copy(byChkID, 0, datas, 2, 2);
-                        Array.Copy(Encoding.Default.GetBytes(item), 0, datas, 4, item.Length);
-                        byte[] crcdata = CrcVerify.CRC(datas, 0, item.Length + 4);
-                        datas[item.Length + 4] = crcdata[0];
-                        datas[item.Length + 5] = crcdata[1];
+                        Array.Copy(payload, 0, datas, 4, payload.Length);
+                        byte[] crcdata = CrcVerify.CRC(datas, 0, payload.Length + 4);
+                        datas[payload.Length + 4] = crcdata[0];
+                        datas[payload.Length + 5] = crcdata[1];
 
                         //发送指令，如果为true，则说明发送成功
                         if (drvTcpHelper.Send(datas))
@@ -293,18 +294,19 @@ namespace DriverManager.HXTip_Belbetor
                         Thread.Sleep(m_nDelay);
 
                         //指令组成
-                        byte[] datas = new byte[6 + item.Length];
+                        byte[] payload = Encoding.Default.GetBytes(item);
+                        byte[] datas = new byte[6 + payload.Length];
                         datas[0] = 0xAA;
                         // The command code is stored in Cmd after the send, which lets the receive
                         // side pick the text reply for this request.
                         datas[1] = 0x63;
-                        byte[] byChkID = BitConverter.GetBytes((ushort)item.Length);
+                        byte[] byChkID = BitConverter.GetBytes((ushort)payload.Length);
                         Array.Reverse(byChkID);
                         Array.Copy(byChkID, 0, datas, 2, 2);
-                        Array.Copy(Encoding.Default.GetBytes(item), 0, datas, 4, item.Length);
-                        byte[] crcdata = CrcVerify.CRC(datas, 0, item.Length + 4);
-                        datas[item.Length + 4] = crcdata[0];
-                        datas[item.Length + 5] = crcdata[1];
+                        Array.Copy(payload, 0, datas, 4, payload.Length);
+                        byte[] crcdata = CrcVerify.CRC(datas, 0, payload.Length + 4);
+                        datas[payload.Length + 4] = crcdata[0];
+                        datas[payload.Length + 5] = crcdata[1];
 
                         //发送指令，如果为true，则说明发送成功
                         if (drvTcpHelper.Send(datas))
@@ -396,16 +398,17 @@ namespace DriverManager.HXTip_Belbetor
                         Thread.Sleep(m_nDelay);
 
                         //指令组成
-                        byte[] datas = new byte[6 + item.Length];
+                        byte[] payload = Encoding.Default.GetBytes(item);
+                        byte[] datas = new byte[6 + payload.Length];
                         datas[0] = 0xAA;
                         datas[1] = 0x43;
-                        byte[] byChkID = BitConverter.GetBytes((ushort)item.Length);
+                        byte[] byChkID = BitConverter.GetBytes((ushort)payload.Length);
                         Array.Reverse(byChkID);
                         Array.Copy(byChkID, 0, datas, 2, 2);
-                        Array.Copy(Encoding.Default.GetBytes(item), 0, datas, 4, item.Length);
-                        byte[] crcdata = CrcVerify.CRC(datas, 0, item.Length + 4);
-                        datas[item.Length + 4] = crcdata[0];
-                        datas[item.Length + 5] = crcdata[1];
+                        Array.Copy(payload, 0, datas, 4, payload.Length);
+                        byte[] crcdata = CrcVerify.CRC(datas, 0, payload.Length + 4);
+                        datas[payload.Length + 4] = crcdata[0];
+                        datas[payload.Length + 5] = crcdata[1];
 
                         //发送指令，如果为true，则说明发送成功
                         if (drvTcpHelper.Send(datas))
@@ -495,16 +498,17 @@ namespace DriverManager.HXTip_Belbetor
                         Thread.Sleep(m_nDelay);
 
                         //指令组成
-                        byte[] datas = new byte[6 + item.Length];
+                        byte[] payload = Encoding.Default.GetBytes(item);
+                        byte[] datas = new byte[6 + payload.Length];
                         datas[0] = 0xAA;
                         datas[1] = 0x71;
-                        byte[] byChkID = BitConverter.GetBytes((ushort)item.Length);
+                        byte[] byChkID = BitConverter.GetBytes((ushort)payload.Length);
                         Array.Reverse(byChkID);
                         Array.Copy(byChkID, 0, datas, 2, 2);
-                        Array.Copy(Encoding.Default.GetBytes(item), 0, datas, 4, item.Length);
-                        byte[] crcdata = CrcVerify.CRC(datas, 0, item.Length + 4);
-                        datas[item.Length + 4] = crcdata[0];
-                        datas[item.Length + 5] = crcdata[1];
+                        Array.Copy(payload, 0, datas, 4, payload.Length);
+                        byte[] crcdata = CrcVerify.CRC(datas, 0, payload.Length + 4);
+                        datas[payload.Length + 4] = crcdata[0];
+                        datas[payload.Length + 5] = crcdata[1];
 
                         //发送指令，如果为true，则说明发送成功
                         if (drvTcpHelper.Send(datas))
