@@ -69,7 +69,7 @@ namespace DriverManager.HXTip_Belbetor
                         bool toLast = false;
                         tip.TagRedirect.ForEach(delegate (HXTag tag)
                         {
-                            if (result < 0)
+                            if (result == 0)
                             {
                                 if (tag.GetTagLastStatus(ref toLast) < 0)
                                 {
