@@ -116,7 +116,7 @@ namespace DriverManager.VelroTec
                 sendCnt = SetVelocity(axis, speedRatio);
                 // The position is an absolute target in the card's coordinates. The single-axis
                 // calls translate the axis through Get_AxisId.
-                sendCnt = cszmcaux.zmcaux.ZAux_Direct_Single_MoveAbs(g_handle, Get_AxisId(axis), position);
+                sendCnt += cszmcaux.zmcaux.ZAux_Direct_Single_MoveAbs(g_handle, Get_AxisId(axis), position);
                 iRet = sendCnt;
                 return iRet;
             }
@@ -275,7 +275,7 @@ namespace DriverManager.VelroTec
 
                 // Base selects the axis group for the following interpolated move, so it must be
                 // called before MoveAbs. The position array is taken in the same order as axismap.
-                sendCnt = cszmcaux.zmcaux.ZAux_Direct_Base(g_handle, axismap.Length, axismap);
+                sendCnt += cszmcaux.zmcaux.ZAux_Direct_Base(g_handle, axismap.Length, axismap);
                 // The positions are absolute targets, one for each axis in axismap.
                 sendCnt += cszmcaux.zmcaux.ZAux_Direct_MoveAbs(g_handle, axismap.Length, axismap, positionArray);
                 iRet = sendCnt;
@@ -322,7 +322,7 @@ namespace DriverManager.VelroTec
 
             // Base has to be called before the relative move so that the distances go to the
             // intended axes.
-            sendCnt = cszmcaux.zmcaux.ZAux_Direct_Base(g_handle, axismap.Length, axismap);
+            sendCnt += cszmcaux.zmcaux.ZAux_Direct_Base(g_handle, axismap.Length, axismap);
             // Each distance is relative to the current position of the matching axis.
             sendCnt += cszmcaux.zmcaux.ZAux_Direct_Move(g_handle, axismap.Length, axismap, positionArray);
 
@@ -404,7 +404,7 @@ namespace DriverManager.VelroTec
                 sendCnt += SetVelocitySP(axisEnum, speedRatio);
             }
             // Base selects the group before the SP move, in the same way as the other group moves.
-            sendCnt = cszmcaux.zmcaux.ZAux_Direct_Base(g_handle, axismap.Length, axismap);
+            sendCnt += cszmcaux.zmcaux.ZAux_Direct_Base(g_handle, axismap.Length, axismap);
             // MoveAbsSp is the SP form of the absolute interpolated move, with one absolute target
             // for each axis in axismap.
             sendCnt += cszmcaux.zmcaux.ZAux_Direct_MoveAbsSp(g_handle, axismap.Length, axismap, positionArray);

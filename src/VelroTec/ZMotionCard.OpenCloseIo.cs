@@ -203,9 +203,12 @@ namespace DriverManager.VelroTec
                 return -1;
             }
             uint value = 0u;
-            // The read result is overwritten by the write, so a failed read inverts from 0 and
-            // turns the output on.
+            // A failed read is returned as it is, and the output is left unchanged.
             int result = cszmcaux.zmcaux.ZAux_Direct_GetOp(g_handle, (int)signalInex, ref value);
+            if (result != 0)
+            {
+                return result;
+            }
             value = (value == 0u) ? 1u : 0u;
             result = cszmcaux.zmcaux.ZAux_Direct_SetOp(g_handle, (int)signalInex, value);
             return result;

@@ -37,10 +37,9 @@ namespace DriverManager.VelroTec
                 // interpolated move starts with the ratio already applied.
                 result += SetVelocity(axis, speedRatio);
             }
-            // This assignment replaces the sum of the SetVelocity codes, so a speed-setting
-            // failure is not reported unless the base call also fails. Only the base and move
-            // codes reach the caller.
-            result = ZAux_Direct_Base(g_handle, axisArray.Length, axisArray);
+            // The base and move codes are added to the sum of the SetVelocity codes, so a
+            // speed-setting failure reaches the caller.
+            result += ZAux_Direct_Base(g_handle, axisArray.Length, axisArray);
             // 直线插补 进行坐标计算
             result += ZAux_Direct_MoveAbs(g_handle, axisArray.Length, axisArray, positionArray);
             return result;
@@ -67,9 +66,7 @@ namespace DriverManager.VelroTec
             {
                 result += SetVelocity(axis, speedRatio);
             }
-            // The sum of the SetVelocity codes is overwritten here, so only the base and move
-            // calls decide the returned code.
-            result = ZAux_Direct_Base(g_handle, axisArray.Length, axisArray);
+            result += ZAux_Direct_Base(g_handle, axisArray.Length, axisArray);
             result += ZAux_Direct_Move(g_handle, axisArray.Length, axisArray, positionArray);
             return result;
         }
@@ -118,9 +115,7 @@ namespace DriverManager.VelroTec
             IsStop = false;
             int ret = 0;
             ret += SetVelocity(axis, speedRatio);
-            // This uses "=", not "+=", so the SetVelocity code from the line above is dropped and
-            // only the move call's code is returned.
-            ret = ZAux_Direct_Single_MoveAbs(g_handle, axis.AxisId, position);
+            ret += ZAux_Direct_Single_MoveAbs(g_handle, axis.AxisId, position);
             return ret;
         }
 

@@ -233,8 +233,12 @@ namespace DriverManager.VelroTec
                 return -1;
             }
             uint pState = 0u;
-            zmcaux.ZAux_Direct_GetOp(g_handle, (int)signalInex, ref pState);
-            // When the read fails pState stays 0, so the output is driven to 1.
+            // A failed read is returned as it is, and the output is left unchanged.
+            int readResult = zmcaux.ZAux_Direct_GetOp(g_handle, (int)signalInex, ref pState);
+            if (readResult != 0)
+            {
+                return readResult;
+            }
             int req = pState == 0u ? 1 : 0;
             int connectFlag = zmcaux.ZAux_Direct_SetOp(g_handle, (int)signalInex, (uint)req);
             return connectFlag;
