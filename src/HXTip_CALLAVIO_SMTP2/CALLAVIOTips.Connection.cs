@@ -272,6 +272,9 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                 }
                 if (_connected)
                 {
+                    // Gives any late data from a previous command time to arrive and be dropped
+                    // before sending.
+                    Thread.Sleep(100);
                     lock (receiveLock)
                     {
                         // Buffers are cleared under the receive lock so leftovers from an earlier
@@ -280,9 +283,6 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                         frameBuffer = new byte[0];
                     }
                     receiveEvent.Reset();
-                    // Gives any late data from a previous command time to arrive and be dropped
-                    // before sending.
-                    Thread.Sleep(100);
                     #region 协议发送
                     {
                         // The frame is '/' + command + 'R' + CR, so "ABC" becomes 2F 41 42 43 52

@@ -31,6 +31,9 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                     LogHelper.Info(DeviceName + "connection failed");
                     return false;
                 }
+                // Late bytes from an earlier exchange may still arrive during this pause; they are
+                // dropped below.
+                Thread.Sleep(100);
                 lock (receiveLock)
                 {
                     // Both receive buffers are cleared under their own lock so stale bytes from an
@@ -39,7 +42,6 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                     receiveBuffer = new byte[] { };
                 }
                 receiveEvent.Reset();
-                Thread.Sleep(100);
                 //发送
                 byte[] bytes = new byte[] { 0x2F, 0x54, 0x0D };
 
