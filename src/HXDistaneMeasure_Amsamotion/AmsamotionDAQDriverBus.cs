@@ -850,13 +850,13 @@ namespace DriverManager.HXDistaneMeasure_Amsamotion
         /// </summary>  
         private int WriteDWord(int slaveId, int writeAddress, int writeValue)
         {
-            // Splits the int low word first: 65538 (0x00010002) is sent as [0x0002, 0x0001]. This
-            // is the reverse of the order WordsToInt reads.
+            // Splits the int high word first, the order WordsToInt reads: 65538 (0x00010002) is
+            // sent as [0x0001, 0x0002].
             ushort[] writeData = new ushort[2];
             byte[] byteArray = BitConverter.GetBytes(writeValue);
 
-            writeData[0] = BitConverter.ToUInt16(byteArray, 0);
-            writeData[1] = BitConverter.ToUInt16(byteArray, 2);
+            writeData[0] = BitConverter.ToUInt16(byteArray, 2);
+            writeData[1] = BitConverter.ToUInt16(byteArray, 0);
 
             var iDateLen = WriteRegisters(slaveId, writeAddress, writeData);
 
