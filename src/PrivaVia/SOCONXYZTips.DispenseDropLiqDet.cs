@@ -328,11 +328,10 @@ namespace DriverManager.PrivaVia
             {
                 hXTip = hXTips[i];
                 // result holds this tip's own reply, so each alarm code maps to the tip at the
-                // same index. A null device object leaves result null, and reading its Length then
-                // throws.
+                // same index. A null reply or device object counts as no error text.
                 ret.Append(result = soconDevice?.WaitActionDone(new List<int> { hXTip.TipId, hXTip.TipId.UnitDigit() + 20 },
                                                                10000));//wait Y and single channel Z done
-                if (result.Length > 0) alarmCode[i] = AlarmMsg2Code(result);
+                if (!string.IsNullOrEmpty(result)) alarmCode[i] = AlarmMsg2Code(result);
                 GetPosition(hXTip);
                 GetZPosition(hXTip);
             }

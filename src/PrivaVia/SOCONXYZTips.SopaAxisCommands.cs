@@ -90,6 +90,10 @@ namespace DriverManager.PrivaVia
                             continue;
                         }
                         var TipMounted = soconDevice.CheckTipIsMounted(item.ID);
+                        if (!TipMounted)
+                        {
+                            return false;
+                        }
                     }
                 }
             }
