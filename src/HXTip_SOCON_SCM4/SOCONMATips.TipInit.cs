@@ -112,7 +112,7 @@ namespace DriverManager.HXTip_SOCON_SCM4 {
 			if (xa != null) {
 				// The partner tip is reset only when the other axis's matching tip is already
 				// initialised.
-				HXTip remote = xa.TipsList.Find(b => b.AxisId * 10 + 1 == tip.TipId || b.AxisId * 10 + 2 == tip.TipId);
+				HXTip remote = xa.TipsList.Find(b => b.TipId != tip.TipId && (b.AxisId * 10 + 1 == tip.TipId || b.AxisId * 10 + 2 == tip.TipId));
 				if (remote != null && remote.IsTipInited) {
 					//复位另一针头
 					int ret = this.Home(remote);
@@ -134,7 +134,7 @@ namespace DriverManager.HXTip_SOCON_SCM4 {
 			//检查另一个针头状态
 			HXAxis xa = AxisCollect.FirstOrDefault(b => b.AxisId - 20 == UtilityHelper.UnitDigit(tip.TipId));
 			if (xa != null) {
-				HXTip remote = xa.TipsList.Find(b => b.AxisId * 10 + 1 == tip.TipId || b.AxisId * 10 + 2 == tip.TipId);
+				HXTip remote = xa.TipsList.Find(b => b.TipId != tip.TipId && (b.AxisId * 10 + 1 == tip.TipId || b.AxisId * 10 + 2 == tip.TipId));
 				// Here the opposite holds: an uninitialised partner is flagged for axis init
 				// rather than reset directly.
 				if (remote != null && remote.IsTipInited == false) {
