@@ -484,6 +484,8 @@ namespace DriverLibrary
 
             public float RuleHeight2 { get; set; }
 
+            public float CaliperThickness { get; set; }
+
             public void SetQiGe(float value) => QiGe = value;
 
             public void SetBHuYH(float value) => BHuYH = value;
@@ -497,6 +499,8 @@ namespace DriverLibrary
             public void SetCutLine(float value) => CutLine = value;
 
             public void SetRuleHeight2(float value) => RuleHeight2 = value;
+
+            public void SetCaliperThickness(float value) => CaliperThickness = value;
         }
 
         /// <summary>
@@ -573,6 +577,8 @@ namespace DriverLibrary
             public float LowerLimit { get; set; }
 
             public float Minutiae { get; set; }
+
+            public float SVal { get; set; }
         }
 
         /// <summary>

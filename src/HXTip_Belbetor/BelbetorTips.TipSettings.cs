@@ -66,7 +66,7 @@ namespace DriverManager.HXTip_Belbetor
                         float.TryParse(XMLHelper.GetValue(xNode, "升下针嘴保护高度1", string.Empty), out chl);
                         HXT.CutParam.SetRuleHeight2(chl);
                         float.TryParse(XMLHelper.GetValue(xNode, "升降测高卡尺板厚", string.Empty), out chl);
-                        HXT.LiftParam.SetGlueGaoDu(chl);
+                        HXT.LiftParam.SetCaliperThickness(chl);
                         float.TryParse(XMLHelper.GetValue(xNode, "MountOffsetX", string.Empty), out chl);
                         HXT.ChannelPosOffsetX = chl;
                         // Each tip also writes its offsets and glue size into these instance

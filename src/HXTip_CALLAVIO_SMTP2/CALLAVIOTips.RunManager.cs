@@ -78,7 +78,7 @@ namespace DriverManager.HXTip_CALLAVIO_SMTP2
                             float.TryParse(getAttribute(xmlNode2, "TXZKMax", string.Empty), out value);
                             tipCollect.Height.Max = value;
                             float.TryParse(getAttribute(xmlNode2, "Key2606", string.Empty), out value);
-                            tipCollect.Temperature.Low = value;
+                            tipCollect.Temperature.Value = value;
 
                             float.TryParse(getAttribute(xmlNode2, "YZ", string.Empty), out value);
                             tipCollect.YZ = value;

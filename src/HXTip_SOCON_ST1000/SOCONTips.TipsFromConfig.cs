@@ -73,7 +73,7 @@ namespace DriverManager.HXTip_SOCON_ST1000
                         tip.StartS.LowerLimit = tipsProDecel;
 
                         float.TryParse(GetAttributeValue(tipsNode, "FedRateSVal", string.Empty), out tipsProFedRateSVal);
-                        tip.FedRate.Minutiae = tipsProFedRateSVal;
+                        tip.FedRate.SVal = tipsProFedRateSVal;
 
                         float.TryParse(GetAttributeValue(tipsNode, "AccelValue", string.Empty), out tipsProAccelValue);
                         tip.AccelValue = tipsProAccelValue;
