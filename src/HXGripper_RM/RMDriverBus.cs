@@ -1171,14 +1171,18 @@ namespace DriverManager.HXGripper_RM
                 for (int i = 0; i < repeatedTimes; i++)
                 {
                     // Sends the edge on coil 1401 up to three times. Returns -1 when all three
-                    // attempts fail, unless IsStop ended the loop first.
+                    // attempts fail or a stop came in.
                     do
                     {
                         res = WriteDiscretss(siteId, 1401, false);
                         res += WriteDiscretss(siteId, 1401, true);
                         sucessTimes++;
                     } while (res != 0 && !IsStop && sucessTimes < 3);
-                    if (IsStop) IsStop = false;
+                    if (IsStop)
+                    {
+                        IsStop = false;
+                        return -1;
+                    }
                     if (sucessTimes >= 3 && res != 0) return -1;
                     sucessTimes = 0;
                     // Waits 1 s before polling, then reads coil 1501 until it is true, a read
