@@ -1206,9 +1206,9 @@ namespace DriverManager.HXGripper_DH
                     return -1;
                 }
                 ushort[] array;
-                // Position is one signed 16-bit register, 520 for rotary and 259 for linear,
+                // Position is one signed 16-bit register, 520 for rotary and 514 for linear,
                 // divided by DaLiang. For example, a raw value of -500 with DaLiang 10 gives -50.
-                num = this.ReadRegisterValues(Node, axis.IsRotateAxis ? 520 : 259, 1, out array);
+                num = this.ReadRegisterValues(Node, axis.IsRotateAxis ? 520 : 514, 1, out array);
                 bool flag = num != 0;
 
                 if (flag)

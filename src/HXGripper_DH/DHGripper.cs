@@ -34,8 +34,8 @@ namespace DriverManager.HXGripper_DH
             // number and, when one is set, per serial number under SOControl. It must be set
             // before LoadConfigXmlNode reads it.
             gripperFile = AppDomain.CurrentDomain.BaseDirectory + "SOControl\\" + SoftInfo.software_device_number + (string.IsNullOrEmpty(SoftInfo.serial_number) ? string.Empty :string.Concat("\\",SoftInfo.serial_number)) + "\\HXGripperConfig.xml";
-            // Returns null if the file or device entry is missing. ParseMotionInformation then
-            // dereferences it, so a device needs a GripperConfig node in the file.
+            // Returns null if the file or device entry is missing; the gripper then keeps its
+            // default MotionName and loads no grippers.
             gripperConfigNode = LoadConfigXmlNode(deviceName);
             ParseMotionInformation();
             // Must run after the node is loaded; it fills GrippersCollect, which Open later pushes
@@ -105,7 +105,7 @@ namespace DriverManager.HXGripper_DH
         /// </summary>
         private void ParseMotionInformation()
         {
-            XmlNode node = gripperConfigNode.SelectSingleNode("MotionName");
+            XmlNode node = gripperConfigNode?.SelectSingleNode("MotionName");
             if (node != null)
             {
                 string motionName = node.InnerXml.Trim();

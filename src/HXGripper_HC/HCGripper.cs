@@ -144,9 +144,9 @@ namespace DriverManager.HXGripper_HC
         /// </summary>
         private void ReadMotionName()
         {
-            // m_XmlNode is null when the file or device entry is missing, and this line then
-            // throws.
-            XmlNode motionNode = m_XmlNode.SelectSingleNode("MotionName");
+            // m_XmlNode is null when the file or device entry is missing; MotionName then stays
+            // as it is.
+            XmlNode motionNode = m_XmlNode?.SelectSingleNode("MotionName");
             if (motionNode != null)
             {
                 MotionName = motionNode.InnerXml.Trim();

@@ -19,7 +19,7 @@ namespace DriverManager.HXGripper_RM
         public const string XmlNodeName = "Name";
         public const string XmlNodeMotionCaption = "MotionCaption";
         public const string XmlNodeWidth = "Width";
-        public const string XmlNodeLength = "Length";
+        public const string XmlNodeForce = "Force";
         public const string XmlRgitNodeForceThreshold = "ForceThreshold";
         public const string XmlRgitNodeReferencePanelWidth = "ReferencePanelWidth";
         public const string XmlRgitNodeReferencePanelLength = "ReferencePanelLength";

@@ -49,8 +49,8 @@ namespace DriverManager.HXGripper_RM
             // decides the path for all of them.
             gripperFile = AppDomain.CurrentDomain.BaseDirectory + "Config\\" + softWareInformation.software_device_number + (string.IsNullOrEmpty(softWareInformation.serial_number) ? string.Empty : "_" + softWareInformation.serial_number) + ".xml";
 
-            // gripperData is null when the file or node is missing. LoadMotionName then throws a
-            // NullReferenceException, so construction fails.
+            // gripperData is null when the file or node is missing; no motion name or grippers
+            // are loaded then.
             this.gripperData = GetGripperNode(deviceName);
             LoadMotionName();
             LoadGrippers(gripperFile);
@@ -129,7 +129,7 @@ namespace DriverManager.HXGripper_RM
         /// </summary>
         private void LoadMotionName()
         {
-            XmlNode nodeMotion = gripperData.SelectSingleNode(Constant.XmlNodeMotionDll);
+            XmlNode nodeMotion = gripperData?.SelectSingleNode(Constant.XmlNodeMotionDll);
             if (null != nodeMotion)
             {
                 MotionName = nodeMotion.InnerXml.Trim();
@@ -164,7 +164,7 @@ namespace DriverManager.HXGripper_RM
                         // Width has no default. If it is missing, loading stops here, and grippers
                         // already added stay in the collection.
                         hXGripper.BaseWidth = Convert.ToSingle(GetAttrValue(nodeItem, Constant.XmlNodeWidth, string.Empty));
-                        hXGripper.Force = Convert.ToSingle(GetAttrValue(nodeItem, Constant.XmlNodeLength, "0"));
+                        hXGripper.Force = Convert.ToSingle(GetAttrValue(nodeItem, Constant.XmlNodeForce, "0"));
                         hXGripper.ForceThreshold = Convert.ToSingle(GetAttrValue(nodeItem, Constant.XmlRgitNodeForceThreshold, "0"));
                         hXGripper.ReferencePanelWidth = Convert.ToSingle(GetAttrValue(nodeItem, Constant.XmlRgitNodeReferencePanelWidth, "0"));
                         hXGripper.ReferencePanelLength = Convert.ToSingle(GetAttrValue(nodeItem, Constant.XmlRgitNodeReferencePanelLength, "0"));

@@ -5,7 +5,8 @@ namespace Devices
     /// <summary>
     /// DH gripper: 256 homes both axes (512 = 1 when done); 259/260 grip target and speed %, 261/263
     /// rotary target and speed %, 1282 stops the rotary axis. 513 grip state (0 moving, 1 reached,
-    /// 2 object held), 523 rotary state (0 moving, 1 reached, 2 stalled), 520 rotary angle, 517 alarm.
+    /// 2 object held), 514 grip position, 523 rotary state (0 moving, 1 reached, 2 stalled), 520 rotary angle,
+    /// 517 alarm.
     /// </summary>
     public class DHGripperDevice : ModbusTcpSlave
     {
@@ -54,6 +55,7 @@ namespace Devices
             }
             SetHolding(1, 513, (ushort)(Grip.Moving ? 0 : Grip.Held ? 2 : 1));
             SetHolding(1, 523, (ushort)(Rotary.Moving ? 0 : Rotary.Held ? 2 : 1));
+            SetHolding(1, 514, (ushort)(short)System.Math.Round(Grip.Pos));
             SetHolding(1, 520, (ushort)(short)System.Math.Round(Rotary.Pos));
         }
     }

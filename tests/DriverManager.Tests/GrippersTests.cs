@@ -185,6 +185,8 @@ namespace DriverManager.Tests
                 // RM grips with a force: a push.
                 held = _f.Each(g => g.Comp.Grip(g.Gripper, g.Limit - 5, 100, g.Scale == 1 ? 20 : 0)
                     && g.Jaw.Pos == g.Jaw.Object && g.Comp.CheckObjectInHand(g.Gripper, true, out bool check) && check);
+                // The DH bus polls where its jaw stands, short of the target.
+                Assert.True(Poll.Until(() => _f.Cases[1].Comp.GetAxisByType("DHGrip").CurPos == 30));
             }
             finally
             {
@@ -223,6 +225,14 @@ namespace DriverManager.Tests
             Assert.False(result.Item1);
             Assert.True(result.Item2 < 10);
             Assert.True(Poll.Until(() => !hc.Comp.GetAxisByType("HCGrip").AxisState.IsServoAlarm));
+        }
+
+        [Fact]
+        public void AGripperMissingFromItsSettingsLoadsNoGrippers()
+        {
+            Assert.Empty(new HXGripper_HC.HCGripper("NoSuchGripper").GrippersCollect);
+            Assert.Empty(new DHGripper("NoSuchGripper").GrippersCollect);
+            Assert.Empty(new RMGripper("NoSuchGripper").GrippersCollect);
         }
 
         [Fact]
