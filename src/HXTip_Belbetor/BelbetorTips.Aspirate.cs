@@ -70,8 +70,8 @@ namespace DriverManager.HXTip_Belbetor
 
                     // volumes[i] pairs with hXTips[i], so both must have the same length and
                     // order.
-                    sBuilder.Append(string.Format("xh[{0}].x(pm,pp{2},{3},{4},spd){1}", hXTip.TipId, i < hXTips.Count - 1 ? "β" : "", (int)(volumes[i] * 100), (int)hXTip.AspirateParam.MaxSpeed,(int)hXTip.AspirateParam.MaxSpeed/50));
-                    if (i < hXTips.Count - 1)
+                    sBuilder.Append(string.Format("xh[{0}].x(pm,pp{2},{3},{4},spd){1}", hXTip.TipId, i < hXTips.FindLastIndex(t => t.Enable) ? "β" : "", (int)(volumes[i] * 100), (int)hXTip.AspirateParam.MaxSpeed,(int)hXTip.AspirateParam.MaxSpeed/50));
+                    if (i < hXTips.FindLastIndex(t => t.Enable))
                         sBuilder.Append('|');
                     else
                         sBuilder.Append("αxh[" + string.Join(",", hXTips.FindAll(t => t.Enable).Select(t => t.TipId)) + "].aspe()#");
@@ -163,8 +163,8 @@ namespace DriverManager.HXTip_Belbetor
                         if (!hXTip.Enable)
                             continue;
 
-                        sBuilder.Append(string.Format("xh[{0}].x(pm,pp{2},{3},{4},spd){1}", hXTip.TipId, i < hXTips.Count - 1 ? "β" : "", (int)(volumes[i] * 100), (int)hXTip.AspirateParam.MaxSpeed, (int)sectionalArea));
-                        if (i < hXTips.Count - 1)
+                        sBuilder.Append(string.Format("xh[{0}].x(pm,pp{2},{3},{4},spd){1}", hXTip.TipId, i < hXTips.FindLastIndex(t => t.Enable) ? "β" : "", (int)(volumes[i] * 100), (int)hXTip.AspirateParam.MaxSpeed, (int)sectionalArea));
+                        if (i < hXTips.FindLastIndex(t => t.Enable))
                             sBuilder.Append('|');
                         else
                         {

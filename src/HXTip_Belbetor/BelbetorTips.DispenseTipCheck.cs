@@ -299,7 +299,7 @@ namespace DriverManager.HXTip_Belbetor
                     }
                     // Each tip gets its own command joined by '|'.
                     sbCmd.Append($"DIAN_YE,{hxTip.TipId},{(int)(volumes[i] * 100)},{(suckbackVolumes == null || suckbackVolumes.Length != hXTips.Count ? 0 : (int)(suckbackVolumes[i] * 100))},{(int)hxTip.AspirateParam.MaxSpeed},{(int)hxTip.AspirateParam.MaxSpeed / 2}");
-                    if (i < hXTips.Count - 1)
+                    if (i < hXTips.FindLastIndex(x => x.Enable))
                     {
                         sbCmd.Append('|');
                     }

@@ -68,10 +68,10 @@ namespace DriverManager.HXTip_Belbetor
                         hXTip = hXTips[i];
                         if (!hXTip.Enable)
                             continue;
-                        // Per-tip commands carry their own volume. The last tip is followed by a
-                        // #GATHER# list of the pure-axis tips instead of a separator.
+                        // Per-tip commands carry their own volume. The last enabled tip is followed by
+                        // a #GATHER# list of the pure-axis tips instead of a separator.
                         cmdBuilder.Append(string.Format("DISPA {0}_{1} {2} 0 {3} {4} 1000", hXTip.TipId, hXTip.LockedAxisId, (int)(volumes[i] * 100), (int)hXTip.AspirateParam.MaxSpeed, (int)sectionalArea));
-                        if (i < hXTips.Count - 1)
+                        if (i < hXTips.FindLastIndex(c => c.Enable))
                             cmdBuilder.Append('|');
                         else
                         {
@@ -351,10 +351,10 @@ namespace DriverManager.HXTip_Belbetor
                     else if (detSpeed > 20)
                         detSpeed = 20;
                 }
-                // This result is overwritten by the write below, so a CheckLimits failure does not
-                // on its own fail the single-tip call. The multi-tip overload returns early
-                // instead.
+                // As in the multi-tip overload, a failed CheckLimits ends the call before detection.
                 isSuccess = CheckLimits(hXTip, coefficient) == 0;
+                if (!isSuccess)
+                    return -1;
                 // Timeout is travel time in milliseconds. Example: startPos 10, maxPos 40,
                 // detSpeed 5 gives 30 / 5 * 1000 = 6000. detSpeed has already been clamped to at
                 // least 1, so this never divides by zero.
@@ -465,7 +465,7 @@ namespace DriverManager.HXTip_Belbetor
                 else
                 {
                     // Each enabled tip gets its own segment with its own timeout. Segments are
-                    // separated by "|" except after the last tip, and the batch ends with a
+                    // separated by "|" except after the last enabled tip, and the batch ends with a
                     // #GATHER# marker.
                     int timeout = 10000;
                     for (int i = 0; i < hXTips.Count; i++)
@@ -475,7 +475,7 @@ namespace DriverManager.HXTip_Belbetor
                             continue;
                         timeout = (int)(Math.Abs(maxPos[i] - startPos[i]) / detSpeed * 1000);
                         cmdBuilder.Append(string.Format("MR {0} RA {1} NV {2} RV {3} WAKEUP {0} RELMOVEA {0} {4} {6} {7} PG 0 RA 1000000 WAKEUP {0} {4}{5}",
-                            hXTip.TipId, (int)(maxPos[i] * 1000), (int)(detSpeed * 1000), delaytimeAfterMove, hXTip.TipId, i < hXTips.Count - 1 ? "|" : "", timeout, isMicroVol ? 1 : 0));
+                            hXTip.TipId, (int)(maxPos[i] * 1000), (int)(detSpeed * 1000), delaytimeAfterMove, hXTip.TipId, i < hXTips.FindLastIndex(c => c.Enable) ? "|" : "", timeout, isMicroVol ? 1 : 0));
                     }
                     cmdBuilder.Append(string.Format("#GATHER {0}#", _mainCommNumber));
                 }

@@ -79,6 +79,19 @@ namespace DriverManager.Tests
             Assert.True(belbetor.Dispense(out codes, Both, new[] { 2f, 1f }, true, 1f, 1f, 10f));
             Assert.Matches(@"^DISPA 1_1 200 0 \d+ 10 1000\|DISPA 2_2 100 0 \d+ 10 1000#GATHER 1,2#$", LastText);
             Assert.Equal(new[] { 5f, 4f }, new[] { station.Channels[1].Volume, station.Channels[2].Volume });
+            // With the last tip disabled, the per-tip forms still close their command.
+            belbetor.GetTipByType("Tip2").Enable = false;
+            try
+            {
+                Assert.True(belbetor.Aspirate(out codes, Both, new[] { 3f, 1f }, true, 1f, 1f, 10f));
+                Assert.EndsWith("αxh[1].aspe()#", LastText);
+                Assert.True(belbetor.Dispense(out codes, Both, new[] { 2f, 1f }, true, 1f, 1f, 10f));
+                Assert.Equal(new[] { 6f, 4f }, new[] { station.Channels[1].Volume, station.Channels[2].Volume });
+            }
+            finally
+            {
+                belbetor.GetTipByType("Tip2").Enable = true;
+            }
 
             Assert.True(belbetor.DropTip(Both));
             Assert.Equal("DROPM 1_2 0", LastText);
