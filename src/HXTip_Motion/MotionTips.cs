@@ -563,6 +563,24 @@ namespace DriverManager.HXTip_Motion
             if (!this.IsMoveStop(axes, out isCancel, 60, 500)) return -1;
             if (isCancel) return -1;
 
+            // Suck-back, as in the single-tip overload: each axis with a positive volume moves
+            // back in the aspiration direction, then all are waited for together.
+            if (suckbackVolumes != null && suckbackVolumes.Any(v => v > 0))
+            {
+                for (var i = 0; i < axes.Length; i++)
+                {
+                    if (suckbackVolumes[i] > 0) rec += card.MoveRelativeAsync(axes[i], suckbackVolumes[i], 0);
+                }
+
+                if (0 != rec) return rec;
+
+                this.IsRunning = true;
+                this.IsStop = false;
+
+                if (!this.IsMoveStop(axes, out isCancel, 60, 500)) return -1;
+                if (isCancel) return -1;
+            }
+
             return rec;
         }
 

@@ -79,8 +79,9 @@ namespace DriverManager.Tests
             Assert.True(motion.Dispense(out code, "Pump", 20f, 5f));
             Assert.Equal(start + 35f, Pump, 3);
             Assert.True(motion.Aspirate(out code, "Pump", 10f, 100f, 1000f, 1000f));
-            Assert.True(motion.Dispense(out AlarmCodeType[] codes, new[] { "Pump" }, new[] { 45f }));
-            Assert.Equal(start, Pump, 3);
+            // The multi-tip form draws its suck-back volumes back too.
+            Assert.True(motion.Dispense(out AlarmCodeType[] codes, new[] { "Pump" }, new[] { 45f }, new[] { 5f }));
+            Assert.Equal(start + 5f, Pump, 3);
         }
 
         [Fact]
