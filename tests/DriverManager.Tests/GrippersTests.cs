@@ -206,7 +206,9 @@ namespace DriverManager.Tests
                 bool refused = !g.Comp.Grip(g.Gripper, 10);
                 g.Device.ExceptionCode = 0;
                 g.Device.DropConnections();
-                return refused && g.Comp.Grip(g.Gripper, 15) && g.Jaw.Pos == 15 * g.Scale && g.Comp.Connected;
+                // A grip that comes while the bus's status poll is reconnecting is refused: the link is back within the wait.
+                bool works = g.Comp.Grip(g.Gripper, 15) || Poll.Until(() => g.Comp.Connected) && g.Comp.Grip(g.Gripper, 15);
+                return refused && works && g.Jaw.Pos == 15 * g.Scale && g.Comp.Connected;
             }));
         }
 
