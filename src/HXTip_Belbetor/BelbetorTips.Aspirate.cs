@@ -60,6 +60,7 @@ namespace DriverManager.HXTip_Belbetor
                 // With differing volumes, each enabled channel gets its own move. The moves are
                 // joined by "β|", then closed with a shared aspe over the same enabled channels.
                 sBuilder.Append(string.Format("xh[{0}].aspp(ct0,lv,at{1})α", string.Join(",", channelNOs), cmdAprtChk));
+                int lastIdx = hXTips.FindLastIndex(t => t.Enable);
                 for (int i = 0; i < hXTips.Count; i++)
                 {
                     HXTip hXTip = hXTips[i];
@@ -70,8 +71,8 @@ namespace DriverManager.HXTip_Belbetor
 
                     // volumes[i] pairs with hXTips[i], so both must have the same length and
                     // order.
-                    sBuilder.Append(string.Format("xh[{0}].x(pm,pp{2},{3},{4},spd){1}", hXTip.TipId, i < hXTips.FindLastIndex(t => t.Enable) ? "β" : "", (int)(volumes[i] * 100), (int)hXTip.AspirateParam.MaxSpeed,(int)hXTip.AspirateParam.MaxSpeed/50));
-                    if (i < hXTips.FindLastIndex(t => t.Enable))
+                    sBuilder.Append(string.Format("xh[{0}].x(pm,pp{2},{3},{4},spd){1}", hXTip.TipId, i < lastIdx ? "β" : "", (int)(volumes[i] * 100), (int)hXTip.AspirateParam.MaxSpeed,(int)hXTip.AspirateParam.MaxSpeed/50));
+                    if (i < lastIdx)
                         sBuilder.Append('|');
                     else
                         sBuilder.Append("αxh[" + string.Join(",", hXTips.FindAll(t => t.Enable).Select(t => t.TipId)) + "].aspe()#");
@@ -155,6 +156,7 @@ namespace DriverManager.HXTip_Belbetor
                             0);
                     var channelNOs = hXTips.FindAll(t => t.Enable).Select(t => t.TipId).ToArray();
                     sBuilder.Append(string.Format("xh[{0}].aspp(ct0,lv,at{1})α", string.Join(",", channelNOs), cmdAprtChk));
+                    int lastIdx = hXTips.FindLastIndex(t => t.Enable);
                     for (int i = 0; i < hXTips.Count; i++)
                     {
                         HXTip hXTip = hXTips[i];
@@ -163,8 +165,8 @@ namespace DriverManager.HXTip_Belbetor
                         if (!hXTip.Enable)
                             continue;
 
-                        sBuilder.Append(string.Format("xh[{0}].x(pm,pp{2},{3},{4},spd){1}", hXTip.TipId, i < hXTips.FindLastIndex(t => t.Enable) ? "β" : "", (int)(volumes[i] * 100), (int)hXTip.AspirateParam.MaxSpeed, (int)sectionalArea));
-                        if (i < hXTips.FindLastIndex(t => t.Enable))
+                        sBuilder.Append(string.Format("xh[{0}].x(pm,pp{2},{3},{4},spd){1}", hXTip.TipId, i < lastIdx ? "β" : "", (int)(volumes[i] * 100), (int)hXTip.AspirateParam.MaxSpeed, (int)sectionalArea));
+                        if (i < lastIdx)
                             sBuilder.Append('|');
                         else
                         {

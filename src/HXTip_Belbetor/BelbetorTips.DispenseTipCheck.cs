@@ -289,6 +289,7 @@ namespace DriverManager.HXTip_Belbetor
             }
             else
             {
+                int lastIdx = hXTips.FindLastIndex(x => x.Enable);
                 for (var i = 0; i < hXTips.Count; i++)
                 {
                     // 硬件写死跳过没有使能的枪头；
@@ -299,7 +300,7 @@ namespace DriverManager.HXTip_Belbetor
                     }
                     // Each tip gets its own command joined by '|'.
                     sbCmd.Append($"DIAN_YE,{hxTip.TipId},{(int)(volumes[i] * 100)},{(suckbackVolumes == null || suckbackVolumes.Length != hXTips.Count ? 0 : (int)(suckbackVolumes[i] * 100))},{(int)hxTip.AspirateParam.MaxSpeed},{(int)hxTip.AspirateParam.MaxSpeed / 2}");
-                    if (i < hXTips.FindLastIndex(x => x.Enable))
+                    if (i < lastIdx)
                     {
                         sbCmd.Append('|');
                     }

@@ -63,6 +63,7 @@ namespace DriverManager.HXTip_Belbetor
                 }
                 else
                 {
+                    int lastIdx = hXTips.FindLastIndex(c => c.Enable);
                     for (int i = 0; i < hXTips.Count; i++)
                     {
                         hXTip = hXTips[i];
@@ -71,7 +72,7 @@ namespace DriverManager.HXTip_Belbetor
                         // Per-tip commands carry their own volume. The last enabled tip is followed by
                         // a #GATHER# list of the pure-axis tips instead of a separator.
                         cmdBuilder.Append(string.Format("DISPA {0}_{1} {2} 0 {3} {4} 1000", hXTip.TipId, hXTip.LockedAxisId, (int)(volumes[i] * 100), (int)hXTip.AspirateParam.MaxSpeed, (int)sectionalArea));
-                        if (i < hXTips.FindLastIndex(c => c.Enable))
+                        if (i < lastIdx)
                             cmdBuilder.Append('|');
                         else
                         {
@@ -468,6 +469,7 @@ namespace DriverManager.HXTip_Belbetor
                     // separated by "|" except after the last enabled tip, and the batch ends with a
                     // #GATHER# marker.
                     int timeout = 10000;
+                    int lastIdx = hXTips.FindLastIndex(c => c.Enable);
                     for (int i = 0; i < hXTips.Count; i++)
                     {
                         hXTip = hXTips[i];
@@ -475,7 +477,7 @@ namespace DriverManager.HXTip_Belbetor
                             continue;
                         timeout = (int)(Math.Abs(maxPos[i] - startPos[i]) / detSpeed * 1000);
                         cmdBuilder.Append(string.Format("MR {0} RA {1} NV {2} RV {3} WAKEUP {0} RELMOVEA {0} {4} {6} {7} PG 0 RA 1000000 WAKEUP {0} {4}{5}",
-                            hXTip.TipId, (int)(maxPos[i] * 1000), (int)(detSpeed * 1000), delaytimeAfterMove, hXTip.TipId, i < hXTips.FindLastIndex(c => c.Enable) ? "|" : "", timeout, isMicroVol ? 1 : 0));
+                            hXTip.TipId, (int)(maxPos[i] * 1000), (int)(detSpeed * 1000), delaytimeAfterMove, hXTip.TipId, i < lastIdx ? "|" : "", timeout, isMicroVol ? 1 : 0));
                     }
                     cmdBuilder.Append(string.Format("#GATHER {0}#", _mainCommNumber));
                 }
